@@ -1,0 +1,43 @@
+using System;
+using System.Collections;
+
+namespace Templating
+{
+	internal sealed class ArrayValueConverter : IValueTransformer
+	{
+		public object Transform(object src, object dst, string fieldName, string fieldValue)
+		{
+			IList list = dst as IList;
+			if (list == null)
+			{
+				return dst;
+			}
+			// Needs the prefix plus at least one character after it, and more than five characters
+			// in total.
+			if (!fieldValue.StartsWith(Resources.LimitPrefix, StringComparison.Ordinal) || fieldValue.Length <= 5)
+			{
+				return dst;
+			}
+			// Takes the text between the first four characters and the last one, e.g. "abcd12)"
+			// gives 12; a non-numeric middle makes int.Parse throw.
+			int limit = int.Parse(fieldValue.Substring(4, fieldValue.Length - 5));
+			if (limit < 0 || list.Count == 0)
+			{
+				return new object[0];
+			}
+			// The element type comes from the first item, so later items of another type make
+			// SetValue throw.
+			Type arrayType = list[0] != null
+				? list[0].GetType()
+				: Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238));
+			// Copies at most limit items, so a list longer than the limit is cut short.
+			int length = Math.Min(limit, list.Count);
+			Array array = Array.CreateInstance(arrayType, length);
+			for (int i = 0; i < length; i++)
+			{
+				array.SetValue(list[i], i);
+			}
+			return array;
+		}
+	}
+}

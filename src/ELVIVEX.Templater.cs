@@ -1,0 +1,1047 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Packaging;
+using System.Linq;
+using System.Text;
+
+
+namespace Templating
+{
+	// A reference to a cell or range of cells in a spreadsheet.
+internal sealed partial class RangeReference
+{
+	/// <summary>
+	/// Fills the name table in column order: 26 one-letter, 676 two-letter and 17,576 three-letter
+	/// names, 18,278 in all. Index 0 is "A", 26 is "AA" and 702 is "AAA".
+	/// </summary>
+	static RangeReference()
+	{
+		RangeReference.quotedNames = new ConcurrentDictionary<string, string>();
+		RangeReference.Unbounded = new RangeReference.CellPosition(-1, -1);
+		string[] array = new string[18278];
+		int num = 0;
+		for (char c = 'A'; c <= 'Z'; c++)
+		{
+			array[num++] = c.ToString();
+		}
+		for (char i = 'A'; i <= 'Z'; i++)
+		{
+			for (char j = 'A'; j <= 'Z'; j++)
+			{
+				array[num++] = new string(new char[] { i, j });
+			}
+		}
+		for (char i = 'A'; i <= 'Z'; i++)
+		{
+			for (char j = 'A'; j <= 'Z'; j++)
+			{
+				for (char c = 'A'; c <= 'Z'; c++)
+				{
+					array[num++] = new string(new char[] { i, j, c });
+				}
+			}
+		}
+		RangeReference.columnNames = array;
+		RangeReference.columnCount = array.Length;
+	}
+
+	public string GetStartCell()
+	{
+		return this.startCell;
+	}
+
+	private void SetStartCell(string value)
+	{
+		this.startCell = value;
+	}
+
+	public int GetFirstColumn()
+	{
+		return this.firstColumn;
+	}
+
+	private void SetFirstColumn(int value)
+	{
+		this.firstColumn = value;
+	}
+
+	public string GetEndCell()
+	{
+		return this.endCell;
+	}
+
+	private void SetEndCell(string value)
+	{
+		this.endCell = value;
+	}
+
+	public int GetLastColumn()
+	{
+		return this.lastColumn;
+	}
+
+	private void SetLastColumn(int value)
+	{
+		this.lastColumn = value;
+	}
+
+	public int GetFirstRow()
+	{
+		return this.firstRow;
+	}
+
+	private void SetFirstRow(int value)
+	{
+		this.firstRow = value;
+	}
+
+	public int GetLastRow()
+	{
+		return this.lastRow;
+	}
+
+	private void SetLastRow(int value)
+	{
+		this.lastRow = value;
+	}
+
+	public int RowCount()
+	{
+		return this.GetLastRow() - this.GetFirstRow() + 1;
+	}
+
+	public int ColumnSpan()
+	{
+		return this.GetLastColumn() - this.GetFirstColumn() + 1;
+	}
+
+	/// <summary>
+	/// Builds a plain range with every anchor flag false.
+	/// </summary>
+	public RangeReference(PackagePart sheetPart, string startCell, int firstColumn, string endCell, int lastColumn)
+		: this(sheetPart, false, false, false, false, startCell, firstColumn, false, false, endCell, lastColumn)
+	{
+	}
+
+	public RangeReference(PackagePart sheetPart, bool isStartAnchored, bool isStartColumnAnchored, bool isEndPartial, bool isEndAnchored, string startCell, int firstColumn, bool isEndColumnAnchored, bool isStartRowAnchored, string endCell, int lastColumn)
+	{
+		this.SheetPart = sheetPart;
+		this.IsStartAnchored = isStartAnchored;
+		this.IsStartColumnAnchored = isStartColumnAnchored;
+		this.IsEndPartial = isEndPartial;
+		this.IsEndAnchored = isEndAnchored;
+		this.SetStartCell(startCell);
+		// The int passed as firstColumn is the number written after the letters of startCell, as
+		// AppendTo shows. When IsStartAnchored is set, that number is ignored and the span is
+		// fixed at 0..1048576.
+		this.SetFirstColumn(isStartAnchored ? 0 : firstColumn);
+		this.IsEndColumnAnchored = isEndColumnAnchored;
+		this.IsStartRowAnchored = isStartRowAnchored;
+		this.SetEndCell(endCell);
+		this.SetLastColumn((isStartAnchored ? 1048576 : lastColumn));
+		// The firstRow/lastRow pair holds the zero-based letter index of the start and end cells.
+		// When IsStartColumnAnchored is set, it spans every name in the table, 0..18277, whatever
+		// the cells say.
+		this.SetFirstRow((isStartColumnAnchored ? 0 : RangeReference.ColumnIndex(this.GetStartCell())));
+		this.SetLastRow((isStartColumnAnchored ? (RangeReference.columnCount - 1) : RangeReference.ColumnIndex(this.GetEndCell())));
+	}
+
+	/// <summary>
+	/// Uses the same four values that IsSameRange compares, so ranges that are equal also hash
+	/// equally.
+	/// </summary>
+	public override int GetHashCode()
+	{
+		return this.GetFirstRow() ^ this.GetLastRow() ^ this.GetFirstColumn() ^ this.GetLastColumn();
+	}
+
+	public override bool Equals(object obj)
+	{
+		if (obj is RangeReference)
+		{
+			return ((RangeReference)obj).IsSameRange(this);
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// Returns a new range and leaves this one unchanged. Only the numeric part is offset, and the
+	/// cell names are kept.
+	/// </summary>
+	public RangeReference ShiftColumns(int offset)
+	{
+		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, this.GetStartCell(), this.GetFirstColumn() + offset, this.IsEndColumnAnchored, this.IsStartRowAnchored, this.GetEndCell(), this.GetLastColumn() + offset);
+	}
+
+	/// <summary>
+	/// Letter indexes past the last name map to "ZZZ" through ColumnNameAt. A negative result
+	/// throws.
+	/// </summary>
+	public RangeReference ShiftRows(int offset)
+	{
+		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, RangeReference.ColumnNameAt(this.GetFirstRow() + offset), this.GetFirstColumn(), this.IsEndColumnAnchored, this.IsStartRowAnchored, RangeReference.ColumnNameAt(this.GetLastRow() + offset), this.GetLastColumn());
+	}
+
+	/// <summary>
+	/// Accepts at most one ':'. A second one, or an unreadable cell on either side, throws instead
+	/// of returning null.
+	/// </summary>
+	internal static RangeReference Parse(PackagePart sheetPart, string reference)
+	{
+		int num = reference.IndexOf(':');
+		if (num == -1)
+		{
+			RangeReference.CellPart cell = new RangeReference.CellPart(reference, 0, reference.Length, true);
+			return new RangeReference(sheetPart, cell, cell);
+		}
+		if (reference.LastIndexOf(':') != num)
+		{
+			throw new ArgumentOutOfRangeException(StringTable.jbq(38884) + reference);
+		}
+		RangeReference.CellPart start = new RangeReference.CellPart(reference, 0, num, true);
+		RangeReference.CellPart end = new RangeReference.CellPart(reference, num + 1, reference.Length, true);
+		return new RangeReference(sheetPart, start, end);
+	}
+
+	/// <summary>
+	/// The non-throwing counterpart of Parse. It returns null for a second ':' or for an invalid
+	/// cell. A sheet prefix is split off at the last '!', so '!' inside a quoted name does not cut
+	/// it short.
+	/// </summary>
+	internal static RangeReference ParseQualified(Func<string, PackagePart> findPart, PackagePart sheetPart, string reference)
+	{
+		int num = reference.IndexOf(':');
+		int num2 = 0;
+		int num4;
+		if (num == -1)
+		{
+			num4 = reference.Length;
+		}
+		else
+		{
+			int num3 = reference.LastIndexOf(':');
+			if (num != num3)
+			{
+				return null;
+			}
+			num4 = num;
+		}
+		int num5 = reference.LastIndexOf('!');
+		PackagePart part = sheetPart;
+		if (num5 != -1)
+		{
+			num2 = num5 + 1;
+			// For 'Data'!A1, '!' is at 6 and Substring(1, 4) gives Data, stripping both quotes.
+			// The quotes are only stripped when '!' is past index 2.
+			string text = ((num5 > 2 && reference[0] == '\'') ? reference.Substring(1, num5 - 2) : reference.Substring(0, num5));
+			// An empty prefix such as "!A1" stays on the current sheet. Otherwise whatever
+			// findPart returns is used, including null.
+			part = ((text.Length == 0) ? sheetPart : findPart(text));
+		}
+		RangeReference.CellPart start = new RangeReference.CellPart(reference, num2, num4, false);
+		if (!start.IsValid)
+		{
+			return null;
+		}
+		if (num == -1)
+		{
+			return new RangeReference(part, start, start);
+		}
+		// The end cell is only parsed when a ':' was found. A single cell is both start and end.
+		RangeReference.CellPart end = new RangeReference.CellPart(reference, num + 1, reference.Length, false);
+		if (!end.IsValid)
+		{
+			return null;
+		}
+		return new RangeReference(part, start, end);
+	}
+
+	internal static RangeReference ParseArea(PackagePart sheetPart, string reference)
+	{
+		// With no '!', num is -1, so parsing starts at index 0. The ':' search begins after the
+		// sheet prefix.
+		int num = reference.LastIndexOf('!');
+		int num2 = reference.IndexOf(':', num + 1);
+		if (num2 != -1)
+		{
+			return new RangeReference(sheetPart, new RangeReference.CellPart(reference, num + 1, num2, true), new RangeReference.CellPart(reference, num2 + 1, reference.Length, true));
+		}
+		RangeReference.CellPart cell = new RangeReference.CellPart(reference, num + 1, reference.Length, true);
+		return new RangeReference(sheetPart, cell, cell);
+	}
+
+	/// <summary>
+	/// The list must not be empty, because element 0 seeds the bounds. Minimums always take part. A
+	/// maximum from an anchored range only counts when the matching include flag is set.
+	/// </summary>
+	internal static RangeReference Union(List<RangeReference> references, bool includeStartAnchored, bool includeColumnAnchored)
+	{
+		RangeReference first = references[0];
+		int num = first.GetFirstRow();
+		int num2 = first.GetFirstColumn();
+		int num3 = num;
+		int num4 = num2;
+		foreach (RangeReference reference in references)
+		{
+			int num5 = reference.GetFirstRow();
+			if (num5 < num)
+			{
+				num = num5;
+			}
+			int num6 = reference.GetFirstColumn();
+			if (num6 < num2)
+			{
+				num2 = num6;
+			}
+			int num7 = reference.GetLastRow();
+			if (num7 > num3 && (includeColumnAnchored || !reference.IsStartColumnAnchored))
+			{
+				num3 = num7;
+			}
+			int num8 = reference.GetLastColumn();
+			if (num8 > num4 && (includeStartAnchored || !reference.IsStartAnchored))
+			{
+				num4 = num8;
+			}
+		}
+		return new RangeReference(first.SheetPart, false, false, false, false, RangeReference.ColumnNameAt(num), num2, false, false, RangeReference.ColumnNameAt(num3), num4);
+	}
+
+	/// <summary>
+	/// The list passed in is changed, because this range is appended to it. With no references and
+	/// no index entries for the sheet, this same instance is returned.
+	/// </summary>
+	internal RangeReference BoundWith(List<RangeReference> references, PartIndex index)
+	{
+		PackagePart part = this.SheetPart;
+		if (references.Count == 0 && !index.HasEntries(part))
+		{
+			return this;
+		}
+		references.Add(this);
+		// The letter span runs over all ranges and is then widened by the index. The numeric span
+		// stays that of this range.
+		int column = references.Min((RangeReference r) => r.GetFirstRow());
+		int num = references.Max((RangeReference r) => r.GetLastRow());
+		index.GetExtentRange(part, this.GetLastColumn(), ref column, ref num);
+		return new RangeReference(part, RangeReference.ColumnNameAt(column), this.GetFirstColumn(), RangeReference.ColumnNameAt(num), this.GetLastColumn());
+	}
+
+	// @sb     String builder, accumulates formula as it is being constructed.
+	// @offset Offset to apply to row part of references.
+	public void AppendReference(int offset, StringBuilder builder)
+	{
+		// Start-anchored ranges have no number to offset, so they are written unchanged.
+		if (this.IsStartAnchored)
+		{
+			this.AppendTo(builder);
+			return;
+		}
+		if (this.IsEndPartial)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetStartCell());
+		// A single cell whose start and end flags match is written once, as in B$3, instead of
+		// B$3:B$3.
+		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored && !this.IsStartColumnAnchored)
+		{
+			if (this.IsEndAnchored)
+			{
+				builder.Append('$');
+			}
+			// The offset applies only to numbers without '$'. For B3 with offset 2 this writes B5.
+			builder.Append(this.GetFirstColumn() + offset);
+			return;
+		}
+		if (this.IsEndAnchored)
+		{
+			builder.Append('$');
+			builder.Append(this.GetFirstColumn());
+		}
+		else
+		{
+			builder.Append(this.GetFirstColumn() + offset);
+		}
+		builder.Append(':');
+		if (this.IsEndColumnAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetEndCell());
+		if (this.IsStartRowAnchored)
+		{
+			builder.Append('$');
+			builder.Append(this.GetLastColumn());
+		}
+		else
+		{
+			builder.Append(this.GetLastColumn() + offset);
+		}
+	}
+
+	// @sb     String builder that accumulates formula as it is being constructed.
+	// @offset Offset to apply to column part of references.
+	public void AppendOffsetReference(int offset, StringBuilder builder)
+	{
+		// Here the offset moves the letters, for example B3 with offset 1 gives C3. Numbers are
+		// written as stored.
+		if (this.IsStartColumnAnchored)
+		{
+			this.AppendTo(builder);
+			return;
+		}
+		if (this.IsEndPartial)
+		{
+			builder.Append('$');
+		}
+		builder.Append(RangeReference.ColumnNameAt(this.GetFirstRow() + offset));
+		if (this.IsStartAnchored)
+		{
+			builder.Append(':');
+			if (this.IsEndColumnAnchored)
+			{
+				builder.Append('$');
+			}
+			builder.Append(RangeReference.ColumnNameAt(this.GetLastRow() + offset));
+			return;
+		}
+		if (this.IsEndAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetFirstColumn());
+		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
+		{
+			return;
+		}
+		builder.Append(':');
+		if (this.IsEndColumnAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(RangeReference.ColumnNameAt(this.GetLastRow() + offset));
+		if (this.IsStartRowAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetLastColumn());
+	}
+
+	/// <summary>
+	/// Writes the reference with no offset, in one of three shapes: letters only (A:C), numbers
+	/// only (3:7), or cells (A3:C7, or A3 alone).
+	/// </summary>
+	public void AppendTo(StringBuilder builder)
+	{
+		if (this.IsStartAnchored)
+		{
+			if (this.IsEndPartial)
+			{
+				builder.Append('$');
+			}
+			builder.Append(this.GetStartCell());
+			builder.Append(':');
+			if (this.IsEndColumnAnchored)
+			{
+				builder.Append('$');
+			}
+			builder.Append(this.GetEndCell());
+			return;
+		}
+		if (this.IsStartColumnAnchored)
+		{
+			if (this.IsEndAnchored)
+			{
+				builder.Append('$');
+			}
+			builder.Append(this.GetFirstColumn());
+			builder.Append(':');
+			if (this.IsStartRowAnchored)
+			{
+				builder.Append('$');
+			}
+			builder.Append(this.GetLastColumn());
+			return;
+		}
+		if (this.IsEndPartial)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetStartCell());
+		if (this.IsEndAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetFirstColumn());
+		// Same single-cell rule as in AppendReference. A range that differs only in its '$' flags
+		// is still written as start:end.
+		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
+		{
+			return;
+		}
+		builder.Append(':');
+		if (this.IsEndColumnAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetEndCell());
+		if (this.IsStartRowAnchored)
+		{
+			builder.Append('$');
+		}
+		builder.Append(this.GetLastColumn());
+	}
+
+	// Returns the sheet name as it would appear in a formula, quoted when needed.
+	public static string QuoteSheetName(string name)
+	{
+		string text;
+		if (RangeReference.quotedNames.TryGetValue(name, out text))
+		{
+			return text;
+		}
+		RangeReference.CellPart cell = new RangeReference.CellPart(name, 0, name.Length, false);
+		bool quote;
+		// A name that parses as a cell with a row, such as A1, must be quoted or a formula would
+		// read it as a cell.
+		if (cell.IsValid && cell.Row > 0)
+		{
+			quote = true;
+		}
+		else if (name.Length > 0 && !char.IsLetter(name[0]) && name[0] != '_')
+		{
+			quote = true;
+		}
+		else
+		{
+			quote = name.Any(RangeReference.NeedsQuoting);
+		}
+		string text2;
+		if (quote)
+		{
+			// The name is wrapped in the quote text, and each occurrence of that text inside the
+			// name is replaced before wrapping.
+			text2 = StringTable.jbq(558) + name.Replace(StringTable.jbq(558), StringTable.jbq(564)) + StringTable.jbq(558);
+		}
+		else
+		{
+			text2 = name;
+		}
+		text = text2;
+		RangeReference.quotedNames[name] = text;
+		return text;
+	}
+
+	/// <summary>
+	/// Always writes '$' before each number, whatever the anchor flags are.
+	/// </summary>
+	public void AppendFullName(StringBuilder builder)
+	{
+		builder.Append(StringTable.jbq(38926));
+		if (this.IsStartAnchored)
+		{
+			builder.Append(this.GetStartCell()).Append(StringTable.jbq(38934)).Append(this.GetEndCell());
+			return;
+		}
+		if (this.IsStartColumnAnchored)
+		{
+			builder.Append(this.GetFirstColumn()).Append(StringTable.jbq(38934)).Append(this.GetLastColumn());
+			return;
+		}
+		builder.Append(this.GetStartCell()).Append('$').Append(this.GetFirstColumn());
+		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn())
+		{
+			return;
+		}
+		builder.Append(StringTable.jbq(38934)).Append(this.GetEndCell()).Append('$').Append(this.GetLastColumn());
+	}
+
+	/// <summary>
+	/// Grows the numeric end so the range covers count entries from its current last one. A last
+	/// value of 10 with count 5 gives 14, and the result is capped at 1048576.
+	/// </summary>
+	public void ExtendToLastRow(int count)
+	{
+		if (this.IsStartAnchored)
+		{
+			return;
+		}
+		this.SetLastColumn(this.GetLastColumn() + (count - 1));
+		if (this.GetLastColumn() > 1048576)
+		{
+			this.SetLastColumn(1048576);
+		}
+	}
+
+	/// <summary>
+	/// Moves only the end, capping the number at 1048576 and the letter index at 18277. The end
+	/// cell name is rebuilt to match.
+	/// </summary>
+	public void ResizeBy(int rows, int columns)
+	{
+		if (!this.IsStartAnchored)
+		{
+			this.SetLastColumn(this.GetLastColumn() + rows);
+			if (this.GetLastColumn() > 1048576)
+			{
+				this.SetLastColumn(1048576);
+			}
+		}
+		if (this.IsStartColumnAnchored)
+		{
+			return;
+		}
+		this.SetLastRow(this.GetLastRow() + columns);
+		if (this.GetLastRow() >= RangeReference.columnCount)
+		{
+			this.SetLastRow(RangeReference.columnCount - 1);
+		}
+		this.SetEndCell(RangeReference.ColumnNameAt(this.GetLastRow()));
+	}
+
+	/// <summary>
+	/// Moves both numeric bounds by offset, each capped at 1048576. The cell names are left as they
+	/// are.
+	/// </summary>
+	public void ExtendDown(int offset)
+	{
+		if (this.IsStartAnchored)
+		{
+			return;
+		}
+		this.SetFirstColumn(this.GetFirstColumn() + offset);
+		if (this.GetFirstColumn() > 1048576)
+		{
+			this.SetFirstColumn(1048576);
+		}
+		this.SetLastColumn(this.GetLastColumn() + offset);
+		if (this.GetLastColumn() > 1048576)
+		{
+			this.SetLastColumn(1048576);
+		}
+	}
+
+	/// <summary>
+	/// Only the upper letter index is capped. The start name is still bounded, because ColumnNameAt
+	/// maps large indexes to the last name.
+	/// </summary>
+	public void MoveBy(int offset)
+	{
+		if (this.IsStartColumnAnchored)
+		{
+			return;
+		}
+		this.SetFirstRow(this.GetFirstRow() + offset);
+		this.SetLastRow(this.GetLastRow() + offset);
+		if (this.GetLastRow() >= RangeReference.columnCount)
+		{
+			this.SetLastRow(RangeReference.columnCount - 1);
+		}
+		this.SetStartCell(RangeReference.ColumnNameAt(this.GetFirstRow()));
+		this.SetEndCell(RangeReference.ColumnNameAt(this.GetLastRow()));
+	}
+
+	/// <summary>
+	/// Compares the cell's Row with the numeric bounds and its Column2 with the letter-index
+	/// bounds.
+	/// </summary>
+	public bool ContainsCell(RangeReference.CellPart cell)
+	{
+		if (cell.Row >= this.GetFirstColumn())
+		{
+			return (cell.Row <= this.GetLastColumn()) && (cell.Column2 >= this.GetFirstRow()) && (cell.Column2 <= this.GetLastRow());
+		}
+		return false;
+	}
+
+	public bool ContainsPosition(RangeReference.CellPosition position)
+	{
+		if (position.Column3 >= this.GetFirstColumn())
+		{
+			return (position.Column3 <= this.GetLastColumn()) && (position.Row >= this.GetFirstRow()) && (position.Row <= this.GetLastRow());
+		}
+		return false;
+	}
+
+	internal bool ContainsRecord(PartBuilder.SegmentEntry entry)
+	{
+		return (entry.GetPosition() >= this.GetFirstColumn()) && (entry.GetPosition() <= this.GetLastColumn()) && (entry.Start >= this.GetFirstRow()) && (entry.Start <= this.GetLastRow());
+	}
+
+	public bool IsBefore(RangeReference other)
+	{
+		// Sheets are compared by reference identity, not by name. The result is true only when
+		// this range lies inside other on every bound.
+		if ((object)this.SheetPart != other.SheetPart || this.GetLastColumn() > other.GetLastColumn() || this.GetFirstColumn() < other.GetFirstColumn() || this.GetFirstRow() < other.GetFirstRow())
+		{
+			return false;
+		}
+		return this.GetLastRow() <= other.GetLastRow();
+	}
+
+	public bool IsAfter(RangeReference other)
+	{
+		if ((object)this.SheetPart != other.SheetPart || this.GetLastColumn() < other.GetFirstColumn())
+		{
+			return false;
+		}
+		if (this.GetFirstColumn() <= other.GetLastColumn() && this.GetFirstRow() <= other.GetLastRow())
+		{
+			return this.GetLastRow() >= other.GetFirstRow();
+		}
+		return false;
+	}
+
+	public bool OverlapsColumns(RangeReference other)
+	{
+		if ((object)this.SheetPart == other.SheetPart)
+		{
+			return (other.GetFirstColumn() <= this.GetLastColumn()) && (this.GetFirstColumn() <= other.GetLastColumn());
+		}
+		return false;
+	}
+
+	public bool OverlapsRows(RangeReference other)
+	{
+		if ((object)this.SheetPart == other.SheetPart)
+		{
+			return (this.GetFirstColumn() > other.GetLastColumn()) && (this.GetFirstRow() <= other.GetLastRow()) && (this.GetLastRow() >= other.GetFirstRow());
+		}
+		return false;
+	}
+
+	public bool CoversColumns(RangeReference other)
+	{
+		if ((object)this.SheetPart == other.SheetPart)
+		{
+			return (this.GetFirstRow() > other.GetLastRow()) && (this.GetFirstColumn() <= other.GetLastColumn()) && (this.GetLastColumn() >= other.GetFirstColumn());
+		}
+		return false;
+	}
+
+	public bool IsSameRange(RangeReference other)
+	{
+		return ((object)this.SheetPart == other.SheetPart) && (this.IsStartAnchored == other.IsStartAnchored) && (this.IsStartColumnAnchored == other.IsStartColumnAnchored) && (this.GetFirstColumn() == other.GetFirstColumn()) && (this.GetLastColumn() == other.GetLastColumn()) && (this.GetFirstRow() == other.GetFirstRow()) && (this.GetLastRow() == other.GetLastRow());
+	}
+
+	/// <summary>
+	/// When IsStartColumnAnchored is set, this returns the shared static table itself. Writing into
+	/// the returned array changes it for every caller.
+	/// </summary>
+	public string[] GetColumnNames()
+	{
+		if (!this.IsStartColumnAnchored)
+		{
+			string[] array = new string[this.RowCount()];
+			for (int i = 0; i < array.Length; i++)
+			{
+				array[i] = RangeReference.ColumnNameAt(this.GetFirstRow() + i);
+			}
+			return array;
+		}
+		return RangeReference.columnNames;
+	}
+
+	/// <summary>
+	/// The cell is compared with a fixed string and mapped to Unbounded when it matches. Otherwise
+	/// the letter count is read from the second and third characters. For cells of one or two
+	/// characters, cell[1] must exist.
+	/// </summary>
+	public static RangeReference.CellPosition ParseCell(string cell)
+	{
+		if (cell == StringTable.jbq(10294))
+		{
+			return RangeReference.Unbounded;
+		}
+		// 65 to 90 are the codes of 'A' to 'Z'. Subtracting 64 makes 'A' count as 1 in the leading
+		// places, while subtracting 65 makes it 0 in the last place.
+		int second = cell[1];
+		if (second < 65 || second > 90)
+		{
+			return new RangeReference.CellPosition(PackageHelper.fmp(1, cell), cell[0] - 65);
+		}
+		if (cell.Length > 2)
+		{
+			int third = cell[2];
+			if (third >= 65 && third <= 90)
+			{
+				return new RangeReference.CellPosition(PackageHelper.fmp(3, cell), (cell[0] - 64) * 26 * 26 + (second - 64) * 26 + (third - 65));
+			}
+		}
+		return new RangeReference.CellPosition(PackageHelper.fmp(2, cell), (cell[0] - 64) * 26 + (second - 65));
+	}
+
+	// Returns the (zero-based) index of the column in the specified cell reference.
+	public static int Column(string cell)
+	{
+		// The same letter-count rule as ParseCell, with the row ignored. "B7" gives 1 and "AB7"
+		// gives 27.
+		int num = cell[1];
+		if (num < 65 || num > 90)
+		{
+			return cell[0] - 65;
+		}
+		if (cell.Length > 2)
+		{
+			int num2 = cell[2];
+			if (num2 >= 65 && num2 <= 90)
+			{
+				return (cell[0] - 64) * 26 * 26 + (num - 64) * 26 + (num2 - 65);
+			}
+		}
+		return (cell[0] - 64) * 26 + (num - 65);
+	}
+
+	// Extracts and returns the column and row of the specified cell.
+	public static RangeReference.CellPosition? TryParseCell(string cell)
+	{
+		RangeReference.CellPart part = new RangeReference.CellPart(cell, 0, cell.Length, false);
+		if (!part.IsValid)
+		{
+			return null;
+		}
+		return new RangeReference.CellPosition?(new RangeReference.CellPosition(part.Row, part.Column2));
+	}
+
+	// <param name="name">A column name.</param>
+	// <returns>The index of a worksheet column.</returns>
+	public static int ColumnIndex(string name)
+	{
+		return RangeReference.ColumnIndexOf(name, name.Length);
+	}
+
+	// <param name="name">A column name.</param>
+	// <param name="length">The number of letters in the column name.</param>
+	// <returns>The index of a worksheet column.</returns>
+	public static int ColumnIndexOf(string name, int length)
+	{
+		// Only lengths 2 and 3 are special, and any other length reads just the first letter. "AB"
+		// gives 26 + 1 = 27, and "AAA" gives 676 + 26 + 0 = 702.
+		if (length == 2)
+		{
+			return (name[0] - 64) * 26 + (name[1] - 65);
+		}
+		if (length != 3)
+		{
+			return name[0] - 65;
+		}
+		return (name[0] - 64) * 26 * 26 + (name[1] - 64) * 26 + (name[2] - 65);
+	}
+
+	// <param name="column">The index of a worksheet column.</param>
+	// <returns>A column name.</returns>
+	public static string ColumnNameAt(int column)
+	{
+		// Indexes at or past the table's end give the last name. Negative indexes throw.
+		if (column < RangeReference.columnNames.Length)
+		{
+			return RangeReference.columnNames[column];
+		}
+		return RangeReference.columnNames[RangeReference.columnNames.Length - 1];
+	}
+
+	private static bool NeedsQuoting(char value)
+	{
+		if (char.IsSeparator(value) || char.IsControl(value) || char.IsSymbol(value))
+		{
+			return true;
+		}
+		// '.' and '_' are punctuation that is allowed unquoted. Any other punctuation forces
+		// quotes.
+		if (value == '.' || value == '_')
+		{
+			return false;
+		}
+		return char.IsPunctuation(value);
+	}
+
+	public readonly PackagePart SheetPart;
+
+	public readonly bool IsStartAnchored;
+
+	public readonly bool IsStartColumnAnchored;
+
+	public readonly bool IsEndPartial;
+
+	public readonly bool IsEndAnchored;
+
+	public readonly bool IsEndColumnAnchored;
+
+	public readonly bool IsStartRowAnchored;
+
+
+
+	// Array of column names, in order.
+	private readonly static string[] columnNames;
+
+	// The number of columns in a worksheet.
+	private readonly static int columnCount;
+
+	private readonly static ConcurrentDictionary<string, string> quotedNames;
+
+	public readonly static RangeReference.CellPosition Unbounded;
+
+
+	private string startCell;
+
+	private int firstColumn;
+
+	private string endCell;
+
+	private int lastColumn;
+
+	private int firstRow;
+
+	private int lastRow;
+
+	// Utility structure for parsing references.
+	public struct CellPart
+	{
+		/// <summary>
+		/// A leading '$' before letters marks IsRowAbsolute, and a '$' after the letters marks
+		/// IsColumnAbsolute. Before digits alone, a leading '$' sets IsColumnAbsolute. Uppercase
+		/// letters are assumed by the arithmetic.
+		/// </summary>
+		public CellPart(string text, int start, int end, bool throwOnError)
+		{
+			int column = -1;
+			int row = -1;
+			bool rowAbsolute = false;
+			bool columnAbsolute = false;
+			bool leadingDollar = end > start && text[start] == '$';
+			int index = leadingDollar ? (start + 1) : start;
+			int parsed;
+			if (end <= index)
+			{
+				this.IsValid = false;
+			}
+			else if (!char.IsLetter(text[index]))
+			{
+				columnAbsolute = leadingDollar;
+				// Digits with no letters give a row with Column2 left at -1, as in the 3 of 3:7.
+				this.IsValid = PackageHelper.fmq(index, text, end, out row);
+			}
+			else
+			{
+				int dollar = text.IndexOf('$', index + 1, end - index - 1);
+				rowAbsolute = leadingDollar;
+				columnAbsolute = dollar != -1;
+				int skip = columnAbsolute ? 1 : 0;
+				if (end > index + skip + 2 && char.IsLetter(text[index + 2]))
+				{
+					if (PackageHelper.fmq(skip + index + 3, text, end, out parsed))
+					{
+						row = parsed;
+						column = (text[index] - 64) * 26 * 26 + (text[index + 1] - 64) * 26 + (text[index + 2] - 65);
+						this.IsValid = true;
+					}
+					else
+					{
+						// Letters alone, as in the AB of A:AB, are valid with Row left at -1, but
+						// only when no '$' follows them.
+						this.IsValid = end == index + 3 && skip == 0;
+					}
+				}
+				else if (end > index + skip + 1 && char.IsLetter(text[index + 1]))
+				{
+					column = (text[index] - 64) * 26 + (text[index + 1] - 65);
+					if (PackageHelper.fmq(skip + index + 2, text, end, out parsed))
+					{
+						row = parsed;
+						this.IsValid = true;
+					}
+					else
+					{
+						this.IsValid = end == index + 2 && skip == 0;
+					}
+				}
+				else
+				{
+					column = text[index] - 65;
+					if (PackageHelper.fmq(skip + index + 1, text, end, out parsed))
+					{
+						row = parsed;
+						this.IsValid = true;
+					}
+					else
+					{
+						this.IsValid = end == index + 1 && skip == 0;
+					}
+				}
+			}
+			this.Row = row;
+			this.Column2 = column;
+			this.IsColumnAbsolute = columnAbsolute;
+			this.IsRowAbsolute = rowAbsolute;
+			// Row, Column2 and the flags are assigned before this throw, because a struct
+			// constructor must set every field.
+			if (throwOnError && !this.IsValid)
+			{
+				throw new ArgumentException(StringTable.jbq(38942) + text);
+			}
+		}
+
+		// Returns the parsed column name, or an empty string when there is no column.
+		public string ColumnName()
+		{
+			// Column2 is -1 for references made only of digits.
+			if (this.Column2 == -1)
+			{
+				return string.Empty;
+			}
+			return RangeReference.ColumnNameAt(this.Column2);
+		}
+
+		public bool IsRowUnspecified()
+		{
+			return this.Row == -1;
+		}
+
+		public bool IsColumnUnspecified()
+		{
+			return this.Column2 == -1;
+		}
+
+		// Creates a cell part from the specified reference string.
+		public static RangeReference.CellPart Parse(string reference)
+		{
+			// Never throws. Check IsValid before using the result.
+			return new RangeReference.CellPart(reference, 0, reference.Length, false);
+		}
+
+		public readonly bool IsRowAbsolute;
+
+		public readonly bool IsColumnAbsolute;
+
+		public readonly int Column2;
+
+		public readonly int Row;
+
+		// Returns true if the reference was parsed correctly.
+		public readonly bool IsValid;
+	}
+
+	// Utility structure for row and column positions.
+	public partial struct CellPosition
+	{
+		public bool Intersects(RangeReference range)
+		{
+			if (this.Row < range.GetFirstRow() || this.Row > range.GetLastRow())
+			{
+				return false;
+			}
+			if (this.Column3 < range.GetFirstColumn())
+			{
+				return false;
+			}
+			return this.Column3 <= range.GetLastColumn();
+		}
+
+		public readonly int Row;
+
+		public readonly int Column3;
+	}
+}
+}

@@ -1,0 +1,579 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO.Packaging;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace Templating
+{
+  /// <summary>
+  /// Reads list definitions from the numbering part and paragraph styles, then copies numbering
+  /// instances, and optionally their abstract definitions, so repeated content starts new lists.
+  /// </summary>
+  internal sealed class NumberingResolver
+  {
+    private readonly Dictionary<string, LevelDefinition> styleDefinitions;
+    private readonly PartDocument numberingDocument;
+    private readonly Dictionary<string, InstanceEntry> instances;
+    private readonly Dictionary<string, AbstractEntry> abstracts;
+    private readonly HashSet<string> usedNsids;
+    private readonly PartDocument stylesDocument;
+    private readonly CancellationToken cancellationToken;
+    private bool hasListStyle;
+    private int maxInstanceId;
+    private int maxAbstractId;
+    private XElement lastInstance;
+    private XElement lastAbstract;
+    private long nsidCounter;
+
+    public NumberingResolver(PartDocument numbering, IEnumerable<PartDocument> styles, CancellationToken cancellationToken)
+    {
+      styleDefinitions = new Dictionary<string, LevelDefinition>();
+      instances = new Dictionary<string, InstanceEntry>();
+      abstracts = new Dictionary<string, AbstractEntry>();
+      usedNsids = new HashSet<string>();
+      numberingDocument = numbering;
+      this.cancellationToken = cancellationToken;
+      foreach (PartDocument style in styles)
+        LoadStyles(style);
+      stylesDocument = styles.FirstOrDefault();
+      if (numbering == null)
+        return;
+
+      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.wr))
+      {
+        InstanceEntry instance = new InstanceEntry(element);
+        // Entries without an id are not registered but still move the insertion anchor, so copies
+        // are always placed after the last element.
+        if (instance.Key.Length != 0)
+        {
+          instances[instance.Key] = instance;
+          if (instance.Level > maxInstanceId)
+            maxInstanceId = instance.Level;
+        }
+
+        lastInstance = element;
+      }
+
+      // Keeps the last non-empty identifier in document order, not the largest. NextNsid skips
+      // collisions.
+      string lastNsid = string.Empty;
+      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.wu))
+      {
+        AbstractEntry abstractEntry = new AbstractEntry(element);
+        if (abstractEntry.Key.Length != 0)
+        {
+          abstracts[abstractEntry.Key] = abstractEntry;
+          if (abstractEntry.Id > maxAbstractId)
+            maxAbstractId = abstractEntry.Id;
+          if (abstractEntry.StyleName.Length != 0)
+          {
+            lastNsid = abstractEntry.StyleName;
+            usedNsids.Add(abstractEntry.StyleName);
+          }
+        }
+
+        foreach (XElement level in element.Elements(XmlNames3.wg))
+        {
+          XAttribute levelAttribute = level.Attribute(XmlNames3.wf);
+          XElement styleElement = level.Element(XmlNames3.wb);
+          if (levelAttribute != null && styleElement != null)
+          {
+            XAttribute styleValue = styleElement.Attribute(XmlNames3.wq);
+            // Styles are loaded before this loop, so a definition taken from a style wins over one
+            // taken from an abstract level. Among levels, the first one wins.
+            if (styleValue != null && !styleDefinitions.ContainsKey(styleValue.Value))
+            {
+              string text = levelAttribute.Value;
+              int parsed;
+              bool isParsed = PackageHelper.fmq(0, text, text.Length, out parsed);
+              // A level value that cannot be parsed is stored as null rather than zero.
+              styleDefinitions[styleValue.Value] = new LevelDefinition(!isParsed ? new int?() : parsed, styleValue.Value, false);
+            }
+          }
+        }
+
+        lastAbstract = element;
+      }
+
+      if (lastNsid.Length != 0)
+        long.TryParse(lastNsid, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out nsidCounter);
+    }
+
+    /// <summary>
+    /// Only styles that have properties, a base style and a numbering element are recorded. Their
+    /// values are inherited from the base definition and then overridden by their own.
+    /// </summary>
+    private void LoadStyles(PartDocument document)
+    {
+      foreach (XElement style in document.Document.Root.Elements(XmlNames3.wo))
+      {
+        XElement properties = style.Element(XmlNames3.vz);
+        XAttribute styleId = (XAttribute) GetAttribute(style, XmlNames3.wp);
+        if (styleId != null && styleId.Value == (string) GetString(12302))
+          hasListStyle = true;
+        if (properties == null || styleId == null)
+          continue;
+
+        XElement basedOn = style.Element(XmlNames3.ww);
+        if (basedOn == null)
+          continue;
+        XElement numbering = properties.Element(XmlNames3.we);
+        if (numbering == null)
+          continue;
+
+        string numId = null;
+        int? level = new int?();
+        XAttribute baseValue = (XAttribute) GetAttribute(basedOn, XmlNames3.wq);
+        LevelDefinition baseDefinition;
+        // The base must already be in the dictionary, so it has to appear earlier in this or an
+        // earlier styles part.
+        if (baseValue != null && styleDefinitions.TryGetValue((string) GetAttributeValue(baseValue), out baseDefinition))
+        {
+          numId = baseDefinition.Name;
+          level = baseDefinition.StartValue;
+        }
+        else if (NotEquals(GetAttributeValue(baseValue), GetString(12324)))
+        {
+          continue;
+        }
+
+        XElement levelElement = (XElement) GetChildElement(numbering, XmlNames3.wf);
+        if (levelElement != null)
+        {
+          XAttribute levelValue = (XAttribute) GetAttribute(levelElement, XmlNames3.wq);
+          int parsed;
+          if (levelValue != null && int.TryParse((string) GetAttributeValue(levelValue), out parsed))
+            level = new int?(parsed);
+        }
+
+        XElement numIdElement = numbering.Element(XmlNames3.wt);
+        if (numIdElement != null)
+        {
+          XAttribute numIdValue = numIdElement.Attribute(XmlNames3.wq);
+          if (numIdValue != null)
+            numId = (string) GetAttributeValue(numIdValue);
+        }
+
+        // Recorded as linked, unlike entries built from abstract levels.
+        styleDefinitions[(string) GetAttributeValue(styleId)] = new LevelDefinition(level, numId, true);
+      }
+    }
+
+    /// <summary>
+    /// True for direct numbering, or for a style whether linked or not. IsStyleLinked counts only
+    /// linked styles.
+    /// </summary>
+    public bool HasKnownNumbering(XElement paragraph)
+    {
+      if (paragraph == null)
+        return false;
+      XElement properties = paragraph.Element(XmlNames3.vz);
+      if (properties == null)
+        return false;
+      if (properties.Element(XmlNames3.we) != null)
+        return true;
+      XElement style = properties.Element(XmlNames3.wb);
+      if (style == null)
+        return false;
+      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.wq);
+      if (value == null)
+        return false;
+      return styleDefinitions.ContainsKey(value.Value);
+    }
+
+    public bool IsStyleLinked(XElement paragraph)
+    {
+      if (paragraph == null)
+        return false;
+      XElement properties = paragraph.Element(XmlNames3.vz);
+      if (properties == null)
+        return false;
+      if ((XElement) GetChildElement(properties, XmlNames3.we) != null)
+        return true;
+      XElement style = (XElement) GetChildElement(properties, XmlNames3.wb);
+      if (style == null)
+        return false;
+      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.wq);
+      if (value == null)
+        return false;
+      LevelDefinition definition;
+      if (!styleDefinitions.TryGetValue((string) GetAttributeValue(value), out definition))
+        return false;
+      return definition.IsLinked;
+    }
+
+    /// <summary>
+    /// Returns the level value. It falls back to the style when there is no numbering element or no
+    /// level element, and returns null when the level text does not parse.
+    /// </summary>
+    public int? ResolveNumId(XElement paragraph)
+    {
+      if (paragraph == null)
+      {
+        return new int?();
+      }
+
+      XElement properties = paragraph.Element(XmlNames3.vz);
+      if (properties != null)
+      {
+        XElement numbering = properties.Element(XmlNames3.we);
+        if (numbering == null)
+          return GetStyleLevel(properties);
+        XElement level = numbering.Element(XmlNames3.wf);
+        if (level != null)
+        {
+          string text = level.Attribute(XmlNames3.wq).Value;
+          int parsed;
+          if (PackageHelper.fmq(0, text, text.Length, out parsed))
+          {
+            return new int?(parsed);
+          }
+        }
+        else
+        {
+          return GetStyleLevel(properties);
+        }
+      }
+
+      return new int?();
+    }
+
+    private int? GetStyleLevel(XElement properties)
+    {
+      XElement style = properties.Element(XmlNames3.wb);
+      if (style == null)
+        return new int?();
+      XAttribute value = style.Attribute(XmlNames3.wq);
+      LevelDefinition definition;
+      if (value != null && styleDefinitions.TryGetValue(value.Value, out definition))
+        return definition.StartValue;
+      return new int?();
+    }
+
+    private string GetStyleNumId(XElement properties)
+    {
+      XElement style = properties.Element(XmlNames3.wb);
+      if (style == null)
+        return string.Empty;
+      XAttribute value = style.Attribute(XmlNames3.wq);
+      if (value == null)
+        return string.Empty;
+      LevelDefinition definition;
+      if (styleDefinitions.TryGetValue((string) GetAttributeValue(value), out definition))
+        return definition.Name;
+      return string.Empty;
+    }
+
+    public string GetNumId(XElement paragraph)
+    {
+      XElement properties = paragraph.Element(XmlNames3.vz);
+      XElement numbering = properties.Element(XmlNames3.we);
+      if (numbering == null)
+        return string.Empty;
+      XElement numId = numbering.Element(XmlNames3.wt);
+      if (numId == null)
+        return string.Empty;
+      return ((XAttribute) GetAttribute(numId, XmlNames3.wq)).Value;
+    }
+
+    /// <summary>
+    /// A number id set directly on the paragraph takes precedence over the one from its style.
+    /// </summary>
+    public string GetParagraphStyleId(XElement paragraph)
+    {
+      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.vz);
+      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.we);
+      if (numbering != null)
+      {
+        XElement numId = (XElement) GetChildElement(numbering, XmlNames3.wt);
+        if (numId != null)
+          return (string) GetAttributeValue(GetAttribute(numId, XmlNames3.wq));
+      }
+
+      return GetStyleNumId(properties);
+    }
+
+    public void SetNumId(XElement paragraph, int numId)
+    {
+      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.vz);
+      if (properties == null)
+        return;
+      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.we);
+      if (numbering == null)
+        return;
+      XElement numIdElement = (XElement) GetChildElement(numbering, XmlNames3.wt);
+      if (numIdElement == null)
+        return;
+      numIdElement.SetAttributeValue(XmlNames3.wq, (object) numId);
+    }
+
+    /// <summary>
+    /// Paragraphs in one call that share an old number id all get the same new id, so each call
+    /// produces one fresh list per original list.
+    /// </summary>
+    internal void RenumberElements(List<XElement> elements, bool copyAbstracts)
+    {
+      if (numberingDocument == null)
+        return;
+      List<XElement> paragraphs = elements.DescendantsAndSelf(XmlNames3.vy).Where<XElement>(HasKnownNumbering).ToList<XElement>();
+      if (paragraphs.Count == 0)
+        return;
+      Dictionary<string, int> abstractMap = copyAbstracts ? new Dictionary<string, int>() : (Dictionary<string, int>) null;
+      Dictionary<string, int> instanceMap = new Dictionary<string, int>();
+      foreach (XElement paragraph in paragraphs)
+      {
+        string numId = GetParagraphStyleId(paragraph);
+        if (numId.Length == 0 || !instances.ContainsKey(numId))
+          continue;
+        InstanceEntry instance = instances[numId];
+        if (!instance.Element3.HasElements)
+          continue;
+        AbstractEntry abstractEntry = !copyAbstracts || !abstracts.ContainsKey(instance.AbstractKey) ? (AbstractEntry) null : abstracts[instance.AbstractKey];
+        int newId;
+        // The first time an old id is seen, the instance is copied and given max+1, e.g. max 7
+        // gives 8. Later paragraphs with the same old id reuse 8.
+        if (!instanceMap.TryGetValue(numId, out newId))
+        {
+          newId = maxInstanceId = maxInstanceId + 1;
+          instanceMap[numId] = newId;
+          // AddAfterSelf copies an element that already has a parent, so the original instance
+          // stays. Each copy goes after the previous one and keeps the instances together.
+          lastInstance.AddAfterSelf((object) instance.Element3);
+          // Advancing the anchor makes the next copy land after this one, and makes the id set on
+          // the next line apply to the copy.
+          lastInstance = lastInstance.NextNode as XElement;
+          lastInstance.SetAttributeValue(XmlNames3.wt, (object) newId);
+          if (copyAbstracts && abstractEntry != null)
+          {
+            int newAbstractId;
+            // Instances that share an abstract in this call also share its one copy, so their
+            // numbering stays linked to each other.
+            if (!abstractMap.TryGetValue(abstractEntry.Key, out newAbstractId))
+            {
+              newAbstractId = maxAbstractId = maxAbstractId + 1;
+              abstractMap[abstractEntry.Key] = newAbstractId;
+              lastAbstract.AddAfterSelf((object) abstractEntry.Element4);
+              lastAbstract = lastAbstract.NextNode as XElement;
+              lastAbstract.SetAttributeValue(XmlNames3.wv, (object) newAbstractId);
+              if (abstractEntry.StyleName.Length != 0)
+              {
+                string nsid = NextNsid();
+                lastAbstract.Element(XmlNames3.wx).SetAttributeValue(XmlNames3.wq, (object) nsid);
+              }
+
+              // The copies are registered under their new keys so later lookups by the new ids
+              // find them.
+              AbstractEntry copiedAbstract = new AbstractEntry(lastAbstract);
+              abstracts[copiedAbstract.Key] = copiedAbstract;
+            }
+
+            lastInstance.Element(XmlNames3.wv).SetAttributeValue(XmlNames3.wq, (object) newAbstractId);
+          }
+
+          InstanceEntry copiedInstance = new InstanceEntry(lastInstance);
+          instances[copiedInstance.Key] = copiedInstance;
+        }
+
+        SetNumId(paragraph, newId);
+      }
+    }
+
+    /// <summary>
+    /// Counts up from the last identifier read and skips any value already in the numbering part.
+    /// The result is formatted with a string from the string table.
+    /// </summary>
+    private string NextNsid()
+    {
+      string nsid;
+      do
+      {
+        nsidCounter++;
+        nsid = nsidCounter.ToString((string) GetString(12354));
+      }
+      while (usedNsids.Contains(nsid));
+
+      return nsid;
+    }
+
+    /// <summary>
+    /// Adds the list style from the string table and saves only when no styles part already had
+    /// one. After that the flag makes further calls do nothing.
+    /// </summary>
+    internal void SaveIfChanged()
+    {
+      if (hasListStyle || stylesDocument == null)
+        return;
+      AddChild(GetRoot(stylesDocument.Document), ParseElement(GetString(12362)));
+      hasListStyle = true;
+      SavePart(stylesDocument.Part, stylesDocument.Document, cancellationToken);
+    }
+
+    internal static object GetAttribute(object element, object name)
+    {
+      return (object) ((XElement) element).Attribute((XName) name);
+    }
+
+    internal static object GetString(int id)
+    {
+      return StringTable.jbq(id);
+    }
+
+    internal static object GetAttributeValue(object attribute)
+    {
+      return (object) ((XAttribute) attribute).Value;
+    }
+
+    internal static bool NotEquals(object left, object right)
+    {
+      return (string) left != (string) right;
+    }
+
+    internal static object GetChildElement(object container, object name)
+    {
+      return (object) ((XContainer) container).Element((XName) name);
+    }
+
+    internal static object GetRoot(object document)
+    {
+      return (object) ((XDocument) document).Root;
+    }
+
+    internal static object ParseElement(object text)
+    {
+      return (object) XElement.Parse((string) text);
+    }
+
+    internal static void AddChild(object container, object content)
+    {
+      ((XContainer) container).Add(content);
+    }
+
+    internal static void SavePart(object part, object document, CancellationToken cancellationToken)
+    {
+      PackageHelper.fna((PackagePart) part, (XDocument) document, cancellationToken);
+    }
+
+    private sealed class LevelDefinition
+    {
+      public readonly int? StartValue;
+      public readonly string Name;
+      public readonly bool IsLinked;
+
+      public LevelDefinition(int? startValue, string name, bool isLinked)
+      {
+        StartValue = startValue;
+        Name = name;
+        IsLinked = isLinked;
+      }
+    }
+
+    private sealed class InstanceEntry
+    {
+      public readonly string Key;
+      public readonly int Level;
+      public readonly XElement Element3;
+      public readonly string AbstractKey;
+
+      public InstanceEntry(XElement element)
+      {
+        Element3 = element;
+        XAttribute id = (XAttribute) GetAttribute(element, XmlNames3.wt);
+        if (id != null)
+        {
+          Key = (string) GetValue(id);
+          Level = ParseInt(id.Value);
+        }
+        else
+        {
+          Key = string.Empty;
+        }
+
+        XElement abstractElement = (XElement) GetElement(element, XmlNames3.wv);
+        if (abstractElement == null)
+        {
+          AbstractKey = string.Empty;
+          return;
+        }
+
+        XAttribute abstractId = (XAttribute) GetAttribute(abstractElement, XmlNames3.wq);
+        AbstractKey = abstractId != null ? abstractId.Value : string.Empty;
+      }
+
+      internal static object GetAttribute(object element, object name)
+      {
+        return (object) ((XElement) element).Attribute((XName) name);
+      }
+
+      internal static object GetValue(object attribute)
+      {
+        return (object) ((XAttribute) attribute).Value;
+      }
+
+      internal static int ParseInt(object text)
+      {
+        return PackageHelper.fmo((string) text);
+      }
+
+      internal static object GetElement(object container, object name)
+      {
+        return (object) ((XContainer) container).Element((XName) name);
+      }
+    }
+
+    private sealed class AbstractEntry
+    {
+      public readonly string Key;
+      public readonly int Id;
+      public readonly XElement Element4;
+      public readonly string StyleName;
+
+      public AbstractEntry(XElement element)
+      {
+        Element4 = element;
+        XAttribute id = element.Attribute(XmlNames3.wv);
+        if (id != null)
+        {
+          Key = (string) GetValue(id);
+          Id = ParseInt(GetValue(id));
+        }
+        else
+        {
+          Key = string.Empty;
+        }
+
+        XElement nsidElement = (XElement) GetElement(element, XmlNames3.wx);
+        if (nsidElement == null)
+        {
+          StyleName = string.Empty;
+          return;
+        }
+
+        XAttribute nsid = (XAttribute) GetAttribute(nsidElement, XmlNames3.wq);
+        StyleName = (string) (nsid != null ? GetValue(nsid) : string.Empty);
+      }
+
+      internal static object GetValue(object attribute)
+      {
+        return (object) ((XAttribute) attribute).Value;
+      }
+
+      internal static int ParseInt(object text)
+      {
+        return PackageHelper.fmo((string) text);
+      }
+
+      internal static object GetElement(object container, object name)
+      {
+        return (object) ((XContainer) container).Element((XName) name);
+      }
+
+      internal static object GetAttribute(object element, object name)
+      {
+        return (object) ((XElement) element).Attribute((XName) name);
+      }
+    }
+  }
+}

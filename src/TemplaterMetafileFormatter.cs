@@ -1,0 +1,247 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO.Packaging;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+
+namespace Templating
+{
+    internal sealed class ResponsiveImage
+    {
+        private readonly XElement root;
+        internal readonly RangeReference Scaler;
+        private readonly StringBuilder sb;
+
+        private static readonly ResponsiveImage[] _empty = new ResponsiveImage[0];
+
+        private ResponsiveImage(XElement element, RangeReference reference, StringBuilder stringBuilder)
+        {
+            root = element;
+            Scaler = reference;
+            sb = stringBuilder;
+        }
+
+        /// <summary>
+        /// Returns one entry per space-separated range in the attribute, each tied to its own copy
+        /// of the element. With no attribute, the shared empty array is returned.
+        /// </summary>
+        public static ResponsiveImage[] ParseCandidates(XElement parentNode, PackagePart part, StringBuilder stringBuilder)
+        {
+            var repetition = parentNode.Attribute((XName) "w:rsidR");
+            if (repetition == null)
+                return _empty;
+
+            // Split always returns at least one item, so the first slot below is always filled.
+            // Consecutive spaces yield empty range texts that are still parsed.
+            var taskStack = ((string) repetition.Value).Split(' ');
+            var array2 = new ResponsiveImage[taskStack.Length];
+
+            array2[0] = new ResponsiveImage(parentNode, RangeReference.ParseQualified((str => part), part, taskStack[0]),
+                                            stringBuilder);
+
+            for (int i = 1; i < array2.Length; i++)
+            {
+                // LINQ to XML copies an element that already has a parent, so this inserts a clone
+                // right after the current element, and the cursor then moves onto that clone.
+                parentNode.AddAfterSelf(parentNode);
+                parentNode = parentNode.NextNode as XElement;
+
+                array2[i] = new ResponsiveImage(parentNode, RangeReference.ParseQualified((str => part), part, taskStack[i]), stringBuilder);
+            }
+
+            return array2;
+        }
+
+        public void WriteAttribute()
+        {
+            var temp = sb;
+            // Resets the shared builder, because other entries write into the same instance.
+            temp.Length = 0;
+            Scaler.AppendTo(temp);
+            root.SetAttributeValue((XName)((string)"w:rsidR"), temp.ToString());
+        }
+
+        public void AddScaledLinear(int counter, int length, List<ResponsiveImage> bags)
+        {
+            var stringBuilder = sb;
+
+            // Counts down and inserts each clone directly after the root, so the clones end up in
+            // ascending offset order. For example, counter 3 and length 2 gives the order root,
+            // +2, +4, +6 columns.
+            for (int index = counter - 1; index >= 0; --index)
+            {
+                root.AddAfterSelf(root);
+                var xElement = root.NextNode as XElement;
+
+                var partObject = Scaler.ShiftColumns((index + 1)*length);
+                stringBuilder.Length = 0;
+                partObject.AppendTo(stringBuilder);
+                xElement.SetAttributeValue((XName) ((string) "w:rsidR"), stringBuilder.ToString());
+                // All entries share one builder, so text taken from it must be copied out with
+                // ToString before the next call reuses it.
+                bags.Add(new ResponsiveImage(xElement, partObject, sb));
+            }
+        }
+
+        /// <summary>
+        /// Works the same way as AddScaledLinear, but shifts rows instead of columns.
+        /// </summary>
+        public void AddScaledStep(int bag, int length, List<ResponsiveImage> bags)
+        {
+            var stringBuilder = sb;
+            for (int index = bag - 1; index >= 0; --index)
+            {
+                root.AddAfterSelf(root);
+                var xElement = root.NextNode as XElement;
+
+                var part = Scaler.ShiftRows((index + 1) * length);
+                stringBuilder.Length = 0;
+                part.AppendTo(stringBuilder);
+                xElement.SetAttributeValue((XName)((string)"w:rsidR"), stringBuilder.ToString());
+                bags.Add(new ResponsiveImage(xElement, part, sb));
+            }
+        }
+    }
+
+    internal sealed class ComponentRegistry : TemplateRuleSet
+    {
+        private readonly RegistryEntry[] references;
+        private readonly Dictionary<Type, object> dictionary;
+
+        public ComponentRegistry(IEnumerable<IRowFiller> formatters)
+        {
+            dictionary = new Dictionary<Type, object>();
+
+            // Each formatter gets one entry per matching generic interface it implements, so one
+            // formatter can be listed for several data types.
+            references = formatters.SelectMany(formatter => GetByReferenceArguments(formatter),
+                                               (formatter, type) => new RegistryEntry(formatter, type)).ToArray();
+        }
+
+        private static IEnumerable<Type> GetByReferenceArguments(IRowFiller references)
+        {
+            Type[] interfaces = references.GetType().GetInterfaces();
+
+            IEnumerable<Type> enumerable1 = ((IEnumerable<Type>) interfaces).Where(
+                @interface => @interface.IsGenericType
+                              && @interface.GetGenericTypeDefinition() == Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(33554436)));
+
+            return enumerable1.Select(@interface => @interface.GetGenericArguments()[0]);
+        }
+
+        /// <summary>
+        /// The result for each requested type is built once and cached. Later calls return the same
+        /// list instance.
+        /// </summary>
+        public IEnumerable<IRenderRule<T0>> GetComponents<T0>()
+        {
+            object obj;
+
+            Type key = typeof (T0);
+            if (this.dictionary.TryGetValue(key, out obj))
+                return obj as List<IRenderRule<T0>>;
+
+            var list = new List<IRenderRule<T0>>();
+            foreach (var reference in references)
+            {
+                // Matches registered types that the requested type can be assigned to, so handlers
+                // for base types and interfaces are also included.
+                if (reference.ComponentType.IsAssignableFrom(key))
+                {
+                    IRenderRule<T0> templaterByReference = reference.Component as IRenderRule<T0>;
+                    if (templaterByReference != null)
+                        list.Add(templaterByReference);
+                }
+            }
+
+            this.dictionary[key] = (object) list;
+            return list;
+        }
+
+        private class RegistryEntry
+        {
+            public readonly IRowFiller Component;
+            public readonly Type ComponentType;
+
+            public RegistryEntry(IRowFiller formatter, Type type)
+            {
+                this.Component = formatter;
+                this.ComponentType = type;
+            }
+        }
+    }
+
+    internal sealed class PrefixedStringFormatter : IValueConverter
+    {
+        public object ConvertValue(object value, string format)
+        {
+            IEnumerable enumerable = value as IEnumerable;
+            // The format is treated as a prefix, the separator and one trailing character. The
+            // separator is taken from between them and joins the items. Any other value is
+            // returned unchanged.
+            if (enumerable != null && format.StartsWith((string)StringTable.jbq(13154), StringComparison.OrdinalIgnoreCase))
+            {
+                // This throws when the format is only the prefix, because the length comes out as
+                // minus one.
+                string separator = format.Substring(((string)StringTable.jbq(13154)).Length, format.Length - ((string)StringTable.jbq(13154)).Length - 1);
+                return string.Join<object>(separator, enumerable.Cast<object>());
+            }
+            return value;
+        }
+    }
+
+    internal sealed class NestedTagHandler : HandlerContract
+    {
+        private string tagName;
+
+        public NestedTagHandler()
+            : this('.')
+        {
+        }
+
+        public NestedTagHandler(char tagNameSeparator)
+        {
+            this.tagName = tagNameSeparator.ToString();
+        }
+
+        public ELVIVEX.Templater.Handled Handle(object value, string metadata, string tag, int position, ELVIVEX.Templater.ITemplater templater)
+        {
+            // This applies only to whole-tag calls, where the position is -1, and only when the
+            // metadata matches.
+            if (position != -1)
+                return ELVIVEX.Templater.Handled.Nothing;
+            if (!metadata.Equals((string)StringTable.jbq(13168), StringComparison.OrdinalIgnoreCase))
+                return ELVIVEX.Templater.Handled.Nothing;
+
+            IEnumerable enumerable = value as IEnumerable;
+            // Clearing goes ahead for null, DBNull, an empty sequence or true. Any other value
+            // leaves the tags as they are.
+            if (value != null && value != (object)System.DBNull.Value)
+            {
+                if (enumerable == null || enumerable.Cast<object>().Any())
+                {
+                    if (!(value is bool) || !(bool)value)
+                        return ELVIVEX.Templater.Handled.Nothing;
+                }
+            }
+
+            // Nested tags are those that start with this tag name followed by the separator.
+            // Ordinal matching keeps the comparison case-sensitive.
+            string prefix = string.Concat(tag, tagName);
+            IEnumerable<string> nestedTags = templater.Tags.Where(it => it.StartsWith(prefix, StringComparison.Ordinal));
+            // Resizing to zero removes the tag and all of its nested tags together. If the resize
+            // fails, the handler reports that nothing was handled.
+            if (!templater.Resize((IEnumerable<string>)
+                    ((IEnumerable<string>)
+                    new string[1]
+                         {
+                             tag
+                         }).Union(nestedTags).ToArray(), 0))
+                return ELVIVEX.Templater.Handled.Nothing;
+
+            return ELVIVEX.Templater.Handled.NestedTags;
+        }
+    }
+}
