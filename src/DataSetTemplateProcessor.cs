@@ -10,7 +10,7 @@ using ELVIVEX.Templater;
 
 namespace Templating
 {
-    sealed class DataSetTemplateProcessor : HandlerBase<DataSet>, IRowFiller
+    sealed class DataSetTemplateProcessor : IRenderRule<DataSet>, IRowFiller
     {
         private readonly TableProcessor rawMachine;
 

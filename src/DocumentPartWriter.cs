@@ -6,7 +6,7 @@ using ELVIVEX.Templater;
 
 namespace Templating
 {
-    internal sealed partial class DocumentPartWriter : RenderBase
+    internal sealed partial class DocumentPartWriter : IPathItem
     {
         public readonly PackagePart Package;
         public string[] Segments;
@@ -29,6 +29,10 @@ namespace Templating
         public string[] Path { get; private set; }
 
         public TemplateTag Source { get; private set; }
+
+        TemplateTag IPathItem.Declaration() { return Source; }
+
+        bool IPathItem.IsSealed() { return started; }
 
         public PartLinkSet Table()
         {
@@ -85,7 +89,7 @@ namespace Templating
                     tables[i].SeenKeys.Add(tag.Extra);
                 }
             }
-            Segments = PackageHelper.fne(Source.Arguments, Path);
+            Segments = PackageHelper.Combine(Source.Arguments, Path);
             sharedStrings = strings;
             Resolver = resolver;
             if (Path.Length <= 1)
@@ -168,7 +172,7 @@ namespace Templating
             started = true;
             // A document whose root is not the expected element is inlined in place of the tag.
             // Only a matching root goes on to the part and section handling.
-            if (document.Root.Name != PackageHelper.flp)
+            if (document.Root.Name != PackageHelper.MarkupName)
             {
                 ReplaceContent(new XElement[] { document.Root });
                 return;
@@ -185,7 +189,7 @@ namespace Templating
                 // A source element is accepted only when a section already exists and the element
                 // name matches. The relations are then applied to that first section, and the tag
                 // text is cleared.
-                if (sections.Count == 0 || sourceElement.Name != PackageHelper.flt)
+                if (sections.Count == 0 || sourceElement.Name != PackageHelper.ImageRelatedName)
                 {
                     throw new ArgumentException(StringTable.jbq(20312));
                 }
@@ -255,7 +259,7 @@ namespace Templating
             List<PartRewriter> sections = builder.Sections;
             if (sourceElement != null)
             {
-                if (sections.Count == 0 || sourceElement.Name != PackageHelper.flt)
+                if (sections.Count == 0 || sourceElement.Name != PackageHelper.ImageRelatedName)
                 {
                     throw new ArgumentException(StringTable.jbq(20556));
                 }
@@ -342,8 +346,8 @@ namespace Templating
                 }
                 // The stored bounds are 1-based and are made 0-based here. For example, min 3 and
                 // max 5 cover indexes 2 through 4.
-                int min = PackageHelper.fmo(minAttribute.Value) - 1;
-                int max = PackageHelper.fmo(maxAttribute.Value) - 1;
+                int min = PackageHelper.ParseDigits(minAttribute.Value) - 1;
+                int max = PackageHelper.ParseDigits(maxAttribute.Value) - 1;
                 // Overlap counts only when an endpoint of from..to lies inside min..max. A range
                 // that fully contains min..max is not detected by this test.
                 bool overlaps = to >= min && to <= max || from >= min && from <= max;

@@ -13,7 +13,7 @@ using ELVIVEX.Templater;
 namespace Templating
 {
 	/// <summary>Holder of a template tag, bit of text to be substituted with a value in the document.</summary>
-	internal sealed partial class DocumentTemplate : RenderBase
+	internal sealed partial class DocumentTemplate : IPathItem
 	{
 		private readonly StringBuilder buffer;
 		public readonly XDocument doc;
@@ -43,12 +43,14 @@ namespace Templating
 		public bool IsRendered { get { return isRendered; } }
 		public bool HasTail { get { return isMetaToken; } }
 		public string GetTail { get { return metaTokenName; } }
+		TemplateTag IPathItem.Declaration() { return Context; }
+		bool IPathItem.IsSealed() { return isRendered; }
 
 		private DocumentTemplate(XElement element, TemplateTag keyInfo, LayoutNode handlerInfo, List<XElement> scope, PackagePart part, TemplateBuilder docBuilder, StringBuilder buffer)
 		{
 			doc = element.Document;
 			Context = keyInfo;
-			keyParts = PackageHelper.MergeKeyParts(keyInfo.Arguments, handlerInfo.Names);
+			keyParts = PackageHelper.Combine(keyInfo.Arguments, handlerInfo.Names);
 			this.scope = scope.ToArray();
 			this.part = part;
 			this.handlerInfo = handlerInfo;
@@ -157,7 +159,7 @@ namespace Templating
 		/// </summary>
 		private void ProcessValueSubstitution(XElement[] scopeElements, object value, bool expand)
 		{
-			value = PackageHelper.Unwrap(value);
+			value = PackageHelper.FromDbValue(value);
 			if (value == null) {
 				ReplaceText(scopeElements, string.Empty);
 				MergeEmptyCell();
@@ -224,7 +226,7 @@ namespace Templating
 				IList list = value as IList;
 				// A list counts as rows only when its first item is itself a list.
 				if (list != null && list.Count > 0 && list[0] is IList) {
-					Array[] rows = PackageHelper.ToJaggedArray(list);
+					Array[] rows = PackageHelper.ToRows(list);
 					if (rows != null && ProcessJaggedArray(scopeElements, rows)) {
 						return;
 					}
@@ -261,7 +263,7 @@ namespace Templating
 			if (text.Contains('\n')) {
 				WriteLines(scopeElements, text);
 			} else {
-				PackageHelper.ReplaceTag(scopeElements, ContextName, text, true, buffer);
+				PackageHelper.ReplaceInRuns(scopeElements, ContextName, text, true, buffer);
 			}
 		}
 
@@ -286,11 +288,11 @@ namespace Templating
 			// When a single scope element does not end with the tag, the text goes in as is, line
 			// breaks and all.
 			if (scopeElements.Length <= 1 && !scopeElements[0].Value.EndsWith(ContextName)) {
-				PackageHelper.ReplaceTag(scopeElements, ContextName, text, true, buffer);
+				PackageHelper.ReplaceInRuns(scopeElements, ContextName, text, true, buffer);
 				return;
 			}
 			string[] lines = text.Split('\n');
-			PackageHelper.ReplaceTag(scopeElements, ContextName, lines[0].TrimEnd('\r'), true, buffer);
+			PackageHelper.ReplaceInRuns(scopeElements, ContextName, lines[0].TrimEnd('\r'), true, buffer);
 			XElement last = scopeElements[0];
 			for (int i = 1; i < lines.Length; i++) {
 				string line = lines[i].TrimEnd('\r');
@@ -309,9 +311,9 @@ namespace Templating
 
 		private void InsertImage(XElement[] scopeElements, ImageInfo image)
 		{
-			PackageHelper.ReplaceTag(scopeElements, ContextName, string.Empty, true, buffer);
+			PackageHelper.ReplaceInRuns(scopeElements, ContextName, string.Empty, true, buffer);
 			SourceElement source = scopeElements[0] as SourceElement;
-			if (source != null && source.Name == PackageHelper.DrawingName) {
+			if (source != null && source.Name == PackageHelper.ImageRelatedName) {
 				docBuilder.InsertImage(part, source.Source, image);
 				return;
 			}
@@ -339,7 +341,7 @@ namespace Templating
 				ReplaceText(scopeElements, uri.ToString());
 				return;
 			}
-			PackageHelper.ReplaceTag(scopeElements, ContextName, string.Empty, true, buffer);
+			PackageHelper.ReplaceInRuns(scopeElements, ContextName, string.Empty, true, buffer);
 			// The URI is escaped before it is placed into the XML markup.
 			string link = SecurityElement.Escape(uri.ToString());
 			XElement hyperlink = XElement.Parse(string.Concat(StringTable.Get(23732), link, StringTable.Get(23806), link, StringTable.Get(24088)));
@@ -353,13 +355,13 @@ namespace Templating
 		private void InsertDocument(XElement[] scopeElements, XDocument document)
 		{
 			// Only chart documents become drawings. Any other root is inserted as XML.
-			if (document.Root.Name != PackageHelper.ChartSpaceName) {
+			if (document.Root.Name != PackageHelper.MarkupName) {
 				InsertElements(scopeElements, new[] { document.Root });
 				return;
 			}
-			PackageHelper.ReplaceTag(scopeElements, ContextName, string.Empty, true, buffer);
+			PackageHelper.ReplaceInRuns(scopeElements, ContextName, string.Empty, true, buffer);
 			SourceElement source = scopeElements[0] as SourceElement;
-			if (source != null && source.Name == PackageHelper.DrawingName) {
+			if (source != null && source.Name == PackageHelper.ImageRelatedName) {
 				docBuilder.InsertXmlPart(part, source.Source, document);
 				return;
 			}
@@ -382,8 +384,8 @@ namespace Templating
 
 		private void InsertElements(XElement[] scopeElements, XElement[] elements)
 		{
-			PackageHelper.ReplaceTag(scopeElements, ContextName, string.Empty, true, buffer);
-			PackageHelper.InsertElements(scopeElements, elements, RequiredKeyPartNames, XmlNames3.Body, HasOption);
+			PackageHelper.ReplaceInRuns(scopeElements, ContextName, string.Empty, true, buffer);
+			PackageHelper.InsertContent(scopeElements, elements, RequiredKeyPartNames, XmlNames3.Body, HasOption);
 		}
 
 		private bool ProcessDataTable(XElement[] scopeElements, DataTable table)
@@ -626,17 +628,17 @@ namespace Templating
 			XElement width = properties.Element(XmlNames3.CellWidth);
 			if (previousWidth != null && width != null) {
 				// Widths are added so the row's total width stays the same.
-				int left = PackageHelper.ParseInt(previousWidth.Attribute(XmlNames3.Width).Value);
-				int right = PackageHelper.ParseInt(width.Attribute(XmlNames3.Width).Value);
+				int left = PackageHelper.ParseDigits(previousWidth.Attribute(XmlNames3.Width).Value);
+				int right = PackageHelper.ParseDigits(width.Attribute(XmlNames3.Width).Value);
 				previousWidth.SetAttributeValue(XmlNames3.Width, left + right);
 			}
 			XElement previousSpan = previousProperties.Element(XmlNames3.GridSpan);
 			XElement span = properties.Element(XmlNames3.GridSpan);
 			// A cell with no grid span counts as one column. For example, a previous cell without
 			// a span merging a cell with span 2 ends with span 3.
-			int spanCount = span != null ? PackageHelper.ParseInt(span.Attribute(XmlNames3.Val).Value) : 1;
+			int spanCount = span != null ? PackageHelper.ParseDigits(span.Attribute(XmlNames3.Val).Value) : 1;
 			if (previousSpan != null) {
-				previousSpan.SetAttributeValue(XmlNames3.Val, PackageHelper.ParseInt(previousSpan.Attribute(XmlNames3.Val).Value) + spanCount);
+				previousSpan.SetAttributeValue(XmlNames3.Val, PackageHelper.ParseDigits(previousSpan.Attribute(XmlNames3.Val).Value) + spanCount);
 			} else {
 				previousProperties.Add(new XElement(XmlNames3.GridSpan, new XAttribute(XmlNames3.Val, spanCount + 1)));
 			}

@@ -221,7 +221,7 @@ namespace Templating
             var hasOption = found.Any(t => t.HasOption(GetString(15200)));
             var keepBlock = hasOption;
             var changed = CollectRelated(tags, found, parts);
-            var containers = !keepBlock ? PackageHelper.fmw(found, t => t.eah.Container) : null;
+            var containers = !keepBlock ? PackageHelper.ToDistinctSet(found, t => t.eah.Container) : null;
             if (count > 1) TagHelper.CheckPositions(positionLimit, found);
             var structured = !keepBlock && found.TrueForAll(t => t.eah.IsTopLevel || t.eah.Footer != null || t.eah.Owner != null);
 
@@ -234,7 +234,7 @@ namespace Templating
                 {
                     foreach (var name in tags)
                     {
-                        var own = PackageHelper.fmw(found.FindAll(t => t.Context().Extra == name), t => t.eah.Container);
+                        var own = PackageHelper.ToDistinctSet(found.FindAll(t => t.Context().Extra == name), t => t.eah.Container);
                         if (own.IsProperSupersetOf(containers) || own.SetEquals(containers))
                         {
                             keepBlock = false;
@@ -247,9 +247,9 @@ namespace Templating
             if (keepBlock || !structured) return ExpandBlocks(count, changed, found, keepBlock, hasOption);
 
             var label = GetString(14374) + labelCounter++;
-            var siblings = PackageHelper.fmw(found, t => t.eah.IsTopLevel ? t.eah.PreviousSibling : null);
-            var footers = PackageHelper.fmw(found, t => t.eah.Owner != null ? null : t.eah.Footer);
-            var sheets = PackageHelper.fmw(found, t => ResolveSheet(t, footers));
+            var siblings = PackageHelper.ToDistinctSet(found, t => t.eah.IsTopLevel ? t.eah.PreviousSibling : null);
+            var footers = PackageHelper.ToDistinctSet(found, t => t.eah.Owner != null ? null : t.eah.Footer);
+            var sheets = PackageHelper.ToDistinctSet(found, t => ResolveSheet(t, footers));
             // Tails are needed when the tags span more than one sheet, list or footer, or when
             // related occurrences changed.
             var spans = sheets.Count + siblings.Count + footers.Count > 1 || changed;
@@ -265,7 +265,7 @@ namespace Templating
             // footers and sheets is removed as a whole.
             if (count == 0 && found.TrueForAll(t => t.eah.Details != null))
             {
-                var details = PackageHelper.fmw(found, t => t.eah.Details);
+                var details = PackageHelper.ToDistinctSet(found, t => t.eah.Details);
                 if (details.Count == 1)
                 {
                     RemoveElements(details);
@@ -345,7 +345,7 @@ namespace Templating
                 {
                     // For nested footers, each footer that contains exactly one footer from the
                     // set is repeated over its children from the first to the last tagged one.
-                    var tops = PackageHelper.fmw(withFooter.FindAll(t => t.eah.Ancestors.Count(footers.Contains) == 1), t => t.eah.Footer);
+                    var tops = PackageHelper.ToDistinctSet(withFooter.FindAll(t => t.eah.Ancestors.Count(footers.Contains) == 1), t => t.eah.Footer);
                     var range = rangeElements;
                     var rangeGroup = rangeTags;
                     foreach (var top in tops)
@@ -406,23 +406,23 @@ namespace Templating
 
             var found = selectedTags;
             var hasOption = found.Any(t => t.HasOption(GetString(15200)));
-            var containers = !hasOption ? PackageHelper.fmw(found, t => t.eah.Container) : null;
+            var containers = !hasOption ? PackageHelper.ToDistinctSet(found, t => t.eah.Container) : null;
             if (count > 1) TagHelper.CheckPositions(positionLimit, found);
             var structured = !hasOption && containers.Count == 1
                 && found.TrueForAll(t => t.eah.IsTopLevel || t.eah.Footer != null || t.eah.Owner != null);
 
-            var siblings = !structured ? EmptyElements : PackageHelper.fmw(found, t => t.eah.IsTopLevel && t.eah.Footer == null ? t.eah.PreviousSibling : null);
-            var footers = !structured ? EmptyElements : PackageHelper.fmw(found, t => t.eah.Owner != null ? null : t.eah.Footer);
-            var sheets = structured ? PackageHelper.fmw(found, t => ResolveSheet(t, footers)) : EmptySheets;
+            var siblings = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.eah.IsTopLevel && t.eah.Footer == null ? t.eah.PreviousSibling : null);
+            var footers = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.eah.Owner != null ? null : t.eah.Footer);
+            var sheets = structured ? PackageHelper.ToDistinctSet(found, t => ResolveSheet(t, footers)) : EmptySheets;
 
             // Structured repetition applies only when all tags share one container and exactly one
             // sheet, list or footer.
             if (structured && sheets.Count + siblings.Count + footers.Count == 1)
             {
-                var scopes = PackageHelper.fmw(found, t => t.eah.Scope);
+                var scopes = PackageHelper.ToDistinctSet(found, t => t.eah.Scope);
                 if (count == 0 && found.TrueForAll(t => t.eah.Details != null) && scopes.Count == 1)
                 {
-                    var details = PackageHelper.fmw(found, t => t.eah.Details);
+                    var details = PackageHelper.ToDistinctSet(found, t => t.eah.Details);
                     if (details.Count == 1)
                     {
                         RemoveElements(details);
@@ -530,7 +530,7 @@ namespace Templating
                 }
                 else if (element.Name == XmlNames3.xd)
                 {
-                    var attribute = element.Attribute(PackageHelper.fln);
+                    var attribute = element.Attribute(PackageHelper.RelationshipName);
                     if (attribute != null)
                     {
                         var id = attribute.Value;
@@ -577,7 +577,7 @@ namespace Templating
                     {
                         var container = element.Parent.Parent;
                         if (container != null && container.Name == XmlNames3.xd && container.Attribute(XmlNames3.xf) != null
-                            || PackageHelper.fmk(element, startMarker.Name) == startMarker)
+                            || PackageHelper.FindAncestor(element, startMarker.Name) == startMarker)
                             endMarkers.Add(element);
                     }
                 }
@@ -599,7 +599,7 @@ namespace Templating
                 }
                 else if (element.Name == XmlNames3.wm)
                 {
-                    AddAttributeTag(refs, text, element, (XName)GetString(10236), PackageHelper.flt);
+                    AddAttributeTag(refs, text, element, (XName)GetString(10236), PackageHelper.ImageRelatedName);
                 }
                 else if (element.Name == XmlNames3.xn)
                 {
@@ -695,7 +695,7 @@ namespace Templating
             var value = bookmark.BuildText();
             if (!TagHelper.IsTagMatch(value, pattern)) return;
             text.Append(value);
-            Action<object> setter = v => PackageHelper.fmt(bookmark.Bookmarks, bookmark.BuildText(), v != null ? v.ToString() : string.Empty, true, textBuffer);
+            Action<object> setter = v => PackageHelper.ReplaceInRuns(bookmark.Bookmarks, bookmark.BuildText(), v != null ? v.ToString() : string.Empty, true, textBuffer);
             var typed = new TypedElement<TemplateBuilder.BookmarkRef>(element, element.Name, value, setter, null, bookmark);
             refs.Add(new ElementRef(typed, value));
         }
@@ -882,7 +882,7 @@ namespace Templating
             if (count == 0 && !keepTogether && ordered.TrueForAll(e => e == lastOrdered)
                 && found.TrueForAll(t => t.eah.Ancestors.Exists(IsSectionElement)))
             {
-                RemoveElements(PackageHelper.fmw(found, t => t.eah.Ancestors.Find(IsSectionElement)));
+                RemoveElements(PackageHelper.ToDistinctSet(found, t => t.eah.Ancestors.Find(IsSectionElement)));
                 return true;
             }
 
@@ -905,11 +905,11 @@ namespace Templating
                 List<XElement> range;
                 if (first != null && last != null)
                 {
-                    range = PackageHelper.fml(first, last);
+                    range = PackageHelper.CollectSiblings(first, last);
                 }
                 else if (last != null)
                 {
-                    range = PackageHelper.fml(elements[0], last);
+                    range = PackageHelper.CollectSiblings(elements[0], last);
                 }
                 else if (first != null)
                 {
@@ -937,7 +937,7 @@ namespace Templating
                             }
                         }
                     }
-                    range = PackageHelper.fml(first, end);
+                    range = PackageHelper.CollectSiblings(first, end);
                 }
                 else
                 {
@@ -978,7 +978,7 @@ namespace Templating
                 // filtering would change nothing.
                 if (names.Count == tagMap.Count) names = null;
                 foreach (var block in blocks)
-                    CollectTags(block.Elements, names, block.Part, PackageHelper.fmn(prefix, block.Index, changed));
+                    CollectTags(block.Elements, names, block.Part, PackageHelper.ToIndexedNames(prefix, block.Index, changed));
             }
             return true;
         }
@@ -1265,7 +1265,7 @@ namespace Templating
         {
             // count 0 removes the whole range; count n leaves the original range in place and
             // inserts n - 1 copies after it.
-            var range = PackageHelper.fml(first, last);
+            var range = PackageHelper.CollectSiblings(first, last);
             if (count == 0)
             {
                 RemoveElements(range);
@@ -1293,7 +1293,7 @@ namespace Templating
                 if (repeats != null && repeats.Count > 0) builder.RenumberPaths(copy, repeats, i);
                 // Tags in each copy are registered with a prefix built from the label and copy
                 // index i, which keeps copies apart from the original and from each other.
-                CollectTags(copy, names, part, PackageHelper.fmn(label, i, spans));
+                CollectTags(copy, names, part, PackageHelper.ToIndexedNames(label, i, spans));
                 // Advancing to the end of this copy keeps the next copy after it rather than
                 // directly after the original.
                 current = copy[copy.Count - 1];

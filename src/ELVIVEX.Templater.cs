@@ -760,17 +760,17 @@ internal sealed partial class RangeReference
 		int second = cell[1];
 		if (second < 65 || second > 90)
 		{
-			return new RangeReference.CellPosition(PackageHelper.fmp(1, cell), cell[0] - 65);
+			return new RangeReference.CellPosition(PackageHelper.ParseDigitsFrom(1, cell), cell[0] - 65);
 		}
 		if (cell.Length > 2)
 		{
 			int third = cell[2];
 			if (third >= 65 && third <= 90)
 			{
-				return new RangeReference.CellPosition(PackageHelper.fmp(3, cell), (cell[0] - 64) * 26 * 26 + (second - 64) * 26 + (third - 65));
+				return new RangeReference.CellPosition(PackageHelper.ParseDigitsFrom(3, cell), (cell[0] - 64) * 26 * 26 + (second - 64) * 26 + (third - 65));
 			}
 		}
-		return new RangeReference.CellPosition(PackageHelper.fmp(2, cell), (cell[0] - 64) * 26 + (second - 65));
+		return new RangeReference.CellPosition(PackageHelper.ParseDigitsFrom(2, cell), (cell[0] - 64) * 26 + (second - 65));
 	}
 
 	// Returns the (zero-based) index of the column in the specified cell reference.
@@ -921,7 +921,7 @@ internal sealed partial class RangeReference
 			{
 				columnAbsolute = leadingDollar;
 				// Digits with no letters give a row with Column2 left at -1, as in the 3 of 3:7.
-				this.IsValid = PackageHelper.fmq(index, text, end, out row);
+				this.IsValid = PackageHelper.TryParseDigits(index, text, end, out row);
 			}
 			else
 			{
@@ -931,7 +931,7 @@ internal sealed partial class RangeReference
 				int skip = columnAbsolute ? 1 : 0;
 				if (end > index + skip + 2 && char.IsLetter(text[index + 2]))
 				{
-					if (PackageHelper.fmq(skip + index + 3, text, end, out parsed))
+					if (PackageHelper.TryParseDigits(skip + index + 3, text, end, out parsed))
 					{
 						row = parsed;
 						column = (text[index] - 64) * 26 * 26 + (text[index + 1] - 64) * 26 + (text[index + 2] - 65);
@@ -947,7 +947,7 @@ internal sealed partial class RangeReference
 				else if (end > index + skip + 1 && char.IsLetter(text[index + 1]))
 				{
 					column = (text[index] - 64) * 26 + (text[index + 1] - 65);
-					if (PackageHelper.fmq(skip + index + 2, text, end, out parsed))
+					if (PackageHelper.TryParseDigits(skip + index + 2, text, end, out parsed))
 					{
 						row = parsed;
 						this.IsValid = true;
@@ -960,7 +960,7 @@ internal sealed partial class RangeReference
 				else
 				{
 					column = text[index] - 65;
-					if (PackageHelper.fmq(skip + index + 1, text, end, out parsed))
+					if (PackageHelper.TryParseDigits(skip + index + 1, text, end, out parsed))
 					{
 						row = parsed;
 						this.IsValid = true;

@@ -38,20 +38,20 @@ namespace Templating
 					var relationship = this.Indexer.Relationships.GetRelationshipsByType(part, StringTable.Get(29746)).FirstOrDefault();
 					if (relationship != null)
 					{
-						var storagePart = this.package.GetPart(PackageHelper.ResolveUri(part.Uri, relationship.GetTargetUri()));
+						var storagePart = this.package.GetPart(PackageHelper.ResolveRelative(part.Uri, relationship.GetTargetUri()));
 						if (storagePart != null)
 						{
 							// The settings attribute is checked on the related storage part, but
 							// the replacements are read from the custom part itself, and only when
 							// its root has the settings name.
-							var document = PackageHelper.LoadXml(storagePart);
-							var attribute = document.Root.Attribute(PackageHelper.SettingsAttribute);
+							var document = PackageHelper.LoadDocument(storagePart);
+							var attribute = document.Root.Attribute(PackageHelper.AuxiliaryName);
 							if (attribute != null)
 							{
 								var customPart = new PartDocument(part);
-								if (customPart.Document.Root.Name == PackageHelper.SettingsRoot)
+								if (customPart.Document.Root.Name == PackageHelper.EmptyRootName)
 								{
-									replacements = PackageHelper.ReadReplacements(customPart.Document);
+									replacements = PackageHelper.ReadAliases(customPart.Document);
 									this.SetBaseUri(customPart.Part.Uri);
 								}
 							}
@@ -97,7 +97,7 @@ namespace Templating
 
 		public PartRewriter.ShapeNode WriteImage(ImageInfo imageInfo, PartRewriter rewriter, RangeReference.CellPosition position)
 		{
-			PackagePart imagePart = PackageHelper.CreatePart(this.package, StringTable.Get(39136), StringTable.Get(36758), StringTable.Get(38086) + imageInfo.Extension, StringTable.Get(3750) + imageInfo.Extension, CompressionOption.NotCompressed);
+			PackagePart imagePart = PackageHelper.CreateUniquePart(this.package, StringTable.Get(39136), StringTable.Get(36758), StringTable.Get(38086) + imageInfo.Extension, StringTable.Get(3750) + imageInfo.Extension, CompressionOption.NotCompressed);
 			using (Stream stream = imagePart.GetStream(FileMode.Create, FileAccess.Write))
 			{
 				// Content is copied from its current position onward.
@@ -118,7 +118,7 @@ namespace Templating
 				ImageInfo imageInfo = this.imageProvider(document);
 				if (imageInfo != null)
 				{
-					imagePart = PackageHelper.CreatePart(this.package, StringTable.Get(39136), StringTable.Get(36758), StringTable.Get(38086) + imageInfo.Extension, StringTable.Get(3750) + imageInfo.Extension, CompressionOption.NotCompressed);
+					imagePart = PackageHelper.CreateUniquePart(this.package, StringTable.Get(39136), StringTable.Get(36758), StringTable.Get(38086) + imageInfo.Extension, StringTable.Get(3750) + imageInfo.Extension, CompressionOption.NotCompressed);
 					using (Stream stream = imagePart.GetStream(FileMode.Create, FileAccess.Write))
 					{
 						imageInfo.Content.CopyTo(stream);
@@ -127,7 +127,7 @@ namespace Templating
 			}
 			long width;
 			long height;
-			PackagePart drawingPart = PackageHelper.CreateDrawingPart(this.package, StringTable.Get(39136), document, this.cancellationToken, out width, out height);
+			PackagePart drawingPart = PackageHelper.AddScaledDocument(this.package, StringTable.Get(39136), document, this.cancellationToken, out width, out height);
 			return rewriter.AppendImageElement(drawingPart, position, width, height, imagePart);
 		}
 
@@ -135,7 +135,7 @@ namespace Templating
 		{
 			// Creates an empty target part, links it from sourcePart, and inserts the entry before
 			// the first of two possible siblings, or appends it when neither exists.
-			PackagePart newPart = PackageHelper.CreatePart(this.package, StringTable.Get(39158), StringTable.Get(1050), StringTable.Get(39186), StringTable.Get(12000), CompressionOption.Normal);
+			PackagePart newPart = PackageHelper.CreateUniquePart(this.package, StringTable.Get(39158), StringTable.Get(1050), StringTable.Get(39186), StringTable.Get(12000), CompressionOption.Normal);
 			string relationshipId = this.Indexer.Relationships.AddRelationship(sourcePart, newPart.Uri.OriginalString, StringTable.Get(13518), TargetMode.Internal, null);
 			XElement firstNode = document.Root.Element(XmlNames.XmlName15);
 			XElement secondNode = document.Root.Element(XmlNames.XmlName17);
@@ -152,18 +152,18 @@ namespace Templating
 			{
 				document.Root.Add(entry);
 			}
-			PackageHelper.SaveXml(newPart, XDocument.Parse(StringTable.Get(39656)), this.cancellationToken);
+			PackageHelper.SaveDocument(newPart, XDocument.Parse(StringTable.Get(39656)), this.cancellationToken);
 			return new PartRewriter(this.Indexer.Relationships, newPart, sourcePart);
 		}
 
 		internal void ApplyImageToShape(ImageInfo imageInfo, XElement element, PartRewriter rewriter)
 		{
-			PackageHelper.ApplyImage(this.package, this.Indexer.Relationships, StringTable.Get(39136), rewriter.Part, element, imageInfo);
+			PackageHelper.AttachImage(this.package, this.Indexer.Relationships, StringTable.Get(39136), rewriter.Part, element, imageInfo);
 		}
 
 		internal void ApplyRelationsToDocument(XDocument document, XElement element, PartRewriter rewriter)
 		{
-			PackageHelper.ApplyImageRelations(this.package, this.Indexer.Relationships, StringTable.Get(39136), rewriter.Part, element, document, this.imageProvider);
+			PackageHelper.AttachDocument(this.package, this.Indexer.Relationships, StringTable.Get(39136), rewriter.Part, element, document, this.imageProvider);
 		}
 
 		/// <summary>
@@ -252,13 +252,13 @@ namespace Templating
 						var field = new FieldTemplate(element, element.Value, (PartBuilder.SegmentEntry)null, new Func<string, PackagePart>(this.Indexer.GetPartByTarget), new Func<Uri, string>(this.Indexer.GetIdForUri), bundle.Output.Part, new Func<string, bool>(this.Indexer.IdGenerator.IsNameReserved), this.buffer);
 						element.Value = field.RenderWithMappings(partMap, nameMap, fileNames);
 					}
-					PackageHelper.SaveXml(bundle.Output.Part, bundle.SlideDocument, this.cancellationToken);
+					PackageHelper.SaveDocument(bundle.Output.Part, bundle.SlideDocument, this.cancellationToken);
 				}
 				// Linked documents are rewritten after the slides, with the same complete maps.
 				foreach (var link in links.Values)
 				{
 					PartLinkSet.RewriteDescendants(link.Document, link.Part, partMap, nameMap, fileNames, new Func<string, PackagePart>(this.Indexer.GetPartByTarget), new Func<Uri, string>(this.Indexer.GetIdForUri), new Func<string, bool>(this.Indexer.IdGenerator.IsNameReserved), this.buffer);
-					PackageHelper.SaveXml(link.Part, link.Document, this.cancellationToken);
+					PackageHelper.SaveDocument(link.Part, link.Document, this.cancellationToken);
 				}
 			}
 			return newParts;
@@ -273,7 +273,7 @@ namespace Templating
 		private SlideBundle CloneSlide(PackagePart sourcePart, XElement anchor, Dictionary<string, string> fileNames)
 		{
 			int numericId = this.Indexer.NextNumericId();
-			PackagePart newPart = PackageHelper.CreatePart(this.package, StringTable.Get(40204), StringTable.Get(4544), StringTable.Get(40236), StringTable.Get(12000), CompressionOption.Normal);
+			PackagePart newPart = PackageHelper.CreateUniquePart(this.package, StringTable.Get(40204), StringTable.Get(4544), StringTable.Get(40236), StringTable.Get(12000), CompressionOption.Normal);
 			// sourcePart must already have an entry in PartIndexes, or this throws.
 			int partIndex = this.PartIndexes[sourcePart];
 			string imageName = this.Indexer.GetChildIds().Skip(partIndex).First();
@@ -289,7 +289,7 @@ namespace Templating
 			this.CloneDrawingParts(newPart, output);
 			// The XML comes from the source part, so the clone starts with the source content
 			// minus the attribute removed below.
-			XDocument document = PackageHelper.LoadXml(sourcePart);
+			XDocument document = PackageHelper.LoadDocument(sourcePart);
 			XElement element = document.Root.Element(XmlNames.XmlName51);
 			if (element != null)
 			{
@@ -324,13 +324,13 @@ namespace Templating
 		{
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationshipsByType(part, StringTable.Get(13518)).ToList())
 			{
-				PackagePart copy = PackageHelper.CreatePart(this.package, StringTable.Get(39158), StringTable.Get(1050), StringTable.Get(39186), StringTable.Get(12000), CompressionOption.Normal);
+				PackagePart copy = PackageHelper.CreateUniquePart(this.package, StringTable.Get(39158), StringTable.Get(1050), StringTable.Get(39186), StringTable.Get(12000), CompressionOption.Normal);
 				// The copy is attached under the same relationship id, so id references already in
 				// the slide XML now point to the copy.
 				this.Indexer.Relationships.RemoveRelationship(part, relationship.Id);
 				this.Indexer.Relationships.AddRelationship(part, copy.Uri.OriginalString, StringTable.Get(13518), TargetMode.Internal, relationship.Id);
 				var uri = new Uri(StringTable.Get(40438) + Path.GetFileName(relationship.Target), UriKind.Relative);
-				XDocument document = PackageHelper.LoadXml(this.package.GetPart(uri));
+				XDocument document = PackageHelper.LoadDocument(this.package.GetPart(uri));
 				PackagePart original = this.package.GetPart(uri);
 				// Children of the type matched below get their own embedded copy; all other
 				// children keep their original targets and are shared between the source and the
@@ -347,7 +347,7 @@ namespace Templating
 						this.Indexer.Relationships.AddRelationship(copy, child.Target, child.Type, child.TargetMode, child.Id);
 					}
 				}
-				PackageHelper.SaveXml(copy, document, this.cancellationToken);
+				PackageHelper.SaveDocument(copy, document, this.cancellationToken);
 				output.LinkParts.Add(copy);
 			}
 		}
@@ -358,22 +358,22 @@ namespace Templating
 			// fresh copy. The content is copied unchanged.
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationshipsByType(part, StringTable.Get(13202)).ToList())
 			{
-				PackagePart copy = PackageHelper.CreatePart(this.package, StringTable.Get(40618), StringTable.Get(40628), StringTable.Get(40648), StringTable.Get(12000), CompressionOption.Normal);
+				PackagePart copy = PackageHelper.CreateUniquePart(this.package, StringTable.Get(40618), StringTable.Get(40628), StringTable.Get(40648), StringTable.Get(12000), CompressionOption.Normal);
 				this.Indexer.Relationships.RemoveRelationship(part, relationship.Id);
 				this.Indexer.Relationships.AddRelationship(part, copy.Uri.OriginalString, StringTable.Get(13202), TargetMode.Internal, relationship.Id);
 				var uri = new Uri(StringTable.Get(40796) + Path.GetFileName(relationship.Target), UriKind.Relative);
-				XDocument document = PackageHelper.LoadXml(this.package.GetPart(uri));
-				PackageHelper.SaveXml(copy, document, this.cancellationToken);
+				XDocument document = PackageHelper.LoadDocument(this.package.GetPart(uri));
+				PackageHelper.SaveDocument(copy, document, this.cancellationToken);
 				output.ShapeParts.Add(copy);
 			}
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationshipsByType(part, StringTable.Get(13358)).ToList())
 			{
-				PackagePart copy = PackageHelper.CreatePart(this.package, StringTable.Get(39158), StringTable.Get(40808), StringTable.Get(40832), StringTable.Get(40948), CompressionOption.Normal);
+				PackagePart copy = PackageHelper.CreateUniquePart(this.package, StringTable.Get(39158), StringTable.Get(40808), StringTable.Get(40832), StringTable.Get(40948), CompressionOption.Normal);
 				this.Indexer.Relationships.RemoveRelationship(part, relationship.Id);
 				this.Indexer.Relationships.AddRelationship(part, copy.Uri.OriginalString, StringTable.Get(13358), TargetMode.Internal, relationship.Id);
 				var uri = new Uri(StringTable.Get(40438) + Path.GetFileName(relationship.Target), UriKind.Relative);
-				XDocument document = PackageHelper.LoadXml(this.package.GetPart(uri));
-				PackageHelper.SaveXml(copy, document, this.cancellationToken);
+				XDocument document = PackageHelper.LoadDocument(this.package.GetPart(uri));
+				PackageHelper.SaveDocument(copy, document, this.cancellationToken);
 				output.ChartParts.Add(copy);
 			}
 		}
@@ -384,16 +384,16 @@ namespace Templating
 		/// </summary>
 		private Uri CloneEmbeddedPart(PackagePart part, SlideOutput output, Uri target, PackagePart sourcePart)
 		{
-			PackagePart copy = PackageHelper.CreatePart(this.package, StringTable.Get(40960), StringTable.Get(1828), StringTable.Get(14806), StringTable.Get(12000), CompressionOption.Normal);
+			PackagePart copy = PackageHelper.CreateUniquePart(this.package, StringTable.Get(40960), StringTable.Get(1828), StringTable.Get(14806), StringTable.Get(12000), CompressionOption.Normal);
 			var originalUri = new Uri(StringTable.Get(40984) + Path.GetFileName(target.ToString()), UriKind.Relative);
 			PackagePart original = this.package.GetPart(originalUri);
-			XDocument document = PackageHelper.LoadXml(original);
+			XDocument document = PackageHelper.LoadDocument(original);
 			this.Indexer.Relationships.CopyRelationships(original, copy);
 			PartRewriter3.Rewrite(document, this.Indexer, sourcePart, part);
-			PackageHelper.SaveXml(copy, document, this.cancellationToken);
+			PackageHelper.SaveDocument(copy, document, this.cancellationToken);
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationships(copy))
 			{
-				Uri resourceUri = PackageHelper.ResolveUri(originalUri, relationship.GetTargetUri());
+				Uri resourceUri = PackageHelper.ResolveRelative(originalUri, relationship.GetTargetUri());
 				// A target that is not in the package, such as an external link, keeps its copied
 				// relationship unchanged.
 				if (!this.package.PartExists(resourceUri))
@@ -401,8 +401,8 @@ namespace Templating
 					continue;
 				}
 				string fileName = Path.GetFileName(resourceUri.ToString());
-				string baseName = PackageHelper.CleanFileName(fileName);
-				// If CleanFileName gives null, the resource is not duplicated and the copy keeps
+				string baseName = PackageHelper.TrimNumericSuffix(fileName);
+				// If TrimNumericSuffix gives null, the resource is not duplicated and the copy keeps
 				// pointing at the original resource.
 				if (baseName == null)
 				{
@@ -410,7 +410,7 @@ namespace Templating
 				}
 				string extension = Path.GetExtension(fileName);
 				PackagePart resource = this.package.GetPart(resourceUri);
-				PackagePart resourceCopy = PackageHelper.CreatePart(this.package, StringTable.Get(40960), baseName, resource.ContentType, extension, resource.CompressionOption);
+				PackagePart resourceCopy = PackageHelper.CreateUniquePart(this.package, StringTable.Get(40960), baseName, resource.ContentType, extension, resource.CompressionOption);
 				using (Stream output1 = resourceCopy.GetStream(FileMode.Create, FileAccess.Write))
 				{
 					using (Stream input = resource.GetStream(FileMode.Open, FileAccess.Read))
@@ -436,13 +436,13 @@ namespace Templating
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationshipsByType(slidePart, StringTable.Get(20668)).ToList())
 			{
 				int sheetId = this.Indexer.IdGenerator.NextSheetId();
-				PackagePart commentPart = PackageHelper.CreatePart(this.package, StringTable.Get(41010), StringTable.Get(41044), StringTable.Get(41068), StringTable.Get(12000), CompressionOption.Normal);
-				PackagePart notesPart = PackageHelper.CreatePart(this.package, StringTable.Get(41220), StringTable.Get(41252), StringTable.Get(41296), StringTable.Get(12000), CompressionOption.Normal);
+				PackagePart commentPart = PackageHelper.CreateUniquePart(this.package, StringTable.Get(41010), StringTable.Get(41044), StringTable.Get(41068), StringTable.Get(12000), CompressionOption.Normal);
+				PackagePart notesPart = PackageHelper.CreateUniquePart(this.package, StringTable.Get(41220), StringTable.Get(41252), StringTable.Get(41296), StringTable.Get(12000), CompressionOption.Normal);
 				this.Indexer.Relationships.RemoveRelationship(slidePart, relationship.Id);
 				this.Indexer.Relationships.AddRelationship(slidePart, commentPart.Uri.OriginalString, StringTable.Get(20668), TargetMode.Internal, relationship.Id);
 				var originalUri = new Uri(StringTable.Get(41468) + Path.GetFileName(relationship.Target), UriKind.Relative);
 				PackagePart original = this.package.GetPart(originalUri);
-				XDocument commentDocument = PackageHelper.LoadXml(original);
+				XDocument commentDocument = PackageHelper.LoadDocument(original);
 				commentDocument.Root.Attribute(StringTable.Get(18628)).Value = sheetId.ToString();
 				List<RelationshipCache.Relationship> children = this.Indexer.Relationships.GetRelationships(original).ToList();
 				// The original comment part must have exactly one relationship, the one leading to
@@ -452,7 +452,7 @@ namespace Templating
 					throw new InvalidDataException(string.Concat(StringTable.Get(41504), children.Count));
 				}
 				var notesUri = new Uri(StringTable.Get(41612) + Path.GetFileName(children[0].Target), UriKind.Relative);
-				XDocument notesDocument = PackageHelper.LoadXml(this.package.GetPart(notesUri));
+				XDocument notesDocument = PackageHelper.LoadDocument(this.package.GetPart(notesUri));
 				this.Indexer.Relationships.AddRelationship(commentPart, notesPart.Uri.OriginalString, StringTable.Get(18424), TargetMode.Internal, null);
 				this.Indexer.AddPageElement(sheetId, notesPart.Uri);
 				XAttribute attribute = notesDocument.Root.Attribute(PackageHelper.MarkerAttribute);
@@ -486,8 +486,8 @@ namespace Templating
 				{
 					content.Attribute(StringTable.Get(4544)).Value = this.Indexer.GetIdsBetween(name, sourcePart.Uri, slidePart.Uri);
 				}
-				PackageHelper.SaveXml(commentPart, commentDocument, this.cancellationToken);
-				PackageHelper.SaveXml(notesPart, notesDocument, this.cancellationToken);
+				PackageHelper.SaveDocument(commentPart, commentDocument, this.cancellationToken);
+				PackageHelper.SaveDocument(notesPart, notesDocument, this.cancellationToken);
 				output.CommentParts.Add(commentPart);
 				output.NotesParts.Add(notesPart);
 			}
@@ -501,9 +501,9 @@ namespace Templating
 		{
 			var registry = this.package.GetParts()
 				.Where(p => p.ContentType == StringTable.Get(28968))
-				.Select(p => new { Part = p, Document = PackageHelper.LoadXml(p) })
+				.Select(p => new { Part = p, Document = PackageHelper.LoadDocument(p) })
 				.FirstOrDefault();
-			XDocument document = PackageHelper.LoadXml(part);
+			XDocument document = PackageHelper.LoadDocument(part);
 			// The document must contain the list element; First throws otherwise.
 			XElement list = document.Descendants().First(e => e.Name.LocalName == StringTable.Get(10322));
 			XElement existing = list.Elements().FirstOrDefault(e => e.Attribute(StringTable.Get(4286)) != null && e.Attribute(StringTable.Get(4286)).Value == StringTable.Get(42946));
@@ -552,7 +552,7 @@ namespace Templating
 						new XElement(XName.Get(StringTable.Get(14426), StringTable.Get(4318)),
 							new XElement(XName.Get(StringTable.Get(29198), StringTable.Get(4318)))),
 						new XElement(XName.Get(StringTable.Get(702), StringTable.Get(4318)), value))));
-				PackageHelper.SaveXml(registry.Part, registry.Document, this.cancellationToken);
+				PackageHelper.SaveDocument(registry.Part, registry.Document, this.cancellationToken);
 				dataDocument = XDocument.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.Get(41740), new object[] { StringTable.Get(42788) + current + StringTable.Get(42830) }));
 			}
 			else
@@ -568,8 +568,8 @@ namespace Templating
 				new XAttribute(XName.Get(StringTable.Get(4286)), StringTable.Get(42946)),
 				new XAttribute(XName.Get(StringTable.Get(18392)), index),
 				new XAttribute(XName.Get(StringTable.Get(1514), StringTable.Get(33962)), relationship.Id)));
-			PackageHelper.SaveXml(dataPart, dataDocument, this.cancellationToken);
-			PackageHelper.SaveXml(part, document, this.cancellationToken);
+			PackageHelper.SaveDocument(dataPart, dataDocument, this.cancellationToken);
+			PackageHelper.SaveDocument(part, document, this.cancellationToken);
 		}
 
 		/// <summary>

@@ -43,11 +43,11 @@ namespace Templating
             Owner = typed != null ? typed.Payload : null;
             Ancestors = new List<XElement>(source.Ancestors());
             Ancestors.Reverse();
-            Target = PackageHelper.fmk(source, XmlNames3.vy);
-            Body = PackageHelper.fmk(source, XmlNames3.vn);
+            Target = PackageHelper.FindAncestor(source, XmlNames3.vy);
+            Body = PackageHelper.FindAncestor(source, XmlNames3.vn);
             if (Body != null)
             {
-                Footer = PackageHelper.fmk(Body, XmlNames3.vo);
+                Footer = PackageHelper.FindAncestor(Body, XmlNames3.vo);
             }
 
             NumberingResolver resolver = builder.Writer;
@@ -153,15 +153,15 @@ namespace Templating
             }
             else if (IsTopLevel)
             {
-                Names = new string[] { PackageHelper.fmm(Target) };
+                Names = new string[] { PackageHelper.UniqueId(Target) };
             }
             else if (Body != null)
             {
-                Names = new string[] { PackageHelper.fmm(Body) };
+                Names = new string[] { PackageHelper.UniqueId(Body) };
             }
             else if (typed != null)
             {
-                Names = new string[] { PackageHelper.fmm(element) };
+                Names = new string[] { PackageHelper.UniqueId(element) };
             }
             else
             {

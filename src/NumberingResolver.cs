@@ -88,7 +88,7 @@ namespace Templating
             {
               string text = levelAttribute.Value;
               int parsed;
-              bool isParsed = PackageHelper.fmq(0, text, text.Length, out parsed);
+              bool isParsed = PackageHelper.TryParseDigits(0, text, text.Length, out parsed);
               // A level value that cannot be parsed is stored as null rather than zero.
               styleDefinitions[styleValue.Value] = new LevelDefinition(!isParsed ? new int?() : parsed, styleValue.Value, false);
             }
@@ -227,7 +227,7 @@ namespace Templating
         {
           string text = level.Attribute(XmlNames3.wq).Value;
           int parsed;
-          if (PackageHelper.fmq(0, text, text.Length, out parsed))
+          if (PackageHelper.TryParseDigits(0, text, text.Length, out parsed))
           {
             return new int?(parsed);
           }
@@ -453,7 +453,7 @@ namespace Templating
 
     internal static void SavePart(object part, object document, CancellationToken cancellationToken)
     {
-      PackageHelper.fna((PackagePart) part, (XDocument) document, cancellationToken);
+      PackageHelper.SaveDocument((PackagePart) part, (XDocument) document, cancellationToken);
     }
 
     private sealed class LevelDefinition
@@ -514,7 +514,7 @@ namespace Templating
 
       internal static int ParseInt(object text)
       {
-        return PackageHelper.fmo((string) text);
+        return PackageHelper.ParseDigits((string) text);
       }
 
       internal static object GetElement(object container, object name)
@@ -562,7 +562,7 @@ namespace Templating
 
       internal static int ParseInt(object text)
       {
-        return PackageHelper.fmo((string) text);
+        return PackageHelper.ParseDigits((string) text);
       }
 
       internal static object GetElement(object container, object name)

@@ -46,7 +46,7 @@ namespace Templating
             this.useAlternateMarker = useAlternateMarker;
             this.Relationships = new RelationshipCache(ct);
             this.IdGenerator = new NameRegistry(mapPath);
-            this.document = PackageHelper.fmz(this.part);
+            this.document = PackageHelper.LoadDocument(this.part);
             this.childList = this.document.Descendants(XmlNames.XmlName11).FirstOrDefault<XElement>();
             XElement element = this.document.Descendants(XmlNames.XmlName13).FirstOrDefault<XElement>();
             if (element != null)
@@ -83,7 +83,7 @@ namespace Templating
             List<PackageIndexer.PartSection> list = new List<PackageIndexer.PartSection>();
             foreach (RelationshipCache.Relationship current in sectionRelationships)
             {
-                PackagePart sectionPart = rootPackage.GetPart(PackageHelper.fmv(this.part.Uri, current.GetTargetUri()));
+                PackagePart sectionPart = rootPackage.GetPart(PackageHelper.ResolveRelative(this.part.Uri, current.GetTargetUri()));
                 PackageIndexer.PartSection section = new PackageIndexer.PartSection(sectionPart, directives, tagRegex, ct, captureTimes, referenceTimes, template);
                 // TagCount is read right after construction, so the writer has already parsed the
                 // part by then.
@@ -210,7 +210,7 @@ namespace Templating
                     throw new KeyNotFoundException(StringTable.jbq(18048) + a);
                 }
                 // First throws if the relationship exists but no child element carries its id.
-                element = this.childList.Elements().First<XElement>(it => it.Attribute(PackageHelper.fln).Value == relationship.Id);
+                element = this.childList.Elements().First<XElement>(it => it.Attribute(PackageHelper.RelationshipName).Value == relationship.Id);
                 this.elementsByUri[a] = element;
             }
             return element;
@@ -218,7 +218,7 @@ namespace Templating
 
         public Uri GetUriForId(string a)
         {
-            string target = this.GetPartsElement().Elements().Where<XElement>(el => el.Attribute(StringTable.jbq(18628)).Value == a).Select<XElement, string>(el => el.Attribute(PackageHelper.fln).Value).FirstOrDefault<string>();
+            string target = this.GetPartsElement().Elements().Where<XElement>(el => el.Attribute(StringTable.jbq(18628)).Value == a).Select<XElement, string>(el => el.Attribute(PackageHelper.RelationshipName).Value).FirstOrDefault<string>();
             if (target == null)
             {
                 throw new KeyNotFoundException(StringTable.jbq(18086) + a);
@@ -243,7 +243,7 @@ namespace Templating
                 {
                     throw new KeyNotFoundException(StringTable.jbq(18136) + a);
                 }
-                RelationshipCache.Relationship relationship = this.Relationships.FindRelationship(this.part, element.Attribute(PackageHelper.fln).Value);
+                RelationshipCache.Relationship relationship = this.Relationships.FindRelationship(this.part, element.Attribute(PackageHelper.RelationshipName).Value);
                 // Only the file name of the relationship target is kept and joined to a fixed
                 // prefix, so the target's own folder is ignored.
                 targetPart = this.part.Package.GetPart(new Uri(StringTable.jbq(18186) + Path.GetFileName(relationship.Target), UriKind.Relative));
@@ -315,7 +315,7 @@ namespace Templating
             return this.childList.Elements()
                 .Select(el => new { Element = el, Attribute = el.Attribute(StringTable.jbq(18392)) })
                 .Where(item => item.Attribute != null)
-                .Select(item => new { Item = item, Number = PackageHelper.fmo(item.Attribute.Value) })
+                .Select(item => new { Item = item, Number = PackageHelper.ParseDigits(item.Attribute.Value) })
                 .OrderByDescending(item => item.Number)
                 .Select(item => item.Number)
                 .FirstOrDefault() + 1;
@@ -326,7 +326,7 @@ namespace Templating
             // The relationship is added before the element so the element can carry its id.
             string relationshipId = this.Relationships.AddRelationship(this.part, a.OriginalString, StringTable.jbq(18220), TargetMode.Internal, null);
             string id = StringTable.jbq(18378) + c.ToString();
-            XElement content = new XElement(XmlNames.XmlName12, new object[] { new XAttribute(StringTable.jbq(4286), id), new XAttribute(StringTable.jbq(18392), c), new XAttribute(PackageHelper.fln, relationshipId) });
+            XElement content = new XElement(XmlNames.XmlName12, new object[] { new XAttribute(StringTable.jbq(4286), id), new XAttribute(StringTable.jbq(18392), c), new XAttribute(PackageHelper.RelationshipName, relationshipId) });
             XElement source = this.childList.Elements().FirstOrDefault<XElement>(it => it.Attribute(StringTable.jbq(4286)).Value == h);
             // Adding an attribute that already has a parent copies it, so the source element keeps
             // its own.
@@ -348,7 +348,7 @@ namespace Templating
         public void AddPageElement(int a, Uri c)
         {
             string relationshipId = this.Relationships.AddRelationship(this.part, c.OriginalString, StringTable.jbq(18424), TargetMode.Internal, null);
-            this.GetPartsElement().Add(new XElement(XName.Get(StringTable.jbq(18604), StringTable.jbq(4318)), new object[] { new XAttribute(StringTable.jbq(18628), a), new XAttribute(PackageHelper.fln, relationshipId) }));
+            this.GetPartsElement().Add(new XElement(XName.Get(StringTable.jbq(18604), StringTable.jbq(4318)), new object[] { new XAttribute(StringTable.jbq(18628), a), new XAttribute(PackageHelper.RelationshipName, relationshipId) }));
         }
 
         public void ResetHyperlinks()
@@ -409,7 +409,7 @@ namespace Templating
             }
             // The index document is written before relationships are saved; both are needed for a
             // consistent package.
-            PackageHelper.fna(this.part, this.document, this.cancellation);
+            PackageHelper.SaveDocument(this.part, this.document, this.cancellation);
             this.Relationships.SaveAll();
             return this.part;
         }

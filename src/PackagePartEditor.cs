@@ -126,7 +126,7 @@ namespace Templating
                     string text = value.ToString();
                     if (text.Length != 0)
                     {
-                        target.Value = PackageHelper.fmr(target.Value, ((TemplateTag)context.Source).Value, text, this.buffer);
+                        target.Value = PackageHelper.ReplaceFirst(target.Value, ((TemplateTag)context.Source).Value, text, this.buffer);
                     }
                     this.modified = true;
                 });
@@ -282,8 +282,8 @@ namespace Templating
             // saved.
             if (this.modified)
             {
-                PackageHelper.fna(this.sourcePart, this.sourceDocument, cToken);
-                PackageHelper.fna(this.targetPart, this.targetDocument, cToken);
+                PackageHelper.SaveDocument(this.sourcePart, this.sourceDocument, cToken);
+                PackageHelper.SaveDocument(this.targetPart, this.targetDocument, cToken);
             }
         }
     }

@@ -11,7 +11,7 @@ using System.Xml.Linq;
 
 namespace Templating
 {
-    internal sealed partial class PackagePartRenderer : RenderBase
+    internal sealed partial class PackagePartRenderer : IPathItem
     {
         readonly StringBuilder buffer;
         public readonly XDocument Document;
@@ -68,11 +68,15 @@ namespace Templating
             return rendering;
         }
 
+        TemplateTag IPathItem.Declaration() { return request; }
+
+        bool IPathItem.IsSealed() { return rendering; }
+
         PackagePartRenderer(XDocument document, TemplateTag tag, XmlSettingsReader context, List<XElement> targets, PackagePart part, StringBuilder textBuffer)
         {
             Document = document;
             request = tag;
-            PathSegments = PackageHelper.fne(tag.Arguments, context.Values);
+            PathSegments = PackageHelper.Combine(tag.Arguments, context.Values);
             elements = targets.ToArray();
             Part = part;
             Context = context;
@@ -134,7 +138,7 @@ namespace Templating
                             {
                                 // A delimiter preceded by a backslash is escaped and does not
                                 // count toward the pair that ends the tag.
-                                if (PackageHelper.fnd(found, position) != '\\')
+                                if (PackageHelper.PreviousChar(found, position) != '\\')
                                 {
                                     delimiters++;
                                 }
@@ -170,7 +174,7 @@ namespace Templating
 
         void RenderValue(XElement[] targets, object value, PackageTemplate template, bool topLevel)
         {
-            value = PackageHelper.fnh(value);
+            value = PackageHelper.FromDbValue(value);
             if (value == null)
             {
                 RenderText(targets, string.Empty);
@@ -217,7 +221,7 @@ namespace Templating
                 var array = value as Array;
                 if (array != null && array.Rank == 2)
                 {
-                    if (!RenderArrays(targets, (Array[])PackageHelper.fnf(array, array.GetLength(0), array.GetLength(1)), template))
+                    if (!RenderArrays(targets, (Array[])PackageHelper.SplitRows(array, array.GetLength(0), array.GetLength(1)), template))
                     {
                         RenderText(targets, value.ToString());
                     }
@@ -251,7 +255,7 @@ namespace Templating
             // falls through to text.
             if (list != null && list.Count > 0 && list[0] is IList)
             {
-                if (!RenderArrays(targets, PackageHelper.fng(list), template))
+                if (!RenderArrays(targets, PackageHelper.ToRows(list), template))
                 {
                     RenderText(targets, value.ToString());
                 }
@@ -274,7 +278,7 @@ namespace Templating
             {
                 return;
             }
-            var row = PackageHelper.fmk(Context.Root, XmlNames2.TypeName);
+            var row = PackageHelper.FindAncestor(Context.Root, XmlNames2.TypeName);
             if (row == null)
             {
                 return;
@@ -309,11 +313,11 @@ namespace Templating
             var source = targets[0] as SourceElement;
             // Images can replace only a source element of the expected name; any other target
             // throws instead of losing the image.
-            if (source == null || source.Name != PackageHelper.flt)
+            if (source == null || source.Name != PackageHelper.ImageRelatedName)
             {
                 throw new NotSupportedException(StringTable.jbq(18914));
             }
-            PackageHelper.fmt(targets, GetRequestName(), string.Empty, false, buffer);
+            PackageHelper.ReplaceInRuns(targets, GetRequestName(), string.Empty, false, buffer);
             template.InsertImage(Part, source.Source, image);
         }
 
@@ -343,7 +347,7 @@ namespace Templating
                 return;
             }
             var link = uri.ToString();
-            PackageHelper.fmt(targets, GetRequestName(), string.Empty, false, buffer);
+            PackageHelper.ReplaceInRuns(targets, GetRequestName(), string.Empty, false, buffer);
             var relationId = template.store.duq(Part, link, StringTable.jbq(19114), TargetMode.External, null);
             var parts = new string[5];
             parts[0] = StringTable.jbq(19272);
@@ -372,30 +376,30 @@ namespace Templating
                 RenderMultiline(targets, text);
                 return;
             }
-            PackageHelper.fmt(targets, GetRequestName(), text, false, buffer);
+            PackageHelper.ReplaceInRuns(targets, GetRequestName(), text, false, buffer);
         }
 
         void RenderElements(XElement[] targets, XElement[] content)
         {
-            PackageHelper.fmt(targets, GetRequestName(), string.Empty, false, buffer);
-            PackageHelper.fnb(targets, content, reservedNames, XmlNames2.NameAttribute, ContainsName);
+            PackageHelper.ReplaceInRuns(targets, GetRequestName(), string.Empty, false, buffer);
+            PackageHelper.InsertContent(targets, content, reservedNames, XmlNames2.NameAttribute, ContainsName);
         }
 
         void RenderDocument(XElement[] targets, XDocument document, PackageTemplate template)
         {
             // Only documents with this root name are embedded as documents; any other document is
             // inserted as an XML fragment.
-            if (document.Root.Name != PackageHelper.flp)
+            if (document.Root.Name != PackageHelper.MarkupName)
             {
                 RenderElements(targets, new[] { document.Root });
                 return;
             }
             var source = targets[0] as SourceElement;
-            if (source == null || source.Name != PackageHelper.flt)
+            if (source == null || source.Name != PackageHelper.ImageRelatedName)
             {
                 throw new NotSupportedException(StringTable.jbq(18914));
             }
-            PackageHelper.fmt(targets, GetRequestName(), string.Empty, false, buffer);
+            PackageHelper.ReplaceInRuns(targets, GetRequestName(), string.Empty, false, buffer);
             template.InsertImageDocument(Part, source.Source, document);
         }
 
@@ -425,9 +429,9 @@ namespace Templating
             {
                 return false;
             }
-            var cell = PackageHelper.fmk(targets[0], XmlNames2.TypeName);
-            var row = PackageHelper.fmk(targets[0], XmlNames2.IdName);
-            var table = PackageHelper.fmk(row, XmlNames2.WidthName);
+            var cell = PackageHelper.FindAncestor(targets[0], XmlNames2.TypeName);
+            var row = PackageHelper.FindAncestor(targets[0], XmlNames2.IdName);
+            var table = PackageHelper.FindAncestor(row, XmlNames2.WidthName);
             if (cell == null || row == null || table == null)
             {
                 return false;
@@ -516,7 +520,7 @@ namespace Templating
                 var cell = row.Elements(XmlNames2.TypeName).Skip(index).First();
                 for (var column = 0; column < columnCount; column++)
                 {
-                    var value = PackageHelper.fnh(values.GetValue(column));
+                    var value = PackageHelper.FromDbValue(values.GetValue(column));
                     int? columnSpan = null;
                     // Horizontal merge: a cell with a value, or the first column, followed by null
                     // cells spans them. For example, [a, null, null, b] gives a span of 3 on a,
@@ -524,13 +528,13 @@ namespace Templating
                     if (useDenseLayout
                         && (value != null || column == 0)
                         && column + 1 < columnCount
-                        && PackageHelper.fnh(values.GetValue(column + 1)) == null)
+                        && PackageHelper.FromDbValue(values.GetValue(column + 1)) == null)
                     {
                         value = value ?? string.Empty;
                         columnSpan = 2;
                         for (var next = column + 2; next < columnCount; next++)
                         {
-                            if (PackageHelper.fnh(values.GetValue(next)) != null)
+                            if (PackageHelper.FromDbValue(values.GetValue(next)) != null)
                             {
                                 break;
                             }
@@ -543,13 +547,13 @@ namespace Templating
                     if (useSparseLayout
                         && (value != null || rowIndex == 0)
                         && rowIndex + 1 < rowCount
-                        && PackageHelper.fnh(rows[rowIndex + 1].GetValue(column)) == null)
+                        && PackageHelper.FromDbValue(rows[rowIndex + 1].GetValue(column)) == null)
                     {
                         value = value ?? string.Empty;
                         rowSpan = 2;
                         for (var next = rowIndex + 2; next < rowCount; next++)
                         {
-                            if (PackageHelper.fnh(rows[next].GetValue(column)) != null)
+                            if (PackageHelper.FromDbValue(rows[next].GetValue(column)) != null)
                             {
                                 break;
                             }
@@ -577,11 +581,11 @@ namespace Templating
             // newlines included.
             if (targets.Length <= 1 && !targets[0].Value.EndsWith(GetRequestName()))
             {
-                PackageHelper.fmt(targets, GetRequestName(), text, false, buffer);
+                PackageHelper.ReplaceInRuns(targets, GetRequestName(), text, false, buffer);
                 return;
             }
             var lines = text.Split('\n');
-            PackageHelper.fmt(targets, GetRequestName(), lines[0].TrimEnd('\r'), false, buffer);
+            PackageHelper.ReplaceInRuns(targets, GetRequestName(), lines[0].TrimEnd('\r'), false, buffer);
             var current = targets[0];
             XAttribute[] attributes = null;
             XElement properties = null;

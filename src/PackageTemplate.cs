@@ -102,7 +102,7 @@ namespace Templating
             {
                 foreach (var page in _documentRoot.Elements(XmlNames2.SizeName))
                 {
-                    var relationshipId = page.Attribute(PackageHelper.RelationshipIdName);
+                    var relationshipId = page.Attribute(PackageHelper.RelationshipName);
                     // Page entries without a relationship id are skipped, and they also do not
                     // count toward the highest id.
                     if (relationshipId == null)
@@ -118,7 +118,7 @@ namespace Templating
                         _maxDocPrId = id;
 
                     var relationship = store.FindRelationship(_mainDocumentPart.Part, relationshipId.Value);
-                    var targetUri = PackageHelper.ResolveUri(_mainDocumentPart.Part.Uri, relationship.GetTargetUri());
+                    var targetUri = PackageHelper.ResolveRelative(_mainDocumentPart.Part.Uri, relationship.GetTargetUri());
 
                     var pagePart = allContentParts.Find(it => it.Part.Uri == targetUri);
                     // A target that is not one of the known content types is still loaded when the
@@ -139,7 +139,7 @@ namespace Templating
                     relationship = store.GetRelationshipsByType(pagePart.Part, StringTable.Get(29552)).FirstOrDefault();
                     if (relationship != null)
                     {
-                        targetUri = PackageHelper.ResolveUri(pagePart.Part.Uri, relationship.GetTargetUri());
+                        targetUri = PackageHelper.ResolveRelative(pagePart.Part.Uri, relationship.GetTargetUri());
                         var linked = allContentParts.Find(it => it.Part.Uri == targetUri);
                         if (linked == null && _document.PartExists(targetUri))
                         {
@@ -167,17 +167,17 @@ namespace Templating
                 var propertiesRelationship = store.GetRelationshipsByType(part, StringTable.Get(29746)).FirstOrDefault();
                 if (propertiesRelationship == null)
                     continue;
-                var propertiesPart = _document.GetPart(PackageHelper.ResolveUri(part.Uri, propertiesRelationship.GetTargetUri()));
+                var propertiesPart = _document.GetPart(PackageHelper.ResolveRelative(part.Uri, propertiesRelationship.GetTargetUri()));
                 if (propertiesPart == null)
                     continue;
                 var properties = PackageHelper.LoadDocument(propertiesPart);
                 // Only data parts whose properties carry an item id are read.
-                if (properties.Root.Attribute(PackageHelper.ItemIdName) == null)
+                if (properties.Root.Attribute(PackageHelper.AuxiliaryName) == null)
                     continue;
                 var dataPart = new PartDocument(part);
-                if (dataPart.Document.Root.Name == PackageHelper.ReplacementsName)
+                if (dataPart.Document.Root.Name == PackageHelper.EmptyRootName)
                 {
-                    macros = PackageHelper.ReadReplacements(dataPart.Document);
+                    macros = PackageHelper.ReadAliases(dataPart.Document);
                     CurrentUri = dataPart.Part.Uri;
                 }
             }
@@ -247,7 +247,7 @@ namespace Templating
                 _addedHyperlinks[part] = hyperlinks = new Dictionary<string, string>();
             // The value goes through template text reading before it is stored, and the cache and
             // the relationship both get the result.
-            var target = PackageHelper.ReadTemplateText(uriValue, _scratch);
+            var target = PackageHelper.EscapeUri(uriValue, _scratch);
             hyperlinks[relation] = target;
             store.FindRelationship(part, relation);
             store.SetRelationshipTarget(part, relation, target);
@@ -275,7 +275,7 @@ namespace Templating
             XElement element,
             ImageInfo imageInfo)
         {
-            PackageHelper.InsertImage(
+            PackageHelper.AttachImage(
                 _document,
                 store,
                 StringTable.Get(30010),
@@ -289,7 +289,7 @@ namespace Templating
             XElement element,
             XDocument document)
         {
-            PackageHelper.InsertImageDocument(
+            PackageHelper.AttachDocument(
                 _document,
                 store,
                 StringTable.Get(30010),
@@ -322,7 +322,7 @@ namespace Templating
                 store.ForgetPart(page.Part);
                 _document.DeletePart(page.Part.Uri);
 
-                var rAttribute = pageElement.Attribute(PackageHelper.RelationshipIdName);
+                var rAttribute = pageElement.Attribute(PackageHelper.RelationshipName);
                 if (rAttribute != null)
                     store.RemoveRelationship(_mainDocumentPart.Part, rAttribute.Value);
 
@@ -367,7 +367,7 @@ namespace Templating
                     _maxDocPrId++;
                     var storeItemId = _maxDocPrId.ToString();
 
-                    var newPart = PackageHelper.CreatePart(
+                    var newPart = PackageHelper.CreateUniquePart(
                         _document,
                         StringTable.Get(30034),
                         StringTable.Get(14412),
@@ -394,12 +394,12 @@ namespace Templating
                         StringTable.Get(30204),
                         TargetMode.Internal,
                         null);
-                    el.SetAttributeValue(PackageHelper.RelationshipIdName, rAttribute);
+                    el.SetAttributeValue(PackageHelper.RelationshipName, rAttribute);
 
                     var linked = GetLinkedPart(page.Part);
                     if (linked != null)
                     {
-                        var linkedPart = PackageHelper.CreatePart(
+                        var linkedPart = PackageHelper.CreateUniquePart(
                             _document,
                             StringTable.Get(30354),
                             StringTable.Get(30390),
@@ -469,11 +469,11 @@ namespace Templating
         {
             foreach (var relationship in store.GetRelationshipsByType(content, relationshipType))
             {
-                var source = _document.GetPart(PackageHelper.ResolveUri(content.Uri, relationship.GetTargetUri()));
+                var source = _document.GetPart(PackageHelper.ResolveRelative(content.Uri, relationship.GetTargetUri()));
                 var sourceUri = source.Uri.ToString();
                 var extension = Path.GetExtension(sourceUri);
                 var fileName = Path.GetFileName(sourceUri);
-                var target = PackageHelper.CreatePart(
+                var target = PackageHelper.CreateUniquePart(
                     _document,
                     sourceUri.Substring(0, sourceUri.Length - fileName.Length - 1),
                     fileName.Substring(0, fileName.Length - extension.Length),
@@ -501,7 +501,7 @@ namespace Templating
             // same new id.
             foreach (var element in elements.DescendantsAndSelf(XmlNames2.StyleName))
             {
-                var attribute = element.Attribute(PackageHelper.RelationshipIdName);
+                var attribute = element.Attribute(PackageHelper.RelationshipName);
                 string target;
                 if (attribute != null && hyperlinks.TryGetValue(attribute.Value, out target))
                 {

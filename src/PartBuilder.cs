@@ -111,7 +111,7 @@ namespace Templating
                     if (name == XmlNames.XmlName66)
                     {
                         // An explicit row attribute overrides the ordinal f passed by the caller.
-                        Position = PackageHelper.fmo(attribute.Value);
+                        Position = PackageHelper.ParseDigits(attribute.Value);
                         continue;
                     }
 
@@ -457,7 +457,7 @@ namespace Templating
             public void Update(string a)
             {
                 var owner = entry.GetOwnerNode().Owner;
-                var target = PackageHelper.fmj(a, owner.buffer);
+                var target = PackageHelper.EscapeUri(a, owner.buffer);
                 owner.indexer.day.SetRelationshipTarget(owner.Source.Part, Reference.Id, target);
             }
         }
@@ -599,7 +599,7 @@ namespace Templating
 
             internal void BindEntryRefs(XElement a)
             {
-                var id = a.Attribute(PackageHelper.fln);
+                var id = a.Attribute(PackageHelper.RelationshipName);
 
                 if (EntryRefs == null)
                     EntryRefs = new List<EntryReference>(1);
@@ -835,7 +835,7 @@ namespace Templating
                 foreach (var link in linksElement.Elements(XmlNames.XmlName34))
                 {
                     var cell = link.Attribute(StringTable.jbq(4474));
-                    var id = link.Attribute(PackageHelper.fln);
+                    var id = link.Attribute(PackageHelper.RelationshipName);
                     if (cell == null || id == null)
                         continue;
 
@@ -1335,7 +1335,7 @@ namespace Templating
                 if (relationship != null)
                 {
                     var id = StringTable.jbq(27750) + Guid.NewGuid().ToString().Replace(StringTable.jbq(11828), string.Empty).Substring(4, 24);
-                    element.SetAttributeValue(PackageHelper.fln, id);
+                    element.SetAttributeValue(PackageHelper.RelationshipName, id);
                     clone = relationships.Clone(Source.Part, relationship, id);
                 }
 
@@ -1514,7 +1514,7 @@ namespace Templating
                 var existing = new Dictionary<string, XElement>();
                 foreach (var element in registryElement.Elements(XmlNames.XmlName16).ToList())
                 {
-                    var id = element.Attribute(PackageHelper.fln);
+                    var id = element.Attribute(PackageHelper.RelationshipName);
                     if (id == null)
                         continue;
 
@@ -1529,7 +1529,7 @@ namespace Templating
                     if (existing.ContainsKey(part.PartName))
                         continue;
 
-                    registryElement.Add(new XElement(XmlNames.XmlName16, new XAttribute(PackageHelper.fln, part.PartName)));
+                    registryElement.Add(new XElement(XmlNames.XmlName16, new XAttribute(PackageHelper.RelationshipName, part.PartName)));
                 }
             }
 
@@ -1589,7 +1589,7 @@ namespace Templating
             // part.
             using (var output = new ImageBuffer())
             {
-                using (var writer = XmlWriter.Create(output, PackageHelper.flz))
+                using (var writer = XmlWriter.Create(output, PackageHelper.WriterSettings))
                 {
                     writer.WriteStartDocument();
 
@@ -1638,22 +1638,22 @@ namespace Templating
                 var row = node.Position.ToString();
                 a.WriteAttributeString(XmlNames.XmlName66.LocalName, XmlNames.XmlName66.NamespaceName, row);
 
-                PackageHelper.fmx(a, node.Name, XmlNames.XmlName22);
-                PackageHelper.fmx(a, node.Type, XmlNames.XmlName07);
-                PackageHelper.fmx(a, node.Attribute21, XmlNames.XmlName21);
-                PackageHelper.fmx(a, node.Attribute19, XmlNames.XmlName19);
-                PackageHelper.fmx(a, node.Attribute20, XmlNames.XmlName20);
-                PackageHelper.fmx(a, node.Attribute28, XmlNames.XmlName28);
-                PackageHelper.fmx(a, node.Attribute27, XmlNames.XmlName27);
-                PackageHelper.fmx(a, node.Attribute23, XmlNames.XmlName23);
-                PackageHelper.fmx(a, node.Attribute24, XmlNames.XmlName24);
-                PackageHelper.fmx(a, node.Attribute25, XmlNames.XmlName25);
-                PackageHelper.fmx(a, node.Label, XmlNames.XmlName26);
+                PackageHelper.WriteOptionalAttribute(a, node.Name, XmlNames.XmlName22);
+                PackageHelper.WriteOptionalAttribute(a, node.Type, XmlNames.XmlName07);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute21, XmlNames.XmlName21);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute19, XmlNames.XmlName19);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute20, XmlNames.XmlName20);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute28, XmlNames.XmlName28);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute27, XmlNames.XmlName27);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute23, XmlNames.XmlName23);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute24, XmlNames.XmlName24);
+                PackageHelper.WriteOptionalAttribute(a, node.Attribute25, XmlNames.XmlName25);
+                PackageHelper.WriteOptionalAttribute(a, node.Label, XmlNames.XmlName26);
 
                 if (node.Attributes != null)
                 {
                     foreach (var attribute in node.Attributes)
-                        PackageHelper.fmx(a, attribute.Value, attribute.Name);
+                        PackageHelper.WriteOptionalAttribute(a, attribute.Value, attribute.Name);
                 }
 
                 if (node.Entries != null)
@@ -1667,25 +1667,25 @@ namespace Templating
                         a.WriteRaw(row);
                         a.WriteEndAttribute();
 
-                        PackageHelper.fmx(a, entry.Text, XmlNames.XmlName07);
-                        PackageHelper.fmx(a, entry.Kind, XmlNames.XmlName67);
+                        PackageHelper.WriteOptionalAttribute(a, entry.Text, XmlNames.XmlName07);
+                        PackageHelper.WriteOptionalAttribute(a, entry.Kind, XmlNames.XmlName67);
 
                         if (entry.AttributeList != null)
                         {
                             foreach (var attribute in entry.AttributeList)
-                                PackageHelper.fmx(a, attribute.Value, attribute.Name);
+                                PackageHelper.WriteOptionalAttribute(a, attribute.Value, attribute.Name);
                         }
 
-                        PackageHelper.fmy(a, entry.EndElement);
+                        PackageHelper.WriteOptionalElement(a, entry.EndElement);
 
                         // The field commits its value into ValueElement before that element is
                         // written.
                         if (entry.Field != null)
                             entry.Field.Commit(false);
 
-                        PackageHelper.fmy(a, entry.ValueElement);
+                        PackageHelper.WriteOptionalElement(a, entry.ValueElement);
                         // StartElement is written only for cells without a value element.
-                        PackageHelper.fmy(a, entry.ValueElement == null ? entry.StartElement : null);
+                        PackageHelper.WriteOptionalElement(a, entry.ValueElement == null ? entry.StartElement : null);
 
                         if (entry.ChildElements != null)
                         {

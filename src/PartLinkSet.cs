@@ -189,7 +189,7 @@ namespace Templating
 			}
 			System.Xml.Linq.XAttribute attribute = this.attributes[index];
 			bool exact = attribute.Value == oldName;
-			string updated = PackageHelper.fmr(attribute.Value, oldName, newName, this.builder);
+			string updated = PackageHelper.ReplaceFirst(attribute.Value, oldName, newName, this.builder);
 			// An empty result from the replacement is treated as a failed rename and raises an
 			// error naming the current value.
 			if (updated.Length == 0)
@@ -210,7 +210,7 @@ namespace Templating
 					oldEscaped = oldEscaped.Substring(1, oldEscaped.Length - 2);
 					newEscaped = newEscaped.Substring(1, newEscaped.Length - 2);
 				}
-				string replaced = PackageHelper.fmr(escaped, oldEscaped, newEscaped, this.builder);
+				string replaced = PackageHelper.ReplaceFirst(escaped, oldEscaped, newEscaped, this.builder);
 				this.escapedValues[index] = replaced;
 				foreach (FieldTemplate template in this.templates)
 				{
@@ -404,9 +404,9 @@ namespace Templating
 		/// </summary>
 		public static PartLinkSet.RelinkResult CreatePartCopy(System.IO.Packaging.PackagePart targetPart, System.IO.Packaging.PackagePart sourcePart, NameRegistry names, RelationshipCache cache, string relationId)
 		{
-			System.IO.Packaging.PackagePart part = PackageHelper.fmu(targetPart.Package, StringTable.jbq(11834), StringTable.jbq(530), StringTable.jbq(11858), StringTable.jbq(12000), System.IO.Packaging.CompressionOption.Normal);
+			System.IO.Packaging.PackagePart part = PackageHelper.CreateUniquePart(targetPart.Package, StringTable.jbq(11834), StringTable.jbq(530), StringTable.jbq(11858), StringTable.jbq(12000), System.IO.Packaging.CompressionOption.Normal);
 			cache.AddRelationship(targetPart, part.Uri.OriginalString, StringTable.jbq(12012), System.IO.Packaging.TargetMode.Internal, relationId);
-			System.Xml.Linq.XDocument xDocument = (System.Xml.Linq.XDocument)PackageHelper.fmz(targetPart.Package.GetPart(sourcePart.Uri));
+			System.Xml.Linq.XDocument xDocument = (System.Xml.Linq.XDocument)PackageHelper.LoadDocument(targetPart.Package.GetPart(sourcePart.Uri));
 			NameRegistry.ReservedName reserved = names.ReserveUniqueName();
 			string value = xDocument.Root.Attribute(StringTable.jbq(4286)).Value;
 			xDocument.Root.Attribute(StringTable.jbq(1514)).Value = reserved.Index.ToString();
@@ -456,7 +456,7 @@ namespace Templating
 
 		public static PartLinkSet Create(RelationshipCache cache, RelationshipCache.Relationship relationship, System.IO.Packaging.PackagePart linkPart, System.IO.Packaging.PackagePart targetPart, System.Text.StringBuilder sharedBuilder, System.Threading.CancellationToken token)
 		{
-			System.Xml.Linq.XDocument a = (System.Xml.Linq.XDocument)PackageHelper.fmz(linkPart);
+			System.Xml.Linq.XDocument a = (System.Xml.Linq.XDocument)PackageHelper.LoadDocument(linkPart);
 			return new PartLinkSet(cache, relationship.Id, linkPart, a, targetPart, sharedBuilder, token);
 		}
 
@@ -475,7 +475,7 @@ namespace Templating
 						pending.Commit(false);
 					}
 				}
-				PackageHelper.fna(this.LinkPart, this.document, this.cancellationToken);
+				PackageHelper.SaveDocument(this.LinkPart, this.document, this.cancellationToken);
 			}
 			this.isDirty = false;
 		}

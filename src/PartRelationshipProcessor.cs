@@ -45,7 +45,7 @@ namespace Templating
                 // Already-loaded parts are skipped so that edits made to a cached document are
                 // never lost to a reload.
                 if (!xmls.ContainsKey(relationship))
-                    xmls[relationship] = PackageHelper.LoadXml(relationship);
+                    xmls[relationship] = PackageHelper.LoadDocument(relationship);
             }
         }
 

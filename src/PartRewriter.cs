@@ -24,7 +24,7 @@ namespace Templating
             this.buffer = new StringBuilder();
             this.relationships = provider;
             this.Part = sourcePart;
-            this.document = PackageHelper.fmz(sourcePart);
+            this.document = PackageHelper.LoadDocument(sourcePart);
             this.relationshipsPart = relPart;
             // Only direct children of the root are parsed. Children without a start anchor, or
             // whose anchor lacks a column or row, are skipped and get no node.
@@ -134,7 +134,7 @@ namespace Templating
             {
                 node.Refresh();
             }
-            PackageHelper.fna(this.Part, this.document, cancellationToken);
+            PackageHelper.SaveDocument(this.Part, this.document, cancellationToken);
             this.isDirty = false;
         }
         internal partial class ShapeNode
@@ -204,7 +204,7 @@ namespace Templating
             }
             public void SetText(string tag, object value)
             {
-                PackageHelper.fmt(this.textElements, tag, (value == null) ? string.Empty : value.ToString(), true, this.owner.buffer);
+                PackageHelper.ReplaceInRuns(this.textElements, tag, (value == null) ? string.Empty : value.ToString(), true, this.owner.buffer);
                 this.changed = true;
                 this.Refresh();
                 this.owner.isDirty = true;
@@ -212,7 +212,7 @@ namespace Templating
             public void SetAttribute(string tag, object value)
             {
                 string text = (value != null) ? value.ToString() : string.Empty;
-                this.Attribute2.Value = PackageHelper.fmr(this.Attribute2.Value, tag, text, this.owner.buffer);
+                this.Attribute2.Value = PackageHelper.ReplaceFirst(this.Attribute2.Value, tag, text, this.owner.buffer);
                 this.changed = true;
                 this.Refresh();
                 this.owner.isDirty = true;

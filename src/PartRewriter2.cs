@@ -58,7 +58,7 @@ namespace Templating
         /// </summary>
         public SheetExpander ResolveRelatedPart(XElement processedItem, PackagePart wsTemplatePart)
         {
-            XAttribute _instruction = processedItem.Attribute(PackageHelper.RelationshipIdName);
+            XAttribute _instruction = processedItem.Attribute(PackageHelper.RelationshipName);
             if (_instruction == null)
                 return null;
 
@@ -67,7 +67,7 @@ namespace Templating
             if (templateRelationship == null)
                 return null;
 
-            PackagePart textOnlyOriginatingTemplatePart = _package.GetPart(PackageHelper.ResolveUri(wsTemplatePart.Uri, templateRelationship.GetTargetUri()));
+            PackagePart textOnlyOriginatingTemplatePart = _package.GetPart(PackageHelper.ResolveRelative(wsTemplatePart.Uri, templateRelationship.GetTargetUri()));
             XDocument _ldata = PackageHelper.LoadDocument(textOnlyOriginatingTemplatePart);
 
             XElement dataElement = _ldata.Root.Element(XmlNames3.ExternalDataName);
@@ -81,7 +81,7 @@ namespace Templating
             if (_srcWsReferencesToTgtUris.TryGetValue(key, out embeddedUri))
                 return null;
 
-            XAttribute dataAttribute = dataElement.Attribute(PackageHelper.RelationshipIdName);
+            XAttribute dataAttribute = dataElement.Attribute(PackageHelper.RelationshipName);
             if (dataAttribute == null)
                 return null;
 
@@ -89,7 +89,7 @@ namespace Templating
             if (dataRelationship == null)
                 return null;
 
-            embeddedUri = PackageHelper.ResolveUri(textOnlyOriginatingTemplatePart.Uri, dataRelationship.GetTargetUri());
+            embeddedUri = PackageHelper.ResolveRelative(textOnlyOriginatingTemplatePart.Uri, dataRelationship.GetTargetUri());
             // Recorded before the context is made, so CopyEmbeddedParts can later find the context
             // through this key.
             _srcWsReferencesToTgtUris.Add(key, embeddedUri);
@@ -116,7 +116,7 @@ namespace Templating
         {
             foreach (XElement srcItem in srcWs.DescendantsAndSelf(XmlNames3.ChartName))
             {
-                XAttribute attribute = srcItem.Attribute(PackageHelper.RelationshipIdName);
+                XAttribute attribute = srcItem.Attribute(PackageHelper.RelationshipName);
                 if (attribute == null)
                     continue;
 
@@ -126,7 +126,7 @@ namespace Templating
                     continue;
 
                 RelationshipCache.Relationship templateRelationship = _contentTypeResolver.FindRelationship(srcWsPrnt, attribute.Value);
-                PackagePart clonedTemplatePart = PackageHelper.CreatePart(_package, StringTable.Get(14782) + _handle + StringTable.Get(14788), StringTable.Get(1828), StringTable.Get(14806), StringTable.Get(12000), CompressionOption.Normal);
+                PackagePart clonedTemplatePart = PackageHelper.CreateUniquePart(_package, StringTable.Get(14782) + _handle + StringTable.Get(14788), StringTable.Get(1828), StringTable.Get(14806), StringTable.Get(12000), CompressionOption.Normal);
                 PackageHelper.SaveDocument(clonedTemplatePart, srcWsInfo.SheetDocument, _dbCancellation);
 
                 string relationshipId;
@@ -150,7 +150,7 @@ namespace Templating
                 Uri embeddedUri = _srcWsReferencesToTgtUris[key];
                 PartContext context = _contexts[embeddedUri];
 
-                PackagePart clonedEmbeddedPart = PackageHelper.CreatePart(_package, StringTable.Get(14782) + _handle + StringTable.Get(14940), StringTable.Get(14966), StringTable.Get(14980), StringTable.Get(15114), CompressionOption.NotCompressed);
+                PackagePart clonedEmbeddedPart = PackageHelper.CreateUniquePart(_package, StringTable.Get(14782) + _handle + StringTable.Get(14940), StringTable.Get(14966), StringTable.Get(14980), StringTable.Get(15114), CompressionOption.NotCompressed);
                 // The shared stream may have been read or written before, so it is rewound so the
                 // copy starts at byte 0.
                 context.Stream.Position = 0L;
@@ -182,7 +182,7 @@ namespace Templating
                     // them with the original.
                     if (templateToResolve.EndsWith(StringTable.Get(12000), StringComparison.OrdinalIgnoreCase))
                     {
-                        PackagePart cloned_chartPart = _package.GetPart(PackageHelper.ResolveUri(srcWsInfo.SheetPart.Uri, new Uri(wsTemplatePart_n.Target, UriKind.RelativeOrAbsolute)));
+                        PackagePart cloned_chartPart = _package.GetPart(PackageHelper.ResolveRelative(srcWsInfo.SheetPart.Uri, new Uri(wsTemplatePart_n.Target, UriKind.RelativeOrAbsolute)));
                         string chartFile = Path.GetFileName(wsTemplatePart_n.Target);
 
                         //..//package uris look like file paths but aren't (we need the bit before the part name)
@@ -190,7 +190,7 @@ namespace Templating
                         // The cut drops the file name and the slash before it to get the folder.
                         // The last four characters of the file name are dropped as well, for
                         // example "chart1.xml" becomes "chart1".
-                        PackagePart cloned_chartData = PackageHelper.CreatePart(_package, longChartPath.Substring(0, longChartPath.Length - chartFile.Length - 1), chartFile.Substring(0, chartFile.Length - 4), cloned_chartPart.ContentType, StringTable.Get(12000), CompressionOption.Normal);
+                        PackagePart cloned_chartData = PackageHelper.CreateUniquePart(_package, longChartPath.Substring(0, longChartPath.Length - chartFile.Length - 1), chartFile.Substring(0, chartFile.Length - 4), cloned_chartPart.ContentType, StringTable.Get(12000), CompressionOption.Normal);
                         PackageHelper.SaveDocument(cloned_chartData, PackageHelper.LoadDocument(cloned_chartPart), _dbCancellation);
                         _contentTypeResolver.AddRelationship(clonedTemplatePart, cloned_chartData.Uri.ToString(), wsTemplatePart_n.Type, wsTemplatePart_n.TargetMode, wsTemplatePart_n.Id);
                     }

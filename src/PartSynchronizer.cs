@@ -148,8 +148,8 @@ namespace Templating
 
             // The template part is saved first; if cancellation stops the second save, the parts
             // can disagree and the flag stays set for a retry.
-            PackageHelper.fna(template.Part, template.Document, token);
-            PackageHelper.fna(documentBase.Part, documentBase.Document, token);
+            PackageHelper.SaveDocument(template.Part, template.Document, token);
+            PackageHelper.SaveDocument(documentBase.Part, documentBase.Document, token);
 
             // The flag is cleared only after both saves return; an exception leaves it set.
             documentIsChanged = false;
@@ -289,7 +289,7 @@ namespace Templating
             /// <param name="value">Значение; null заменяется пустой строкой.</param>
             public void ReplacePlaceholder(string name, object value)
             {
-                PackageHelper.fmt(textElements, name, value != null ? value.ToString() : string.Empty, true, synchronizer.stringBuilder);
+                PackageHelper.ReplaceInRuns(textElements, name, value != null ? value.ToString() : string.Empty, true, synchronizer.stringBuilder);
                 isChanged = true;
                 // Applying values immediately keeps the template attribute and anchor in step with
                 // Position after each replacement.
@@ -324,12 +324,12 @@ namespace Templating
                 // advanced, so that shift is never applied later.
                 if (columnShift != 0 && column != null)
                 {
-                    column.Value = (PackageHelper.fmo(column.Value) + columnShift).ToString();
+                    column.Value = (PackageHelper.ParseDigits(column.Value) + columnShift).ToString();
                 }
 
                 if (rowShift != 0 && row != null)
                 {
-                    row.Value = (PackageHelper.fmo(row.Value) + rowShift).ToString();
+                    row.Value = (PackageHelper.ParseDigits(row.Value) + rowShift).ToString();
                 }
 
                 previousPosition = Position;

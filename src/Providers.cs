@@ -147,7 +147,7 @@ namespace Templating
 	/// reclaimed only by Compact, Remove or DiscardRange, which shift the live items back to index
 	/// 0.
 	/// </summary>
-	internal sealed class SlidingBuffer<T0> where T0 : class, RenderBase
+	internal sealed class SlidingBuffer<T0> where T0 : class, IPathItem
 	{
 		private static readonly string[] EmptyNames;
 		private T0[] items;
@@ -168,7 +168,7 @@ namespace Templating
 			HashSet<string> found = new HashSet<string>();
 			for (int index = head; index < count; index++)
 			{
-				string[] itemNames = items[index].djg().ipb;
+				string[] itemNames = items[index].Declaration().Arguments;
 				for (int nameIndex = 0; nameIndex < itemNames.Length; nameIndex++)
 				{
 					found.Add(itemNames[nameIndex]);
@@ -391,15 +391,15 @@ namespace Templating
 				return -1;
 			}
 
-			// At the end of a list the whole tag is dropped once every item in it reports djf as
+			// At the end of a list the whole tag is dropped once every item in it reports IsSealed as
 			// true.
 			if (position == list.Count - 1)
 			{
-				bool allDone = item.djf();
+				bool allDone = item.IsSealed();
 				for (int index = list.Count - 2; allDone && index >= 0; index--)
 				{
 					T0 previous = list[index];
-					allDone = previous.djf();
+					allDone = previous.IsSealed();
 				}
 				if (allDone)
 				{

@@ -143,7 +143,7 @@ namespace Templating
 				{
 					return;
 				}
-				PackageHelper.SaveXmlToPart(this._part, this.Document, cancellationToken);
+				PackageHelper.SaveDocument(this._part, this.Document, cancellationToken);
 				this.IsDirty = false;
 			}
 

@@ -72,11 +72,11 @@ namespace Templating
                 return;
             }
 
-            document = PackageHelper.fmz(part);
+            document = PackageHelper.LoadDocument(part);
             var countAttribute = document.Root.Attribute(StringTable.jbq(29126));
             if (countAttribute != null)
             {
-                uniqueCount = PackageHelper.fmo(countAttribute.Value);
+                uniqueCount = PackageHelper.ParseDigits(countAttribute.Value);
             }
 
             // The capacity leaves room for about as many new entries as the original count. If the
@@ -116,7 +116,7 @@ namespace Templating
             }
 
             int index;
-            if (PackageHelper.fmq(0, value, value.Length, out index))
+            if (PackageHelper.TryParseDigits(0, value, value.Length, out index))
             {
                 return ReadSharedItem(index);
             }
@@ -289,7 +289,7 @@ namespace Templating
             bool isText, isError;
             var text = FormatValue(value, out isText, out isError);
             singleElement[0] = element;
-            PackageHelper.fmt(singleElement, tag, text, false, builder);
+            PackageHelper.ReplaceInRuns(singleElement, tag, text, false, builder);
         }
 
         public void SetCellValue(PartBuilder.SegmentEntry entry, string tag, object value)
@@ -303,18 +303,18 @@ namespace Templating
                 // materialised by ToString before the next call.
                 var encodedTag = EncodeEscapes(tag, builder);
                 var encodedText = EncodeEscapes(text, builder);
-                PackageHelper.fmt(entry.EndElement.Elements(XmlNames.XmlName05).ToArray(), encodedTag, encodedText, false, builder);
+                PackageHelper.ReplaceInRuns(entry.EndElement.Elements(XmlNames.XmlName05).ToArray(), encodedTag, encodedText, false, builder);
                 return;
             }
 
             if (entry.Kind == null || element == null)
             {
                 singleElement[0] = element;
-                PackageHelper.fmt(singleElement, tag, text, false, builder);
+                PackageHelper.ReplaceInRuns(singleElement, tag, text, false, builder);
                 return;
             }
 
-            var index = PackageHelper.fmo(element.Value);
+            var index = PackageHelper.ParseDigits(element.Value);
             var current = GetItemText(index);
             // The cell holds only the placeholder. A number, date or error can then replace the
             // shared reference outright, and empty text clears the cell value.
@@ -348,7 +348,7 @@ namespace Templating
                 reference = uniqueCount.ToString(Invariant);
                 item = new StringItem(new XElement(source.Element), reference, builder);
                 var runs = item.GetRuns();
-                PackageHelper.fmt(runs, tag, encoded, false, builder);
+                PackageHelper.ReplaceInRuns(runs, tag, encoded, false, builder);
                 // The loop runs backwards so that removing a run's parent does not move runs that
                 // have not been checked yet. Runs emptied by the replacement are dropped.
                 for (var i = runs.Length - 1; i >= 0; i--)
@@ -475,7 +475,7 @@ namespace Templating
                 // straight from its element. Either way the placeholder is then removed from plain
                 // text.
                 var text = entry.EndElement == null
-                    ? GetItemText(PackageHelper.fmo(entry.StartElement.Value))
+                    ? GetItemText(PackageHelper.ParseDigits(entry.StartElement.Value))
                     : entry.EndElement.Value;
                 entry.Kind = null;
                 if (text == tag)
@@ -491,7 +491,7 @@ namespace Templating
             else
             {
                 singleElement[0] = entry.ValueElement;
-                PackageHelper.fmt(singleElement, tag, string.Empty, false, builder);
+                PackageHelper.ReplaceInRuns(singleElement, tag, string.Empty, false, builder);
             }
 
             entry.StartElement = null;
@@ -593,14 +593,14 @@ namespace Templating
                 cancellation.ThrowIfCancellationRequested();
                 using (var buffer = new ImageBuffer())
                 {
-                    using (var writer = XmlWriter.Create(buffer, PackageHelper.flz))
+                    using (var writer = XmlWriter.Create(buffer, PackageHelper.WriterSettings))
                     {
                         writer.WriteStartDocument();
                         writer.WriteStartElement(document.Root.Name.LocalName, document.Root.Name.NamespaceName);
                         // Both count attributes are written from uniqueCount, and the loaded
                         // copies are skipped below so they do not appear twice.
-                        PackageHelper.fmx(writer, uniqueCount.ToString(), XName.Get(StringTable.jbq(4460)));
-                        PackageHelper.fmx(writer, uniqueCount.ToString(), XName.Get(StringTable.jbq(29126)));
+                        PackageHelper.WriteOptionalAttribute(writer, uniqueCount.ToString(), XName.Get(StringTable.jbq(4460)));
+                        PackageHelper.WriteOptionalAttribute(writer, uniqueCount.ToString(), XName.Get(StringTable.jbq(29126)));
                         foreach (var attribute in document.Root.Attributes())
                         {
                             if (attribute.Name.LocalName == StringTable.jbq(4460)

@@ -874,8 +874,8 @@ namespace Templating {
                                  let max = el.Attribute("max")
                                  let hidden = el.Attribute(XmlNames.XmlName25)
                                  where min != null && max != null && (hidden == null || hidden.Value != "1")
-                                 let minVal = PackageHelper.fmo(min.Value)
-                                 let maxVal = PackageHelper.fmo(max.Value)
+                                 let minVal = PackageHelper.ParseDigits(min.Value)
+                                 let maxVal = PackageHelper.ParseDigits(max.Value)
                                  where range.GetLastRow() + 1 >= minVal && range.GetLastRow() + 1 <= maxVal
                                     || range.GetFirstRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
                                  select new { el, minVal, maxVal }).ToList();
@@ -1005,8 +1005,8 @@ namespace Templating {
                        let min = el.Attribute("min")
                        let max = el.Attribute("max")
                        where min != null && max != null
-                       let minVal = PackageHelper.fmo(min.Value)
-                       let maxVal = PackageHelper.fmo(max.Value)
+                       let minVal = PackageHelper.ParseDigits(min.Value)
+                       let maxVal = PackageHelper.ParseDigits(max.Value)
                        where range.GetLastRow() + 1 >= minVal && range.GetLastRow() + 1 <= maxVal
                           || range.GetFirstRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
                        select new { el, max, maxVal }).ToList()
@@ -1042,10 +1042,10 @@ namespace Templating {
                     // values.
                     while (current != null) {
                         var attribute = current.Attribute("min");
-                        attribute.SetValue(PackageHelper.fmo(attribute.Value) + added);
+                        attribute.SetValue(PackageHelper.ParseDigits(attribute.Value) + added);
                         attribute = current.Attribute("max");
                         if (attribute != null) {
-                            var value = PackageHelper.fmo(attribute.Value) + added;
+                            var value = PackageHelper.ParseDigits(attribute.Value) + added;
                             if (value >= 16384)
                                 break;
                             attribute.SetValue(value);

@@ -375,7 +375,7 @@ namespace Templating
                 }
             }
 
-            PackageHelper.fna(SheetPart, SheetDocument, cancellation);
+            PackageHelper.SaveDocument(SheetPart, SheetDocument, cancellation);
         }
 
         private class RowTemplate

@@ -6,7 +6,7 @@ using ELVIVEX.Templater;
 
 namespace Templating {
 
-	internal sealed class TableProcessor : HandlerBase<DataTable>, ITemplateProcessor {
+	internal sealed class TableProcessor : IRenderRule<DataTable>, IRowFiller {
 		private readonly TemplateBinder binder;
 		private readonly UnprocessedHandler unprocessedHandler;
 		readonly char sepChar;

@@ -250,9 +250,9 @@ namespace Templating {
 			// Throws on the first item, scanning from the end, whose Position exceeds maxPosition.
 			for (int i = removedItems.Count - 1; i >= 0; i--) {
 				var item = removedItems[i];
-				var num = item.Position;
+				var num = item.Declaration().Position;
 				if (num > maxPosition) {
-					var message = "Out of document item order for tag " + removedItems[i].Tag + StringTable.jbq(322) + maxPosition + StringTable.jbq(382);
+					var message = "Out of document item order for tag " + removedItems[i].Declaration().Extra + StringTable.jbq(322) + maxPosition + StringTable.jbq(382);
 					throw new ApplicationException(message);
 				}
 			}

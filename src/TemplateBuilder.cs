@@ -240,21 +240,21 @@ namespace Templating
                 var rel = Relationships.GetRelationshipsByType(part, StringTable.jbq(29746)).FirstOrDefault();
                 if (rel == null)
                     continue;
-                var propertiesPart = this.package.GetPart(PackageHelper.fmv(part.Uri, rel.GetTargetUri()));
+                var propertiesPart = this.package.GetPart(PackageHelper.ResolveRelative(part.Uri, rel.GetTargetUri()));
                 if (propertiesPart == null)
                     continue;
-                var properties = PackageHelper.fmz(propertiesPart);
-                var itemId = properties.Root.Attribute(PackageHelper.flu);
+                var properties = PackageHelper.LoadDocument(propertiesPart);
+                var itemId = properties.Root.Attribute(PackageHelper.AuxiliaryName);
                 // The first custom XML part seen for an item id wins, and later parts with the
                 // same id are ignored.
                 if (itemId != null && !customParts.ContainsKey(itemId.Value))
                 {
                     var document = new PartDocument(part);
-                    if (document.Document.Root.Name == PackageHelper.flv)
+                    if (document.Document.Root.Name == PackageHelper.EmptyRootName)
                     {
                         // The part with this root supplies the namespace map and source URI
                         // instead of data bindings. If there are several, the last one read wins.
-                        namespaces = PackageHelper.fnm(document.Document);
+                        namespaces = PackageHelper.ReadAliases(document.Document);
                         SourcePartUri = document.Part.Uri;
                     }
                     else
@@ -330,7 +330,7 @@ namespace Templating
                     continue;
                 string id = idAttribute.Value;
                 int value;
-                if (PackageHelper.fmq(0, id, id.Length, out value))
+                if (PackageHelper.TryParseDigits(0, id, id.Length, out value))
                 {
                     if (value > max)
                         max = value;
@@ -383,7 +383,7 @@ namespace Templating
         {
             // The target is resolved with the shared buffer, and the relationship is updated to
             // the same resolved value that is recorded here.
-            var resolved = PackageHelper.fmj(target, buffer);
+            var resolved = PackageHelper.EscapeUri(target, buffer);
             renamedIds[id] = resolved;
             Relationships.FindRelationship(MainPart.Part, id);
             Relationships.SetRelationshipTarget(MainPart.Part, id, resolved);
@@ -434,7 +434,7 @@ namespace Templating
                 {
                     // This takes the text between '[' and the final ']'. For "item[3]", bracket is
                     // 4 and the length is 7-2-4=1, which gives "3". The index is one-based.
-                    int index = PackageHelper.fmo(segment.Substring(bracket + 1, segment.Length - 2 - bracket));
+                    int index = PackageHelper.ParseDigits(segment.Substring(bracket + 1, segment.Length - 2 - bracket));
                     current = current.Elements(XName.Get(segment.Substring(0, bracket), ns)).Skip(index - 1).FirstOrDefault();
                 }
                 if (current == null)
@@ -463,13 +463,13 @@ namespace Templating
             }
             else if (element != null)
             {
-                PackageHelper.fmt(new[] { element }, tag, text, true, buffer);
+                PackageHelper.ReplaceInRuns(new[] { element }, tag, text, true, buffer);
             }
             foreach (var binding in bindings)
             {
                 // Only bindings registered under this xpath with the same tag are updated.
                 if (binding.Tag == tag)
-                    PackageHelper.fmt(binding.Elements, tag, text, true, buffer);
+                    PackageHelper.ReplaceInRuns(binding.Elements, tag, text, true, buffer);
             }
             return true;
         }
@@ -486,7 +486,7 @@ namespace Templating
 
         public ImageRecord CreateImagePart(ImageData image, PackagePart owner)
         {
-            var part = PackageHelper.fmu(package, StringTable.jbq(44434), StringTable.jbq(36758), StringTable.jbq(38086) + image.Extension, StringTable.jbq(3750) + image.Extension, CompressionOption.NotCompressed);
+            var part = PackageHelper.CreateUniquePart(package, StringTable.jbq(44434), StringTable.jbq(36758), StringTable.jbq(38086) + image.Extension, StringTable.jbq(3750) + image.Extension, CompressionOption.NotCompressed);
             using (var stream = part.GetStream(FileMode.Create, FileAccess.Write))
                 image.Content.CopyTo(stream);
             // The drawing id is taken from the count of existing image relationships before the
@@ -508,7 +508,7 @@ namespace Templating
         public ImageRecord CreateImageRecord(XDocument document, PackagePart owner)
         {
             long width, height;
-            var part = PackageHelper.fms(package, StringTable.jbq(44434), document, cancellationToken, out width, out height);
+            var part = PackageHelper.AddScaledDocument(package, StringTable.jbq(44434), document, cancellationToken, out width, out height);
             int docPrId = Relationships.GetRelationshipsByType(owner, StringTable.jbq(5894)).Count() + 1;
             var relationshipId = Relationships.AddRelationship(owner, part.Uri.OriginalString, StringTable.jbq(5894), TargetMode.Internal, null);
             var record = new ImageRecord();
@@ -522,12 +522,12 @@ namespace Templating
 
         internal void InsertImage(PackagePart part, XElement element, ImageData image)
         {
-            PackageHelper.fnj(package, Relationships, StringTable.jbq(44434), part, element.Parent, image);
+            PackageHelper.AttachImage(package, Relationships, StringTable.jbq(44434), part, element.Parent, image);
         }
 
         internal void InsertXmlPart(PackagePart part, XElement element, XDocument document)
         {
-            PackageHelper.fnk(package, Relationships, StringTable.jbq(44434), part, element.Parent, document, ImageFactory);
+            PackageHelper.AttachDocument(package, Relationships, StringTable.jbq(44434), part, element.Parent, document, ImageFactory);
         }
 
         /// <summary>
@@ -658,7 +658,7 @@ namespace Templating
                 end = end.PreviousNode as XElement;
             else
                 separate = addSeparator;
-            var elements = PackageHelper.fml(start, end);
+            var elements = PackageHelper.CollectSiblings(start, end);
             // The repeat map is built once, before any copy is made. It appends the repeated
             // custom XML nodes and records how many existed before.
             var repeatMap = useBoundaries && customParts.Count > 0 ? BuildRepeatMap(CollectPaths(elements), count) : null;
@@ -667,7 +667,7 @@ namespace Templating
             var scope = endsWithSection ? elements.Concat(new[] { lastBody }) : elements;
             var references = (from element in scope.Descendants()
                               where element.Name == XmlNames3.wy || element.Name == XmlNames3.wz
-                              let idAttribute = element.Attribute(PackageHelper.fln)
+                              let idAttribute = element.Attribute(PackageHelper.RelationshipName)
                               where idAttribute != null
                               select new ImageRef
                               {
@@ -739,7 +739,7 @@ namespace Templating
             {
                 if (item.Name == XmlNames3.wy || item.Name == XmlNames3.wz)
                 {
-                    var idAttribute = item.Attribute(PackageHelper.fln);
+                    var idAttribute = item.Attribute(PackageHelper.RelationshipName);
                     string newId;
                     if (idAttribute != null && idMap.TryGetValue(idAttribute.Value, out newId))
                         idAttribute.Value = newId;
@@ -844,7 +844,7 @@ namespace Templating
             lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.wm), lastId);
             foreach (var link in elements.DescendantsAndSelf(XmlNames3.xd))
             {
-                var idAttribute = link.Attribute(PackageHelper.fln);
+                var idAttribute = link.Attribute(PackageHelper.RelationshipName);
                 if (idAttribute != null && renamedIds.ContainsKey(idAttribute.Value))
                 {
                     var relationship = Relationships.FindRelationship(MainPart.Part, idAttribute.Value);
@@ -919,8 +919,8 @@ namespace Templating
                 // folder.
                 var target = new Uri(StringTable.jbq(44488) + Path.GetFileName(relationship.Target), UriKind.Relative);
                 var source = parts.Find(it => it.Part.Uri == target);
-                var part = PackageHelper.fmu(package, StringTable.jbq(44504), reference.LocalKey, reference.IsImage ? StringTable.jbq(44118) : StringTable.jbq(44268), StringTable.jbq(12000), CompressionOption.Normal);
-                PackageHelper.fna(part, source.Document, cancellationToken);
+                var part = PackageHelper.CreateUniquePart(package, StringTable.jbq(44504), reference.LocalKey, reference.IsImage ? StringTable.jbq(44118) : StringTable.jbq(44268), StringTable.jbq(12000), CompressionOption.Normal);
+                PackageHelper.SaveDocument(part, source.Document, cancellationToken);
                 var newId = Relationships.AddRelationship(MainPart.Part, part.Uri.OriginalString, reference.ContentType, TargetMode.Internal, null);
                 idMap[oldId] = newId;
                 // The clone carries the source part's relationships so that what it refers to
@@ -942,11 +942,11 @@ namespace Templating
             // tried before the second.
             var relation = Relationships.GetRelationshipsByType(MainPart.Part, StringTable.jbq(44518)).FirstOrDefault(it => it.Target == title);
             if (relation != null)
-                return MainPart.Document.Root.Descendants(XmlNames3.wy).FirstOrDefault(it => it.Attribute(PackageHelper.fln).Value == relation.Id);
+                return MainPart.Document.Root.Descendants(XmlNames3.wy).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == relation.Id);
             var targetRelation = Relationships.GetRelationshipsByType(MainPart.Part, StringTable.jbq(44670)).FirstOrDefault(it => it.Target == title);
             if (targetRelation == null)
                 throw new ArgumentException(StringTable.jbq(44822));
-            return MainPart.Document.Root.Descendants(XmlNames3.wz).FirstOrDefault(it => it.Attribute(PackageHelper.fln).Value == targetRelation.Id);
+            return MainPart.Document.Root.Descendants(XmlNames3.wz).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == targetRelation.Id);
         }
 
         private void RenewUniqueIds(List<XElement> elements)
@@ -1091,18 +1091,18 @@ namespace Templating
                     var relationship = Relationships.FindRelationship(MainPart.Part, idAttribute.Value);
                     if (relationship == null)
                         continue;
-                    var uri = PackageHelper.fmv(MainPart.Part.Uri, relationship.GetTargetUri());
+                    var uri = PackageHelper.ResolveRelative(MainPart.Part.Uri, relationship.GetTargetUri());
                     var source = package.GetPart(uri);
-                    var document = PackageHelper.fmz(source);
+                    var document = PackageHelper.LoadDocument(source);
                     // The relationship id is a fixed prefix plus 20 characters of a new GUID
                     // starting at index 2, with the given substring removed.
                     var newId = StringTable.jbq(11822) + Guid.NewGuid().ToString().Substring(2, 20).Replace(StringTable.jbq(11828), string.Empty);
-                    var copy = PackageHelper.fmu(package, StringTable.jbq(44918), StringTable.jbq(44950), source.ContentType, StringTable.jbq(12000), CompressionOption.Normal);
+                    var copy = PackageHelper.CreateUniquePart(package, StringTable.jbq(44918), StringTable.jbq(44950), source.ContentType, StringTable.jbq(12000), CompressionOption.Normal);
                     // Every copied part gets fresh GUID-based values here so that it does not
                     // share them with its source.
                     foreach (var item in document.Descendants(XmlNames3.xt))
                         item.SetAttributeValue(StringTable.jbq(44970), StringTable.jbq(14292) + Guid.NewGuid().ToString().ToUpperInvariant() + StringTable.jbq(60));
-                    PackageHelper.fna(copy, document, cancellationToken);
+                    PackageHelper.SaveDocument(copy, document, cancellationToken);
                     // The reference is pointed at a separate copy of the part, so copies do not
                     // share one part.
                     Relationships.AddRelationship(MainPart.Part, copy.Uri.OriginalString, relationship.Type, relationship.TargetMode, newId);
@@ -1155,7 +1155,7 @@ namespace Templating
                     else
                     {
                         var spanValue = gridSpan.Attribute(XmlNames3.wq);
-                        if (spanValue == null || PackageHelper.fmo(spanValue.Value) != span)
+                        if (spanValue == null || PackageHelper.ParseDigits(spanValue.Value) != span)
                             gridSpan.SetAttributeValue(XmlNames3.wq, span);
                     }
                 }
@@ -1194,14 +1194,14 @@ namespace Templating
             }
             Relationships.SaveAll();
             foreach (var part in parts)
-                PackageHelper.fna(part.Part, part.Document, cancellationToken);
+                PackageHelper.SaveDocument(part.Part, part.Document, cancellationToken);
             foreach (var entry in customParts.Values)
-                PackageHelper.fna(entry.Part.Part, entry.Part.Document, cancellationToken);
+                PackageHelper.SaveDocument(entry.Part.Part, entry.Part.Document, cancellationToken);
             // The notes parts are written only when at least one numeric note id was indexed.
             if (startNotesPart != null && startNotes.Count > 0)
-                PackageHelper.fna(startNotesPart.Part, startNotesPart.Document, cancellationToken);
+                PackageHelper.SaveDocument(startNotesPart.Part, startNotesPart.Document, cancellationToken);
             if (endNotesPart != null && endNotes.Count > 0)
-                PackageHelper.fna(endNotesPart.Part, endNotesPart.Document, cancellationToken);
+                PackageHelper.SaveDocument(endNotesPart.Part, endNotesPart.Document, cancellationToken);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Templating
             // one serves a type.
             foreach (IDocumentHandler handler in handlers)
             {
-            	TemplateHost protocolHandler = handler.Open(input, documentType, outputProvider, token);
+            	TemplateHost protocolHandler = handler.CreateHandler(input, documentType, outputProvider, token);
                 if (protocolHandler != null)
                 {
                     finish = protocolHandler.ElementHandler;

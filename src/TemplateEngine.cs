@@ -150,7 +150,7 @@ namespace Templating {
                     nodes.Add(new ElementRef(it, text));
                 }
                 else if (it.Name == XmlNames2.StyleName) {
-                    var name = it.Attribute(PackageHelper.fln);
+                    var name = it.Attribute(PackageHelper.RelationshipName);
                     // seenNames makes each relationship id resolve only once per call, even when
                     // several elements point at it.
                     if (name != null && seenNames.Add(name.Value)) {
@@ -194,7 +194,7 @@ namespace Templating {
                         var text = url.Value;
                         sb.Append(text);
                         nodes.Add(new ElementRef(
-                            new SourceElement(it, PackageHelper.flt, text, url.SetValue, null),
+                            new SourceElement(it, PackageHelper.ImageRelatedName, text, url.SetValue, null),
                             text));
                     }
                 }
@@ -477,7 +477,7 @@ namespace Templating {
 
                 // Each copy c gets its own postfix built from meta, keeping the copies' names
                 // apart.
-                var postfix = PackageHelper.fmn(meta, c, true);
+                var postfix = PackageHelper.ToIndexedNames(meta, c, true);
 
                 foreach (var item in intersect) {
                     Fill(new [] { item.Part.Document.Root },
@@ -506,7 +506,7 @@ namespace Templating {
 
             // When bit0 is set, no ancestors are collected, and roots stays null. The later checks
             // read roots only when bit0 is false.
-            var roots = bit0 ? null : PackageHelper.fmw(list, it => it.Context.Ancestor);
+            var roots = bit0 ? null : PackageHelper.ToDistinctSet(list, it => it.Context.Ancestor);
 
             if (count > 1)
                 TagHelper.CheckPositions(limit, list);
@@ -521,7 +521,7 @@ namespace Templating {
                 bit0 = true;
                 if (bit1) {
                     foreach (var tag in tags) {
-                        var hs = PackageHelper.fmw(
+                        var hs = PackageHelper.ToDistinctSet(
                             list.FindAll(it => it.GetRequest().Extra == tag),
                             it => it.Context.Ancestor);
                         if (hs.IsProperSupersetOf(roots) || hs.SetEquals(roots)) {
@@ -534,9 +534,9 @@ namespace Templating {
 
             if (!bit0 && nested) {
                 var meta = StringTable.jbq(14374) + counter++;
-                var enabled = PackageHelper.fmw(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
-                var items = PackageHelper.fmw(list, it => it.Context.Owner != null ? null : it.Context.Item);
-                var owners = PackageHelper.fmw<PackagePartRenderer, SheetExpander>(list, it => {
+                var enabled = PackageHelper.ToDistinctSet(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
+                var items = PackageHelper.ToDistinctSet(list, it => it.Context.Owner != null ? null : it.Context.Item);
+                var owners = PackageHelper.ToDistinctSet<PackagePartRenderer, SheetExpander>(list, it => {
                     var ctx = it.Context;
                     if (ctx.Owner == null) return null;
                     return ctx.Item == null || !items.Contains(ctx.Item) ? ctx.Owner : null;
@@ -624,7 +624,7 @@ namespace Templating {
                     else {
                         // With several items, only fields that have exactly one of the collected
                         // items among their ancestors choose which item gets duplicated.
-                        var singles = PackageHelper.fmw(
+                        var singles = PackageHelper.ToDistinctSet(
                             children.FindAll(it => it.Context.Ancestors.Count(e => items.Contains(e)) == 1),
                             it => it.Context.Item);
                         foreach (var child in singles) {
@@ -694,10 +694,10 @@ namespace Templating {
             templateState.Resize(tags, count);
 
             var list = selection;
-            var parts = PackageHelper.fmw(list, it => it.Part);
+            var parts = PackageHelper.ToDistinctSet(list, it => it.Part);
             // Fields spread over more than one part always take the page path.
             var complex = list.Any(it => it.ContainsName(StringTable.jbq(14412))) || parts.Count > 1;
-            var roots = complex ? null : PackageHelper.fmw(list, it => it.Context.Ancestor);
+            var roots = complex ? null : PackageHelper.ToDistinctSet(list, it => it.Context.Ancestor);
 
             if (count > 1)
                 TagHelper.CheckPositions(limit, list);
@@ -707,10 +707,10 @@ namespace Templating {
                 it.Context.IsEnabled || it.Context.Item != null || it.Context.Owner != null);
 
             var enabled = !simple ? EmptyElements :
-                PackageHelper.fmw(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
+                PackageHelper.ToDistinctSet(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
             var items = !simple ? EmptyElements :
-                PackageHelper.fmw(list, it => it.Context.Owner != null ? null : it.Context.Item);
-            var owners = simple ? PackageHelper.fmw<PackagePartRenderer, SheetExpander>(list, it => {
+                PackageHelper.ToDistinctSet(list, it => it.Context.Owner != null ? null : it.Context.Item);
+            var owners = simple ? PackageHelper.ToDistinctSet<PackagePartRenderer, SheetExpander>(list, it => {
                 var ctx = it.Context;
                 if (ctx.Owner == null) return null;
                 return ctx.Item == null || !items.Contains(ctx.Item) ? ctx.Owner : null;
@@ -801,7 +801,7 @@ namespace Templating {
             var last = list [list.Count-1].Context.Group;
             // The enclosing WidthName element is found before clearing, while first is still in
             // the tree.
-            var addrest = count == 0 ? PackageHelper.fmk(first, XmlNames2.WidthName) : null;
+            var addrest = count == 0 ? PackageHelper.FindAncestor(first, XmlNames2.WidthName) : null;
 
             XmlDuplicate(meta, count,
                 first, last, meta_id, postfix, list, XmlSettingsReader.SettingsLevel.TEXT);
@@ -813,7 +813,7 @@ namespace Templating {
                 if (t != null)
                     return;
 
-                var z = PackageHelper.fmk(addrest, XmlNames2.KeyName);
+                var z = PackageHelper.FindAncestor(addrest, XmlNames2.KeyName);
                 if (z != null) {
                     XmlClear(new [] { z });
                 }
@@ -827,7 +827,7 @@ namespace Templating {
 
             // Each level is duplicated on its own, from its earliest container to its latest in
             // document order.
-            var levels = PackageHelper.fmw(list, it => it.Context.Level);
+            var levels = PackageHelper.ToDistinctSet(list, it => it.Context.Level);
             foreach (var level in levels) {
                 List<PackagePartRenderer> pl;
                 if (levels.Count != 1) {
@@ -901,7 +901,7 @@ namespace Templating {
             List<PackagePartRenderer> list, XmlSettingsReader.SettingsLevel t) {
 
             // Collect nodes to be duplicated:
-            var nodes = PackageHelper.fml (first, last);
+            var nodes = PackageHelper.CollectSiblings (first, last);
 
             // A count of zero removes the range and makes no copies.
             if (count == 0) {
@@ -918,7 +918,7 @@ namespace Templating {
             // Links are rewritten only when some style element in the range resolves to a
             // relationship target.
             foreach (var it in nodes.DescendantsAndSelf(XmlNames2.StyleName)) {
-                var name = it.Attribute(PackageHelper.fln);
+                var name = it.Attribute(PackageHelper.RelationshipName);
                 if (name != null && packageTemplate.GetRelationshipTarget(name.Value, part) != null) {
                     bit = true;
                     break;
@@ -938,7 +938,7 @@ namespace Templating {
                 // Each copy is parsed with its own suffix from meta_id and i, so its fields get
                 // names distinct from the original's.
                 Fill(item, meta, part,
-                    PackageHelper.fmn(meta_id, i, postfix), t);
+                    PackageHelper.ToIndexedNames(meta_id, i, postfix), t);
                 pos = item [item.Count-1];
             }
         }

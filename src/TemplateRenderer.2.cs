@@ -255,7 +255,7 @@ namespace Templating
 			AttributeSetter i = new AttributeSetter();
 			i.Tag = a;
 			i.Element = CurrentStyle;
-			ValueBinding<PartRewriter.ShapeNode> f = new ValueBinding<PartRewriter.ShapeNode>( i.Element.Element2, PackageHelper.flt, i.Tag.Value, i.Assign, i.Element.Refresh, i.Element );
+			ValueBinding<PartRewriter.ShapeNode> f = new ValueBinding<PartRewriter.ShapeNode>( i.Element.Element2, PackageHelper.ImageRelatedName, i.Tag.Value, i.Assign, i.Element.Refresh, i.Element );
 			Bindings.Add( f );
 			DocumentPartWriter h = new DocumentPartWriter( f, CurrentItem, i.Tag, CurrentPart, Parser, Arguments, CurrentImage );
 			return ProcessNode( i.Tag, c, h );

@@ -165,7 +165,7 @@ namespace Templating {
 				c.Dispatch(a);
 				return;
 			}
-			Array[] jagged = PackageHelper.ToJaggedArray(list);
+			Array[] jagged = PackageHelper.ToRows(list);
 			if (jagged != null && Binder.WriteJaggedArray(new Action<PartBuilder.SegmentEntry, object>(Parser.SetCellStringValue), c, jagged))
 				return;
 			SetCellValue(c, a.ToString());

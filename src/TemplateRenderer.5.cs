@@ -28,9 +28,9 @@ return resized;
 bool hasCells=CollectCells(tags,sections,count==0?-1:0);
 if(count>1)
 TagHelper.CheckPositions(MaxDepth,sections);
-var parts=PackageHelper.fmw(sections,
+var parts=PackageHelper.ToDistinctSet(sections,
 m=>GetDocPart(m));
-var links=PackageHelper.fmw(sections,
+var links=PackageHelper.ToDistinctSet(sections,
 m=>GetTable(m));
 bool marked=HasMarkedCell(sections);
 // Split applies only without attributed cells and when tags span several cells, parts or tables,

@@ -168,8 +168,8 @@ namespace Templating
 			if (newSize > 1)
 				TagHelper.CheckPositions<DocumentPartWriter>(MaxDepth, contexts);
 
-			HashSet<PackagePart> relationships = PackageHelper.fmw<DocumentPartWriter, PackagePart>(contexts, GetCellPart);
-			HashSet<PartLinkSet> tables = PackageHelper.fmw<DocumentPartWriter, PartLinkSet>(contexts, GetCellTable);
+			HashSet<PackagePart> relationships = PackageHelper.ToDistinctSet<DocumentPartWriter, PackagePart>(contexts, GetCellPart);
+			HashSet<PartLinkSet> tables = PackageHelper.ToDistinctSet<DocumentPartWriter, PartLinkSet>(contexts, GetCellTable);
 
 			bool marked = HasMarkedCell(contexts);
 			bool attributed = HasAttributedCell(contexts);
@@ -389,7 +389,7 @@ namespace Templating
 					Limit++;
 					var str = Limit.ToString();
 
-					var nameOf = PackageHelper.fmn(str, j, needsExtense);
+					var nameOf = PackageHelper.ToIndexedNames(str, j, needsExtense);
 
 					foreach (var behavior in behaviors)
 					{

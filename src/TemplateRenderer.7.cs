@@ -605,7 +605,7 @@ return   ((TemplateDocument)a).ReplaceRepeated((string)c, f, h, i);
 
 internal static object GetFileName(object a)
 {
-return   PackageHelper.fnh(a);
+return   PackageHelper.FromDbValue(a);
 }
 
 internal static void SetXmlElements(object a, object c)

@@ -78,7 +78,7 @@ namespace Templating
 				return new TemplateHost
 				{
 					Templater = templater,
-					ElementHandler = PackageHelper.CreateElementHandler(package, stream, resourceValue, nodes, configuration, cancellation, buffer, templater.BaseUri(), templater.EngineUri(), certificate, createOutput, new Action<string>(templater.RemoveTag))
+					ElementHandler = PackageHelper.CreateFinisher(package, stream, resourceValue, nodes, configuration, cancellation, buffer, templater.BaseUri(), templater.EngineUri(), certificate, createOutput, new Action<string>(templater.RemoveTag))
 				};
 			}
 			if (type == StringTable.Get(15114) || type == StringTable.Get(45502) || type == StringTable.Get(45514) || type == StringTable.Get(45528))
@@ -92,7 +92,7 @@ namespace Templating
 				return new TemplateHost
 				{
 					Templater = renderer,
-					ElementHandler = PackageHelper.CreateElementHandler(package, stream, resourceValue, nodes, configuration, cancellation, buffer, renderer.BaseUri(), renderer.ContextUri(), certificate, createOutput, new Action<string>(renderer.Generate))
+					ElementHandler = PackageHelper.CreateFinisher(package, stream, resourceValue, nodes, configuration, cancellation, buffer, renderer.BaseUri(), renderer.ContextUri(), certificate, createOutput, new Action<string>(renderer.Generate))
 				};
 			}
 			if (type == StringTable.Get(45540) || type == StringTable.Get(45554) || type == StringTable.Get(45566) || type == StringTable.Get(45580))
@@ -105,7 +105,7 @@ namespace Templating
 				return new TemplateHost
 				{
 					Templater = engine,
-					ElementHandler = PackageHelper.CreateElementHandler(package, stream, resourceValue, nodes, configuration, cancellation, buffer, engine.ResolveBaseUri(), engine.ResolveRootUri(), certificate, createOutput, new Action<string>(engine.DropTag))
+					ElementHandler = PackageHelper.CreateFinisher(package, stream, resourceValue, nodes, configuration, cancellation, buffer, engine.ResolveBaseUri(), engine.ResolveRootUri(), certificate, createOutput, new Action<string>(engine.DropTag))
 				};
 			}
 			if (type == StringTable.Get(45592) || type == StringTable.Get(45604) || type == StringTable.Get(45614) || type == StringTable.Get(45626) || type == StringTable.Get(45636) || type == StringTable.Get(45650))

@@ -23,20 +23,20 @@ namespace Templating
 			// reuse an existing one; with none present, numbering starts at 1.
 			foreach (var part in getDocumentParts(StringTable.Get(11858)))
 			{
-				var main = PackageHelper.GetXml(part);
+				var main = PackageHelper.LoadDocument(part);
 				var freeID = main.Root.Attribute(StringTable.Get(1514));
 
 				if (freeID != null)
-					this.freeID = Math.Max(this.freeID, PackageHelper.AsInteger(freeID.Value));
+					this.freeID = Math.Max(this.freeID, PackageHelper.ParseDigits(freeID.Value));
 			}
 			this.freeID++;
 			foreach (var part in getDocumentParts(StringTable.Get(41068)))
 			{
-				var image = PackageHelper.GetXml(part);
+				var image = PackageHelper.LoadDocument(part);
 				var imageID = image.Root.Attribute(StringTable.Get(18628));
 
 				if (imageID != null)
-					imagesID = Math.Max(imagesID, PackageHelper.AsInteger(imageID.Value));
+					imagesID = Math.Max(imagesID, PackageHelper.ParseDigits(imageID.Value));
 			}
 			imagesID++;
 		}
@@ -101,7 +101,7 @@ namespace Templating
 		}
 	}
 
-	internal sealed class PathSegment : RenderBase
+	internal sealed class PathSegment : IPathItem
 	{
 		internal readonly TextTemplate Parent;
 		internal readonly int Index;
@@ -112,22 +112,21 @@ namespace Templating
 		private string name;
 		private TemplateTag declaration;
 
-		public TemplateTag Declaration
+		public TemplateTag Declaration()
 		{
-			get { return declaration; }
-			private set { declaration = value; }
+			return declaration;
 		}
 
 		public string DeclaredName
 		{
-			get { return Declaration.Value; }
+			get { return Declaration().Value; }
 		}
 
 		private PathSegment(TextTemplate parent, int index, TemplateTag declaration, int width, string name, bool isFinished)
 		{
 			Parent = parent;
 			Index = index;
-			Declaration = declaration;
+			this.declaration = declaration;
 			Width = width;
 			this.name = name;
 			this.isFinished = isFinished;
@@ -166,9 +165,9 @@ namespace Templating
 			collectors.AddToTag(name, this);
 		}
 
-		public bool IsSealed
+		public bool IsSealed()
 		{
-			get { return isFinished; }
+			return isFinished;
 		}
 
 		public string Name
@@ -183,7 +182,7 @@ namespace Templating
 
 		internal PathSegment CloneUnder(TextTemplate parent)
 		{
-			return new PathSegment(parent, Index, Declaration, Width, name, isFinished);
+			return new PathSegment(parent, Index, declaration, Width, name, isFinished);
 		}
 	}
 

@@ -10,6 +10,18 @@ namespace Templating
     /// </summary>
     internal sealed partial class XmlSettingsReader
     {
+        /// <summary>
+        /// Where the settings come from: the main part, a part copied from it, the text of a part,
+        /// or a part linked from one.
+        /// </summary>
+        public enum SettingsLevel
+        {
+            Primary,
+            Secondary,
+            TEXT,
+            LINKED
+        }
+
         public readonly XElement Root;
         public readonly XElement Container;
         public readonly bool IsEnabled;
@@ -56,14 +68,14 @@ namespace Templating
             // Ancestors run from the document root downward, so index 3 is the fourth level below
             // the top.
             Ancestors = elemFmt.Ancestors().Reverse().ToList();
-            Container = PackageHelper.fmk(elemFmt, XmlNames2.DefaultName);
-            Group = PackageHelper.fmk(elemFmt, XmlNames2.IdName);
+            Container = PackageHelper.FindAncestor(elemFmt, XmlNames2.DefaultName);
+            Group = PackageHelper.FindAncestor(elemFmt, XmlNames2.IdName);
 
             // Group takes precedence over Container. When Group is found, IsEnabled stays false
             // and Index stays 0.
             if (Group != null)
             {
-                Item = PackageHelper.fmk(Group, XmlNames2.WidthName);
+                Item = PackageHelper.FindAncestor(Group, XmlNames2.WidthName);
             }
             else if (Container != null && Container.Parent.Name == XmlNames2.NameAttribute)
             {
@@ -98,7 +110,7 @@ namespace Templating
                         // Index stays 0 when the tag or its index attribute is missing.
                         XAttribute index = tag.Attribute(StringTable.jbq(976));
                         if (index != null)
-                            Index = PackageHelper.fmo(index.Value);
+                            Index = PackageHelper.ParseDigits(index.Value);
                     }
                 }
             }
@@ -112,11 +124,11 @@ namespace Templating
             if (tableParams != null)
                 Values = tableParams;
             else if (typed != null)
-                Values = new string[] { PackageHelper.fmm(source) };
+                Values = new string[] { PackageHelper.UniqueId(source) };
             else if (Group != null)
-                Values = new string[] { PackageHelper.fmm(Group) };
+                Values = new string[] { PackageHelper.UniqueId(Group) };
             else if (IsEnabled)
-                Values = new string[] { PackageHelper.fmm(Container) };
+                Values = new string[] { PackageHelper.UniqueId(Container) };
             else
                 Values = new string[] { };
 

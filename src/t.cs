@@ -22,7 +22,7 @@ namespace Templating {
 			return sources.Select(item => item.source);
 		}
 		public static PartRewriter3 Create(PackagePart ws, IEnumerable<PackagePart> worksheets, Func<Uri, string> getName, StringBuilder builder) {
-			var doc = PackageHelper.fmz(ws);
+			var doc = PackageHelper.LoadDocument(ws);
 			// ToDictionary throws if two worksheets differ only by case in their names.
 			var sheets = worksheets.Select(sheet => new { Name = getName(sheet.Uri).ToLowerInvariant(), Worksheet = sheet }).ToDictionary(it => it.Name, it => it.Worksheet);
 			var rewriter = new PartRewriter3(ws, doc, builder);
@@ -224,7 +224,7 @@ namespace Templating {
 			}
 
 
-			PackageHelper.fna(part, document, ct);
+			PackageHelper.SaveDocument(part, document, ct);
 			// Clearing the flag after writing means a second Save without new changes does
 			// nothing.
 			changed = false;
@@ -242,76 +242,6 @@ namespace Templating {
 			public XElement Element;
 			public string SheetName;
 		}
-	}
-	abstract class XmlNames3 {
-		internal static readonly XName XmlName1;
-		internal static readonly XName XmlName2;
-		internal static readonly XName XmlName3;
-		internal static readonly XName XmlName4;
-		internal static readonly XName XmlName5;
-		internal static readonly XName XmlName6;
-		internal static readonly XName XmlName7;
-		internal static readonly XName XmlName8;
-		internal static readonly XName XmlName9;
-		internal static readonly XName XmlName10;
-		internal static readonly XName XmlName11;
-		internal static readonly XName XmlName12;
-		internal static readonly XName XmlName13;
-		internal static readonly XName XmlName14;
-		internal static readonly XName XmlName15;
-		internal static readonly XName XmlName16;
-		internal static readonly XName XmlName17;
-		internal static readonly XName XmlName18;
-		internal static readonly XName XmlName19;
-		internal static readonly XName XmlName20;
-		internal static readonly XName XmlName21;
-		internal static readonly XName XmlName22;
-		internal static readonly XName XmlName23;
-		internal static readonly XName XmlName24;
-		internal static readonly XName XmlName25;
-		internal static readonly XName XmlName26;
-		internal static readonly XName XmlName27;
-		internal static readonly XName XmlName28;
-		internal static readonly XName XmlName29;
-		internal static readonly XName XmlName30;
-		internal static readonly XName XmlName31;
-		internal static readonly XName XmlName32;
-		internal static readonly XName XmlName33;
-		internal static readonly XName XmlName34;
-		internal static readonly XName XmlName35;
-		internal static readonly XName XmlName36;
-		internal static readonly XName XmlName37;
-		internal static readonly XName XmlName38;
-		internal static readonly XName XmlName39;
-		internal static readonly XName XmlName40;
-		internal static readonly XName XmlName41;
-		internal static readonly XName XmlName42;
-		internal static readonly XName XmlName43;
-		internal static readonly XName XmlName44;
-		internal static readonly XName XmlName45;
-		internal static readonly XName XmlName46;
-		internal static readonly XName XmlName47;
-		internal static readonly XName XmlName48;
-		internal static readonly XName XmlName49;
-		internal static readonly XName XmlName50;
-		internal static readonly XName XmlName51;
-		internal static readonly XName XmlName52;
-		internal static readonly XName XmlName53;
-		internal static readonly XName XmlName54;
-		internal static readonly XName XmlName55;
-		internal static readonly XName XmlName56;
-		internal static readonly XName XmlName57;
-		internal static readonly XName XmlName58;
-		internal static readonly XName XmlName59;
-		internal static readonly XName XmlName60;
-		internal static readonly XName XmlName61;
-		internal static readonly XName XmlName62;
-		internal static readonly XName XmlName63;
-		internal static readonly XName XmlName64;
-		internal static readonly XName XmlName65;
-		internal static readonly XName XmlName66;
-		internal static readonly XName XmlName67;
-		internal static readonly XName XmlName68;
 	}
 
 

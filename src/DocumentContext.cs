@@ -1,0 +1,6 @@
+namespace Templating
+{
+    internal class DocumentContext
+    {
+    }
+}

@@ -1,0 +1,18 @@
+/// <summary>
+/// The kinds of value the debug log records; TemplateDocument2 names it from the global namespace.
+/// </summary>
+internal static class DocumentSchema
+{
+    internal enum ValueKind
+    {
+        Nil,
+        String,
+        Number,
+        Boolean,
+        DateTime,
+        XMLNode,
+        Url,
+        XMLDocument,
+        Image
+    }
+}

@@ -1,0 +1,6 @@
+namespace ELVIVEX.Templater.Configuration
+{
+    internal static class FilesHelper
+    {
+    }
+}

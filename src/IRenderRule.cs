@@ -1,0 +1,9 @@
+namespace Templating
+{
+    /// <summary>
+    /// A rule that processes data of type T.
+    /// </summary>
+    internal interface IRenderRule<T>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.IO;
+
+namespace Templating
+{
+    internal sealed class ImageBuffer : MemoryStream
+    {
+    }
+}

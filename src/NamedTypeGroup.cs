@@ -1,0 +1,6 @@
+namespace Templating
+{
+    internal sealed class NamedTypeGroup<T1, T2>
+    {
+    }
+}
