@@ -29,7 +29,7 @@ namespace Templating
 			// SetValue throw.
 			Type arrayType = list[0] != null
 				? list[0].GetType()
-				: Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238));
+				: typeof(object);
 			// Copies at most limit items, so a list longer than the limit is cut short.
 			int length = Math.Min(limit, list.Count);
 			Array array = Array.CreateInstance(arrayType, length);

@@ -45,7 +45,7 @@ namespace Templating
 			return result;
 		}
 
-		public bool FillRow(string tag, ExpansionRunner context, DataRow renderedRow, bool? hasSingle)
+		public bool Bind(string tag, ExpansionRunner context, DataRow renderedRow, bool? hasSingle)
 		{
 			// Returns false for a missing row or no matching columns, so the caller can tell
 			// nothing was filled.

@@ -25,7 +25,7 @@ namespace Templating
         /// Returns false for a null data set; otherwise true when a tagged column expanded,
         /// relations were walked, or any table resolved at least one tag.
         /// </summary>
-        public bool ProcessDataSet(string pattern, ExpansionRunner runner, DataSet dataset, bool? byValue)
+        public bool Bind(string pattern, ExpansionRunner runner, DataSet dataset, bool? byValue)
         {
             if (dataset == null)
                 return false;
@@ -132,7 +132,7 @@ namespace Templating
                     var sublingColumnNames = childRelation.ChildTable.Columns.Cast<DataColumn>().Select(_ => _.ColumnName).Intersect(childPropagateColumns).ToArray();
                     // Each relation's child table gets its own context, and recursion runs once
                     // per parent row over only that row's child rows.
-                    var childRunner = runner.WithContext(binder.daa(string.Empty, childRelation.ChildTable, null));
+                    var childRunner = runner.WithContext(binder.AddValue(string.Empty, childRelation.ChildTable, null));
                     
                     foreach (var row in rows)
                     {
@@ -143,7 +143,7 @@ namespace Templating
             }
             else
             {
-                var filteredRunner = runner.WithContext(binder.daa(string.Empty, childTable, null));
+                var filteredRunner = runner.WithContext(binder.AddValue(string.Empty, childTable, null));
 
                 rawMachine.Process(pattern, filteredRunner, propagatedColumnNames, propagatedColumnNames, rows, childTable, rows.Length == 1 ? byValue : null, false);
             }

@@ -28,7 +28,7 @@ namespace Templating
             _afetrPath = convention.NestedSuffix;
         }
 
-        public bool Apply(string path, ExpansionRunner runner, IDictionary source, bool? required)
+        public bool Bind(string path, ExpansionRunner runner, IDictionary source, bool? required)
         {
             // A non-empty path means this dictionary is a nested value, so tags left unfilled are
             // reported.
@@ -51,7 +51,7 @@ namespace Templating
                 source, (required == null || required.Value) ? true : required, isKeyNested);
         }
 
-        public bool Apply(string path, ExpansionRunner runner, IDictionary<string, object> source, bool? required)
+        public bool Bind(string path, ExpansionRunner runner, IDictionary<string, object> source, bool? required)
         {
             return ApplyGenericDictionary(path, runner, source, required, path.Length > 0);
         }
@@ -85,7 +85,7 @@ namespace Templating
             var tagTag = _convention.BuildTagDescriptors(path, tag.Matched);
 
             context.Object(type, tag.Members);
-            context.Replaces(keys);
+            context.IncludeFields(keys);
 
             RenderGroups(
                 path, childsResult.groupsByTag, childsResult.matchedNames,
@@ -234,7 +234,7 @@ namespace Templating
             var callbacks = runner.templater;
             var factory = runner.context;
 
-            factory.Replaces(checker, getValue);
+            factory.IncludeFieldsWhere(checker, getValue);
 
             object value;
 
@@ -261,7 +261,7 @@ namespace Templating
                             foreach (var wraper in _processors)
                                 tagInValue = wraper.Transform(source, tagInValue, tag, pair.Key);
 
-                        var valueTag = new ExpansionRunner(callbacks, factory.Replace(tag, tagInValue, childTags.formatterNames), runner.Cancellation);
+                        var valueTag = new ExpansionRunner(callbacks, factory.AddValue(tag, tagInValue, childTags.formatterNames), runner.Cancellation);
 
                         //после конвертации значение уже может стать пустым
                         if (tagInValue == null || tagInValue == System.DBNull.Value)

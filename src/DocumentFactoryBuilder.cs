@@ -522,7 +522,7 @@ namespace Templating
                 this.predicate = predicate;
             }
 
-            public bool Matches(string a, ExpansionRunner c, T0 f, bool? h)
+            public bool Bind(string a, ExpansionRunner c, T0 f, bool? h)
             {
                 return this.predicate(a, c.templater, f);
             }

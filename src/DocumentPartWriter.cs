@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Packaging;
+using System.Linq;
 using System.Xml.Linq;
 using ELVIVEX.Templater;
 
@@ -78,7 +79,7 @@ namespace Templating
             // When no path is given and the entry has a part, the path comes from the owner node.
             // In every other case explicitPath is set, so entry is never dereferenced when it is
             // null.
-            Path = explicitPath ?? entry.GetOwnerNode().eno();
+            Path = explicitPath ?? entry.GetOwnerNode().GetAliases();
             // Only an implicit or empty path records the tag's Extra key in every table of the
             // entry.
             if (entry != null && (path == null || path.Length == 0) && entry.Tables != null)
@@ -109,7 +110,7 @@ namespace Templating
             {
                 return Element6.Document;
             }
-            return TableNode.GetOwnerNode().Owner.Source.dgd;
+            return TableNode.GetOwnerNode().Owner.Source.Document;
         }
 
         public void AddChangeHandler(Action<object> handler)
@@ -213,8 +214,34 @@ namespace Templating
             // The placed shape is registered under the entry at its own column and row. When the
             // writer returns null, nothing is registered.
             PartBuilder.SegmentNode node = builder.GetOrCreateNode(shape.Position.Column3, null);
-            PartBuilder.SegmentEntry target = node.enq(shape.Position.Row);
-            target.eqp(shape);
+            PartBuilder.SegmentEntry target = node.GetOrAddEntry(shape.Position.Row);
+            target.AddRange(shape);
+        }
+
+        /// <summary>
+        /// Writes XML runs as rich text in place of the tag: a new shared string for a cell, or
+        /// the element's own shared-string reference otherwise. A source element takes their text.
+        /// </summary>
+        public void ReplaceContent(XElement[] elements)
+        {
+            if (Element6 is SourceElement)
+            {
+                Dispatch(string.Concat(elements.Select(e => e.Value)));
+                return;
+            }
+            if (started)
+            {
+                throw new ArgumentException(StringTable.jbq(18832) + Name);
+            }
+            started = true;
+            if (TableNode != null)
+            {
+                sharedStrings.AddNewString(TableNode, elements);
+            }
+            else
+            {
+                sharedStrings.AppendRichText(Element6, elements);
+            }
         }
 
         /// <summary>
@@ -279,8 +306,8 @@ namespace Templating
                 return;
             }
             PartBuilder.SegmentNode node = builder.GetOrCreateNode(shape.Position.Column3, null);
-            PartBuilder.SegmentEntry target = node.enq(shape.Position.Row);
-            target.eqp(shape);
+            PartBuilder.SegmentEntry target = node.GetOrAddEntry(shape.Position.Row);
+            target.AddRange(shape);
         }
 
         /// <summary>

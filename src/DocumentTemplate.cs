@@ -41,8 +41,8 @@ namespace Templating
 		public string ContextName { get { return Context.Value; } }
 		public TemplateTag Context { get; private set; }
 		public bool IsRendered { get { return isRendered; } }
-		public bool HasTail { get { return isMetaToken; } }
-		public string GetTail { get { return metaTokenName; } }
+		public bool HasTail() { return isMetaToken; }
+		public string GetTail() { return metaTokenName; }
 		TemplateTag IPathItem.Declaration() { return Context; }
 		bool IPathItem.IsSealed() { return isRendered; }
 
@@ -685,6 +685,12 @@ namespace Templating
 			}
 		}
 
+		// A table fills like a jagged array of its rows' values; column names are not written.
+		private void FillTable(DataTable table, XElement cell, XElement row, int index, bool mergeNulls, bool spanNulls)
+		{
+			FillJagged(table.Rows.Cast<DataRow>().Select(it => (Array)it.ItemArray).ToArray(), table.Rows.Count, table.Columns.Count, cell, row, index, mergeNulls, spanNulls);
+		}
+
 		public int NextIndex()
 		{
 			return nextIndex = nextIndex + 1;
@@ -699,7 +705,7 @@ namespace Templating
 		{
 			metaTokenName = tail;
 			tags.AddToTag(tail, this);
-			if (HasTail) {
+			if (HasTail()) {
 				// A key parts array shared with the handler's fallbacks is copied first so the
 				// shared array is not changed.
 				if (keyParts == handlerInfo.Fallbacks) {

@@ -17,7 +17,7 @@ namespace Templating
         private static readonly HashSet<XElement> EmptyElements = new HashSet<XElement>();
         private static readonly HashSet<SheetExpander> EmptySheets = new HashSet<SheetExpander>();
         private static readonly DocumentOrderComparer DocumentOrder = new DocumentOrderComparer();
-        private static readonly XElement EmptyParagraph = new XElement(XmlNames3.vy, new XElement(XmlNames3.vk, new XElement(XmlNames3.vl)));
+        private static readonly XElement EmptyParagraph = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.Run, new XElement(XmlNames3.Text)));
 
         private readonly TemplateBuilder builder;
         private readonly Func<object, string, string[], object>[] processors;
@@ -62,7 +62,7 @@ namespace Templating
             this.companion = companion;
             registrar = new TagRegistrar(this);
 
-            foreach (PartDocument part in builder.Parts2()) CollectTags(new[] { part.Document.Root }, null, part.Part, null);
+            foreach (PartDocument part in builder.Parts2) CollectTags(new[] { part.Document.Root }, null, part.Part, null);
             Initialize();
         }
 
@@ -93,7 +93,7 @@ namespace Templating
 
         internal Uri EngineUri
         {
-            get { return builder.SourcePartUri(); }
+            get { return builder.SourcePartUri; }
         }
 
         #endregion
@@ -114,7 +114,7 @@ namespace Templating
                 return buffer.NameList();
 
             if (buffer.Available() != 0)
-                return buffer.Current().Context().Arguments;
+                return buffer.Current().Context.Arguments;
 
             return EmptyArguments;
         }
@@ -132,14 +132,14 @@ namespace Templating
             if (lastName == tag && lastBuffer != null)
             {
                 var cached = lastBuffer.Peek(index);
-                if (cached != null) return cached.eae;
+                if (cached != null) return cached.keyParts;
             }
 
             lastName = tag;
             if (!tagMap.TryGetValue(tag, out lastBuffer)) return null;
 
             var found = lastBuffer.Peek(index);
-            return found == null ? null : found.eae;
+            return found == null ? null : found.keyParts;
         }
 
         /// <summary>
@@ -156,12 +156,12 @@ namespace Templating
             if ((found = TagHelper.TakeFirst(tagMap, tag, true)) == null)
                 return false;
 
-            processed = Process(value, tag, found.Context().Arguments);
+            processed = Process(value, tag, found.Context.Arguments);
             companion.Replace(tag, processed);
             found.Render(processed);
 
-            if (found.eah.Kind != null)
-                RemoveKind(tag, found.eah.Kind);
+            if (found.handlerInfo.Kind != null)
+                RemoveKind(tag, found.handlerInfo.Kind);
             return true;
         }
 
@@ -182,12 +182,12 @@ namespace Templating
 
             if ((found = TagHelper.TakeAt(tagMap, tag, index, true)) == null) return -1;
 
-            object processed = Process(value, tag, found.Context().Arguments);
+            object processed = Process(value, tag, found.Context.Arguments);
             companion.Replace(tag, index, processed);
             found.Render(processed);
 
-            if (found.eah.Kind != null)
-                RemoveKind(tag, found.eah.Kind);
+            if (found.handlerInfo.Kind != null)
+                RemoveKind(tag, found.handlerInfo.Kind);
 
             // The scan starts at index, which now holds the next occurrence after the replaced
             // one, and returns the first later occurrence with the same tail, or -1.
@@ -215,15 +215,15 @@ namespace Templating
 
             var found = selectedTags;
             var parts = new HashSet<PackagePart>();
-            foreach (var tag in found) parts.Add(tag.eaf);
+            foreach (var tag in found) parts.Add(tag.part);
 
             // Tags with this option are always repeated as whole blocks.
             var hasOption = found.Any(t => t.HasOption(GetString(15200)));
             var keepBlock = hasOption;
             var changed = CollectRelated(tags, found, parts);
-            var containers = !keepBlock ? PackageHelper.ToDistinctSet(found, t => t.eah.Container) : null;
+            var containers = !keepBlock ? PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Container) : null;
             if (count > 1) TagHelper.CheckPositions(positionLimit, found);
-            var structured = !keepBlock && found.TrueForAll(t => t.eah.IsTopLevel || t.eah.Footer != null || t.eah.Owner != null);
+            var structured = !keepBlock && found.TrueForAll(t => t.handlerInfo.IsTopLevel || t.handlerInfo.Footer != null || t.handlerInfo.Owner != null);
 
             // Tags spanning several containers without tails are kept as a block, unless related
             // occurrences changed and one name alone covers all containers.
@@ -234,7 +234,7 @@ namespace Templating
                 {
                     foreach (var name in tags)
                     {
-                        var own = PackageHelper.ToDistinctSet(found.FindAll(t => t.Context().Extra == name), t => t.eah.Container);
+                        var own = PackageHelper.ToDistinctSet(found.FindAll(t => t.Context.Extra == name), t => t.handlerInfo.Container);
                         if (own.IsProperSupersetOf(containers) || own.SetEquals(containers))
                         {
                             keepBlock = false;
@@ -247,8 +247,8 @@ namespace Templating
             if (keepBlock || !structured) return ExpandBlocks(count, changed, found, keepBlock, hasOption);
 
             var label = GetString(14374) + labelCounter++;
-            var siblings = PackageHelper.ToDistinctSet(found, t => t.eah.IsTopLevel ? t.eah.PreviousSibling : null);
-            var footers = PackageHelper.ToDistinctSet(found, t => t.eah.Owner != null ? null : t.eah.Footer);
+            var siblings = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.IsTopLevel ? t.handlerInfo.PreviousSibling : null);
+            var footers = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Owner != null ? null : t.handlerInfo.Footer);
             var sheets = PackageHelper.ToDistinctSet(found, t => ResolveSheet(t, footers));
             // Tails are needed when the tags span more than one sheet, list or footer, or when
             // related occurrences changed.
@@ -256,16 +256,16 @@ namespace Templating
 
             if (spans && count > 0)
             {
-                foreach (var tag in found) tag.SetTail(label, tagMap[tag.Context().Extra]);
+                foreach (var tag in found) tag.SetTail(label, tagMap[tag.Context.Extra]);
             }
             // A count of 1 changes no structure, only the tails set above.
             if (count == 1) return true;
 
             // For count 0, a single details element or a common ancestor that holds all lists,
             // footers and sheets is removed as a whole.
-            if (count == 0 && found.TrueForAll(t => t.eah.Details != null))
+            if (count == 0 && found.TrueForAll(t => t.handlerInfo.Details != null))
             {
-                var details = PackageHelper.ToDistinctSet(found, t => t.eah.Details);
+                var details = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Details);
                 if (details.Count == 1)
                 {
                     RemoveElements(details);
@@ -286,21 +286,21 @@ namespace Templating
             }
 
             var names = new HashSet<string>();
-            foreach (var tag in found) names.Add(tag.Context().Extra);
+            foreach (var tag in found) names.Add(tag.Context.Extra);
 
             if (sheets.Count > 0)
             {
-                var owned = found.FindAll(t => t.eah.Owner != null);
+                var owned = found.FindAll(t => t.handlerInfo.Owner != null);
                 if (sheets.Count == 1)
                 {
-                    ExpandSheet(tags, names, count, owned[0].eah.Owner, owned[0].eaf, label);
+                    ExpandSheet(tags, names, count, owned[0].handlerInfo.Owner, owned[0].part, label);
                 }
                 else
                 {
                     foreach (var sheet in sheets)
                     {
-                        var sheetTags = owned.FindAll(t => t.eah.Owner == sheet);
-                        ExpandSheet(sheetTags.Select(t => t.Context().Extra), names, count, sheet, sheetTags[0].eaf, label);
+                        var sheetTags = owned.FindAll(t => t.handlerInfo.Owner == sheet);
+                        ExpandSheet(sheetTags.Select(t => t.Context.Extra), names, count, sheet, sheetTags[0].part, label);
                     }
                 }
                 // Tags handled by the sheets are taken out so the later branches only see the
@@ -309,33 +309,33 @@ namespace Templating
                 foreach (var tag in owned) found.Remove(tag);
             }
 
-            if (siblings.Count > 0 && found.TrueForAll(t => t.eah.IsTopLevel && parts.Contains(t.eaf)))
+            if (siblings.Count > 0 && found.TrueForAll(t => t.handlerInfo.IsTopLevel && parts.Contains(t.part)))
             {
                 foreach (var sibling in siblings)
-                    ExpandList(names, count, found.FindAll(t => t.eah.PreviousSibling == sibling), label, spans);
+                    ExpandList(names, count, found.FindAll(t => t.handlerInfo.PreviousSibling == sibling), label, spans);
                 return true;
             }
             if (siblings.Count > 0)
             {
-                var listed = found.FindAll(t => t.eah.IsTopLevel && t.eah.Footer == null);
+                var listed = found.FindAll(t => t.handlerInfo.IsTopLevel && t.handlerInfo.Footer == null);
                 if (listed.Count > 0)
                 {
                     foreach (var sibling in siblings)
-                        ExpandList(names, count, listed.FindAll(t => t.eah.PreviousSibling == sibling), label, spans);
+                        ExpandList(names, count, listed.FindAll(t => t.handlerInfo.PreviousSibling == sibling), label, spans);
                     if (listed.Count == found.Count) return true;
                     foreach (var tag in listed) found.Remove(tag);
                 }
             }
 
-            var withFooter = found.FindAll(t => t.eah.Footer != null);
-            var footer = withFooter.Count > 0 ? withFooter[0].eah.Footer : null;
-            var sameFooter = footer != null && withFooter.TrueForAll(t => t.eah.Footer == footer);
+            var withFooter = found.FindAll(t => t.handlerInfo.Footer != null);
+            var footer = withFooter.Count > 0 ? withFooter[0].handlerInfo.Footer : null;
+            var sameFooter = footer != null && withFooter.TrueForAll(t => t.handlerInfo.Footer == footer);
             if (withFooter.Count == found.Count && sameFooter)
             {
                 ExpandFooter(names, count, withFooter, false, label, spans);
                 return true;
             }
-            if (withFooter.TrueForAll(t => !t.eah.IsTopLevel && parts.Contains(t.eaf)))
+            if (withFooter.TrueForAll(t => !t.handlerInfo.IsTopLevel && parts.Contains(t.part)))
             {
                 if (footers.Count == 1)
                 {
@@ -345,7 +345,7 @@ namespace Templating
                 {
                     // For nested footers, each footer that contains exactly one footer from the
                     // set is repeated over its children from the first to the last tagged one.
-                    var tops = PackageHelper.ToDistinctSet(withFooter.FindAll(t => t.eah.Ancestors.Count(footers.Contains) == 1), t => t.eah.Footer);
+                    var tops = PackageHelper.ToDistinctSet(withFooter.FindAll(t => t.handlerInfo.Ancestors.Count(footers.Contains) == 1), t => t.handlerInfo.Footer);
                     var range = rangeElements;
                     var rangeGroup = rangeTags;
                     foreach (var top in tops)
@@ -356,11 +356,11 @@ namespace Templating
                         var topLevel = tops.Count < footers.Count;
                         foreach (var tag in withFooter)
                         {
-                            var ancestors = tag.eah.Ancestors;
+                            var ancestors = tag.handlerInfo.Ancestors;
                             if (ancestors.Count > depth + 1 && ancestors[depth] == top)
                             {
                                 range.Add(ancestors[depth + 1]);
-                                topLevel = topLevel || tag.eah.IsTopLevel;
+                                topLevel = topLevel || tag.handlerInfo.IsTopLevel;
                                 rangeGroup.Add(tag);
                             }
                         }
@@ -375,19 +375,19 @@ namespace Templating
             // Remaining tags are grouped by their nearest table, and each group repeats the rows
             // from its first to its last tag.
             var tagGroups = (from tag in found
-                             let top = tag.eah.Ancestors.Find(e => e.Name == XmlNames3.vo)
+                             let top = tag.handlerInfo.Ancestors.Find(e => e.Name == XmlNames3.Table)
                              group tag by top into g
                              select g.ToList()).ToList();
             foreach (var tagGroup in tagGroups)
             {
                 var container = FindCommonRow(tagGroup);
-                tagGroup.Sort((left, right) => DocumentOrder.Compare(left.eah.Body, right.eah.Body));
-                var rows = container.Elements(XmlNames3.vn).ToList();
-                var firstBody = tagGroup[0].eah.Body;
-                var lastBody = tagGroup[tagGroup.Count - 1].eah.Body;
+                tagGroup.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Body, right.handlerInfo.Body));
+                var rows = container.Elements(XmlNames3.Row).ToList();
+                var firstBody = tagGroup[0].handlerInfo.Body;
+                var lastBody = tagGroup[tagGroup.Count - 1].handlerInfo.Body;
                 var firstRow = rows.Find(e => e == firstBody || e.Descendants().Contains(firstBody));
                 var lastRow = rows.Find(e => e == lastBody || e.Descendants().Contains(lastBody));
-                Duplicate(names, count, firstRow, lastRow, label, spans, tagGroup.Any(t => t.eah.IsTopLevel), tagGroup);
+                Duplicate(names, count, firstRow, lastRow, label, spans, tagGroup.Any(t => t.handlerInfo.IsTopLevel), tagGroup);
             }
             return true;
         }
@@ -406,23 +406,23 @@ namespace Templating
 
             var found = selectedTags;
             var hasOption = found.Any(t => t.HasOption(GetString(15200)));
-            var containers = !hasOption ? PackageHelper.ToDistinctSet(found, t => t.eah.Container) : null;
+            var containers = !hasOption ? PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Container) : null;
             if (count > 1) TagHelper.CheckPositions(positionLimit, found);
             var structured = !hasOption && containers.Count == 1
-                && found.TrueForAll(t => t.eah.IsTopLevel || t.eah.Footer != null || t.eah.Owner != null);
+                && found.TrueForAll(t => t.handlerInfo.IsTopLevel || t.handlerInfo.Footer != null || t.handlerInfo.Owner != null);
 
-            var siblings = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.eah.IsTopLevel && t.eah.Footer == null ? t.eah.PreviousSibling : null);
-            var footers = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.eah.Owner != null ? null : t.eah.Footer);
+            var siblings = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.handlerInfo.IsTopLevel && t.handlerInfo.Footer == null ? t.handlerInfo.PreviousSibling : null);
+            var footers = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Owner != null ? null : t.handlerInfo.Footer);
             var sheets = structured ? PackageHelper.ToDistinctSet(found, t => ResolveSheet(t, footers)) : EmptySheets;
 
             // Structured repetition applies only when all tags share one container and exactly one
             // sheet, list or footer.
             if (structured && sheets.Count + siblings.Count + footers.Count == 1)
             {
-                var scopes = PackageHelper.ToDistinctSet(found, t => t.eah.Scope);
-                if (count == 0 && found.TrueForAll(t => t.eah.Details != null) && scopes.Count == 1)
+                var scopes = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Scope);
+                if (count == 0 && found.TrueForAll(t => t.handlerInfo.Details != null) && scopes.Count == 1)
                 {
-                    var details = PackageHelper.ToDistinctSet(found, t => t.eah.Details);
+                    var details = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Details);
                     if (details.Count == 1)
                     {
                         RemoveElements(details);
@@ -448,7 +448,7 @@ namespace Templating
 
                 var label = GetString(14374) + labelCounter++;
                 var names = new HashSet<string>();
-                foreach (var tag in found) names.Add(tag.Context().Extra);
+                foreach (var tag in found) names.Add(tag.Context.Extra);
 
                 if (sheets.Count > 0)
                 {
@@ -522,13 +522,13 @@ namespace Templating
             // reference to its element, so the pattern can match tags that span several runs.
             foreach (var element in roots.Descendants())
             {
-                if (element.Name == XmlNames3.vl)
+                if (element.Name == XmlNames3.Text)
                 {
                     var value = element.Value;
                     text.Append(value);
                     refs.Add(new ElementRef(element, value));
                 }
-                else if (element.Name == XmlNames3.xd)
+                else if (element.Name == XmlNames3.Hyperlink)
                 {
                     var attribute = element.Attribute(PackageHelper.RelationshipName);
                     if (attribute != null)
@@ -554,13 +554,13 @@ namespace Templating
                             }
                         }
                     }
-                    AddAttributeTag(refs, text, element, XmlNames3.xe, element.Name);
+                    AddAttributeTag(refs, text, element, XmlNames3.XmlName47, element.Name);
                 }
-                else if (element.Name == XmlNames3.vq)
+                else if (element.Name == XmlNames3.XmlName7)
                 {
-                    AddAttributeTag(refs, text, element, XmlNames3.vr, element.Name);
+                    AddAttributeTag(refs, text, element, XmlNames3.XmlName8, element.Name);
                 }
-                else if (element.Name == XmlNames3.vs)
+                else if (element.Name == XmlNames3.XmlName9)
                 {
                     var value = element.Value;
                     text.Append(value);
@@ -576,19 +576,19 @@ namespace Templating
                     else if (prefix == null && startMarker != null && element.Value.StartsWith(GetString(15142), StringComparison.Ordinal) && element.Parent != null)
                     {
                         var container = element.Parent.Parent;
-                        if (container != null && container.Name == XmlNames3.xd && container.Attribute(XmlNames3.xf) != null
+                        if (container != null && container.Name == XmlNames3.Hyperlink && container.Attribute(XmlNames3.XmlName48) != null
                             || PackageHelper.FindAncestor(element, startMarker.Name) == startMarker)
                             endMarkers.Add(element);
                     }
                 }
-                else if (element.Name == XmlNames3.xp)
+                else if (element.Name == XmlNames3.ChartName)
                 {
                     var sheet = builder.ResolveFormat(element);
                     if (sheet != null)
                     {
                         foreach (var tagName in sheet.workbookStore.Tags)
                         {
-                            foreach (DocumentPartWriter writer in sheet.workbookStore.hyd(tagName).Remaining())
+                            foreach (DocumentPartWriter writer in sheet.workbookStore.GetEntry(tagName).Remaining())
                             {
                                 text.Append(writer.Name);
                                 var typed = new TypedElement<SheetExpander>(element, element.Name, writer.Name, writer.Dispatch, null, sheet);
@@ -597,29 +597,29 @@ namespace Templating
                         }
                     }
                 }
-                else if (element.Name == XmlNames3.wm)
+                else if (element.Name == XmlNames3.XmlName29)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(10236), PackageHelper.ImageRelatedName);
                 }
-                else if (element.Name == XmlNames3.xn)
+                else if (element.Name == XmlNames3.XmlName56)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(15164), element.Name);
                 }
-                else if (element.Name == XmlNames3.xl)
+                else if (element.Name == XmlNames3.XmlName54)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(15180), element.Name);
                 }
-                else if (element.Name == XmlNames3.xg)
+                else if (element.Name == XmlNames3.XmlName49)
                 {
                     AddBookmarkTag(refs, text, element, builder.FindStartBookmark(element));
                 }
-                else if (element.Name == XmlNames3.xh)
+                else if (element.Name == XmlNames3.XmlName50)
                 {
                     AddBookmarkTag(refs, text, element, builder.FindEndBookmark(element));
                 }
-                else if (element.Name == XmlNames3.xi || element.Name == XmlNames3.xj)
+                else if (element.Name == XmlNames3.XmlName51 || element.Name == XmlNames3.XmlName52)
                 {
-                    AddAttributeTag(refs, text, element, XmlNames3.wq, element.Name);
+                    AddAttributeTag(refs, text, element, XmlNames3.Val, element.Name);
                 }
             }
 
@@ -642,23 +642,23 @@ namespace Templating
                 // the kinds checked here, or text.
                 blockStart = first.NextNode as XElement ?? first;
                 XElement next;
-                for (var current = blockStart; current != null && current.Name == XmlNames3.vy; current = next)
+                for (var current = blockStart; current != null && current.Name == XmlNames3.Paragraph; current = next)
                 {
                     next = current.NextNode as XElement;
                     var properties = current.FirstNode as XElement;
-                    if (properties != null && properties.Name == XmlNames3.vz && properties.Element(XmlNames3.wa) != null)
+                    if (properties != null && properties.Name == XmlNames3.XmlName16 && properties.Element(XmlNames3.XmlName17) != null)
                     {
                         blockStart = current;
                         break;
                     }
-                    foreach (var run in current.Elements(XmlNames3.vk))
+                    foreach (var run in current.Elements(XmlNames3.Run))
                     {
                         var child = run.FirstNode as XElement;
                         if (child != null)
                         {
-                            if (child.Name == XmlNames3.wj)
+                            if (child.Name == XmlNames3.XmlName26)
                             {
-                                var kind = child.Attribute(XmlNames3.wk);
+                                var kind = child.Attribute(XmlNames3.XmlName27);
                                 if (kind != null && kind.Value == GetString(15190))
                                 {
                                     blockStart = current;
@@ -666,9 +666,9 @@ namespace Templating
                                     break;
                                 }
                             }
-                            else if (child.Name == XmlNames3.wi)
+                            else if (child.Name == XmlNames3.Break)
                             {
-                                var kind = child.Attribute(XmlNames3.wh);
+                                var kind = child.Attribute(XmlNames3.XmlName24);
                                 if (kind != null && kind.Value == GetString(15200))
                                 {
                                     blockStart = current;
@@ -677,7 +677,7 @@ namespace Templating
                                 }
                             }
                         }
-                        if (run.Element(XmlNames3.vl) != null)
+                        if (run.Element(XmlNames3.Text) != null)
                         {
                             next = null;
                             break;
@@ -692,10 +692,10 @@ namespace Templating
         private void AddBookmarkTag(List<ElementRef> refs, StringBuilder text, XElement element, TemplateBuilder.BookmarkRef bookmark)
         {
             if (bookmark == null) return;
-            var value = bookmark.BuildText();
+            var value = bookmark.BuildText;
             if (!TagHelper.IsTagMatch(value, pattern)) return;
             text.Append(value);
-            Action<object> setter = v => PackageHelper.ReplaceInRuns(bookmark.Bookmarks, bookmark.BuildText(), v != null ? v.ToString() : string.Empty, true, textBuffer);
+            Action<object> setter = v => PackageHelper.ReplaceInRuns(bookmark.Bookmarks, bookmark.BuildText, v != null ? v.ToString() : string.Empty, true, textBuffer);
             var typed = new TypedElement<TemplateBuilder.BookmarkRef>(element, element.Name, value, setter, null, bookmark);
             refs.Add(new ElementRef(typed, value));
         }
@@ -750,7 +750,7 @@ namespace Templating
             // After DiscardRange the index stays the same, since the next item moves into it.
             while (i < buffer.Available())
             {
-                if (buffer.Peek(i).eah.Kind == kind)
+                if (buffer.Peek(i).handlerInfo.Kind == kind)
                     buffer.DiscardRange(i);
                 else
                     i++;
@@ -770,7 +770,7 @@ namespace Templating
             // With this option present, only the selected occurrences are resized.
             if (found.Any(t => t.HasOption(GetString(14390)))) return false;
 
-            var defaults = found.Count(t => t.eah.UsesDefaults && !t.HasTail());
+            var defaults = found.Count(t => t.handlerInfo.UsesDefaults && !t.HasTail());
             if (defaults == found.Count)
             {
                 var changed = false;
@@ -778,17 +778,17 @@ namespace Templating
                 {
                     SlidingBuffer<DocumentTemplate> buffer;
                     if (!tagMap.TryGetValue(name, out buffer)) continue;
-                    var first = buffer.Current().eah;
+                    var first = buffer.Current().handlerInfo;
                     var firstIsCollection = first.ValueType == LayoutNode.ValueKind.Collection;
                     for (int count = buffer.Available(), i = 1; i < count; i++)
                     {
                         var tag = buffer.Peek(i);
-                        var layout = tag.eah;
+                        var layout = tag.handlerInfo;
                         var isCollection = layout.ValueType == LayoutNode.ValueKind.Collection;
                         // Stops at the first occurrence that does not use defaults, already has a
                         // tail, or lies in another part while sharing the first occurrence's
                         // collection kind.
-                        if (!layout.UsesDefaults || tag.HasTail() || !parts.Contains(tag.eaf) && firstIsCollection == isCollection)
+                        if (!layout.UsesDefaults || tag.HasTail() || !parts.Contains(tag.part) && firstIsCollection == isCollection)
                             break;
                         changed = changed || layout.Footer != first.Footer || layout.IsTopLevel != first.IsTopLevel
                             || layout.Target != first.Target || layout.Owner != first.Owner || layout.Container != first.Container;
@@ -816,12 +816,12 @@ namespace Templating
                     if (!tagMap.TryGetValue(name, out buffer)) continue;
                     var count = buffer.Available();
                     var first = buffer.Current();
-                    var firstLast = first.eae.Length > 0 ? first.eae[first.eae.Length - 1] : null;
+                    var firstLast = first.keyParts.Length > 0 ? first.keyParts[first.keyParts.Length - 1] : null;
                     for (var i = 1; i < count; i++)
                     {
                         var tag = buffer.Peek(i);
-                        var last = tag.eae.Length > 0 ? tag.eae[tag.eae.Length - 1] : null;
-                        if (parts.Contains(tag.eaf))
+                        var last = tag.keyParts.Length > 0 ? tag.keyParts[tag.keyParts.Length - 1] : null;
+                        if (parts.Contains(tag.part))
                         {
                             if (tag.HasTail() && tails.Contains(tag.GetTail()) || !tag.HasTail() && firstLast == last)
                             {
@@ -848,7 +848,7 @@ namespace Templating
             if (changed && count > 0)
             {
                 var label = GetString(14374) + labelCounter++;
-                foreach (var tag in found) tag.SetTail(label, tagMap[tag.Context().Extra]);
+                foreach (var tag in found) tag.SetTail(label, tagMap[tag.Context.Extra]);
             }
             if (count == 1) return true;
 
@@ -863,11 +863,11 @@ namespace Templating
             }
 
             var ordered = (from tag in found
-                           let isMain = tag.eaf == builder.MainPart.Part
-                           let source = isMain ? tag.eah.Source : builder.FindPartNode(tag.eaf)
+                           let isMain = tag.part == builder.MainPart.Part
+                           let source = isMain ? tag.handlerInfo.Source : builder.FindPartNode(tag.part)
                            where source != null && source.Document != null
                            let bodyElement = isMain
-                               ? tag.eah.Ancestors.FirstOrDefault(elements.Contains)
+                               ? tag.handlerInfo.Ancestors.FirstOrDefault(elements.Contains)
                                : source.Ancestors().FirstOrDefault(elements.Contains)
                            where bodyElement != null
                            let position = elements.IndexOf(bodyElement)
@@ -880,13 +880,13 @@ namespace Templating
             // When all tags sit under the same last body element and inside a section element,
             // only those section elements are removed.
             if (count == 0 && !keepTogether && ordered.TrueForAll(e => e == lastOrdered)
-                && found.TrueForAll(t => t.eah.Ancestors.Exists(IsSectionElement)))
+                && found.TrueForAll(t => t.handlerInfo.Ancestors.Exists(IsSectionElement)))
             {
-                RemoveElements(PackageHelper.ToDistinctSet(found, t => t.eah.Ancestors.Find(IsSectionElement)));
+                RemoveElements(PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Ancestors.Find(IsSectionElement)));
                 return true;
             }
 
-            if (count == 0 && !keepTogether && found.TrueForAll(t => t.eah.Details != null))
+            if (count == 0 && !keepTogether && found.TrueForAll(t => t.handlerInfo.Details != null))
             {
                 var common = FindCommonAncestor(found);
                 if (common != null)
@@ -918,17 +918,17 @@ namespace Templating
                     // stops at the element before it so the document keeps its last section
                     // settings; an earlier paragraph with at most one run, holding nothing or just
                     // one element of the checked kind, is pulled into the range.
-                    if (end.Name == XmlNames3.wa && end != first && end == lastBodyElement)
+                    if (end.Name == XmlNames3.XmlName17 && end != first && end == lastBodyElement)
                     {
                         end = elements[elements.Count - 2];
                         var previous = first.PreviousNode as XElement;
-                        if (previous != null && previous.Elements(XmlNames3.vk).Count() < 2)
+                        if (previous != null && previous.Elements(XmlNames3.Run).Count() < 2)
                         {
-                            var run = previous.Element(XmlNames3.vk);
+                            var run = previous.Element(XmlNames3.Run);
                             if (run != null)
                             {
                                 var children = run.Elements().ToList();
-                                if (children.Count == 0 || children.Count == 1 && children[0].Name == XmlNames3.wi)
+                                if (children.Count == 0 || children.Count == 1 && children[0].Name == XmlNames3.Break)
                                     first = previous;
                             }
                             else
@@ -973,7 +973,7 @@ namespace Templating
                 var blocks = builder.BuildBlocks(count - 1, hasOption, ordered[0], lastOrdered, hasMarkedTag, blockStart);
                 var prefix = GetString(14374) + labelCounter++ + GetString(3750);
                 var names = new HashSet<string>();
-                foreach (var tag in found) names.Add(tag.Context().Extra);
+                foreach (var tag in found) names.Add(tag.Context.Extra);
                 // The name filter is dropped when every known tag is being repeated, since
                 // filtering would change nothing.
                 if (names.Count == tagMap.Count) names = null;
@@ -985,7 +985,7 @@ namespace Templating
 
         private static bool IsSectionElement(XElement element)
         {
-            return element.Name == XmlNames3.xk || element.Name == XmlNames3.wl;
+            return element.Name == XmlNames3.XmlName53 || element.Name == XmlNames3.XmlName28;
         }
 
         /// <summary>
@@ -994,10 +994,10 @@ namespace Templating
         /// </summary>
         private static SheetExpander ResolveSheet(DocumentTemplate tag, HashSet<XElement> footers)
         {
-            if (tag.eah.Owner == null) return null;
-            if (tag.eah.Footer == null) return tag.eah.Owner;
-            if (footers.Contains(tag.eah.Footer)) return null;
-            return tag.eah.Owner;
+            if (tag.handlerInfo.Owner == null) return null;
+            if (tag.handlerInfo.Footer == null) return tag.handlerInfo.Owner;
+            if (footers.Contains(tag.handlerInfo.Footer)) return null;
+            return tag.handlerInfo.Owner;
         }
 
         /// <summary>
@@ -1007,14 +1007,14 @@ namespace Templating
         /// </summary>
         private static XElement FindCommonAncestor(List<DocumentTemplate> found)
         {
-            var ancestors = found[0].eah.Ancestors;
+            var ancestors = found[0].handlerInfo.Ancestors;
             for (var i = ancestors.Count - 1; i >= 0; i--)
             {
                 var candidate = ancestors[i];
-                if (candidate.Name != XmlNames3.xv) continue;
+                if (candidate.Name != XmlNames3.XmlName63) continue;
                 var shared = true;
                 for (var j = 1; shared && j < found.Count; j++)
-                    shared = found[j].eah.Ancestors.Contains(candidate);
+                    shared = found[j].handlerInfo.Ancestors.Contains(candidate);
                 if (shared) return candidate;
             }
             return null;
@@ -1029,31 +1029,31 @@ namespace Templating
         {
             // Nothing is done when the removed range reached the end of the list or the last body
             // element is not section properties.
-            if (end == elements.Count || lastBodyElement.Name != XmlNames3.wa) return;
-            var section = lastBodyElement.Element(XmlNames3.wc);
+            if (end == elements.Count || lastBodyElement.Name != XmlNames3.XmlName17) return;
+            var section = lastBodyElement.Element(XmlNames3.XmlName19);
             if (section == null) return;
 
             for (var i = end; i < elements.Count; i++)
             {
-                var properties = elements[i].Element(XmlNames3.vz);
+                var properties = elements[i].Element(XmlNames3.XmlName16);
                 if (properties == null) continue;
-                var sectionProperties = properties.Element(XmlNames3.wa);
+                var sectionProperties = properties.Element(XmlNames3.XmlName17);
                 // A later section break still exists, so the final section keeps its own settings.
-                if (sectionProperties != null && sectionProperties.Element(XmlNames3.wc) != null) return;
+                if (sectionProperties != null && sectionProperties.Element(XmlNames3.XmlName19) != null) return;
             }
 
             XElement previous = null;
             for (var i = start - 1; previous == null && i >= 0; i--)
             {
-                var properties = elements[i].Element(XmlNames3.vz);
+                var properties = elements[i].Element(XmlNames3.XmlName16);
                 if (properties == null) continue;
-                var sectionProperties = properties.Element(XmlNames3.wa);
-                if (sectionProperties != null) previous = sectionProperties.Element(XmlNames3.wc);
+                var sectionProperties = properties.Element(XmlNames3.XmlName17);
+                if (sectionProperties != null) previous = sectionProperties.Element(XmlNames3.XmlName19);
             }
             if (previous == null) return;
 
-            var previousType = previous.Attribute(XmlNames3.wd);
-            var currentType = section.Attribute(XmlNames3.wd);
+            var previousType = previous.Attribute(XmlNames3.XmlName20);
+            var currentType = section.Attribute(XmlNames3.XmlName20);
             // Nothing changes when both types are missing or both have the same value.
             if (previousType == null && currentType == null
                 || previousType != null && currentType != null && previousType.Value == currentType.Value)
@@ -1093,7 +1093,7 @@ namespace Templating
             foreach (var writer in writers)
             {
                 text.Append(writer.Name);
-                var typed = new TypedElement<SheetExpander>(sheet.RootElement, XmlNames3.xp, writer.Name, writer.Dispatch, null, sheet);
+                var typed = new TypedElement<SheetExpander>(sheet.RootElement, XmlNames3.ChartName, writer.Name, writer.Dispatch, null, sheet);
                 refs.Add(new ElementRef(typed, writer.Name));
             }
 
@@ -1113,10 +1113,10 @@ namespace Templating
         {
             // Candidate rows are the row-named ancestors of the first tag, narrowed to those
             // shared by every other tag; the last remaining one is returned.
-            var candidates = found[0].eah.Ancestors.FindAll(e => e.Name == XmlNames3.vo);
+            var candidates = found[0].handlerInfo.Ancestors.FindAll(e => e.Name == XmlNames3.Table);
             for (var i = 1; i < found.Count; i++)
             {
-                var ancestors = found[i].eah.Ancestors;
+                var ancestors = found[i].handlerInfo.Ancestors;
                 candidates = candidates.FindAll(ancestors.Contains);
             }
             // Returns null when the tags share no row.
@@ -1128,10 +1128,10 @@ namespace Templating
         {
             // Sorting by body element lets the first and last tags mark the range that holds all
             // of them.
-            found.Sort((left, right) => DocumentOrder.Compare(left.eah.Body, right.eah.Body));
-            var first = found[0].eah.Body;
-            var last = found[found.Count - 1].eah.Body;
-            Duplicate(names, count, first, last, label, spans, topLevel || found.Any(t => t.eah.IsTopLevel), found);
+            found.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Body, right.handlerInfo.Body));
+            var first = found[0].handlerInfo.Body;
+            var last = found[found.Count - 1].handlerInfo.Body;
+            Duplicate(names, count, first, last, label, spans, topLevel || found.Any(t => t.handlerInfo.IsTopLevel), found);
         }
 
         private void ExpandList(HashSet<string> names, int count, List<DocumentTemplate> found, string label, bool spans)
@@ -1139,10 +1139,10 @@ namespace Templating
             if (found.Count == 0) return;
             // Tags are ordered by their list index so that first and last span the list items in
             // order.
-            found.Sort((left, right) => left.eah.Index - right.eah.Index);
-            var level = found[0].eah.LineNumber;
-            var first = found[0].eah.Target;
-            var next = found[found.Count - 1].eah.Target;
+            found.Sort((left, right) => left.handlerInfo.Index - right.handlerInfo.Index);
+            var level = found[0].handlerInfo.LineNumber;
+            var first = found[0].handlerInfo.Target;
+            var next = found[found.Count - 1].handlerInfo.Target;
             XElement last;
             var numbering = builder.Writer;
             // The range is extended past the last tag's paragraph while following paragraphs sit
@@ -1165,24 +1165,24 @@ namespace Templating
                     current = current.NextNode as XElement;
                     if (numbering.GetNumId(current).Length == 0 && numbering.HasKnownNumbering(current))
                     {
-                        var properties = current.Element(XmlNames3.vz);
+                        var properties = current.Element(XmlNames3.XmlName16);
                         if (properties != null)
                         {
-                            var numbered = properties.Element(XmlNames3.we);
+                            var numbered = properties.Element(XmlNames3.XmlName21);
                             if (numbered != null)
                             {
-                                if (numbered.Element(XmlNames3.wt) == null)
+                                if (numbered.Element(XmlNames3.XmlName36) == null)
                                 {
-                                    var reference = new XElement(XmlNames3.wt);
-                                    reference.SetAttributeValue(XmlNames3.wq, style);
+                                    var reference = new XElement(XmlNames3.XmlName36);
+                                    reference.SetAttributeValue(XmlNames3.Val, style);
                                     numbered.Add(reference);
                                 }
                             }
                             else if (numbering.IsStyleLinked(current))
                             {
-                                numbered = new XElement(XmlNames3.we);
-                                var reference = new XElement(XmlNames3.wt);
-                                reference.SetAttributeValue(XmlNames3.wq, style);
+                                numbered = new XElement(XmlNames3.XmlName21);
+                                var reference = new XElement(XmlNames3.XmlName36);
+                                reference.SetAttributeValue(XmlNames3.Val, style);
                                 numbered.Add(reference);
                                 properties.Add(numbered);
                             }
@@ -1231,8 +1231,8 @@ namespace Templating
                     else
                     {
                         tag = buffer.Peek(++index);
-                        if (found && section != null && tag != null && tag.eah.Container != null
-                            && tag.eac == document && tag.eah.Container.IsAfter(section))
+                        if (found && section != null && tag != null && tag.handlerInfo.Container != null
+                            && tag.doc == document && tag.handlerInfo.Container.IsAfter(section))
                             break;
                     }
                 }
@@ -1252,11 +1252,11 @@ namespace Templating
                 element.Remove();
                 // Only parents of the cell element name are tracked, since a cell left without any
                 // paragraph gets a fresh empty paragraph below.
-                if (parent.Name == XmlNames3.vm) cells.Add(parent);
+                if (parent.Name == XmlNames3.Cell) cells.Add(parent);
             }
             foreach (var cell in cells)
             {
-                if (cell.Element(XmlNames3.vy) == null)
+                if (cell.Element(XmlNames3.Paragraph) == null)
                     cell.Add(new XElement(EmptyParagraph));
             }
         }
@@ -1272,9 +1272,9 @@ namespace Templating
                 return;
             }
 
-            var part = found[0].eaf;
+            var part = found[0].part;
             var paths = (from tag in found
-                         let path = builder.ResolvePath(tag.eah.Label, tag.eah.Kind)
+                         let path = builder.ResolvePath(tag.handlerInfo.Label, tag.handlerInfo.Kind)
                          where path != null
                          select path).ToList();
             var repeats = TemplateBuilder.BuildRepeatMap(paths, count - 1);
@@ -1336,10 +1336,10 @@ namespace Templating
                 // before the start marker.
                 var accepted = (prefix == null || !template.HasOption(GetString(15242)))
                     && (prefix != null || owner.blockEnd == null
-                        || added == null && !template.eah.Ancestors.Contains(owner.startMarker)
+                        || added == null && !template.handlerInfo.Ancestors.Contains(owner.startMarker)
                             && (template.IsInScope(owner.blockEnd)
-                                || template.eah.ValueType != default(LayoutNode.ValueKind)
-                                || owner.startMarker.IsAfter(template.eah.Source)));
+                                || template.handlerInfo.ValueType != default(LayoutNode.ValueKind)
+                                || owner.startMarker.IsAfter(template.handlerInfo.Source)));
                 if (!accepted) return false;
 
                 // Insertion is sorted, and the last collected element is used to decide placement
@@ -1357,7 +1357,7 @@ namespace Templating
                     var first = existing.Current();
                     if (!first.HasTail())
                     {
-                        var names = first.eah.Names;
+                        var names = first.handlerInfo.Names;
                         // The tail comes from the first occurrence's last name, or a new label
                         // from the counter when it has none.
                         var tail = names.Length != 0

@@ -124,6 +124,15 @@ internal sealed partial class RangeReference
 	{
 	}
 
+	/// <summary>
+	/// Builds a range from two parsed cells: letters only give a start-anchored range, numbers only a
+	/// column-anchored one, and each '$' sets the flag that AppendTo writes back in its place.
+	/// </summary>
+	internal RangeReference(PackagePart sheetPart, RangeReference.CellPart start, RangeReference.CellPart end)
+		: this(sheetPart, start.IsRowUnspecified(), start.IsColumnUnspecified(), start.IsRowAbsolute, start.IsColumnAbsolute, start.ColumnName(), start.Row, end.IsRowAbsolute, end.IsColumnAbsolute, end.ColumnName(), end.Row)
+	{
+	}
+
 	public RangeReference(PackagePart sheetPart, bool isStartAnchored, bool isStartColumnAnchored, bool isEndPartial, bool isEndAnchored, string startCell, int firstColumn, bool isEndColumnAnchored, bool isStartRowAnchored, string endCell, int lastColumn)
 	{
 		this.SheetPart = sheetPart;
@@ -1026,6 +1035,12 @@ internal sealed partial class RangeReference
 	// Utility structure for row and column positions.
 	public partial struct CellPosition
 	{
+		public CellPosition(int column3, int row)
+		{
+			this.Column3 = column3;
+			this.Row = row;
+		}
+
 		public bool Intersects(RangeReference range)
 		{
 			if (this.Row < range.GetFirstRow() || this.Row > range.GetLastRow())

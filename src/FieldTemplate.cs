@@ -40,6 +40,20 @@ namespace Templating
 		private string overrideValue;
 		private static readonly string[] Literals;
 
+		static FieldTemplate()
+		{
+			NoTargets = new RangeReference[0];
+			// One literal token per ASCII character, indexed by the character itself.
+			SingleCharTokens = new FieldTemplate.Token[128];
+			StringBuilder scratch = new StringBuilder();
+			for ( int index = 0; index < SingleCharTokens.Length; index++ )
+			{
+				SingleCharTokens[ index ] = new FieldTemplate.Token( ( (char)index ).ToString(), scratch );
+			}
+			// The error literal SharedStringTable writes (entry 28470) is the only one read elsewhere.
+			Literals = new string[] { StringTable.GetString( 28470 ) };
+		}
+
 		// Returns true if the formula has been modified.
 		public bool IsChanged()
 		{

@@ -2,7 +2,25 @@ using System.IO;
 
 namespace Templating
 {
+    /// <summary>
+    /// A seekable in-memory buffer: empty, or a copy of a stream's remaining content, positioned at its start.
+    /// </summary>
     internal sealed class ImageBuffer : MemoryStream
     {
+        public ImageBuffer()
+        {
+        }
+
+        public ImageBuffer(Stream source)
+        {
+            source.CopyTo(this);
+            Position = 0;
+        }
+
+        /// <summary>Copies the whole buffer, whatever its position, to the target, which stays open.</summary>
+        public void hkn(Stream target)
+        {
+            WriteTo(target);
+        }
     }
 }

@@ -389,7 +389,7 @@ namespace Templating
 			PackagePart original = this.package.GetPart(originalUri);
 			XDocument document = PackageHelper.LoadDocument(original);
 			this.Indexer.Relationships.CopyRelationships(original, copy);
-			PartRewriter3.Rewrite(document, this.Indexer, sourcePart, part);
+			PartRewriter3.Retarget(document, this.Indexer, sourcePart, part);
 			PackageHelper.SaveDocument(copy, document, this.cancellationToken);
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationships(copy))
 			{
@@ -455,7 +455,7 @@ namespace Templating
 				XDocument notesDocument = PackageHelper.LoadDocument(this.package.GetPart(notesUri));
 				this.Indexer.Relationships.AddRelationship(commentPart, notesPart.Uri.OriginalString, StringTable.Get(18424), TargetMode.Internal, null);
 				this.Indexer.AddPageElement(sheetId, notesPart.Uri);
-				XAttribute attribute = notesDocument.Root.Attribute(PackageHelper.MarkerAttribute);
+				XAttribute attribute = notesDocument.Root.Attribute(PackageHelper.RelationshipName);
 				if (attribute != null)
 				{
 					attribute.Remove();

@@ -11,7 +11,9 @@ namespace Templating
         {
             Primary,
             Secondary,
-            Other
+            Other,
+            // The kind whose two root names hold parts that come several to a document.
+            Collection = Secondary
         }
 
         public readonly XElement Source;
@@ -43,11 +45,11 @@ namespace Templating
             Owner = typed != null ? typed.Payload : null;
             Ancestors = new List<XElement>(source.Ancestors());
             Ancestors.Reverse();
-            Target = PackageHelper.FindAncestor(source, XmlNames3.vy);
-            Body = PackageHelper.FindAncestor(source, XmlNames3.vn);
+            Target = PackageHelper.FindAncestor(source, XmlNames3.Paragraph);
+            Body = PackageHelper.FindAncestor(source, XmlNames3.Row);
             if (Body != null)
             {
-                Footer = PackageHelper.FindAncestor(Body, XmlNames3.vo);
+                Footer = PackageHelper.FindAncestor(Body, XmlNames3.Table);
             }
 
             NumberingResolver resolver = builder.Writer;
@@ -85,9 +87,9 @@ namespace Templating
                         }
                     }
                     Container = PreviousSibling;
-                    // If the first item's parent is not the XmlNames3.wn element, the container
+                    // If the first item's parent is not the XmlNames3.Body element, the container
                     // becomes its third ancestor counted from the document root.
-                    if (Container.Parent.Name != XmlNames3.wn)
+                    if (Container.Parent.Name != XmlNames3.Body)
                     {
                         Container = Container.Ancestors().Reverse().Skip(2).FirstOrDefault();
                     }
@@ -118,18 +120,18 @@ namespace Templating
             }
 
             // Ancestors runs from the root down, so Scope is the parent of the outermost
-            // XmlNames3.xu ancestor and Details the parent of the innermost one.
+            // XmlNames3.XmlName62 ancestor and Details the parent of the innermost one.
             XElement first = Ancestors.Find(HasScopeName);
             if (first != null)
             {
                 Scope = first.Parent;
                 XElement last = Ancestors.FindLast(HasScopeName);
                 Details = last.Parent;
-                XElement settings = Details.Element(XmlNames3.xw);
-                XElement entry = settings != null ? settings.Element(XmlNames3.xx) : null;
-                XAttribute kindAttribute = entry != null ? entry.Attribute(XmlNames3.xy) : null;
-                XAttribute labelAttribute = entry != null ? entry.Attribute(XmlNames3.xz) : null;
-                XAttribute commentAttribute = entry != null ? entry.Attribute(XmlNames3.ya) : null;
+                XElement settings = Details.Element(XmlNames3.XmlName64);
+                XElement entry = settings != null ? settings.Element(XmlNames3.XmlName65) : null;
+                XAttribute kindAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName66) : null;
+                XAttribute labelAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName67) : null;
+                XAttribute commentAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName68) : null;
                 // Kind, Label and Comment are set only when both the kind and label attributes
                 // exist; Comment may still be null.
                 if (kindAttribute != null && labelAttribute != null)
@@ -173,7 +175,7 @@ namespace Templating
 
         private static bool HasScopeName(XElement element)
         {
-            return element.Name == XmlNames3.xu;
+            return element.Name == XmlNames3.XmlName62;
         }
     }
 }

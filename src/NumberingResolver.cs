@@ -42,7 +42,7 @@ namespace Templating
       if (numbering == null)
         return;
 
-      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.wr))
+      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.XmlName34))
       {
         InstanceEntry instance = new InstanceEntry(element);
         // Entries without an id are not registered but still move the insertion anchor, so copies
@@ -60,7 +60,7 @@ namespace Templating
       // Keeps the last non-empty identifier in document order, not the largest. NextNsid skips
       // collisions.
       string lastNsid = string.Empty;
-      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.wu))
+      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.XmlName37))
       {
         AbstractEntry abstractEntry = new AbstractEntry(element);
         if (abstractEntry.Key.Length != 0)
@@ -75,13 +75,13 @@ namespace Templating
           }
         }
 
-        foreach (XElement level in element.Elements(XmlNames3.wg))
+        foreach (XElement level in element.Elements(XmlNames3.XmlName23))
         {
-          XAttribute levelAttribute = level.Attribute(XmlNames3.wf);
-          XElement styleElement = level.Element(XmlNames3.wb);
+          XAttribute levelAttribute = level.Attribute(XmlNames3.XmlName22);
+          XElement styleElement = level.Element(XmlNames3.XmlName18);
           if (levelAttribute != null && styleElement != null)
           {
-            XAttribute styleValue = styleElement.Attribute(XmlNames3.wq);
+            XAttribute styleValue = styleElement.Attribute(XmlNames3.Val);
             // Styles are loaded before this loop, so a definition taken from a style wins over one
             // taken from an abstract level. Among levels, the first one wins.
             if (styleValue != null && !styleDefinitions.ContainsKey(styleValue.Value))
@@ -108,25 +108,25 @@ namespace Templating
     /// </summary>
     private void LoadStyles(PartDocument document)
     {
-      foreach (XElement style in document.Document.Root.Elements(XmlNames3.wo))
+      foreach (XElement style in document.Document.Root.Elements(XmlNames3.XmlName31))
       {
-        XElement properties = style.Element(XmlNames3.vz);
-        XAttribute styleId = (XAttribute) GetAttribute(style, XmlNames3.wp);
+        XElement properties = style.Element(XmlNames3.XmlName16);
+        XAttribute styleId = (XAttribute) GetAttribute(style, XmlNames3.XmlName32);
         if (styleId != null && styleId.Value == (string) GetString(12302))
           hasListStyle = true;
         if (properties == null || styleId == null)
           continue;
 
-        XElement basedOn = style.Element(XmlNames3.ww);
+        XElement basedOn = style.Element(XmlNames3.XmlName39);
         if (basedOn == null)
           continue;
-        XElement numbering = properties.Element(XmlNames3.we);
+        XElement numbering = properties.Element(XmlNames3.XmlName21);
         if (numbering == null)
           continue;
 
         string numId = null;
         int? level = new int?();
-        XAttribute baseValue = (XAttribute) GetAttribute(basedOn, XmlNames3.wq);
+        XAttribute baseValue = (XAttribute) GetAttribute(basedOn, XmlNames3.Val);
         LevelDefinition baseDefinition;
         // The base must already be in the dictionary, so it has to appear earlier in this or an
         // earlier styles part.
@@ -140,19 +140,19 @@ namespace Templating
           continue;
         }
 
-        XElement levelElement = (XElement) GetChildElement(numbering, XmlNames3.wf);
+        XElement levelElement = (XElement) GetChildElement(numbering, XmlNames3.XmlName22);
         if (levelElement != null)
         {
-          XAttribute levelValue = (XAttribute) GetAttribute(levelElement, XmlNames3.wq);
+          XAttribute levelValue = (XAttribute) GetAttribute(levelElement, XmlNames3.Val);
           int parsed;
           if (levelValue != null && int.TryParse((string) GetAttributeValue(levelValue), out parsed))
             level = new int?(parsed);
         }
 
-        XElement numIdElement = numbering.Element(XmlNames3.wt);
+        XElement numIdElement = numbering.Element(XmlNames3.XmlName36);
         if (numIdElement != null)
         {
-          XAttribute numIdValue = numIdElement.Attribute(XmlNames3.wq);
+          XAttribute numIdValue = numIdElement.Attribute(XmlNames3.Val);
           if (numIdValue != null)
             numId = (string) GetAttributeValue(numIdValue);
         }
@@ -170,15 +170,15 @@ namespace Templating
     {
       if (paragraph == null)
         return false;
-      XElement properties = paragraph.Element(XmlNames3.vz);
+      XElement properties = paragraph.Element(XmlNames3.XmlName16);
       if (properties == null)
         return false;
-      if (properties.Element(XmlNames3.we) != null)
+      if (properties.Element(XmlNames3.XmlName21) != null)
         return true;
-      XElement style = properties.Element(XmlNames3.wb);
+      XElement style = properties.Element(XmlNames3.XmlName18);
       if (style == null)
         return false;
-      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.wq);
+      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.Val);
       if (value == null)
         return false;
       return styleDefinitions.ContainsKey(value.Value);
@@ -188,15 +188,15 @@ namespace Templating
     {
       if (paragraph == null)
         return false;
-      XElement properties = paragraph.Element(XmlNames3.vz);
+      XElement properties = paragraph.Element(XmlNames3.XmlName16);
       if (properties == null)
         return false;
-      if ((XElement) GetChildElement(properties, XmlNames3.we) != null)
+      if ((XElement) GetChildElement(properties, XmlNames3.XmlName21) != null)
         return true;
-      XElement style = (XElement) GetChildElement(properties, XmlNames3.wb);
+      XElement style = (XElement) GetChildElement(properties, XmlNames3.XmlName18);
       if (style == null)
         return false;
-      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.wq);
+      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.Val);
       if (value == null)
         return false;
       LevelDefinition definition;
@@ -216,16 +216,16 @@ namespace Templating
         return new int?();
       }
 
-      XElement properties = paragraph.Element(XmlNames3.vz);
+      XElement properties = paragraph.Element(XmlNames3.XmlName16);
       if (properties != null)
       {
-        XElement numbering = properties.Element(XmlNames3.we);
+        XElement numbering = properties.Element(XmlNames3.XmlName21);
         if (numbering == null)
           return GetStyleLevel(properties);
-        XElement level = numbering.Element(XmlNames3.wf);
+        XElement level = numbering.Element(XmlNames3.XmlName22);
         if (level != null)
         {
-          string text = level.Attribute(XmlNames3.wq).Value;
+          string text = level.Attribute(XmlNames3.Val).Value;
           int parsed;
           if (PackageHelper.TryParseDigits(0, text, text.Length, out parsed))
           {
@@ -243,10 +243,10 @@ namespace Templating
 
     private int? GetStyleLevel(XElement properties)
     {
-      XElement style = properties.Element(XmlNames3.wb);
+      XElement style = properties.Element(XmlNames3.XmlName18);
       if (style == null)
         return new int?();
-      XAttribute value = style.Attribute(XmlNames3.wq);
+      XAttribute value = style.Attribute(XmlNames3.Val);
       LevelDefinition definition;
       if (value != null && styleDefinitions.TryGetValue(value.Value, out definition))
         return definition.StartValue;
@@ -255,10 +255,10 @@ namespace Templating
 
     private string GetStyleNumId(XElement properties)
     {
-      XElement style = properties.Element(XmlNames3.wb);
+      XElement style = properties.Element(XmlNames3.XmlName18);
       if (style == null)
         return string.Empty;
-      XAttribute value = style.Attribute(XmlNames3.wq);
+      XAttribute value = style.Attribute(XmlNames3.Val);
       if (value == null)
         return string.Empty;
       LevelDefinition definition;
@@ -269,14 +269,14 @@ namespace Templating
 
     public string GetNumId(XElement paragraph)
     {
-      XElement properties = paragraph.Element(XmlNames3.vz);
-      XElement numbering = properties.Element(XmlNames3.we);
+      XElement properties = paragraph.Element(XmlNames3.XmlName16);
+      XElement numbering = properties.Element(XmlNames3.XmlName21);
       if (numbering == null)
         return string.Empty;
-      XElement numId = numbering.Element(XmlNames3.wt);
+      XElement numId = numbering.Element(XmlNames3.XmlName36);
       if (numId == null)
         return string.Empty;
-      return ((XAttribute) GetAttribute(numId, XmlNames3.wq)).Value;
+      return ((XAttribute) GetAttribute(numId, XmlNames3.Val)).Value;
     }
 
     /// <summary>
@@ -284,13 +284,13 @@ namespace Templating
     /// </summary>
     public string GetParagraphStyleId(XElement paragraph)
     {
-      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.vz);
-      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.we);
+      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.XmlName16);
+      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.XmlName21);
       if (numbering != null)
       {
-        XElement numId = (XElement) GetChildElement(numbering, XmlNames3.wt);
+        XElement numId = (XElement) GetChildElement(numbering, XmlNames3.XmlName36);
         if (numId != null)
-          return (string) GetAttributeValue(GetAttribute(numId, XmlNames3.wq));
+          return (string) GetAttributeValue(GetAttribute(numId, XmlNames3.Val));
       }
 
       return GetStyleNumId(properties);
@@ -298,16 +298,16 @@ namespace Templating
 
     public void SetNumId(XElement paragraph, int numId)
     {
-      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.vz);
+      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.XmlName16);
       if (properties == null)
         return;
-      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.we);
+      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.XmlName21);
       if (numbering == null)
         return;
-      XElement numIdElement = (XElement) GetChildElement(numbering, XmlNames3.wt);
+      XElement numIdElement = (XElement) GetChildElement(numbering, XmlNames3.XmlName36);
       if (numIdElement == null)
         return;
-      numIdElement.SetAttributeValue(XmlNames3.wq, (object) numId);
+      numIdElement.SetAttributeValue(XmlNames3.Val, (object) numId);
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ namespace Templating
     {
       if (numberingDocument == null)
         return;
-      List<XElement> paragraphs = elements.DescendantsAndSelf(XmlNames3.vy).Where<XElement>(HasKnownNumbering).ToList<XElement>();
+      List<XElement> paragraphs = elements.DescendantsAndSelf(XmlNames3.Paragraph).Where<XElement>(HasKnownNumbering).ToList<XElement>();
       if (paragraphs.Count == 0)
         return;
       Dictionary<string, int> abstractMap = copyAbstracts ? new Dictionary<string, int>() : (Dictionary<string, int>) null;
@@ -345,7 +345,7 @@ namespace Templating
           // Advancing the anchor makes the next copy land after this one, and makes the id set on
           // the next line apply to the copy.
           lastInstance = lastInstance.NextNode as XElement;
-          lastInstance.SetAttributeValue(XmlNames3.wt, (object) newId);
+          lastInstance.SetAttributeValue(XmlNames3.XmlName36, (object) newId);
           if (copyAbstracts && abstractEntry != null)
           {
             int newAbstractId;
@@ -357,11 +357,11 @@ namespace Templating
               abstractMap[abstractEntry.Key] = newAbstractId;
               lastAbstract.AddAfterSelf((object) abstractEntry.Element4);
               lastAbstract = lastAbstract.NextNode as XElement;
-              lastAbstract.SetAttributeValue(XmlNames3.wv, (object) newAbstractId);
+              lastAbstract.SetAttributeValue(XmlNames3.XmlName38, (object) newAbstractId);
               if (abstractEntry.StyleName.Length != 0)
               {
                 string nsid = NextNsid();
-                lastAbstract.Element(XmlNames3.wx).SetAttributeValue(XmlNames3.wq, (object) nsid);
+                lastAbstract.Element(XmlNames3.XmlName40).SetAttributeValue(XmlNames3.Val, (object) nsid);
               }
 
               // The copies are registered under their new keys so later lookups by the new ids
@@ -370,7 +370,7 @@ namespace Templating
               abstracts[copiedAbstract.Key] = copiedAbstract;
             }
 
-            lastInstance.Element(XmlNames3.wv).SetAttributeValue(XmlNames3.wq, (object) newAbstractId);
+            lastInstance.Element(XmlNames3.XmlName38).SetAttributeValue(XmlNames3.Val, (object) newAbstractId);
           }
 
           InstanceEntry copiedInstance = new InstanceEntry(lastInstance);
@@ -480,7 +480,7 @@ namespace Templating
       public InstanceEntry(XElement element)
       {
         Element3 = element;
-        XAttribute id = (XAttribute) GetAttribute(element, XmlNames3.wt);
+        XAttribute id = (XAttribute) GetAttribute(element, XmlNames3.XmlName36);
         if (id != null)
         {
           Key = (string) GetValue(id);
@@ -491,14 +491,14 @@ namespace Templating
           Key = string.Empty;
         }
 
-        XElement abstractElement = (XElement) GetElement(element, XmlNames3.wv);
+        XElement abstractElement = (XElement) GetElement(element, XmlNames3.XmlName38);
         if (abstractElement == null)
         {
           AbstractKey = string.Empty;
           return;
         }
 
-        XAttribute abstractId = (XAttribute) GetAttribute(abstractElement, XmlNames3.wq);
+        XAttribute abstractId = (XAttribute) GetAttribute(abstractElement, XmlNames3.Val);
         AbstractKey = abstractId != null ? abstractId.Value : string.Empty;
       }
 
@@ -533,7 +533,7 @@ namespace Templating
       public AbstractEntry(XElement element)
       {
         Element4 = element;
-        XAttribute id = element.Attribute(XmlNames3.wv);
+        XAttribute id = element.Attribute(XmlNames3.XmlName38);
         if (id != null)
         {
           Key = (string) GetValue(id);
@@ -544,14 +544,14 @@ namespace Templating
           Key = string.Empty;
         }
 
-        XElement nsidElement = (XElement) GetElement(element, XmlNames3.wx);
+        XElement nsidElement = (XElement) GetElement(element, XmlNames3.XmlName40);
         if (nsidElement == null)
         {
           StyleName = string.Empty;
           return;
         }
 
-        XAttribute nsid = (XAttribute) GetAttribute(nsidElement, XmlNames3.wq);
+        XAttribute nsid = (XAttribute) GetAttribute(nsidElement, XmlNames3.Val);
         StyleName = (string) (nsid != null ? GetValue(nsid) : string.Empty);
       }
 

@@ -166,7 +166,7 @@ namespace Templating
             // written here.
             if (Context.Owner != null)
             {
-                Context.Owner.ggv(GetRequest().Extra, PathSegments, value);
+                Context.Owner.SetKeyedValue(GetRequest().Extra, PathSegments, value);
                 return;
             }
             RenderValue(elements, value, template, true);
@@ -348,7 +348,7 @@ namespace Templating
             }
             var link = uri.ToString();
             PackageHelper.ReplaceInRuns(targets, GetRequestName(), string.Empty, false, buffer);
-            var relationId = template.store.duq(Part, link, StringTable.jbq(19114), TargetMode.External, null);
+            var relationId = template.store.AddRelationship(Part, link, StringTable.jbq(19114), TargetMode.External, null);
             var parts = new string[5];
             parts[0] = StringTable.jbq(19272);
             parts[1] = relationId;
@@ -499,6 +499,12 @@ namespace Templating
             }
             RenderValue(cell.Descendants(XmlNames2.PackageName).ToArray(), value, template, false);
             return next;
+        }
+
+        // A table fills the rows like a jagged array of its rows' values; column names are not written.
+        void RenderTableRows(DataTable table, XElement cell, XElement row, int index, PackageTemplate template, bool useDenseLayout, bool useSparseLayout)
+        {
+            RenderArrayRows(table.Rows.Cast<DataRow>().Select(it => (Array)it.ItemArray).ToArray(), table.Rows.Count, table.Columns.Count, row, index, template, useDenseLayout, useSparseLayout);
         }
 
         void RenderArrayRows(Array[] rows, int rowCount, int columnCount, XElement row, int index, PackageTemplate template, bool useDenseLayout, bool useSparseLayout)

@@ -518,6 +518,10 @@ namespace Templating
             }
         }
 
+        private static object GetCell(Array cells, int row, int column) => cells.GetValue(row, column);
+
+        private static void SetCell(Array cells, int row, int column, object value) => cells.SetValue(value, row, column);
+
         private void MergeCells(XElement table)
         {
             var columns = table.Element(XmlNames2.HeightName);

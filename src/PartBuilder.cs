@@ -23,6 +23,8 @@ namespace Templating
                 Previous = a;
                 Next = c;
             }
+
+            public NeighborPair(SegmentNode a) : this(a, null) { }
         }
 
         internal sealed class SegmentNode
@@ -290,7 +292,7 @@ namespace Templating
                         foreach (var reference in entry.EntryRefs)
                         {
                             reference.Element7.Remove();
-                            Owner.indexer.day.RemoveRelationship(Owner.Source.Part, reference.Reference.Id);
+                            Owner.indexer.Relationships.RemoveRelationship(Owner.Source.Part, reference.Reference.Id);
                         }
                     }
 
@@ -458,7 +460,7 @@ namespace Templating
             {
                 var owner = entry.GetOwnerNode().Owner;
                 var target = PackageHelper.EscapeUri(a, owner.buffer);
-                owner.indexer.day.SetRelationshipTarget(owner.Source.Part, Reference.Id, target);
+                owner.indexer.Relationships.SetRelationshipTarget(owner.Source.Part, Reference.Id, target);
             }
         }
 
@@ -565,6 +567,12 @@ namespace Templating
             /// Element children are deep-copied so edits to the copy do not touch the source.
             /// AttributeList and ChildElements are shared with the source, not copied.
             /// </summary>
+            private SegmentEntry(SegmentNode a, int c)
+            {
+                node = a;
+                Start = c;
+            }
+
             internal SegmentEntry(SegmentNode a, int c, SegmentEntry f)
                 : this(a, c)
             {
@@ -605,7 +613,7 @@ namespace Templating
                     EntryRefs = new List<EntryReference>(1);
 
                 var owner = node.Owner;
-                var relationship = id == null ? null : owner.indexer.day.FindRelationship(owner.Source.Part, id.Value);
+                var relationship = id == null ? null : owner.indexer.Relationships.FindRelationship(owner.Source.Part, id.Value);
 
                 EntryRefs.Add(new EntryReference(this, a, relationship));
             }
@@ -760,7 +768,7 @@ namespace Templating
             indexer = c;
             partByTarget = c.GetPartByTarget;
             idForUri = c.GetIdForUri;
-            idFilter = c.IdGenerator.gwp;
+            idFilter = c.IdGenerator.IsNameReserved;
 
             partIndex = f;
 
@@ -1323,7 +1331,7 @@ namespace Templating
         {
             var copies = new List<EntryReference>(c.Count);
 
-            var relationships = indexer.day;
+            var relationships = indexer.Relationships;
 
             foreach (var source in c)
             {
@@ -1533,7 +1541,7 @@ namespace Templating
                 }
             }
 
-            if (indexer.Options.gcj && fields.Count > 0)
+            if (indexer.Options.IsEnabled && fields.Count > 0)
             {
                 string reference;
                 var dimension = document.Root.Element(XmlNames.XmlName29);

@@ -361,7 +361,7 @@ namespace Templating
             var result = new System.Collections.Generic.List<IndexEntry>(bucket.Entries.Count);
             // The positions of the writers' table nodes are taken once, so the per-entry check
             // below does not recompute them.
-            var positions = writers.Select(n => n.TableNode.eqk()).ToList();
+            var positions = writers.Select(n => n.TableNode.GetRange()).ToList();
 
             foreach (var entry in bucket.Entries)
             {

@@ -44,6 +44,13 @@ namespace Templating
 
 		private static readonly char[] Delimiters;
 
+		static PartLinkSet()
+		{
+			ByPosition = CompareByPosition;
+			// Characters escaped in column names: fresh placeholder entry 93002.
+			Delimiters = StringTable.jbq(93002).ToCharArray();
+		}
+
 		public bool HasChangedLinks()
 		{
 			return this.attributes.Count > 0 && this.templates.Count > 0;

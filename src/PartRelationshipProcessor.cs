@@ -10,6 +10,12 @@ using ELVIVEX.Templater.Configuration;
 
 namespace Templating
 {
+    internal static class RelationshipsAccessor
+    {
+        // Id attribute on the root of a related part; PackageIndexer.GetUriForId matches the same entry.
+        internal static readonly XName RelationshipTargetAttribute = StringTable.jbq(18628);
+    }
+
     /// <summary>
     /// Links each image relationship of a source part to a PackagePartEditor, then replays the span
     /// edits and saves through those editors.
@@ -56,7 +62,7 @@ namespace Templating
 
             foreach (var part in imagesPartsSource)
             {
-                var relationships = _template.PartImageDependenciesBeforeReplacement.GetRelationshipsByType(part, FilesHelper.ImageRelationshipType);
+                var relationships = _template.Relationships.GetRelationshipsByType(part, FilesHelper.ImageRelationshipType);
 
                 foreach (var relationship in relationships)
                 {

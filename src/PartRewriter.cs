@@ -5,6 +5,7 @@ namespace Templating
     using System.Globalization;
     using System.IO;
     using System.IO.Packaging;
+    using System.Linq;
     using System.Text;
     using System.Threading;
     using System.Xml.Linq;
@@ -148,6 +149,23 @@ namespace Templating
             protected readonly PartRewriter owner;
             public readonly bool isTopLevel;
             internal readonly XAttribute Attribute2;
+            /// <summary>
+            /// The inverse of UpdateLabels: the column element holds Column3 - 1, the row element Row.
+            /// Text runs and the first picture element's tag attribute (the roles the other
+            /// processors read) are kept for tag parsing.
+            /// </summary>
+            public ShapeNode(XElement element, XElement column, XElement row, PartRewriter owner, bool isTopLevel)
+            {
+                this.Element2 = element;
+                this.columnElement = column;
+                this.rowElement = row;
+                this.owner = owner;
+                this.isTopLevel = isTopLevel;
+                this.Position = new RangeReference.CellPosition(PackageHelper.ParseDigits(column.Value) + 1, PackageHelper.ParseDigits(row.Value));
+                this.textElements = element.Descendants(XmlNames.XmlName55).ToArray();
+                XElement picture = element.Descendants(XmlNames.XmlName62).FirstOrDefault();
+                this.Attribute2 = picture != null ? picture.Attribute(StringTable.jbq(10236)) : null;
+            }
             public string CollectText()
             {
                 // This reuses the owner's single buffer, which SetText and SetAttribute also pass
@@ -241,6 +259,14 @@ namespace Templating
             private readonly XElement endRowElement;
             private readonly XElement endColumnElement;
             private readonly RangeReference range;
+            public ImageNode(XElement element, XElement column, XElement row, PartRewriter owner, XElement endColumn, XElement endRow, bool isTopLevel)
+                : base(element, column, row, owner, isTopLevel)
+            {
+                this.endColumnElement = endColumn;
+                this.endRowElement = endRow;
+                // Inverse of UpdateLabels: the end elements hold the last column and last row as is.
+                this.range = new RangeReference(owner.relationshipsPart, RangeReference.ColumnNameAt(this.Position.Row), this.Position.Column3, RangeReference.ColumnNameAt(PackageHelper.ParseDigits(endRow.Value)), PackageHelper.ParseDigits(endColumn.Value));
+            }
             /// <summary>
             /// This brings the stored range in line with the current position before returning it,
             /// so the same range object is changed in place.

@@ -43,7 +43,7 @@ namespace Templating
             return withMatchCount.Select(it => it.ixu().ivb().cn).ToList();
         }
 
-        public bool FillTemplate(string prefix, ExpansionRunner expandable, IDataReader entityToProcess, bool? hasMetadata)
+        public bool Bind(string prefix, ExpansionRunner expandable, IDataReader entityToProcess, bool? hasMetadata)
         {
             bool result = false;
             var divider = expandable.templater;

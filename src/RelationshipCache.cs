@@ -119,6 +119,39 @@ namespace Templating
 			private PackagePart _part;
 			internal XDocument Document;
 
+			/// <summary>
+			/// Reads the part's relationships part if it exists. With a source document (a copied
+			/// part) the relationships part is made now and the copy is saved on the next SaveAll.
+			/// </summary>
+			internal RelationshipFile(PackagePart part, XDocument source = null)
+			{
+				this._original = part.Package;
+				this._uri = GetUri(part);
+				this._existingIds = new HashSet<string>();
+				this._rels = new List<RelationshipCache.Relationship>();
+				if (this._original.PartExists(this._uri))
+				{
+					this._part = this._original.GetPart(this._uri);
+					this.Document = source == null ? PackageHelper.LoadDocument(this._part) : null;
+				}
+				if (source != null)
+				{
+					this._part = this._part ?? this._original.CreatePart(this._uri, StringTable.GetString(20888));
+					this.Document = new XDocument(source);
+					this.IsDirty = true;
+				}
+				if (this.Document == null)
+				{
+					return;
+				}
+				foreach (XElement element in this.Document.Root.Elements())
+				{
+					RelationshipCache.Relationship rel = new RelationshipCache.Relationship(element);
+					this._rels.Add(rel);
+					this._existingIds.Add(rel.Id);
+				}
+			}
+
 			private static Uri GetUri(PackagePart part)
 			{
 				string originalString = part.Uri.OriginalString;

@@ -171,8 +171,8 @@ namespace Templating
                 tags.UnionWith(unprocessed);
             }
             var context = runner.context;
-            context.BindType(parentType, parentLookup.Members);
-            context.BindKeys(keys);
+            context.DefineType(parentType, parentLookup.Members);
+            context.IncludeFields(keys);
             context.Object(declaredType, declaredLookup.Members);
             var descriptors = binder.BuildTagDescriptors(prefix, declaredTags);
             // With this metadata each item renders into its own clone of the templater. The

@@ -85,7 +85,7 @@ namespace Templating
             var index = 0;
             foreach (var element in document.Descendants(XmlNames.XmlName08))
             {
-                items.Add(new StringItem(element, index++, builder));
+                items.Add(new StringItem(element, (index++).ToString(Invariant), builder));
             }
         }
 

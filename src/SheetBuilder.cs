@@ -43,6 +43,27 @@ namespace Templating {
         readonly HashSet<RangeReference> seenRanges;
         readonly List<RangeReference> mergedRanges;
 
+        public SheetBuilder(PackageIndexer indexer, PartIndex partIndex, CancellationToken cancellationToken) {
+            this.indexer = indexer;
+            this.partIndex = partIndex;
+            this.cancellationToken = cancellationToken;
+            Renderer = new PartRelationshipProcessor(indexer, cancellationToken);
+            sheets = new Dictionary<PackagePart, PartBuilder>();
+            rewriters = new List<PartRewriter3>();
+            templateSheetParts = new List<PackagePart>();
+            fragmentsByName = new Dictionary<string, XmlFragment[]>();
+            pendingFragments = new List<XmlFragment>();
+            buffer = new StringBuilder();
+            elements = new List<XElement>();
+            cellSlots = new CellSlot[0];
+            touchedLinks = new List<PartLinkSet>();
+            touchedFragments = new List<XmlFragment>();
+            ranges = new List<RangeReference>();
+            updatedFields = new HashSet<FieldTemplate>();
+            seenRanges = new HashSet<RangeReference>();
+            mergedRanges = new List<RangeReference>();
+        }
+
         /// <summary>
         /// Builds the per-sheet state before any data is written. Relationships are resolved first
         /// so that the link sets and drawings created below can see them. Rewriters for the other
@@ -58,13 +79,13 @@ namespace Templating {
                 var sheetPart = document.Part;
                 var links = new SortableRegistry<PartLinkSet>(PartLinkSet.ByPosition);
                 var sections = new List<PartRewriter>();
-                foreach (var rel in indexer.day.GetRelationshipsByType(sheetPart, StringTable.jbq(12012))) {
+                foreach (var rel in indexer.Relationships.GetRelationshipsByType(sheetPart, StringTable.jbq(12012))) {
                     var fileName = Path.GetFileName(rel.Target);
                     // Link parts are matched to a relationship by file name only. First throws if
                     // no link part has that name, whereas drawings without a match are simply
                     // skipped below.
                     var linkPart = linkParts.First(x => Path.GetFileName(x.Uri.ToString()) == fileName);
-                    var link = PartLinkSet.Create(indexer.day, rel, linkPart, sheetPart, buffer, cancellationToken);
+                    var link = PartLinkSet.Create(indexer.Relationships, rel, linkPart, sheetPart, buffer, cancellationToken);
                     // Each relation id is registered as used so that ids generated later for
                     // copies cannot collide with it.
                     indexer.IdGenerator.RegisterUsedName(link.RelationId);
@@ -75,11 +96,11 @@ namespace Templating {
                 // A synchronizer is only created when both linked parts exist for this sheet.
                 // Otherwise PartBuilder receives null.
                 var synchronizer = firstLinked != null && secondLinked != null ? new PartSynchronizer(firstLinked, secondLinked) : null;
-                foreach (var rel in indexer.day.GetRelationshipsByType(sheetPart, StringTable.jbq(13518))) {
+                foreach (var rel in indexer.Relationships.GetRelationshipsByType(sheetPart, StringTable.jbq(13518))) {
                     var fileName = Path.GetFileName(rel.Target);
                     var drawingPart = drawingParts.FirstOrDefault(x => Path.GetFileName(x.Uri.ToString()) == fileName);
                     if (drawingPart != null)
-                        sections.Add(new PartRewriter(indexer.day, drawingPart, sheetPart));
+                        sections.Add(new PartRewriter(indexer.Relationships, drawingPart, sheetPart));
                 }
                 // Elements are scanned only after every link of the sheet is in the registry, in
                 // position order, so lookups can resolve against the complete set.
@@ -89,7 +110,7 @@ namespace Templating {
                 sheets.Add(sheetPart, builder);
             }
             foreach (var part in rewrittenParts)
-                rewriters.Add(PartRewriter3.tb(part, templateSheetParts, indexer.GetIdForUri, buffer));
+                rewriters.Add(PartRewriter3.Create(part, templateSheetParts, indexer.GetIdForUri, buffer));
         }
 
         /// <summary>
@@ -99,7 +120,7 @@ namespace Templating {
         public void ApplyGroups(IEnumerable<SlidingBuffer<DocumentPartWriter>> chunks) {
             PackagePart currentPart = null;
             List<PartLinkSet> links = null;
-            if (!Renderer.HasHandlers())
+            if (!Renderer.HasHandlers)
                 return;
             foreach (var chunk in chunks) {
                 foreach (var writer in chunk.Remaining()) {
@@ -122,7 +143,7 @@ namespace Templating {
         /// apart.
         /// </summary>
         PackagePart FindLinkedPart(IEnumerable<PackagePart> parts, PackagePart sheetPart, string relationshipType) {
-            foreach (var rel in indexer.day.GetRelationshipsByType(sheetPart, relationshipType)) {
+            foreach (var rel in indexer.Relationships.GetRelationshipsByType(sheetPart, relationshipType)) {
                 var fileName = Path.GetFileName(rel.Target);
                 var part = parts.FirstOrDefault(x => Path.GetFileName(x.Uri.ToString()) == fileName);
                 if (part != null)
@@ -274,7 +295,7 @@ namespace Templating {
                         || cells.Take(width).All(x => x.OverlapsRows(range.GetFirstRow(), range.GetLastRow())))) {
                     for (var k = 0; k < width; k++) {
                         var hidden = sheet.GetOrCreateNode(cells[k].StartRow, null);
-                        hidden.enk = "1";
+                        hidden.Attribute24 = "1";
                     }
                 }
             } else {
@@ -433,10 +454,10 @@ namespace Templating {
                                 // the node at that position.
                                 if (position > lastPosition || last.NextNode == null) {
                                     last = sheet.AppendNode(position, cell.Node, range, renames);
-                                    last.eny(cell.Node, cell.EntryIndex, cell.CurrentIndex, range);
+                                    last.CopyTextFrom(cell.Node, cell.EntryIndex, cell.CurrentIndex, range);
                                 } else {
                                     last = sheet.GetOrCreateNode(position, cell.Node);
-                                    last.enx(cell.Node, cell.EntryIndex, cell.CurrentIndex, range, renames);
+                                    last.CopyFrom(cell.Node, cell.EntryIndex, cell.CurrentIndex, range, renames);
                                 }
                             }
                         }
@@ -483,13 +504,13 @@ namespace Templating {
         }
 
         /// <summary>
-        /// A slot counts as marked when its node has an eni value that differs from the fixed
+        /// A slot counts as marked when its node has an Attribute27 value that differs from the fixed
         /// comparison string. Only the first width slots are checked.
         /// </summary>
         static bool HasMarkedNodes(CellSlot[] cells, int width) {
             for (var i = 0; i < width; i++) {
                 var cell = cells[i];
-                if (cell.Node != null && cell.Node.eni != null && cell.Node.eni != StringTable.jbq(11674))
+                if (cell.Node != null && cell.Node.Attribute27 != null && cell.Node.Attribute27 != StringTable.jbq(11674))
                     return true;
             }
             return false;
@@ -601,13 +622,13 @@ namespace Templating {
                     if (headerNode == null || headerNode.Position != headerRow)
                         headerNode = sheet.GetOrCreateNode(headerRow, null);
                     for (var k = 0; k < columns; k++) {
-                        var cell = headerNode.enq(k + target.GetFirstRow());
+                        var cell = headerNode.GetOrAddEntry(k + target.GetFirstRow());
                         setter(cell, headers[k]);
                     }
                 }
             } else if (headers != null) {
                 for (var k = 0; k < columns; k++) {
-                    var cell = node.enq(k + target.GetFirstRow());
+                    var cell = node.GetOrAddEntry(k + target.GetFirstRow());
                     setter(cell, headers[k]);
                 }
                 // Without a table object, headers occupy the entry's row, so data starts one row
@@ -618,7 +639,7 @@ namespace Templating {
             // placeholders are cleared.
             if (rows == 0) {
                 for (var k = 0; k < columns; k++) {
-                    var cell = node.enq(k + target.GetFirstRow());
+                    var cell = node.GetOrAddEntry(k + target.GetFirstRow());
                     setter(cell, string.Empty);
                 }
             } else {
@@ -649,7 +670,7 @@ namespace Templating {
                                 if (gap != null)
                                     gap.Refresh();
                                 gap = null;
-                                var cell = node.enq(column + target.GetFirstRow());
+                                var cell = node.GetOrAddEntry(column + target.GetFirstRow());
                                 setter(cell, value);
                                 if (text != null)
                                     cell.Text = text;
@@ -669,7 +690,7 @@ namespace Templating {
                                 cancellationToken.ThrowIfCancellationRequested();
                                 counter = 0;
                             }
-                            var cell = node.enq(column + target.GetFirstRow());
+                            var cell = node.GetOrAddEntry(column + target.GetFirstRow());
                             setter(cell, reader(rowIndex, column));
                             if (text != null)
                                 cell.Text = text;
@@ -728,7 +749,7 @@ namespace Templating {
         /// </summary>
         void NotifyRewriters(PackagePart part, RangeReference range, int count) {
             foreach (var rewriter in rewriters)
-                rewriter.td(part, range, count);
+                rewriter.ExtendFollowing(part, range, count);
             Renderer.ProcessPart(part, range, count);
         }
 
@@ -834,7 +855,7 @@ namespace Templating {
                     var merged = mergedRanges[i];
                     ResolveRange(merged, node, merged.GetFirstColumn(), end, count);
                     foreach (var rewriter in rewriters)
-                        rewriter.tc(part, merged, merged.GetFirstColumn(), limit, count);
+                        rewriter.ExtendRows(part, merged, merged.GetFirstColumn(), limit, count);
                     limit = end = merged.GetFirstColumn() - 1;
                 }
             }
@@ -842,7 +863,7 @@ namespace Templating {
             if (end >= start)
                 ResolveRange(range, node, start, end, count);
             foreach (var rewriter in rewriters)
-                rewriter.tc(part, range, start, limit, count);
+                rewriter.ExtendRows(part, range, start, limit, count);
             Renderer.RenderPart(part, range, count);
         }
 
@@ -930,7 +951,7 @@ namespace Templating {
                     if (current != null) {
                         node = current;
                         do {
-                            current.enu(region.GetFirstRow() + 1, region.GetLastRow());
+                            current.RemoveEntryRange(region.GetFirstRow() + 1, region.GetLastRow());
                             current = current.NextNode;
                             if (current == null)
                                 break;
@@ -940,7 +961,7 @@ namespace Templating {
                     var current = sheet.FindNodeNear(node, region.GetFirstColumn());
                     if (current != null) {
                         node = current;
-                        current.enu(region.GetFirstRow(), region.GetFirstRow());
+                        current.RemoveEntryRange(region.GetFirstRow(), region.GetFirstRow());
                     }
                     region.MoveBy(shift);
                 }
@@ -1102,12 +1123,12 @@ namespace Templating {
         }
 
         /// <summary>
-        /// The any element is shifted only when rows are added. XmlName29 is shifted by both rows
+        /// XmlName32 is shifted only when rows are added. XmlName29 is shifted by both rows
         /// and columns.
         /// </summary>
         void ShiftReferences(XDocument document, int rows, int columns) {
             if (rows > 0)
-                UpdateReference(XmlNames.any, document, rows, 0);
+                UpdateReference(XmlNames.XmlName32, document, rows, 0);
             UpdateReference(XmlNames.XmlName29, document, rows, columns);
         }
 
@@ -1155,7 +1176,7 @@ namespace Templating {
             var repeats = added / range.RowCount();
             var node = sheet.FindNodeByPosition(range.GetFirstColumn());
             while (node != null && node.Position <= range.GetLastColumn()) {
-                node.enw(range, repeats);
+                node.Repeat(range, repeats);
                 node = node.NextNode;
             }
         }
@@ -1171,22 +1192,22 @@ namespace Templating {
                 if (cell.Node == null)
                     continue;
                 var node = cell.Node;
-                var entry = cell.Node.enr(range.GetFirstRow());
+                var entry = cell.Node.FindEntryFrom(range.GetFirstRow());
                 var lastRow = range.GetLastRow();
                 // enr returns the next entry at or after the given start. Passing Start + 1
                 // advances by at least one position, so the loop ends.
                 while (entry != null && entry.Start <= lastRow) {
                     entries.Add(entry);
-                    entry = cell.Node.enr(entry.Start + 1);
+                    entry = cell.Node.FindEntryFrom(entry.Start + 1);
                 }
-                node.enu(range.GetFirstRow(), range.GetLastRow());
+                node.RemoveEntryRange(range.GetFirstRow(), range.GetLastRow());
             }
             return new SheetChunk(this, entries, false, false, range, link, EmptyLinks, EmptyFragments, fragments);
         }
 
         internal void RenameAll(string oldName, string newName) {
             foreach (var rewriter in rewriters)
-                rewriter.te(oldName, newName);
+                rewriter.RenameSheet(oldName, newName);
         }
 
         /// <summary>
@@ -1197,7 +1218,7 @@ namespace Templating {
             foreach (var pair in sheets)
                 pair.Value.Save(cancellationToken);
             foreach (var rewriter in rewriters)
-                rewriter.th(cancellationToken);
+                rewriter.Save(cancellationToken);
             Renderer.Run();
         }
 
@@ -1249,7 +1270,7 @@ namespace Templating {
                     return;
                 // After this, EntryIndex is the first entry for the range start and CurrentIndex
                 // the last entry that starts no later than the range end.
-                EntryIndex = Node.ens(range.GetFirstRow());
+                EntryIndex = Node.IndexOfEntryFrom(range.GetFirstRow());
                 CurrentIndex = EntryIndex;
                 while (CurrentIndex + 1 < Node.Entries.Count && Node.Entries[CurrentIndex + 1].Start <= range.GetLastRow())
                     CurrentIndex++;

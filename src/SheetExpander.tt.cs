@@ -44,6 +44,54 @@ namespace Templating
         private string lastKey;
         private string lastPath;
 
+        static SheetExpander()
+        {
+            // Row kinds and their formula child take the chart names XmlNames reads (39 to 41); a
+            // renamed row takes the optional kind's names. MergeRangeName is read by no caller.
+            string c = StringTable.jbq(1842);
+            TableRowName = XName.Get(StringTable.jbq(10866), c);
+            TableHeaderName = TagsName = XName.Get(StringTable.jbq(10882), c);
+            ValueName = XName.Get(StringTable.jbq(10250), c);
+            FieldName = XName.Get(StringTable.jbq(64110), c);
+            HeaderFieldName = NormalRowName = XName.Get(StringTable.jbq(64112), c);
+            CellName = XName.Get(StringTable.jbq(64114), c);
+            ParagraphName = XName.Get(StringTable.jbq(64116), c);
+            TypeName = XName.Get(StringTable.jbq(64118), c);
+            SectionPropertiesName = XName.Get(StringTable.jbq(64120), c);
+            ColumnsName = XName.Get(StringTable.jbq(64122), c);
+            PropertiesName = XName.Get(StringTable.jbq(64124), c);
+            EndPropertiesName = XName.Get(StringTable.jbq(64126), c);
+            TextName = XName.Get(StringTable.jbq(64128), c);
+        }
+
+        /// <summary>
+        /// Rows are keyed by the ranges the workbook's tags cover; optional rows are those of the
+        /// header kind, which Reset never renames.
+        /// </summary>
+        public SheetExpander(XElement root, PackagePart sheetPart, XDocument sheetDocument, TemplateRenderer workbookStore)
+        {
+            RootElement = root;
+            SheetPart = sheetPart;
+            SheetDocument = sheetDocument;
+            this.workbookStore = workbookStore;
+            rowsByKey = new Dictionary<string, List<RowTemplate>>();
+            unkeyedRows = new List<RowTemplate>();
+            repeatedBlocks = new List<XElement>(SheetDocument.Descendants(SectionPropertiesName));
+            buffer = new StringBuilder();
+            var ranges = new Dictionary<string, RangeReference>();
+            foreach (var tag in workbookStore.Tags)
+            {
+                var range = workbookStore.FindRange(tag);
+                if (range != null)
+                {
+                    ranges[tag] = range;
+                }
+            }
+
+            RegisterRows(ranges, TableRowName, FieldName, ValueName, false);
+            RegisterRows(ranges, TableHeaderName, HeaderFieldName, ValueName, true);
+        }
+
         /// <summary>
         /// Each row that has both a value and a template child becomes one RowTemplate. It is keyed
         /// under every range that lies before its cell range, with the column distance from that

@@ -12,7 +12,14 @@ namespace Templating {
 		readonly char sepChar;
 		internal readonly string tagPrefix;
 
-		public bool ProcessTable(string prefix, ExpansionRunner context, DataTable table, bool? replaceAll) {
+		public TableProcessor(TemplateBinder binder, UnprocessedHandler unprocessedHandler) {
+			this.binder = binder;
+			this.unprocessedHandler = unprocessedHandler;
+			sepChar = binder.NestedSeparator;
+			tagPrefix = binder.NestedSuffix;
+		}
+
+		public bool Bind(string prefix, ExpansionRunner context, DataTable table, bool? replaceAll) {
 			if (table == null) {
 				return false;
 			}
@@ -64,7 +71,7 @@ namespace Templating {
 					var prop = geTags[i];
 					var val = row[columns[i]];
 					if (hasNested[i]) {
-						var nested = context.WithContext(processor.daa(tableProps[i], val, null));
+						var nested = context.WithContext(processor.AddValue(tableProps[i], val, null));
 						binder.RenderTagWithContext(prop, nested, metadataProps, val, replaceFlags[i], true);
 					} else {
 						binder.RenderValue(templater, prop, val, replaceFlags[i]);

@@ -168,7 +168,7 @@ namespace Templating
                     }
                     foreach (var method in current.GetMethods())
                     {
-                        if (method.ReturnType != null && method.ReturnType != Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777218)) && method.GetParameters().Length == 0 && !IsExcluded(current, excludedMembers, method.Name))
+                        if (method.ReturnType != null && method.ReturnType != typeof(void) && method.GetParameters().Length == 0 && !IsExcluded(current, excludedMembers, method.Name))
                         {
                             members[method.Name] = method.ReturnType;
                         }
@@ -421,7 +421,7 @@ namespace Templating
                             }
                         }
                     }
-                    ExpansionRunner nested = context.WithContext(output.daa(descriptor.Name, value, descriptor.Path));
+                    ExpansionRunner nested = context.WithContext(output.AddValue(descriptor.Name, value, descriptor.Path));
                     // A null value under a parent cannot be descended into, so its full tag is
                     // rendered directly.
                     if (descriptor.ParentTag == null || value == null)
@@ -463,7 +463,7 @@ namespace Templating
         static bool TryOtherRules<T>(BindingContext context, T value)
         {
             TemplateRuleSet ruleSet = context.Host;
-            foreach (IRenderRule<T> rule in ruleSet.bbu<T>())
+            foreach (IRenderRule<T> rule in ruleSet.GetComponents<T>())
             {
                 // The binder itself is skipped, so that dispatch cannot recurse back into member
                 // binding.
@@ -481,7 +481,7 @@ namespace Templating
             return metadata.Contains((string)GetStringResource(46348));
         }
 
-        Handled RenderValue(ITemplater templater, string tag, object value, bool replaceAll)
+        internal Handled RenderValue(ITemplater templater, string tag, object value, bool replaceAll)
         {
             string[] metadata = templater.GetMetadata(tag, 0);
             if (metadata == null)
@@ -740,6 +740,14 @@ namespace Templating
             PropertyInfo property;
             FieldInfo field;
             MethodInfo method;
+
+            public TagDescriptor(string tag, string name, string[] path, string parentTag)
+            {
+                Tag = tag;
+                Name = name;
+                Path = path;
+                ParentTag = parentTag;
+            }
 
             public object GetValue3(Type type, object instance)
             {

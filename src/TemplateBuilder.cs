@@ -75,8 +75,8 @@ namespace Templating
             {
                 Ordinal = ordinal;
                 this.element = element;
-                IdAttribute = element.Attribute(XmlNames3.xc);
-                Bookmarks = element.Descendants(XmlNames3.vl).ToArray();
+                IdAttribute = element.Attribute(XmlNames3.XmlName45);
+                Bookmarks = element.Descendants(XmlNames3.Text).ToArray();
             }
 
             public BookmarkRef Clone(int total)
@@ -88,7 +88,7 @@ namespace Templating
                 // The copy is read back through LastNode because Add returns nothing. This relies
                 // on Add having appended the copy at the end.
                 var copy = element.Parent.LastNode as XElement;
-                copy.SetAttributeValue(XmlNames3.xc, total);
+                copy.SetAttributeValue(XmlNames3.XmlName45, total);
                 return new BookmarkRef(total, copy);
             }
         }
@@ -148,7 +148,7 @@ namespace Templating
             {
                 foreach (var bookmark in bookmarks)
                 {
-                    var attr = bookmark.Attribute(XmlNames3.xc);
+                    var attr = bookmark.Attribute(XmlNames3.XmlName45);
                     int mapId = -1;
                     // When parsing fails, int.TryParse sets mapId to 0. Only a missing attribute
                     // keeps the -1 group.
@@ -214,6 +214,14 @@ namespace Templating
 
         internal Uri SourcePartUri { get; private set; }
 
+        static TemplateBuilder()
+        {
+            // Main document kinds first, then the header, footer and numbering parts the constructor reads.
+            priorityContentTypes = new List<string> { StringTable.jbq(45018), StringTable.jbq(45182), StringTable.jbq(44118), StringTable.jbq(44268), StringTable.jbq(45294) };
+            // A paragraph holding one break of the kind FindBlockBoundary stops at.
+            separator = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.Run, new XElement(XmlNames3.Break, new XAttribute(XmlNames3.XmlName24, StringTable.jbq(15200)))));
+        }
+
         public TemplateBuilder(Package package, Func<object, string, string[], object>[] mappedEvaluators, Regex extraFieldDetector, CancellationToken cancellationToken, int maxShapeId, int processImageKbSize, Func<XDocument, ImageData> processImage)
         {
             this.package = package;
@@ -270,7 +278,7 @@ namespace Templating
                 main = parts.Find(it => it.Part.ContentType == StringTable.jbq(45182))
                        ?? new PartDocument(this.package.GetPart(new Uri(StringTable.jbq(43606), UriKind.Relative)));
             MainPart = main;
-            BodyElement = MainPart.Document.Root.Element(XmlNames3.wn);
+            BodyElement = MainPart.Document.Root.Element(XmlNames3.Body);
             if (!parts.Contains(MainPart))
                 parts.Add(MainPart);
 
@@ -305,12 +313,12 @@ namespace Templating
             }
             lastStartNoteId = IndexNotes(startNotesPart, startNotes);
             lastEndNoteId = IndexNotes(endNotesPart, endNotes);
-            startBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.xa);
-            endBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.xb);
+            startBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.XmlName43);
+            endBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.XmlName44);
             if (BodyElement != null)
             {
-                hasLinkedControls = BodyElement.Descendants(XmlNames3.xl).Any();
-                hasOtherControls = BodyElement.Descendants(XmlNames3.xo).Any();
+                hasLinkedControls = BodyElement.Descendants(XmlNames3.XmlName54).Any();
+                hasOtherControls = BodyElement.Descendants(XmlNames3.XmlName57).Any();
             }
         }
 
@@ -325,7 +333,7 @@ namespace Templating
             int max = 0;
             foreach (var element in part.Document.Root.Elements())
             {
-                var idAttribute = element.Attribute(XmlNames3.xc);
+                var idAttribute = element.Attribute(XmlNames3.XmlName45);
                 if (idAttribute == null)
                     continue;
                 string id = idAttribute.Value;
@@ -349,7 +357,7 @@ namespace Templating
 
         public BookmarkRef FindStartBookmark(XElement element)
         {
-            var idAttribute = element.Attribute(XmlNames3.xc);
+            var idAttribute = element.Attribute(XmlNames3.XmlName45);
             if (idAttribute == null)
                 return null;
             BookmarkRef result;
@@ -359,7 +367,7 @@ namespace Templating
 
         public BookmarkRef FindEndBookmark(XElement element)
         {
-            var idAttribute = element.Attribute(XmlNames3.xc);
+            var idAttribute = element.Attribute(XmlNames3.XmlName45);
             if (idAttribute == null)
                 return null;
             BookmarkRef result;
@@ -551,14 +559,14 @@ namespace Templating
             {
                 result = current;
                 current = (forward ? current.NextNode : current.PreviousNode) as XElement;
-                if (current != null && current.Name == XmlNames3.vy)
+                if (current != null && current.Name == XmlNames3.Paragraph)
                 {
-                    for (var run = current.Element(XmlNames3.vk); run != null; run = run.NextNode as XElement)
+                    for (var run = current.Element(XmlNames3.Run); run != null; run = run.NextNode as XElement)
                     {
                         var child = run.FirstNode as XElement;
-                        if (child != null && child.Name == XmlNames3.wi)
+                        if (child != null && child.Name == XmlNames3.Break)
                         {
-                            var type = child.Attribute(XmlNames3.wh);
+                            var type = child.Attribute(XmlNames3.XmlName24);
                             if (type != null && type.Value == StringTable.jbq(15200))
                                 return result;
                         }
@@ -581,10 +589,10 @@ namespace Templating
                 var candidate = current;
                 if (!forward)
                     current = current.PreviousNode as XElement;
-                if (current != null && current.Name == XmlNames3.vy)
+                if (current != null && current.Name == XmlNames3.Paragraph)
                 {
                     var properties = current.FirstNode as XElement;
-                    if (properties != null && properties.Name == XmlNames3.vz && properties.Element(XmlNames3.wa) != null)
+                    if (properties != null && properties.Name == XmlNames3.XmlName16 && properties.Element(XmlNames3.XmlName17) != null)
                         return candidate;
                 }
                 if (forward)
@@ -607,7 +615,7 @@ namespace Templating
         private static int FindMaxDocPrId(XElement root, int current)
         {
             int max = current;
-            foreach (var element in root.Document.Descendants(XmlNames3.wm))
+            foreach (var element in root.Document.Descendants(XmlNames3.XmlName29))
             {
                 var idAttribute = element.Attribute(StringTable.jbq(1514));
                 int value;
@@ -623,7 +631,7 @@ namespace Templating
             XElement start = null;
             XElement end = null;
             bool copySection = useBoundaries;
-            bool lastIsSection = lastBody.Name == XmlNames3.wa;
+            bool lastIsSection = lastBody.Name == XmlNames3.XmlName17;
             if (!useBoundaries)
             {
                 start = FindEnclosingBlock(first, false, limit);
@@ -666,7 +674,7 @@ namespace Templating
             // remapped below.
             var scope = endsWithSection ? elements.Concat(new[] { lastBody }) : elements;
             var references = (from element in scope.Descendants()
-                              where element.Name == XmlNames3.wy || element.Name == XmlNames3.wz
+                              where element.Name == XmlNames3.XmlName41 || element.Name == XmlNames3.XmlName42
                               let idAttribute = element.Attribute(PackageHelper.RelationshipName)
                               where idAttribute != null
                               select new ImageRef
@@ -676,8 +684,8 @@ namespace Templating
                                   // long.
                                   LocalKey = element.Name.LocalName.Substring(0, 6),
                                   IdAttribute = idAttribute,
-                                  IsImage = element.Name == XmlNames3.wy,
-                                  ContentType = element.Name == XmlNames3.wy ? StringTable.jbq(44518) : StringTable.jbq(44670)
+                                  IsImage = element.Name == XmlNames3.XmlName41,
+                                  ContentType = element.Name == XmlNames3.XmlName41 ? StringTable.jbq(44518) : StringTable.jbq(44670)
                               }).ToArray();
             var blocks = new List<ContentBlock>();
             // The layout is [separator, section wrapper, elements], with missing leading slots
@@ -689,7 +697,7 @@ namespace Templating
                 if (separate)
                     content[0] = separator;
                 if (copySection)
-                    content[content.Length - 2] = new XElement(XmlNames3.vy, new XElement(XmlNames3.vz, new XElement(lastBody)));
+                    content[content.Length - 2] = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.XmlName16, new XElement(lastBody)));
                 content[content.Length - 1] = elements;
                 // The elements in the list still have parents, so AddAfterSelf inserts copies and
                 // leaves the originals in place. A null slot in content is ignored, which covers
@@ -737,7 +745,7 @@ namespace Templating
         {
             foreach (var item in element.Descendants())
             {
-                if (item.Name == XmlNames3.wy || item.Name == XmlNames3.wz)
+                if (item.Name == XmlNames3.XmlName41 || item.Name == XmlNames3.XmlName42)
                 {
                     var idAttribute = item.Attribute(PackageHelper.RelationshipName);
                     string newId;
@@ -810,10 +818,10 @@ namespace Templating
 
         private List<PathMatch> CollectPaths(List<XElement> elements)
         {
-            return (from element in elements.DescendantsAndSelf(XmlNames3.xx)
-                    let store = element.Attribute(XmlNames3.xz)
+            return (from element in elements.DescendantsAndSelf(XmlNames3.XmlName65)
+                    let store = element.Attribute(XmlNames3.XmlName67)
                     where store != null
-                    let xpath = element.Attribute(XmlNames3.xy)
+                    let xpath = element.Attribute(XmlNames3.XmlName66)
                     where xpath != null
                     let path = ResolvePath(store.Value, xpath.Value)
                     where path != null
@@ -825,8 +833,8 @@ namespace Templating
             foreach (var item in element.DescendantsAndSelf())
             {
                 var name = item.Name;
-                if (name == XmlNames3.wm || name == XmlNames3.xg || name == XmlNames3.xh || name == XmlNames3.xd
-                    || name == XmlNames3.xp || name == XmlNames3.xl || name == XmlNames3.xa || name == XmlNames3.xb)
+                if (name == XmlNames3.XmlName29 || name == XmlNames3.XmlName49 || name == XmlNames3.XmlName50 || name == XmlNames3.Hyperlink
+                    || name == XmlNames3.ChartName || name == XmlNames3.XmlName54 || name == XmlNames3.XmlName43 || name == XmlNames3.XmlName44)
                     return true;
             }
             return false;
@@ -841,8 +849,8 @@ namespace Templating
             RenewUniqueIds(elements);
             rewriter.CopyEmbeddedParts(elements, MainPart.Part, MainPart.Part);
             CloneNotes(elements);
-            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.wm), lastId);
-            foreach (var link in elements.DescendantsAndSelf(XmlNames3.xd))
+            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.XmlName29), lastId);
+            foreach (var link in elements.DescendantsAndSelf(XmlNames3.Hyperlink))
             {
                 var idAttribute = link.Attribute(PackageHelper.RelationshipName);
                 if (idAttribute != null && renamedIds.ContainsKey(idAttribute.Value))
@@ -862,28 +870,28 @@ namespace Templating
             var prefixes = repeatMap.ToDictionary(
                 it => it.Key,
                 it => string.Concat(it.Value.Prefix.Substring(0, it.Value.Prefix.LastIndexOf('[') + 1), it.Value.Count + offset, StringTable.jbq(46)));
-            foreach (var element in elements.DescendantsAndSelf(XmlNames3.xx))
+            foreach (var element in elements.DescendantsAndSelf(XmlNames3.XmlName65))
             {
-                var store = element.Attribute(XmlNames3.xz);
+                var store = element.Attribute(XmlNames3.XmlName67);
                 RepeatInfo info;
                 if (store == null || !repeatMap.TryGetValue(store.Value, out info))
                     continue;
-                var xpath = element.Attribute(XmlNames3.xy);
+                var xpath = element.Attribute(XmlNames3.XmlName66);
                 // Only paths that start with the key's prefix (compared ordinally) are redirected.
                 // Other bindings in the copy keep their path.
                 if (xpath != null && xpath.Value.StartsWith(info.Prefix, StringComparison.Ordinal))
                 {
                     xpath.Value = prefixes[store.Value] + xpath.Value.Substring(info.Prefix.Length);
-                    var idElement = element.Parent.Element(XmlNames3.xc);
+                    var idElement = element.Parent.Element(XmlNames3.XmlName45);
                     if (idElement != null)
-                        idElement.SetAttributeValue(XmlNames3.wq, idElement.GetHashCode());
+                        idElement.SetAttributeValue(XmlNames3.Val, idElement.GetHashCode());
                 }
             }
         }
 
         private void CloneNotes(List<XElement> elements)
         {
-            foreach (var reference in elements.DescendantsAndSelf(XmlNames3.xg))
+            foreach (var reference in elements.DescendantsAndSelf(XmlNames3.XmlName49))
             {
                 var note = FindStartBookmark(reference);
                 if (note != null)
@@ -892,17 +900,17 @@ namespace Templating
                     // all existing ones.
                     var copy = note.Clone(lastStartNoteId = lastStartNoteId + 1);
                     startNotes[copy.IdAttribute.Value] = copy;
-                    reference.SetAttributeValue(XmlNames3.xc, copy.Ordinal);
+                    reference.SetAttributeValue(XmlNames3.XmlName45, copy.Ordinal);
                 }
             }
-            foreach (var reference in elements.DescendantsAndSelf(XmlNames3.xh))
+            foreach (var reference in elements.DescendantsAndSelf(XmlNames3.XmlName50))
             {
                 var note = FindEndBookmark(reference);
                 if (note != null)
                 {
                     var copy = note.Clone(lastEndNoteId = lastEndNoteId + 1);
                     endNotes[copy.IdAttribute.Value] = copy;
-                    reference.SetAttributeValue(XmlNames3.xc, copy.Ordinal);
+                    reference.SetAttributeValue(XmlNames3.XmlName45, copy.Ordinal);
                 }
             }
         }
@@ -927,7 +935,7 @@ namespace Templating
                 // still resolves.
                 Relationships.CopyRelationships(source.Part, part);
                 var document = new PartDocument(part);
-                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.wm), lastId);
+                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.XmlName29), lastId);
                 // Adding the clone to parts means Render saves it.
                 parts.Add(document);
                 result[i] = document;
@@ -942,11 +950,11 @@ namespace Templating
             // tried before the second.
             var relation = Relationships.GetRelationshipsByType(MainPart.Part, StringTable.jbq(44518)).FirstOrDefault(it => it.Target == title);
             if (relation != null)
-                return MainPart.Document.Root.Descendants(XmlNames3.wy).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == relation.Id);
+                return MainPart.Document.Root.Descendants(XmlNames3.XmlName41).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == relation.Id);
             var targetRelation = Relationships.GetRelationshipsByType(MainPart.Part, StringTable.jbq(44670)).FirstOrDefault(it => it.Target == title);
             if (targetRelation == null)
                 throw new ArgumentException(StringTable.jbq(44822));
-            return MainPart.Document.Root.Descendants(XmlNames3.wz).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == targetRelation.Id);
+            return MainPart.Document.Root.Descendants(XmlNames3.XmlName42).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == targetRelation.Id);
         }
 
         private void RenewUniqueIds(List<XElement> elements)
@@ -957,11 +965,11 @@ namespace Templating
             if (hasLinkedControls)
             {
                 foreach (var element in elements)
-                    linked.AddRange(element.Descendants(XmlNames3.xl));
+                    linked.AddRange(element.Descendants(XmlNames3.XmlName54));
             }
             if (linked.Count > 0)
             {
-                var sources = elements.SelectMany(it => it.Descendants(XmlNames3.xm)).ToList();
+                var sources = elements.SelectMany(it => it.Descendants(XmlNames3.XmlName55)).ToList();
                 foreach (var source in sources)
                 {
                     var newId = StringTable.jbq(29152) + Guid.NewGuid().ToString();
@@ -997,7 +1005,7 @@ namespace Templating
             {
                 foreach (var element in elements)
                 {
-                    foreach (var control in element.Descendants(XmlNames3.xo))
+                    foreach (var control in element.Descendants(XmlNames3.XmlName57))
                     {
                         var idAttribute = control.Attribute(StringTable.jbq(1514));
                         if (idAttribute != null)
@@ -1017,7 +1025,7 @@ namespace Templating
             int max = -1;
             foreach (var element in root.Descendants(name))
             {
-                var idAttribute = element.Attribute(XmlNames3.xc);
+                var idAttribute = element.Attribute(XmlNames3.XmlName45);
                 if (idAttribute == null)
                     return -1;
                 int value;
@@ -1030,8 +1038,8 @@ namespace Templating
 
         private static void RenumberBookmarks(XElement body, int startMax, int endMax)
         {
-            var starts = body.Descendants(XmlNames3.xa).ToList();
-            var ends = body.Descendants(XmlNames3.xb).ToList();
+            var starts = body.Descendants(XmlNames3.XmlName43).ToList();
+            var ends = body.Descendants(XmlNames3.XmlName44).ToList();
             // If both counts still equal the original sequential maximum plus one, no bookmarks
             // were added and the ids are left alone.
             if (startMax + 1 == starts.Count && endMax + 1 == ends.Count)
@@ -1045,9 +1053,9 @@ namespace Templating
                 {
                     var id = i.ToString();
                     if (starts.Count > i)
-                        starts[i].Attribute(XmlNames3.xc).Value = id;
+                        starts[i].Attribute(XmlNames3.XmlName45).Value = id;
                     if (ends.Count > i)
-                        ends[i].Attribute(XmlNames3.xc).Value = id;
+                        ends[i].Attribute(XmlNames3.XmlName45).Value = id;
                 }
                 return;
             }
@@ -1083,7 +1091,7 @@ namespace Templating
                 // Each drawing element takes the next id. The last id assigned is returned so that
                 // the caller can carry it forward.
                 element.SetAttributeValue(StringTable.jbq(1514), current = current + 1);
-                foreach (var reference in element.Parent.Descendants(XmlNames3.xs))
+                foreach (var reference in element.Parent.Descendants(XmlNames3.XmlName60))
                 {
                     var idAttribute = reference.Attribute(XName.Get(StringTable.jbq(44910), StringTable.jbq(33962)));
                     if (idAttribute == null)
@@ -1100,7 +1108,7 @@ namespace Templating
                     var copy = PackageHelper.CreateUniquePart(package, StringTable.jbq(44918), StringTable.jbq(44950), source.ContentType, StringTable.jbq(12000), CompressionOption.Normal);
                     // Every copied part gets fresh GUID-based values here so that it does not
                     // share them with its source.
-                    foreach (var item in document.Descendants(XmlNames3.xt))
+                    foreach (var item in document.Descendants(XmlNames3.XmlName61))
                         item.SetAttributeValue(StringTable.jbq(44970), StringTable.jbq(14292) + Guid.NewGuid().ToString().ToUpperInvariant() + StringTable.jbq(60));
                     PackageHelper.SaveDocument(copy, document, cancellationToken);
                     // The reference is pointed at a separate copy of the part, so copies do not
@@ -1114,20 +1122,20 @@ namespace Templating
 
         private void FixGridSpans(XElement table)
         {
-            var grid = table.Element(XmlNames3.vp);
+            var grid = table.Element(XmlNames3.Grid);
             if (grid == null)
                 return;
             var widths = grid.Elements()
-                .Select(it => decimal.Parse(it.Attribute(XmlNames3.vw).Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture))
+                .Select(it => decimal.Parse(it.Attribute(XmlNames3.Width).Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture))
                 .ToArray();
-            foreach (var row in table.Elements(XmlNames3.vn))
+            foreach (var row in table.Elements(XmlNames3.Row))
             {
                 int column = 0;
-                foreach (var cell in row.Elements(XmlNames3.vm))
+                foreach (var cell in row.Elements(XmlNames3.Cell))
                 {
-                    var properties = cell.Element(XmlNames3.vt);
-                    var width = properties != null ? properties.Element(XmlNames3.vu) : null;
-                    var widthValue = width != null ? width.Attribute(XmlNames3.vw) : null;
+                    var properties = cell.Element(XmlNames3.CellProperties);
+                    var width = properties != null ? properties.Element(XmlNames3.CellWidth) : null;
+                    var widthValue = width != null ? width.Attribute(XmlNames3.Width) : null;
                     decimal remaining;
                     // A cell without a parsable width stops the rest of the row, because the
                     // column position after it is unknown.
@@ -1142,11 +1150,11 @@ namespace Templating
                         column++;
                     }
                     int span = column - startColumn;
-                    var gridSpan = properties.Element(XmlNames3.vx);
+                    var gridSpan = properties.Element(XmlNames3.GridSpan);
                     if (gridSpan == null)
                     {
                         if (span > 1)
-                            width.AddAfterSelf(new XElement(XmlNames3.vx, new XAttribute(XmlNames3.wq, span)));
+                            width.AddAfterSelf(new XElement(XmlNames3.GridSpan, new XAttribute(XmlNames3.Val, span)));
                     }
                     else if (span == 1)
                     {
@@ -1154,9 +1162,9 @@ namespace Templating
                     }
                     else
                     {
-                        var spanValue = gridSpan.Attribute(XmlNames3.wq);
+                        var spanValue = gridSpan.Attribute(XmlNames3.Val);
                         if (spanValue == null || PackageHelper.ParseDigits(spanValue.Value) != span)
-                            gridSpan.SetAttributeValue(XmlNames3.wq, span);
+                            gridSpan.SetAttributeValue(XmlNames3.Val, span);
                     }
                 }
             }

@@ -63,6 +63,20 @@ namespace Templating
             }
         }
 
+        /// <summary>
+        /// Opens the file as template and output at once; Dispose closes it.
+        /// </summary>
+        public TemplateDocument3(DocumentContext documentContext, string path, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
+            : this(documentContext, new OutputBuffer { content = File.Open(path, FileMode.Open, FileAccess.ReadWrite) }, Path.GetExtension(path), handlers, ruleSet)
+        {
+        }
+
+        private TemplateDocument3(DocumentContext documentContext, OutputBuffer file, string documentType, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
+            : this(documentContext, file.content, documentType, file.GetContent, CancellationToken.None, handlers, ruleSet)
+        {
+            disposeInput = true;
+        }
+
         private ITemplater CreateTemplater(Stream input, string documentType, Func<Stream> outputProvider, CancellationToken token, out Action<XElement> finish, IEnumerable<IDocumentHandler> handlers)
         {
             // The first handler that returns a non-null host wins, so handler order decides which
@@ -86,11 +100,11 @@ namespace Templating
             TableBinder binder = context != null ? context.Context(data) : emptyBinder;
             ExpansionRunner runner = new ExpansionRunner(Templater, binder, cancellationToken);
 
-            foreach (IRenderRule<T> rule in ruleSet.Processors<T>())
+            foreach (IRenderRule<T> rule in ruleSet.GetComponents<T>())
             {
                 // Rules run in the order the rule set yields them; the first one returning true
                 // stops the rest.
-                if (rule.Execute(string.Empty, runner, data, null))
+                if (rule.Bind(string.Empty, runner, data, null))
                     break;
             }
             return this;
@@ -116,7 +130,7 @@ namespace Templating
                     output.SetLength(output.Position);
                 }
             }
-            // disposeInput is never set here, so the input stream stays open for the caller.
+            // Only a document opened from a path owns its stream; a caller's stream stays open.
             if (disposeInput)
             {
                 input.Dispose();

@@ -47,11 +47,11 @@ namespace Templating {
         static readonly DocumentOrderComparer OrderComparer = new DocumentOrderComparer();
 
         internal Uri ResolveBaseUri () {
-            return packageTemplate.RootPartUri();
+            return packageTemplate.RootPartUri;
         }
 
         internal Uri ResolveRootUri () {
-            return packageTemplate.CurrentUri();
+            return packageTemplate.CurrentUri;
         }
 
         public TemplateEngine(
@@ -80,7 +80,7 @@ namespace Templating {
             this.limit  = limit;
             templateState    = template;
 
-            Initialize(packageTemplate.Pages());
+            Initialize(packageTemplate.Pages);
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace Templating {
                     var cap = packageTemplate.BuildPageRef(it, part);
                     if (cap != null) {
                         foreach (var target in cap.workbookStore.Tags) {
-                            foreach (var field in cap.workbookStore.hyd(target).Remaining()) {
+                            foreach (var field in cap.workbookStore.GetEntry(target).Remaining()) {
                                 sb.Append(field.Name);
                                 var element = new TypedElement<SheetExpander>(it, it.Name,
                                         field.Name, field.Dispatch, null, cap);

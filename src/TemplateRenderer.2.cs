@@ -20,12 +20,12 @@ namespace Templating
 			if ( entry.ValueElement == null && entry.StartElement != null && !TryTableEka( builder, entry, isLast ) )
 			{
 				CurrentElement = entry.StartElement;
-				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, (string)CallEzy( Parser, entry ), Source.fxt, Source.fxu, strict, TryProcessMatch );
+				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, (string)CallEzy( Parser, entry ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
 			}
 			else if ( entry.EndElement != null && !builder.IsEmittable( entry, isLast ) )
 			{
 				CurrentElement = entry.EndElement;
-				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, Parser.ReadText( entry.EndElement ), Source.fxt, Source.fxu, strict, TryProcessMatch );
+				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, Parser.ReadText( entry.EndElement ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
 			}
 			if ( entry.EntryRefs != null )
 			{
@@ -51,7 +51,7 @@ namespace Templating
 					ValueBinding<XElement> p = new ValueBinding<XElement>( state.target.Element7, state.target.Element7.Name, l, state.SetText, null, state.target.Element7 );
 					Bindings.Add( p );
 					CurrentElement = p;
-					i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, l, Source.fxt, Source.fxu, strict, TryProcessMatch );
+					i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, l, Source.Replacements, Source.TagCache, strict, TryProcessMatch );
 				}
 			}
 			if ( entry.Edits != null )
@@ -63,7 +63,7 @@ namespace Templating
 					string t = (string)GetJcValue( edit );
 					CurrentLayout = edit;
 					if ( TagHelper.IsTagMatch( t, Pattern ) )
-						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, t, Source.fxt, Source.fxu, strict, ProcessSection );
+						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, t, Source.Replacements, Source.TagCache, strict, ProcessSection );
 				}
 			}
 			if ( entry.Ranges != null )
@@ -77,12 +77,12 @@ namespace Templating
 					string x = node.CollectText();
 					CurrentStyle = node;
 					if ( TagHelper.IsTagMatch( x, Pattern ) )
-						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, x, Source.fxt, Source.fxu, strict, ProcessAttributeMatch );
+						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, x, Source.Replacements, Source.TagCache, strict, ProcessAttributeMatch );
 					if ( node.Attribute2 == null )
 						continue;
 					string db = (string)GetAttributeValue( node.Attribute2 );
 					if ( TagHelper.IsTagMatch( db, Pattern ) )
-						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, db, Source.fxt, Source.fxu, strict, ProcessAttributeValue );
+						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, db, Source.Replacements, Source.TagCache, strict, ProcessAttributeValue );
 				}
 			}
 			return i;
@@ -98,7 +98,7 @@ namespace Templating
 			PartState state = new PartState();
 			state.context = h.Range;
 			PartBuilder i = Binder.GetSheet( a );
-			int j = Source.fxv[ a ];
+			int j = Source.PartIndexes[ a ];
 			CurrentIndex = j;
 			CurrentPart = a;
 			Arguments = f;
@@ -123,7 +123,7 @@ namespace Templating
 				{
 					// A result of -1 means this node has no entry at or after the first row, so
 					// the node is skipped.
-					int x = v.ens( state.context.GetFirstRow() );
+					int x = v.IndexOfEntryFrom( state.context.GetFirstRow() );
 					if ( x != -1 )
 					{
 						// The range runs up to the entry just before the first one that passes the
@@ -176,7 +176,7 @@ namespace Templating
 		/// </summary>
 		private bool MatchesPartScope( DocumentPartWriter a )
 		{
-			int f = (object)a.Package == (object)CurrentPart ? CurrentIndex : Source.fxv[ a.Package ];
+			int f = (object)a.Package == (object)CurrentPart ? CurrentIndex : Source.PartIndexes[ a.Package ];
 			if ( f > CurrentIndex )
 				return true;
 			if ( f == CurrentIndex )
@@ -382,7 +382,7 @@ namespace Templating
 						// A change in the fragment's name count means the tag was used up there,
 						// so it is removed from the fragment and the tag list is checked again
 						// from the later fragments onward.
-						if ( f.Writer.avl() != i )
+						if ( f.Writer.TagCount() != i )
 						{
 							f.Tags.Remove( a );
 							RebuildTags( a, h + 1 );

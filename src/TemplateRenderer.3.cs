@@ -28,7 +28,7 @@ namespace Templating {
 					DocumentPartWriter cell = buffer.Peek(c);
 					// Transforms are applied before the cell is written, so the value written and
 					// the value passed to ReplaceAt are the same transformed object.
-					object value = ApplyTransforms(f, a, cell.Source.Formats);
+					object value = ApplyTransforms(f, a, cell.Source.Arguments);
 					ReplaceAt(Options, a, c, value);
 					WriteCellValue(value, cell);
 					ResizeList(buffer, c);
@@ -61,7 +61,7 @@ namespace Templating {
 			for (int r = 0; r < Fragments.Length; r++)
 			{
 				PackageIndexer.PartSection section = Fragments[r];
-				int count = section.Writer.CountOf(a);
+				int count = section.Writer.GetGroupIndex(a);
 				// A count of -1 marks a fragment without this tag; such fragments are skipped and
 				// do not reduce remaining.
 				if (count == -1)
@@ -110,7 +110,7 @@ namespace Templating {
 			XElement element = a as XElement;
 			if (element != null)
 			{
-				c.AppendElements(new XElement[] { element });
+				c.ReplaceContent(new XElement[] { element });
 				return;
 			}
 			IEnumerable<XElement> elements = a as IEnumerable<XElement>;

@@ -11,11 +11,11 @@ namespace Templating
         {
             var context = new LayoutContext();
             context.PartSet = visited;
-            context.iji = this;
+            context.Renderer = this;
             Binder.CommitAll();
-            context.MinIndex = Source.fxv.Where(context.ijl).Min(GetPartIndex);
-            context.MaxIndex = Source.fxv.Where(context.ijm).Max(GetPartIndexOrder);
-            var documents = Source.fxv
+            context.MinIndex = Source.PartIndexes.Where(context.ContainsPart).Min(GetPartIndex);
+            context.MaxIndex = Source.PartIndexes.Where(context.IsTracked).Max(GetPartIndexOrder);
+            var documents = Source.PartIndexes
                 .Where(context.IsInRange)
                 .OrderBy(GetPartIndexRank)
                 .Select(FindEntryForPart)
@@ -27,7 +27,7 @@ namespace Templating
                 // Any() stops at the first external relationship found, and only parts outside the
                 // index range are checked, yet the attribute is then set on the in-range
                 // documents.
-                var hasExternal = Source.fxv
+                var hasExternal = Source.PartIndexes
                     .Where(context.IsOutOfRange)
                     .Select(PairPartWithEntry)
                     .Where(HasEntry)
@@ -40,7 +40,7 @@ namespace Templating
                 {
                     foreach (var document in documents)
                     {
-                        var element = Source.fxq.dcd(document.Part.Uri);
+                        var element = Source.Indexer.GetElementForUri(document.Part.Uri);
                         element.SetAttributeValue(StringTable.jbq(18410), StringTable.jbq(46684));
                     }
                 }

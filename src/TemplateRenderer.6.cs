@@ -47,7 +47,7 @@ namespace Templating
 					int i = bindings != null ? bindings.Available() : 0;
 					foreach (var contents in Fragments)
 					{
-						i += contents.Writer.avm(position.Tag);
+						i += contents.Writer.GetGroupIndex(position.Tag);
 						if (position.Position < i)
 						{
 							// All positions in one call must resolve to a single owner, either
@@ -113,7 +113,7 @@ namespace Templating
 						if ((object)presentation == (object)foreignPresentation)
 							break;
 
-						correction += presentation.Writer.avm(tag);
+						correction += presentation.Writer.GetGroupIndex(tag);
 					}
 
 					foreach (var pos in positions2)
@@ -183,7 +183,7 @@ namespace Templating
 			var texts = new HashSet<string>();
 			foreach (var context in contexts)
 			{
-				texts.Add(context.Source.ipa);
+				texts.Add(context.Source.Name);
 			}
 
 			var pairs = contexts.Select(c => PairCellPart(c))
@@ -420,7 +420,7 @@ namespace Templating
 			var result = new List<ITemplater>();
 
 			int slidesCount = Parts.Count;
-			var slideAssets = Source.fxv.OrderBy(pair => GetPartIndexAlt(pair))
+			var slideAssets = Source.PartIndexes.OrderBy(pair => GetPartIndexAlt(pair))
 				.Select(pair => FindEntryForPartAlt(pair)).ToList();
 
 			var outputs = Source.GenerateParts(count, slideAssets, Binder.GetPartNames);
@@ -482,12 +482,12 @@ namespace Templating
 				while ((cell = TagHelper.TakeFirst<DocumentPartWriter>(TagMap, (string)GetResourceString(46808), true)) != null)
 				{
 					if (cell.TableNode != null)
-						Parser.fag(cell.TableNode, (string)GetCellText2(cell));
+						Parser.RemoveCellValue(cell.TableNode, (string)GetCellText2(cell));
 				}
 			}
 
-			ClearSheet(Source.fxq);
-			ClearRows(Source.fxq);
+			ClearSheet(Source.Indexer);
+			ClearRows(Source.Indexer);
 			FlushBlock(Binder);
 			ClearEntries(Parts);
 		}

@@ -7,6 +7,14 @@ using System.Xml.Linq;
 
 namespace  Templating{
 internal  sealed  partial class TemplateRenderer : ELVIVEX.Templater.ITemplater{
+// Delegates cached on first use by TemplateRenderer.3, and the shared instance (never set).
+private static Func<object, Array> toArraySelector;
+private static Func<PartBuilder.SegmentEntry, int> firstRowKey, lastRowKey, firstColKey, lastColKey;
+private static Func<DocumentPartWriter, bool> isTemplateCell, isUnresolved, countPredicate;
+private static Func<DocumentPartWriter, RangeReference, CellDependency<DocumentPartWriter, RangeReference>> pairSelector;
+private static Func<CellDependency<DocumentPartWriter, RangeReference>, int> pairOrderKey;
+private static Func<CellDependency<DocumentPartWriter, RangeReference>, RangeReference> pairValue;
+private static TemplateRenderer Instance;
 private static int GetEpv(PartBuilder.SegmentEntry a)
 {
 return   a.Start;
@@ -108,7 +116,7 @@ private RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.
 {
 // Looks up the XML element by the part URI of the paired document, so entries without a document
 // must be filtered out first with HasEntry.
-System.Xml.Linq.XElement element = Source.fxq.GetElementForUri(a.p.Part.Uri);
+System.Xml.Linq.XElement element = Source.Indexer.GetElementForUri(a.p.Part.Uri);
 return   new RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument>, System.Xml.Linq.XElement>(a, element);
 }
 
@@ -610,7 +618,7 @@ return   PackageHelper.FromDbValue(a);
 
 internal static void SetXmlElements(object a, object c)
 {
-(   (DocumentPartWriter)a).dpg((System.Xml.Linq.XElement[])c);
+(   (DocumentPartWriter)a).ReplaceContent((System.Xml.Linq.XElement[])c);
 }
 
 internal static void SetImageInfo(object a, object c, object f)
@@ -780,6 +788,12 @@ public readonly   System.IO.Packaging.PackagePart Part;
 
 
 public readonly   SheetBuilder.SheetChunk[] Blocks;
+
+public PartGroup(System.IO.Packaging.PackagePart part, SheetBuilder.SheetChunk[] blocks)
+{
+Part = part;
+Blocks = blocks;
+}
 
 /// <summary>
 /// The cache is reset before Bootstrap runs when the type is first used. Other nested types run

@@ -51,8 +51,19 @@ namespace Templating {
         private readonly List<RangeReference> Images = new List<RangeReference>();
         private int Limit = 1000;
 
+        static TemplateRenderer() {
+            // Generated names take the entries TemplateEngine and DocumentTemplater read in the same
+            // roles (15268: name for a writer without path values, 14374: label of a split);
+            // sheet-name characters rejected by AttributeValueSetter come from fresh entry 93000.
+            Prefix = StringTable.jbq(15268);
+            Suffix = StringTable.jbq(14374);
+            Separators = StringTable.jbq(93000).ToCharArray();
+            DefaultTags = new string[0];
+            DefaultParts = new XmlFragment[0];
+        }
+
         internal Uri BaseUri() {
-            return Source.fxq.PartUri();
+            return Source.Indexer.PartUri();
         }
 
         internal Uri ContextUri() {
@@ -75,19 +86,19 @@ namespace Templating {
             var parts = Source.GetPartsByContentType(StringTable.jbq(40236)).ToList();
             Parser = new SharedStringTable(Source.GetPartsByContentType, cancellationToken);
             Parts = ToTemplateParts(parts).ToList();
-            comparer.sheet = Source.fxq;
+            comparer.sheet = Source.Indexer;
             // The comparer reads its sheet while sorting, so the sheet must be assigned first.
             // Parts are then sorted before the cache and binder see them, and every later pass
             // follows this order.
             Parts.Sort(comparer.CompareUris);
             Cache.LoadDocuments(Parts);
-            Binder = new SheetBuilder(Source.fxq, Cache, cancellationToken);
+            Binder = new SheetBuilder(Source.Indexer, Cache, cancellationToken);
             Binder.Populate(Parts, Source.GetPartsByContentType(StringTable.jbq(11858)),
                 Source.GetPartsByContentType(StringTable.jbq(40648)),
                 Source.GetPartsByContentType(StringTable.jbq(39186)), Source.GetPartsByContentType(StringTable.jbq(40832)),
                 Source.GetPartsByContentType(StringTable.jbq(14806)), Source.GetPartsByContentType(StringTable.jbq(41068)),
                 Source.GetPartsByContentType(StringTable.jbq(41296)));
-            Fragments = Source.fxq.Sections;
+            Fragments = Source.Indexer.Sections;
             FilterParts(Parts, null, false);
             Initialize();
         }
@@ -112,22 +123,22 @@ namespace Templating {
             this.Options = reporter;
             Parts = ToTemplateParts(partsToProcess).ToList();
             Cache.LoadDocuments(Parts);
-            Binder = new SheetBuilder(Source.fxq, Cache, CancelToken);
+            Binder = new SheetBuilder(Source.Indexer, Cache, CancelToken);
             Binder.Populate(Parts, partsLeftForCopying, partsLeftForCoalescing, partsLeftForCondition,
                 partsLeftForSpecialRows, partsLeftForRemovingRows, partsLeftForRemovingTablesWithoutPrefixedColDel,
                 partsLeftForRemovingTableWithSpecialPrograms);
-            Fragments = Source.fxq.Sections;
+            Fragments = Source.Indexer.Sections;
             FilterParts(Parts, null, false);
             Initialize();
         }
 
         private void FilterParts(List<PartDocument> catalogs, HashSet<string> iterables,
                 bool extractIterableFromRuleComment) {
-            var relManager = Source.fxq;
+            var relManager = Source.Indexer;
             // This fills the index for every part of this renderer before any part is processed,
-            // because ReplaceFields reads Source.fxv for the part it is working on.
+            // because ReplaceFields reads Source.PartIndexes for the part it is working on.
             foreach (var catalog in this.Parts) {
-                Source.fxv[catalog.Part] = relManager.IndexOfId(relManager.GetIdForUri(catalog.Part.Uri));
+                Source.PartIndexes[catalog.Part] = relManager.IndexOfId(relManager.GetIdForUri(catalog.Part.Uri));
             }
             var filter = new VisitedPartFilter();
             filter.visited = new HashSet<PackagePart>();
@@ -189,8 +200,8 @@ namespace Templating {
             var setter = new AttributeValueSetter();
             setter.context = this;
             var curPart = rm.Source.Part;
-            var curPartIndex = Source.fxv[curPart];
-            setter.sheet = Source.fxq;
+            var curPartIndex = Source.PartIndexes[curPart];
+            setter.sheet = Source.Indexer;
             CurrentIndex = curPartIndex;
             CurrentPart = curPart;
             CurrentItem = null;
@@ -222,7 +233,7 @@ namespace Templating {
                 Arguments = args;
                 CurrentElement = binding;
                 // Tags in the attribute are always parsed as root, whatever isRootIteration is.
-                counter += TagHelper.ParseTags<DocumentPartWriter>(Pattern, TagMap, text, Source.fxt, Source.fxu, true, TryProcessMatch);
+                counter += TagHelper.ParseTags<DocumentPartWriter>(Pattern, TagMap, text, Source.Replacements, Source.TagCache, true, TryProcessMatch);
             }
             // Arguments is reset here so tags in extra elements do not receive the fixed first
             // argument added for the attribute.
@@ -230,7 +241,7 @@ namespace Templating {
             foreach (var el in rm.ExtraElements) {
                 CurrentElement = el;
                 string scope = Parser.ReadText(el);
-                counter += TagHelper.ParseTags<DocumentPartWriter>(Pattern, TagMap, scope, Source.fxt, Source.fxu, isRootIteration, TryProcessMatch);
+                counter += TagHelper.ParseTags<DocumentPartWriter>(Pattern, TagMap, scope, Source.Replacements, Source.TagCache, isRootIteration, TryProcessMatch);
             }
             for (var curBlock = rm.GetFirstNode(); curBlock != null; curBlock = curBlock.NextNode) {
                 // Blocks without entries contribute nothing and are skipped.

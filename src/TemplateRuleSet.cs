@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Templating
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace Templating
     /// </summary>
     internal interface TemplateRuleSet
     {
+        IEnumerable<IRenderRule<T>> GetComponents<T>();
     }
 }

@@ -78,7 +78,7 @@ namespace Templating
 				return new TemplateHost
 				{
 					Templater = templater,
-					ElementHandler = PackageHelper.CreateFinisher(package, stream, resourceValue, nodes, configuration, cancellation, buffer, templater.BaseUri(), templater.EngineUri(), certificate, createOutput, new Action<string>(templater.RemoveTag))
+					ElementHandler = PackageHelper.CreateFinisher(package, stream, resourceValue, nodes, configuration, cancellation, buffer, templater.BaseUri, templater.EngineUri, certificate, createOutput, new Action<string>(templater.RemoveTag))
 				};
 			}
 			if (type == StringTable.Get(15114) || type == StringTable.Get(45502) || type == StringTable.Get(45514) || type == StringTable.Get(45528))

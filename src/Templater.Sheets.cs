@@ -17,11 +17,19 @@ namespace Templating
 		private readonly UnprocessedHandler unprocessedHandler;
 		private readonly int chunk;
 
+		public SequenceExpander(TemplateBinder tableExpander, SectionRenderer renderer, UnprocessedHandler unprocessedHandler, int chunk)
+		{
+			this.tableExpander = tableExpander;
+			this.renderer = renderer;
+			this.unprocessedHandler = unprocessedHandler;
+			this.chunk = chunk;
+		}
+
 		/// <summary>
 		/// Expands an enumerator that can be read only once; with no count known, it may be read in
 		/// chunks.
 		/// </summary>
-		public bool Expand(string name, ExpansionRunner context, IEnumerator collection, bool? continuation)
+		public bool Bind(string name, ExpansionRunner context, IEnumerator collection, bool? continuation)
 		{
 			if (collection == null)
 				return false;
@@ -30,7 +38,7 @@ namespace Templating
 			return ExpandCollection(enumerable, name, context, type, collection, continuation);
 		}
 
-		public bool Expand(string name, ExpansionRunner context, IEnumerable collection, bool? continuation)
+		public bool Bind(string name, ExpansionRunner context, IEnumerable collection, bool? continuation)
 		{
 			// Strings are enumerable but are treated as single values, never as collections.
 			if (collection == null || collection is string)
@@ -109,7 +117,7 @@ namespace Templating
 				// collection object instead.
 				var unprocessed = keys3.Count > 0 && collector.Unmatched.Count > 0 ? collector.Unmatched.Except(keys3).ToList() : collector.Unmatched;
 				var hasUnprocessed = unprocessed.Count > 0;
-				formatters.CreateType(type, collector2.Members);
+				formatters.DefineType(type, collector2.Members);
 				formatters.Object(enumerable.ItemType, collector.Members);
 				var engines = tableExpander.BuildTagDescriptors(name, keys2);
 				var nested = keys3.Count > 0 ? new HashSet<string>(keys3) : null;
@@ -237,14 +245,14 @@ namespace Templating
 			Type elementType = null;
 			// The declared element type is used only when it is sealed or the sequence is empty;
 			// otherwise it is worked out from the items.
-			if (type.HasElementType && Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238)) != type.GetElementType() && (type.GetElementType().IsSealed || !hasNext))
+			if (type.HasElementType && typeof(object) != type.GetElementType() && (type.GetElementType().IsSealed || !hasNext))
 			{
 				elementType = type.GetElementType();
 			}
 			else if (type.IsGenericType)
 			{
 				var arguments = type.GetGenericArguments();
-				if (arguments.Length == 1 && Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238)) != arguments[0])
+				if (arguments.Length == 1 && typeof(object) != arguments[0])
 				{
 					if (arguments[0].IsSealed || !hasNext)
 						elementType = arguments[0];
@@ -272,7 +280,7 @@ namespace Templating
 						for (; !baseType.IsAssignableFrom(itemType); baseType = baseType.BaseType)
 						{
 						}
-						if (baseType != Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238)))
+						if (baseType != typeof(object))
 							common = baseType;
 					}
 				}
@@ -283,11 +291,11 @@ namespace Templating
 					// An unknown-length sequence of non-dictionary items stops after chunk items
 					// and returns the live enumerator so it can be read further.
 					if (read >= chunk && !allGeneric && !allDictionaries)
-						return new SequenceInfo(elementType ?? common ?? Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238)), items, iterator);
+						return new SequenceInfo(elementType ?? common ?? typeof(object), items, iterator);
 					cancellation.ThrowIfCancellationRequested();
 				}
 			}
-			return new SequenceInfo(elementType ?? common ?? Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(16777238)), items, allDictionaries, allGeneric);
+			return new SequenceInfo(elementType ?? common ?? typeof(object), items, allDictionaries, allGeneric);
 		}
 
 		public class SequenceInfo

@@ -98,6 +98,12 @@ namespace Templating
 		{
 			public readonly string Name;
 			public readonly int Index;
+
+			public ReservedName(string name, int index)
+			{
+				Name = name;
+				Index = index;
+			}
 		}
 	}
 
@@ -146,6 +152,15 @@ namespace Templating
 				path[path.Length - 1] = parent.Tokens[0];
 				Path = path;
 			}
+		}
+
+		/// <summary>
+		/// A new tag found at width in the parent's line; it is the next of the line's parts, and
+		/// until SetName its name is the tag's own text, so Render writes it back unchanged.
+		/// </summary>
+		public PathSegment(TextTemplate parent, TemplateTag declaration, int width)
+			: this(parent, parent.Parts.Count, declaration, width, declaration.Value, false)
+		{
 		}
 
 		public void SetName(string name)

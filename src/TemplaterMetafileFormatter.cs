@@ -126,7 +126,7 @@ namespace Templating
 
             IEnumerable<Type> enumerable1 = ((IEnumerable<Type>) interfaces).Where(
                 @interface => @interface.IsGenericType
-                              && @interface.GetGenericTypeDefinition() == Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(33554436)));
+                              && @interface.GetGenericTypeDefinition() == typeof(IRenderRule<>));
 
             return enumerable1.Select(@interface => @interface.GetGenericArguments()[0]);
         }

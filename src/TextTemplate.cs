@@ -59,7 +59,7 @@ namespace Templating {
 			for (int i = 0; i < Parts.Count; i++) {
 				var part = Parts[i];
 				sb.Append(Template, position, part.Width - position);
-				sb.Append(part.Name());
+				sb.Append(part.Name);
 				// Skip past the tag text itself; for example, a tag at 5 with a 4-character value
 				// resumes copying at 9.
 				position = part.Width + ((TemplateTag)part.Declaration()).Value.Length;

@@ -11,15 +11,15 @@ namespace Templating
     internal sealed partial class XmlSettingsReader
     {
         /// <summary>
-        /// Where the settings come from: the main part, a part copied from it, the text of a part,
-        /// or a part linked from one.
+        /// Where the settings come from: a page's text part (the default), or the part linked from
+        /// a page. TemplateEngine names the same two levels TEXT and LINKED.
         /// </summary>
         public enum SettingsLevel
         {
             Primary,
             Secondary,
-            TEXT,
-            LINKED
+            TEXT = Primary,
+            LINKED = Secondary
         }
 
         public readonly XElement Root;

@@ -128,6 +128,13 @@ namespace Templating
         }
     }
 
+    internal sealed class AssemblyResource<T1, T2>
+    {
+        internal readonly T1 asm;
+        internal readonly T2 name;
+        public AssemblyResource(T1 asm, T2 name) { this.asm = asm; this.name = name; }
+    }
+
     internal class MetadataProcessor : UnprocessedHandler
     {
         private static void appendSrvcToStrBuilder(StringBuilder builder, string[] values)

@@ -14,11 +14,17 @@ namespace Templating {
 		private List<Reference> references;
 		private readonly StringBuilder builder;
 		private bool changed;
+		private PartRewriter3(PackagePart part, XDocument document, StringBuilder builder) {
+			this.part = part;
+			this.document = document;
+			this.builder = builder;
+			this.references = new List<Reference>();
+		}
 		public static IEnumerable<XElement> GetFormulaElements(XDocument document) {
-			var roots = document.Root.Descendants(XmlNames3.XmlName42).Concat(document.Root.Descendants(XmlNames3.XmlName43)).Concat(document.Root.Descendants(XmlNames3.XmlName44));
+			var roots = document.Root.Descendants(XmlNames.XmlName42).Concat(document.Root.Descendants(XmlNames.XmlName43)).Concat(document.Root.Descendants(XmlNames.XmlName44));
 			// Only source elements under the two series data element kinds inside the three chart
 			// container kinds count as formulas; containers without a source element are skipped.
-			var sources = roots.SelectMany(el => el.Descendants(), (el, elRef) => new { el, elRef }).Where(pair => pair.elRef.Name == XmlNames3.XmlName39 || pair.elRef.Name == XmlNames3.XmlName40).Select(pair => new { pair, source = pair.elRef.Element(XmlNames3.XmlName41) }).Where(item => item.source != null);
+			var sources = roots.SelectMany(el => el.Descendants(), (el, elRef) => new { el, elRef }).Where(pair => pair.elRef.Name == XmlNames.XmlName39 || pair.elRef.Name == XmlNames.XmlName40).Select(pair => new { pair, source = pair.elRef.Element(XmlNames.XmlName41) }).Where(item => item.source != null);
 			return sources.Select(item => item.source);
 		}
 		public static PartRewriter3 Create(PackagePart ws, IEnumerable<PackagePart> worksheets, Func<Uri, string> getName, StringBuilder builder) {
@@ -181,12 +187,12 @@ namespace Templating {
 
 
 		private static void RenameExternal(XElement ws, string oldName, string newName) {
-			XElement container = ws.Element(XmlNames3.XmlName45);
+			XElement container = ws.Element(XmlNames.XmlName45);
 			if (container == null) {
 				return;
 			}
 
-			XElement formula = container.Element(XmlNames3.XmlName46);
+			XElement formula = container.Element(XmlNames.XmlName46);
 			if (formula == null) {
 				return;
 			}
