@@ -80,17 +80,6 @@ namespace Templating
 				values[(char)num] = StringTable.jbq(35892) + num.ToString(StringTable.jbq(35898));
 			}
 			UriEscapes = values;
-			XmlDocument document = new XmlDocument();
-			document.LoadXml(StringTable.jbq(35906));
-			System.Security.Cryptography.Xml.DataObject objA = new System.Security.Cryptography.Xml.DataObject();
-			objA.LoadXml(document.DocumentElement);
-			objA.Id = StringTable.jbq(36662);
-			System.Security.Cryptography.Xml.DataObject[] objArray = new System.Security.Cryptography.Xml.DataObject[1];
-			objArray[0] = objA;
-			SignatureObjects = objArray;
-			System.Security.Cryptography.Xml.Reference[] referenceArray = new System.Security.Cryptography.Xml.Reference[1];
-			referenceArray[0] = new System.Security.Cryptography.Xml.Reference(StringTable.jbq(35264));
-			SignatureReferences = referenceArray;
 			XmlWriterSettings settings = new XmlWriterSettings();
 			// CheckCharacters is off, so this writer does not reject characters that are invalid
 			// in XML. Text has to be escaped or validated beforehand.
@@ -960,6 +949,19 @@ namespace Templating
 			{
 				CollectRelationships(relationship, parts, relationships);
 			}
+			// The signature's data object is read from the string table here, where it is used, and
+			// not in the type initializer, so that the other members work without it.
+			XmlDocument document = new XmlDocument();
+			document.LoadXml(StringTable.jbq(35906));
+			System.Security.Cryptography.Xml.DataObject objA = new System.Security.Cryptography.Xml.DataObject();
+			objA.LoadXml(document.DocumentElement);
+			objA.Id = StringTable.jbq(36662);
+			System.Security.Cryptography.Xml.DataObject[] objArray = new System.Security.Cryptography.Xml.DataObject[1];
+			objArray[0] = objA;
+			SignatureObjects = objArray;
+			System.Security.Cryptography.Xml.Reference[] referenceArray = new System.Security.Cryptography.Xml.Reference[1];
+			referenceArray[0] = new System.Security.Cryptography.Xml.Reference(StringTable.jbq(35264));
+			SignatureReferences = referenceArray;
 			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
 			manager.CertificateOption = CertificateEmbeddingOption.InSignaturePart;
 			IEnumerable<PackageRelationshipSelector> selectors = relationships.Select(CreateSelector);

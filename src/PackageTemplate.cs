@@ -39,7 +39,8 @@ namespace Templating
 
         private readonly PartRewriter2 _rewriter;
 
-        private static readonly HashSet<string> _contentTypes;
+        // The content types of the main parts that the constructor looks for (entries 34100 and 34268).
+        private static readonly HashSet<string> _contentTypes = new HashSet<string> { StringTable.Get(34100), StringTable.Get(34268) };
 
         private readonly HashSet<XElement> _markedElements;
 

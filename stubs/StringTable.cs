@@ -1,7 +1,7 @@
 // Stand-in for the protector's string table: the build that hid this library's strings kept
 // their text in encrypted data that is not part of the source. This stand-in never holds that
-// text; each entry answers a placeholder made from its number alone ("s" and the number), which
-// is valid as an XML name, a regular expression and a format string.
+// text; each entry answers a placeholder made from its number alone ("s_" and the number), which
+// is valid as an XML name, a regular expression and a format string (composite, numeric or date).
 using System.Globalization;
 
 namespace Templating
@@ -10,7 +10,7 @@ namespace Templating
     {
         public static string Get(int index)
         {
-            return "s" + index.ToString(CultureInfo.InvariantCulture);
+            return "s_" + index.ToString(CultureInfo.InvariantCulture);
         }
 
         public static string jbq(int index)
