@@ -623,7 +623,17 @@ namespace Templating
 
             public ITemplateDocument CreateDocument(DocumentContext schema, string file)
             {
-                return new TemplateDocument3(schema, file, this.sources, this.resolver);
+                // The document owns the file; an open that fails (no handler for the type) closes it.
+                FileStream stream = File.Open(file, FileMode.Open, FileAccess.ReadWrite);
+                try
+                {
+                    return new TemplateDocument3(schema, stream, this.sources, this.resolver);
+                }
+                catch
+                {
+                    stream.Dispose();
+                    throw;
+                }
             }
 
             public ITemplateDocument CreateStreamDocument(DocumentContext schema, Stream input, string ext, Stream output, CancellationToken cancelToken)

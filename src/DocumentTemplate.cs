@@ -162,7 +162,10 @@ namespace Templating
 			value = PackageHelper.FromDbValue(value);
 			if (value == null) {
 				ReplaceText(scopeElements, string.Empty);
-				MergeEmptyCell();
+				// A cell filled from a table value merges in FillCell; only the tag's own cell merges here.
+				if (expand) {
+					MergeEmptyCell();
+				}
 				return;
 			}
 			XDocument document = value as XDocument;

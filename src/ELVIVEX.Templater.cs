@@ -361,7 +361,7 @@ internal sealed partial class RangeReference
 				builder.Append('$');
 			}
 			// The offset applies only to numbers without '$'. For B3 with offset 2 this writes B5.
-			builder.Append(this.GetFirstColumn() + offset);
+			builder.Append(this.IsEndAnchored ? this.GetFirstColumn() : this.GetFirstColumn() + offset);
 			return;
 		}
 		if (this.IsEndAnchored)

@@ -867,14 +867,15 @@ namespace Templating
 					// Look for '1.0E-%' or  '1.0E+%'
 					if ( formula[ position ] == '+' || formula[ position ] == '-' )
 					{
-						// A sign directly after text that already reads as a number stays in that
-						// fragment, so an exponent sign is not split off into an operator.
-						if ( builder.Length > 1 && IsNumericLiteral( builder ) )
+						// A sign that makes the fragment read as a number with an exponent (1.0E+) stays
+						// in that fragment, so an exponent sign is not split off into an operator.
+						builder.Append( formula[ position ] );
+						if ( builder.Length > 2 && IsNumericLiteral( builder ) )
 						{
-							builder.Append( formula[ position ] );
 							position++;
 							continue;
 						}
+						builder.Length--;
 					} char symbol = formula[ position ];
 					inDouble = ( symbol == '"' );
 					inSingle = ( symbol == '\'' );
@@ -957,7 +958,7 @@ namespace Templating
 							list.Add( new FieldTemplate.Token( formula.Substring( position, 2 ), builder ) );
 							position += 2;
 						}
-						else if ( "=<>? ".IndexOf( symbol ) != -1 || symbol == '%' )
+						else if ( "+-*/^&=<>? ".IndexOf( symbol ) != -1 || symbol == '%' )
 						{
 							if ( builder.Length > 0 )
 							{

@@ -79,8 +79,8 @@ namespace Templating
                         level = known ? (resolver.ResolveNumId(candidate) ?? 0) : 0;
                         // Stops on the first sibling without known numbering or with a deeper
                         // level, so PreviousSibling ends as the earliest item of the run. With
-                        // levels 0, 1, 1 before a Target at level 1, the walk visits Target and
-                        // the two 1s, stops at the 0, and Index is 3.
+                        // levels 1, 0, 1 before a Target at level 1, the walk visits Target, the
+                        // last 1 and the 0, stops at the first 1, and Index is 3.
                         if (!known || level > current)
                         {
                             break;

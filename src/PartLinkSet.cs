@@ -150,8 +150,7 @@ namespace Templating
 			{
 				stringBuilder.Append(value);
 			}
-			// The position < value.Length check stops the loop after a delimiter in the last
-			// place; text after the final delimiter is not appended.
+			// Text after the last delimiter is appended once the loop ends.
 			while (position != -1 && position < value.Length)
 			{
 				stringBuilder.Append(value, start, position - start);
@@ -159,6 +158,10 @@ namespace Templating
 				stringBuilder.Append('\'');
 				stringBuilder.Append(value[position]);
 				position = value.IndexOfAny(PartLinkSet.Delimiters, start);
+			}
+			if (start > 0)
+			{
+				stringBuilder.Append(value, start, value.Length - start);
 			}
 			stringBuilder.Append(']');
 			return stringBuilder.ToString();

@@ -10,12 +10,6 @@ using ELVIVEX.Templater.Configuration;
 
 namespace Templating
 {
-    internal static class RelationshipsAccessor
-    {
-        // Id attribute on the root of a related part; PackageIndexer.GetUriForId matches the same entry.
-        internal static readonly XName RelationshipTargetAttribute = StringTable.jbq(18628);
-    }
-
     /// <summary>
     /// Links each image relationship of a source part to a PackagePartEditor, then replays the span
     /// edits and saves through those editors.
@@ -73,7 +67,7 @@ namespace Templating
                     var relationshipPart = relationshipsOfImages.First(it => Path.GetFileName(it.Uri.ToString()) == origImageName);
                     
                     var relationshipsXml = _relationships[relationshipPart];
-                    var rootAttribute = relationshipsXml.Root.Attribute(RelationshipsAccessor.RelationshipTargetAttribute).Value;
+                    var rootAttribute = relationshipsXml.Root.Attribute(StringTable.jbq(18628)).Value;
                     var origTagCountUri = _template.GetUriForId(rootAttribute);
                     var search = Path.GetFileName(origTagCountUri.OriginalString);
 

@@ -247,10 +247,11 @@ namespace Templating {
 		}
 
 		public static void CheckPositions<T>(int maxPosition, List<T> removedItems) where T : class, IPathItem {
-			// Throws on the first item, scanning from the end, whose Position exceeds maxPosition.
+			// Counts one more copy of each item and throws on the first, scanning from the end, copied more
+			// often than maxPosition allows.
 			for (int i = removedItems.Count - 1; i >= 0; i--) {
 				var item = removedItems[i];
-				var num = item.Declaration().Position;
+				var num = item.NextIndex();
 				if (num > maxPosition) {
 					var message = "Out of document item order for tag " + removedItems[i].Declaration().Extra + StringTable.jbq(322) + maxPosition + StringTable.jbq(382);
 					throw new ApplicationException(message);

@@ -559,9 +559,9 @@ namespace Templating
                 segments[i].Index = i + count;
             }
 
-            // Moves the boundary to the end of the block so IsAfterBoundary orders clone tags
-            // against it; each clone line adds one to it.
-            boundary = maxSegmentIndex;
+            // Moves the boundary to the first clone line (as Parse keeps it at the line being read)
+            // so IsAfterBoundary orders clone tags against it; each clone line adds one to it.
+            boundary = maxSegmentIndex + 1;
             var cachedTags = new HashSet<string>(tag);
 
             var cachedFilter = new bool[applyTags.Length];

@@ -64,15 +64,10 @@ namespace Templating
         }
 
         /// <summary>
-        /// Opens the file as template and output at once; Dispose closes it.
+        /// Uses the opened file as template and output at once; Dispose closes it.
         /// </summary>
-        public TemplateDocument3(DocumentContext documentContext, string path, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
-            : this(documentContext, new OutputBuffer { content = File.Open(path, FileMode.Open, FileAccess.ReadWrite) }, Path.GetExtension(path), handlers, ruleSet)
-        {
-        }
-
-        private TemplateDocument3(DocumentContext documentContext, OutputBuffer file, string documentType, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
-            : this(documentContext, file.content, documentType, file.GetContent, CancellationToken.None, handlers, ruleSet)
+        public TemplateDocument3(DocumentContext documentContext, FileStream file, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
+            : this(documentContext, file, Path.GetExtension(file.Name), new OutputBuffer { content = file }.GetContent, CancellationToken.None, handlers, ruleSet)
         {
             disposeInput = true;
         }

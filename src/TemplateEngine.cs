@@ -470,9 +470,9 @@ namespace Templating {
 
             for (var c = 0; c < sets.Count; ++c) {
                 var intersect = sets [c];
-                // Example: with last at 4 and a range of 2 pages, the copies are inserted at 4, 6
-                // and so on. Only TEXT parts go into the page list.
-                pages.InsertRange(last + c * range.Count,
+                // Example: with last at 4 and a range of 2 pages, the copies go at 5, 7 and so on,
+                // after the range as DuplicatePages puts them. Only TEXT parts go into the page list.
+                pages.InsertRange(last + 1 + c * range.Count,
                     intersect.FindAll(it => it.Kind == XmlSettingsReader.SettingsLevel.TEXT).Select(it => it.Part));
 
                 // Each copy c gets its own postfix built from meta, keeping the copies' names

@@ -190,7 +190,7 @@ namespace Templating
 			get { return name; }
 		}
 
-		public int NextSequenceNumber()
+		public int NextIndex()
 		{
 			return ++count;
 		}

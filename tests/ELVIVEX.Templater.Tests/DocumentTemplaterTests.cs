@@ -1,0 +1,184 @@
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.IO.Packaging;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Templating;
+using Xunit;
+using X = Templating.XmlNames3;
+
+namespace ELVIVEX.Templater.Tests
+{
+    // The word-processing processor stops in TemplateBuilder's constructor under the stand-in string
+    // table, so these reach the rules below it: the builder is made without its constructor and
+    // given only the numbering reader (and the changed-table set) that the rules read.
+    public class DocumentTemplaterTests
+    {
+        static XElement E(XName name, params object[] content) { return new XElement(name, content); }
+        static XAttribute V(object value) { return new XAttribute(X.Val, value); }
+        static XElement P(XElement properties, string text = null) { return E(X.Paragraph, properties, text == null ? null : E(X.Run, E(X.Text, text))); }
+        static XElement Num(object level, object numId) { return E(X.XmlName16, E(X.XmlName21, E(X.XmlName22, V(level)), E(X.XmlName36, V(numId)))); }
+        static XElement Cell(int width, string text) { return E(X.Cell, E(X.CellProperties, E(X.CellWidth, new XAttribute(X.Width, width))), P(null, text)); }
+        static string[] Texts(XElement row) { return row.Elements(X.Cell).Select(c => c.Value).ToArray(); }
+        static string Span(XElement cell) { var s = cell.Element(X.CellProperties).Element(X.GridSpan); return s == null ? null : s.Attribute(X.Val).Value; }
+
+        static PartDocument Part(Package package, string name, XElement root)
+        {
+            var part = package.CreatePart(new System.Uri("/" + name + ".xml", System.UriKind.Relative), "application/xml");
+            using (var stream = part.GetStream()) new XDocument(root).Save(stream);
+            return new PartDocument(part);
+        }
+
+        static TemplateBuilder Builder()
+        {
+            var writer = new NumberingResolver(null, new PartDocument[0], CancellationToken.None);
+            var builder = (TemplateBuilder)RuntimeHelpers.GetUninitializedObject(typeof(TemplateBuilder));
+            typeof(TemplateBuilder).GetField("Writer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(builder, writer);
+            typeof(TemplateBuilder).GetField("changedElements", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(builder, new HashSet<XElement>());
+            return builder;
+        }
+
+        // A tag "[[t]]" with the given names and options, rendered from the text element holding it.
+        static DocumentTemplate Tag(XElement text, TemplateBuilder builder, string[] names, params string[] options)
+        {
+            var tag = new TemplateTag("[t]", ']', 0, "[[t]]", "t", options);
+            return DocumentTemplate.Create(tag, new List<ElementRef> { new ElementRef(text, text.Value) }, null, names, builder, new StringBuilder());
+        }
+
+        [Fact]
+        public void NumberingReadsStylesAndRenumbersCopiedLists()
+        {
+            var package = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
+            var styles = Part(package, "styles", E("styles",
+                E(X.XmlName31, new XAttribute(X.XmlName32, "A"), Num(2, 5), E(X.XmlName39, V(StringTable.jbq(12324)))),
+                E(X.XmlName31, new XAttribute(X.XmlName32, "B"), E(X.XmlName16, E(X.XmlName21)), E(X.XmlName39, V("A"))),
+                E(X.XmlName31, new XAttribute(X.XmlName32, "C"), Num(1, 5), E(X.XmlName39, V("unknown")))));
+            var numbering = Part(package, "numbering", E("numbering",
+                E(X.XmlName37, new XAttribute(X.XmlName38, 3), E(X.XmlName40, V("0000000A"))),
+                E(X.XmlName34, new XAttribute(X.XmlName36, 5), E(X.XmlName38, V(3))),
+                E(X.XmlName34, new XAttribute(X.XmlName36, 7), E(X.XmlName38, V(3)))));
+            var resolver = new NumberingResolver(numbering, new[] { styles }, CancellationToken.None);
+            // B inherits A's list and level; C's base is unknown, so C is not a list style.
+            var byStyle = P(E(X.XmlName16, E(X.XmlName18, V("B"))));
+            Assert.True(resolver.HasKnownNumbering(byStyle) && resolver.IsStyleLinked(byStyle));
+            Assert.Equal(2, resolver.ResolveNumId(byStyle));
+            Assert.Equal("5", resolver.GetParagraphStyleId(byStyle));
+            Assert.False(resolver.HasKnownNumbering(P(E(X.XmlName16, E(X.XmlName18, V("C"))))));
+            // Direct numbering wins over the style's.
+            var direct = Num(1, 7);
+            direct.Add(E(X.XmlName18, V("B")));
+            var p1 = P(direct);
+            Assert.Equal(1, resolver.ResolveNumId(p1));
+            Assert.Equal("7", resolver.GetParagraphStyleId(p1));
+            // Copies get new lists: one per old list (max id 7 + 1, + 2), sharing one copied definition.
+            XElement p2 = P(Num(0, 5)), p3 = P(Num(0, 5)), p4 = P(Num(0, 7));
+            resolver.RenumberElements(new List<XElement> { p1, p2, p3, p4 }, true);
+            Assert.Equal(new[] { "8", "9", "9", "8" }, new[] { p1, p2, p3, p4 }.Select(resolver.GetNumId));
+            var root = numbering.Document.Root;
+            Assert.Equal(new[] { "5", "7", "8", "9" }, root.Elements(X.XmlName34).Select(n => n.Attribute(X.XmlName36).Value));
+            Assert.Equal(new[] { "3", "3", "4", "4" }, root.Elements(X.XmlName34).Select(n => n.Element(X.XmlName38).Attribute(X.Val).Value));
+            Assert.Equal(new[] { "3", "4" }, root.Elements(X.XmlName37).Select(n => n.Attribute(X.XmlName38).Value));
+        }
+
+        [Fact]
+        public void LayoutNodeFindsListRunAndBinding()
+        {
+            // Walking back from the tag's item over items no deeper than the one before; a deeper one stops it.
+            var tagged = P(Num(1, 5), "[[t]]");
+            XElement before = P(Num(0, 5)), deeper = P(Num(1, 5));
+            var body = E(X.Body, P(null), deeper, before, P(Num(1, 5)), tagged);
+            new XDocument(E("document", body));
+            var node = new LayoutNode(tagged.Descendants(X.Text).First(), null, null, Builder());
+            Assert.True(node.IsTopLevel);
+            Assert.Equal(1, node.LineNumber);
+            Assert.Equal(3, node.Index);
+            Assert.Same(before, node.PreviousSibling);
+            Assert.Same(before, node.Container);
+            Assert.Equal(new[] { PackageHelper.UniqueId(tagged) }, node.Names);
+            // A bound scope gives kind, label and the derived name; without a label nothing is bound.
+            XElement text = E(X.Text, "[[t]]"), inner = E(X.XmlName62, P(null, null));
+            inner.Element(X.Paragraph).Add(E(X.Run, text));
+            var details = E("details", E(X.XmlName64, E(X.XmlName65, new XAttribute(X.XmlName66, "k"), new XAttribute(X.XmlName67, "l"))), inner);
+            var scope = E("scope", E(X.XmlName62, details));
+            new XDocument(E("document", E(X.Body, scope)));
+            node = new LayoutNode(text, null, null, Builder());
+            Assert.Equal(new object[] { "k", "l", null, scope, details }, new object[] { node.Kind, node.Label, node.Comment, node.Scope, node.Details });
+            Assert.Equal(new[] { StringTable.jbq(27702) + "kl" }, node.Names);
+            details.Element(X.XmlName64).Element(X.XmlName65).Attribute(X.XmlName67).Remove();
+            Assert.Null(new LayoutNode(text, new[] { "n" }, null, Builder()).Kind);
+        }
+
+        [Fact]
+        public void TableValueSplitsCellFillsRowsAndMergesNulls()
+        {
+            XElement template = E(X.Row, Cell(1000, "L"), Cell(1000, "[[t]]")), other = E(X.Row, Cell(1000, "x"), Cell(1000, "y"));
+            var table = E(X.Table, E(X.Grid, E("col", new XAttribute(X.Width, 1000)), E("col", new XAttribute(X.Width, 1000))), template, other);
+            new XDocument(E("document", E(X.Body, table)));
+            var builder = Builder();
+            var data = new DataTable();
+            data.Columns.Add("a");
+            data.Columns.Add("b");
+            data.Rows.Add("a", "b");
+            data.Rows.Add(null, "d");
+            data.Rows.Add("e", null);
+            Tag(template.Descendants(X.Text).Last(), builder, null, StringTable.Get(14174)).Render(data);
+            // The tag's cell is split into one per column and the grid column with it; a null merges
+            // into the cell before it (widths added, span 2) unless it is the first of its row.
+            Assert.Equal(new[] { "1000", "500", "500" }, table.Element(X.Grid).Elements().Select(c => c.Attribute(X.Width).Value));
+            var rows = table.Elements(X.Row).ToArray();
+            Assert.Equal(new[] { new[] { "L", "a", "b" }, new[] { "L", "", "d" }, new[] { "L", "e" }, new[] { "x", "y" } }, rows.Select(Texts));
+            var merged = rows[2].Elements(X.Cell).Last();
+            Assert.Equal("1000", merged.Element(X.CellProperties).Element(X.CellWidth).Attribute(X.Width).Value);
+            Assert.Equal("2", Span(merged));
+            // On finishing, cells of the changed table get spans over the split grid.
+            typeof(TemplateBuilder).GetMethod("FixGridSpans", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(builder, new object[] { table });
+            Assert.Equal(new string[] { null, "2" }, rows[3].Elements(X.Cell).Select(Span));
+            Assert.Equal(new string[] { null, null, null }, rows[0].Elements(X.Cell).Select(Span));
+        }
+
+        [Fact]
+        public void NullsSpanDownAndEmptyTagMergesItsCell()
+        {
+            XElement head = E(X.Row, Cell(1000, "h")), template = E(X.Row, Cell(1000, "[[t]]"));
+            var table = E(X.Table, E(X.Grid, E("col", new XAttribute(X.Width, 1000))), head, template);
+            new XDocument(E("document", E(X.Body, table)));
+            Tag(template.Descendants(X.Text).First(), Builder(), null, StringTable.Get(18890)).Render(new object[,] { { "a" }, { null }, { null } });
+            // The first null restarts a vertical merge on the cell above, later ones continue it.
+            var marks = table.Elements(X.Row).Select(r => r.Descendants(X.VerticalMerge).Select(m => (string)m.Attribute(X.Val) ?? "").SingleOrDefault());
+            Assert.Equal(new string[] { null, StringTable.Get(26996), "", "" }, marks);
+            // A null for the tag itself empties it and, with the merge option, joins its cell to the previous one.
+            var row = E(X.Row, Cell(300, "l"), Cell(200, "[[t]]"));
+            new XDocument(E("document", E(X.Body, E(X.Table, E(X.Grid), row))));
+            Tag(row.Descendants(X.Text).Last(), Builder(), null, StringTable.Get(14174)).Render(null);
+            Assert.Equal(new[] { "l" }, Texts(row));
+            Assert.Equal("500", row.Element(X.Cell).Element(X.CellProperties).Element(X.CellWidth).Attribute(X.Width).Value);
+        }
+
+        [Fact]
+        public void TailIsAddedOnceAndLeavesSharedNames()
+        {
+            string marker = StringTable.Get(18814);
+            var text = E(X.Text, "[[t]]");
+            new XDocument(E("document", E(X.Body, E(X.Paragraph, E(X.Run, text)))));
+            var buffer = new SlidingBuffer<DocumentTemplate>();
+            // Without a tail the marker and tail are appended; a later tail replaces it.
+            var tag = Tag(text, Builder(), null, "o");
+            tag.SetTail("L", buffer);
+            tag.SetTail("M", buffer);
+            Assert.Equal(new[] { "o", marker, "M" }, tag.keyParts);
+            Assert.True(tag.HasTail() && tag.GetTail() == "M");
+            // Names ending in the marker and a tail are a tail already; the shared names stay as given.
+            var names = new[] { "n", marker, "L" };
+            tag = Tag(text, Builder(), names, new string[0]);
+            Assert.Equal("L", tag.GetTail());
+            tag.SetTail("M", buffer);
+            Assert.Equal(new[] { "n", marker, "M" }, tag.keyParts);
+            Assert.Equal("L", names[2]);
+        }
+    }
+}

@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Templating;
+using Xunit;
+
+namespace ELVIVEX.Templater.Tests
+{
+    // The spreadsheet processor stops in PackageIndexer's constructor under the stand-in string
+    // table, so these tests reach the rules below it with hand-built parts.
+    public class TemplateRendererTests
+    {
+        private readonly Package package = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
+
+        private PackagePart Part(string name, params object[] content)
+        {
+            var part = package.CreatePart(new Uri("/" + name + ".xml", UriKind.Relative), "application/xml");
+            using (var stream = part.GetStream()) new XDocument(new XElement("root", content)).Save(stream);
+            return part;
+        }
+
+        private static string Text(RangeReference r) { var b = new StringBuilder(); r.AppendTo(b); return b.ToString(); }
+
+        private static string Shifted(string reference, int offset, bool letters)
+        {
+            var b = new StringBuilder();
+            var r = RangeReference.Parse(null, reference);
+            if (letters) r.AppendOffsetReference(offset, b); else r.AppendReference(offset, b);
+            return b.ToString();
+        }
+
+        [Fact]
+        public void CellReferencesParseAndWriteBack()
+        {
+            foreach (var s in new[] { "B3", "AB12", "$A$1:$C$7", "A:C", "$3:$7", "A$3:$B5", "XFD1048576" })
+                Assert.Equal(s, Text(RangeReference.Parse(null, s)));
+            Assert.Equal(new[] { "A", "Z", "AA", "ZZ", "AAA", "ZZZ", "ZZZ" }, new[] { 0, 25, 26, 701, 702, 18277, 20000 }.Select(RangeReference.ColumnNameAt));
+            Assert.Equal(new[] { 27, 702, 16383 }, new[] { "AB", "AAA", "XFD" }.Select(RangeReference.ColumnIndex));
+            var cell = RangeReference.ParseCell("AB12");
+            Assert.Equal((12, 27), (cell.Column3, cell.Row));
+            cell = RangeReference.TryParseCell("XFD1048576").Value;
+            Assert.Equal((1048576, 16383), (cell.Column3, cell.Row));
+            Assert.Null(RangeReference.TryParseCell("1A"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => RangeReference.Parse(null, "A1:B2:C3"));
+            Assert.Throws<ArgumentException>(() => RangeReference.Parse(null, "A$"));
+            var sheet = Part("s1");
+            var other = Part("s2");
+            Func<string, PackagePart> find = n => n == "My Sheet" ? other : null;
+            var qualified = RangeReference.ParseQualified(find, sheet, "'My Sheet'!A1:B2");
+            Assert.Equal((other, "A1:B2"), (qualified.SheetPart, Text(qualified)));
+            Assert.Same(sheet, RangeReference.ParseQualified(find, sheet, "!C4").SheetPart);
+            Assert.Null(RangeReference.ParseQualified(find, sheet, "A1:B2:C3"));
+            Assert.Null(RangeReference.ParseQualified(find, sheet, "A1:1A"));
+            Assert.Equal(new[] { "My Sheet", "Sheet1", null }, new[] { "'My Sheet'!A1", "Sheet1!A1:B2", "A1" }.Select(XmlFragment.Unescape));
+        }
+
+        [Fact]
+        public void ReferencesShiftOnlyTheirUnanchoredParts()
+        {
+            Assert.Equal(new[] { "B5", "$A$2", "B$3", "A$2:B7", "A:C", "5:9" }, new[] { "B3", "$A$2", "B$3", "A$2:B5", "A:C", "3:7" }.Select(s => Shifted(s, 2, false)));
+            Assert.Equal(new[] { "C3", "C3:D4", "3:7", "B:D" }, new[] { "B3", "B3:C4", "3:7", "A:C" }.Select(s => Shifted(s, 1, true)));
+            var r = RangeReference.Parse(null, "B3:C4");
+            Assert.Equal(("D3:E4", "B4:C5"), (Text(r.ShiftRows(2)), Text(r.ShiftColumns(1))));
+            r.ExtendToLastRow(5);
+            Assert.Equal("B3:C8", Text(r));
+            r.ResizeBy(1, 1);
+            Assert.Equal("B3:D9", Text(r));
+            r.ExtendDown(2);
+            Assert.Equal("B5:D11", Text(r));
+            r.MoveBy(1);
+            Assert.Equal("C5:E11", Text(r));
+            var last = RangeReference.Parse(null, "A1048570");
+            last.ExtendDown(10);
+            Assert.Equal("A1048576", Text(last));
+            var parts = new[] { "B3:C4", "A5:A6", "D1:D2" }.Select(s => RangeReference.Parse(null, s)).ToList();
+            Assert.Equal("A1:D6", Text(RangeReference.Union(parts, false, false)));
+            parts.Add(RangeReference.Parse(null, "A:F"));
+            Assert.Equal("A0:F6", Text(RangeReference.Union(parts, false, false)));
+            Assert.Equal("A0:F1048576", Text(RangeReference.Union(parts, true, false)));
+        }
+
+        [Fact]
+        public void RangeRelationsDecideWhatMovesOnInsert()
+        {
+            var p = Part("s1");
+            var q = Part("s2");
+            Func<string, RangeReference> at = s => RangeReference.Parse(p, s);
+            var range = at("B3:D5");
+            Assert.Equal(new[] { true, false, false }, new[] { at("C4"), at("C4:E4"), RangeReference.Parse(q, "C4") }.Select(r => r.IsBefore(range)));
+            Assert.Equal(new[] { true, false, false }, new[] { at("A1:B3"), at("A1:A9"), at("C6") }.Select(r => r.IsAfter(range)));
+            Assert.Equal(new[] { true, false, false }, new[] { at("C7"), at("C2"), at("F7") }.Select(r => r.OverlapsRows(range)));
+            Assert.Equal(new[] { true, false }, new[] { at("F4"), at("F9") }.Select(r => r.CoversColumns(range)));
+            Assert.True(range.Equals(at("$B$3:$D$5")) && range.GetHashCode() == at("$B$3:$D$5").GetHashCode());
+            Assert.False(range.Equals(RangeReference.Parse(q, "B3:D5")));
+            Assert.Equal((true, false), (range.ContainsCell(RangeReference.CellPart.Parse("C4")), range.ContainsCell(RangeReference.CellPart.Parse("E4"))));
+            Assert.Equal((true, false), (new RangeReference.CellPosition(4, 2).Intersects(range), new RangeReference.CellPosition(6, 2).Intersects(range)));
+        }
+
+        [Fact]
+        public void FormulaReferencesFollowInsertedAndCopiedRows()
+        {
+            var sheet = Part("sheet");
+            var data = Part("data");
+            var copy = Part("copy");
+            Func<Uri, string> names = u => u == data.Uri ? "Data" : u == copy.Uri ? "Data2" : "Sheet1";
+            Func<string, FieldTemplate> field = f => new FieldTemplate(new XElement("c", new XElement("f", f)).Element("f"), f,
+                n => n == "Data" ? data : null, names, sheet, n => n == "Rate", new StringBuilder());
+            var inserted = field("SUM(A1:A3)*10+B5-Data!C2/Rate");
+            Assert.Equal("SUM(A1:A3)*10+Data2!C2-0.2", field("SUM(A1:A3)*10+Data!C2-Rate").RenderWithMappings(
+                new Dictionary<PackagePart, PackagePart> { { data, copy } }, new Dictionary<string, string> { { "Rate", "0.2" } }, new Dictionary<string, string>()));
+            inserted.UpdateTargets(RangeReference.Parse(sheet, "A2:C3"), 4);
+            Assert.Equal("SUM(A1:A7)*10+B9-Data!C2/Rate", inserted.BuildText());
+            var copied = field("A2*$B$2+SUM(A2:C2)+$D$1&\"x+A2\"-1E+5");
+            Assert.Equal("A3*$B$2+SUM(A3:C3)+$D$1&\"x+A2\"-1E+5", copied.RenderPart(RangeReference.Parse(sheet, "A2:C2"), 1, null));
+        }
+
+        [Fact]
+        public void ChartFormulasFollowRowsAndSheetRenames()
+        {
+            var sheet = Part("sheet");
+            var other = Part("other");
+            Func<string, XElement> series = f => new XElement(XmlNames.XmlName39, new XElement(XmlNames.XmlName41, f));
+            var chart = Part("chart", new XElement(XmlNames.XmlName45, new XElement(XmlNames.XmlName46, "[1]Other!$A$1")),
+                new XElement(XmlNames.XmlName42, series("Sheet1!$A$1:$A$3"), series("Other!$B$1:$B$2"), series("Sheet1!$C$9")));
+            var rewriter = PartRewriter3.Create(chart, new[] { sheet, other }, u => u == sheet.Uri ? "Sheet1" : "Other", new StringBuilder());
+            rewriter.ExtendRows(sheet, RangeReference.Parse(sheet, "A1:B2"), 1, 1048576, 5);
+            rewriter.ExtendFollowing(sheet, RangeReference.Parse(sheet, "C8:C9"), 3);
+            rewriter.RenameSheet("Other", "Renamed");
+            rewriter.Save(CancellationToken.None);
+            Func<string, string, string> full = (s, r) => { var b = new StringBuilder(s); RangeReference.Parse(null, r).AppendFullName(b); return b.ToString(); };
+            var saved = PackageHelper.LoadDocument(chart);
+            Assert.Equal(new[] { full("Sheet1", "A6:A8"), full("Renamed", "B1:B2"), full("Sheet1", "C9:C11") }, PartRewriter3.GetFormulaElements(saved).Select(e => e.Value));
+            Assert.Equal("[1]Renamed!$A$1", saved.Root.Element(XmlNames.XmlName45).Value);
+        }
+
+        [Fact]
+        public void SharedStringCellsTakeReplacedValues()
+        {
+            Func<string, XElement> item = s => new XElement(XmlNames.XmlName08, new XElement(XmlNames.XmlName05, s));
+            var part = Part("sst", new XAttribute(StringTable.jbq(29126), "2"), item("TAG"), item("Total: TAG"));
+            var table = new SharedStringTable(_ => new[] { part }, CancellationToken.None);
+            Func<string, PartBuilder.SegmentEntry> cell = v => new PartBuilder.SegmentEntry(null, new XElement("c",
+                v == null ? null : new XAttribute(XmlNames.XmlName67, "s"), v == null ? null : new XElement(XmlNames.XmlName01, v)), 0, 1);
+            var number = cell("0");
+            table.SetCellValue(number, "TAG", 5);
+            Assert.Equal(("5", (string)null), (number.StartElement.Value, number.Kind));
+            var first = cell("1");
+            var second = cell("1");
+            table.SetCellValue(first, "TAG", "42 units");
+            table.SetCellValue(second, "TAG", "42 units");
+            Assert.Equal(("2", "2"), (first.StartElement.Value, second.StartElement.Value));
+            var cleared = cell("0");
+            table.SetCellValue(cleared, "TAG", "");
+            Assert.True(cleared.Kind == null && cleared.StartElement == null);
+            var whole = cell("0");
+            table.SetCellValue(whole, "TAG", "new");
+            Assert.Equal("3", whole.StartElement.Value);
+            var plain = cell(null);
+            table.SetCellStringValue(plain, "Total: 42 units");
+            Assert.Equal("2", plain.StartElement.Value);
+            var removed = cell("1");
+            table.RemoveCellValue(removed, "TAG");
+            Assert.Equal(("Total: ", (XElement)null), (removed.ValueElement.Value, removed.StartElement));
+            table.Dispose();
+            var root = PackageHelper.LoadDocument(part).Root;
+            Assert.Equal("4", root.Attribute(StringTable.jbq(29126)).Value);
+            Assert.Equal(new[] { "TAG", "Total: TAG", "Total: 42 units", "new" }, root.Elements(XmlNames.XmlName08).Select(e => e.Value));
+        }
+
+        [Fact]
+        public void NamedRangeIndexStretchesCopiesAndPrunes()
+        {
+            Func<string, XElement> entry = r => new XElement(XmlNames.XmlName54, new XAttribute(StringTable.jbq(4474), r));
+            var part = Part("sheet", new XElement(XmlNames.XmlName53, new XAttribute(StringTable.jbq(4460), 2), entry("C10:E10"), entry("A2:C3")));
+            var document = new PartDocument(part);
+            var container = document.Document.Root.Element(XmlNames.XmlName53);
+            Func<string[]> refs = () => container.Elements().Select(e => e.Attribute(StringTable.jbq(4474)).Value).ToArray();
+            var index = new PartIndex();
+            index.LoadDocuments(new[] { document });
+            Assert.Equal("A1:E1", Text(RangeReference.Parse(part, "B1").BoundWith(new List<RangeReference>(), index)));
+            index.UpdateMatching(RangeReference.Parse(part, "A1:F1"), 2, 5, 3);
+            Assert.Equal(new[] { "C10:E10", "A5:C6" }, refs());
+            index.DuplicateEntries(index.FindMatchingEntries(RangeReference.Parse(part, "A5:C6"), document.Document), 4, 0);
+            Assert.Equal(new[] { "C10:E10", "A5:C6", "E5:G6" }, refs());
+            index.PruneStaleEntries(RangeReference.Parse(part, "A1:Z9"));
+            index.WriteCounts();
+            Assert.Equal(new[] { "C10:E10" }, refs());
+            Assert.Equal("1", container.Attribute(StringTable.jbq(4460)).Value);
+        }
+    }
+}
