@@ -170,7 +170,6 @@ namespace Templating
             {
                 throw new ArgumentException(StringTable.jbq(18832) + Name);
             }
-            started = true;
             // A document whose root is not the expected element is inlined in place of the tag.
             // Only a matching root goes on to the part and section handling.
             if (document.Root.Name != PackageHelper.MarkupName)
@@ -178,6 +177,7 @@ namespace Templating
                 ReplaceContent(new XElement[] { document.Root });
                 return;
             }
+            started = true;
             SourceElement sourceElement = Element6 as SourceElement;
             if (TableNode == null)
             {

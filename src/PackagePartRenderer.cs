@@ -178,7 +178,12 @@ namespace Templating
             if (value == null)
             {
                 RenderText(targets, string.Empty);
-                MarkEmptyValue(template);
+                // A cell filled from a table value is not the tag's cell; only the tag's own cell is
+                // marked.
+                if (topLevel)
+                {
+                    MarkEmptyValue(template);
+                }
                 return;
             }
             var document = value as XDocument;

@@ -87,7 +87,7 @@ namespace Templating {
 				return;
 			}
 			foreach (string str in metadataProps) {
-				TemplaterHelper.ReplaceAll(templater, prefix + str, null);
+				TemplaterHelper.ReplaceAll(templater, str, null);
 			}
 		}
 	}

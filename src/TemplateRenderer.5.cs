@@ -42,7 +42,7 @@ if(split&&count>0) {
 // segment name.
 var suffix=Suffix+(counter++);
 foreach(var section in sections)
-section.AppendSegment(suffix,TagMap[section.Source.Name]);
+section.AppendSegment(suffix,TagMap[section.Source.Extra]);
 // A count of one needs only the renamed segments; no rows or layers are duplicated.
 if(count==1)
 return true;
@@ -58,7 +58,7 @@ RebuildTags(tag,0);
 }
 var names=new HashSet<string>();
 foreach(var section in sections)
-names.Add(section.Source.Name);
+names.Add(section.Source.Extra);
 // Attributed cells with more than one copy are expanded as layers and skip range grouping
 // entirely.
 if(attributed&&count>1) {

@@ -183,7 +183,7 @@ namespace Templating
 			var texts = new HashSet<string>();
 			foreach (var context in contexts)
 			{
-				texts.Add(context.Source.Name);
+				texts.Add(context.Source.Extra);
 			}
 
 			var pairs = contexts.Select(c => PairCellPart(c))

@@ -189,6 +189,8 @@ namespace ELVIVEX.Templater.Tests
             var set = new DataSet();
             set.Tables.Add(table);
             Assert.Equal("Age*2 Age=1 Age=2 | ", Bind(set, new Named("Age")));
+            // Under a prefix, tags marked by entry 530 are not resized, and are cleared at the end.
+            Assert.Equal("Items.Name= | ", Bind(new Dictionary<string, object> { { "Items", table.Clone() } }, new Named("Items.Name|" + StringTable.jbq(530))));
             // A nested dictionary reports its unfilled tag through the default handler, which marks it.
             Assert.StartsWith("a=A n.b=B n.c=" + StringTable.jbq(0) + "n.c]", Bind(new Dictionary<string, object> { { "a", "A" }, { "n", new Dictionary<string, object> { { "b", "B" } } } }, new Named("a", "n.b", "n.c")));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
@@ -182,6 +183,24 @@ namespace ELVIVEX.Templater.Tests
             t = table(new[] { new[] { "", "h", "" }, new[] { "", "", "", "" } });
             merge.Invoke(template, new object[] { t });
             Assert.Null(t.Descendants(XmlNames2.TypeName).First().Attribute(XmlNames2.ExtensionName));
+        }
+
+        [Fact]
+        public void NullTableCellLeavesTheTagsCellUnmarked()
+        {
+            var text = T("[[a]]");
+            var cell = new XElement(XmlNames2.TypeName, text);
+            new XElement(XmlNames2.WidthName, new XElement(XmlNames2.HeightName, new XElement("g", new XAttribute("s_848", "1000"))), new XElement(XmlNames2.IdName, cell));
+            var template = RuntimeHelpers.GetUninitializedObject(typeof(PackageTemplate));
+            typeof(PackageTemplate).GetField("_markedElements", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(template, new HashSet<XElement>());
+            var data = new DataTable();
+            data.Columns.Add("x");
+            data.Columns.Add("y");
+            data.Rows.Add("v", null);
+            Render("[a]", 0, null, null, new[] { "s_14174" }, text).Render(data, (PackageTemplate)template);
+            // The tag's cell holds the value and spans the null cell; it is not marked to merge into the cell before it.
+            Assert.Equal(new[] { "v", "" }, cell.Parent.Elements().Select(c => c.Value));
+            Assert.Equal(("2", null), ((string)cell.Attribute(XmlNames2.ExtensionName), (string)cell.Attribute(XmlNames2.LocaleName)));
         }
     }
 }

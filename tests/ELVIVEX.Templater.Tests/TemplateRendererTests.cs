@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -191,6 +193,37 @@ namespace ELVIVEX.Templater.Tests
             index.WriteCounts();
             Assert.Equal(new[] { "C10:E10" }, refs());
             Assert.Equal("1", container.Attribute(StringTable.jbq(4460)).Value);
+        }
+
+        [Fact]
+        public void SplitResizeFindsTheTagsByTheirKey()
+        {
+            // Built without its constructor: the tag map, sections, fragments and options Resize reads.
+            var renderer = (TemplateRenderer)RuntimeHelpers.GetUninitializedObject(typeof(TemplateRenderer));
+            var map = new Dictionary<string, SlidingBuffer<DocumentPartWriter>>();
+            var options = Activator.CreateInstance(typeof(TemplateDocument2).GetNestedType("NullNode", BindingFlags.NonPublic));
+            foreach (var (field, value) in new (string, object)[] { ("TagMap", map), ("Sections", new List<DocumentPartWriter>()), ("Fragments", new PackageIndexer.PartSection[0]), ("Options", options) })
+                typeof(TemplateRenderer).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(renderer, value);
+            var writers = new[] { "a", "b" }.Select(n => new DocumentPartWriter(new XElement("v"), null, new TemplateTag("[" + n + "]", ']', 0, "[[" + n + "]]", n, new string[0]), Part(n), null, null, null)).ToArray();
+            foreach (var writer in writers)
+                (map[writer.Source.Extra] = new SlidingBuffer<DocumentPartWriter>()).InsertSorted(writer, w => false);
+            // Tags in two parts are split: both get one new label.
+            Assert.True(renderer.Resize(new[] { "a", "b" }, 1));
+            Assert.True(writers.All(w => w.IsExtended) && writers[0].Label == writers[1].Label);
+        }
+
+        [Fact]
+        public void DocumentWithAnotherRootIsInlinedOnce()
+        {
+            var part = Part("sst");
+            var table = new SharedStringTable(_ => new[] { part }, CancellationToken.None);
+            var value = new XElement(XmlNames.XmlName01, "[[t]]");
+            var cell = new XElement("c", value);
+            var writer = new DocumentPartWriter(value, null, new TemplateTag("[t]", ']', 0, "[[t]]", "t", new string[0]), part, table, null, null);
+            writer.Materialize(new XDocument(new XElement("r", "X")), null);
+            // The cell now points at a new rich-text shared string; a second fill of the tag is refused.
+            Assert.Equal(("0", StringTable.jbq(10280)), (value.Value, (string)cell.Attribute(XmlNames.XmlName67)));
+            Assert.Throws<ArgumentException>(() => writer.Materialize(new XDocument(new XElement("r", "Y")), null));
         }
     }
 }
