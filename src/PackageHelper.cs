@@ -680,7 +680,12 @@ namespace Templating
 			Array[] result = new Array[rows.Count];
 			// The width comes from the first row, so the list must not be empty. Any row that is
 			// not an IList, or has a different length, makes the whole result null.
-			int width = (rows[0] as IList).Count;
+			IList first = rows[0] as IList;
+			if (first == null)
+			{
+				return null;
+			}
+			int width = first.Count;
 			for (int index = 0; index < rows.Count; index++)
 			{
 				IList row = rows[index] as IList;
@@ -801,10 +806,11 @@ namespace Templating
 			if (rejectSigned)
 			{
 				// With rejectSigned, a package that has any relationship of this type is refused
-				// once opened. The package is not closed before the exception.
+				// once opened. The package is closed before the exception.
 				PackageRelationshipCollection relationships = package.GetRelationshipsByType(StringTable.jbq(38136));
 				if (relationships.Any())
 				{
+					package.Close();
 					throw new NotSupportedException(StringTable.jbq(38310));
 				}
 			}

@@ -280,8 +280,9 @@ namespace Templating
                 if (first == -1)
                     return;
 
-                // When c equals a only one index is involved, which avoids a second search.
-                var last = c == a ? first : Entries.FindLastIndex(it => it.Start <= c);
+                // When c equals a and an entry sits at a, only that index is involved, which avoids
+                // a second search.
+                var last = c == a && Entries[first].Start == a ? first : Entries.FindLastIndex(it => it.Start <= c);
 
                 for (var i = first; i <= last; i++)
                 {
@@ -292,7 +293,8 @@ namespace Templating
                         foreach (var reference in entry.EntryRefs)
                         {
                             reference.Element7.Remove();
-                            Owner.indexer.Relationships.RemoveRelationship(Owner.Source.Part, reference.Reference.Id);
+                            if (reference.Reference != null)
+                                Owner.indexer.Relationships.RemoveRelationship(Owner.Source.Part, reference.Reference.Id);
                         }
                     }
 
@@ -1550,8 +1552,8 @@ namespace Templating
                 else
                 {
                     // Without an explicit dimension, the reference is built from the largest
-                    // last-cell column and the last node's Position. The else branch assumes at
-                    // least one node exists.
+                    // last-cell column and the last node's Position, or row 1 when there is no
+                    // node.
                     var lastColumn = 0;
                     foreach (var node in nodes)
                     {
@@ -1563,7 +1565,7 @@ namespace Templating
                             lastColumn = last.Start;
                     }
 
-                    reference = string.Concat(StringTable.jbq(27994), RangeReference.ColumnNameAt(lastColumn), GetLastNode().Position);
+                    reference = string.Concat(StringTable.jbq(27994), RangeReference.ColumnNameAt(lastColumn), GetLastNode() == null ? 1 : GetLastNode().Position);
                 }
 
                 var container = document.Root.Element(XmlNames.XmlName63);

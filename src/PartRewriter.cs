@@ -100,7 +100,7 @@ namespace Templating
             // Width and height become 914400 times the size over the resolution, truncated to
             // long. For example, a width of 200 at resolution 100 gives 1828800. The row is
             // written as is, but the column is written one lower, so column 3 is stored as 2.
-            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(6044), position.Row, position.Column3 - 1, this.nextId, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, (long)(914400L * info.Width / info.HorizontalResolution), (long)(914400L * info.Height / info.VerticalResolution))));
+            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(6044), position.Row, position.Column3 - 1, this.nextId++, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, (long)(914400L * info.Width / info.HorizontalResolution), (long)(914400L * info.Height / info.VerticalResolution))));
             this.isDirty = true;
             // The element just added is the root's last node, so parsing it registers the new
             // picture as a node.
@@ -117,7 +117,7 @@ namespace Templating
             }
             // The width and height are written unchanged, unlike AddImage, which scales them. The
             // extensions text stays empty unless a source part was given.
-            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(7936), position.Row, position.Column3 - 1, this.nextId, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, width, height, extensions)));
+            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(7936), position.Row, position.Column3 - 1, this.nextId++, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, width, height, extensions)));
             this.isDirty = true;
             return this.ParseNode(this.document.Root.LastNode as XElement, true);
         }

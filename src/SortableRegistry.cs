@@ -54,7 +54,10 @@ namespace Templating
     {
       T item = Find(key);
       if (item != null)
+      {
         items.Remove(item);
+        byKey.Remove(key);
+      }
     }
 
     /// <summary>
