@@ -226,7 +226,7 @@ namespace Templating
                 var array = value as Array;
                 if (array != null && array.Rank == 2)
                 {
-                    if (!RenderArrays(targets, (Array[])PackageHelper.SplitRows(array, array.GetLength(0), array.GetLength(1)), template))
+                    if (!RenderArrays(targets, (Array[])PackageHelper.SplitRows(array, array.GetLength(0), array.GetLength(1)), template, array.GetLength(1)))
                     {
                         RenderText(targets, value.ToString());
                     }
@@ -260,7 +260,8 @@ namespace Templating
             // falls through to text.
             if (list != null && list.Count > 0 && list[0] is IList)
             {
-                if (!RenderArrays(targets, PackageHelper.ToRows(list), template))
+                var rows = PackageHelper.ToRows(list);
+                if (rows == null || !RenderArrays(targets, rows, template))
                 {
                     RenderText(targets, value.ToString());
                 }
@@ -416,10 +417,10 @@ namespace Templating
             return ExpandTable(targets, table.Columns.Count, fill, template);
         }
 
-        bool RenderArrays(XElement[] targets, Array[] rows, PackageTemplate template)
+        bool RenderArrays(XElement[] targets, Array[] rows, PackageTemplate template, int columns = 0)
         {
             var rowCount = rows.Length;
-            var columnCount = rows[0].GetLength(0);
+            var columnCount = rowCount > 0 ? rows[0].GetLength(0) : columns;
             var useDenseLayout = Context.Item != null && ContainsName(StringTable.jbq(14174));
             var useSparseLayout = Context.Item != null && ContainsName(StringTable.jbq(18890));
             Action<XElement, XElement, int> fill = (cell, row, index) => RenderArrayRows(rows, rowCount, columnCount, row, index, template, useDenseLayout, useSparseLayout);
@@ -450,8 +451,9 @@ namespace Templating
             var columns = grid.Elements().ToList();
             // Column count after expansion: existing cells plus the new data columns minus the
             // grid columns already present. For 3 cells, 4 data columns and a 3-column grid this
-            // gives 4, so the tag cell's grid column ends up repeated into 4 equal columns.
-            var total = cells.Count + count - columns.Count;
+            // gives 4, so the tag cell's grid column ends up repeated into 4 equal columns. A grid
+            // already as wide as the expanded row keeps its columns (total 1).
+            var total = Math.Max(1, cells.Count + count - columns.Count);
             var index = cells.IndexOf(cell);
             var column = columns.Skip(index).FirstOrDefault();
             var width = column == null ? null : column.Attribute(StringTable.jbq(848));
@@ -461,8 +463,7 @@ namespace Templating
                 return false;
             }
             // Integer division: the width is truncated to a whole number before being split, so a
-            // width of 2400 over 7 columns gives 342 each and the remainder is dropped. If total
-            // is zero or negative this throws or yields a negative width.
+            // width of 2400 over 7 columns gives 342 each and the remainder is dropped.
             size = (decimal)((int)size / total);
             width.Value = size.ToString();
             for (var i = 1; i < total; i++)

@@ -400,6 +400,7 @@ namespace Templating
                     var linked = GetLinkedPart(page.Part);
                     if (linked != null)
                     {
+                        _rewriter.CopyEmbeddedParts(new List<XElement> { copy.Document.Root }, page.Part, copy.Part);
                         var linkedPart = PackageHelper.CreateUniquePart(
                             _document,
                             StringTable.Get(30354),
@@ -430,9 +431,9 @@ namespace Templating
 
                         _linkedParts[newPart] = copy;
                     }
-                    // When there is a linked part, copy now holds the linked copy, so embedded
-                    // parts are copied for that document and not for the page itself.
-                    _rewriter.CopyEmbeddedParts(new List<XElement> { copy.Document.Root }, page.Part, copy.Part);
+                    // When there is a linked part, copy now holds the linked copy, whose embedded
+                    // parts are found through the linked part; the page copy's were copied above.
+                    _rewriter.CopyEmbeddedParts(new List<XElement> { copy.Document.Root }, linked != null ? linked.Part : page.Part, copy.Part);
 
                     // Parts reached through these relationship types are copied and pointed to, so
                     // the new page does not share those resources with the page it came from.

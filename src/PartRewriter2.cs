@@ -227,6 +227,7 @@ namespace Templating
                 context.Rewriter.Generate(null);
                 context.Package.Flush();
                 context.Package.Close();
+                context.Stream.Dispose();
             }
         }
 

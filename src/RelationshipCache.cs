@@ -219,6 +219,8 @@ namespace Templating
 				// below.
 				XElement element = ((XContainer)rel.Element.Parent).LastNode as XElement;
 				element.SetAttributeValue(StringTable.GetString(21050), newId);
+				// Recorded like a caller-given id, so later generated ids skip it.
+				this._existingIds.Add(newId);
 				RelationshipCache.Relationship result = new RelationshipCache.Relationship(element);
 				this._rels.Add(result);
 				return result;

@@ -652,9 +652,9 @@ namespace Templating {
                     var rows = place.Elements(XmlNames2.IdName).ToList();
                     var firstGroup = all [0].Context.Group;
                     var lastGroup = all [all.Count-1].Context.Group;
-                    // The start row matches the first group or contains anchor, the first child's
-                    // item.
-                    var start = rows.Find(it => firstGroup == it || it.DescendantsAndSelf().Contains(anchor));
+                    // The start row matches the first group or contains it, as the end row does
+                    // for the last group.
+                    var start = rows.Find(it => firstGroup == it || it.DescendantsAndSelf().Contains(firstGroup));
                     var end = rows.Find(it => lastGroup == it || it.DescendantsAndSelf().Contains(lastGroup));
                     XmlDuplicate(names, count, start, end, meta, flag, all, XmlSettingsReader.SettingsLevel.TEXT);
                 }

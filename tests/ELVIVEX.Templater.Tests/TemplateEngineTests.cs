@@ -55,6 +55,9 @@ namespace ELVIVEX.Templater.Tests
             // the copy is its own document: edits to either side stay apart
             Assert.Equal(new[] { "r1 b.xml", "r3 http://e/", "r4 w.xml" }, saved.GetRelationships(b).Select(r => r.Id + " " + r.Target));
             Assert.Equal(TargetMode.External, saved.FindRelationship(b, "r3").TargetMode);
+            // a clone's id is taken too: the next generated id skips it
+            saved.Clone(a, saved.FindRelationship(a, "r1"), "r5");
+            Assert.Equal("r6", saved.AddRelationship(a, "d.xml", "t", TargetMode.Internal, null));
             saved.SetRelationshipTarget(a, "r4", "q.xml");
             saved.ForgetPart(a);
             Assert.Equal("c.xml", saved.FindRelationship(a, "r4").Target);
@@ -201,6 +204,56 @@ namespace ELVIVEX.Templater.Tests
             // The tag's cell holds the value and spans the null cell; it is not marked to merge into the cell before it.
             Assert.Equal(new[] { "v", "" }, cell.Parent.Elements().Select(c => c.Value));
             Assert.Equal(("2", null), ((string)cell.Attribute(XmlNames2.ExtensionName), (string)cell.Attribute(XmlNames2.LocaleName)));
+
+            // A grid wider than the row (widened for another row) keeps its columns and widths.
+            text = T("[[a]]");
+            var grid = new XElement(XmlNames2.HeightName, Enumerable.Range(0, 3).Select(i => new XElement("g", new XAttribute("s_848", "1000"))));
+            var table = new XElement(XmlNames2.WidthName, grid, new XElement(XmlNames2.IdName, new XElement(XmlNames2.TypeName, text)));
+            data = new DataTable();
+            data.Columns.Add("x");
+            data.Columns.Add("y");
+            data.Rows.Add("v", "w");
+            Render("[a]", 0, null, null, null, text).Render(data, (PackageTemplate)template);
+            Assert.Equal(new[] { "1000", "1000", "1000" }, grid.Elements().Select(g => (string)g.Attribute("s_848")));
+            Assert.Equal(new[] { "v", "w" }, table.Element(XmlNames2.IdName).Elements().Select(c => c.Value));
+            // A two-column array with no rows removes the tag's row, as a table with no rows does.
+            text = T("[[a]]");
+            table = new XElement(XmlNames2.WidthName, new XElement(XmlNames2.HeightName, new XElement("g", new XAttribute("s_848", "1000"))), new XElement(XmlNames2.IdName, new XElement(XmlNames2.TypeName, text)));
+            Render("[a]", 0, null, null, null, text).Render(new object[0, 2], (PackageTemplate)template);
+            Assert.Empty(table.Elements(XmlNames2.IdName));
+            Assert.Equal(2, table.Element(XmlNames2.HeightName).Elements().Count());
+        }
+
+        [Fact]
+        public void ResizeCopiesTheRowsBetweenTheFirstAndLastGroup()
+        {
+            // One tag in a table of page 1, and on page 2 in a table nested in a row and in the row below it.
+            Func<XElement, XElement> frame = t => new XElement("d", new XElement("x", new XElement("x", new XElement("f", t))));
+            Func<object, XElement> row = c => new XElement(XmlNames2.IdName, new XElement(XmlNames2.TypeName, c));
+            var t1 = new XElement(XmlNames2.WidthName, row(T("[[a]]")));
+            var t2 = new XElement(XmlNames2.WidthName, row(new XElement(XmlNames2.WidthName, row(T("[[a]]")))), row(T("[[a]]")));
+            var p = Package.Open(new MemoryStream(), FileMode.Create);
+            var p1 = Part(p, "/ppt/p1.xml", "<x/>");
+            var p2 = Part(p, "/ppt/p2.xml", "<x/>");
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var template = RuntimeHelpers.GetUninitializedObject(typeof(PackageTemplate));
+            typeof(PackageTemplate).GetField("partCounts", flags | BindingFlags.Public).SetValue(template, new Dictionary<PackagePart, int> { { p1, 0 }, { p2, 1 } });
+            typeof(PackageTemplate).GetField("replacements", flags | BindingFlags.Public).SetValue(template, new KeyValuePair<string, string>[0]);
+            typeof(PackageTemplate).GetField("tables", flags | BindingFlags.Public).SetValue(template, new Dictionary<string, TemplateTag[]>());
+            var source = RuntimeHelpers.GetUninitializedObject(typeof(TemplateEngine));
+            typeof(TemplateEngine).GetField("packageTemplate", flags).SetValue(source, template);
+            typeof(TemplateEngine).GetField("processors", flags).SetValue(source, new Func<object, string, string[], object>[0]);
+            typeof(TemplateEngine).GetField("tagPattern", flags).SetValue(source, new System.Text.RegularExpressions.Regex(@"\[\[(\w+)()\]\]"));
+            typeof(TemplateEngine).GetField("limit", flags).SetValue(source, 100);
+            var engine = (TemplateEngine)typeof(TemplateEngine).GetConstructor(flags, new[] { typeof(TemplateEngine), typeof(ITemplate) }).Invoke(new[] { source, TemplateDocument2.EmptyNode });
+            var fill = typeof(TemplateEngine).GetMethods(flags).Single(m => m.Name == "Fill" && m.GetParameters().Length == 5);
+            fill.Invoke(engine, new object[] { new[] { frame(t1) }, null, p1, null, Level.TEXT });
+            fill.Invoke(engine, new object[] { new[] { frame(t2) }, null, p2, null, Level.TEXT });
+            typeof(TemplateEngine).GetMethod("Initialize", flags).Invoke(engine, new object[] { new PartDocument[0] });
+            Assert.True(engine.Resize(new[] { "a" }, 2));
+            Assert.Equal(2, t1.Elements().Count());
+            // page 2 copies its two rows, the first holding the nested table, after the second
+            Assert.Equal(new[] { 1, 0, 1, 0 }, t2.Elements().Select(r => r.Descendants(XmlNames2.WidthName).Count()));
         }
     }
 }
