@@ -454,7 +454,7 @@ namespace Templating
 				// offset is the sum of the widths of the cells before this one, so it is the
 				// cell's left edge. For widths 500, 800, 1000 and position 2, offset is 1300.
 				for (int i = 0; i <= position; i++) {
-					XAttribute widthAttribute = cells[i].Element(XmlNames3.CellProperties).Element(XmlNames3.CellWidth).Attribute(XmlNames3.Width);
+					XAttribute widthAttribute = cells[i].Element(XmlNames3.CellProperties)?.Element(XmlNames3.CellWidth)?.Attribute(XmlNames3.Width);
 					if (widthAttribute == null || !decimal.TryParse(widthAttribute.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out scanThis)) {
 						return false;
 					}

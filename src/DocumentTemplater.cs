@@ -896,7 +896,7 @@ namespace Templating
                 }
             }
 
-            if (count == 0 && !keepTogether)
+            if (count == 0)
             {
                 var start = blockStart != null && blockStart.IsBefore(ordered[0]) ? blockStart : null;
                 var first = TemplateBuilder.FindEnclosingBlock(ordered[0], false, start);

@@ -61,27 +61,25 @@ namespace Templating
                     IsTopLevel = true;
                     LineNumber = resolver.ResolveNumId(Target) ?? 0;
                     int level = LineNumber;
-                    int current;
                     Index = 0;
                     XElement candidate = Target;
                     List<XElement> before = new List<XElement>(Target.ElementsBeforeSelf());
                     int remaining = before.Count;
                     // Walks backwards from Target through earlier siblings while each has known
-                    // numbering at a level no deeper than the one before; Index counts the items
-                    // visited, including Target.
+                    // numbering at Target's level or deeper; Index counts the items visited,
+                    // including Target.
                     while (true)
                     {
-                        current = level;
                         Index++;
                         PreviousSibling = candidate;
                         candidate = remaining > 0 ? before[--remaining] : null;
                         bool known = resolver.HasKnownNumbering(candidate);
                         level = known ? (resolver.ResolveNumId(candidate) ?? 0) : 0;
-                        // Stops on the first sibling without known numbering or with a deeper
+                        // Stops on the first sibling without known numbering or with a shallower
                         // level, so PreviousSibling ends as the earliest item of the run. With
-                        // levels 1, 0, 1 before a Target at level 1, the walk visits Target, the
-                        // last 1 and the 0, stops at the first 1, and Index is 3.
-                        if (!known || level > current)
+                        // levels 0, 1, 2 before a Target at level 1, the walk visits Target, the
+                        // 2 and the 1, stops at the 0, and Index is 3.
+                        if (!known || level < LineNumber)
                         {
                             break;
                         }

@@ -124,7 +124,7 @@ namespace Templating
         if (numbering == null)
           continue;
 
-        string numId = null;
+        string numId = string.Empty;
         int? level = new int?();
         XAttribute baseValue = (XAttribute) GetAttribute(basedOn, XmlNames3.Val);
         LevelDefinition baseDefinition;

@@ -334,7 +334,7 @@ namespace Templating
 
         /// <summary>
         /// Rows wholly after the range move down by childCount × (count − 1), and rows overlapping
-        /// it grow by the same amount. Only moved rows then get their count attribute and span
+        /// it grow by the same amount. Only grown rows then get their count attribute and span
         /// children updated.
         /// </summary>
         private static void ShiftRows(int count, RangeReference range, List<RowTemplate> rows, StringBuilder text)

@@ -151,9 +151,11 @@ namespace Templating
                     var attr = bookmark.Attribute(XmlNames3.XmlName45);
                     int mapId = -1;
                     // When parsing fails, int.TryParse sets mapId to 0. Only a missing attribute
-                    // keeps the -1 group.
+                    // keeps the -1 group, and it is added so the group can be given new ids.
                     if (attr != null)
                         int.TryParse(attr.Value, out mapId);
+                    else
+                        bookmark.Add(attr = new XAttribute(XmlNames3.XmlName45, mapId));
                     BookmarkSpan span;
                     if (!mapping.TryGetValue(mapId, out span))
                         mapping[mapId] = span = new BookmarkSpan();
@@ -466,8 +468,10 @@ namespace Templating
             if (attribute != null)
             {
                 int index = attribute.Value.IndexOf(tag, StringComparison.Ordinal);
-                // Only the first occurrence of the tag in the attribute value is replaced.
-                attribute.Value = attribute.Value.Substring(0, index) + text + attribute.Value.Substring(index + tag.Length);
+                // Only the first occurrence of the tag in the attribute value is replaced, and
+                // nothing once it is gone.
+                if (index != -1)
+                    attribute.Value = attribute.Value.Substring(0, index) + text + attribute.Value.Substring(index + tag.Length);
             }
             else if (element != null)
             {
@@ -849,7 +853,7 @@ namespace Templating
             RenewUniqueIds(elements);
             rewriter.CopyEmbeddedParts(elements, MainPart.Part, MainPart.Part);
             CloneNotes(elements);
-            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.XmlName29), lastId);
+            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.XmlName29), lastId, MainPart.Part);
             foreach (var link in elements.DescendantsAndSelf(XmlNames3.Hyperlink))
             {
                 var idAttribute = link.Attribute(PackageHelper.RelationshipName);
@@ -935,7 +939,7 @@ namespace Templating
                 // still resolves.
                 Relationships.CopyRelationships(source.Part, part);
                 var document = new PartDocument(part);
-                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.XmlName29), lastId);
+                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.XmlName29), lastId, part);
                 // Adding the clone to parts means Render saves it.
                 parts.Add(document);
                 result[i] = document;
@@ -1084,7 +1088,7 @@ namespace Templating
             }
         }
 
-        private int RenumberDrawingIds(IEnumerable<XElement> elements, int current)
+        private int RenumberDrawingIds(IEnumerable<XElement> elements, int current, PackagePart owner)
         {
             foreach (var element in elements)
             {
@@ -1096,10 +1100,10 @@ namespace Templating
                     var idAttribute = reference.Attribute(XName.Get(StringTable.jbq(44910), StringTable.jbq(33962)));
                     if (idAttribute == null)
                         continue;
-                    var relationship = Relationships.FindRelationship(MainPart.Part, idAttribute.Value);
+                    var relationship = Relationships.FindRelationship(owner, idAttribute.Value);
                     if (relationship == null)
                         continue;
-                    var uri = PackageHelper.ResolveRelative(MainPart.Part.Uri, relationship.GetTargetUri());
+                    var uri = PackageHelper.ResolveRelative(owner.Uri, relationship.GetTargetUri());
                     var source = package.GetPart(uri);
                     var document = PackageHelper.LoadDocument(source);
                     // The relationship id is a fixed prefix plus 20 characters of a new GUID
@@ -1113,7 +1117,7 @@ namespace Templating
                     PackageHelper.SaveDocument(copy, document, cancellationToken);
                     // The reference is pointed at a separate copy of the part, so copies do not
                     // share one part.
-                    Relationships.AddRelationship(MainPart.Part, copy.Uri.OriginalString, relationship.Type, relationship.TargetMode, newId);
+                    Relationships.AddRelationship(owner, copy.Uri.OriginalString, relationship.Type, relationship.TargetMode, newId);
                     idAttribute.SetValue(newId);
                 }
             }

@@ -16,7 +16,8 @@ namespace ELVIVEX.Templater.Tests
 {
     // The word-processing processor stops in TemplateBuilder's constructor under the stand-in string
     // table, so these reach the rules below it: the builder is made without its constructor and
-    // given only the numbering reader (and the changed-table set) that the rules read.
+    // given only what the rules read: the numbering reader and the changed-table set (for Resize,
+    // also the main part, its body and the custom-part map).
     public class DocumentTemplaterTests
     {
         static XElement E(XName name, params object[] content) { return new XElement(name, content); }
@@ -57,7 +58,8 @@ namespace ELVIVEX.Templater.Tests
             var styles = Part(package, "styles", E("styles",
                 E(X.XmlName31, new XAttribute(X.XmlName32, "A"), Num(2, 5), E(X.XmlName39, V(StringTable.jbq(12324)))),
                 E(X.XmlName31, new XAttribute(X.XmlName32, "B"), E(X.XmlName16, E(X.XmlName21)), E(X.XmlName39, V("A"))),
-                E(X.XmlName31, new XAttribute(X.XmlName32, "C"), Num(1, 5), E(X.XmlName39, V("unknown")))));
+                E(X.XmlName31, new XAttribute(X.XmlName32, "C"), Num(1, 5), E(X.XmlName39, V("unknown"))),
+                E(X.XmlName31, new XAttribute(X.XmlName32, "D"), E(X.XmlName16, E(X.XmlName21, E(X.XmlName22, V(1)))), E(X.XmlName39, V(StringTable.jbq(12324))))));
             var numbering = Part(package, "numbering", E("numbering",
                 E(X.XmlName37, new XAttribute(X.XmlName38, 3), E(X.XmlName40, V("0000000A"))),
                 E(X.XmlName34, new XAttribute(X.XmlName36, 5), E(X.XmlName38, V(3))),
@@ -75,9 +77,11 @@ namespace ELVIVEX.Templater.Tests
             var p1 = P(direct);
             Assert.Equal(1, resolver.ResolveNumId(p1));
             Assert.Equal("7", resolver.GetParagraphStyleId(p1));
+            // A style giving only a level names no list, so renumbering passes its paragraphs by.
+            var levelOnly = P(E(X.XmlName16, E(X.XmlName18, V("D"))));
             // Copies get new lists: one per old list (max id 7 + 1, + 2), sharing one copied definition.
             XElement p2 = P(Num(0, 5)), p3 = P(Num(0, 5)), p4 = P(Num(0, 7));
-            resolver.RenumberElements(new List<XElement> { p1, p2, p3, p4 }, true);
+            resolver.RenumberElements(new List<XElement> { p1, p2, levelOnly, p3, p4 }, true);
             Assert.Equal(new[] { "8", "9", "9", "8" }, new[] { p1, p2, p3, p4 }.Select(resolver.GetNumId));
             var root = numbering.Document.Root;
             Assert.Equal(new[] { "5", "7", "8", "9" }, root.Elements(X.XmlName34).Select(n => n.Attribute(X.XmlName36).Value));
@@ -88,17 +92,17 @@ namespace ELVIVEX.Templater.Tests
         [Fact]
         public void LayoutNodeFindsListRunAndBinding()
         {
-            // Walking back from the tag's item over items no deeper than the one before; a deeper one stops it.
+            // Walking back from the tag's item over items at its level or deeper; a shallower one stops it.
             var tagged = P(Num(1, 5), "[[t]]");
-            XElement before = P(Num(0, 5)), deeper = P(Num(1, 5));
-            var body = E(X.Body, P(null), deeper, before, P(Num(1, 5)), tagged);
+            XElement first = P(Num(1, 5));
+            var body = E(X.Body, P(null), P(Num(1, 5)), P(Num(0, 5)), first, P(Num(2, 5)), tagged);
             new XDocument(E("document", body));
             var node = new LayoutNode(tagged.Descendants(X.Text).First(), null, null, Builder());
             Assert.True(node.IsTopLevel);
             Assert.Equal(1, node.LineNumber);
             Assert.Equal(3, node.Index);
-            Assert.Same(before, node.PreviousSibling);
-            Assert.Same(before, node.Container);
+            Assert.Same(first, node.PreviousSibling);
+            Assert.Same(first, node.Container);
             Assert.Equal(new[] { PackageHelper.UniqueId(tagged) }, node.Names);
             // A bound scope gives kind, label and the derived name; without a label nothing is bound.
             XElement text = E(X.Text, "[[t]]"), inner = E(X.XmlName62, P(null, null));
@@ -139,6 +143,11 @@ namespace ELVIVEX.Templater.Tests
             typeof(TemplateBuilder).GetMethod("FixGridSpans", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(builder, new object[] { table });
             Assert.Equal(new string[] { null, "2" }, rows[3].Elements(X.Cell).Select(Span));
             Assert.Equal(new string[] { null, null, null }, rows[0].Elements(X.Cell).Select(Span));
+            // An earlier cell without a width leaves the tag's cell unsplit, and the value is written as text.
+            var row = E(X.Row, E(X.Cell, P(null, "x")), Cell(1000, "[[t]]"));
+            new XDocument(E("document", E(X.Body, E(X.Table, E(X.Grid, E("col", new XAttribute(X.Width, 1000))), row))));
+            Tag(row.Descendants(X.Text).Last(), Builder(), null).Render(new object[,] { { "a", "b" } });
+            Assert.Equal(new[] { "x", "System.Object[,]" }, Texts(row));
         }
 
         [Fact]
@@ -157,6 +166,33 @@ namespace ELVIVEX.Templater.Tests
             Tag(row.Descendants(X.Text).Last(), Builder(), null, StringTable.Get(14174)).Render(null);
             Assert.Equal(new[] { "l" }, Texts(row));
             Assert.Equal("500", row.Element(X.Cell).Element(X.CellProperties).Element(X.CellWidth).Attribute(X.Width).Value);
+        }
+
+        [Fact]
+        public void ResizeToNoneRemovesAWholeBlock()
+        {
+            // Built without its constructor: the builder's main part and body, and the tag map Resize reads.
+            var package = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
+            var section = P(E(X.XmlName16, E(X.XmlName17)));
+            var main = Part(package, "document", E("document", E(X.Body, P(null, "a"), section, P(null, "[[t]]"), P(null, "b"), section, E(X.XmlName17))));
+            var builder = Builder();
+            foreach (var (field, value) in new (string, object)[] { ("MainPart", main), ("BodyElement", main.Document.Root.Element(X.Body)), ("customParts", null) })
+            {
+                var info = typeof(TemplateBuilder).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
+                info.SetValue(builder, value ?? System.Activator.CreateInstance(info.FieldType));
+            }
+            var text = main.Document.Descendants(X.Text).Single(t => t.Value == "[[t]]");
+            var tag = DocumentTemplate.Create(new TemplateTag("[t]", ']', 0, "[[t]]", "t", new[] { StringTable.jbq(15200) }), new List<ElementRef> { new ElementRef(text, text.Value) }, main.Part, null, builder, new StringBuilder());
+            var map = new Dictionary<string, SlidingBuffer<DocumentTemplate>> { { "t", new SlidingBuffer<DocumentTemplate>() } };
+            map["t"].InsertSorted(tag, t => false);
+            var templater = (DocumentTemplater)RuntimeHelpers.GetUninitializedObject(typeof(DocumentTemplater));
+            var companion = System.Activator.CreateInstance(typeof(TemplateDocument2).GetNestedType("NullNode", BindingFlags.NonPublic));
+            foreach (var (field, value) in new (string, object)[] { ("builder", builder), ("companion", companion), ("tagMap", map), ("selectedTags", new List<DocumentTemplate>()), ("removalBuffer", new List<XElement>()) })
+                typeof(DocumentTemplater).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(templater, value);
+            // A tag kept with its whole block: count 0 removes the block up to its section's end.
+            Assert.True(templater.Resize(new[] { "t" }, 0));
+            Assert.Equal(new[] { "a", "" }, main.Document.Root.Element(X.Body).Elements(X.Paragraph).Select(e => e.Value));
+            Assert.Empty(templater.Tags);
         }
 
         [Fact]
