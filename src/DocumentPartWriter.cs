@@ -375,9 +375,9 @@ namespace Templating
                 // max 5 cover indexes 2 through 4.
                 int min = PackageHelper.ParseDigits(minAttribute.Value) - 1;
                 int max = PackageHelper.ParseDigits(maxAttribute.Value) - 1;
-                // Overlap counts only when an endpoint of from..to lies inside min..max. A range
-                // that fully contains min..max is not detected by this test.
-                bool overlaps = to >= min && to <= max || from >= min && from <= max;
+                // Overlap counts when from..to and min..max share at least one index, including
+                // when from..to fully contains min..max.
+                bool overlaps = from <= max && to >= min;
                 if (!overlaps)
                 {
                     // The entries are walked as if sorted by min. Once an entry starts after to,

@@ -61,13 +61,13 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Reads the element's own value; the parent attribute lookup on the line below has no
-		/// effect on the result.
+		/// Reads the kind attribute of the element's parent, the cell a segment takes its Kind
+		/// from, or null when the parent has none.
 		/// </summary>
 		private static string ReadKind( XElement element )
 		{
-			element.Parent.Attribute( XmlNames.XmlName67 );
-			return element != null ? element.Value : null;
+			XAttribute kind = element.Parent.Attribute( XmlNames.XmlName67 );
+			return kind != null ? kind.Value : null;
 		}
 
 		/// <summary>

@@ -80,13 +80,16 @@ namespace Templating
             }
 
             // The capacity leaves room for about as many new entries as the original count. If the
-            // count attribute is missing, uniqueCount stays 0.
+            // count attribute is missing, the capacity starts at 0.
             items = new List<StringItem>(uniqueCount * 2);
             var index = 0;
             foreach (var element in document.Descendants(XmlNames.XmlName08))
             {
                 items.Add(new StringItem(element, (index++).ToString(Invariant), builder));
             }
+
+            // New entries are numbered after the loaded ones, with or without the count attribute.
+            uniqueCount = index;
         }
 
         public string ReadText(XElement element)
@@ -176,6 +179,9 @@ namespace Templating
                     if (int.TryParse(match.Value.Substring(2), NumberStyles.HexNumber, Invariant, out code))
                     {
                         builder.Append((char)code);
+                        // The closing underscore belongs to the escape, so it is skipped too.
+                        last = end + 1;
+                        continue;
                     }
                     else
                     {
@@ -511,8 +517,10 @@ namespace Templating
             entry.Kind = StringTable.jbq(10280);
             var item = new StringItem(new XElement(XmlNames.XmlName08, runs), reference, builder);
             items.Add(item);
-            // Rich runs have no cached text, so GetItemText joins them when they are first read.
-            item.text = null;
+            // Rich runs have no cached text, so GetItemText joins them when they are first read. A
+            // single run counts as plain text and keeps the text its constructor decoded.
+            if (!item.isLastItem)
+                item.text = null;
             uniqueCount++;
         }
 
@@ -525,7 +533,8 @@ namespace Templating
             element.Parent.SetAttributeValue(XmlNames.XmlName67, StringTable.jbq(10280));
             var item = new StringItem(new XElement(XmlNames.XmlName08, runs), reference, builder);
             items.Add(item);
-            item.text = null;
+            if (!item.isLastItem)
+                item.text = null;
             uniqueCount++;
         }
 

@@ -437,9 +437,9 @@ namespace Templating {
                         // The cursor is moved back past position and then forward to the nearest
                         // node at or after it. This lets the loop below reuse nodes that already
                         // exist.
-                        while (last.Position > position)
+                        while (last != null && last.Position > position)
                             last = last.PreviousNode;
-                        while (last.NextNode != null && last.Position < position)
+                        while (last != null && last.NextNode != null && last.Position < position)
                             last = last.NextNode;
                         for (var k = 0; k < width; k++) {
                             var cell = cells[k];
@@ -835,7 +835,7 @@ namespace Templating {
                         after++;
                     var merged = before == i - 1 && after == i + 1
                         ? current
-                        : RangeReference.Union(ranges.GetRange(before + 1, after - before - 2), true, true);
+                        : RangeReference.Union(ranges.GetRange(before + 1, after - before - 1), true, true);
                     // Only unions that extend beyond the inserted range need their own resolution.
                     // seenRanges skips a union already produced from a neighbour.
                     if (merged.GetFirstRow() < range.GetFirstRow() || merged.GetLastRow() > range.GetLastRow()) {
@@ -897,8 +897,7 @@ namespace Templating {
                                  where min != null && max != null && (hidden == null || hidden.Value != "1")
                                  let minVal = PackageHelper.ParseDigits(min.Value)
                                  let maxVal = PackageHelper.ParseDigits(max.Value)
-                                 where range.GetLastRow() + 1 >= minVal && range.GetLastRow() + 1 <= maxVal
-                                    || range.GetFirstRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
+                                 where range.GetLastRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
                                  select new { el, minVal, maxVal }).ToList();
                     foreach (var span in spans) {
                         // A definition partly outside the range is split, so that only the part
@@ -999,6 +998,8 @@ namespace Templating {
             var sections = sheet.Sections;
             var fragments = indexer.GetFragments(sheet.Source.Part);
             if (!wholeRows) {
+                // InsertRows leaves its parsed ranges in the shared list, so it is cleared first.
+                ranges.Clear();
                 foreach (var link in links.GetSorted())
                     ranges.Add(link.Relations);
                 foreach (var section in sections)
@@ -1028,8 +1029,7 @@ namespace Templating {
                        where min != null && max != null
                        let minVal = PackageHelper.ParseDigits(min.Value)
                        let maxVal = PackageHelper.ParseDigits(max.Value)
-                       where range.GetLastRow() + 1 >= minVal && range.GetLastRow() + 1 <= maxVal
-                          || range.GetFirstRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
+                       where range.GetLastRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
                        select new { el, max, maxVal }).ToList()
                     : null;
                 if (spans != null && spans.Count > 0) {
@@ -1104,14 +1104,15 @@ namespace Templating {
             ShiftNodes(range, added);
             var steps = added / range.RowCount();
             // n is captured because AddScaledStep may append to the list. An image matching the
-            // range height is stretched, and any other image is replicated steps - 1 times.
+            // range height is stretched, and any other image is replicated steps times, once per
+            // added copy.
             for (int n = images.Count, k = 0; k < n; k++) {
                 var image = images[k];
                 if (image.Scaler.IsBefore(range)) {
                     if (image.Scaler.RowCount() == range.RowCount())
                         image.Scaler.ResizeBy(0, added);
                     else
-                        image.AddScaledStep(steps - 1, range.RowCount(), images);
+                        image.AddScaledStep(steps, range.RowCount(), images);
                 }
             }
             partIndex.AdjustEntries(range, added);

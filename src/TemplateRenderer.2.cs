@@ -130,7 +130,7 @@ namespace Templating
 						// threshold; FindIndex returning -1 gives -2 here, and the range then runs
 						// to the last entry.
 						int @as = v.Entries.FindIndex( x, state.IsAboveThreshold ) - 1;
-						if ( @as < 0 )
+						if ( @as == -2 )
 							@as = v.Entries.Count - 1;
 						if ( h.Template != null )
 							i.AssignPartToRange( v, x, @as, h.Template );
@@ -293,7 +293,7 @@ namespace Templating
 					}
 					foreach ( string r in o.Writer.GetMetadata( a, true ) )
 					{
-						if ( !j.Contains( r ) )
+						if ( j.Add( r ) )
 							i.Add( r );
 					}
 				}

@@ -25,8 +25,6 @@ namespace Templating
 			// leaves them unchanged.
 			CancelToken.ThrowIfCancellationRequested();
 
-			Options.Resize(positions, newSize);
-
 			// Sections is refilled below with only the local bindings named by this call.
 			Sections.Clear();
 
@@ -89,6 +87,9 @@ namespace Templating
 			// An empty positions sequence ends here with false before anything is resized.
 			if (groupedPositions.Count == 0)
 				return false;
+
+			// Options are resized only once every position is known to be valid.
+			Options.Resize(positions, newSize);
 
 			var foreignPresentation = ownerPresentation as PackageIndexer.PartSection;
 			bool done;

@@ -942,9 +942,9 @@ else
 // too long reports only the duplicate.
 if (name.Length == 0)
     throw new System.ArgumentException((string)GetResourceText(50678));
-// Uniqueness is checked against the ids from GetChildIds with Contains on strings, so a name that
-// differs only in letter case passes this test.
-if (sheet.GetChildIds().Contains(name))
+// Uniqueness is checked against the ids from GetChildIds ignoring letter case, as sheet names are
+// compared.
+if (sheet.GetChildIds().Contains(name, System.StringComparer.OrdinalIgnoreCase))
     throw new System.ArgumentException(string.Concat(StringTable.jbq(50786), name));
 // Names longer than 31 characters are rejected. A name of exactly 31 is accepted.
 if (GetTextLength(name) > 31)

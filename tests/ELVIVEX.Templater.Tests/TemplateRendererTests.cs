@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Templating;
@@ -27,6 +28,43 @@ namespace ELVIVEX.Templater.Tests
         }
 
         private static string Text(RangeReference r) { var b = new StringBuilder(); r.AppendTo(b); return b.ToString(); }
+
+        // Each cell's text ends with its own reference, such as "A1" or "[t]C1".
+        private static XElement Row(int row, params string[] cells)
+        {
+            return new XElement("row", new XAttribute(XmlNames.XmlName66, row), cells.Select(c => new XElement("c", new XAttribute(XmlNames.XmlName66, c.Substring(c.Length - 2)), new XElement(XmlNames.XmlName01, c))));
+        }
+
+        private static string Rows(PartBuilder sheet)
+        {
+            var rows = new List<string>();
+            for (var node = sheet.GetFirstNode(); node != null; node = node.NextNode)
+                rows.Add(node.Position + ":" + string.Join(",", node.Entries.Select(e => e.StartElement.Value)));
+            return string.Join(" ", rows);
+        }
+
+        private static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+
+        // The workbook part lists the sheet names; PackageIndexer finds it through the mapped path.
+        private PackageIndexer Indexer(string name, params string[] sheets)
+        {
+            var book = Part(name, new XElement(XmlNames.XmlName11, sheets.Select(n => new XElement("s", new XAttribute(StringTable.jbq(4286), n)))));
+            return new PackageIndexer(p => p == StringTable.jbq(17406) ? new[] { book } : new PackagePart[0], null, null, CancellationToken.None, 0, 0, package, null, false, null);
+        }
+
+        private SheetBuilder Sheets(PackagePart sheet, params string[] fragments)
+        {
+            var indexer = Indexer("book-" + Path.GetFileNameWithoutExtension(sheet.Uri.ToString()));
+            foreach (var fragment in fragments)
+                indexer.AddFragment(XmlFragment.Create(RangeReference.Parse(sheet, fragment), indexer.IdGenerator.ReservePartName(), new StringBuilder()));
+            var builder = new SheetBuilder(indexer, new PartIndex(), CancellationToken.None);
+            var none = new PackagePart[0];
+            builder.Populate(new List<PartDocument> { new PartDocument(sheet) }, none, none, none, none, none, none, none);
+            return builder;
+        }
 
         private static string Shifted(string reference, int offset, bool letters)
         {
@@ -117,6 +155,9 @@ namespace ELVIVEX.Templater.Tests
                 new Dictionary<PackagePart, PackagePart> { { data, copy } }, new Dictionary<string, string> { { "Rate", "0.2" } }, new Dictionary<string, string>()));
             inserted.UpdateTargets(RangeReference.Parse(sheet, "A2:C3"), 4);
             Assert.Equal("SUM(A1:A7)*10+B9-Data!C2/Rate", inserted.BuildText());
+            // A formula with no segment takes its kind from its cell, as a segment does.
+            var error = new XElement("c", new XAttribute(XmlNames.XmlName67, StringTable.GetString(28382)), new XElement("f", "A1"));
+            Assert.True(new FieldTemplate(error.Element("f"), "A1", n => null, names, sheet, n => false, new StringBuilder()).IsChanged());
             var copied = field("A2*$B$2+SUM(A2:C2)+$D$1&\"x+A2\"-1E+5");
             Assert.Equal("A3*$B$2+SUM(A3:C3)+$D$1&\"x+A2\"-1E+5", copied.RenderPart(RangeReference.Parse(sheet, "A2:C2"), 1, null));
         }
@@ -172,6 +213,16 @@ namespace ELVIVEX.Templater.Tests
             var root = PackageHelper.LoadDocument(part).Root;
             Assert.Equal("4", root.Attribute(StringTable.jbq(29126)).Value);
             Assert.Equal(new[] { "TAG", "Total: TAG", "Total: 42 units", "new" }, root.Elements(XmlNames.XmlName08).Select(e => e.Value));
+            // Without the count attribute new entries still follow the loaded ones, and a single
+            // run reads back as plain text.
+            var uncounted = new SharedStringTable(_ => new[] { Part("sst2", item("A"), item("B")) }, CancellationToken.None);
+            var rich = cell(null);
+            uncounted.AddNewString(rich, new[] { new XElement(XmlNames.XmlName05, "R") });
+            Assert.Equal(("2", "R"), (rich.StartElement.Value, uncounted.ResolveCellValue(rich)));
+            // An escape and its closing underscore decode to one character.
+            var escape = StringTable.jbq(29204) + "_";
+            var escaped = new PartBuilder.SegmentEntry(null, new XElement("c", new XElement(XmlNames.XmlName01, StringTable.jbq(29152) + escape + escape)), 0, 1);
+            Assert.Equal(StringTable.jbq(29152).Length + 2, uncounted.ResolveCellValue(escaped).Length);
         }
 
         [Fact]
@@ -202,7 +253,14 @@ namespace ELVIVEX.Templater.Tests
             var renderer = (TemplateRenderer)RuntimeHelpers.GetUninitializedObject(typeof(TemplateRenderer));
             var map = new Dictionary<string, SlidingBuffer<DocumentPartWriter>>();
             var options = Activator.CreateInstance(typeof(TemplateDocument2).GetNestedType("NullNode", BindingFlags.NonPublic));
-            foreach (var (field, value) in new (string, object)[] { ("TagMap", map), ("Sections", new List<DocumentPartWriter>()), ("Fragments", new PackageIndexer.PartSection[0]), ("Options", options) })
+            // For ProcessPart also the sheets, the part's index, the shared strings and a tag pattern.
+            var sheetPart = Part("sheet", new XElement(XmlNames.XmlName35, Row(1, "[t]C1", "[t]D1")));
+            var sheets = Sheets(sheetPart);
+            var source = (ImagePackageWriter)RuntimeHelpers.GetUninitializedObject(typeof(ImagePackageWriter));
+            foreach (var (field, value) in new (string, object)[] { ("PartIndexes", new Dictionary<PackagePart, int> { { sheetPart, 0 } }), ("Replacements", new KeyValuePair<string, string>[0]), ("TagCache", new Dictionary<string, TemplateTag[]>()) })
+                Set(source, field, value);
+            foreach (var (field, value) in new (string, object)[] { ("TagMap", map), ("Sections", new List<DocumentPartWriter>()), ("Fragments", new PackageIndexer.PartSection[0]), ("Options", options),
+                ("Binder", sheets), ("Source", source), ("Nodes", new List<XElement>()), ("Parser", new SharedStringTable(_ => new PackagePart[0], CancellationToken.None)), ("Pattern", new Regex(@"\[(\w+)\]()")) })
                 typeof(TemplateRenderer).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(renderer, value);
             var writers = new[] { "a", "b" }.Select(n => new DocumentPartWriter(new XElement("v"), null, new TemplateTag("[" + n + "]", ']', 0, "[[" + n + "]]", n, new string[0]), Part(n), null, null, null)).ToArray();
             foreach (var writer in writers)
@@ -210,6 +268,68 @@ namespace ELVIVEX.Templater.Tests
             // Tags in two parts are split: both get one new label.
             Assert.True(renderer.Resize(new[] { "a", "b" }, 1));
             Assert.True(writers.All(w => w.IsExtended) && writers[0].Label == writers[1].Label);
+            // A copied block A1:B1 binds no tag of the cells after it on its row.
+            var block = new SheetBuilder.SheetChunk(sheets, null, false, false, RangeReference.Parse(sheetPart, "A1:B1"), null, null, null, null);
+            Assert.Equal(0, typeof(TemplateRenderer).GetMethod("ProcessPart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(renderer, new object[] { sheetPart, null, null, block }));
+        }
+
+        [Fact]
+        public void GetMetadataListsEachFragmentNameOnce()
+        {
+            // Two text fragments hold the tag t with the argument x.
+            var pattern = new Regex(@"\[(t)(.*?)\]");
+            Func<string, PackageIndexer.PartSection> fragment = name =>
+            {
+                var part = package.CreatePart(new Uri("/" + name + ".txt", UriKind.Relative), "text/plain");
+                using (var writer = new StreamWriter(part.GetStream())) writer.Write("[t" + StringTable.jbq(47510) + "x]\n");
+                return new PackageIndexer.PartSection(part, null, pattern, CancellationToken.None, 0, 0, null);
+            };
+            var renderer = (TemplateRenderer)RuntimeHelpers.GetUninitializedObject(typeof(TemplateRenderer));
+            Set(renderer, "TagMap", new Dictionary<string, SlidingBuffer<DocumentPartWriter>>());
+            Set(renderer, "Fragments", new[] { fragment("f1"), fragment("f2") });
+            Assert.Equal(new[] { "x" }, renderer.GetMetadata("t", true));
+        }
+
+        [Fact]
+        public void SheetRenameRefusesANameTakenInOtherLetterCase()
+        {
+            // The new name is the value plus what follows the end marker's first two characters.
+            var tail = StringTable.jbq(50662).Substring(2);
+            var setter = Activator.CreateInstance(typeof(TemplateRenderer).GetNestedType("AttributeValueSetter", BindingFlags.NonPublic));
+            Set(setter, "sheet", Indexer("book", "Sheet1", "DATA" + tail));
+            Set(setter, "attribute", new XAttribute("name", StringTable.jbq(8) + StringTable.jbq(50662)));
+            var error = Assert.Throws<TargetInvocationException>(() => setter.GetType().GetMethod("SetAttributeValue").Invoke(setter, new object[] { "Data" }));
+            Assert.Equal(StringTable.jbq(50786) + "Data" + tail, Assert.IsType<ArgumentException>(error.InnerException).Message);
+        }
+
+        [Fact]
+        public void RepeatedRangesMoveAndHideWhatTheyCover()
+        {
+            var none = new XmlFragment[0];
+            var writers = new List<DocumentPartWriter>();
+            // Rows repeated down: the two overlapping fragments below form one block, so C4 moves with A4.
+            var down = Part("down", new XElement(XmlNames.XmlName35, Row(1, "A1"), Row(4, "A4", "C4")));
+            var sheets = Sheets(down, "A3:B4", "A4:C5");
+            sheets.BuildChunks(writers, 3, RangeReference.Parse(down, "A1"), null, none, none);
+            Assert.Equal("1:A1 2:A1 3:A1 6:A4,C4", Rows(sheets.GetSheet(down)));
+            // A sheet with no rows is repeated too.
+            var empty = Part("empty", new XElement(XmlNames.XmlName35));
+            Assert.Equal("A2:B2", Text(Assert.Single(Sheets(empty).BuildChunks(writers, 2, RangeReference.Parse(empty, "A1:B1"), null, none, none)).Range));
+            // Repeated across after a row insert moved the fragment B2:B3 to B3:B4: A2 is not widened.
+            var across = Part("across", new XElement(XmlNames.XmlName35, Row(1, "A1"), Row(5, "A5")));
+            sheets = Sheets(across, "B2:B3");
+            sheets.BuildChunks(writers, 2, RangeReference.Parse(across, "A1:B1"), null, none, none);
+            Assert.Equal("B2", Text(Assert.Single(sheets.SplitIntoSheets(writers, sheets.GetSheet(across), RangeReference.Parse(across, "A2"), 2)).Range));
+            // Removing columns A:E hides the column definition 2-3 inside them.
+            Func<int, int, XElement> col = (min, max) => new XElement("col", new XAttribute("min", min), new XAttribute("max", max));
+            var removed = Part("removed", new XElement(XmlNames.XmlName35, Row(1, "A1")), new XElement(XmlNames.XmlName30, col(2, 3), col(5, 9)));
+            sheets = Sheets(removed);
+            sheets.SplitIntoSheets(writers, sheets.GetSheet(removed), RangeReference.Parse(removed, "A1:E1"), 0);
+            var cols = sheets.GetSheet(removed).Source.Document.Root.Element(XmlNames.XmlName30).Elements();
+            Assert.Equal(new[] { "2-3:1", "5-5:1", "6-9:" }, cols.Select(c => c.Attribute("min").Value + "-" + c.Attribute("max").Value + ":" + (string)c.Attribute(XmlNames.XmlName25)));
+            // A flagged column definition 3-4 lies inside the span of indexes 0-5.
+            var flagged = new XDocument(new XElement("r", new XElement(XmlNames.XmlName30, new XElement("col", new XAttribute(StringTable.jbq(14226), 3), new XAttribute(StringTable.jbq(14216), 4), new XAttribute(XmlNames.XmlName23, "x"))), new XElement("v"))).Root;
+            Assert.True(new DocumentPartWriter(flagged.Element("v"), null, new TemplateTag("[t]", ']', 0, "[[t]]", "t", new string[0]), null, null, null, null).TryGetSpan(0, 5));
         }
 
         [Fact]
@@ -223,6 +343,7 @@ namespace ELVIVEX.Templater.Tests
             writer.Materialize(new XDocument(new XElement("r", "X")), null);
             // The cell now points at a new rich-text shared string; a second fill of the tag is refused.
             Assert.Equal(("0", StringTable.jbq(10280)), (value.Value, (string)cell.Attribute(XmlNames.XmlName67)));
+            Assert.Equal("X", table.ResolveCellValue(new PartBuilder.SegmentEntry(null, cell, 0, 1)));
             Assert.Throws<ArgumentException>(() => writer.Materialize(new XDocument(new XElement("r", "Y")), null));
         }
     }
