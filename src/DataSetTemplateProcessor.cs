@@ -48,12 +48,13 @@ namespace Templating
                     continue;
 
                 // The table with the most distinct values in this column sets the copy count; with
-                // 3 values, the original plus 2 clones yield 3 runners.
+                // 3 values, the original plus 2 clones yield 3 runners. With no rows the one value
+                // is null, which matches no row, so the original runner empties the region.
                 var result = tablesSubsting.Keys.Where(table => table.Columns.Contains(column)).Select(table => new
                 {
                     table,
                     distinctValues = table.Select().Select(it => it[column]).Distinct().ToArray()
-                }).OrderByDescending(it => it.distinctValues.Length).Select(it => it.distinctValues).First();
+                }).OrderByDescending(it => it.distinctValues.Length).Select(it => it.distinctValues).First().DefaultIfEmpty().ToArray();
 
                 // Index 0 reuses the original templater, so Clone asks for one fewer than the
                 // value count.
@@ -68,7 +69,7 @@ namespace Templating
                     {
                         // Every table is filtered to rows that match the current value; tables
                         // lacking the column match none.
-                        var rows = tableColumnsPair.Key.Select().Where(it => object.Equals(it[column], state)).ToList().ToArray();
+                        var rows = tableColumnsPair.Key.Select().Where(it => tableColumnsPair.Key.Columns.Contains(column) && object.Equals(it[column], state)).ToList().ToArray();
                         var columnsToSet = tableColumnsPair.Value.Except(new[] { column }).ToArray();
 
                         rawMachine.Process(pattern, newRunner, columnsToSet, columnsToSet, rows, tableColumnsPair.Key, null, pattern.Length > 0);
@@ -160,10 +161,10 @@ namespace Templating
 
             accumulated.Add(parent);
             
-            foreach (var rel in relations)
+            foreach (var rel in cc)
             {
             	accumulatedColumnNames.AddRange(rel.ChildTable.Columns.Cast<DataColumn>().Select(it => it.ColumnName));
-                ExtractChildRelationsRecursively(rel.ChildTable, cc, accumulated, accumulatedColumnNames);
+                ExtractChildRelationsRecursively(rel.ChildTable, relations, accumulated, accumulatedColumnNames);
             }
 
             return cc;

@@ -165,7 +165,7 @@ namespace Templating
                             // "x".
                             cutOffNested = it.IndexOf(_separator, tagLength);
                             fullkey = cutOffNested == -1 ? it : it.Substring(0, cutOffNested);
-                            cutOff = fullkey.Substring(fullkey.IndexOf(_meaningfullSeparator) + 1);
+                            cutOff = fullkey.Substring(fullkey.IndexOf(_meaningfullSeparator, tagLength) + 1);
 
                             if (!childs.TryGetValue(cutOff, out info))
                                 childs[cutOff] = info = new TagGroup(fullkey, fullkey + _afetrPath, _convention.SplitArguments(cutOff));

@@ -44,40 +44,46 @@ namespace Templating
         /// <summary>
         /// Turns the collected settings into a factory. Built-in transformers, converters, handlers
         /// and plugins are appended after the ones added through Include, so user entries come
-        /// first in every list.
+        /// first in every list. Each build appends to its own copies, so the builder's lists keep
+        /// only the included entries and can be built again.
         /// </summary>
         private IDocumentFactory CreateFactory(string first, string second, string source)
         {
             try
             {
+                List<IValueTransformer> transformers = new List<IValueTransformer>(this.transformers);
+                List<IValueConverter> converters = new List<IValueConverter>(this.converters);
+                List<HandlerContract> handlers = new List<HandlerContract>(this.handlers);
+                List<IRowFiller> processors = new List<IRowFiller>(this.processors);
+                List<Func<object, string, string[], object>> lowLevelPlugins = new List<Func<object, string, string[], object>>(this.lowLevelPlugins);
                 BuildContext context = new BuildContext();
                 context.owner = this;
                 if (this.useBuiltInNavigation)
                 {
-                    this.transformers.AddRange(builtInTransformers);
+                    transformers.AddRange(builtInTransformers);
                 }
                 if (this.useBuiltInFormatters)
                 {
-                    this.converters.AddRange(builtInConverters);
+                    converters.AddRange(builtInConverters);
                 }
                 if (this.useBuiltInHandlers)
                 {
-                    this.handlers.AddRange(builtInHandlers);
+                    handlers.AddRange(builtInHandlers);
                     // The built-in NestedTagHandler splits on '.'. With a custom navigation
                     // character it is swapped in place for one built with that character, which
                     // keeps its position in the handler order.
                     if (this.navigationChar != '.')
                     {
-                        int index = this.handlers.FindIndex(delegate(HandlerContract h)
+                        int index = handlers.FindIndex(delegate(HandlerContract h)
                         {
                             return h is NestedTagHandler;
                         });
-                        this.handlers[index] = new NestedTagHandler(this.navigationChar);
+                        handlers[index] = new NestedTagHandler(this.navigationChar);
                     }
                 }
                 if (this.useBuiltInLowLevelPlugins)
                 {
-                    AddLowLevelPlugins(this.lowLevelPlugins);
+                    AddLowLevelPlugins(lowLevelPlugins);
                 }
                 // All three TagPattern keys always exist, since the field initializer adds them
                 // and WithMatcher only overwrites. The indexers therefore cannot throw, and the
@@ -94,26 +100,26 @@ namespace Templating
                 // One loader is created per build. It is told whether an editor builder exists and
                 // whether a signing certificate was given, and it receives the first/second/source
                 // arguments as passed.
-                context.sources = new ProcessorFactory[] { new ProcessorFactory(new SignedResourceLoader(this.editorBuilder != null, this.certificate != null, first, second, source), this.editorBuilder, this.lowLevelPlugins.ToArray(), matcher, this.resizeLimit, this.streamingLimit, this.svgConverter, this.certificate, options) };
+                context.sources = new ProcessorFactory[] { new ProcessorFactory(new SignedResourceLoader(this.editorBuilder != null, this.certificate != null, first, second, source), this.editorBuilder, lowLevelPlugins.ToArray(), matcher, this.resizeLimit, this.streamingLimit, this.svgConverter, this.certificate, options) };
                 // The binder gets context.GetResolver as a delegate rather than a resolver. The
-                // registry is only created at line 90, from a list that includes this binder, so
+                // registry is only created below, from a list that includes this binder, so
                 // it cannot be passed in directly here.
-                TemplateBinder binder = new TemplateBinder(context.GetResolver, this.transformers, this.converters, this.handlers, this.unprocessedHandler, this.blacklist, this.navigationChar, this.navigationSeparator);
+                TemplateBinder binder = new TemplateBinder(context.GetResolver, transformers, converters, handlers, this.unprocessedHandler, this.blacklist, this.navigationChar, this.navigationSeparator);
                 DataRowFiller rowFiller = new DataRowFiller(binder);
                 TableProcessor tableProcessor = new TableProcessor(binder, this.unprocessedHandler);
                 DataSetTemplateProcessor dataSetProcessor = new DataSetTemplateProcessor(tableProcessor);
                 ReaderTemplateFiller readerFiller = new ReaderTemplateFiller(binder, this.unprocessedHandler, this.streamingLimit);
-                DictionaryTemplater dictionaryTemplater = new DictionaryTemplater(binder, this.transformers, this.unprocessedHandler);
+                DictionaryTemplater dictionaryTemplater = new DictionaryTemplater(binder, transformers, this.unprocessedHandler);
                 SectionRenderer sectionRenderer = new SectionRenderer(binder, dictionaryTemplater, this.unprocessedHandler, this.streamingLimit);
                 SequenceExpander sequenceExpander = new SequenceExpander(binder, sectionRenderer, this.unprocessedHandler, this.streamingLimit);
                 // This array sets the order in which built-in processors are appended. The binder
                 // is last, after the more specific processors, and any processors added with
                 // Include stay ahead of all of them.
                 IRowFiller[] processorArray = new IRowFiller[] { dataSetProcessor, tableProcessor, readerFiller, dictionaryTemplater, sequenceExpander, rowFiller, binder };
-                this.processors.AddRange(processorArray);
+                processors.AddRange(processorArray);
                 // The resolver must be assigned before the factory hands out documents, because
                 // GetResolver, CreateDocument and CreateStreamDocument all read it.
-                context.resolver = new ComponentRegistry(this.processors);
+                context.resolver = new ComponentRegistry(processors);
                 Func<DocumentContext> schemaFactory = context.CreateSchema;
                 return new TemplateDocumentFactory(schemaFactory, context.CreateDocument, context.CreateStreamDocument);
             }
@@ -225,7 +231,7 @@ namespace Templating
         {
             if (limit <= 0)
             {
-                throw new ArgumentNullException(StringTable.jbq(5098));
+                throw new ArgumentOutOfRangeException(StringTable.jbq(5098));
             }
             this.resizeLimit = limit;
             return this;
@@ -273,7 +279,7 @@ namespace Templating
         {
             if (limit < 0)
             {
-                throw new ArgumentNullException(StringTable.jbq(5226));
+                throw new ArgumentOutOfRangeException(StringTable.jbq(5226));
             }
             // Zero means no streaming limit and is stored as int.MaxValue (0x7fffffff), so the
             // processors given streamingLimit need no special case for zero. A negative limit is

@@ -47,8 +47,9 @@ namespace Templating
 
             if ((icon = image as Icon) != null)
             {
-                // ToBitmap creates a new image that is not disposed here.
-                return Process(icon.ToBitmap());
+                // ToBitmap creates a new image, disposed once its encoded copy is taken.
+                using (var converted = icon.ToBitmap())
+                    return Process(converted);
             }
 
             return image;

@@ -18,8 +18,8 @@ namespace Templating
                 return value;
             }
 
-            var prefix = @"\u005E";
-            if (!format.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            var prefix = "\u005E";
+            if (!format.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || format.Length == prefix.Length)
             {
                 return value;
             }
@@ -40,8 +40,8 @@ namespace Templating
                 }
             }
 
-            // Drops the prefix and one trailing character. The format must be at least two
-            // characters long, or Substring throws.
+            // Drops the prefix and one trailing character; a format that is only the prefix was
+            // returned unchanged above.
             return format.Substring(prefix.Length, format.Length - prefix.Length - 1);
         }
     }

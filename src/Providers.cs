@@ -404,6 +404,7 @@ namespace Templating
 				if (allDone)
 				{
 					tagged.Remove(tag);
+					lastTag = null;
 					lastList = null;
 				}
 

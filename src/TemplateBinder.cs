@@ -575,7 +575,7 @@ namespace Templating
                 {
                     return false;
                 }
-                return single.Length < 4 || single[0] != '_' || single[3] != ':';
+                return single.Length <= 4 || single[0] != '_' || single[3] != ':';
             }
             string first = null;
             foreach (var item in metadata)
@@ -635,9 +635,6 @@ namespace Templating
                     {
                         continue;
                     }
-                    // Setting r to the length ends the scan of this occurrence after a handler has
-                    // taken it.
-                    r = metadata.Length;
                     // The strongest result across all occurrences is kept, which relies on the
                     // ordering of the Handled values.
                     if (handled > result)
@@ -653,6 +650,10 @@ namespace Templating
                     {
                         return result;
                     }
+                    // Setting r to the length of the next occurrence's metadata ends the scan of
+                    // this occurrence after a handler has taken it; the next one is scanned from
+                    // its first entry.
+                    r = metadata.Length;
                 }
                 if (handled == Handled.Nothing || handled == Handled.OtherHandlers)
                 {

@@ -203,9 +203,10 @@ namespace Templating
 				// A fresh AES key and IV are generated for each call. Both are wrapped with the
 				// RSA public key using OAEP padding (the true argument), so only the holder of the
 				// matching private key can recover them.
-				var rint = new AesCryptoServiceProvider();
+				using var rint = new AesCryptoServiceProvider();
+				using var encryptor = rint.CreateEncryptor();
 				var encryptedBytes = encryptedMem.ToArray();
-				var encryptedData = rint.CreateEncryptor().TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+				var encryptedData = encryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
 
 				var root = new XElement("text2class");
 				root.Value = Convert.ToBase64String(encryptedData);
@@ -353,8 +354,11 @@ namespace Templating
 						Kind = ValueKind.Boolean;
 						return;
 
+					// Dates are formatted with the invariant culture too, so the reader parses them
+					// the same way on every machine.
 					case DateTime _:
 						Kind = ValueKind.DateTime;
+						Text = ((DateTime)v).ToString(CultureInfo.InvariantCulture);
 						return;
 
 					case XElement _:

@@ -122,8 +122,8 @@ namespace Templating
 				var engines = tableExpander.BuildTagDescriptors(name, keys2);
 				var nested = keys3.Count > 0 ? new HashSet<string>(keys3) : null;
 				// With this metadata, every item gets its own clone of the template, so a chunked
-				// enumerator is read to the end first.
-				if (TemplaterHelper.HasMetadata(resolver, keys2, StringTable.Get(15334)))
+				// enumerator is read to the end first. An empty list is resized away below instead.
+				if (split.Count > 0 && TemplaterHelper.HasMetadata(resolver, keys2, StringTable.Get(15334)))
 				{
 					if (enumerable.Enumerator != null)
 					{

@@ -136,8 +136,8 @@ namespace Templating
 			Width = width;
 			this.name = name;
 			this.isFinished = isFinished;
-			// With no arguments, the parent's token array is shared, so it is copied before any
-			// change in ReplaceLastSegment.
+			// With no arguments the parent's token array is shared, and with no tokens the
+			// declaration's arguments, so either is copied before any change in ReplaceLastSegment.
 			if (declaration.Arguments.Length == 0)
 				Path = parent.Tokens;
 			else if (parent.Tokens.Length == 0)
@@ -174,7 +174,7 @@ namespace Templating
 
 		public void ReplaceLastSegment(string name, SlidingBuffer<PathSegment> collectors)
 		{
-			if (Parent.Tokens == Path)
+			if (Parent.Tokens == Path || declaration.Arguments == Path)
 				Path = (string[])Path.Clone();
 			Path[Path.Length - 1] = name;
 			collectors.AddToTag(name, this);

@@ -179,12 +179,10 @@ namespace Templating
         {
             IEnumerable enumerable = value as IEnumerable;
             // The format is treated as a prefix, the separator and one trailing character. The
-            // separator is taken from between them and joins the items. Any other value is
-            // returned unchanged.
-            if (enumerable != null && format.StartsWith((string)StringTable.jbq(13154), StringComparison.OrdinalIgnoreCase))
+            // separator is taken from between them and joins the items. Any other value, or a
+            // format that is only the prefix, is returned unchanged.
+            if (enumerable != null && format.StartsWith((string)StringTable.jbq(13154), StringComparison.OrdinalIgnoreCase) && format.Length > ((string)StringTable.jbq(13154)).Length)
             {
-                // This throws when the format is only the prefix, because the length comes out as
-                // minus one.
                 string separator = format.Substring(((string)StringTable.jbq(13154)).Length, format.Length - ((string)StringTable.jbq(13154)).Length - 1);
                 return string.Join<object>(separator, enumerable.Cast<object>());
             }

@@ -151,16 +151,44 @@ namespace ELVIVEX.Templater.Tests
                 return true;
             }
             public bool Resize(IEnumerable<TagPosition> tags, int n) => throw new NotSupportedException();
+            // The clones are this document again, so their changes show in the one log.
+            public IEnumerable<ITemplater> Clone(int n) => Enumerable.Repeat(this, n);
+        }
+
+        // The tag "Name" on lines that each carry their own metadata. Replace by index takes one line and gives the
+        // index of the next, or -1.
+        sealed class Occurrences : ITemplater
+        {
+            public readonly List<string> Log = new List<string>();
+            readonly List<string[]> left;
+            public Occurrences(params string[] lines) { left = lines.Select(line => line.Split('|')).ToList(); }
+            public IEnumerable<string> Tags => left.Count > 0 ? new[] { "Name" } : new string[0];
+            public string[] GetMetadata(string tag, bool all) => GetMetadata(tag, 0);
+            public string[] GetMetadata(string tag, int index) => tag == "Name" && index < left.Count ? left[index] : null;
+            public bool Replace(string tag, object value) => GetMetadata(tag, 0) != null && Replace(tag, 0, value) >= -1;
+            public int Replace(string tag, int index, object value)
+            {
+                Log.Add(value.ToString());
+                left.RemoveAt(index);
+                return index < left.Count ? index : -1;
+            }
+            public bool Resize(IEnumerable<string> tags, int n) => true;
+            public bool Resize(IEnumerable<TagPosition> tags, int n) => throw new NotSupportedException();
             public IEnumerable<ITemplater> Clone(int n) => throw new NotSupportedException();
         }
 
-        static string Bind<T>(T data, Named templater, IDocumentFactoryBuilder builder = null)
+        static void Fill<T>(T data, ITemplater templater, IDocumentFactoryBuilder builder)
         {
             using (ITemplateDocument document = (builder ?? DocumentFactory.Builder()).Build().Open(new MemoryStream(), "s_45592", new MemoryStream()))
             {
                 typeof(TemplateDocument3).GetProperty("Templater").SetValue(document, templater);
                 document.Process(data);
             }
+        }
+
+        static string Bind<T>(T data, Named templater, IDocumentFactoryBuilder builder = null)
+        {
+            Fill(data, templater, builder);
             return string.Join(" ", templater.Log) + " | " + string.Join(",", templater.Tags);
         }
 
@@ -191,6 +219,34 @@ namespace ELVIVEX.Templater.Tests
             Assert.Equal("Age*2 Age=1 Age=2 | ", Bind(set, new Named("Age")));
             // Under a prefix, tags marked by entry 530 are not resized, and are cleared at the end.
             Assert.Equal("Items.Name= | ", Bind(new Dictionary<string, object> { { "Items", table.Clone() } }, new Named("Items.Name|" + StringTable.jbq(530))));
+            // Only a table's own child tables give it their columns.
+            var related = new DataSet();
+            DataTable a = related.Tables.Add("a"), b = related.Tables.Add("b"), c = related.Tables.Add("c"), d = related.Tables.Add("d");
+            a.Columns.Add("A");
+            b.Columns.Add("BA");
+            b.Columns.Add("B");
+            c.Columns.Add("C");
+            d.Columns.Add("DC");
+            d.Columns.Add("D");
+            a.Rows.Add("1");
+            b.Rows.Add("1", "b");
+            c.Rows.Add("2");
+            d.Rows.Add("2", "d");
+            d.Rows.Add("2", "e");
+            related.Relations.Add(a.Columns[0], b.Columns[0]);
+            related.Relations.Add(c.Columns[0], d.Columns[0]);
+            Assert.Equal("A,B*1 A=1 B*1 B=b C,D*1 C=2 D*2 D=d D=e | ", Bind(related, new Named("A", "B", "C", "D")));
+            // A column marked by entry 15334 splits the data set by value: a table without that column matches no
+            // row, and with no rows at all the region is emptied.
+            var split = new DataSet();
+            split.Tables.Add("k").Columns.Add("K");
+            split.Tables.Add("o").Columns.Add("O");
+            Assert.Equal("O*0 | K", Bind(split, new Named("K|" + StringTable.jbq(15334), "O")));
+            split.Tables[0].Rows.Add("x");
+            split.Tables[1].Rows.Add("y");
+            Assert.Equal("O*0 | K", Bind(split, new Named("K|" + StringTable.jbq(15334), "O")));
+            // So is an empty list whose items are marked so.
+            Assert.Equal("Name*0 | ", Bind(new List<Item>(), new Named("Name|" + StringTable.jbq(15334))));
             // A nested dictionary reports its unfilled tag through the default handler, which marks it.
             Assert.StartsWith("a=A n.b=B n.c=" + StringTable.jbq(0) + "n.c]", Bind(new Dictionary<string, object> { { "a", "A" }, { "n", new Dictionary<string, object> { { "b", "B" } } } }, new Named("a", "n.b", "n.c")));
         }
@@ -204,14 +260,29 @@ namespace ELVIVEX.Templater.Tests
             Assert.Equal("Name:x=n+x | ", Bind(new Item(), new Named("Name:x"), DocumentFactory.Builder().NavigateSeparator(':').Include((object source, object value, string member, string argument) => value + "+" + argument)));
             Assert.Equal("Kid/Name=c | Kid.Name", Bind(new Item(), new Named("Kid/Name", "Kid.Name"), DocumentFactory.Builder().NavigateUsing('/')));
             Assert.Equal("Age=3 | Name", Bind(new Item(), new Named("Name", "Age"), DocumentFactory.Builder().Blacklist(typeof(Item).GetProperty("Name"))));
+            // The argument of a key in a nested dictionary is read after the key, not from the path.
+            Assert.Equal("n:f.k:g=v+g | ", Bind(new Dictionary<string, object> { { "n", new Dictionary<string, object> { { "k", "v" } } } }, new Named("n:f.k:g"),
+                DocumentFactory.Builder().NavigateSeparator(':').Include((object source, object value, string member, string argument) => value is string ? value + "+" + argument : value)));
+            // A handler that takes one line of a tag leaves the next line to be read from its first entry.
+            var lines = new Occurrences("h|" + StringTable.jbq(18814) + "|L", "x|y|h|" + StringTable.jbq(18814) + "|L");
+            Fill(new[] { new Item() }, lines, DocumentFactory.Builder().Include((object value, string item, string tag, int index, ITemplater t) =>
+                item == "h" && t.Replace(tag, index, "H" + value) >= -1 ? Handled.ThisTag : Handled.Nothing));
+            Assert.Equal(new[] { "Hn", "Hn" }, lines.Log);
+            // Built-in converters: padding on the right, and a literal for an empty value.
+            Assert.Equal("Name=nxx | ", Bind(new Item(), new Named("Name|PADRIGHT(3,x)")));
+            Assert.Equal("a=none | ", Bind(new Dictionary<string, object> { { "a", null } }, new Named("a|^none^")));
+            // A builder built again keeps its own order: a converter included after the first build applies.
+            var again = DocumentFactory.Builder();
+            again.Build();
+            Assert.Equal("Name=<n> | ", Bind(new Item(), new Named("Name|f"), again.Include((object value, string format) => format == "f" ? "<" + value + ">" : value)));
         }
 
         [Fact]
         public void BuilderRejectsNullAndOutOfRangeArguments()
         {
             var builder = DocumentFactory.Builder();
-            Assert.Throws<ArgumentNullException>(() => builder.ResizeLimit(0));
-            Assert.Throws<ArgumentNullException>(() => builder.Streaming(-1));
+            Assert.Throws<ArgumentOutOfRangeException>(() => builder.ResizeLimit(0));
+            Assert.Throws<ArgumentOutOfRangeException>(() => builder.Streaming(-1));
             builder.Streaming(0).ResizeLimit(1);
             Assert.Throws<ArgumentNullException>(() => builder.WithMatcher(null));
             Assert.Throws<ArgumentNullException>(() => builder.WithMatcher(null, TagPattern.BRACES));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -204,6 +205,19 @@ namespace ELVIVEX.Templater.Tests
             Assert.Null(buffer.Peek(3));
             buffer.Compact();
             Assert.Equal(3, buffer.Available());
+
+            // Relinking one copy of a tag leaves the arguments of the copies that share its declaration.
+            var copy = items[0].CloneUnder(items[0].Parent);
+            items[0].ReplaceLastSegment("z", buffer);
+            Assert.Equal(new[] { "n0" }, copy.Path);
+            // Once a tag's sealed items are all walked its list is dropped, and a later walk finds nothing.
+            items[3].SetName("a");
+            items[4].SetName("b");
+            buffer.AddToTag("k", items[3]);
+            buffer.AddToTag("k", items[4]);
+            buffer.FindNext("k", 0, items[3]);
+            Assert.Equal(-1, buffer.FindNext("k", 0, items[4]));
+            Assert.Equal(-1, buffer.FindNext("k", 0, items[4]));
         }
 
         [Fact]
@@ -217,8 +231,12 @@ namespace ELVIVEX.Templater.Tests
             node.Resize(new[] { "c" }, 3);
             var clones = node.Clone(2).ToList();
             clones[1].Resize(new[] { new TagPosition("d", 1) }, 0);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            node.Replace("t", new DateTime(2024, 1, 2, 3, 4, 5));
+            CultureInfo.CurrentCulture = culture;
             var xml = log.ToXml();
-            Assert.Equal(new[] { "replace", "replace", "resize", "clone", "resize" }, xml.Elements().Select(x => x.Name.LocalName));
+            Assert.Equal(new[] { "replace", "replace", "resize", "clone", "resize", "replace" }, xml.Elements().Select(x => x.Name.LocalName));
             var e = xml.Elements().ToList();
             Assert.Null(e[0].Attribute("id"));
             Assert.Equal("2", (string)e[1].Attribute("index"));
@@ -226,6 +244,8 @@ namespace ELVIVEX.Templater.Tests
             Assert.Equal("2", (string)e[3].Attribute("length"));
             Assert.Equal("2", (string)e[4].Attribute("id"));
             Assert.Equal("1", (string)e[4].Element("insert").Attribute("position"));
+            // A date is written in the invariant culture, as numbers are.
+            Assert.Equal("01/02/2024 03:04:05", (string)e[5].Attribute(StringTable.jbq(1270)));
             Assert.Equal(2, TemplateDocument2.EmptyNode.Clone(2).Count());
             Assert.Empty(node.Clone(-1));
         }
