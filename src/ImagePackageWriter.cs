@@ -389,7 +389,7 @@ namespace Templating
 			PackagePart original = this.package.GetPart(originalUri);
 			XDocument document = PackageHelper.LoadDocument(original);
 			this.Indexer.Relationships.CopyRelationships(original, copy);
-			PartRewriter3.Retarget(document, this.Indexer, sourcePart, part);
+			ChartFormulaRewriter.Retarget(document, this.Indexer, sourcePart, part);
 			PackageHelper.SaveDocument(copy, document, this.cancellationToken);
 			foreach (RelationshipCache.Relationship relationship in this.Indexer.Relationships.GetRelationships(copy))
 			{

@@ -18,7 +18,7 @@ namespace Templating {
     sealed class SheetBuilder {
         readonly PackageIndexer indexer;
         readonly Dictionary<PackagePart, PartBuilder> sheets;
-        readonly List<PartRewriter3> rewriters;
+        readonly List<ChartFormulaRewriter> rewriters;
         readonly PartIndex partIndex;
         internal readonly PartRelationshipProcessor Renderer;
         readonly CancellationToken cancellationToken;
@@ -49,7 +49,7 @@ namespace Templating {
             this.cancellationToken = cancellationToken;
             Renderer = new PartRelationshipProcessor(indexer, cancellationToken);
             sheets = new Dictionary<PackagePart, PartBuilder>();
-            rewriters = new List<PartRewriter3>();
+            rewriters = new List<ChartFormulaRewriter>();
             templateSheetParts = new List<PackagePart>();
             fragmentsByName = new Dictionary<string, XmlFragment[]>();
             pendingFragments = new List<XmlFragment>();
@@ -110,7 +110,7 @@ namespace Templating {
                 sheets.Add(sheetPart, builder);
             }
             foreach (var part in rewrittenParts)
-                rewriters.Add(PartRewriter3.Create(part, templateSheetParts, indexer.GetIdForUri, buffer));
+                rewriters.Add(ChartFormulaRewriter.Create(part, templateSheetParts, indexer.GetIdForUri, buffer));
         }
 
         /// <summary>

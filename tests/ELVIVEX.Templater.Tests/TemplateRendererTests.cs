@@ -170,14 +170,14 @@ namespace ELVIVEX.Templater.Tests
             Func<string, XElement> series = f => new XElement(XmlNames.XmlName39, new XElement(XmlNames.XmlName41, f));
             var chart = Part("chart", new XElement(XmlNames.XmlName45, new XElement(XmlNames.XmlName46, "[1]Other!$A$1")),
                 new XElement(XmlNames.XmlName42, series("Sheet1!$A$1:$A$3"), series("Other!$B$1:$B$2"), series("Sheet1!$C$9")));
-            var rewriter = PartRewriter3.Create(chart, new[] { sheet, other }, u => u == sheet.Uri ? "Sheet1" : "Other", new StringBuilder());
+            var rewriter = ChartFormulaRewriter.Create(chart, new[] { sheet, other }, u => u == sheet.Uri ? "Sheet1" : "Other", new StringBuilder());
             rewriter.ExtendRows(sheet, RangeReference.Parse(sheet, "A1:B2"), 1, 1048576, 5);
             rewriter.ExtendFollowing(sheet, RangeReference.Parse(sheet, "C8:C9"), 3);
             rewriter.RenameSheet("Other", "Renamed");
             rewriter.Save(CancellationToken.None);
             Func<string, string, string> full = (s, r) => { var b = new StringBuilder(s); RangeReference.Parse(null, r).AppendFullName(b); return b.ToString(); };
             var saved = PackageHelper.LoadDocument(chart);
-            Assert.Equal(new[] { full("Sheet1", "A6:A8"), full("Renamed", "B1:B2"), full("Sheet1", "C9:C11") }, PartRewriter3.GetFormulaElements(saved).Select(e => e.Value));
+            Assert.Equal(new[] { full("Sheet1", "A6:A8"), full("Renamed", "B1:B2"), full("Sheet1", "C9:C11") }, ChartFormulaRewriter.GetFormulaElements(saved).Select(e => e.Value));
             Assert.Equal("[1]Renamed!$A$1", saved.Root.Element(XmlNames.XmlName45).Value);
         }
 

@@ -8,13 +8,13 @@ using System.Xml.Linq;
 
 
 namespace Templating {
-	sealed partial class PartRewriter3 {
+	sealed partial class ChartFormulaRewriter {
 		private PackagePart part;
 		private XDocument document;
 		private List<Reference> references;
 		private readonly StringBuilder builder;
 		private bool changed;
-		private PartRewriter3(PackagePart part, XDocument document, StringBuilder builder) {
+		private ChartFormulaRewriter(PackagePart part, XDocument document, StringBuilder builder) {
 			this.part = part;
 			this.document = document;
 			this.builder = builder;
@@ -27,11 +27,11 @@ namespace Templating {
 			var sources = roots.SelectMany(el => el.Descendants(), (el, elRef) => new { el, elRef }).Where(pair => pair.elRef.Name == XmlNames.XmlName39 || pair.elRef.Name == XmlNames.XmlName40).Select(pair => new { pair, source = pair.elRef.Element(XmlNames.XmlName41) }).Where(item => item.source != null);
 			return sources.Select(item => item.source);
 		}
-		public static PartRewriter3 Create(PackagePart ws, IEnumerable<PackagePart> worksheets, Func<Uri, string> getName, StringBuilder builder) {
+		public static ChartFormulaRewriter Create(PackagePart ws, IEnumerable<PackagePart> worksheets, Func<Uri, string> getName, StringBuilder builder) {
 			var doc = PackageHelper.LoadDocument(ws);
 			// ToDictionary throws if two worksheets differ only by case in their names.
 			var sheets = worksheets.Select(sheet => new { Name = getName(sheet.Uri).ToLowerInvariant(), Worksheet = sheet }).ToDictionary(it => it.Name, it => it.Worksheet);
-			var rewriter = new PartRewriter3(ws, doc, builder);
+			var rewriter = new ChartFormulaRewriter(ws, doc, builder);
 			foreach (var element in GetFormulaElements(doc)) {
 				var formula = element.Value;
 				if (formula.Contains('!')) {
