@@ -292,7 +292,7 @@ namespace Templating
                     {
                         foreach (var reference in entry.EntryRefs)
                         {
-                            reference.Element7.Remove();
+                            reference.Element.Remove();
                             if (reference.Reference != null)
                                 Owner.indexer.Relationships.RemoveRelationship(Owner.Source.Part, reference.Reference.Id);
                         }
@@ -445,7 +445,7 @@ namespace Templating
         {
             private readonly SegmentEntry entry;
 
-            public readonly XElement Element7;
+            public readonly XElement Element;
 
             public readonly RelationshipCache.Relationship Reference;
 
@@ -453,7 +453,7 @@ namespace Templating
             {
                 entry = a;
 
-                Element7 = c;
+                Element = c;
 
                 Reference = f;
             }
@@ -1337,7 +1337,7 @@ namespace Templating
 
             foreach (var source in c)
             {
-                var element = new XElement(source.Element7);
+                var element = new XElement(source.Element);
 
                 var relationship = source.Reference;
 
@@ -1710,7 +1710,7 @@ namespace Templating
                         {
                             var reference = RangeReference.ColumnNameAt(entry.Start) + row;
                             foreach (var entryRef in entry.EntryRefs)
-                                entryRef.Element7.SetAttributeValue(StringTable.jbq(4474), reference);
+                                entryRef.Element.SetAttributeValue(StringTable.jbq(4474), reference);
                         }
                     }
                 }

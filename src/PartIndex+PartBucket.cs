@@ -79,7 +79,7 @@ namespace Templating
         internal class IndexEntry
         {
             public static readonly System.Comparison<IndexEntry> PositionComparison;
-            public readonly System.Xml.Linq.XElement Element5;
+            public readonly System.Xml.Linq.XElement Element;
             public readonly System.Xml.Linq.XDocument Document;
             public readonly RangeReference Region;
             private readonly System.Text.StringBuilder buffer;
@@ -87,7 +87,7 @@ namespace Templating
             private FieldTemplate anchor;
             private IndexEntry(System.Xml.Linq.XElement element, RangeReference region, System.Text.StringBuilder buffer)
             {
-                Element5 = element;
+                Element = element;
                 // The owning document is captured once at creation, so it must be taken while the
                 // element is still attached.
                 Document = (System.Xml.Linq.XDocument)element.Document;
@@ -112,7 +112,7 @@ namespace Templating
                 var text = buffer;
                 text.Length = 0;
                 Region.AppendTo(text);
-                Element5.Attribute(StringTable.jbq(4474)).Value = text.ToString();
+                Element.Attribute(StringTable.jbq(4474)).Value = text.ToString();
             }
 
             static IndexEntry()

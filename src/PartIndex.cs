@@ -153,9 +153,9 @@ namespace Templating
                 }
                 // The parent must be read before Remove detaches the element, since it is needed
                 // afterwards to rewrite the container count.
-                parent = entry.Element5.Parent;
+                parent = entry.Element.Parent;
                 bucket.Entries.RemoveAt(index);
-                entry.Element5.Remove();
+                entry.Element.Remove();
                 changedContainers.Add(parent);
                 entryCount--;
             }
@@ -183,8 +183,8 @@ namespace Templating
             {
                 // The copy is parsed from the cloned element, so its region starts equal to the
                 // source and is then shifted and stretched independently.
-                var copy = new XElement(source.Element5);
-                source.Element5.Parent.Add(copy);
+                var copy = new XElement(source.Element);
+                source.Element.Parent.Add(copy);
                 var entry = IndexEntry.Create(copy, source.Region.SheetPart, buffer);
                 entry.Region.MoveBy(offset);
                 entry.Region.ExtendDown(rows);
@@ -192,7 +192,7 @@ namespace Templating
                 entry.Refresh();
                 // Recording the parent lets WriteCounts update the count attribute for the added
                 // elements.
-                changedContainers.Add(source.Element5.Parent);
+                changedContainers.Add(source.Element.Parent);
             }
             bucket.MarkDirty();
             // The count grows by the whole batch, so every source entry must belong to the bucket

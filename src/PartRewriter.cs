@@ -90,7 +90,7 @@ namespace Templating
             this.isDirty = true;
             foreach (ShapeNode node in removed)
             {
-                node.Element2.Remove();
+                node.Element.Remove();
                 this.nodes.Remove(node);
             }
         }
@@ -140,7 +140,7 @@ namespace Templating
         }
         internal partial class ShapeNode
         {
-            public readonly XElement Element2;
+            public readonly XElement Element;
             private readonly XElement[] textElements;
             private readonly XElement rowElement;
             private readonly XElement columnElement;
@@ -148,7 +148,7 @@ namespace Templating
             private bool changed;
             protected readonly PartRewriter owner;
             public readonly bool isTopLevel;
-            internal readonly XAttribute Attribute2;
+            internal readonly XAttribute TagAttribute;
             /// <summary>
             /// The inverse of UpdateLabels: the column element holds Column3 - 1, the row element Row.
             /// Text runs and the first picture element's tag attribute (the roles the other
@@ -156,7 +156,7 @@ namespace Templating
             /// </summary>
             public ShapeNode(XElement element, XElement column, XElement row, PartRewriter owner, bool isTopLevel)
             {
-                this.Element2 = element;
+                this.Element = element;
                 this.columnElement = column;
                 this.rowElement = row;
                 this.owner = owner;
@@ -164,7 +164,7 @@ namespace Templating
                 this.Position = new RangeReference.CellPosition(PackageHelper.ParseDigits(column.Value) + 1, PackageHelper.ParseDigits(row.Value));
                 this.textElements = element.Descendants(XmlNames.XmlName55).ToArray();
                 XElement picture = element.Descendants(XmlNames.XmlName62).FirstOrDefault();
-                this.Attribute2 = picture != null ? picture.Attribute(StringTable.jbq(10236)) : null;
+                this.TagAttribute = picture != null ? picture.Attribute(StringTable.jbq(10236)) : null;
             }
             public string CollectText()
             {
@@ -204,8 +204,8 @@ namespace Templating
                 // from the current position. Shift then marks the copy as changed, so its own
                 // labels get rewritten on the next refresh.
                 this.Refresh();
-                XElement copyElement = new XElement(this.Element2);
-                this.Element2.Parent.Add(copyElement);
+                XElement copyElement = new XElement(this.Element);
+                this.Element.Parent.Add(copyElement);
                 ShapeNode copy = this.CreateChild(copyElement);
                 copy.Shift(columnOffset, rowOffset);
                 this.owner.nodes.Add(copy);
@@ -218,7 +218,7 @@ namespace Templating
                 // removes the relationships the element may use.
                 this.owner.nodes.Remove(this);
                 this.owner.isDirty = true;
-                this.Element2.Remove();
+                this.Element.Remove();
             }
             public void SetText(string tag, object value)
             {
@@ -230,7 +230,7 @@ namespace Templating
             public void SetAttribute(string tag, object value)
             {
                 string text = (value != null) ? value.ToString() : string.Empty;
-                this.Attribute2.Value = PackageHelper.ReplaceFirst(this.Attribute2.Value, tag, text, this.owner.buffer);
+                this.TagAttribute.Value = PackageHelper.ReplaceFirst(this.TagAttribute.Value, tag, text, this.owner.buffer);
                 this.changed = true;
                 this.Refresh();
                 this.owner.isDirty = true;

@@ -48,7 +48,7 @@ namespace Templating
 					state.target = reference;
 					// The binding is added before parsing, so every writer made for this text
 					// shares one ValueBinding through CurrentElement.
-					ValueBinding<XElement> p = new ValueBinding<XElement>( state.target.Element7, state.target.Element7.Name, l, state.SetText, null, state.target.Element7 );
+					ValueBinding<XElement> p = new ValueBinding<XElement>( state.target.Element, state.target.Element.Name, l, state.SetText, null, state.target.Element );
 					Bindings.Add( p );
 					CurrentElement = p;
 					i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, l, Source.Replacements, Source.TagCache, strict, TryProcessMatch );
@@ -78,9 +78,9 @@ namespace Templating
 					CurrentStyle = node;
 					if ( TagHelper.IsTagMatch( x, Pattern ) )
 						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, x, Source.Replacements, Source.TagCache, strict, ProcessAttributeMatch );
-					if ( node.Attribute2 == null )
+					if ( node.TagAttribute == null )
 						continue;
-					string db = (string)GetAttributeValue( node.Attribute2 );
+					string db = (string)GetAttributeValue( node.TagAttribute );
 					if ( TagHelper.IsTagMatch( db, Pattern ) )
 						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, db, Source.Replacements, Source.TagCache, strict, ProcessAttributeValue );
 				}
@@ -244,7 +244,7 @@ namespace Templating
 			AttributeState i = new AttributeState();
 			i.Tag = a;
 			i.Element = CurrentStyle;
-			ValueBinding<PartRewriter.ShapeNode> f = new ValueBinding<PartRewriter.ShapeNode>( i.Element.Element2, XmlNames.XmlName56, i.Tag.Value, i.Assign, i.Element.Refresh, i.Element );
+			ValueBinding<PartRewriter.ShapeNode> f = new ValueBinding<PartRewriter.ShapeNode>( i.Element.Element, XmlNames.XmlName56, i.Tag.Value, i.Assign, i.Element.Refresh, i.Element );
 			Bindings.Add( f );
 			DocumentPartWriter h = new DocumentPartWriter( f, CurrentItem, i.Tag, CurrentPart, Parser, Arguments ?? DefaultTags, CurrentImage );
 			return ProcessNode( i.Tag, c, h );
@@ -255,7 +255,7 @@ namespace Templating
 			AttributeSetter i = new AttributeSetter();
 			i.Tag = a;
 			i.Element = CurrentStyle;
-			ValueBinding<PartRewriter.ShapeNode> f = new ValueBinding<PartRewriter.ShapeNode>( i.Element.Element2, PackageHelper.ImageRelatedName, i.Tag.Value, i.Assign, i.Element.Refresh, i.Element );
+			ValueBinding<PartRewriter.ShapeNode> f = new ValueBinding<PartRewriter.ShapeNode>( i.Element.Element, PackageHelper.ImageRelatedName, i.Tag.Value, i.Assign, i.Element.Refresh, i.Element );
 			Bindings.Add( f );
 			DocumentPartWriter h = new DocumentPartWriter( f, CurrentItem, i.Tag, CurrentPart, Parser, Arguments, CurrentImage );
 			return ProcessNode( i.Tag, c, h );
