@@ -187,7 +187,7 @@ namespace Templating {
 
 
 		private static void RenameExternal(XElement ws, string oldName, string newName) {
-			XElement container = ws.Element(XmlNames.XmlName45);
+			XElement container = ws.Element(XmlNames.ExternalData);
 			if (container == null) {
 				return;
 			}

@@ -358,7 +358,7 @@ namespace Templating
             {
                 return true;
             }
-            XElement container = GetDocument().Root.Element(XmlNames.XmlName30);
+            XElement container = GetDocument().Root.Element(XmlNames.Columns);
             if (container == null)
             {
                 return false;

@@ -66,7 +66,7 @@ namespace Templating
 		/// </summary>
 		private static string ReadKind( XElement element )
 		{
-			XAttribute kind = element.Parent.Attribute( XmlNames.XmlName67 );
+			XAttribute kind = element.Parent.Attribute( XmlNames.KindAttribute );
 			return kind != null ? kind.Value : null;
 		}
 
@@ -108,7 +108,7 @@ namespace Templating
 			}
 			// Only a link-kind element gets a parsed link range; a macro-kind element has its
 			// kind, target and name attributes removed, so they are not written back by Commit.
-			XAttribute kind = element.Attribute( XmlNames.XmlName67 );
+			XAttribute kind = element.Attribute( XmlNames.KindAttribute );
 			bool isMacro = kind != null && kind.Value == StringTable.GetString( 27718 );
 			this.isLink = kind != null && kind.Value == StringTable.GetString( 28368 );
 			XAttribute target = element.Attribute( StringTable.GetString( 4474 ) );

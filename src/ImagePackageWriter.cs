@@ -247,7 +247,7 @@ namespace Templating
 					// Field codes are rendered only after partMap and nameMap are filled for the
 					// whole copy, so a reference to a sibling slide in the same copy resolves to
 					// its clone.
-					foreach (XElement element in bundle.SlideDocument.Descendants(XmlNames.XmlName02))
+					foreach (XElement element in bundle.SlideDocument.Descendants(XmlNames.Formula))
 					{
 						var field = new FieldTemplate(element, element.Value, (PartBuilder.SegmentEntry)null, new Func<string, PackagePart>(this.Indexer.GetPartByTarget), new Func<Uri, string>(this.Indexer.GetIdForUri), bundle.Output.Part, new Func<string, bool>(this.Indexer.IdGenerator.IsNameReserved), this.buffer);
 						element.Value = field.RenderWithMappings(partMap, nameMap, fileNames);

@@ -47,7 +47,7 @@ namespace Templating
             this.Relationships = new RelationshipCache(ct);
             this.IdGenerator = new NameRegistry(mapPath);
             this.document = PackageHelper.LoadDocument(this.part);
-            this.childList = this.document.Descendants(XmlNames.XmlName11).FirstOrDefault<XElement>();
+            this.childList = this.document.Descendants(XmlNames.Sheets).FirstOrDefault<XElement>();
             XElement element = this.document.Descendants(XmlNames.XmlName13).FirstOrDefault<XElement>();
             if (element != null)
             {
@@ -326,7 +326,7 @@ namespace Templating
             // The relationship is added before the element so the element can carry its id.
             string relationshipId = this.Relationships.AddRelationship(this.part, a.OriginalString, StringTable.jbq(18220), TargetMode.Internal, null);
             string id = StringTable.jbq(18378) + c.ToString();
-            XElement content = new XElement(XmlNames.XmlName12, new object[] { new XAttribute(StringTable.jbq(4286), id), new XAttribute(StringTable.jbq(18392), c), new XAttribute(PackageHelper.RelationshipName, relationshipId) });
+            XElement content = new XElement(XmlNames.Sheet, new object[] { new XAttribute(StringTable.jbq(4286), id), new XAttribute(StringTable.jbq(18392), c), new XAttribute(PackageHelper.RelationshipName, relationshipId) });
             XElement source = this.childList.Elements().FirstOrDefault<XElement>(it => it.Attribute(StringTable.jbq(4286)).Value == h);
             // Adding an attribute that already has a parent copies it, so the source element keeps
             // its own.

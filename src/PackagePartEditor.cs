@@ -243,7 +243,7 @@ namespace Templating
             {
                 return false;
             }
-            XAttribute xAttribute = guide.Attribute(XmlNames.XmlName66);
+            XAttribute xAttribute = guide.Attribute(XmlNames.ReferenceAttribute);
             if (null == xAttribute)
             {
                 return false;

@@ -110,7 +110,7 @@ namespace Templating
                 {
                     var name = attribute.Name;
 
-                    if (name == XmlNames.XmlName66)
+                    if (name == XmlNames.ReferenceAttribute)
                     {
                         // An explicit row attribute overrides the ordinal f passed by the caller.
                         Position = PackageHelper.ParseDigits(attribute.Value);
@@ -512,13 +512,13 @@ namespace Templating
                     var name = attribute.Name;
                     var value = attribute.Value;
 
-                    if (name == XmlNames.XmlName66)
+                    if (name == XmlNames.ReferenceAttribute)
                     {
                         Start = RangeReference.ColumnIndexOf(value, value.Length - h);
                         continue;
                     }
 
-                    if (name == XmlNames.XmlName67)
+                    if (name == XmlNames.KindAttribute)
                     {
                         Kind = value;
                         continue;
@@ -540,19 +540,19 @@ namespace Templating
                 {
                     var name = child.Name;
 
-                    if (name == XmlNames.XmlName01)
+                    if (name == XmlNames.Value)
                     {
                         StartElement = child;
                         continue;
                     }
 
-                    if (name == XmlNames.XmlName02)
+                    if (name == XmlNames.Formula)
                     {
                         ValueElement = child;
                         continue;
                     }
 
-                    if (name == XmlNames.XmlName06)
+                    if (name == XmlNames.InlineString)
                     {
                         EndElement = child;
                         continue;
@@ -788,7 +788,7 @@ namespace Templating
 
             var root = a.Document.Root;
 
-            dataElement = root.Element(XmlNames.XmlName35);
+            dataElement = root.Element(XmlNames.SheetData);
             hasChangedLinks = l.GetSorted().Exists(it => it.HasChangedLinks());
 
             var linkSets = GetMatchingParts();
@@ -839,10 +839,10 @@ namespace Templating
 
             // Each link needs both a cell attribute and an id attribute. Incomplete links are
             // ignored.
-            linksElement = root.Element(XmlNames.XmlName33);
+            linksElement = root.Element(XmlNames.Links);
             if (linksElement != null)
             {
-                foreach (var link in linksElement.Elements(XmlNames.XmlName34))
+                foreach (var link in linksElement.Elements(XmlNames.Link))
                 {
                     var cell = link.Attribute(StringTable.jbq(4474));
                     var id = link.Attribute(PackageHelper.RelationshipName);
@@ -1230,7 +1230,7 @@ namespace Templating
                     text = labeled.RenderRange(a.GetPosition(), a.Start);
                     labelAttribute.Remove();
 
-                    var kind = element.Attribute(XmlNames.XmlName67);
+                    var kind = element.Attribute(XmlNames.KindAttribute);
                     if (kind != null && kind.Value == StringTable.jbq(27718))
                         kind.Remove();
 
@@ -1546,7 +1546,7 @@ namespace Templating
             if (indexer.Options.IsEnabled && fields.Count > 0)
             {
                 string reference;
-                var dimension = document.Root.Element(XmlNames.XmlName29);
+                var dimension = document.Root.Element(XmlNames.Dimension);
                 if (dimension != null && dimension.Attribute(StringTable.jbq(4474)) != null)
                     reference = dimension.Attribute(StringTable.jbq(4474)).Value;
                 else
@@ -1613,7 +1613,7 @@ namespace Templating
                     {
                         // The data element is replaced by the in-memory node list. All other root
                         // children are copied as they are, in their original order.
-                        if (element.Name == XmlNames.XmlName35)
+                        if (element.Name == XmlNames.SheetData)
                             WriteData(writer);
                         else
                             element.WriteTo(writer);
@@ -1643,10 +1643,10 @@ namespace Templating
 
             foreach (var node in nodes)
             {
-                a.WriteStartElement(XmlNames.XmlName03.LocalName, XmlNames.XmlName03.NamespaceName);
+                a.WriteStartElement(XmlNames.Row.LocalName, XmlNames.Row.NamespaceName);
 
                 var row = node.Position.ToString();
-                a.WriteAttributeString(XmlNames.XmlName66.LocalName, XmlNames.XmlName66.NamespaceName, row);
+                a.WriteAttributeString(XmlNames.ReferenceAttribute.LocalName, XmlNames.ReferenceAttribute.NamespaceName, row);
 
                 PackageHelper.WriteOptionalAttribute(a, node.Name, XmlNames.XmlName22);
                 PackageHelper.WriteOptionalAttribute(a, node.Type, XmlNames.XmlName07);
@@ -1670,15 +1670,15 @@ namespace Templating
                 {
                     foreach (var entry in node.Entries)
                     {
-                        a.WriteStartElement(XmlNames.XmlName04.LocalName, XmlNames.XmlName04.NamespaceName);
+                        a.WriteStartElement(XmlNames.Cell.LocalName, XmlNames.Cell.NamespaceName);
 
-                        a.WriteStartAttribute(XmlNames.XmlName66.LocalName, XmlNames.XmlName66.NamespaceName);
+                        a.WriteStartAttribute(XmlNames.ReferenceAttribute.LocalName, XmlNames.ReferenceAttribute.NamespaceName);
                         a.WriteRaw(RangeReference.ColumnNameAt(entry.Start));
                         a.WriteRaw(row);
                         a.WriteEndAttribute();
 
                         PackageHelper.WriteOptionalAttribute(a, entry.Text, XmlNames.XmlName07);
-                        PackageHelper.WriteOptionalAttribute(a, entry.Kind, XmlNames.XmlName67);
+                        PackageHelper.WriteOptionalAttribute(a, entry.Kind, XmlNames.KindAttribute);
 
                         if (entry.AttributeList != null)
                         {

@@ -313,7 +313,7 @@ namespace Templating
                 container = new XElement(XmlNames.XmlName53, new XAttribute(StringTable.jbq(4460), 1));
                 // The container is placed after this sibling to keep the element order the part
                 // expects; without that sibling the method throws instead of guessing a position.
-                var previous = document.Root.Element(XmlNames.XmlName35);
+                var previous = document.Root.Element(XmlNames.SheetData);
                 if (previous == null)
                 {
                     throw new System.ArgumentException(StringTable.jbq(16876));

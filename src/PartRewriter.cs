@@ -36,24 +36,24 @@ namespace Templating
         }
         private ShapeNode ParseNode(XElement element, bool isTopLevel)
         {
-            XElement anchor = element.Element(XmlNames.XmlName58);
+            XElement anchor = element.Element(XmlNames.StartAnchor);
             if (anchor == null)
             {
                 return null;
             }
-            XElement column = anchor.Element(XmlNames.XmlName60);
-            XElement row = anchor.Element(XmlNames.XmlName61);
+            XElement column = anchor.Element(XmlNames.AnchorColumn);
+            XElement row = anchor.Element(XmlNames.AnchorRow);
             if (column == null || row == null)
             {
                 return null;
             }
-            XElement end = element.Element(XmlNames.XmlName59);
+            XElement end = element.Element(XmlNames.EndAnchor);
             // A node becomes an ImageNode only if the end anchor has both a column and a row.
             // Otherwise it is a plain ShapeNode that moves by its start cell only.
             if (end != null)
             {
-                XElement endColumn = end.Element(XmlNames.XmlName60);
-                XElement endRow = end.Element(XmlNames.XmlName61);
+                XElement endColumn = end.Element(XmlNames.AnchorColumn);
+                XElement endRow = end.Element(XmlNames.AnchorRow);
                 if (endColumn != null && endRow != null)
                 {
                     ImageNode image = new ImageNode(element, column, row, this, endColumn, endRow, isTopLevel);
@@ -162,8 +162,8 @@ namespace Templating
                 this.owner = owner;
                 this.isTopLevel = isTopLevel;
                 this.Position = new RangeReference.CellPosition(PackageHelper.ParseDigits(column.Value) + 1, PackageHelper.ParseDigits(row.Value));
-                this.textElements = element.Descendants(XmlNames.XmlName55).ToArray();
-                XElement picture = element.Descendants(XmlNames.XmlName62).FirstOrDefault();
+                this.textElements = element.Descendants(XmlNames.ShapeText).ToArray();
+                XElement picture = element.Descendants(XmlNames.Picture).FirstOrDefault();
                 this.TagAttribute = picture != null ? picture.Attribute(StringTable.jbq(10236)) : null;
             }
             public string CollectText()
@@ -193,9 +193,9 @@ namespace Templating
             {
                 // No null checks are made here, because the element is a copy of one that already
                 // parsed with an anchor, column and row.
-                XElement anchor = element.Element(XmlNames.XmlName58);
-                XElement column = anchor.Element(XmlNames.XmlName60);
-                XElement row = anchor.Element(XmlNames.XmlName61);
+                XElement anchor = element.Element(XmlNames.StartAnchor);
+                XElement column = anchor.Element(XmlNames.AnchorColumn);
+                XElement row = anchor.Element(XmlNames.AnchorRow);
                 return new ShapeNode(element, column, row, this.owner, true);
             }
             internal ShapeNode Duplicate(int rowOffset, int columnOffset)
@@ -285,12 +285,12 @@ namespace Templating
             }
             protected override ShapeNode CreateChild(XElement element)
             {
-                XElement anchor = element.Element(XmlNames.XmlName58);
-                XElement column = anchor.Element(XmlNames.XmlName60);
-                XElement row = anchor.Element(XmlNames.XmlName61);
-                XElement end = element.Element(XmlNames.XmlName59);
-                XElement endColumn = end.Element(XmlNames.XmlName60);
-                XElement endRow = end.Element(XmlNames.XmlName61);
+                XElement anchor = element.Element(XmlNames.StartAnchor);
+                XElement column = anchor.Element(XmlNames.AnchorColumn);
+                XElement row = anchor.Element(XmlNames.AnchorRow);
+                XElement end = element.Element(XmlNames.EndAnchor);
+                XElement endColumn = end.Element(XmlNames.AnchorColumn);
+                XElement endRow = end.Element(XmlNames.AnchorRow);
                 return new ImageNode(element, column, row, this.owner, endColumn, endRow, true);
             }
             protected override void UpdateLabels()

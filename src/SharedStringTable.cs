@@ -83,7 +83,7 @@ namespace Templating
             // count attribute is missing, the capacity starts at 0.
             items = new List<StringItem>(uniqueCount * 2);
             var index = 0;
-            foreach (var element in document.Descendants(XmlNames.XmlName08))
+            foreach (var element in document.Descendants(XmlNames.StringItem))
             {
                 items.Add(new StringItem(element, (index++).ToString(Invariant), builder));
             }
@@ -309,7 +309,7 @@ namespace Templating
                 // materialised by ToString before the next call.
                 var encodedTag = EncodeEscapes(tag, builder);
                 var encodedText = EncodeEscapes(text, builder);
-                PackageHelper.ReplaceInRuns(entry.EndElement.Elements(XmlNames.XmlName05).ToArray(), encodedTag, encodedText, false, builder);
+                PackageHelper.ReplaceInRuns(entry.EndElement.Elements(XmlNames.Text).ToArray(), encodedTag, encodedText, false, builder);
                 return;
             }
 
@@ -387,7 +387,7 @@ namespace Templating
                 }
 
                 reference = uniqueCount.ToString(Invariant);
-                item = new StringItem(new XElement(XmlNames.XmlName08, new XElement(XmlNames.XmlName05, encoded)), reference, builder);
+                item = new StringItem(new XElement(XmlNames.StringItem, new XElement(XmlNames.Text, encoded)), reference, builder);
                 items.Add(item);
                 element.Value = reference;
                 uniqueCount++;
@@ -406,7 +406,7 @@ namespace Templating
             }
 
             reference = uniqueCount.ToString(Invariant);
-            item = new StringItem(new XElement(XmlNames.XmlName08, new XElement(XmlNames.XmlName05, replaced)), reference, builder);
+            item = new StringItem(new XElement(XmlNames.StringItem, new XElement(XmlNames.Text, replaced)), reference, builder);
             items.Add(item);
             element.Value = reference;
             uniqueCount++;
@@ -425,7 +425,7 @@ namespace Templating
                 entry.Kind = isError ? StringTable.jbq(28382) : null;
                 if (entry.StartElement == null)
                 {
-                    entry.StartElement = new XElement(XmlNames.XmlName01);
+                    entry.StartElement = new XElement(XmlNames.Value);
                 }
 
                 entry.StartElement.Value = text;
@@ -435,7 +435,7 @@ namespace Templating
 
             if (inline != null)
             {
-                inline.SetElementValue(XmlNames.XmlName05, text);
+                inline.SetElementValue(XmlNames.Text, text);
                 return;
             }
 
@@ -451,7 +451,7 @@ namespace Templating
             var encoded = EncodeEscapes(text, builder);
             if (entry.StartElement == null)
             {
-                entry.StartElement = new XElement(XmlNames.XmlName01);
+                entry.StartElement = new XElement(XmlNames.Value);
             }
 
             StringItem item;
@@ -463,7 +463,7 @@ namespace Templating
 
             var reference = uniqueCount.ToString(Invariant);
             entry.StartElement.Value = reference;
-            item = new StringItem(new XElement(XmlNames.XmlName08, new XElement(XmlNames.XmlName05, encoded)), reference, builder);
+            item = new StringItem(new XElement(XmlNames.StringItem, new XElement(XmlNames.Text, encoded)), reference, builder);
             items.Add(item);
             // The decoded text is cached while the dictionary is keyed by the encoded form, the
             // same key used by the lookups in SetCellValue.
@@ -474,7 +474,7 @@ namespace Templating
 
         public void RemoveCellValue(PartBuilder.SegmentEntry entry, string tag)
         {
-            entry.ValueElement = new XElement(XmlNames.XmlName02);
+            entry.ValueElement = new XElement(XmlNames.Formula);
             if (entry.Kind != null)
             {
                 // A shared reference is resolved to its text, while an inline string is read
@@ -510,12 +510,12 @@ namespace Templating
             entry.EndElement = null;
             if (entry.StartElement == null)
             {
-                entry.StartElement = new XElement(XmlNames.XmlName01);
+                entry.StartElement = new XElement(XmlNames.Value);
             }
 
             entry.StartElement.Value = reference;
             entry.Kind = StringTable.jbq(10280);
-            var item = new StringItem(new XElement(XmlNames.XmlName08, runs), reference, builder);
+            var item = new StringItem(new XElement(XmlNames.StringItem, runs), reference, builder);
             items.Add(item);
             // Rich runs have no cached text, so GetItemText joins them when they are first read. A
             // single run counts as plain text and keeps the text its constructor decoded.
@@ -530,8 +530,8 @@ namespace Templating
             element.SetValue(reference);
             // The parent cell is marked as a shared-string cell, so the new reference is read as
             // an index into this table.
-            element.Parent.SetAttributeValue(XmlNames.XmlName67, StringTable.jbq(10280));
-            var item = new StringItem(new XElement(XmlNames.XmlName08, runs), reference, builder);
+            element.Parent.SetAttributeValue(XmlNames.KindAttribute, StringTable.jbq(10280));
+            var item = new StringItem(new XElement(XmlNames.StringItem, runs), reference, builder);
             items.Add(item);
             if (!item.isLastItem)
                 item.text = null;
@@ -671,7 +671,7 @@ namespace Templating
             {
                 // The runs are gathered once and cached. Edits made to them through the returned
                 // array change Element directly.
-                return runs ?? (runs = Element.Descendants(XmlNames.XmlName05).ToArray());
+                return runs ?? (runs = Element.Descendants(XmlNames.Text).ToArray());
             }
         }
 

@@ -886,7 +886,7 @@ namespace Templating {
                 var wholeRows = range.GetFirstColumn() == 1 && !(range.GetLastColumn() < lastPosition);
                 foreach (var writer in writers)
                     writer.Dispatch(string.Empty);
-                var cols = sheet.Source.Document.Root.Element(XmlNames.XmlName30);
+                var cols = sheet.Source.Document.Root.Element(XmlNames.Columns);
                 if (wholeRows && cols != null) {
                     // Column min and max attributes are 1-based, hence the + 1 on the range
                     // bounds. Definitions that are already hidden are skipped.
@@ -1021,7 +1021,7 @@ namespace Templating {
                 wholeRows = range.GetFirstColumn() == 1 && range.GetLastColumn() == end;
             }
             if (wholeRows) {
-                var cols = document.Root.Element(XmlNames.XmlName30);
+                var cols = document.Root.Element(XmlNames.Columns);
                 var spans = cols != null
                     ? (from el in cols.Elements()
                        let min = el.Attribute("min")
@@ -1124,13 +1124,13 @@ namespace Templating {
         }
 
         /// <summary>
-        /// XmlName32 is shifted only when rows are added. XmlName29 is shifted by both rows
+        /// XmlName32 is shifted only when rows are added. Dimension is shifted by both rows
         /// and columns.
         /// </summary>
         void ShiftReferences(XDocument document, int rows, int columns) {
             if (rows > 0)
                 UpdateReference(XmlNames.XmlName32, document, rows, 0);
-            UpdateReference(XmlNames.XmlName29, document, rows, columns);
+            UpdateReference(XmlNames.Dimension, document, rows, columns);
         }
 
         /// <summary>

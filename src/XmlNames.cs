@@ -9,18 +9,18 @@ namespace Templating
     /// </summary>
     internal abstract class XmlNames
     {
-        internal static readonly XName XmlName01;
-        internal static readonly XName XmlName02;
-        internal static readonly XName XmlName03;
-        internal static readonly XName XmlName04;
-        internal static readonly XName XmlName05;
-        internal static readonly XName XmlName06;
+        internal static readonly XName Value;
+        internal static readonly XName Formula;
+        internal static readonly XName Row;
+        internal static readonly XName Cell;
+        internal static readonly XName Text;
+        internal static readonly XName InlineString;
         internal static readonly XName XmlName07;
-        internal static readonly XName XmlName08;
+        internal static readonly XName StringItem;
         internal static readonly XName XmlName09;
         internal static readonly XName XmlName10;
-        internal static readonly XName XmlName11;
-        internal static readonly XName XmlName12;
+        internal static readonly XName Sheets;
+        internal static readonly XName Sheet;
         internal static readonly XName XmlName13;
         internal static readonly XName XmlName14;
         internal static readonly XName XmlName15;
@@ -37,13 +37,13 @@ namespace Templating
         internal static readonly XName XmlName26;
         internal static readonly XName XmlName27;
         internal static readonly XName XmlName28;
-        internal static readonly XName XmlName29;
-        internal static readonly XName XmlName30;
+        internal static readonly XName Dimension;
+        internal static readonly XName Columns;
         internal static readonly XName XmlName31;
         internal static readonly XName XmlName32;
-        internal static readonly XName XmlName33;
-        internal static readonly XName XmlName34;
-        internal static readonly XName XmlName35;
+        internal static readonly XName Links;
+        internal static readonly XName Link;
+        internal static readonly XName SheetData;
         internal static readonly XName XmlName36;
         internal static readonly XName XmlName37;
         internal static readonly XName XmlName38;
@@ -53,7 +53,7 @@ namespace Templating
         internal static readonly XName XmlName42;
         internal static readonly XName XmlName43;
         internal static readonly XName XmlName44;
-        internal static readonly XName XmlName45;
+        internal static readonly XName ExternalData;
         internal static readonly XName XmlName46;
         internal static readonly XName XmlName47;
         internal static readonly XName XmlName48;
@@ -63,19 +63,19 @@ namespace Templating
         internal static readonly XName XmlName52;
         internal static readonly XName XmlName53;
         internal static readonly XName XmlName54;
-        internal static readonly XName XmlName55;
+        internal static readonly XName ShapeText;
         internal static readonly XName XmlName56;
         internal static readonly XName XmlName57;
-        internal static readonly XName XmlName58;
-        internal static readonly XName XmlName59;
-        internal static readonly XName XmlName60;
-        internal static readonly XName XmlName61;
-        internal static readonly XName XmlName62;
+        internal static readonly XName StartAnchor;
+        internal static readonly XName EndAnchor;
+        internal static readonly XName AnchorColumn;
+        internal static readonly XName AnchorRow;
+        internal static readonly XName Picture;
         internal static readonly XName XmlName63;
         internal static readonly XName XmlName64;
         internal static readonly XName XmlName65;
-        internal static readonly XName XmlName66;
-        internal static readonly XName XmlName67;
+        internal static readonly XName ReferenceAttribute;
+        internal static readonly XName KindAttribute;
 
         static XmlNames()
         {
@@ -88,21 +88,21 @@ namespace Templating
             // Most names share the namespace from entry 4318; the others use entries 1842, 11174
             // or 11314, or none. Names are compared by namespace and local name together, so each
             // must keep its namespace to match nodes in a document.
-            XmlName01 = XName.Get(StringTable.jbq(3078), StringTable.jbq(4318));
-            XmlName02 = XName.Get(StringTable.jbq(10250), StringTable.jbq(4318));
-            XmlName03 = XName.Get(StringTable.jbq(10256), StringTable.jbq(4318));
-            XmlName04 = XName.Get(StringTable.jbq(10266), StringTable.jbq(4318));
-            XmlName05 = XName.Get(StringTable.jbq(702), StringTable.jbq(4318));
-            XmlName06 = XName.Get(StringTable.jbq(10272), StringTable.jbq(4318));
+            Value = XName.Get(StringTable.jbq(3078), StringTable.jbq(4318));
+            Formula = XName.Get(StringTable.jbq(10250), StringTable.jbq(4318));
+            Row = XName.Get(StringTable.jbq(10256), StringTable.jbq(4318));
+            Cell = XName.Get(StringTable.jbq(10266), StringTable.jbq(4318));
+            Text = XName.Get(StringTable.jbq(702), StringTable.jbq(4318));
+            InlineString = XName.Get(StringTable.jbq(10272), StringTable.jbq(4318));
             // Built from a single string with no namespace argument, so the text is read as an
             // expanded name. Plain text gives a name in no namespace, which will not match an
             // element that carries a default namespace.
             XmlName07 = XName.Get(StringTable.jbq(10280));
-            XmlName08 = XName.Get(StringTable.jbq(10286), StringTable.jbq(4318));
+            StringItem = XName.Get(StringTable.jbq(10286), StringTable.jbq(4318));
             XmlName09 = XName.Get(StringTable.jbq(10294), StringTable.jbq(4318));
             XmlName10 = XName.Get(StringTable.jbq(1050), StringTable.jbq(4318));
-            XmlName11 = XName.Get(StringTable.jbq(10322), StringTable.jbq(4318));
-            XmlName12 = XName.Get(StringTable.jbq(4544), StringTable.jbq(4318));
+            Sheets = XName.Get(StringTable.jbq(10322), StringTable.jbq(4318));
+            Sheet = XName.Get(StringTable.jbq(4544), StringTable.jbq(4318));
             XmlName13 = XName.Get(StringTable.jbq(10338), StringTable.jbq(4318));
             XmlName14 = XName.Get(StringTable.jbq(10366), StringTable.jbq(4318));
             XmlName15 = XName.Get(StringTable.jbq(10392), StringTable.jbq(4318));
@@ -119,25 +119,25 @@ namespace Templating
             XmlName26 = XName.Get(StringTable.jbq(10600));
             XmlName27 = XName.Get(StringTable.jbq(10622));
             XmlName28 = XName.Get(StringTable.jbq(10642));
-            XmlName29 = XName.Get(StringTable.jbq(10662), StringTable.jbq(4318));
-            XmlName30 = XName.Get(StringTable.jbq(10684), StringTable.jbq(4318));
+            Dimension = XName.Get(StringTable.jbq(10662), StringTable.jbq(4318));
+            Columns = XName.Get(StringTable.jbq(10684), StringTable.jbq(4318));
             XmlName31 = XName.Get(StringTable.jbq(10696), StringTable.jbq(4318));
             XmlName32 = XName.Get(StringTable.jbq(10706), StringTable.jbq(4318));
-            XmlName33 = XName.Get(StringTable.jbq(10730), StringTable.jbq(4318));
-            XmlName34 = XName.Get(StringTable.jbq(1522), StringTable.jbq(4318));
-            XmlName35 = XName.Get(StringTable.jbq(10754), StringTable.jbq(4318));
+            Links = XName.Get(StringTable.jbq(10730), StringTable.jbq(4318));
+            Link = XName.Get(StringTable.jbq(1522), StringTable.jbq(4318));
+            SheetData = XName.Get(StringTable.jbq(10754), StringTable.jbq(4318));
             XmlName36 = XName.Get(StringTable.jbq(10776), StringTable.jbq(4318));
             XmlName37 = XName.Get(StringTable.jbq(10822), StringTable.jbq(4318));
             XmlName38 = XName.Get(StringTable.jbq(10840), StringTable.jbq(4318));
             // Names 39 to 46 use the namespace from entry 1842. Name 41 has the same local text as
-            // name 2 but is a different XName because the namespace differs.
+            // Formula but is a different XName because the namespace differs.
             XmlName39 = XName.Get(StringTable.jbq(10866), StringTable.jbq(1842));
             XmlName40 = XName.Get(StringTable.jbq(10882), StringTable.jbq(1842));
             XmlName41 = XName.Get(StringTable.jbq(10250), StringTable.jbq(1842));
             XmlName42 = XName.Get(StringTable.jbq(10898), StringTable.jbq(1842));
             XmlName43 = XName.Get(StringTable.jbq(10906), StringTable.jbq(1842));
             XmlName44 = XName.Get(StringTable.jbq(1270), StringTable.jbq(1842));
-            XmlName45 = XName.Get(StringTable.jbq(10916), StringTable.jbq(1842));
+            ExternalData = XName.Get(StringTable.jbq(10916), StringTable.jbq(1842));
             XmlName46 = XName.Get(StringTable.jbq(4286), StringTable.jbq(1842));
             XmlName47 = XName.Get(StringTable.jbq(10942), StringTable.jbq(4318));
             XmlName48 = XName.Get(StringTable.jbq(10970), StringTable.jbq(4318));
@@ -147,25 +147,25 @@ namespace Templating
             XmlName52 = XName.Get(StringTable.jbq(11106), StringTable.jbq(4318));
             XmlName53 = XName.Get(StringTable.jbq(11128), StringTable.jbq(4318));
             XmlName54 = XName.Get(StringTable.jbq(11152), StringTable.jbq(4318));
-            // Same local text as names 5 and 67, under the namespace from entry 11174. The three
+            // Same local text as Text and KindAttribute, under the namespace from entry 11174. The three
             // are three distinct names, so one cannot stand in for another in a lookup.
-            XmlName55 = XName.Get(StringTable.jbq(702), StringTable.jbq(11174));
-            // Names 56 to 62 share the namespace from entry 11314. Names 60 and 61 reuse the local
-            // text of names 31 and 3 but match different nodes.
+            ShapeText = XName.Get(StringTable.jbq(702), StringTable.jbq(11174));
+            // Names 56 to 62 share the namespace from entry 11314. AnchorColumn and AnchorRow reuse
+            // the local text of name 31 and Row but match different nodes.
             XmlName56 = XName.Get(StringTable.jbq(11284), StringTable.jbq(11314));
             XmlName57 = XName.Get(StringTable.jbq(11452), StringTable.jbq(11314));
-            XmlName58 = XName.Get(StringTable.jbq(11482), StringTable.jbq(11314));
-            XmlName59 = XName.Get(StringTable.jbq(11494), StringTable.jbq(11314));
-            XmlName60 = XName.Get(StringTable.jbq(10696), StringTable.jbq(11314));
-            XmlName61 = XName.Get(StringTable.jbq(10256), StringTable.jbq(11314));
-            XmlName62 = XName.Get(StringTable.jbq(11502), StringTable.jbq(11314));
+            StartAnchor = XName.Get(StringTable.jbq(11482), StringTable.jbq(11314));
+            EndAnchor = XName.Get(StringTable.jbq(11494), StringTable.jbq(11314));
+            AnchorColumn = XName.Get(StringTable.jbq(10696), StringTable.jbq(11314));
+            AnchorRow = XName.Get(StringTable.jbq(10256), StringTable.jbq(11314));
+            Picture = XName.Get(StringTable.jbq(11502), StringTable.jbq(11314));
             XmlName63 = XName.Get(StringTable.jbq(11516), StringTable.jbq(4318));
             XmlName64 = XName.Get(StringTable.jbq(11546), StringTable.jbq(4318));
             XmlName65 = XName.Get(StringTable.jbq(11574), StringTable.jbq(4318));
-            // These last two take no namespace argument. Name 67 has the same local text as name
-            // 5, but one is unqualified and the other qualified, so they are not equal.
-            XmlName66 = XName.Get(StringTable.jbq(572));
-            XmlName67 = XName.Get(StringTable.jbq(702));
+            // These last two take no namespace argument. KindAttribute has the same local text as
+            // Text, but one is unqualified and the other qualified, so they are not equal.
+            ReferenceAttribute = XName.Get(StringTable.jbq(572));
+            KindAttribute = XName.Get(StringTable.jbq(702));
         }
 
         /// <summary>

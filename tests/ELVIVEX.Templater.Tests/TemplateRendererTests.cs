@@ -32,7 +32,7 @@ namespace ELVIVEX.Templater.Tests
         // Each cell's text ends with its own reference, such as "A1" or "[t]C1".
         private static XElement Row(int row, params string[] cells)
         {
-            return new XElement("row", new XAttribute(XmlNames.XmlName66, row), cells.Select(c => new XElement("c", new XAttribute(XmlNames.XmlName66, c.Substring(c.Length - 2)), new XElement(XmlNames.XmlName01, c))));
+            return new XElement("row", new XAttribute(XmlNames.ReferenceAttribute, row), cells.Select(c => new XElement("c", new XAttribute(XmlNames.ReferenceAttribute, c.Substring(c.Length - 2)), new XElement(XmlNames.Value, c))));
         }
 
         private static string Rows(PartBuilder sheet)
@@ -51,7 +51,7 @@ namespace ELVIVEX.Templater.Tests
         // The workbook part lists the sheet names; PackageIndexer finds it through the mapped path.
         private PackageIndexer Indexer(string name, params string[] sheets)
         {
-            var book = Part(name, new XElement(XmlNames.XmlName11, sheets.Select(n => new XElement("s", new XAttribute(StringTable.jbq(4286), n)))));
+            var book = Part(name, new XElement(XmlNames.Sheets, sheets.Select(n => new XElement("s", new XAttribute(StringTable.jbq(4286), n)))));
             return new PackageIndexer(p => p == StringTable.jbq(17406) ? new[] { book } : new PackagePart[0], null, null, CancellationToken.None, 0, 0, package, null, false, null);
         }
 
@@ -156,7 +156,7 @@ namespace ELVIVEX.Templater.Tests
             inserted.UpdateTargets(RangeReference.Parse(sheet, "A2:C3"), 4);
             Assert.Equal("SUM(A1:A7)*10+B9-Data!C2/Rate", inserted.BuildText());
             // A formula with no segment takes its kind from its cell, as a segment does.
-            var error = new XElement("c", new XAttribute(XmlNames.XmlName67, StringTable.GetString(28382)), new XElement("f", "A1"));
+            var error = new XElement("c", new XAttribute(XmlNames.KindAttribute, StringTable.GetString(28382)), new XElement("f", "A1"));
             Assert.True(new FieldTemplate(error.Element("f"), "A1", n => null, names, sheet, n => false, new StringBuilder()).IsChanged());
             var copied = field("A2*$B$2+SUM(A2:C2)+$D$1&\"x+A2\"-1E+5");
             Assert.Equal("A3*$B$2+SUM(A3:C3)+$D$1&\"x+A2\"-1E+5", copied.RenderPart(RangeReference.Parse(sheet, "A2:C2"), 1, null));
@@ -168,7 +168,7 @@ namespace ELVIVEX.Templater.Tests
             var sheet = Part("sheet");
             var other = Part("other");
             Func<string, XElement> series = f => new XElement(XmlNames.XmlName39, new XElement(XmlNames.XmlName41, f));
-            var chart = Part("chart", new XElement(XmlNames.XmlName45, new XElement(XmlNames.XmlName46, "[1]Other!$A$1")),
+            var chart = Part("chart", new XElement(XmlNames.ExternalData, new XElement(XmlNames.XmlName46, "[1]Other!$A$1")),
                 new XElement(XmlNames.XmlName42, series("Sheet1!$A$1:$A$3"), series("Other!$B$1:$B$2"), series("Sheet1!$C$9")));
             var rewriter = ChartFormulaRewriter.Create(chart, new[] { sheet, other }, u => u == sheet.Uri ? "Sheet1" : "Other", new StringBuilder());
             rewriter.ExtendRows(sheet, RangeReference.Parse(sheet, "A1:B2"), 1, 1048576, 5);
@@ -178,17 +178,17 @@ namespace ELVIVEX.Templater.Tests
             Func<string, string, string> full = (s, r) => { var b = new StringBuilder(s); RangeReference.Parse(null, r).AppendFullName(b); return b.ToString(); };
             var saved = PackageHelper.LoadDocument(chart);
             Assert.Equal(new[] { full("Sheet1", "A6:A8"), full("Renamed", "B1:B2"), full("Sheet1", "C9:C11") }, ChartFormulaRewriter.GetFormulaElements(saved).Select(e => e.Value));
-            Assert.Equal("[1]Renamed!$A$1", saved.Root.Element(XmlNames.XmlName45).Value);
+            Assert.Equal("[1]Renamed!$A$1", saved.Root.Element(XmlNames.ExternalData).Value);
         }
 
         [Fact]
         public void SharedStringCellsTakeReplacedValues()
         {
-            Func<string, XElement> item = s => new XElement(XmlNames.XmlName08, new XElement(XmlNames.XmlName05, s));
+            Func<string, XElement> item = s => new XElement(XmlNames.StringItem, new XElement(XmlNames.Text, s));
             var part = Part("sst", new XAttribute(StringTable.jbq(29126), "2"), item("TAG"), item("Total: TAG"));
             var table = new SharedStringTable(_ => new[] { part }, CancellationToken.None);
             Func<string, PartBuilder.SegmentEntry> cell = v => new PartBuilder.SegmentEntry(null, new XElement("c",
-                v == null ? null : new XAttribute(XmlNames.XmlName67, "s"), v == null ? null : new XElement(XmlNames.XmlName01, v)), 0, 1);
+                v == null ? null : new XAttribute(XmlNames.KindAttribute, "s"), v == null ? null : new XElement(XmlNames.Value, v)), 0, 1);
             var number = cell("0");
             table.SetCellValue(number, "TAG", 5);
             Assert.Equal(("5", (string)null), (number.StartElement.Value, number.Kind));
@@ -212,16 +212,16 @@ namespace ELVIVEX.Templater.Tests
             table.Dispose();
             var root = PackageHelper.LoadDocument(part).Root;
             Assert.Equal("4", root.Attribute(StringTable.jbq(29126)).Value);
-            Assert.Equal(new[] { "TAG", "Total: TAG", "Total: 42 units", "new" }, root.Elements(XmlNames.XmlName08).Select(e => e.Value));
+            Assert.Equal(new[] { "TAG", "Total: TAG", "Total: 42 units", "new" }, root.Elements(XmlNames.StringItem).Select(e => e.Value));
             // Without the count attribute new entries still follow the loaded ones, and a single
             // run reads back as plain text.
             var uncounted = new SharedStringTable(_ => new[] { Part("sst2", item("A"), item("B")) }, CancellationToken.None);
             var rich = cell(null);
-            uncounted.AddNewString(rich, new[] { new XElement(XmlNames.XmlName05, "R") });
+            uncounted.AddNewString(rich, new[] { new XElement(XmlNames.Text, "R") });
             Assert.Equal(("2", "R"), (rich.StartElement.Value, uncounted.ResolveCellValue(rich)));
             // An escape and its closing underscore decode to one character.
             var escape = StringTable.jbq(29204) + "_";
-            var escaped = new PartBuilder.SegmentEntry(null, new XElement("c", new XElement(XmlNames.XmlName01, StringTable.jbq(29152) + escape + escape)), 0, 1);
+            var escaped = new PartBuilder.SegmentEntry(null, new XElement("c", new XElement(XmlNames.Value, StringTable.jbq(29152) + escape + escape)), 0, 1);
             Assert.Equal(StringTable.jbq(29152).Length + 2, uncounted.ResolveCellValue(escaped).Length);
         }
 
@@ -254,7 +254,7 @@ namespace ELVIVEX.Templater.Tests
             var map = new Dictionary<string, SlidingBuffer<DocumentPartWriter>>();
             var options = Activator.CreateInstance(typeof(TemplateDocument2).GetNestedType("NullNode", BindingFlags.NonPublic));
             // For ProcessPart also the sheets, the part's index, the shared strings and a tag pattern.
-            var sheetPart = Part("sheet", new XElement(XmlNames.XmlName35, Row(1, "[t]C1", "[t]D1")));
+            var sheetPart = Part("sheet", new XElement(XmlNames.SheetData, Row(1, "[t]C1", "[t]D1")));
             var sheets = Sheets(sheetPart);
             var source = (ImagePackageWriter)RuntimeHelpers.GetUninitializedObject(typeof(ImagePackageWriter));
             foreach (var (field, value) in new (string, object)[] { ("PartIndexes", new Dictionary<PackagePart, int> { { sheetPart, 0 } }), ("Replacements", new KeyValuePair<string, string>[0]), ("TagCache", new Dictionary<string, TemplateTag[]>()) })
@@ -308,27 +308,27 @@ namespace ELVIVEX.Templater.Tests
             var none = new XmlFragment[0];
             var writers = new List<DocumentPartWriter>();
             // Rows repeated down: the two overlapping fragments below form one block, so C4 moves with A4.
-            var down = Part("down", new XElement(XmlNames.XmlName35, Row(1, "A1"), Row(4, "A4", "C4")));
+            var down = Part("down", new XElement(XmlNames.SheetData, Row(1, "A1"), Row(4, "A4", "C4")));
             var sheets = Sheets(down, "A3:B4", "A4:C5");
             sheets.BuildChunks(writers, 3, RangeReference.Parse(down, "A1"), null, none, none);
             Assert.Equal("1:A1 2:A1 3:A1 6:A4,C4", Rows(sheets.GetSheet(down)));
             // A sheet with no rows is repeated too.
-            var empty = Part("empty", new XElement(XmlNames.XmlName35));
+            var empty = Part("empty", new XElement(XmlNames.SheetData));
             Assert.Equal("A2:B2", Text(Assert.Single(Sheets(empty).BuildChunks(writers, 2, RangeReference.Parse(empty, "A1:B1"), null, none, none)).Range));
             // Repeated across after a row insert moved the fragment B2:B3 to B3:B4: A2 is not widened.
-            var across = Part("across", new XElement(XmlNames.XmlName35, Row(1, "A1"), Row(5, "A5")));
+            var across = Part("across", new XElement(XmlNames.SheetData, Row(1, "A1"), Row(5, "A5")));
             sheets = Sheets(across, "B2:B3");
             sheets.BuildChunks(writers, 2, RangeReference.Parse(across, "A1:B1"), null, none, none);
             Assert.Equal("B2", Text(Assert.Single(sheets.SplitIntoSheets(writers, sheets.GetSheet(across), RangeReference.Parse(across, "A2"), 2)).Range));
             // Removing columns A:E hides the column definition 2-3 inside them.
             Func<int, int, XElement> col = (min, max) => new XElement("col", new XAttribute("min", min), new XAttribute("max", max));
-            var removed = Part("removed", new XElement(XmlNames.XmlName35, Row(1, "A1")), new XElement(XmlNames.XmlName30, col(2, 3), col(5, 9)));
+            var removed = Part("removed", new XElement(XmlNames.SheetData, Row(1, "A1")), new XElement(XmlNames.Columns, col(2, 3), col(5, 9)));
             sheets = Sheets(removed);
             sheets.SplitIntoSheets(writers, sheets.GetSheet(removed), RangeReference.Parse(removed, "A1:E1"), 0);
-            var cols = sheets.GetSheet(removed).Source.Document.Root.Element(XmlNames.XmlName30).Elements();
+            var cols = sheets.GetSheet(removed).Source.Document.Root.Element(XmlNames.Columns).Elements();
             Assert.Equal(new[] { "2-3:1", "5-5:1", "6-9:" }, cols.Select(c => c.Attribute("min").Value + "-" + c.Attribute("max").Value + ":" + (string)c.Attribute(XmlNames.XmlName25)));
             // A flagged column definition 3-4 lies inside the span of indexes 0-5.
-            var flagged = new XDocument(new XElement("r", new XElement(XmlNames.XmlName30, new XElement("col", new XAttribute(StringTable.jbq(14226), 3), new XAttribute(StringTable.jbq(14216), 4), new XAttribute(XmlNames.XmlName23, "x"))), new XElement("v"))).Root;
+            var flagged = new XDocument(new XElement("r", new XElement(XmlNames.Columns, new XElement("col", new XAttribute(StringTable.jbq(14226), 3), new XAttribute(StringTable.jbq(14216), 4), new XAttribute(XmlNames.XmlName23, "x"))), new XElement("v"))).Root;
             Assert.True(new DocumentPartWriter(flagged.Element("v"), null, new TemplateTag("[t]", ']', 0, "[[t]]", "t", new string[0]), null, null, null, null).TryGetSpan(0, 5));
         }
 
@@ -337,12 +337,12 @@ namespace ELVIVEX.Templater.Tests
         {
             var part = Part("sst");
             var table = new SharedStringTable(_ => new[] { part }, CancellationToken.None);
-            var value = new XElement(XmlNames.XmlName01, "[[t]]");
+            var value = new XElement(XmlNames.Value, "[[t]]");
             var cell = new XElement("c", value);
             var writer = new DocumentPartWriter(value, null, new TemplateTag("[t]", ']', 0, "[[t]]", "t", new string[0]), part, table, null, null);
             writer.Materialize(new XDocument(new XElement("r", "X")), null);
             // The cell now points at a new rich-text shared string; a second fill of the tag is refused.
-            Assert.Equal(("0", StringTable.jbq(10280)), (value.Value, (string)cell.Attribute(XmlNames.XmlName67)));
+            Assert.Equal(("0", StringTable.jbq(10280)), (value.Value, (string)cell.Attribute(XmlNames.KindAttribute)));
             Assert.Equal("X", table.ResolveCellValue(new PartBuilder.SegmentEntry(null, cell, 0, 1)));
             Assert.Throws<ArgumentException>(() => writer.Materialize(new XDocument(new XElement("r", "Y")), null));
         }
