@@ -72,28 +72,28 @@ namespace Templating
         /// </summary>
         internal static PackagePartEditor Create(PackagePart pagePart, PackagePart slidePart, XDocument xDoc, PackagePart layoutPart, XDocument layoutDoc, System.Func<string, PackagePart> relatedPart, StringBuilder builder)
         {
-            XElement xElement = xDoc.Root.Element(XName.Get("sldLayoutId", "http://schemas.openxmlformats.org/presentationml/2006/main"));
-            XElement xElement2 = xDoc.Root.Element(XName.Get("presentationPr", "http://schemas.openxmlformats.org/presentationml/2006/main"));
-            XAttribute xAttribute = xElement2 != null ? xElement2.Attribute("extLst") : null;
-            int num = 0;
-            if (xAttribute != null)
+            XElement layoutIdElement = xDoc.Root.Element(XName.Get("sldLayoutId", "http://schemas.openxmlformats.org/presentationml/2006/main"));
+            XElement propertiesElement = xDoc.Root.Element(XName.Get("presentationPr", "http://schemas.openxmlformats.org/presentationml/2006/main"));
+            XAttribute paddingAttribute = propertiesElement != null ? propertiesElement.Attribute("extLst") : null;
+            int padding = 0;
+            if (paddingAttribute != null)
             {
                 // A missing or unparsable value leaves padding at 0, which turns off the padded
                 // match in IsWithinSpan.
-                int.TryParse(xAttribute.Value, out num);
+                int.TryParse(paddingAttribute.Value, out padding);
             }
-            XElement xElement3 = FindContentElement(layoutDoc);
-            string text = ReadNameAttribute(xElement3);
-            PackagePart packagePart = (null != text) ? relatedPart.Invoke(text) : null;
+            XElement masterElement = FindContentElement(layoutDoc);
+            string masterReference = ReadNameAttribute(masterElement);
+            PackagePart masterPart = (null != masterReference) ? relatedPart.Invoke(masterReference) : null;
             // NewSpan is null when there is no master element or it has no href, so span methods
             // check masterElement before touching NewSpan.
-            return new PackagePartEditor(xDoc.Root.Attribute("id").Value, RangeReference.Parse(pagePart, xElement.Attribute("href").Value), num, ReadAttributeValue(xElement3), (xElement3 != null && xElement3.Attribute("href") != null) ? RangeReference.Parse(packagePart, xElement3.Attribute("href").Value) : null, packagePart, layoutPart, layoutDoc, builder)
+            return new PackagePartEditor(xDoc.Root.Attribute("id").Value, RangeReference.Parse(pagePart, layoutIdElement.Attribute("href").Value), padding, ReadAttributeValue(masterElement), (masterElement != null && masterElement.Attribute("href") != null) ? RangeReference.Parse(masterPart, masterElement.Attribute("href").Value) : null, masterPart, layoutPart, layoutDoc, builder)
             {
                 MainPart = pagePart,
                 sourcePart = slidePart,
                 sourceDocument = xDoc,
-                masterElement = xElement3,
-                referenceElement = xElement
+                masterElement = masterElement,
+                referenceElement = layoutIdElement
             };
         }
 
