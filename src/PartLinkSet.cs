@@ -47,7 +47,7 @@ namespace Templating
 		static PartLinkSet()
 		{
 			ByPosition = CompareByPosition;
-			// Characters escaped in column names: fresh placeholder entry 93002.
+			// Characters escaped in column names.
 			Delimiters = StringTable.jbq(93002).ToCharArray();
 		}
 
@@ -108,7 +108,7 @@ namespace Templating
 				System.Xml.Linq.XElement field = current.Element(XmlNames.XmlName50);
 				if (field != null)
 				{
-					FieldTemplate template = new FieldTemplate(field, field.Value, (PartBuilder.SegmentEntry)null, partLookup, uriLookup, this.TargetPart, filter, this.builder);
+					FieldTemplate template = new FieldTemplate(field, field.Value, null, partLookup, uriLookup, this.TargetPart, filter, this.builder);
 					this.hasRelationTokens = this.hasRelationTokens || template.HasNamedToken(this.RelationId);
 					// A template is kept when it has targets or when its expression mentions any
 					// escaped value collected so far, including ones from earlier entries in this
@@ -366,17 +366,17 @@ namespace Templating
 		public bool MatchesRelation(System.IO.Packaging.PackagePart part, RangeReference.CellPart cell)
 		{
 			// Parts are compared by reference, so only the same part instance matches.
-			return (object)this.TargetPart == (object)part && this.Relations.ContainsCell(cell);
+			return this.TargetPart == part && this.Relations.ContainsCell(cell);
 		}
 
 		public bool MatchesTarget(RangeReference range)
 		{
-			return (object)this.TargetPart == (object)range.SheetPart && this.Relations.OverlapsRows(range);
+			return this.TargetPart == range.SheetPart && this.Relations.OverlapsRows(range);
 		}
 
 		public bool IsSameRelation(RangeReference range)
 		{
-			return (object)this.TargetPart == (object)range.SheetPart && this.Relations.CoversColumns(range);
+			return this.TargetPart == range.SheetPart && this.Relations.CoversColumns(range);
 		}
 
 		/// <summary>
@@ -398,11 +398,11 @@ namespace Templating
 			// source had any; the part map sends the target part to itself.
 			if (this.hasRelationTokens)
 			{
-				System.Collections.Generic.Dictionary<System.IO.Packaging.PackagePart, System.IO.Packaging.PackagePart> dictionary = new System.Collections.Generic.Dictionary<System.IO.Packaging.PackagePart, System.IO.Packaging.PackagePart>(1);
-				dictionary[this.TargetPart] = copy.TargetPart;
-				System.Collections.Generic.Dictionary<string, string> dictionary2 = new System.Collections.Generic.Dictionary<string, string>(1);
-				dictionary2[this.RelationId] = copy.RelationId;
-				PartLinkSet.RewriteDescendants(copy.document, copy.TargetPart, dictionary, dictionary2, dictionary2, partLookup, uriLookup, filter, this.builder);
+				System.Collections.Generic.Dictionary<System.IO.Packaging.PackagePart, System.IO.Packaging.PackagePart> partMap = new System.Collections.Generic.Dictionary<System.IO.Packaging.PackagePart, System.IO.Packaging.PackagePart>(1);
+				partMap[this.TargetPart] = copy.TargetPart;
+				System.Collections.Generic.Dictionary<string, string> idMap = new System.Collections.Generic.Dictionary<string, string>(1);
+				idMap[this.RelationId] = copy.RelationId;
+				PartLinkSet.RewriteDescendants(copy.document, copy.TargetPart, partMap, idMap, idMap, partLookup, uriLookup, filter, this.builder);
 			}
 			return copy;
 		}
@@ -416,7 +416,7 @@ namespace Templating
 		{
 			System.IO.Packaging.PackagePart part = PackageHelper.CreateUniquePart(targetPart.Package, StringTable.jbq(11834), StringTable.jbq(530), StringTable.jbq(11858), StringTable.jbq(12000), System.IO.Packaging.CompressionOption.Normal);
 			cache.AddRelationship(targetPart, part.Uri.OriginalString, StringTable.jbq(12012), System.IO.Packaging.TargetMode.Internal, relationId);
-			System.Xml.Linq.XDocument xDocument = (System.Xml.Linq.XDocument)PackageHelper.LoadDocument(targetPart.Package.GetPart(sourcePart.Uri));
+			System.Xml.Linq.XDocument xDocument = PackageHelper.LoadDocument(targetPart.Package.GetPart(sourcePart.Uri));
 			NameRegistry.ReservedName reserved = names.ReserveUniqueName();
 			string value = xDocument.Root.Attribute(StringTable.jbq(4286)).Value;
 			xDocument.Root.Attribute(StringTable.jbq(1514)).Value = reserved.Index.ToString();
@@ -431,17 +431,17 @@ namespace Templating
 			};
 		}
 
-		public static void RewriteDescendants(System.Xml.Linq.XDocument a, System.IO.Packaging.PackagePart c, System.Collections.Generic.Dictionary<System.IO.Packaging.PackagePart, System.IO.Packaging.PackagePart> f, System.Collections.Generic.Dictionary<string, string> h, System.Collections.Generic.Dictionary<string, string> i, System.Func<string, System.IO.Packaging.PackagePart> j, System.Func<System.Uri, string> l, System.Func<string, bool> o, System.Text.StringBuilder p)
+		public static void RewriteDescendants(System.Xml.Linq.XDocument document, System.IO.Packaging.PackagePart part, System.Collections.Generic.Dictionary<System.IO.Packaging.PackagePart, System.IO.Packaging.PackagePart> parts, System.Collections.Generic.Dictionary<string, string> values, System.Collections.Generic.Dictionary<string, string> defaults, System.Func<string, System.IO.Packaging.PackagePart> partLookup, System.Func<System.Uri, string> uriLookup, System.Func<string, bool> filter, System.Text.StringBuilder builder)
 		{
-			foreach (System.Xml.Linq.XElement current in a.Descendants(XmlNames.XmlName49))
+			foreach (System.Xml.Linq.XElement current in document.Descendants(XmlNames.XmlName49))
 			{
-				FieldTemplate hp = new FieldTemplate(current, current.Value, (PartBuilder.SegmentEntry)null, j, l, c, o, p);
-				current.Value = hp.RenderWithMappings(f, h, i);
+				FieldTemplate field = new FieldTemplate(current, current.Value, null, partLookup, uriLookup, part, filter, builder);
+				current.Value = field.RenderWithMappings(parts, values, defaults);
 			}
-			foreach (System.Xml.Linq.XElement current2 in a.Descendants(XmlNames.XmlName50))
+			foreach (System.Xml.Linq.XElement current in document.Descendants(XmlNames.XmlName50))
 			{
-				FieldTemplate hp2 = new FieldTemplate(current2, current2.Value, (PartBuilder.SegmentEntry)null, j, l, c, o, p);
-				current2.Value = hp2.RenderWithMappings(f, h, i);
+				FieldTemplate field = new FieldTemplate(current, current.Value, null, partLookup, uriLookup, part, filter, builder);
+				current.Value = field.RenderWithMappings(parts, values, defaults);
 			}
 		}
 
@@ -466,8 +466,7 @@ namespace Templating
 
 		public static PartLinkSet Create(RelationshipCache cache, RelationshipCache.Relationship relationship, System.IO.Packaging.PackagePart linkPart, System.IO.Packaging.PackagePart targetPart, System.Text.StringBuilder sharedBuilder, System.Threading.CancellationToken token)
 		{
-			System.Xml.Linq.XDocument a = (System.Xml.Linq.XDocument)PackageHelper.LoadDocument(linkPart);
-			return new PartLinkSet(cache, relationship.Id, linkPart, a, targetPart, sharedBuilder, token);
+			return new PartLinkSet(cache, relationship.Id, linkPart, PackageHelper.LoadDocument(linkPart), targetPart, sharedBuilder, token);
 		}
 
 		/// <summary>
