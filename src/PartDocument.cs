@@ -12,7 +12,7 @@ namespace Templating {
 
 		public PartDocument (PackagePart part) {
 			Part = part;
-			Document = (XDocument)PackageHelper.LoadDocument(part);
+			Document = PackageHelper.LoadDocument(part);
 		}
 	}
 }

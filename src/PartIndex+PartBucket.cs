@@ -90,7 +90,7 @@ namespace Templating
                 Element = element;
                 // The owning document is captured once at creation, so it must be taken while the
                 // element is still attached.
-                Document = (System.Xml.Linq.XDocument)element.Document;
+                Document = element.Document;
                 Region = region;
                 this.buffer = buffer;
             }
@@ -102,7 +102,7 @@ namespace Templating
 
             public static IndexEntry Create(System.Xml.Linq.XElement element, System.IO.Packaging.PackagePart part, System.Text.StringBuilder buffer)
             {
-                return new IndexEntry(element, RangeReference.Parse(part, (string)(element.Attribute(StringTable.jbq(4474)).Value)), buffer);
+                return new IndexEntry(element, RangeReference.Parse(part, element.Attribute(StringTable.jbq(4474)).Value), buffer);
             }
 
             public void Refresh()

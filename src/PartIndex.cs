@@ -259,7 +259,7 @@ namespace Templating
                 }
                 // Reference comparison is used because entries from different sheets may share a
                 // part but not a document instance.
-                if ((object)entry.Document != (object)document)
+                if (entry.Document != document)
                 {
                     continue;
                 }
