@@ -75,9 +75,9 @@ namespace Templating
 			values['ō'] = StringTable.jbq(35844);
 			values['Ū'] = StringTable.jbq(35860);
 			values['ū'] = StringTable.jbq(35876);
-			for ( int num = 0; num < 32; num++ )
+			for ( int code = 0; code < 32; code++ )
 			{
-				values[(char)num] = StringTable.jbq(35892) + num.ToString(StringTable.jbq(35898));
+				values[(char)code] = StringTable.jbq(35892) + code.ToString(StringTable.jbq(35898));
 			}
 			UriEscapes = values;
 			XmlWriterSettings settings = new XmlWriterSettings();
@@ -160,15 +160,15 @@ namespace Templating
 			// The end element is included. Collection also stops early at the first following node
 			// that is not an element, or at the last sibling if end is never reached.
 			List<XElement> collection = new List<XElement>();
-			XElement item2 = null;
+			XElement last = null;
 			XElement item = start;
 			do
 			{
-				item2 = item;
+				last = item;
 				collection.Add(item);
 				item = item.NextNode as XElement;
 			}
-			while ((item2 != end) && (item != null));
+			while ((last != end) && (item != null));
 			return collection;
 		}
 
@@ -485,12 +485,12 @@ namespace Templating
 		public static HashSet<TResult> ToDistinctSet<TSource, TResult>(this List<TSource> items, Func<TSource, TResult> selector)
 		{
 			HashSet<TResult> set = new HashSet<TResult>();
-			foreach (TSource local in items)
+			foreach (TSource item in items)
 			{
-				TResult local2 = selector(local);
-				if (local2 != null)
+				TResult value = selector(item);
+				if (value != null)
 				{
-					set.Add(local2);
+					set.Add(value);
 				}
 			}
 			return set;
@@ -959,15 +959,15 @@ namespace Templating
 			// not in the type initializer, so that the other members work without it.
 			XmlDocument document = new XmlDocument();
 			document.LoadXml(StringTable.jbq(35906));
-			System.Security.Cryptography.Xml.DataObject objA = new System.Security.Cryptography.Xml.DataObject();
-			objA.LoadXml(document.DocumentElement);
-			objA.Id = StringTable.jbq(36662);
-			System.Security.Cryptography.Xml.DataObject[] objArray = new System.Security.Cryptography.Xml.DataObject[1];
-			objArray[0] = objA;
-			SignatureObjects = objArray;
-			System.Security.Cryptography.Xml.Reference[] referenceArray = new System.Security.Cryptography.Xml.Reference[1];
-			referenceArray[0] = new System.Security.Cryptography.Xml.Reference(StringTable.jbq(35264));
-			SignatureReferences = referenceArray;
+			System.Security.Cryptography.Xml.DataObject dataObject = new System.Security.Cryptography.Xml.DataObject();
+			dataObject.LoadXml(document.DocumentElement);
+			dataObject.Id = StringTable.jbq(36662);
+			System.Security.Cryptography.Xml.DataObject[] objects = new System.Security.Cryptography.Xml.DataObject[1];
+			objects[0] = dataObject;
+			SignatureObjects = objects;
+			System.Security.Cryptography.Xml.Reference[] references = new System.Security.Cryptography.Xml.Reference[1];
+			references[0] = new System.Security.Cryptography.Xml.Reference(StringTable.jbq(35264));
+			SignatureReferences = references;
 			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
 			manager.CertificateOption = CertificateEmbeddingOption.InSignaturePart;
 			IEnumerable<PackageRelationshipSelector> selectors = relationships.Select(CreateSelector);

@@ -122,10 +122,10 @@ namespace Templating
         public string GetChildIdValue(int index)
         {
             XAttribute attribute = this.GetChildIdAttribute(index);
-            XAttribute attribute2 = attribute.Parent.Attribute(StringTable.jbq(18006));
+            XAttribute alternate = attribute.Parent.Attribute(StringTable.jbq(18006));
             // The alternate attribute, when present, overrides the plain id;
             // AddRelationshipElement writes it when the given id matches the tag pattern.
-            return ((attribute2 != null) ? attribute2.Value : attribute.Value);
+            return ((alternate != null) ? alternate.Value : attribute.Value);
         }
 
         public SortableRegistry<XmlFragment> GetFragments(PackagePart a)
@@ -173,18 +173,18 @@ namespace Templating
         public void CopyFragments(PackagePart a, PackagePart c, Dictionary<string, string> f)
         {
             List<XmlFragment> source = this.GetFragments(a).GetSorted();
-            string relationshipType = this.GetIdForUri(c.Uri);
+            string sheetName = this.GetIdForUri(c.Uri);
 
-            SortableRegistry<XmlFragment> aySource = new SortableRegistry<XmlFragment>(XmlFragment.ByOwnerOrder);
+            SortableRegistry<XmlFragment> copies = new SortableRegistry<XmlFragment>(XmlFragment.ByOwnerOrder);
 
-            foreach (XmlFragment recordItem in source)
+            foreach (XmlFragment fragment in source)
             {
-                XmlFragment newItem = recordItem.Relocate(c, relationshipType, this.IdGenerator.ReservePartName());
-                aySource.Add(newItem.Key, newItem);
-                f[recordItem.Key] = newItem.Key;
+                XmlFragment newItem = fragment.Relocate(c, sheetName, this.IdGenerator.ReservePartName());
+                copies.Add(newItem.Key, newItem);
+                f[fragment.Key] = newItem.Key;
             }
 
-            this.fragments[c] = aySource;
+            this.fragments[c] = copies;
         }
 
         public string GetIdForUri(Uri a)
@@ -254,14 +254,14 @@ namespace Templating
 
         public int IndexOfId(string a)
         {
-            int num = 0;
+            int index = 0;
             foreach (string id in this.GetChildIds())
             {
                 if (string.Compare(id, a, StringComparison.CurrentCultureIgnoreCase) == 0)
                 {
-                    return num;
+                    return index;
                 }
-                num++;
+                index++;
             }
             throw new KeyNotFoundException(StringTable.jbq(18136) + a);
         }
