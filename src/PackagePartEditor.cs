@@ -172,28 +172,28 @@ namespace Templating
             return masterID.Attribute("href").Value;
         }
 
-        private string FormatSpan(RangeReference rId)
+        private string FormatSpan(RangeReference range)
         {
             // The shared buffer is cleared first, so the returned string must be taken before the
             // buffer is reused.
             StringBuilder sb = this.buffer;
             sb.Length = 0;
-            rId.AppendTo(sb);
+            range.AppendTo(sb);
             return sb.ToString();
         }
 
-        public void InsertSpan(PackagePart pack, RangeReference rId, int inc)
+        public void InsertSpan(PackagePart pack, RangeReference range, int inc)
         {
             // Insertion ahead of NewSpan only stretches its last row, while OriginalSpan is
             // extended downward as a whole; the two spans are handled separately on purpose and
             // each sets modified.
-            if (null != this.masterElement && this.OriginalPart == pack && this.NewSpan.IsAfter(rId))
+            if (null != this.masterElement && this.OriginalPart == pack && this.NewSpan.IsAfter(range))
             {
                 this.NewSpan.ExtendToLastRow(inc);
                 this.masterElement.Attribute("href").Value = this.FormatSpan(this.NewSpan);
                 this.modified = true;
             }
-            if (this.MainPart == pack && this.OriginalSpan.IsAfter(rId))
+            if (this.MainPart == pack && this.OriginalSpan.IsAfter(range))
             {
                 this.OriginalSpan.ExtendDown(inc);
                 this.referenceElement.Attribute("href").Value = this.FormatSpan(this.OriginalSpan);
@@ -201,16 +201,16 @@ namespace Templating
             }
         }
 
-        public void UpdateSpan(PackagePart pack, RangeReference rId, int inc)
+        public void UpdateSpan(PackagePart pack, RangeReference range, int inc)
         {
             // Rows added inside a span grow it downward by inc.
-            if (null != this.masterElement && this.OriginalPart == pack && this.NewSpan.OverlapsRows(rId))
+            if (null != this.masterElement && this.OriginalPart == pack && this.NewSpan.OverlapsRows(range))
             {
                 this.NewSpan.ExtendDown(inc);
                 this.masterElement.Attribute("href").Value = this.FormatSpan(this.NewSpan);
                 this.modified = true;
             }
-            if (this.MainPart == pack && this.OriginalSpan.OverlapsRows(rId))
+            if (this.MainPart == pack && this.OriginalSpan.OverlapsRows(range))
             {
                 this.OriginalSpan.ExtendDown(inc);
                 this.referenceElement.Attribute("href").Value = this.FormatSpan(this.OriginalSpan);
@@ -218,16 +218,16 @@ namespace Templating
             }
         }
 
-        public void ExtendSpan(PackagePart pack, RangeReference rId, int inc)
+        public void ExtendSpan(PackagePart pack, RangeReference range, int inc)
         {
             // A column change covering a span moves the whole span by inc instead of resizing it.
-            if (null != this.masterElement && this.OriginalPart == pack && this.NewSpan.CoversColumns(rId))
+            if (null != this.masterElement && this.OriginalPart == pack && this.NewSpan.CoversColumns(range))
             {
                 this.NewSpan.MoveBy(inc);
                 this.masterElement.Attribute("href").Value = this.FormatSpan(this.NewSpan);
                 this.modified = true;
             }
-            if (this.MainPart == pack && this.OriginalSpan.CoversColumns(rId))
+            if (this.MainPart == pack && this.OriginalSpan.CoversColumns(range))
             {
                 this.OriginalSpan.MoveBy(inc);
                 this.referenceElement.Attribute("href").Value = this.FormatSpan(this.OriginalSpan);

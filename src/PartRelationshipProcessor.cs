@@ -99,36 +99,36 @@ namespace Templating
         /// ProcessPart, RenderPart and ApplyPart pass the same arguments to every editor; each
         /// editor decides if the part concerns it.
         /// </summary>
-        public void ProcessPart(PackagePart partToRemove, RangeReference newXWmf, int imageIndex)
+        public void ProcessPart(PackagePart part, RangeReference range, int count)
         {
             foreach (var replacer in replacers)
             {
-                replacer.InsertSpan(partToRemove, newXWmf, imageIndex);
+                replacer.InsertSpan(part, range, count);
             }
         }
 
-        public void RenderPart(PackagePart partToRemove, RangeReference newXWmf, int imageIndex)
+        public void RenderPart(PackagePart part, RangeReference range, int count)
         {
             foreach (var replacer in replacers)
             {
-                replacer.UpdateSpan(partToRemove, newXWmf, imageIndex);
+                replacer.UpdateSpan(part, range, count);
             }
         }
 
-        public void ApplyPart(PackagePart partToRemove, RangeReference newXWmf, int imageIndex)
+        public void ApplyPart(PackagePart part, RangeReference range, int count)
         {
             foreach (var replacer in replacers)
             {
-                replacer.ExtendSpan(partToRemove, newXWmf, imageIndex);
+                replacer.ExtendSpan(part, range, count);
             }
         }
 
-        public bool AnyHandlerAccepts(PackagePart partToRemove, RangeReference.CellPosition position)
+        public bool AnyHandlerAccepts(PackagePart part, RangeReference.CellPosition position)
         {
             foreach (var replacer in replacers)
             {
                 // Stops at the first editor that accepts; false when there are no editors.
-                if (replacer.IsWithinSpan(partToRemove, position))
+                if (replacer.IsWithinSpan(part, position))
                     return true;
             }
 
