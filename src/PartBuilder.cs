@@ -472,11 +472,11 @@ namespace Templating
 
             public int Start;
 
-            public XElement StartElement;
-
-            public XElement EndElement;
-
             public XElement ValueElement;
+
+            public XElement InlineStringElement;
+
+            public XElement FormulaElement;
 
             public FieldTemplate Field;
 
@@ -542,19 +542,19 @@ namespace Templating
 
                     if (name == XmlNames.Value)
                     {
-                        StartElement = child;
+                        ValueElement = child;
                         continue;
                     }
 
                     if (name == XmlNames.Formula)
                     {
-                        ValueElement = child;
+                        FormulaElement = child;
                         continue;
                     }
 
                     if (name == XmlNames.InlineString)
                     {
-                        EndElement = child;
+                        InlineStringElement = child;
                         continue;
                     }
 
@@ -587,14 +587,14 @@ namespace Templating
 
                 AttributeList = f.AttributeList;
 
-                if (f.StartElement != null)
-                    StartElement = new XElement(f.StartElement);
-
-                if (f.EndElement != null)
-                    EndElement = new XElement(f.EndElement);
-
                 if (f.ValueElement != null)
                     ValueElement = new XElement(f.ValueElement);
+
+                if (f.InlineStringElement != null)
+                    InlineStringElement = new XElement(f.InlineStringElement);
+
+                if (f.FormulaElement != null)
+                    FormulaElement = new XElement(f.FormulaElement);
 
                 ChildElements = f.ChildElements;
             }
@@ -733,7 +733,7 @@ namespace Templating
 
         private readonly Func<string, bool> idFilter;
 
-        private readonly bool hadStartElements;
+        private readonly bool hadValueElements;
 
         private readonly bool hasChangedLinks;
 
@@ -817,14 +817,14 @@ namespace Templating
                         foreach (var cellElement in rowElement.Elements())
                         {
                             var entry = new SegmentEntry(node, cellElement, node.Entries.Count + 1, digits);
-                            // A cell with a value element becomes a field. Its StartElement is
-                            // dropped here. hadStartElements records that one existed, so Save
+                            // A cell with a formula element becomes a field. Its ValueElement is
+                            // dropped here. hadValueElements records that one existed, so Save
                             // does not skip the rewrite.
-                            if (entry.ValueElement != null)
+                            if (entry.FormulaElement != null)
                             {
                                 entry.Field = CreateField(entry, linkSets);
-                                hadStartElements = hadStartElements || entry.StartElement != null;
-                                entry.StartElement = null;
+                                hadValueElements = hadValueElements || entry.ValueElement != null;
+                                entry.ValueElement = null;
                             }
                             node.Entries.Add(entry);
                         }
@@ -1219,7 +1219,7 @@ namespace Templating
         /// </summary>
         public FieldTemplate CreateField(SegmentEntry a, List<PartLinkSet> c)
         {
-            var element = a.ValueElement;
+            var element = a.FormulaElement;
             var text = element.Value;
             if (text == string.Empty)
             {
@@ -1376,23 +1376,23 @@ namespace Templating
 
             a.AttributeList = c.AttributeList;
 
-            a.StartElement = c.StartElement != null ? new XElement(c.StartElement) : null;
-
-            a.EndElement = c.EndElement != null ? new XElement(c.EndElement) : null;
-
             a.ValueElement = c.ValueElement != null ? new XElement(c.ValueElement) : null;
+
+            a.InlineStringElement = c.InlineStringElement != null ? new XElement(c.InlineStringElement) : null;
+
+            a.FormulaElement = c.FormulaElement != null ? new XElement(c.FormulaElement) : null;
 
             if (c.Field != null)
             {
                 if (rowOffset == 0)
-                    a.ValueElement.Value = c.Field.RenderSegment(f, columnOffset);
+                    a.FormulaElement.Value = c.Field.RenderSegment(f, columnOffset);
                 else
-                    a.ValueElement.Value = c.Field.RenderPart(f, rowOffset, h);
+                    a.FormulaElement.Value = c.Field.RenderPart(f, rowOffset, h);
 
                 // A field tied to its own cell gets its reference attribute rewritten to the new
                 // address.
                 if (c.Field.matchesOwner)
-                    a.ValueElement.SetAttributeValue(StringTable.jbq(4474), a.Location());
+                    a.FormulaElement.SetAttributeValue(StringTable.jbq(4474), a.Location());
             }
 
             a.ChildElements = c.ChildElements;
@@ -1485,7 +1485,7 @@ namespace Templating
         internal void SetMode(int a) { mode = a; }
 
         /// <summary>
-        /// When nothing changed (mode 0, no dropped start elements, no changed field on this part,
+        /// When nothing changed (mode 0, no dropped value elements, no changed field on this part,
         /// no images) the part is left untouched.
         /// </summary>
         internal void Save(CancellationToken a)
@@ -1497,7 +1497,7 @@ namespace Templating
             var sourcePart = Source.Part;
 
             if (mode == 0
-                && !hadStartElements
+                && !hadValueElements
                 && !fields.Exists(it => it.IsChanged() && it.part == sourcePart)
                 && images.Count == 0)
                 return;
@@ -1686,16 +1686,16 @@ namespace Templating
                                 PackageHelper.WriteOptionalAttribute(a, attribute.Value, attribute.Name);
                         }
 
-                        PackageHelper.WriteOptionalElement(a, entry.EndElement);
+                        PackageHelper.WriteOptionalElement(a, entry.InlineStringElement);
 
-                        // The field commits its value into ValueElement before that element is
+                        // The field commits its value into FormulaElement before that element is
                         // written.
                         if (entry.Field != null)
                             entry.Field.Commit(false);
 
-                        PackageHelper.WriteOptionalElement(a, entry.ValueElement);
-                        // StartElement is written only for cells without a value element.
-                        PackageHelper.WriteOptionalElement(a, entry.ValueElement == null ? entry.StartElement : null);
+                        PackageHelper.WriteOptionalElement(a, entry.FormulaElement);
+                        // ValueElement is written only for cells without a formula element.
+                        PackageHelper.WriteOptionalElement(a, entry.FormulaElement == null ? entry.ValueElement : null);
 
                         if (entry.ChildElements != null)
                         {

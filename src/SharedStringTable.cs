@@ -99,17 +99,17 @@ namespace Templating
 
         public string ResolveCellValue(PartBuilder.SegmentEntry entry)
         {
-            if (entry.EndElement != null)
+            if (entry.InlineStringElement != null)
             {
-                return ReadText(entry.EndElement);
+                return ReadText(entry.InlineStringElement);
             }
 
-            if (entry.StartElement == null)
+            if (entry.ValueElement == null)
             {
                 return string.Empty;
             }
 
-            var value = entry.StartElement.Value;
+            var value = entry.ValueElement.Value;
             var kind = entry.Kind;
             // A missing kind, or one of the listed kinds, means the cell holds its own text. Any
             // other kind holds a numeric index into this table.
@@ -126,7 +126,7 @@ namespace Templating
 
             // A value that is not a valid index is dropped, so the cell is treated as empty from
             // here on.
-            entry.StartElement = null;
+            entry.ValueElement = null;
             return string.Empty;
         }
 
@@ -302,14 +302,14 @@ namespace Templating
         {
             bool isText, isError;
             var text = FormatValue(value, out isText, out isError);
-            var element = entry.StartElement;
-            if (entry.EndElement != null)
+            var element = entry.ValueElement;
+            if (entry.InlineStringElement != null)
             {
                 // Both calls reuse the shared builder. This is fine only because each result is
                 // materialised by ToString before the next call.
                 var encodedTag = EncodeEscapes(tag, builder);
                 var encodedText = EncodeEscapes(text, builder);
-                PackageHelper.ReplaceInRuns(entry.EndElement.Elements(XmlNames.Text).ToArray(), encodedTag, encodedText, false, builder);
+                PackageHelper.ReplaceInRuns(entry.InlineStringElement.Elements(XmlNames.Text).ToArray(), encodedTag, encodedText, false, builder);
                 return;
             }
 
@@ -338,7 +338,7 @@ namespace Templating
                 if (text == string.Empty)
                 {
                     entry.Kind = null;
-                    entry.StartElement = null;
+                    entry.ValueElement = null;
                     return;
                 }
             }
@@ -419,17 +419,17 @@ namespace Templating
             var text = FormatValue(value, out isText, out isError);
             // An inline string keeps its text in the cell itself and never enters the shared
             // table.
-            var inline = entry.Kind == StringTable.jbq(29176) ? entry.EndElement : null;
+            var inline = entry.Kind == StringTable.jbq(29176) ? entry.InlineStringElement : null;
             if (!isText)
             {
                 entry.Kind = isError ? StringTable.jbq(28382) : null;
-                if (entry.StartElement == null)
+                if (entry.ValueElement == null)
                 {
-                    entry.StartElement = new XElement(XmlNames.Value);
+                    entry.ValueElement = new XElement(XmlNames.Value);
                 }
 
-                entry.StartElement.Value = text;
-                entry.EndElement = null;
+                entry.ValueElement.Value = text;
+                entry.InlineStringElement = null;
                 return;
             }
 
@@ -443,26 +443,26 @@ namespace Templating
             if (text == string.Empty)
             {
                 entry.Kind = null;
-                entry.StartElement = null;
+                entry.ValueElement = null;
                 return;
             }
 
             entry.Kind = StringTable.jbq(10280);
             var encoded = EncodeEscapes(text, builder);
-            if (entry.StartElement == null)
+            if (entry.ValueElement == null)
             {
-                entry.StartElement = new XElement(XmlNames.Value);
+                entry.ValueElement = new XElement(XmlNames.Value);
             }
 
             StringItem item;
             if (byText.TryGetValue(encoded, out item))
             {
-                entry.StartElement.Value = item.reference;
+                entry.ValueElement.Value = item.reference;
                 return;
             }
 
             var reference = uniqueCount.ToString(Invariant);
-            entry.StartElement.Value = reference;
+            entry.ValueElement.Value = reference;
             item = new StringItem(new XElement(XmlNames.StringItem, new XElement(XmlNames.Text, encoded)), reference, builder);
             items.Add(item);
             // The decoded text is cached while the dictionary is keyed by the encoded form, the
@@ -474,46 +474,46 @@ namespace Templating
 
         public void RemoveCellValue(PartBuilder.SegmentEntry entry, string tag)
         {
-            entry.ValueElement = new XElement(XmlNames.Formula);
+            entry.FormulaElement = new XElement(XmlNames.Formula);
             if (entry.Kind != null)
             {
                 // A shared reference is resolved to its text, while an inline string is read
                 // straight from its element. Either way the placeholder is then removed from plain
                 // text.
-                var text = entry.EndElement == null
-                    ? GetItemText(PackageHelper.ParseDigits(entry.StartElement.Value))
-                    : entry.EndElement.Value;
+                var text = entry.InlineStringElement == null
+                    ? GetItemText(PackageHelper.ParseDigits(entry.ValueElement.Value))
+                    : entry.InlineStringElement.Value;
                 entry.Kind = null;
                 if (text == tag)
                 {
-                    entry.ValueElement.Value = string.Empty;
+                    entry.FormulaElement.Value = string.Empty;
                 }
                 else
                 {
                     var position = text.IndexOf(tag, StringComparison.Ordinal);
-                    entry.ValueElement.Value = text.Substring(0, position) + text.Substring(position + tag.Length);
+                    entry.FormulaElement.Value = text.Substring(0, position) + text.Substring(position + tag.Length);
                 }
             }
             else
             {
-                singleElement[0] = entry.ValueElement;
+                singleElement[0] = entry.FormulaElement;
                 PackageHelper.ReplaceInRuns(singleElement, tag, string.Empty, false, builder);
             }
 
-            entry.StartElement = null;
-            entry.EndElement = null;
+            entry.ValueElement = null;
+            entry.InlineStringElement = null;
         }
 
         public void AddNewString(PartBuilder.SegmentEntry entry, XElement[] runs)
         {
             var reference = uniqueCount.ToString(Invariant);
-            entry.EndElement = null;
-            if (entry.StartElement == null)
+            entry.InlineStringElement = null;
+            if (entry.ValueElement == null)
             {
-                entry.StartElement = new XElement(XmlNames.Value);
+                entry.ValueElement = new XElement(XmlNames.Value);
             }
 
-            entry.StartElement.Value = reference;
+            entry.ValueElement.Value = reference;
             entry.Kind = StringTable.jbq(10280);
             var item = new StringItem(new XElement(XmlNames.StringItem, runs), reference, builder);
             items.Add(item);

@@ -325,7 +325,7 @@ namespace Templating {
                 // Value cells only matter when the sheet has fields. Without any, the bound list
                 // below stays null.
                 var hasValueCells = hyperlinks.Count > 0
-                    && cells.Take(width).Any(x => x.Node != null && x.Node.Entries != null && x.Node.Entries.Any(e => e.ValueElement != null));
+                    && cells.Take(width).Any(x => x.Node != null && x.Node.Entries != null && x.Node.Entries.Any(e => e.FormulaElement != null));
                 var renames = new Dictionary<string, string>();
                 // touched maps each link to itself at first. During copying, a link with changed
                 // links is remapped to its newest copy.

@@ -7,25 +7,25 @@ namespace Templating
 	internal sealed partial class TemplateRenderer : ELVIVEX.Templater.ITemplater
 	{
 		/// <summary>
-		/// Parses the tags of one segment entry in a fixed order: the start element, or else the
-		/// end element when the entry is not emittable, then entry references, then edits, then
+		/// Parses the tags of one segment entry in a fixed order: the value element, or else the
+		/// inline string element when the entry is not emittable, then entry references, then edits, then
 		/// top-level ranges, and returns the total number of tags handled.
 		/// </summary>
 		private int ProcessFragment( PartBuilder.SegmentEntry entry, bool strict, PartBuilder builder, bool isLast )
 		{
 			int i = 0;
 			CurrentItem = entry;
-			// The start-element branch runs only when TryTableEka returns false; if it returns
-			// true, the end element is not parsed either, because it sits in the else branch.
-			if ( entry.ValueElement == null && entry.StartElement != null && !TryTableEka( builder, entry, isLast ) )
+			// The value-element branch runs only when TryTableEka returns false; if it returns
+			// true, the inline string element is not parsed either, because it sits in the else branch.
+			if ( entry.FormulaElement == null && entry.ValueElement != null && !TryTableEka( builder, entry, isLast ) )
 			{
-				CurrentElement = entry.StartElement;
+				CurrentElement = entry.ValueElement;
 				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, (string)CallEzy( Parser, entry ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
 			}
-			else if ( entry.EndElement != null && !builder.IsEmittable( entry, isLast ) )
+			else if ( entry.InlineStringElement != null && !builder.IsEmittable( entry, isLast ) )
 			{
-				CurrentElement = entry.EndElement;
-				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, Parser.ReadText( entry.EndElement ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
+				CurrentElement = entry.InlineStringElement;
+				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, Parser.ReadText( entry.InlineStringElement ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
 			}
 			if ( entry.EntryRefs != null )
 			{
@@ -146,7 +146,7 @@ namespace Templating
 						for ( int ct = x; ct <= @as; ct++ )
 						{
 							PartBuilder.SegmentEntry db = v.Entries[ ct ];
-							if ( db.ValueElement != null )
+							if ( db.FormulaElement != null )
 							{
 								// Fields are created only when the chunk has a header, which is
 								// also the only case where s is not null.

@@ -39,7 +39,7 @@ namespace ELVIVEX.Templater.Tests
         {
             var rows = new List<string>();
             for (var node = sheet.GetFirstNode(); node != null; node = node.NextNode)
-                rows.Add(node.Position + ":" + string.Join(",", node.Entries.Select(e => e.StartElement.Value)));
+                rows.Add(node.Position + ":" + string.Join(",", node.Entries.Select(e => e.ValueElement.Value)));
             return string.Join(" ", rows);
         }
 
@@ -191,24 +191,24 @@ namespace ELVIVEX.Templater.Tests
                 v == null ? null : new XAttribute(XmlNames.KindAttribute, "s"), v == null ? null : new XElement(XmlNames.Value, v)), 0, 1);
             var number = cell("0");
             table.SetCellValue(number, "TAG", 5);
-            Assert.Equal(("5", (string)null), (number.StartElement.Value, number.Kind));
+            Assert.Equal(("5", (string)null), (number.ValueElement.Value, number.Kind));
             var first = cell("1");
             var second = cell("1");
             table.SetCellValue(first, "TAG", "42 units");
             table.SetCellValue(second, "TAG", "42 units");
-            Assert.Equal(("2", "2"), (first.StartElement.Value, second.StartElement.Value));
+            Assert.Equal(("2", "2"), (first.ValueElement.Value, second.ValueElement.Value));
             var cleared = cell("0");
             table.SetCellValue(cleared, "TAG", "");
-            Assert.True(cleared.Kind == null && cleared.StartElement == null);
+            Assert.True(cleared.Kind == null && cleared.ValueElement == null);
             var whole = cell("0");
             table.SetCellValue(whole, "TAG", "new");
-            Assert.Equal("3", whole.StartElement.Value);
+            Assert.Equal("3", whole.ValueElement.Value);
             var plain = cell(null);
             table.SetCellStringValue(plain, "Total: 42 units");
-            Assert.Equal("2", plain.StartElement.Value);
+            Assert.Equal("2", plain.ValueElement.Value);
             var removed = cell("1");
             table.RemoveCellValue(removed, "TAG");
-            Assert.Equal(("Total: ", (XElement)null), (removed.ValueElement.Value, removed.StartElement));
+            Assert.Equal(("Total: ", (XElement)null), (removed.FormulaElement.Value, removed.ValueElement));
             table.Dispose();
             var root = PackageHelper.LoadDocument(part).Root;
             Assert.Equal("4", root.Attribute(StringTable.jbq(29126)).Value);
@@ -218,7 +218,7 @@ namespace ELVIVEX.Templater.Tests
             var uncounted = new SharedStringTable(_ => new[] { Part("sst2", item("A"), item("B")) }, CancellationToken.None);
             var rich = cell(null);
             uncounted.AddNewString(rich, new[] { new XElement(XmlNames.Text, "R") });
-            Assert.Equal(("2", "R"), (rich.StartElement.Value, uncounted.ResolveCellValue(rich)));
+            Assert.Equal(("2", "R"), (rich.ValueElement.Value, uncounted.ResolveCellValue(rich)));
             // An escape and its closing underscore decode to one character.
             var escape = StringTable.jbq(29204) + "_";
             var escaped = new PartBuilder.SegmentEntry(null, new XElement("c", new XElement(XmlNames.Value, StringTable.jbq(29152) + escape + escape)), 0, 1);
