@@ -128,68 +128,68 @@ namespace Templating
             return ((alternate != null) ? alternate.Value : attribute.Value);
         }
 
-        public SortableRegistry<XmlFragment> GetFragments(PackagePart a)
+        public SortableRegistry<XmlFragment> GetFragments(PackagePart part)
         {
             SortableRegistry<XmlFragment> registry;
-            if (!this.fragments.TryGetValue(a, out registry))
+            if (!this.fragments.TryGetValue(part, out registry))
             {
-                this.fragments[a] = registry = new SortableRegistry<XmlFragment>(XmlFragment.ByOwnerOrder);
+                this.fragments[part] = registry = new SortableRegistry<XmlFragment>(XmlFragment.ByOwnerOrder);
             }
             return registry;
         }
 
-        public void AddFragment(XmlFragment a)
+        public void AddFragment(XmlFragment fragment)
         {
-            this.GetFragments(a.Target.SheetPart).Add(a.Key, a);
+            this.GetFragments(fragment.Target.SheetPart).Add(fragment.Key, fragment);
         }
 
-        public List<FieldTemplate> GetHyperlinks(PackagePart a)
+        public List<FieldTemplate> GetHyperlinks(PackagePart part)
         {
             List<FieldTemplate> list;
-            if (!this.hyperlinks.TryGetValue(a, out list))
+            if (!this.hyperlinks.TryGetValue(part, out list))
             {
                 list = new List<FieldTemplate>();
-                this.hyperlinks[a] = list;
+                this.hyperlinks[part] = list;
             }
             return list;
         }
 
-        public List<ResponsiveImage> GetBookmarks(PackagePart a)
+        public List<ResponsiveImage> GetBookmarks(PackagePart part)
         {
             List<ResponsiveImage> list;
-            if (!this.bookmarks.TryGetValue(a, out list))
+            if (!this.bookmarks.TryGetValue(part, out list))
             {
                 list = new List<ResponsiveImage>();
-                this.bookmarks[a] = list;
+                this.bookmarks[part] = list;
             }
             return list;
         }
 
         /// <summary>
-        /// Replaces any fragments already registered for c rather than merging. Each copied
-        /// fragment gets a freshly reserved name, and f receives old key to new key, overwriting
+        /// Replaces any fragments already registered for targetPart rather than merging. Each copied
+        /// fragment gets a freshly reserved name, and keys receives old key to new key, overwriting
         /// earlier entries with the same old key.
         /// </summary>
-        public void CopyFragments(PackagePart a, PackagePart c, Dictionary<string, string> f)
+        public void CopyFragments(PackagePart sourcePart, PackagePart targetPart, Dictionary<string, string> keys)
         {
-            List<XmlFragment> source = this.GetFragments(a).GetSorted();
-            string sheetName = this.GetIdForUri(c.Uri);
+            List<XmlFragment> source = this.GetFragments(sourcePart).GetSorted();
+            string sheetName = this.GetIdForUri(targetPart.Uri);
 
             SortableRegistry<XmlFragment> copies = new SortableRegistry<XmlFragment>(XmlFragment.ByOwnerOrder);
 
             foreach (XmlFragment fragment in source)
             {
-                XmlFragment newItem = fragment.Relocate(c, sheetName, this.IdGenerator.ReservePartName());
+                XmlFragment newItem = fragment.Relocate(targetPart, sheetName, this.IdGenerator.ReservePartName());
                 copies.Add(newItem.Key, newItem);
-                f[fragment.Key] = newItem.Key;
+                keys[fragment.Key] = newItem.Key;
             }
 
-            this.fragments[c] = copies;
+            this.fragments[targetPart] = copies;
         }
 
-        public string GetIdForUri(Uri a)
+        public string GetIdForUri(Uri uri)
         {
-            XElement element = this.GetElementForUri(a);
+            XElement element = this.GetElementForUri(uri);
             return element.Attribute(StringTable.jbq(4286)).Value;
         }
 
@@ -198,107 +198,107 @@ namespace Templating
         /// folders resolve to the first matching relationship. Results are cached per URI and never
         /// invalidated, so a later change to the child list is not seen here.
         /// </summary>
-        public XElement GetElementForUri(Uri a)
+        public XElement GetElementForUri(Uri uri)
         {
             XElement element;
-            if (!this.elementsByUri.TryGetValue(a, out element))
+            if (!this.elementsByUri.TryGetValue(uri, out element))
             {
-                string fileName = Path.GetFileName(a.OriginalString);
+                string fileName = Path.GetFileName(uri.OriginalString);
                 RelationshipCache.Relationship relationship = this.Relationships.GetRelationships(this.part).FirstOrDefault<RelationshipCache.Relationship>(it => (Path.GetFileName(it.Target) == fileName));
                 if (relationship == null)
                 {
-                    throw new KeyNotFoundException(StringTable.jbq(18048) + a);
+                    throw new KeyNotFoundException(StringTable.jbq(18048) + uri);
                 }
                 // First throws if the relationship exists but no child element carries its id.
                 element = this.childList.Elements().First<XElement>(it => it.Attribute(PackageHelper.RelationshipName).Value == relationship.Id);
-                this.elementsByUri[a] = element;
+                this.elementsByUri[uri] = element;
             }
             return element;
         }
 
-        public Uri GetUriForId(string a)
+        public Uri GetUriForId(string id)
         {
-            string target = this.GetPartsElement().Elements().Where<XElement>(el => el.Attribute(StringTable.jbq(18628)).Value == a).Select<XElement, string>(el => el.Attribute(PackageHelper.RelationshipName).Value).FirstOrDefault<string>();
+            string target = this.GetPartsElement().Elements().Where<XElement>(el => el.Attribute(StringTable.jbq(18628)).Value == id).Select<XElement, string>(el => el.Attribute(PackageHelper.RelationshipName).Value).FirstOrDefault<string>();
             if (target == null)
             {
-                throw new KeyNotFoundException(StringTable.jbq(18086) + a);
+                throw new KeyNotFoundException(StringTable.jbq(18086) + id);
             }
             return this.Relationships.FindRelationship(this.part, target).GetTargetUri();
         }
 
-        private XElement FindChildById(string a)
+        private XElement FindChildById(string id)
         {
             // Comparison is culture-sensitive and case-insensitive, unlike the exact match used in
             // AddRelationshipElement.
-            return this.childList.Elements().FirstOrDefault<XElement>(it => string.Compare(it.Attribute(StringTable.jbq(4286)).Value, a, StringComparison.CurrentCultureIgnoreCase) == 0);
+            return this.childList.Elements().FirstOrDefault<XElement>(it => string.Compare(it.Attribute(StringTable.jbq(4286)).Value, id, StringComparison.CurrentCultureIgnoreCase) == 0);
         }
 
-        public PackagePart GetPartByTarget(string a)
+        public PackagePart GetPartByTarget(string id)
         {
             PackagePart targetPart;
-            if (!this.partsByTarget.TryGetValue(a, out targetPart))
+            if (!this.partsByTarget.TryGetValue(id, out targetPart))
             {
-                XElement element = this.FindChildById(a);
+                XElement element = this.FindChildById(id);
                 if (element == null)
                 {
-                    throw new KeyNotFoundException(StringTable.jbq(18136) + a);
+                    throw new KeyNotFoundException(StringTable.jbq(18136) + id);
                 }
                 RelationshipCache.Relationship relationship = this.Relationships.FindRelationship(this.part, element.Attribute(PackageHelper.RelationshipName).Value);
                 // Only the file name of the relationship target is kept and joined to a fixed
                 // prefix, so the target's own folder is ignored.
                 targetPart = this.part.Package.GetPart(new Uri(StringTable.jbq(18186) + Path.GetFileName(relationship.Target), UriKind.Relative));
-                this.partsByTarget[a] = targetPart;
+                this.partsByTarget[id] = targetPart;
             }
             return targetPart;
         }
 
-        public int IndexOfId(string a)
+        public int IndexOfId(string childId)
         {
             int index = 0;
             foreach (string id in this.GetChildIds())
             {
-                if (string.Compare(id, a, StringComparison.CurrentCultureIgnoreCase) == 0)
+                if (string.Compare(id, childId, StringComparison.CurrentCultureIgnoreCase) == 0)
                 {
                     return index;
                 }
                 index++;
             }
-            throw new KeyNotFoundException(StringTable.jbq(18136) + a);
+            throw new KeyNotFoundException(StringTable.jbq(18136) + childId);
         }
 
         /// <summary>
-        /// Returns the id that sits as far from a as f sits from c in child order. Example: c at 2,
-        /// f at 5, a at 1 gives index 4. A result past the end throws.
+        /// Returns the id that sits as far from id as target sits from source in child order. Example:
+        /// source at 2, target at 5, id at 1 gives index 4. A result past the end throws.
         /// </summary>
-        public string GetIdsBetween(string a, Uri c, Uri f)
+        public string GetIdsBetween(string id, Uri source, Uri target)
         {
-            int first = this.IndexOfId(this.GetIdForUri(c));
-            int second = this.IndexOfId(this.GetIdForUri(f));
-            int offset = this.IndexOfId(a);
+            int first = this.IndexOfId(this.GetIdForUri(source));
+            int second = this.IndexOfId(this.GetIdForUri(target));
+            int offset = this.IndexOfId(id);
             return this.GetChildIds().Skip<string>((second - first) + offset).First<string>();
         }
 
-        internal void RenameReferences(string a, string c)
+        internal void RenameReferences(string oldName, string newName)
         {
             // A name holding a quote is escaped before matching, so the substring test runs
             // against the quoted form used in expressions.
-            if (a.Contains<char>('\''))
+            if (oldName.Contains<char>('\''))
             {
-                a = a.Replace(StringTable.jbq(558), StringTable.jbq(564));
+                oldName = oldName.Replace(StringTable.jbq(558), StringTable.jbq(564));
             }
             foreach (List<FieldTemplate> list in this.hyperlinks.Values)
             {
                 foreach (FieldTemplate field in list)
                 {
                     // Only fields whose expression contains the name are committed; all fragments
-                    // of c's part are then marked modified whatever they contain.
-                    if (field.expression.Contains(a))
+                    // of newName's part are then marked modified whatever they contain.
+                    if (field.expression.Contains(oldName))
                     {
                         field.Commit(true);
                     }
                 }
             }
-            PackagePart targetPart = this.GetPartByTarget(c);
+            PackagePart targetPart = this.GetPartByTarget(newName);
             foreach (XmlFragment fragment in this.GetFragments(targetPart).GetSorted())
             {
                 fragment.MarkModified(0);
@@ -321,13 +321,13 @@ namespace Templating
                 .FirstOrDefault() + 1;
         }
 
-        internal string AddRelationshipElement(Uri a, int c, XElement f, string h)
+        internal string AddRelationshipElement(Uri uri, int numericId, XElement anchor, string sourceId)
         {
             // The relationship is added before the element so the element can carry its id.
-            string relationshipId = this.Relationships.AddRelationship(this.part, a.OriginalString, StringTable.jbq(18220), TargetMode.Internal, null);
-            string id = StringTable.jbq(18378) + c.ToString();
-            XElement content = new XElement(XmlNames.Sheet, new object[] { new XAttribute(StringTable.jbq(4286), id), new XAttribute(StringTable.jbq(18392), c), new XAttribute(PackageHelper.RelationshipName, relationshipId) });
-            XElement source = this.childList.Elements().FirstOrDefault<XElement>(it => it.Attribute(StringTable.jbq(4286)).Value == h);
+            string relationshipId = this.Relationships.AddRelationship(this.part, uri.OriginalString, StringTable.jbq(18220), TargetMode.Internal, null);
+            string id = StringTable.jbq(18378) + numericId.ToString();
+            XElement content = new XElement(XmlNames.Sheet, new object[] { new XAttribute(StringTable.jbq(4286), id), new XAttribute(StringTable.jbq(18392), numericId), new XAttribute(PackageHelper.RelationshipName, relationshipId) });
+            XElement source = this.childList.Elements().FirstOrDefault<XElement>(it => it.Attribute(StringTable.jbq(4286)).Value == sourceId);
             // Adding an attribute that already has a parent copies it, so the source element keeps
             // its own.
             XAttribute attribute = (source != null) ? source.Attribute(StringTable.jbq(18410)) : null;
@@ -335,20 +335,20 @@ namespace Templating
             {
                 content.Add(attribute);
             }
-            if (TagHelper.IsTagMatch(h, this.tagRegex))
+            if (TagHelper.IsTagMatch(sourceId, this.tagRegex))
             {
-                content.SetAttributeValue(StringTable.jbq(18006), h);
+                content.SetAttributeValue(StringTable.jbq(18006), sourceId);
             }
-            // The new element goes straight after f, so f must already be in a tree or
+            // The new element goes straight after anchor, so anchor must already be in a tree or
             // AddAfterSelf throws.
-            f.AddAfterSelf(content);
+            anchor.AddAfterSelf(content);
             return id;
         }
 
-        public void AddPageElement(int a, Uri c)
+        public void AddPageElement(int id, Uri uri)
         {
-            string relationshipId = this.Relationships.AddRelationship(this.part, c.OriginalString, StringTable.jbq(18424), TargetMode.Internal, null);
-            this.GetPartsElement().Add(new XElement(XName.Get(StringTable.jbq(18604), StringTable.jbq(4318)), new object[] { new XAttribute(StringTable.jbq(18628), a), new XAttribute(PackageHelper.RelationshipName, relationshipId) }));
+            string relationshipId = this.Relationships.AddRelationship(this.part, uri.OriginalString, StringTable.jbq(18424), TargetMode.Internal, null);
+            this.GetPartsElement().Add(new XElement(XName.Get(StringTable.jbq(18604), StringTable.jbq(4318)), new object[] { new XAttribute(StringTable.jbq(18628), id), new XAttribute(PackageHelper.RelationshipName, relationshipId) }));
         }
 
         public void ResetHyperlinks()
