@@ -18,13 +18,13 @@ namespace Templating
 
             public readonly SegmentNode Next;
 
-            public NeighborPair(SegmentNode a, SegmentNode c)
+            public NeighborPair(SegmentNode previous, SegmentNode next)
             {
-                Previous = a;
-                Next = c;
+                Previous = previous;
+                Next = next;
             }
 
-            public NeighborPair(SegmentNode a) : this(a, null) { }
+            public NeighborPair(SegmentNode previous) : this(previous, null) { }
         }
 
         internal sealed class SegmentNode
@@ -449,19 +449,19 @@ namespace Templating
 
             public readonly RelationshipCache.Relationship Reference;
 
-            public EntryReference(SegmentEntry a, XElement c, RelationshipCache.Relationship f)
+            public EntryReference(SegmentEntry entry, XElement element, RelationshipCache.Relationship reference)
             {
-                entry = a;
+                this.entry = entry;
 
-                Element = c;
+                Element = element;
 
-                Reference = f;
+                Reference = reference;
             }
 
-            public void Update(string a)
+            public void Update(string uri)
             {
                 var owner = entry.GetOwnerNode().Owner;
-                var target = PackageHelper.EscapeUri(a, owner.buffer);
+                var target = PackageHelper.EscapeUri(uri, owner.buffer);
                 owner.indexer.Relationships.SetRelationshipTarget(owner.Source.Part, Reference.Id, target);
             }
         }
@@ -607,9 +607,9 @@ namespace Templating
             [System.Runtime.CompilerServices.SpecialName]
             public SegmentNode GetOwnerNode() { return node; }
 
-            internal void BindEntryRefs(XElement a)
+            internal void BindEntryRefs(XElement link)
             {
-                var id = a.Attribute(PackageHelper.RelationshipName);
+                var id = link.Attribute(PackageHelper.RelationshipName);
 
                 if (EntryRefs == null)
                     EntryRefs = new List<EntryReference>(1);
@@ -617,35 +617,35 @@ namespace Templating
                 var owner = node.Owner;
                 var relationship = id == null ? null : owner.indexer.Relationships.FindRelationship(owner.Source.Part, id.Value);
 
-                EntryRefs.Add(new EntryReference(this, a, relationship));
+                EntryRefs.Add(new EntryReference(this, link, relationship));
             }
 
-            internal void AddEdit(PartSynchronizer.SyncEntry a)
+            internal void AddEdit(PartSynchronizer.SyncEntry edit)
             {
                 if (Edits == null)
                     Edits = new List<PartSynchronizer.SyncEntry>(1);
 
-                Edits.Add(a);
+                Edits.Add(edit);
             }
 
-            internal void AddRange(PartRewriter.ShapeNode a)
+            internal void AddRange(PartRewriter.ShapeNode shape)
             {
                 if (Ranges == null)
                     Ranges = new List<PartRewriter.ShapeNode>(1);
 
-                Ranges.Add(a);
+                Ranges.Add(shape);
             }
 
-            internal void SetPart(PartLinkSet a) { Part = a; }
+            internal void SetPart(PartLinkSet part) { Part = part; }
 
-            internal void AddTable(XmlFragment a)
+            internal void AddTable(XmlFragment table)
             {
                 if (Tables == null)
                     Tables = new XmlFragment[1];
                 else
                     System.Array.Resize(ref Tables, Tables.Length + 1);
 
-                Tables[Tables.Length - 1] = a;
+                Tables[Tables.Length - 1] = table;
             }
 
             internal string Location() { return RangeReference.ColumnNameAt(Start) + GetPosition(); }
