@@ -284,19 +284,19 @@ namespace Templating
             {
                 return;
             }
-            var row = PackageHelper.FindAncestor(Context.Root, XmlNames2.TypeName);
+            var row = PackageHelper.FindAncestor(Context.Root, XmlNames2.CellName);
             if (row == null)
             {
                 return;
             }
             if (hasAltText)
             {
-                row.SetAttributeValue(XmlNames2.LocaleName, StringTable.jbq(13682));
+                row.SetAttributeValue(XmlNames2.HorizontalMergeName, StringTable.jbq(13682));
                 template.MarkProtected(Context.Item);
             }
             if (keepSize)
             {
-                row.SetAttributeValue(XmlNames2.CaptionName, StringTable.jbq(13682));
+                row.SetAttributeValue(XmlNames2.VerticalMergeName, StringTable.jbq(13682));
                 template.MarkProtected(Context.Item);
             }
         }
@@ -335,10 +335,10 @@ namespace Templating
             // single source element is never turned into a link and is always rendered as text.
             while (!single
                 && current.Parent != null
-                && current.Name != XmlNames2.StyleName
-                && current.Name != XmlNames2.RootName
-                && current.Parent.Name != XmlNames2.DefaultName
-                && current.Parent.Name != XmlNames2.StyleName)
+                && current.Name != XmlNames2.HyperlinkName
+                && current.Name != XmlNames2.RunName
+                && current.Parent.Name != XmlNames2.ParagraphName
+                && current.Parent.Name != XmlNames2.HyperlinkName)
             {
                 current = current.Parent;
             }
@@ -346,8 +346,8 @@ namespace Templating
             // link.
             if (single
                 || current.Parent == null
-                || current.Name == XmlNames2.StyleName
-                || current.Parent.Name == XmlNames2.StyleName)
+                || current.Name == XmlNames2.HyperlinkName
+                || current.Parent.Name == XmlNames2.HyperlinkName)
             {
                 RenderText(targets, uri.ToString());
                 return;
@@ -365,7 +365,7 @@ namespace Templating
             parts[4] = StringTable.jbq(19692);
             var hyperlink = XElement.Parse(string.Concat(parts));
             // A run gets the link as a sibling after it; other anchors get it as the last child.
-            if (current.Name == XmlNames2.RootName)
+            if (current.Name == XmlNames2.RunName)
             {
                 current.AddAfterSelf(hyperlink);
             }
@@ -388,7 +388,7 @@ namespace Templating
         void RenderElements(XElement[] targets, XElement[] content)
         {
             PackageHelper.ReplaceInRuns(targets, GetRequestName(), string.Empty, false, buffer);
-            PackageHelper.InsertContent(targets, content, reservedNames, XmlNames2.NameAttribute, ContainsName);
+            PackageHelper.InsertContent(targets, content, reservedNames, XmlNames2.TextBodyName, ContainsName);
         }
 
         void RenderDocument(XElement[] targets, XDocument document, PackageTemplate template)
@@ -435,19 +435,19 @@ namespace Templating
             {
                 return false;
             }
-            var cell = PackageHelper.FindAncestor(targets[0], XmlNames2.TypeName);
-            var row = PackageHelper.FindAncestor(targets[0], XmlNames2.IdName);
-            var table = PackageHelper.FindAncestor(row, XmlNames2.WidthName);
+            var cell = PackageHelper.FindAncestor(targets[0], XmlNames2.CellName);
+            var row = PackageHelper.FindAncestor(targets[0], XmlNames2.RowName);
+            var table = PackageHelper.FindAncestor(row, XmlNames2.TableName);
             if (cell == null || row == null || table == null)
             {
                 return false;
             }
-            var grid = table.Element(XmlNames2.HeightName);
+            var grid = table.Element(XmlNames2.GridName);
             if (grid == null)
             {
                 return false;
             }
-            var cells = row.Elements(XmlNames2.TypeName).ToList();
+            var cells = row.Elements(XmlNames2.CellName).ToList();
             var columns = grid.Elements().ToList();
             // Column count after expansion: existing cells plus the new data columns minus the
             // grid columns already present. For 3 cells, 4 data columns and a 3-column grid this
@@ -496,14 +496,14 @@ namespace Templating
                 // null and are rendered empty.
                 if (useDenseLayout && columnSpan.HasValue)
                 {
-                    cell.SetAttributeValue(XmlNames2.ExtensionName, columnSpan.Value);
+                    cell.SetAttributeValue(XmlNames2.ColumnSpanName, columnSpan.Value);
                 }
                 if (useSparseLayout && rowSpan.HasValue)
                 {
-                    cell.SetAttributeValue(XmlNames2.FormatName, rowSpan.Value);
+                    cell.SetAttributeValue(XmlNames2.RowSpanName, rowSpan.Value);
                 }
             }
-            RenderValue(cell.Descendants(XmlNames2.PackageName).ToArray(), value, template, false);
+            RenderValue(cell.Descendants(XmlNames2.TextName).ToArray(), value, template, false);
             return next;
         }
 
@@ -529,7 +529,7 @@ namespace Templating
             for (var rowIndex = 0; rowIndex < rowCount; rowIndex++)
             {
                 var values = rows[rowIndex];
-                var cell = row.Elements(XmlNames2.TypeName).Skip(index).First();
+                var cell = row.Elements(XmlNames2.CellName).Skip(index).First();
                 for (var column = 0; column < columnCount; column++)
                 {
                     var value = PackageHelper.FromDbValue(values.GetValue(column));
@@ -603,20 +603,20 @@ namespace Templating
             XElement properties = null;
             // When the text sits in a run, each later line gets a new run that copies the
             // attributes and properties, so formatting is kept across the breaks.
-            if (current.Parent.Name == XmlNames2.RootName)
+            if (current.Parent.Name == XmlNames2.RunName)
             {
                 current = current.Parent;
                 attributes = current.Attributes().ToArray();
-                properties = current.Element(XmlNames2.TargetName);
+                properties = current.Element(XmlNames2.RunPropertiesName);
             }
             for (var line = 1; line < lines.Length; line++)
             {
                 // Trailing carriage returns are removed so text with CRLF line endings does not
                 // leave a stray character on each line.
                 var value = lines[line].TrimEnd('\r');
-                var lineBreak = new XElement(XmlNames2.TitleName);
+                var lineBreak = new XElement(XmlNames2.BreakName);
                 current.AddAfterSelf(lineBreak);
-                var textElement = new XElement(XmlNames2.PackageName);
+                var textElement = new XElement(XmlNames2.TextName);
                 textElement.Value = value;
                 if (attributes == null)
                 {
@@ -625,7 +625,7 @@ namespace Templating
                 }
                 else
                 {
-                    lineBreak.AddAfterSelf(new XElement(XmlNames2.RootName));
+                    lineBreak.AddAfterSelf(new XElement(XmlNames2.RunName));
                     var run = lineBreak.NextNode as XElement;
                     run.Add(attributes);
                     if (properties != null)

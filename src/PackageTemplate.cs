@@ -98,10 +98,10 @@ namespace Templating
             }
 
             _mainDocumentPart = mainDoc;
-            _documentRoot = _mainDocumentPart.Document.Root.Element(XmlNames2.MarkerName);
+            _documentRoot = _mainDocumentPart.Document.Root.Element(XmlNames2.PageListName);
             if (_documentRoot != null)
             {
-                foreach (var page in _documentRoot.Elements(XmlNames2.SizeName))
+                foreach (var page in _documentRoot.Elements(XmlNames2.PageName))
                 {
                     var relationshipId = page.Attribute(PackageHelper.RelationshipName);
                     // Page entries without a relationship id are skipped, and they also do not
@@ -153,7 +153,7 @@ namespace Templating
                     }
                     CollectHyperlinks(pagePart.Part);
                 }
-                // Numbers are assigned only when the marker element exists; otherwise partCounts
+                // Numbers are assigned only when the page list element exists; otherwise partCounts
                 // stays empty.
                 RenumberParts();
             }
@@ -315,7 +315,7 @@ namespace Templating
             {
                 var page = _contentParts[i];
 
-                // This relies on the marker's child elements lining up one to one with the content
+                // This relies on the page list's child elements lining up one to one with the content
                 // parts list, so index i names the same page in both.
                 var pageElement = elements[i];
                 affectedParts.Add(page.Part);
@@ -501,7 +501,7 @@ namespace Templating
             // Each tracked hyperlink id found is replaced by a new relationship with the same
             // target, so copied content gets its own link. Repeated ids in one call map to the
             // same new id.
-            foreach (var element in elements.DescendantsAndSelf(XmlNames2.StyleName))
+            foreach (var element in elements.DescendantsAndSelf(XmlNames2.HyperlinkName))
             {
                 var attribute = element.Attribute(PackageHelper.RelationshipName);
                 string target;
@@ -526,16 +526,16 @@ namespace Templating
 
         private void MergeCells(XElement table)
         {
-            var columns = table.Element(XmlNames2.HeightName);
+            var columns = table.Element(XmlNames2.GridName);
             if (columns == null)
                 return;
 
             var columnCount = columns.Elements().Count();
-            var rows = table.Elements(XmlNames2.IdName).ToList();
+            var rows = table.Elements(XmlNames2.RowName).ToList();
             var cells = new XElement[rows.Count, columnCount];
             for (var row = 0; row < rows.Count; row++)
             {
-                var rowCells = rows[row].Elements(XmlNames2.TypeName).ToList();
+                var rowCells = rows[row].Elements(XmlNames2.CellName).ToList();
                 // A row with more cells than the column definition leaves the whole table
                 // unmerged, not just that row.
                 if (rowCells.Count > columnCount)
@@ -568,8 +568,8 @@ namespace Templating
                 {
                     var rowSpanStart = rowSpanStarts[column];
                     var cell = (XElement)GetCell(cells, row, column);
-                    var horizontal = cell.Attribute(XmlNames2.LocaleName);
-                    var vertical = cell.Attribute(XmlNames2.CaptionName);
+                    var horizontal = cell.Attribute(XmlNames2.HorizontalMergeName);
+                    var vertical = cell.Attribute(XmlNames2.VerticalMergeName);
 
                     if (horizontal != null && horizontal.Value == StringTable.Get(13682))
                     {
@@ -578,7 +578,7 @@ namespace Templating
                             columnSpanStart = column == 0 ? 0 : column - 1;
                         if (column > columnSpanStart.Value)
                             ((XElement)GetCell(cells, row, columnSpanStart.Value))
-                                .SetAttributeValue(XmlNames2.ExtensionName, column - columnSpanStart.Value + 1);
+                                .SetAttributeValue(XmlNames2.ColumnSpanName, column - columnSpanStart.Value + 1);
                     }
                     else
                     {
@@ -592,7 +592,7 @@ namespace Templating
                             rowSpanStart = row == 0 ? 0 : row - 1;
                         if (row > rowSpanStart.Value)
                             cells[rowSpanStart.Value, column]
-                                .SetAttributeValue(XmlNames2.FormatName, row - rowSpanStart.Value + 1);
+                                .SetAttributeValue(XmlNames2.RowSpanName, row - rowSpanStart.Value + 1);
                     }
                     else
                     {

@@ -144,12 +144,12 @@ namespace Templating {
             currentPartIndex = packageTemplate.partCounts[part];
             currentPart = part;
             foreach (var it in roots.Descendants()) {
-                if (it.Name == XmlNames2.PackageName) {
+                if (it.Name == XmlNames2.TextName) {
                     var text = it.Value;
                     sb.Append(text);
                     nodes.Add(new ElementRef(it, text));
                 }
-                else if (it.Name == XmlNames2.StyleName) {
+                else if (it.Name == XmlNames2.HyperlinkName) {
                     var name = it.Attribute(PackageHelper.RelationshipName);
                     // seenNames makes each relationship id resolve only once per call, even when
                     // several elements point at it.
@@ -175,7 +175,7 @@ namespace Templating {
                         }
                     }
                 }
-                else if (it.Name == XmlNames2.OffsetName) {
+                else if (it.Name == XmlNames2.ChartName) {
                     var cap = packageTemplate.BuildPageRef(it, part);
                     if (cap != null) {
                         foreach (var target in cap.workbookStore.Tags) {
@@ -639,17 +639,17 @@ namespace Templating {
                         list.Remove(item);
                 }
 
-                // The rest is grouped by its first WidthName ancestor. Each group is duplicated
+                // The rest is grouped by its first TableName ancestor. Each group is duplicated
                 // between the rows that hold its first and last groups.
                 var groups = (from field in list
-                              let top = field.Context.Ancestors.Find(e => e.Name == XmlNames2.WidthName)
+                              let top = field.Context.Ancestors.Find(e => e.Name == XmlNames2.TableName)
                               group field by top into g
                               select g.ToList()).ToList();
 
                 foreach (var ws in groups) {
                     var place = XmlPlace(ws);
                     var all = ws.OrderBy(it => it.Context.Group, OrderComparer).ToList();
-                    var rows = place.Elements(XmlNames2.IdName).ToList();
+                    var rows = place.Elements(XmlNames2.RowName).ToList();
                     var firstGroup = all [0].Context.Group;
                     var lastGroup = all [all.Count-1].Context.Group;
                     // The start row matches the first group or contains it, as the end row does
@@ -758,7 +758,7 @@ namespace Templating {
             sb.Length = 0;
             foreach (var it in fls) {
                 sb.Append (it.Name);
-                var ca = new TypedElement<SheetExpander> (piv.RootElement, XmlNames2.OffsetName,
+                var ca = new TypedElement<SheetExpander> (piv.RootElement, XmlNames2.ChartName,
                         it.Name, it.Dispatch, null, piv);
                 nl.Add (new ElementRef (ca, it.Name));
             }
@@ -776,12 +776,12 @@ namespace Templating {
         }
 
         /// <summary>
-        /// Returns the WidthName ancestor common to every field, taking the last match in the first
+        /// Returns the TableName ancestor common to every field, taking the last match in the first
         /// field's ancestor order. Returns null when no such ancestor is shared.
         /// </summary>
         static XElement XmlPlace (List<PackagePartRenderer> list) {
             var roots = list [0].Context.Ancestors;
-            roots = roots.FindAll (it => it.Name == XmlNames2.WidthName);
+            roots = roots.FindAll (it => it.Name == XmlNames2.TableName);
 
             for (var i = 1; i < list.Count; ++i) {
                 roots = roots.FindAll (it =>
@@ -799,17 +799,17 @@ namespace Templating {
 
             var first = list [0].Context.Group;
             var last = list [list.Count-1].Context.Group;
-            // The enclosing WidthName element is found before clearing, while first is still in
+            // The enclosing TableName element is found before clearing, while first is still in
             // the tree.
-            var addrest = count == 0 ? PackageHelper.FindAncestor(first, XmlNames2.WidthName) : null;
+            var addrest = count == 0 ? PackageHelper.FindAncestor(first, XmlNames2.TableName) : null;
 
             XmlDuplicate(meta, count,
                 first, last, meta_id, postfix, list, XmlSettingsReader.SettingsLevel.TEXT);
 
-            // If the cleared element still has an IdName child, it is kept. Otherwise its KeyName
+            // If the cleared element still has a RowName child, it is kept. Otherwise its KeyName
             // ancestor is cleared as well.
             if (count == 0 && addrest != null) {
-                var t = addrest.Element(XmlNames2.IdName);
+                var t = addrest.Element(XmlNames2.RowName);
                 if (t != null)
                     return;
 
@@ -874,13 +874,13 @@ namespace Templating {
                 // The parent is read before Remove, since a removed node has no parent.
                 var p = node.Parent;
                 node.Remove();
-                if (p.Name == XmlNames2.NameAttribute)
+                if (p.Name == XmlNames2.TextBodyName)
                     keys.Add (p);
             }
-            // A NameAttribute parent left without a DefaultName child is removed. A ListName above
-            // it is also removed once it has no NameAttribute children.
+            // A TextBodyName parent left without a ParagraphName child is removed. A ListName above
+            // it is also removed once it has no TextBodyName children.
             foreach (var it in keys) {
-                var p = it.Element(XmlNames2.DefaultName);
+                var p = it.Element(XmlNames2.ParagraphName);
                 if (p != null) continue;
 
                 var r = it.Parent;
@@ -888,7 +888,7 @@ namespace Templating {
                 it.Remove();
                 if (r.Name != XmlNames2.ListName) continue;
 
-                var z = r.Element(XmlNames2.NameAttribute);
+                var z = r.Element(XmlNames2.TextBodyName);
                 if (z == null) {
                     r.Remove();
                 }
@@ -917,7 +917,7 @@ namespace Templating {
             var bit = false;
             // Links are rewritten only when some style element in the range resolves to a
             // relationship target.
-            foreach (var it in nodes.DescendantsAndSelf(XmlNames2.StyleName)) {
+            foreach (var it in nodes.DescendantsAndSelf(XmlNames2.HyperlinkName)) {
                 var name = it.Attribute(PackageHelper.RelationshipName);
                 if (name != null && packageTemplate.GetRelationshipTarget(name.Value, part) != null) {
                     bit = true;

@@ -12,21 +12,21 @@ namespace Templating
         /// These names share one namespace entry, so each matches only elements in that namespace;
         /// a name with the same local part in another namespace does not match.
         /// </summary>
-        internal static readonly XName RootName      = XName.Get(StringTable.Get(572), StringTable.Get(11174));
-        internal static readonly XName PackageName   = XName.Get(StringTable.Get(702), StringTable.Get(11174));
-        internal static readonly XName DefaultName   = XName.Get(StringTable.Get(874), StringTable.Get(11174));
+        internal static readonly XName RunName       = XName.Get(StringTable.Get(572), StringTable.Get(11174));
+        internal static readonly XName TextName      = XName.Get(StringTable.Get(702), StringTable.Get(11174));
+        internal static readonly XName ParagraphName = XName.Get(StringTable.Get(874), StringTable.Get(11174));
         internal static readonly XName SourceName    = XName.Get(StringTable.Get(880), StringTable.Get(11174));
-        internal static readonly XName TargetName    = XName.Get(StringTable.Get(14426), StringTable.Get(11174));
-        internal static readonly XName IdName        = XName.Get(StringTable.Get(716), StringTable.Get(11174));
-        internal static readonly XName TypeName      = XName.Get(StringTable.Get(708), StringTable.Get(11174));
+        internal static readonly XName RunPropertiesName = XName.Get(StringTable.Get(14426), StringTable.Get(11174));
+        internal static readonly XName RowName       = XName.Get(StringTable.Get(716), StringTable.Get(11174));
+        internal static readonly XName CellName      = XName.Get(StringTable.Get(708), StringTable.Get(11174));
         internal static readonly XName ValueName     = XName.Get(StringTable.Get(810), StringTable.Get(11174));
-        internal static readonly XName WidthName     = XName.Get(StringTable.Get(724), StringTable.Get(11174));
-        internal static readonly XName HeightName    = XName.Get(StringTable.Get(734), StringTable.Get(11174));
+        internal static readonly XName TableName     = XName.Get(StringTable.Get(724), StringTable.Get(11174));
+        internal static readonly XName GridName      = XName.Get(StringTable.Get(734), StringTable.Get(11174));
         internal static readonly XName ElementName   = XName.Get(StringTable.Get(14436), StringTable.Get(11174));
         internal static readonly XName ContentName   = XName.Get(StringTable.Get(14452), StringTable.Get(11174));
         internal static readonly XName ItemName      = XName.Get(StringTable.Get(14468), StringTable.Get(11174));
-        internal static readonly XName TitleName     = XName.Get(StringTable.Get(998), StringTable.Get(11174));
-        internal static readonly XName StyleName     = XName.Get(StringTable.Get(14490), StringTable.Get(11174));
+        internal static readonly XName BreakName     = XName.Get(StringTable.Get(998), StringTable.Get(11174));
+        internal static readonly XName HyperlinkName = XName.Get(StringTable.Get(14490), StringTable.Get(11174));
         /// <summary>
         /// This group uses a second namespace entry, separate from the group above.
         /// </summary>
@@ -35,21 +35,21 @@ namespace Templating
         internal static readonly XName LinkName      = XName.Get(StringTable.Get(14658), StringTable.Get(14522));
         internal static readonly XName ReferenceName = XName.Get(StringTable.Get(11502), StringTable.Get(14522));
         internal static readonly XName PathName      = XName.Get(StringTable.Get(10576), StringTable.Get(14522));
-        internal static readonly XName NameAttribute = XName.Get(StringTable.Get(14670), StringTable.Get(14522));
+        internal static readonly XName TextBodyName  = XName.Get(StringTable.Get(14670), StringTable.Get(14522));
         internal static readonly XName KeyName       = XName.Get(StringTable.Get(14686), StringTable.Get(14522));
-        internal static readonly XName MarkerName    = XName.Get(StringTable.Get(14714), StringTable.Get(14522));
-        internal static readonly XName SizeName      = XName.Get(StringTable.Get(14734), StringTable.Get(14522));
+        internal static readonly XName PageListName  = XName.Get(StringTable.Get(14714), StringTable.Get(14522));
+        internal static readonly XName PageName      = XName.Get(StringTable.Get(14734), StringTable.Get(14522));
         /// <summary>
         /// This name has its own namespace entry, used by no other name here.
         /// </summary>
-        internal static readonly XName OffsetName    = XName.Get(StringTable.Get(1828), StringTable.Get(1842));
+        internal static readonly XName ChartName     = XName.Get(StringTable.Get(1828), StringTable.Get(1842));
         /// <summary>
         /// The names from here on have no namespace, so they match only unqualified names, such as
         /// plain attributes.
         /// </summary>
-        internal static readonly XName ExtensionName = XName.Get(StringTable.Get(854));
-        internal static readonly XName FormatName    = XName.Get(StringTable.Get(14748));
-        internal static readonly XName CaptionName   = XName.Get(StringTable.Get(832));
-        internal static readonly XName LocaleName    = XName.Get(StringTable.Get(14766));
+        internal static readonly XName ColumnSpanName = XName.Get(StringTable.Get(854));
+        internal static readonly XName RowSpanName   = XName.Get(StringTable.Get(14748));
+        internal static readonly XName VerticalMergeName = XName.Get(StringTable.Get(832));
+        internal static readonly XName HorizontalMergeName = XName.Get(StringTable.Get(14766));
     }
 }

@@ -68,16 +68,16 @@ namespace Templating
             // Ancestors run from the document root downward, so index 3 is the fourth level below
             // the top.
             Ancestors = elemFmt.Ancestors().Reverse().ToList();
-            Container = PackageHelper.FindAncestor(elemFmt, XmlNames2.DefaultName);
-            Group = PackageHelper.FindAncestor(elemFmt, XmlNames2.IdName);
+            Container = PackageHelper.FindAncestor(elemFmt, XmlNames2.ParagraphName);
+            Group = PackageHelper.FindAncestor(elemFmt, XmlNames2.RowName);
 
             // Group takes precedence over Container. When Group is found, IsEnabled stays false
             // and Index stays 0.
             if (Group != null)
             {
-                Item = PackageHelper.FindAncestor(Group, XmlNames2.WidthName);
+                Item = PackageHelper.FindAncestor(Group, XmlNames2.TableName);
             }
-            else if (Container != null && Container.Parent.Name == XmlNames2.NameAttribute)
+            else if (Container != null && Container.Parent.Name == XmlNames2.TextBodyName)
             {
                 XElement elemXslt = Container.Element(XmlNames2.SourceName);
                 // At a non-default level, the element is enabled only when its source element

@@ -70,8 +70,8 @@ namespace ELVIVEX.Templater.Tests
             var tag = new XElement(XmlNames2.SourceName, new XAttribute("s_976", "3"));
             new XElement("root", list = new XElement(XmlNames2.ListName,
                 new XElement(XmlNames2.AttributeName, new XElement(XmlNames2.LinkName, path = new XElement(XmlNames2.PathName))),
-                new XElement(XmlNames2.NameAttribute, tag, container = new XElement(XmlNames2.DefaultName,
-                    src = new XElement(XmlNames2.SourceName), text = new XElement(XmlNames2.PackageName, "x")))));
+                new XElement(XmlNames2.TextBodyName, tag, container = new XElement(XmlNames2.ParagraphName,
+                    src = new XElement(XmlNames2.SourceName), text = new XElement(XmlNames2.TextName, "x")))));
             Func<Level, XmlSettingsReader> read = level => new XmlSettingsReader(text, null, null, level);
             var r = read(Level.TEXT);
             Assert.True(r.IsEnabled && r.HasNoKeys);
@@ -98,7 +98,7 @@ namespace ELVIVEX.Templater.Tests
             Assert.False(r.HasNoKeys);
 
             XElement group, cell;
-            var table = new XElement(XmlNames2.WidthName, group = new XElement(XmlNames2.IdName, cell = new XElement(XmlNames2.PackageName)));
+            var table = new XElement(XmlNames2.TableName, group = new XElement(XmlNames2.RowName, cell = new XElement(XmlNames2.TextName)));
             r = new XmlSettingsReader(cell, null, null, Level.TEXT);
             Assert.Same(group, r.Group);
             Assert.Same(table, r.Item);
@@ -113,7 +113,7 @@ namespace ELVIVEX.Templater.Tests
             return r;
         }
 
-        static XElement T(string text) { return new XElement(XmlNames2.PackageName, text); }
+        static XElement T(string text) { return new XElement(XmlNames2.TextName, text); }
 
         [Fact]
         public void RendererFindsTheTagAcrossFragments()
@@ -133,17 +133,17 @@ namespace ELVIVEX.Templater.Tests
         public void RendererWritesLinesAsRunsWithTheirFormatting()
         {
             var t = T("[[a]]");
-            var p = new XElement("p", new XElement(XmlNames2.RootName, new XAttribute("lang", "x"), new XElement(XmlNames2.TargetName, "b"), t));
+            var p = new XElement("p", new XElement(XmlNames2.RunName, new XAttribute("lang", "x"), new XElement(XmlNames2.RunPropertiesName, "b"), t));
             Render("[a]", 0, "L1\r\nL2\nL3", null, null, t);
-            Assert.Equal(new[] { XmlNames2.RootName, XmlNames2.TitleName, XmlNames2.RootName, XmlNames2.TitleName, XmlNames2.RootName }, p.Elements().Select(e => e.Name));
-            Assert.Equal(new[] { "bL1", "bL2", "bL3" }, p.Elements(XmlNames2.RootName).Select(e => e.Value));
+            Assert.Equal(new[] { XmlNames2.RunName, XmlNames2.BreakName, XmlNames2.RunName, XmlNames2.BreakName, XmlNames2.RunName }, p.Elements().Select(e => e.Name));
+            Assert.Equal(new[] { "bL1", "bL2", "bL3" }, p.Elements(XmlNames2.RunName).Select(e => e.Value));
             Assert.Equal("x", (string)p.Elements().Last().Attribute("lang"));
             // text after the tag: the value is written as it stands
             t = T("[[a]] tail");
             Render("[a]", 0, "A\nB", null, null, t);
             Assert.Equal("A\nB tail", t.Value);
             object got = null;
-            var s = new SourceElement(T("s"), XmlNames2.StyleName, "[[a]]", v => got = v, null);
+            var s = new SourceElement(T("s"), XmlNames2.HyperlinkName, "[[a]]", v => got = v, null);
             Render("[a]", 0, "A\nB", null, null, s);
             Assert.Equal("A\nB", got);
         }
@@ -169,31 +169,31 @@ namespace ELVIVEX.Templater.Tests
         [Fact]
         public void SaveMergesMarkedCells()
         {
-            Func<string, XElement> c = mark => mark == "h" ? new XElement(XmlNames2.TypeName, new XAttribute(XmlNames2.LocaleName, "s_13682"))
-                : mark == "v" ? new XElement(XmlNames2.TypeName, new XAttribute(XmlNames2.CaptionName, "s_13682")) : new XElement(XmlNames2.TypeName);
-            Func<string[][], XElement> table = rows => new XElement(XmlNames2.WidthName,
-                new XElement(XmlNames2.HeightName, new XElement("g"), new XElement("g"), new XElement("g")),
-                rows.Select(row => new XElement(XmlNames2.IdName, row.Select(c))));
+            Func<string, XElement> c = mark => mark == "h" ? new XElement(XmlNames2.CellName, new XAttribute(XmlNames2.HorizontalMergeName, "s_13682"))
+                : mark == "v" ? new XElement(XmlNames2.CellName, new XAttribute(XmlNames2.VerticalMergeName, "s_13682")) : new XElement(XmlNames2.CellName);
+            Func<string[][], XElement> table = rows => new XElement(XmlNames2.TableName,
+                new XElement(XmlNames2.GridName, new XElement("g"), new XElement("g"), new XElement("g")),
+                rows.Select(row => new XElement(XmlNames2.RowName, row.Select(c))));
             var merge = typeof(PackageTemplate).GetMethod("MergeCells", BindingFlags.NonPublic | BindingFlags.Instance);
             var template = RuntimeHelpers.GetUninitializedObject(typeof(PackageTemplate));
             var t = table(new[] { new[] { "", "h", "h" }, new[] { "v", "" }, new[] { "v", "", "" } });
             merge.Invoke(template, new object[] { t });
-            var first = t.Descendants(XmlNames2.TypeName).First();
-            Assert.Equal(new[] { "3", "3" }, new[] { (string)first.Attribute(XmlNames2.ExtensionName), (string)first.Attribute(XmlNames2.FormatName) });
-            Assert.Equal(3, t.Elements(XmlNames2.IdName).ElementAt(1).Elements().Count());
-            Assert.DoesNotContain(t.Descendants(), e => e.Attribute(XmlNames2.LocaleName) != null || e.Attribute(XmlNames2.CaptionName) != null);
+            var first = t.Descendants(XmlNames2.CellName).First();
+            Assert.Equal(new[] { "3", "3" }, new[] { (string)first.Attribute(XmlNames2.ColumnSpanName), (string)first.Attribute(XmlNames2.RowSpanName) });
+            Assert.Equal(3, t.Elements(XmlNames2.RowName).ElementAt(1).Elements().Count());
+            Assert.DoesNotContain(t.Descendants(), e => e.Attribute(XmlNames2.HorizontalMergeName) != null || e.Attribute(XmlNames2.VerticalMergeName) != null);
             // a row longer than the grid leaves the whole table as it is
             t = table(new[] { new[] { "", "h", "" }, new[] { "", "", "", "" } });
             merge.Invoke(template, new object[] { t });
-            Assert.Null(t.Descendants(XmlNames2.TypeName).First().Attribute(XmlNames2.ExtensionName));
+            Assert.Null(t.Descendants(XmlNames2.CellName).First().Attribute(XmlNames2.ColumnSpanName));
         }
 
         [Fact]
         public void NullTableCellLeavesTheTagsCellUnmarked()
         {
             var text = T("[[a]]");
-            var cell = new XElement(XmlNames2.TypeName, text);
-            new XElement(XmlNames2.WidthName, new XElement(XmlNames2.HeightName, new XElement("g", new XAttribute("s_848", "1000"))), new XElement(XmlNames2.IdName, cell));
+            var cell = new XElement(XmlNames2.CellName, text);
+            new XElement(XmlNames2.TableName, new XElement(XmlNames2.GridName, new XElement("g", new XAttribute("s_848", "1000"))), new XElement(XmlNames2.RowName, cell));
             var template = RuntimeHelpers.GetUninitializedObject(typeof(PackageTemplate));
             typeof(PackageTemplate).GetField("_markedElements", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(template, new HashSet<XElement>());
             var data = new DataTable();
@@ -203,25 +203,25 @@ namespace ELVIVEX.Templater.Tests
             Render("[a]", 0, null, null, new[] { "s_14174" }, text).Render(data, (PackageTemplate)template);
             // The tag's cell holds the value and spans the null cell; it is not marked to merge into the cell before it.
             Assert.Equal(new[] { "v", "" }, cell.Parent.Elements().Select(c => c.Value));
-            Assert.Equal(("2", null), ((string)cell.Attribute(XmlNames2.ExtensionName), (string)cell.Attribute(XmlNames2.LocaleName)));
+            Assert.Equal(("2", null), ((string)cell.Attribute(XmlNames2.ColumnSpanName), (string)cell.Attribute(XmlNames2.HorizontalMergeName)));
 
             // A grid wider than the row (widened for another row) keeps its columns and widths.
             text = T("[[a]]");
-            var grid = new XElement(XmlNames2.HeightName, Enumerable.Range(0, 3).Select(i => new XElement("g", new XAttribute("s_848", "1000"))));
-            var table = new XElement(XmlNames2.WidthName, grid, new XElement(XmlNames2.IdName, new XElement(XmlNames2.TypeName, text)));
+            var grid = new XElement(XmlNames2.GridName, Enumerable.Range(0, 3).Select(i => new XElement("g", new XAttribute("s_848", "1000"))));
+            var table = new XElement(XmlNames2.TableName, grid, new XElement(XmlNames2.RowName, new XElement(XmlNames2.CellName, text)));
             data = new DataTable();
             data.Columns.Add("x");
             data.Columns.Add("y");
             data.Rows.Add("v", "w");
             Render("[a]", 0, null, null, null, text).Render(data, (PackageTemplate)template);
             Assert.Equal(new[] { "1000", "1000", "1000" }, grid.Elements().Select(g => (string)g.Attribute("s_848")));
-            Assert.Equal(new[] { "v", "w" }, table.Element(XmlNames2.IdName).Elements().Select(c => c.Value));
+            Assert.Equal(new[] { "v", "w" }, table.Element(XmlNames2.RowName).Elements().Select(c => c.Value));
             // A two-column array with no rows removes the tag's row, as a table with no rows does.
             text = T("[[a]]");
-            table = new XElement(XmlNames2.WidthName, new XElement(XmlNames2.HeightName, new XElement("g", new XAttribute("s_848", "1000"))), new XElement(XmlNames2.IdName, new XElement(XmlNames2.TypeName, text)));
+            table = new XElement(XmlNames2.TableName, new XElement(XmlNames2.GridName, new XElement("g", new XAttribute("s_848", "1000"))), new XElement(XmlNames2.RowName, new XElement(XmlNames2.CellName, text)));
             Render("[a]", 0, null, null, null, text).Render(new object[0, 2], (PackageTemplate)template);
-            Assert.Empty(table.Elements(XmlNames2.IdName));
-            Assert.Equal(2, table.Element(XmlNames2.HeightName).Elements().Count());
+            Assert.Empty(table.Elements(XmlNames2.RowName));
+            Assert.Equal(2, table.Element(XmlNames2.GridName).Elements().Count());
         }
 
         [Fact]
@@ -229,9 +229,9 @@ namespace ELVIVEX.Templater.Tests
         {
             // One tag in a table of page 1, and on page 2 in a table nested in a row and in the row below it.
             Func<XElement, XElement> frame = t => new XElement("d", new XElement("x", new XElement("x", new XElement("f", t))));
-            Func<object, XElement> row = c => new XElement(XmlNames2.IdName, new XElement(XmlNames2.TypeName, c));
-            var t1 = new XElement(XmlNames2.WidthName, row(T("[[a]]")));
-            var t2 = new XElement(XmlNames2.WidthName, row(new XElement(XmlNames2.WidthName, row(T("[[a]]")))), row(T("[[a]]")));
+            Func<object, XElement> row = c => new XElement(XmlNames2.RowName, new XElement(XmlNames2.CellName, c));
+            var t1 = new XElement(XmlNames2.TableName, row(T("[[a]]")));
+            var t2 = new XElement(XmlNames2.TableName, row(new XElement(XmlNames2.TableName, row(T("[[a]]")))), row(T("[[a]]")));
             var p = Package.Open(new MemoryStream(), FileMode.Create);
             var p1 = Part(p, "/ppt/p1.xml", "<x/>");
             var p2 = Part(p, "/ppt/p2.xml", "<x/>");
@@ -253,7 +253,7 @@ namespace ELVIVEX.Templater.Tests
             Assert.True(engine.Resize(new[] { "a" }, 2));
             Assert.Equal(2, t1.Elements().Count());
             // page 2 copies its two rows, the first holding the nested table, after the second
-            Assert.Equal(new[] { 1, 0, 1, 0 }, t2.Elements().Select(r => r.Descendants(XmlNames2.WidthName).Count()));
+            Assert.Equal(new[] { 1, 0, 1, 0 }, t2.Elements().Select(r => r.Descendants(XmlNames2.TableName).Count()));
         }
     }
 }
