@@ -278,25 +278,25 @@ namespace Templating
             {
                 return;
             }
-            var hasAltText = ContainsName(StringTable.jbq(14174));
-            var keepSize = ContainsName(StringTable.jbq(18890));
-            if (!hasAltText && !keepSize)
+            var mergeColumns = ContainsName(StringTable.jbq(14174));
+            var mergeRows = ContainsName(StringTable.jbq(18890));
+            if (!mergeColumns && !mergeRows)
             {
                 return;
             }
-            var row = PackageHelper.FindAncestor(Context.Root, XmlNames2.CellName);
-            if (row == null)
+            var cell = PackageHelper.FindAncestor(Context.Root, XmlNames2.CellName);
+            if (cell == null)
             {
                 return;
             }
-            if (hasAltText)
+            if (mergeColumns)
             {
-                row.SetAttributeValue(XmlNames2.HorizontalMergeName, StringTable.jbq(13682));
+                cell.SetAttributeValue(XmlNames2.HorizontalMergeName, StringTable.jbq(13682));
                 template.MarkProtected(Context.Item);
             }
-            if (keepSize)
+            if (mergeRows)
             {
-                row.SetAttributeValue(XmlNames2.VerticalMergeName, StringTable.jbq(13682));
+                cell.SetAttributeValue(XmlNames2.VerticalMergeName, StringTable.jbq(13682));
                 template.MarkProtected(Context.Item);
             }
         }
@@ -411,9 +411,9 @@ namespace Templating
 
         bool RenderTable(XElement[] targets, DataTable table, PackageTemplate template)
         {
-            var hasAltText = Context.Item != null && ContainsName(StringTable.jbq(14174));
-            var keepSize = Context.Item != null && ContainsName(StringTable.jbq(18890));
-            Action<XElement, XElement, int> fill = (cell, row, index) => RenderTableRows(table, cell, row, index, template, hasAltText, keepSize);
+            var mergeColumns = Context.Item != null && ContainsName(StringTable.jbq(14174));
+            var mergeRows = Context.Item != null && ContainsName(StringTable.jbq(18890));
+            Action<XElement, XElement, int> fill = (cell, row, index) => RenderTableRows(table, cell, row, index, template, mergeColumns, mergeRows);
             return ExpandTable(targets, table.Columns.Count, fill, template);
         }
 
@@ -421,9 +421,9 @@ namespace Templating
         {
             var rowCount = rows.Length;
             var columnCount = rowCount > 0 ? rows[0].GetLength(0) : columns;
-            var useDenseLayout = Context.Item != null && ContainsName(StringTable.jbq(14174));
-            var useSparseLayout = Context.Item != null && ContainsName(StringTable.jbq(18890));
-            Action<XElement, XElement, int> fill = (cell, row, index) => RenderArrayRows(rows, rowCount, columnCount, row, index, template, useDenseLayout, useSparseLayout);
+            var mergeColumns = Context.Item != null && ContainsName(StringTable.jbq(14174));
+            var mergeRows = Context.Item != null && ContainsName(StringTable.jbq(18890));
+            Action<XElement, XElement, int> fill = (cell, row, index) => RenderArrayRows(rows, rowCount, columnCount, row, index, template, mergeColumns, mergeRows);
             return ExpandTable(targets, columnCount, fill, template);
         }
 
@@ -485,7 +485,7 @@ namespace Templating
             return true;
         }
 
-        XElement RenderCell(XElement cell, PackageTemplate template, bool useDenseLayout, bool useSparseLayout, object value, int? columnSpan, int? rowSpan)
+        XElement RenderCell(XElement cell, PackageTemplate template, bool mergeColumns, bool mergeRows, object value, int? columnSpan, int? rowSpan)
         {
             // The next sibling is captured before rendering, because rendering can change the
             // cell's contents; the caller moves on to this captured cell.
@@ -494,11 +494,11 @@ namespace Templating
             {
                 // Span attributes are set only on cells that have a value. Merged-away cells stay
                 // null and are rendered empty.
-                if (useDenseLayout && columnSpan.HasValue)
+                if (mergeColumns && columnSpan.HasValue)
                 {
                     cell.SetAttributeValue(XmlNames2.ColumnSpanName, columnSpan.Value);
                 }
-                if (useSparseLayout && rowSpan.HasValue)
+                if (mergeRows && rowSpan.HasValue)
                 {
                     cell.SetAttributeValue(XmlNames2.RowSpanName, rowSpan.Value);
                 }
@@ -508,12 +508,12 @@ namespace Templating
         }
 
         // A table fills the rows like a jagged array of its rows' values; column names are not written.
-        void RenderTableRows(DataTable table, XElement cell, XElement row, int index, PackageTemplate template, bool useDenseLayout, bool useSparseLayout)
+        void RenderTableRows(DataTable table, XElement cell, XElement row, int index, PackageTemplate template, bool mergeColumns, bool mergeRows)
         {
-            RenderArrayRows(table.Rows.Cast<DataRow>().Select(it => (Array)it.ItemArray).ToArray(), table.Rows.Count, table.Columns.Count, row, index, template, useDenseLayout, useSparseLayout);
+            RenderArrayRows(table.Rows.Cast<DataRow>().Select(it => (Array)it.ItemArray).ToArray(), table.Rows.Count, table.Columns.Count, row, index, template, mergeColumns, mergeRows);
         }
 
-        void RenderArrayRows(Array[] rows, int rowCount, int columnCount, XElement row, int index, PackageTemplate template, bool useDenseLayout, bool useSparseLayout)
+        void RenderArrayRows(Array[] rows, int rowCount, int columnCount, XElement row, int index, PackageTemplate template, bool mergeColumns, bool mergeRows)
         {
             // Each AddAfterSelf copies the template row, so rowCount rows exist in total. With no
             // rows the template row is removed. Rows are then read through NextNode, so the copies
@@ -537,7 +537,7 @@ namespace Templating
                     // Horizontal merge: a cell with a value, or the first column, followed by null
                     // cells spans them. For example, [a, null, null, b] gives a span of 3 on a,
                     // then b.
-                    if (useDenseLayout
+                    if (mergeColumns
                         && (value != null || column == 0)
                         && column + 1 < columnCount
                         && PackageHelper.FromDbValue(values.GetValue(column + 1)) == null)
@@ -556,7 +556,7 @@ namespace Templating
                     int? rowSpan = null;
                     // Vertical merge follows the same rule down a column, using the next rows'
                     // values in that column.
-                    if (useSparseLayout
+                    if (mergeRows
                         && (value != null || rowIndex == 0)
                         && rowIndex + 1 < rowCount
                         && PackageHelper.FromDbValue(rows[rowIndex + 1].GetValue(column)) == null)
@@ -572,7 +572,7 @@ namespace Templating
                             rowSpan++;
                         }
                     }
-                    cell = RenderCell(cell, template, useDenseLayout, useSparseLayout, value, columnSpan, rowSpan);
+                    cell = RenderCell(cell, template, mergeColumns, mergeRows, value, columnSpan, rowSpan);
                 }
                 row = (XElement)row.NextNode;
             }
