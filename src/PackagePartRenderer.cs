@@ -226,7 +226,7 @@ namespace Templating
                 var array = value as Array;
                 if (array != null && array.Rank == 2)
                 {
-                    if (!RenderArrays(targets, (Array[])PackageHelper.SplitRows(array, array.GetLength(0), array.GetLength(1)), template, array.GetLength(1)))
+                    if (!RenderArrays(targets, PackageHelper.SplitRows(array, array.GetLength(0), array.GetLength(1)), template, array.GetLength(1)))
                     {
                         RenderText(targets, value.ToString());
                     }
@@ -464,7 +464,7 @@ namespace Templating
             }
             // Integer division: the width is truncated to a whole number before being split, so a
             // width of 2400 over 7 columns gives 342 each and the remainder is dropped.
-            size = (decimal)((int)size / total);
+            size = (int)size / total;
             width.Value = size.ToString();
             for (var i = 1; i < total; i++)
             {
@@ -510,7 +510,7 @@ namespace Templating
         // A table fills the rows like a jagged array of its rows' values; column names are not written.
         void RenderTableRows(DataTable table, XElement cell, XElement row, int index, PackageTemplate template, bool mergeColumns, bool mergeRows)
         {
-            RenderArrayRows(table.Rows.Cast<DataRow>().Select(it => (Array)it.ItemArray).ToArray(), table.Rows.Count, table.Columns.Count, row, index, template, mergeColumns, mergeRows);
+            RenderArrayRows(table.Rows.Cast<DataRow>().Select(it => it.ItemArray).ToArray(), table.Rows.Count, table.Columns.Count, row, index, template, mergeColumns, mergeRows);
         }
 
         void RenderArrayRows(Array[] rows, int rowCount, int columnCount, XElement row, int index, PackageTemplate template, bool mergeColumns, bool mergeRows)
