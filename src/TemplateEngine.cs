@@ -499,40 +499,40 @@ namespace Templating {
             // list[0] requires TakeTags to have filled the selection whenever it returns true.
             var part = list [0].Part;
 
-            var bit0 = list.Any (it => it.ContainsName(StringTable.jbq(14412)));
+            var complex = list.Any (it => it.ContainsName(StringTable.jbq(14412)));
             // A trim of -1 is used when clearing (count 0); otherwise scanning starts from the
             // current head.
-            var bit1 = ApplyAfter(tags, list, part, count == 0 ? -1 : 0);
+            var distinct = ApplyAfter(tags, list, part, count == 0 ? -1 : 0);
 
-            // When bit0 is set, no ancestors are collected, and roots stays null. The later checks
-            // read roots only when bit0 is false.
-            var roots = bit0 ? null : PackageHelper.ToDistinctSet(list, it => it.Context.Ancestor);
+            // When complex is set, no ancestors are collected, and roots stays null. The later checks
+            // read roots only when complex is false.
+            var roots = complex ? null : PackageHelper.ToDistinctSet(list, it => it.Context.Ancestor);
 
             if (count > 1)
                 TagHelper.CheckPositions(limit, list);
 
-            var nested = !bit0 && list.TrueForAll(it =>
+            var nested = !complex && list.TrueForAll(it =>
                 it.Context.IsEnabled || it.Context.Item != null || it.Context.Owner != null);
 
             // Fields under more than one ancestor with no trailing segments fall back to page
-            // duplication. The exception is when bit1 holds and one tag alone covers all those
+            // duplication. The exception is when distinct holds and one tag alone covers all those
             // ancestors.
-            if (!bit0 && nested && roots.Count > 1 && list.TrueForAll(it => !it.HasTrailingSegment())) {
-                bit0 = true;
-                if (bit1) {
+            if (!complex && nested && roots.Count > 1 && list.TrueForAll(it => !it.HasTrailingSegment())) {
+                complex = true;
+                if (distinct) {
                     foreach (var tag in tags) {
                         var hs = PackageHelper.ToDistinctSet(
                             list.FindAll(it => it.GetRequest().Extra == tag),
                             it => it.Context.Ancestor);
                         if (hs.IsProperSupersetOf(roots) || hs.SetEquals(roots)) {
-                            bit0 = false;
+                            complex = false;
                             break;
                         }
                     }
                 }
             }
 
-            if (!bit0 && nested) {
+            if (!complex && nested) {
                 var meta = StringTable.jbq(14374) + counter++;
                 var enabled = PackageHelper.ToDistinctSet(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
                 var items = PackageHelper.ToDistinctSet(list, it => it.Context.Owner != null ? null : it.Context.Item);
@@ -544,7 +544,7 @@ namespace Templating {
 
                 // Part names are shared only when more than one region is involved or the widened
                 // selection was distinct, and never when clearing.
-                var flag = owners.Count + enabled.Count + items.Count > 1 || bit1;
+                var flag = owners.Count + enabled.Count + items.Count > 1 || distinct;
                 if (flag && count > 0) {
                     foreach (var item in list) {
                         item.SetPartName(meta, tagMap [item.GetRequest().Extra]);
@@ -662,7 +662,7 @@ namespace Templating {
             }
 
             var meta_id = StringTable.jbq(14374) + counter++;
-            if (bit1 && count > 0) {
+            if (distinct && count > 0) {
                 foreach (var item in list) {
                     item.SetPartName(meta_id, tagMap [item.GetRequest().Extra]);
                 }
@@ -914,13 +914,13 @@ namespace Templating {
             // the original.
             var pos = nodes [nodes.Count-1];
 
-            var bit = false;
-            // Links are rewritten only when some style element in the range resolves to a
+            var hasLinks = false;
+            // Links are rewritten only when some hyperlink element in the range resolves to a
             // relationship target.
             foreach (var it in nodes.DescendantsAndSelf(XmlNames2.HyperlinkName)) {
                 var name = it.Attribute(PackageHelper.RelationshipName);
                 if (name != null && packageTemplate.GetRelationshipTarget(name.Value, part) != null) {
-                    bit = true;
+                    hasLinks = true;
                     break;
                 }
             }
@@ -931,7 +931,7 @@ namespace Templating {
                 pos.AddAfterSelf (nodes);
                 var item = pos.ElementsAfterSelf().Take(nodes.Count).ToList();
 
-                if (bit) {
+                if (hasLinks) {
                     packageTemplate.RewriteLinks(part, item);
                 }
 
