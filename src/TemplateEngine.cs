@@ -189,7 +189,7 @@ namespace Templating {
                     }
                 }
                 else if (it.Name == XmlNames2.ReferenceName) {
-                    var url = it.Attribute((XName) StringTable.jbq(10236));
+                    var url = it.Attribute(StringTable.jbq(10236));
                     if (url != null && TagHelper.IsTagMatch(url.Value, tagPattern)) {
                         var text = url.Value;
                         sb.Append(text);
@@ -266,7 +266,7 @@ namespace Templating {
             SlidingBuffer<PackagePartRenderer> list;
             return
                 !tagMap.TryGetValue(tag, out list) ? EmptyMetadata :
-                all ? (string[])list.NameList() :
+                all ? list.NameList() :
                 list.Available() == 0 ? EmptyMetadata :
                 list.Current().GetRequest().Arguments;
         }
