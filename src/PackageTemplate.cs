@@ -37,7 +37,7 @@ namespace Templating
 
         private readonly Dictionary<PackagePart, Dictionary<string, string>> _addedHyperlinks;
 
-        private readonly PartRewriter2 _rewriter;
+        private readonly EmbeddedWorkbookRewriter _rewriter;
 
         // The content types of the main parts that the constructor looks for (entries 34100 and 34268).
         private static readonly HashSet<string> _contentTypes = new HashSet<string> { StringTable.Get(34100), StringTable.Get(34268) };
@@ -88,7 +88,7 @@ namespace Templating
                 .Select(p => new PartDocument(p))
                 .ToList();
 
-            _rewriter = new PartRewriter2(StringTable.Get(29496), _document, store, _transformations, _contentRegex, cancellationToken, x, y, null);
+            _rewriter = new EmbeddedWorkbookRewriter(StringTable.Get(29496), _document, store, _transformations, _contentRegex, cancellationToken, x, y, null);
 
             var mainDoc = allContentParts.Find(it => it.Part.ContentType == StringTable.Get(34100));
             if (mainDoc == null)

@@ -192,7 +192,7 @@ namespace Templating
         private readonly PartDocument endNotesPart;
         internal readonly NumberingResolver Writer;
         private readonly Dictionary<string, string> renamedIds = new Dictionary<string, string>();
-        private readonly PartRewriter2 rewriter;
+        private readonly EmbeddedWorkbookRewriter rewriter;
         private readonly Dictionary<string, BookmarkRef> startNotes = new Dictionary<string, BookmarkRef>();
         private int lastStartNoteId;
         private readonly Dictionary<string, BookmarkRef> endNotes = new Dictionary<string, BookmarkRef>();
@@ -284,7 +284,7 @@ namespace Templating
             if (!parts.Contains(MainPart))
                 parts.Add(MainPart);
 
-            rewriter = new PartRewriter2(StringTable.jbq(43646), this.package, Relationships, mappedEvaluators,
+            rewriter = new EmbeddedWorkbookRewriter(StringTable.jbq(43646), this.package, Relationships, mappedEvaluators,
                 extraFieldDetector, cancellationToken, maxShapeId, processImageKbSize, processImage);
 
             startNotesPart = PartsOfType(StringTable.jbq(43658)).FirstOrDefault();

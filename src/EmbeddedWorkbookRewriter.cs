@@ -16,7 +16,7 @@ namespace Templating
     /// all back. Run ResolveRelatedPart first, then CopyEmbeddedParts, then FlushAllParts once at
     /// the end.
     /// </summary>
-    internal class PartRewriter2
+    internal class EmbeddedWorkbookRewriter
     {
         private readonly string          _handle;
         private readonly Package          _package;
@@ -36,7 +36,7 @@ namespace Templating
         /// </summary>
         private readonly Dictionary<Uri, PartContext>       _contexts                  = new Dictionary<Uri, PartContext>();
 
-        public PartRewriter2(string handle, Package package, RelationshipCache resolver,
+        public EmbeddedWorkbookRewriter(string handle, Package package, RelationshipCache resolver,
                              Func<object, string, string[], object>[] customCommands, Regex varPattern, CancellationToken dbCancellation,
                              int maxLoopTime, int defaultCommandTimeout, Func<XDocument, ImageInfo> chartOperation)
         {
