@@ -27,9 +27,9 @@ namespace Templating
         private readonly PartDocument _mainDocumentPart;
         private readonly List<PartDocument> _contentParts;
         private readonly Dictionary<PackagePart, PartDocument> _linkedParts;
-        private readonly XElement _documentRoot;
+        private readonly XElement _pageList;
         private readonly StringBuilder _scratch;
-        private int _maxDocPrId;
+        private int _maxPageId;
 
         internal readonly KeyValuePair<string, string>[] replacements;
 
@@ -98,10 +98,10 @@ namespace Templating
             }
 
             _mainDocumentPart = mainDoc;
-            _documentRoot = _mainDocumentPart.Document.Root.Element(XmlNames2.PageListName);
-            if (_documentRoot != null)
+            _pageList = _mainDocumentPart.Document.Root.Element(XmlNames2.PageListName);
+            if (_pageList != null)
             {
-                foreach (var page in _documentRoot.Elements(XmlNames2.PageName))
+                foreach (var page in _pageList.Elements(XmlNames2.PageName))
                 {
                     var relationshipId = page.Attribute(PackageHelper.RelationshipName);
                     // Page entries without a relationship id are skipped, and they also do not
@@ -115,8 +115,8 @@ namespace Templating
                         ? int.Parse(idAttribute.Value)
                         : 0;
 
-                    if (id > _maxDocPrId)
-                        _maxDocPrId = id;
+                    if (id > _maxPageId)
+                        _maxPageId = id;
 
                     var relationship = store.FindRelationship(_mainDocumentPart.Part, relationshipId.Value);
                     var targetUri = PackageHelper.ResolveRelative(_mainDocumentPart.Part.Uri, relationship.GetTargetUri());
@@ -310,7 +310,7 @@ namespace Templating
             var idx = _contentParts.IndexOf(pages[0]);
             var lastIdx = _contentParts.IndexOf(pages[pages.Count - 1]);
 
-            var elements = _documentRoot.Elements().ToList();
+            var elements = _pageList.Elements().ToList();
             for (var i = idx; i <= lastIdx; i++)
             {
                 var page = _contentParts[i];
@@ -355,7 +355,7 @@ namespace Templating
             // New pages are inserted after the last page of the group, and this position moves
             // forward after each round so the copies come out in order.
             var previousElement = index;
-            var el = _documentRoot.Elements().Skip(index).First();
+            var el = _pageList.Elements().Skip(index).First();
 
             for (var n = 0; n < count; n++)
             {
@@ -365,8 +365,8 @@ namespace Templating
                 {
                     // Each copy gets an id above every id seen so far, so the new page element
                     // never repeats an existing one.
-                    _maxDocPrId++;
-                    var storeItemId = _maxDocPrId.ToString();
+                    _maxPageId++;
+                    var pageId = _maxPageId.ToString();
 
                     var newPart = PackageHelper.CreateUniquePart(
                         _document,
@@ -387,7 +387,7 @@ namespace Templating
                     // onto that clone so later copies keep source order.
                     el.AddAfterSelf(el);
                     el = el.NextNode as XElement;
-                    el.SetAttributeValue(StringTable.Get(1514), storeItemId);
+                    el.SetAttributeValue(StringTable.Get(1514), pageId);
 
                     var rAttribute = store.AddRelationship(
                         _mainDocumentPart.Part,
