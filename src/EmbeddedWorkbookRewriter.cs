@@ -26,7 +26,7 @@ namespace Templating
         private readonly int               _maxLoopTime;
         private readonly int               _defaultCommandTimeout;
         private readonly Func<XDocument, ImageInfo> _chartOperation;
-        private readonly RelationshipCache          _contentTypeResolver;
+        private readonly RelationshipCache          _relationships;
 
         private readonly Dictionary<PartKey, SheetExpander> _srcWsReferencesToMappings = new Dictionary<PartKey, SheetExpander>();    //..//record already created expanders
         private readonly Dictionary<PartKey, Uri>           _srcWsReferencesToTgtUris  = new Dictionary<PartKey, Uri>();              //..//record already resolved embedded package paths
@@ -42,7 +42,7 @@ namespace Templating
         {
             _handle = handle;
             _package = package;
-            _contentTypeResolver = resolver;
+            _relationships = resolver;
             this.customCommands = customCommands;
             _varPattern = varPattern;
             _dbCancellation = dbCancellation;
@@ -58,19 +58,19 @@ namespace Templating
         /// </summary>
         public SheetExpander ResolveRelatedPart(XElement processedItem, PackagePart wsTemplatePart)
         {
-            XAttribute _instruction = processedItem.Attribute(PackageHelper.RelationshipName);
-            if (_instruction == null)
+            XAttribute relationshipAttribute = processedItem.Attribute(PackageHelper.RelationshipName);
+            if (relationshipAttribute == null)
                 return null;
 
-            string referenceValue = _instruction.Value;
-            RelationshipCache.Relationship templateRelationship = _contentTypeResolver.FindRelationship(wsTemplatePart, referenceValue);
+            string referenceValue = relationshipAttribute.Value;
+            RelationshipCache.Relationship templateRelationship = _relationships.FindRelationship(wsTemplatePart, referenceValue);
             if (templateRelationship == null)
                 return null;
 
-            PackagePart textOnlyOriginatingTemplatePart = _package.GetPart(PackageHelper.ResolveRelative(wsTemplatePart.Uri, templateRelationship.GetTargetUri()));
-            XDocument _ldata = PackageHelper.LoadDocument(textOnlyOriginatingTemplatePart);
+            PackagePart chartPart = _package.GetPart(PackageHelper.ResolveRelative(wsTemplatePart.Uri, templateRelationship.GetTargetUri()));
+            XDocument chartDocument = PackageHelper.LoadDocument(chartPart);
 
-            XElement dataElement = _ldata.Root.Element(XmlNames3.ExternalDataName);
+            XElement dataElement = chartDocument.Root.Element(XmlNames3.ExternalDataName);
             if (dataElement == null)
                 return null;
 
@@ -85,11 +85,11 @@ namespace Templating
             if (dataAttribute == null)
                 return null;
 
-            RelationshipCache.Relationship dataRelationship = _contentTypeResolver.FindRelationship(textOnlyOriginatingTemplatePart, dataAttribute.Value);
+            RelationshipCache.Relationship dataRelationship = _relationships.FindRelationship(chartPart, dataAttribute.Value);
             if (dataRelationship == null)
                 return null;
 
-            embeddedUri = PackageHelper.ResolveRelative(textOnlyOriginatingTemplatePart.Uri, dataRelationship.GetTargetUri());
+            embeddedUri = PackageHelper.ResolveRelative(chartPart.Uri, dataRelationship.GetTargetUri());
             // Recorded before the context is made, so CopyEmbeddedParts can later find the context
             // through this key.
             _srcWsReferencesToTgtUris.Add(key, embeddedUri);
@@ -101,7 +101,7 @@ namespace Templating
                 _contexts.Add(embeddedUri, context);
             }
 
-            SheetExpander refdXLItem = new SheetExpander(processedItem, textOnlyOriginatingTemplatePart, _ldata, context.Rewriter);
+            SheetExpander refdXLItem = new SheetExpander(processedItem, chartPart, chartDocument, context.Rewriter);
             // Add throws on a duplicate key; the earlier check on the URI dictionary keeps a key
             // from being added twice.
             _srcWsReferencesToMappings.Add(key, refdXLItem);
@@ -125,7 +125,7 @@ namespace Templating
                 if (!_srcWsReferencesToMappings.TryGetValue(key, out srcWsInfo))
                     continue;
 
-                RelationshipCache.Relationship templateRelationship = _contentTypeResolver.FindRelationship(srcWsPrnt, attribute.Value);
+                RelationshipCache.Relationship templateRelationship = _relationships.FindRelationship(srcWsPrnt, attribute.Value);
                 PackagePart clonedTemplatePart = PackageHelper.CreateUniquePart(_package, StringTable.Get(14782) + _handle + StringTable.Get(14788), StringTable.Get(1828), StringTable.Get(14806), StringTable.Get(12000), CompressionOption.Normal);
                 PackageHelper.SaveDocument(clonedTemplatePart, srcWsInfo.SheetDocument, _dbCancellation);
 
@@ -138,13 +138,13 @@ namespace Templating
                     // Takes 24 characters of the GUID text from offset 4 and removes the separator
                     // entries, giving an id that is unlikely to clash with one already in use.
                     relationshipId = StringTable.Get(11822) + Guid.NewGuid().ToString().Substring(4, 24).Replace(StringTable.Get(11828), "");
-                    _contentTypeResolver.AddRelationship(tgtWsPrnt, clonedTemplatePart.Uri.OriginalString, templateRelationship.Type, templateRelationship.TargetMode, relationshipId);
+                    _relationships.AddRelationship(tgtWsPrnt, clonedTemplatePart.Uri.OriginalString, templateRelationship.Type, templateRelationship.TargetMode, relationshipId);
                     attribute.Value = relationshipId;
                 }
                 else
                 {
                     relationshipId = attribute.Value;
-                    _contentTypeResolver.SetRelationshipTarget(tgtWsPrnt, relationshipId, clonedTemplatePart.Uri.OriginalString);
+                    _relationships.SetRelationshipTarget(tgtWsPrnt, relationshipId, clonedTemplatePart.Uri.OriginalString);
                 }
 
                 Uri embeddedUri = _srcWsReferencesToTgtUris[key];
@@ -163,9 +163,9 @@ namespace Templating
                 // alone, not by full path.
                 string embeddedFile = context.Uri.ToString().Split('/').LastOrDefault();
 
-                foreach (RelationshipCache.Relationship wsTemplatePart_n in _contentTypeResolver.GetRelationships(srcWsInfo.SheetPart))
+                foreach (RelationshipCache.Relationship chartRelationship in _relationships.GetRelationships(srcWsInfo.SheetPart))
                 {
-                    string templateToResolve = wsTemplatePart_n.Target;
+                    string templateToResolve = chartRelationship.Target;
 
                     // Relationships to the embedded workbook are pointed at the new copy and keep
                     // their old id, so references inside the chart part still resolve.
@@ -173,7 +173,7 @@ namespace Templating
                     {
                         if (templateToResolve.Split('/').Last() == embeddedFile)
                         {
-                            _contentTypeResolver.AddRelationship(clonedTemplatePart, clonedEmbeddedPart.Uri.OriginalString, wsTemplatePart_n.Type, wsTemplatePart_n.TargetMode, wsTemplatePart_n.Id);
+                            _relationships.AddRelationship(clonedTemplatePart, clonedEmbeddedPart.Uri.OriginalString, chartRelationship.Type, chartRelationship.TargetMode, chartRelationship.Id);
                             continue;
                         }
                     }
@@ -182,8 +182,8 @@ namespace Templating
                     // them with the original.
                     if (templateToResolve.EndsWith(StringTable.Get(12000), StringComparison.OrdinalIgnoreCase))
                     {
-                        PackagePart cloned_chartPart = _package.GetPart(PackageHelper.ResolveRelative(srcWsInfo.SheetPart.Uri, new Uri(wsTemplatePart_n.Target, UriKind.RelativeOrAbsolute)));
-                        string chartFile = Path.GetFileName(wsTemplatePart_n.Target);
+                        PackagePart cloned_chartPart = _package.GetPart(PackageHelper.ResolveRelative(srcWsInfo.SheetPart.Uri, new Uri(chartRelationship.Target, UriKind.RelativeOrAbsolute)));
+                        string chartFile = Path.GetFileName(chartRelationship.Target);
 
                         //..//package uris look like file paths but aren't (we need the bit before the part name)
                         string longChartPath = cloned_chartPart.Uri.ToString();
@@ -192,13 +192,13 @@ namespace Templating
                         // example "chart1.xml" becomes "chart1".
                         PackagePart cloned_chartData = PackageHelper.CreateUniquePart(_package, longChartPath.Substring(0, longChartPath.Length - chartFile.Length - 1), chartFile.Substring(0, chartFile.Length - 4), cloned_chartPart.ContentType, StringTable.Get(12000), CompressionOption.Normal);
                         PackageHelper.SaveDocument(cloned_chartData, PackageHelper.LoadDocument(cloned_chartPart), _dbCancellation);
-                        _contentTypeResolver.AddRelationship(clonedTemplatePart, cloned_chartData.Uri.ToString(), wsTemplatePart_n.Type, wsTemplatePart_n.TargetMode, wsTemplatePart_n.Id);
+                        _relationships.AddRelationship(clonedTemplatePart, cloned_chartData.Uri.ToString(), chartRelationship.Type, chartRelationship.TargetMode, chartRelationship.Id);
                     }
                     else
                     {
                         // All other targets are linked as they are, so the clone shares those
                         // parts with the original.
-                        _contentTypeResolver.AddRelationship(clonedTemplatePart, wsTemplatePart_n.Target, wsTemplatePart_n.Type, wsTemplatePart_n.TargetMode, wsTemplatePart_n.Id);
+                        _relationships.AddRelationship(clonedTemplatePart, chartRelationship.Target, chartRelationship.Type, chartRelationship.TargetMode, chartRelationship.Id);
                     }
                 }
 
