@@ -155,11 +155,11 @@ namespace Templating
 			private static Uri GetUri(PackagePart part)
 			{
 				string originalString = part.Uri.OriginalString;
-				int num = originalString.LastIndexOf('/');
-				string text = originalString.Substring(num + 1);
+				int slash = originalString.LastIndexOf('/');
+				string fileName = originalString.Substring(slash + 1);
 				// Builds the relationships part URI next to the part, e.g. "/word/document.xml"
 				// gives "/word/_rels/document.xml.rels".
-				return new Uri(originalString.Substring(0, num + 1) + "_rels/" + text + ".rels", UriKind.Relative);
+				return new Uri(originalString.Substring(0, slash + 1) + "_rels/" + fileName + ".rels", UriKind.Relative);
 			}
 
 			/// <summary>
@@ -239,12 +239,12 @@ namespace Templating
 				this.IsDirty = true;
 				// Candidate ids start at the list count plus one and go up until unused. With 3
 				// relationships and "r4" already taken, "r5" is chosen.
-				int num = 1;
+				int offset = 1;
 				if (id == null)
 				{
 					do
 					{
-						id = "r" + (this._rels.Count + num++);
+						id = "r" + (this._rels.Count + offset++);
 					}
 					while (this._existingIds.Contains(id));
 				}
