@@ -168,7 +168,7 @@ namespace Templating
 			/// </summary>
 			public void Save(CancellationToken cancellationToken)
 			{
-				if ((object)this._part == null)
+				if (this._part == null)
 				{
 					return;
 				}
@@ -217,7 +217,7 @@ namespace Templating
 				this.Document.Root.Add(rel.Element);
 				// The copy keeps the source's type, target and mode; only its id is replaced
 				// below.
-				XElement element = ((XContainer)rel.Element.Parent).LastNode as XElement;
+				XElement element = rel.Element.Parent.LastNode as XElement;
 				element.SetAttributeValue(StringTable.GetString(21050), newId);
 				// Recorded like a caller-given id, so later generated ids skip it.
 				this._existingIds.Add(newId);
@@ -230,7 +230,7 @@ namespace Templating
 			{
 				// With no relationships part yet, the part and an empty relationships root are
 				// created on first add.
-				if ((object)this._part == null)
+				if (this._part == null)
 				{
 					this._part = this._original.CreatePart(this._uri, StringTable.GetString(20888));
 					this._rels = new List<RelationshipCache.Relationship>();
