@@ -801,19 +801,19 @@ namespace Templating {
             var last = list [list.Count-1].Context.Group;
             // The enclosing TableName element is found before clearing, while first is still in
             // the tree.
-            var addrest = count == 0 ? PackageHelper.FindAncestor(first, XmlNames2.TableName) : null;
+            var table = count == 0 ? PackageHelper.FindAncestor(first, XmlNames2.TableName) : null;
 
             XmlDuplicate(meta, count,
                 first, last, meta_id, postfix, list, XmlSettingsReader.SettingsLevel.TEXT);
 
             // If the cleared element still has a RowName child, it is kept. Otherwise its KeyName
             // ancestor is cleared as well.
-            if (count == 0 && addrest != null) {
-                var t = addrest.Element(XmlNames2.RowName);
-                if (t != null)
+            if (count == 0 && table != null) {
+                var row = table.Element(XmlNames2.RowName);
+                if (row != null)
                     return;
 
-                var z = PackageHelper.FindAncestor(addrest, XmlNames2.KeyName);
+                var z = PackageHelper.FindAncestor(table, XmlNames2.KeyName);
                 if (z != null) {
                     XmlClear(new [] { z });
                 }
