@@ -647,9 +647,9 @@ namespace Templating {
                               select g.ToList()).ToList();
 
                 foreach (var ws in groups) {
-                    var place = XmlPlace(ws);
+                    var table = FindCommonTable(ws);
                     var all = ws.OrderBy(it => it.Context.Group, OrderComparer).ToList();
-                    var rows = place.Elements(XmlNames2.RowName).ToList();
+                    var rows = table.Elements(XmlNames2.RowName).ToList();
                     var firstGroup = all [0].Context.Group;
                     var lastGroup = all [all.Count-1].Context.Group;
                     // The start row matches the first group or contains it, as the end row does
@@ -779,7 +779,7 @@ namespace Templating {
         /// Returns the TableName ancestor common to every field, taking the last match in the first
         /// field's ancestor order. Returns null when no such ancestor is shared.
         /// </summary>
-        static XElement XmlPlace (List<PackagePartRenderer> list) {
+        static XElement FindCommonTable (List<PackagePartRenderer> list) {
             var roots = list [0].Context.Ancestors;
             roots = roots.FindAll (it => it.Name == XmlNames2.TableName);
 
