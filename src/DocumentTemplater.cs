@@ -597,7 +597,7 @@ namespace Templating
                         }
                     }
                 }
-                else if (element.Name == XmlNames3.XmlName29)
+                else if (element.Name == XmlNames3.DocProperties)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(10236), PackageHelper.ImageRelatedName);
                 }
@@ -646,7 +646,7 @@ namespace Templating
                 {
                     next = current.NextNode as XElement;
                     var properties = current.FirstNode as XElement;
-                    if (properties != null && properties.Name == XmlNames3.XmlName16 && properties.Element(XmlNames3.XmlName17) != null)
+                    if (properties != null && properties.Name == XmlNames3.ParagraphProperties && properties.Element(XmlNames3.SectionProperties) != null)
                     {
                         blockStart = current;
                         break;
@@ -668,7 +668,7 @@ namespace Templating
                             }
                             else if (child.Name == XmlNames3.Break)
                             {
-                                var kind = child.Attribute(XmlNames3.XmlName24);
+                                var kind = child.Attribute(XmlNames3.BreakType);
                                 if (kind != null && kind.Value == GetString(15200))
                                 {
                                     blockStart = current;
@@ -918,7 +918,7 @@ namespace Templating
                     // stops at the element before it so the document keeps its last section
                     // settings; an earlier paragraph with at most one run, holding nothing or just
                     // one element of the checked kind, is pulled into the range.
-                    if (end.Name == XmlNames3.XmlName17 && end != first && end == lastBodyElement)
+                    if (end.Name == XmlNames3.SectionProperties && end != first && end == lastBodyElement)
                     {
                         end = elements[elements.Count - 2];
                         var previous = first.PreviousNode as XElement;
@@ -1029,15 +1029,15 @@ namespace Templating
         {
             // Nothing is done when the removed range reached the end of the list or the last body
             // element is not section properties.
-            if (end == elements.Count || lastBodyElement.Name != XmlNames3.XmlName17) return;
+            if (end == elements.Count || lastBodyElement.Name != XmlNames3.SectionProperties) return;
             var section = lastBodyElement.Element(XmlNames3.XmlName19);
             if (section == null) return;
 
             for (var i = end; i < elements.Count; i++)
             {
-                var properties = elements[i].Element(XmlNames3.XmlName16);
+                var properties = elements[i].Element(XmlNames3.ParagraphProperties);
                 if (properties == null) continue;
-                var sectionProperties = properties.Element(XmlNames3.XmlName17);
+                var sectionProperties = properties.Element(XmlNames3.SectionProperties);
                 // A later section break still exists, so the final section keeps its own settings.
                 if (sectionProperties != null && sectionProperties.Element(XmlNames3.XmlName19) != null) return;
             }
@@ -1045,9 +1045,9 @@ namespace Templating
             XElement previous = null;
             for (var i = start - 1; previous == null && i >= 0; i--)
             {
-                var properties = elements[i].Element(XmlNames3.XmlName16);
+                var properties = elements[i].Element(XmlNames3.ParagraphProperties);
                 if (properties == null) continue;
-                var sectionProperties = properties.Element(XmlNames3.XmlName17);
+                var sectionProperties = properties.Element(XmlNames3.SectionProperties);
                 if (sectionProperties != null) previous = sectionProperties.Element(XmlNames3.XmlName19);
             }
             if (previous == null) return;
@@ -1165,23 +1165,23 @@ namespace Templating
                     current = current.NextNode as XElement;
                     if (numbering.GetNumId(current).Length == 0 && numbering.HasKnownNumbering(current))
                     {
-                        var properties = current.Element(XmlNames3.XmlName16);
+                        var properties = current.Element(XmlNames3.ParagraphProperties);
                         if (properties != null)
                         {
-                            var numbered = properties.Element(XmlNames3.XmlName21);
+                            var numbered = properties.Element(XmlNames3.NumberingProperties);
                             if (numbered != null)
                             {
-                                if (numbered.Element(XmlNames3.XmlName36) == null)
+                                if (numbered.Element(XmlNames3.NumId) == null)
                                 {
-                                    var reference = new XElement(XmlNames3.XmlName36);
+                                    var reference = new XElement(XmlNames3.NumId);
                                     reference.SetAttributeValue(XmlNames3.Val, style);
                                     numbered.Add(reference);
                                 }
                             }
                             else if (numbering.IsStyleLinked(current))
                             {
-                                numbered = new XElement(XmlNames3.XmlName21);
-                                var reference = new XElement(XmlNames3.XmlName36);
+                                numbered = new XElement(XmlNames3.NumberingProperties);
+                                var reference = new XElement(XmlNames3.NumId);
                                 reference.SetAttributeValue(XmlNames3.Val, style);
                                 numbered.Add(reference);
                                 properties.Add(numbered);

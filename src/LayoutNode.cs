@@ -126,9 +126,9 @@ namespace Templating
                 XElement last = Ancestors.FindLast(HasScopeName);
                 Details = last.Parent;
                 XElement settings = Details.Element(XmlNames3.XmlName64);
-                XElement entry = settings != null ? settings.Element(XmlNames3.XmlName65) : null;
-                XAttribute kindAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName66) : null;
-                XAttribute labelAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName67) : null;
+                XElement entry = settings != null ? settings.Element(XmlNames3.DataBinding) : null;
+                XAttribute kindAttribute = entry != null ? entry.Attribute(XmlNames3.XPath) : null;
+                XAttribute labelAttribute = entry != null ? entry.Attribute(XmlNames3.StoreItemId) : null;
                 XAttribute commentAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName68) : null;
                 // Kind, Label and Comment are set only when both the kind and label attributes
                 // exist; Comment may still be null.

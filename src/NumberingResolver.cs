@@ -42,7 +42,7 @@ namespace Templating
       if (numbering == null)
         return;
 
-      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.XmlName34))
+      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.NumberingInstance))
       {
         InstanceEntry instance = new InstanceEntry(element);
         // Entries without an id are not registered but still move the insertion anchor, so copies
@@ -60,7 +60,7 @@ namespace Templating
       // Keeps the last non-empty identifier in document order, not the largest. NextNsid skips
       // collisions.
       string lastNsid = string.Empty;
-      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.XmlName37))
+      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.AbstractNumbering))
       {
         AbstractEntry abstractEntry = new AbstractEntry(element);
         if (abstractEntry.Key.Length != 0)
@@ -75,10 +75,10 @@ namespace Templating
           }
         }
 
-        foreach (XElement level in element.Elements(XmlNames3.XmlName23))
+        foreach (XElement level in element.Elements(XmlNames3.Level))
         {
-          XAttribute levelAttribute = level.Attribute(XmlNames3.XmlName22);
-          XElement styleElement = level.Element(XmlNames3.XmlName18);
+          XAttribute levelAttribute = level.Attribute(XmlNames3.LevelIndex);
+          XElement styleElement = level.Element(XmlNames3.ParagraphStyle);
           if (levelAttribute != null && styleElement != null)
           {
             XAttribute styleValue = styleElement.Attribute(XmlNames3.Val);
@@ -108,19 +108,19 @@ namespace Templating
     /// </summary>
     private void LoadStyles(PartDocument document)
     {
-      foreach (XElement style in document.Document.Root.Elements(XmlNames3.XmlName31))
+      foreach (XElement style in document.Document.Root.Elements(XmlNames3.Style))
       {
-        XElement properties = style.Element(XmlNames3.XmlName16);
-        XAttribute styleId = (XAttribute) GetAttribute(style, XmlNames3.XmlName32);
+        XElement properties = style.Element(XmlNames3.ParagraphProperties);
+        XAttribute styleId = (XAttribute) GetAttribute(style, XmlNames3.StyleId);
         if (styleId != null && styleId.Value == (string) GetString(12302))
           hasListStyle = true;
         if (properties == null || styleId == null)
           continue;
 
-        XElement basedOn = style.Element(XmlNames3.XmlName39);
+        XElement basedOn = style.Element(XmlNames3.BasedOn);
         if (basedOn == null)
           continue;
-        XElement numbering = properties.Element(XmlNames3.XmlName21);
+        XElement numbering = properties.Element(XmlNames3.NumberingProperties);
         if (numbering == null)
           continue;
 
@@ -140,7 +140,7 @@ namespace Templating
           continue;
         }
 
-        XElement levelElement = (XElement) GetChildElement(numbering, XmlNames3.XmlName22);
+        XElement levelElement = (XElement) GetChildElement(numbering, XmlNames3.LevelIndex);
         if (levelElement != null)
         {
           XAttribute levelValue = (XAttribute) GetAttribute(levelElement, XmlNames3.Val);
@@ -149,7 +149,7 @@ namespace Templating
             level = new int?(parsed);
         }
 
-        XElement numIdElement = numbering.Element(XmlNames3.XmlName36);
+        XElement numIdElement = numbering.Element(XmlNames3.NumId);
         if (numIdElement != null)
         {
           XAttribute numIdValue = numIdElement.Attribute(XmlNames3.Val);
@@ -170,12 +170,12 @@ namespace Templating
     {
       if (paragraph == null)
         return false;
-      XElement properties = paragraph.Element(XmlNames3.XmlName16);
+      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
       if (properties == null)
         return false;
-      if (properties.Element(XmlNames3.XmlName21) != null)
+      if (properties.Element(XmlNames3.NumberingProperties) != null)
         return true;
-      XElement style = properties.Element(XmlNames3.XmlName18);
+      XElement style = properties.Element(XmlNames3.ParagraphStyle);
       if (style == null)
         return false;
       XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.Val);
@@ -188,12 +188,12 @@ namespace Templating
     {
       if (paragraph == null)
         return false;
-      XElement properties = paragraph.Element(XmlNames3.XmlName16);
+      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
       if (properties == null)
         return false;
-      if ((XElement) GetChildElement(properties, XmlNames3.XmlName21) != null)
+      if ((XElement) GetChildElement(properties, XmlNames3.NumberingProperties) != null)
         return true;
-      XElement style = (XElement) GetChildElement(properties, XmlNames3.XmlName18);
+      XElement style = (XElement) GetChildElement(properties, XmlNames3.ParagraphStyle);
       if (style == null)
         return false;
       XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.Val);
@@ -216,13 +216,13 @@ namespace Templating
         return new int?();
       }
 
-      XElement properties = paragraph.Element(XmlNames3.XmlName16);
+      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
       if (properties != null)
       {
-        XElement numbering = properties.Element(XmlNames3.XmlName21);
+        XElement numbering = properties.Element(XmlNames3.NumberingProperties);
         if (numbering == null)
           return GetStyleLevel(properties);
-        XElement level = numbering.Element(XmlNames3.XmlName22);
+        XElement level = numbering.Element(XmlNames3.LevelIndex);
         if (level != null)
         {
           string text = level.Attribute(XmlNames3.Val).Value;
@@ -243,7 +243,7 @@ namespace Templating
 
     private int? GetStyleLevel(XElement properties)
     {
-      XElement style = properties.Element(XmlNames3.XmlName18);
+      XElement style = properties.Element(XmlNames3.ParagraphStyle);
       if (style == null)
         return new int?();
       XAttribute value = style.Attribute(XmlNames3.Val);
@@ -255,7 +255,7 @@ namespace Templating
 
     private string GetStyleNumId(XElement properties)
     {
-      XElement style = properties.Element(XmlNames3.XmlName18);
+      XElement style = properties.Element(XmlNames3.ParagraphStyle);
       if (style == null)
         return string.Empty;
       XAttribute value = style.Attribute(XmlNames3.Val);
@@ -269,11 +269,11 @@ namespace Templating
 
     public string GetNumId(XElement paragraph)
     {
-      XElement properties = paragraph.Element(XmlNames3.XmlName16);
-      XElement numbering = properties.Element(XmlNames3.XmlName21);
+      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
+      XElement numbering = properties.Element(XmlNames3.NumberingProperties);
       if (numbering == null)
         return string.Empty;
-      XElement numId = numbering.Element(XmlNames3.XmlName36);
+      XElement numId = numbering.Element(XmlNames3.NumId);
       if (numId == null)
         return string.Empty;
       return ((XAttribute) GetAttribute(numId, XmlNames3.Val)).Value;
@@ -284,11 +284,11 @@ namespace Templating
     /// </summary>
     public string GetParagraphStyleId(XElement paragraph)
     {
-      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.XmlName16);
-      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.XmlName21);
+      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.ParagraphProperties);
+      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.NumberingProperties);
       if (numbering != null)
       {
-        XElement numId = (XElement) GetChildElement(numbering, XmlNames3.XmlName36);
+        XElement numId = (XElement) GetChildElement(numbering, XmlNames3.NumId);
         if (numId != null)
           return (string) GetAttributeValue(GetAttribute(numId, XmlNames3.Val));
       }
@@ -298,13 +298,13 @@ namespace Templating
 
     public void SetNumId(XElement paragraph, int numId)
     {
-      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.XmlName16);
+      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.ParagraphProperties);
       if (properties == null)
         return;
-      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.XmlName21);
+      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.NumberingProperties);
       if (numbering == null)
         return;
-      XElement numIdElement = (XElement) GetChildElement(numbering, XmlNames3.XmlName36);
+      XElement numIdElement = (XElement) GetChildElement(numbering, XmlNames3.NumId);
       if (numIdElement == null)
         return;
       numIdElement.SetAttributeValue(XmlNames3.Val, (object) numId);
@@ -345,7 +345,7 @@ namespace Templating
           // Advancing the anchor makes the next copy land after this one, and makes the id set on
           // the next line apply to the copy.
           lastInstance = lastInstance.NextNode as XElement;
-          lastInstance.SetAttributeValue(XmlNames3.XmlName36, (object) newId);
+          lastInstance.SetAttributeValue(XmlNames3.NumId, (object) newId);
           if (copyAbstracts && abstractEntry != null)
           {
             int newAbstractId;
@@ -357,11 +357,11 @@ namespace Templating
               abstractMap[abstractEntry.Key] = newAbstractId;
               lastAbstract.AddAfterSelf((object) abstractEntry.Element4);
               lastAbstract = lastAbstract.NextNode as XElement;
-              lastAbstract.SetAttributeValue(XmlNames3.XmlName38, (object) newAbstractId);
+              lastAbstract.SetAttributeValue(XmlNames3.AbstractNumId, (object) newAbstractId);
               if (abstractEntry.StyleName.Length != 0)
               {
                 string nsid = NextNsid();
-                lastAbstract.Element(XmlNames3.XmlName40).SetAttributeValue(XmlNames3.Val, (object) nsid);
+                lastAbstract.Element(XmlNames3.Nsid).SetAttributeValue(XmlNames3.Val, (object) nsid);
               }
 
               // The copies are registered under their new keys so later lookups by the new ids
@@ -370,7 +370,7 @@ namespace Templating
               abstracts[copiedAbstract.Key] = copiedAbstract;
             }
 
-            lastInstance.Element(XmlNames3.XmlName38).SetAttributeValue(XmlNames3.Val, (object) newAbstractId);
+            lastInstance.Element(XmlNames3.AbstractNumId).SetAttributeValue(XmlNames3.Val, (object) newAbstractId);
           }
 
           InstanceEntry copiedInstance = new InstanceEntry(lastInstance);
@@ -480,7 +480,7 @@ namespace Templating
       public InstanceEntry(XElement element)
       {
         Element3 = element;
-        XAttribute id = (XAttribute) GetAttribute(element, XmlNames3.XmlName36);
+        XAttribute id = (XAttribute) GetAttribute(element, XmlNames3.NumId);
         if (id != null)
         {
           Key = (string) GetValue(id);
@@ -491,7 +491,7 @@ namespace Templating
           Key = string.Empty;
         }
 
-        XElement abstractElement = (XElement) GetElement(element, XmlNames3.XmlName38);
+        XElement abstractElement = (XElement) GetElement(element, XmlNames3.AbstractNumId);
         if (abstractElement == null)
         {
           AbstractKey = string.Empty;
@@ -533,7 +533,7 @@ namespace Templating
       public AbstractEntry(XElement element)
       {
         Element4 = element;
-        XAttribute id = element.Attribute(XmlNames3.XmlName38);
+        XAttribute id = element.Attribute(XmlNames3.AbstractNumId);
         if (id != null)
         {
           Key = (string) GetValue(id);
@@ -544,7 +544,7 @@ namespace Templating
           Key = string.Empty;
         }
 
-        XElement nsidElement = (XElement) GetElement(element, XmlNames3.XmlName40);
+        XElement nsidElement = (XElement) GetElement(element, XmlNames3.Nsid);
         if (nsidElement == null)
         {
           StyleName = string.Empty;

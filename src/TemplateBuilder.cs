@@ -75,7 +75,7 @@ namespace Templating
             {
                 Ordinal = ordinal;
                 this.element = element;
-                IdAttribute = element.Attribute(XmlNames3.XmlName45);
+                IdAttribute = element.Attribute(XmlNames3.Id);
                 Bookmarks = element.Descendants(XmlNames3.Text).ToArray();
             }
 
@@ -88,7 +88,7 @@ namespace Templating
                 // The copy is read back through LastNode because Add returns nothing. This relies
                 // on Add having appended the copy at the end.
                 var copy = element.Parent.LastNode as XElement;
-                copy.SetAttributeValue(XmlNames3.XmlName45, total);
+                copy.SetAttributeValue(XmlNames3.Id, total);
                 return new BookmarkRef(total, copy);
             }
         }
@@ -148,14 +148,14 @@ namespace Templating
             {
                 foreach (var bookmark in bookmarks)
                 {
-                    var attr = bookmark.Attribute(XmlNames3.XmlName45);
+                    var attr = bookmark.Attribute(XmlNames3.Id);
                     int mapId = -1;
                     // When parsing fails, int.TryParse sets mapId to 0. Only a missing attribute
                     // keeps the -1 group, and it is added so the group can be given new ids.
                     if (attr != null)
                         int.TryParse(attr.Value, out mapId);
                     else
-                        bookmark.Add(attr = new XAttribute(XmlNames3.XmlName45, mapId));
+                        bookmark.Add(attr = new XAttribute(XmlNames3.Id, mapId));
                     BookmarkSpan span;
                     if (!mapping.TryGetValue(mapId, out span))
                         mapping[mapId] = span = new BookmarkSpan();
@@ -221,7 +221,7 @@ namespace Templating
             // Main document kinds first, then the header, footer and numbering parts the constructor reads.
             priorityContentTypes = new List<string> { StringTable.jbq(45018), StringTable.jbq(45182), StringTable.jbq(44118), StringTable.jbq(44268), StringTable.jbq(45294) };
             // A paragraph holding one break of the kind FindBlockBoundary stops at.
-            separator = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.Run, new XElement(XmlNames3.Break, new XAttribute(XmlNames3.XmlName24, StringTable.jbq(15200)))));
+            separator = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.Run, new XElement(XmlNames3.Break, new XAttribute(XmlNames3.BreakType, StringTable.jbq(15200)))));
         }
 
         public TemplateBuilder(Package package, Func<object, string, string[], object>[] mappedEvaluators, Regex extraFieldDetector, CancellationToken cancellationToken, int maxShapeId, int processImageKbSize, Func<XDocument, ImageData> processImage)
@@ -315,8 +315,8 @@ namespace Templating
             }
             lastStartNoteId = IndexNotes(startNotesPart, startNotes);
             lastEndNoteId = IndexNotes(endNotesPart, endNotes);
-            startBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.XmlName43);
-            endBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.XmlName44);
+            startBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.BookmarkStart);
+            endBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.BookmarkEnd);
             if (BodyElement != null)
             {
                 hasLinkedControls = BodyElement.Descendants(XmlNames3.XmlName54).Any();
@@ -335,7 +335,7 @@ namespace Templating
             int max = 0;
             foreach (var element in part.Document.Root.Elements())
             {
-                var idAttribute = element.Attribute(XmlNames3.XmlName45);
+                var idAttribute = element.Attribute(XmlNames3.Id);
                 if (idAttribute == null)
                     continue;
                 string id = idAttribute.Value;
@@ -359,7 +359,7 @@ namespace Templating
 
         public BookmarkRef FindStartBookmark(XElement element)
         {
-            var idAttribute = element.Attribute(XmlNames3.XmlName45);
+            var idAttribute = element.Attribute(XmlNames3.Id);
             if (idAttribute == null)
                 return null;
             BookmarkRef result;
@@ -369,7 +369,7 @@ namespace Templating
 
         public BookmarkRef FindEndBookmark(XElement element)
         {
-            var idAttribute = element.Attribute(XmlNames3.XmlName45);
+            var idAttribute = element.Attribute(XmlNames3.Id);
             if (idAttribute == null)
                 return null;
             BookmarkRef result;
@@ -570,7 +570,7 @@ namespace Templating
                         var child = run.FirstNode as XElement;
                         if (child != null && child.Name == XmlNames3.Break)
                         {
-                            var type = child.Attribute(XmlNames3.XmlName24);
+                            var type = child.Attribute(XmlNames3.BreakType);
                             if (type != null && type.Value == StringTable.jbq(15200))
                                 return result;
                         }
@@ -596,7 +596,7 @@ namespace Templating
                 if (current != null && current.Name == XmlNames3.Paragraph)
                 {
                     var properties = current.FirstNode as XElement;
-                    if (properties != null && properties.Name == XmlNames3.XmlName16 && properties.Element(XmlNames3.XmlName17) != null)
+                    if (properties != null && properties.Name == XmlNames3.ParagraphProperties && properties.Element(XmlNames3.SectionProperties) != null)
                         return candidate;
                 }
                 if (forward)
@@ -619,7 +619,7 @@ namespace Templating
         private static int FindMaxDocPrId(XElement root, int current)
         {
             int max = current;
-            foreach (var element in root.Document.Descendants(XmlNames3.XmlName29))
+            foreach (var element in root.Document.Descendants(XmlNames3.DocProperties))
             {
                 var idAttribute = element.Attribute(StringTable.jbq(1514));
                 int value;
@@ -635,7 +635,7 @@ namespace Templating
             XElement start = null;
             XElement end = null;
             bool copySection = useBoundaries;
-            bool lastIsSection = lastBody.Name == XmlNames3.XmlName17;
+            bool lastIsSection = lastBody.Name == XmlNames3.SectionProperties;
             if (!useBoundaries)
             {
                 start = FindEnclosingBlock(first, false, limit);
@@ -701,7 +701,7 @@ namespace Templating
                 if (separate)
                     content[0] = separator;
                 if (copySection)
-                    content[content.Length - 2] = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.XmlName16, new XElement(lastBody)));
+                    content[content.Length - 2] = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.ParagraphProperties, new XElement(lastBody)));
                 content[content.Length - 1] = elements;
                 // The elements in the list still have parents, so AddAfterSelf inserts copies and
                 // leaves the originals in place. A null slot in content is ignored, which covers
@@ -822,10 +822,10 @@ namespace Templating
 
         private List<PathMatch> CollectPaths(List<XElement> elements)
         {
-            return (from element in elements.DescendantsAndSelf(XmlNames3.XmlName65)
-                    let store = element.Attribute(XmlNames3.XmlName67)
+            return (from element in elements.DescendantsAndSelf(XmlNames3.DataBinding)
+                    let store = element.Attribute(XmlNames3.StoreItemId)
                     where store != null
-                    let xpath = element.Attribute(XmlNames3.XmlName66)
+                    let xpath = element.Attribute(XmlNames3.XPath)
                     where xpath != null
                     let path = ResolvePath(store.Value, xpath.Value)
                     where path != null
@@ -837,8 +837,8 @@ namespace Templating
             foreach (var item in element.DescendantsAndSelf())
             {
                 var name = item.Name;
-                if (name == XmlNames3.XmlName29 || name == XmlNames3.XmlName49 || name == XmlNames3.XmlName50 || name == XmlNames3.Hyperlink
-                    || name == XmlNames3.ChartName || name == XmlNames3.XmlName54 || name == XmlNames3.XmlName43 || name == XmlNames3.XmlName44)
+                if (name == XmlNames3.DocProperties || name == XmlNames3.XmlName49 || name == XmlNames3.XmlName50 || name == XmlNames3.Hyperlink
+                    || name == XmlNames3.ChartName || name == XmlNames3.XmlName54 || name == XmlNames3.BookmarkStart || name == XmlNames3.BookmarkEnd)
                     return true;
             }
             return false;
@@ -853,7 +853,7 @@ namespace Templating
             RenewUniqueIds(elements);
             rewriter.CopyEmbeddedParts(elements, MainPart.Part, MainPart.Part);
             CloneNotes(elements);
-            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.XmlName29), lastId, MainPart.Part);
+            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.DocProperties), lastId, MainPart.Part);
             foreach (var link in elements.DescendantsAndSelf(XmlNames3.Hyperlink))
             {
                 var idAttribute = link.Attribute(PackageHelper.RelationshipName);
@@ -874,19 +874,19 @@ namespace Templating
             var prefixes = repeatMap.ToDictionary(
                 it => it.Key,
                 it => string.Concat(it.Value.Prefix.Substring(0, it.Value.Prefix.LastIndexOf('[') + 1), it.Value.Count + offset, StringTable.jbq(46)));
-            foreach (var element in elements.DescendantsAndSelf(XmlNames3.XmlName65))
+            foreach (var element in elements.DescendantsAndSelf(XmlNames3.DataBinding))
             {
-                var store = element.Attribute(XmlNames3.XmlName67);
+                var store = element.Attribute(XmlNames3.StoreItemId);
                 RepeatInfo info;
                 if (store == null || !repeatMap.TryGetValue(store.Value, out info))
                     continue;
-                var xpath = element.Attribute(XmlNames3.XmlName66);
+                var xpath = element.Attribute(XmlNames3.XPath);
                 // Only paths that start with the key's prefix (compared ordinally) are redirected.
                 // Other bindings in the copy keep their path.
                 if (xpath != null && xpath.Value.StartsWith(info.Prefix, StringComparison.Ordinal))
                 {
                     xpath.Value = prefixes[store.Value] + xpath.Value.Substring(info.Prefix.Length);
-                    var idElement = element.Parent.Element(XmlNames3.XmlName45);
+                    var idElement = element.Parent.Element(XmlNames3.Id);
                     if (idElement != null)
                         idElement.SetAttributeValue(XmlNames3.Val, idElement.GetHashCode());
                 }
@@ -904,7 +904,7 @@ namespace Templating
                     // all existing ones.
                     var copy = note.Clone(lastStartNoteId = lastStartNoteId + 1);
                     startNotes[copy.IdAttribute.Value] = copy;
-                    reference.SetAttributeValue(XmlNames3.XmlName45, copy.Ordinal);
+                    reference.SetAttributeValue(XmlNames3.Id, copy.Ordinal);
                 }
             }
             foreach (var reference in elements.DescendantsAndSelf(XmlNames3.XmlName50))
@@ -914,7 +914,7 @@ namespace Templating
                 {
                     var copy = note.Clone(lastEndNoteId = lastEndNoteId + 1);
                     endNotes[copy.IdAttribute.Value] = copy;
-                    reference.SetAttributeValue(XmlNames3.XmlName45, copy.Ordinal);
+                    reference.SetAttributeValue(XmlNames3.Id, copy.Ordinal);
                 }
             }
         }
@@ -939,7 +939,7 @@ namespace Templating
                 // still resolves.
                 Relationships.CopyRelationships(source.Part, part);
                 var document = new PartDocument(part);
-                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.XmlName29), lastId, part);
+                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.DocProperties), lastId, part);
                 // Adding the clone to parts means Render saves it.
                 parts.Add(document);
                 result[i] = document;
@@ -1029,7 +1029,7 @@ namespace Templating
             int max = -1;
             foreach (var element in root.Descendants(name))
             {
-                var idAttribute = element.Attribute(XmlNames3.XmlName45);
+                var idAttribute = element.Attribute(XmlNames3.Id);
                 if (idAttribute == null)
                     return -1;
                 int value;
@@ -1042,8 +1042,8 @@ namespace Templating
 
         private static void RenumberBookmarks(XElement body, int startMax, int endMax)
         {
-            var starts = body.Descendants(XmlNames3.XmlName43).ToList();
-            var ends = body.Descendants(XmlNames3.XmlName44).ToList();
+            var starts = body.Descendants(XmlNames3.BookmarkStart).ToList();
+            var ends = body.Descendants(XmlNames3.BookmarkEnd).ToList();
             // If both counts still equal the original sequential maximum plus one, no bookmarks
             // were added and the ids are left alone.
             if (startMax + 1 == starts.Count && endMax + 1 == ends.Count)
@@ -1057,9 +1057,9 @@ namespace Templating
                 {
                     var id = i.ToString();
                     if (starts.Count > i)
-                        starts[i].Attribute(XmlNames3.XmlName45).Value = id;
+                        starts[i].Attribute(XmlNames3.Id).Value = id;
                     if (ends.Count > i)
-                        ends[i].Attribute(XmlNames3.XmlName45).Value = id;
+                        ends[i].Attribute(XmlNames3.Id).Value = id;
                 }
                 return;
             }

@@ -23,7 +23,7 @@ namespace ELVIVEX.Templater.Tests
         static XElement E(XName name, params object[] content) { return new XElement(name, content); }
         static XAttribute V(object value) { return new XAttribute(X.Val, value); }
         static XElement P(XElement properties, string text = null) { return E(X.Paragraph, properties, text == null ? null : E(X.Run, E(X.Text, text))); }
-        static XElement Num(object level, object numId) { return E(X.XmlName16, E(X.XmlName21, E(X.XmlName22, V(level)), E(X.XmlName36, V(numId)))); }
+        static XElement Num(object level, object numId) { return E(X.ParagraphProperties, E(X.NumberingProperties, E(X.LevelIndex, V(level)), E(X.NumId, V(numId)))); }
         static XElement Cell(int width, string text) { return E(X.Cell, E(X.CellProperties, E(X.CellWidth, new XAttribute(X.Width, width))), P(null, text)); }
         static string[] Texts(XElement row) { return row.Elements(X.Cell).Select(c => c.Value).ToArray(); }
         static string Span(XElement cell) { var s = cell.Element(X.CellProperties).Element(X.GridSpan); return s == null ? null : s.Attribute(X.Val).Value; }
@@ -56,37 +56,37 @@ namespace ELVIVEX.Templater.Tests
         {
             var package = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
             var styles = Part(package, "styles", E("styles",
-                E(X.XmlName31, new XAttribute(X.XmlName32, "A"), Num(2, 5), E(X.XmlName39, V(StringTable.jbq(12324)))),
-                E(X.XmlName31, new XAttribute(X.XmlName32, "B"), E(X.XmlName16, E(X.XmlName21)), E(X.XmlName39, V("A"))),
-                E(X.XmlName31, new XAttribute(X.XmlName32, "C"), Num(1, 5), E(X.XmlName39, V("unknown"))),
-                E(X.XmlName31, new XAttribute(X.XmlName32, "D"), E(X.XmlName16, E(X.XmlName21, E(X.XmlName22, V(1)))), E(X.XmlName39, V(StringTable.jbq(12324))))));
+                E(X.Style, new XAttribute(X.StyleId, "A"), Num(2, 5), E(X.BasedOn, V(StringTable.jbq(12324)))),
+                E(X.Style, new XAttribute(X.StyleId, "B"), E(X.ParagraphProperties, E(X.NumberingProperties)), E(X.BasedOn, V("A"))),
+                E(X.Style, new XAttribute(X.StyleId, "C"), Num(1, 5), E(X.BasedOn, V("unknown"))),
+                E(X.Style, new XAttribute(X.StyleId, "D"), E(X.ParagraphProperties, E(X.NumberingProperties, E(X.LevelIndex, V(1)))), E(X.BasedOn, V(StringTable.jbq(12324))))));
             var numbering = Part(package, "numbering", E("numbering",
-                E(X.XmlName37, new XAttribute(X.XmlName38, 3), E(X.XmlName40, V("0000000A"))),
-                E(X.XmlName34, new XAttribute(X.XmlName36, 5), E(X.XmlName38, V(3))),
-                E(X.XmlName34, new XAttribute(X.XmlName36, 7), E(X.XmlName38, V(3)))));
+                E(X.AbstractNumbering, new XAttribute(X.AbstractNumId, 3), E(X.Nsid, V("0000000A"))),
+                E(X.NumberingInstance, new XAttribute(X.NumId, 5), E(X.AbstractNumId, V(3))),
+                E(X.NumberingInstance, new XAttribute(X.NumId, 7), E(X.AbstractNumId, V(3)))));
             var resolver = new NumberingResolver(numbering, new[] { styles }, CancellationToken.None);
             // B inherits A's list and level; C's base is unknown, so C is not a list style.
-            var byStyle = P(E(X.XmlName16, E(X.XmlName18, V("B"))));
+            var byStyle = P(E(X.ParagraphProperties, E(X.ParagraphStyle, V("B"))));
             Assert.True(resolver.HasKnownNumbering(byStyle) && resolver.IsStyleLinked(byStyle));
             Assert.Equal(2, resolver.ResolveNumId(byStyle));
             Assert.Equal("5", resolver.GetParagraphStyleId(byStyle));
-            Assert.False(resolver.HasKnownNumbering(P(E(X.XmlName16, E(X.XmlName18, V("C"))))));
+            Assert.False(resolver.HasKnownNumbering(P(E(X.ParagraphProperties, E(X.ParagraphStyle, V("C"))))));
             // Direct numbering wins over the style's.
             var direct = Num(1, 7);
-            direct.Add(E(X.XmlName18, V("B")));
+            direct.Add(E(X.ParagraphStyle, V("B")));
             var p1 = P(direct);
             Assert.Equal(1, resolver.ResolveNumId(p1));
             Assert.Equal("7", resolver.GetParagraphStyleId(p1));
             // A style giving only a level names no list, so renumbering passes its paragraphs by.
-            var levelOnly = P(E(X.XmlName16, E(X.XmlName18, V("D"))));
+            var levelOnly = P(E(X.ParagraphProperties, E(X.ParagraphStyle, V("D"))));
             // Copies get new lists: one per old list (max id 7 + 1, + 2), sharing one copied definition.
             XElement p2 = P(Num(0, 5)), p3 = P(Num(0, 5)), p4 = P(Num(0, 7));
             resolver.RenumberElements(new List<XElement> { p1, p2, levelOnly, p3, p4 }, true);
             Assert.Equal(new[] { "8", "9", "9", "8" }, new[] { p1, p2, p3, p4 }.Select(resolver.GetNumId));
             var root = numbering.Document.Root;
-            Assert.Equal(new[] { "5", "7", "8", "9" }, root.Elements(X.XmlName34).Select(n => n.Attribute(X.XmlName36).Value));
-            Assert.Equal(new[] { "3", "3", "4", "4" }, root.Elements(X.XmlName34).Select(n => n.Element(X.XmlName38).Attribute(X.Val).Value));
-            Assert.Equal(new[] { "3", "4" }, root.Elements(X.XmlName37).Select(n => n.Attribute(X.XmlName38).Value));
+            Assert.Equal(new[] { "5", "7", "8", "9" }, root.Elements(X.NumberingInstance).Select(n => n.Attribute(X.NumId).Value));
+            Assert.Equal(new[] { "3", "3", "4", "4" }, root.Elements(X.NumberingInstance).Select(n => n.Element(X.AbstractNumId).Attribute(X.Val).Value));
+            Assert.Equal(new[] { "3", "4" }, root.Elements(X.AbstractNumbering).Select(n => n.Attribute(X.AbstractNumId).Value));
         }
 
         [Fact]
@@ -107,13 +107,13 @@ namespace ELVIVEX.Templater.Tests
             // A bound scope gives kind, label and the derived name; without a label nothing is bound.
             XElement text = E(X.Text, "[[t]]"), inner = E(X.XmlName62, P(null, null));
             inner.Element(X.Paragraph).Add(E(X.Run, text));
-            var details = E("details", E(X.XmlName64, E(X.XmlName65, new XAttribute(X.XmlName66, "k"), new XAttribute(X.XmlName67, "l"))), inner);
+            var details = E("details", E(X.XmlName64, E(X.DataBinding, new XAttribute(X.XPath, "k"), new XAttribute(X.StoreItemId, "l"))), inner);
             var scope = E("scope", E(X.XmlName62, details));
             new XDocument(E("document", E(X.Body, scope)));
             node = new LayoutNode(text, null, null, Builder());
             Assert.Equal(new object[] { "k", "l", null, scope, details }, new object[] { node.Kind, node.Label, node.Comment, node.Scope, node.Details });
             Assert.Equal(new[] { StringTable.jbq(27702) + "kl" }, node.Names);
-            details.Element(X.XmlName64).Element(X.XmlName65).Attribute(X.XmlName67).Remove();
+            details.Element(X.XmlName64).Element(X.DataBinding).Attribute(X.StoreItemId).Remove();
             Assert.Null(new LayoutNode(text, new[] { "n" }, null, Builder()).Kind);
         }
 
@@ -173,8 +173,8 @@ namespace ELVIVEX.Templater.Tests
         {
             // Built without its constructor: the builder's main part and body, and the tag map Resize reads.
             var package = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
-            var section = P(E(X.XmlName16, E(X.XmlName17)));
-            var main = Part(package, "document", E("document", E(X.Body, P(null, "a"), section, P(null, "[[t]]"), P(null, "b"), section, E(X.XmlName17))));
+            var section = P(E(X.ParagraphProperties, E(X.SectionProperties)));
+            var main = Part(package, "document", E("document", E(X.Body, P(null, "a"), section, P(null, "[[t]]"), P(null, "b"), section, E(X.SectionProperties))));
             var builder = Builder();
             foreach (var (field, value) in new (string, object)[] { ("MainPart", main), ("BodyElement", main.Document.Root.Element(X.Body)), ("customParts", null) })
             {
