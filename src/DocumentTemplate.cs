@@ -250,7 +250,7 @@ namespace Templating
 			if (!mergeNulls && !spanNulls) {
 				return;
 			}
-			XElement cell = PackageHelper.FindAncestor(handlerInfo.Source, XmlNames3.Cell);
+			XElement cell = PackageHelper.FindAncestor(handlerInfo.Source, WordXmlNames.Cell);
 			if (cell == null) {
 				return;
 			}
@@ -299,9 +299,9 @@ namespace Templating
 			XElement last = scopeElements[0];
 			for (int i = 1; i < lines.Length; i++) {
 				string line = lines[i].TrimEnd('\r');
-				XElement lineBreak = new XElement(XmlNames3.Break);
+				XElement lineBreak = new XElement(WordXmlNames.Break);
 				last.AddAfterSelf(lineBreak);
-				XElement textElement = new XElement(XmlNames3.Text);
+				XElement textElement = new XElement(WordXmlNames.Text);
 				// Leading or trailing whitespace needs the space attribute or it would be dropped.
 				if (line.Length > 0 && (char.IsWhiteSpace(line[0]) || char.IsWhiteSpace(line[line.Length - 1]))) {
 					textElement.SetAttributeValue(PackageHelper.XmlSpace, StringTable.Get(21368));
@@ -334,13 +334,13 @@ namespace Templating
 			// hyperlink, or no such ancestor exists, the link is written as text.
 			while (!isSource
 				&& target.Parent != null
-				&& target.Name != XmlNames3.Hyperlink
-				&& target.Name != XmlNames3.Run
-				&& target.Parent.Name != XmlNames3.Paragraph
-				&& target.Parent.Name != XmlNames3.Hyperlink) {
+				&& target.Name != WordXmlNames.Hyperlink
+				&& target.Name != WordXmlNames.Run
+				&& target.Parent.Name != WordXmlNames.Paragraph
+				&& target.Parent.Name != WordXmlNames.Hyperlink) {
 				target = target.Parent;
 			}
-			if (isSource || target.Parent == null || target.Name == XmlNames3.Hyperlink || target.Parent.Name == XmlNames3.Hyperlink) {
+			if (isSource || target.Parent == null || target.Name == WordXmlNames.Hyperlink || target.Parent.Name == WordXmlNames.Hyperlink) {
 				ReplaceText(scopeElements, uri.ToString());
 				return;
 			}
@@ -348,7 +348,7 @@ namespace Templating
 			// The URI is escaped before it is placed into the XML markup.
 			string link = SecurityElement.Escape(uri.ToString());
 			XElement hyperlink = XElement.Parse(string.Concat(StringTable.Get(23732), link, StringTable.Get(23806), link, StringTable.Get(24088)));
-			if (target.Name == XmlNames3.Run) {
+			if (target.Name == WordXmlNames.Run) {
 				target.AddAfterSelf(hyperlink);
 			} else {
 				target.Add(hyperlink);
@@ -388,7 +388,7 @@ namespace Templating
 		private void InsertElements(XElement[] scopeElements, XElement[] elements)
 		{
 			PackageHelper.ReplaceInRuns(scopeElements, ContextName, string.Empty, true, buffer);
-			PackageHelper.InsertContent(scopeElements, elements, RequiredKeyPartNames, XmlNames3.Body, HasOption);
+			PackageHelper.InsertContent(scopeElements, elements, RequiredKeyPartNames, WordXmlNames.Body, HasOption);
 		}
 
 		private bool ProcessDataTable(XElement[] scopeElements, DataTable table)
@@ -425,27 +425,27 @@ namespace Templating
 			if (itemsCount == 0) {
 				return false;
 			}
-			XElement cell = PackageHelper.FindAncestor(scopeElements[0], XmlNames3.Cell);
-			XElement row = PackageHelper.FindAncestor(scopeElements[0], XmlNames3.Row);
-			XElement table = PackageHelper.FindAncestor(row, XmlNames3.Table);
+			XElement cell = PackageHelper.FindAncestor(scopeElements[0], WordXmlNames.Cell);
+			XElement row = PackageHelper.FindAncestor(scopeElements[0], WordXmlNames.Row);
+			XElement table = PackageHelper.FindAncestor(row, WordXmlNames.Table);
 			if (cell == null || row == null || table == null) {
 				return false;
 			}
-			XElement grid = table.Element(XmlNames3.Grid);
-			XElement properties = cell.Element(XmlNames3.CellProperties);
+			XElement grid = table.Element(WordXmlNames.Grid);
+			XElement properties = cell.Element(WordXmlNames.CellProperties);
 			if (grid == null || properties == null) {
 				return false;
 			}
-			XElement cellWidthElement = properties.Element(XmlNames3.CellWidth);
+			XElement cellWidthElement = properties.Element(WordXmlNames.CellWidth);
 			if (cellWidthElement == null) {
 				return false;
 			}
-			XAttribute testProp = cellWidthElement.Attribute(XmlNames3.Width);
+			XAttribute testProp = cellWidthElement.Attribute(WordXmlNames.Width);
 			decimal testNum;
 			if (testProp == null || !decimal.TryParse(testProp.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out testNum)) {
 				return false;
 			}
-			List<XElement> cells = row.Elements(XmlNames3.Cell).ToList();
+			List<XElement> cells = row.Elements(WordXmlNames.Cell).ToList();
 			int position = cells.IndexOf(cell);
 			if (itemsCount > 1) {
 				docBuilder.MarkChanged(table);
@@ -454,7 +454,7 @@ namespace Templating
 				// offset is the sum of the widths of the cells before this one, so it is the
 				// cell's left edge. For widths 500, 800, 1000 and position 2, offset is 1300.
 				for (int i = 0; i <= position; i++) {
-					XAttribute widthAttribute = cells[i].Element(XmlNames3.CellProperties)?.Element(XmlNames3.CellWidth)?.Attribute(XmlNames3.Width);
+					XAttribute widthAttribute = cells[i].Element(WordXmlNames.CellProperties)?.Element(WordXmlNames.CellWidth)?.Attribute(WordXmlNames.Width);
 					if (widthAttribute == null || !decimal.TryParse(widthAttribute.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out scanThis)) {
 						return false;
 					}
@@ -469,7 +469,7 @@ namespace Templating
 				// column where this cell starts. scan ends at that column's right edge.
 				for (; visitant < columns.Count && scan <= offset; visitant++) {
 					column = columns[visitant];
-					XAttribute columnWidth = column.Attribute(XmlNames3.Width);
+					XAttribute columnWidth = column.Attribute(WordXmlNames.Width);
 					decimal scanThisTo;
 					if (columnWidth == null || !decimal.TryParse(columnWidth.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out scanThisTo)) {
 						break;
@@ -525,7 +525,7 @@ namespace Templating
 			if (column == null) {
 				throw new ArgumentException(StringTable.Get(26932));
 			}
-			XAttribute attribute = column.Attribute(XmlNames3.Width);
+			XAttribute attribute = column.Attribute(WordXmlNames.Width);
 			decimal current;
 			if (attribute == null || !decimal.TryParse(attribute.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out current)) {
 				// A column without a parsable width stops the split and is returned unchanged.
@@ -539,7 +539,7 @@ namespace Templating
 					// throws.
 					return null;
 				}
-				attribute = column.Attribute(XmlNames3.Width);
+				attribute = column.Attribute(WordXmlNames.Width);
 				if (attribute == null || !decimal.TryParse(attribute.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out current)) {
 					return column;
 				}
@@ -548,9 +548,9 @@ namespace Templating
 				// The copy goes after the original. The original keeps the cut width and the copy
 				// takes the rest.
 				column.AddAfterSelf(column);
-				column.SetAttributeValue(XmlNames3.Width, width.ToString(CultureInfo.InvariantCulture));
+				column.SetAttributeValue(WordXmlNames.Width, width.ToString(CultureInfo.InvariantCulture));
 				column = (XElement)column.NextNode;
-				column.SetAttributeValue(XmlNames3.Width, (current - width).ToString(CultureInfo.InvariantCulture));
+				column.SetAttributeValue(WordXmlNames.Width, (current - width).ToString(CultureInfo.InvariantCulture));
 				return column;
 			}
 			// An exact fit consumes the whole column, so the next one is returned.
@@ -576,7 +576,7 @@ namespace Templating
 				}
 			}
 			// expand is false, so a nested table or array in a cell is written as text.
-			ProcessValueSubstitution(cell.Descendants(XmlNames3.Text).ToArray(), value, false);
+			ProcessValueSubstitution(cell.Descendants(WordXmlNames.Text).ToArray(), value, false);
 			return next;
 		}
 
@@ -586,7 +586,7 @@ namespace Templating
 		/// </summary>
 		private static void MergeWithAbove(XElement cell)
 		{
-			XElement properties = cell.Element(XmlNames3.CellProperties);
+			XElement properties = cell.Element(WordXmlNames.CellProperties);
 			if (properties == null) {
 				return;
 			}
@@ -598,19 +598,19 @@ namespace Templating
 			if (!isFirst) {
 				XElement above = previousRow.Elements(cell.Name).Skip(index).FirstOrDefault();
 				if (above != null) {
-					XElement aboveProperties = above.Element(XmlNames3.CellProperties);
+					XElement aboveProperties = above.Element(WordXmlNames.CellProperties);
 					// A cell above that is already marked keeps its mark, so a running merge is
 					// not restarted.
-					if (aboveProperties != null && aboveProperties.Element(XmlNames3.VerticalMerge) == null) {
-						aboveProperties.Add(new XElement(XmlNames3.VerticalMerge, new XAttribute(XmlNames3.Val, StringTable.Get(26996))));
+					if (aboveProperties != null && aboveProperties.Element(WordXmlNames.VerticalMerge) == null) {
+						aboveProperties.Add(new XElement(WordXmlNames.VerticalMerge, new XAttribute(WordXmlNames.Val, StringTable.Get(26996))));
 					}
 				}
 			}
-			if (properties.Element(XmlNames3.VerticalMerge) == null) {
+			if (properties.Element(WordXmlNames.VerticalMerge) == null) {
 				if (isFirst) {
-					properties.Add(new XElement(XmlNames3.VerticalMerge, new XAttribute(XmlNames3.Val, StringTable.Get(26996))));
+					properties.Add(new XElement(WordXmlNames.VerticalMerge, new XAttribute(WordXmlNames.Val, StringTable.Get(26996))));
 				} else {
-					properties.Add(new XElement(XmlNames3.VerticalMerge));
+					properties.Add(new XElement(WordXmlNames.VerticalMerge));
 				}
 			}
 		}
@@ -622,28 +622,28 @@ namespace Templating
 			if (previous == null || previous.Name != cell.Name) {
 				return false;
 			}
-			XElement previousProperties = previous.Element(XmlNames3.CellProperties);
-			XElement properties = cell.Element(XmlNames3.CellProperties);
+			XElement previousProperties = previous.Element(WordXmlNames.CellProperties);
+			XElement properties = cell.Element(WordXmlNames.CellProperties);
 			if (previousProperties == null || properties == null) {
 				return false;
 			}
-			XElement previousWidth = previousProperties.Element(XmlNames3.CellWidth);
-			XElement width = properties.Element(XmlNames3.CellWidth);
+			XElement previousWidth = previousProperties.Element(WordXmlNames.CellWidth);
+			XElement width = properties.Element(WordXmlNames.CellWidth);
 			if (previousWidth != null && width != null) {
 				// Widths are added so the row's total width stays the same.
-				int left = PackageHelper.ParseDigits(previousWidth.Attribute(XmlNames3.Width).Value);
-				int right = PackageHelper.ParseDigits(width.Attribute(XmlNames3.Width).Value);
-				previousWidth.SetAttributeValue(XmlNames3.Width, left + right);
+				int left = PackageHelper.ParseDigits(previousWidth.Attribute(WordXmlNames.Width).Value);
+				int right = PackageHelper.ParseDigits(width.Attribute(WordXmlNames.Width).Value);
+				previousWidth.SetAttributeValue(WordXmlNames.Width, left + right);
 			}
-			XElement previousSpan = previousProperties.Element(XmlNames3.GridSpan);
-			XElement span = properties.Element(XmlNames3.GridSpan);
+			XElement previousSpan = previousProperties.Element(WordXmlNames.GridSpan);
+			XElement span = properties.Element(WordXmlNames.GridSpan);
 			// A cell with no grid span counts as one column. For example, a previous cell without
 			// a span merging a cell with span 2 ends with span 3.
-			int spanCount = span != null ? PackageHelper.ParseDigits(span.Attribute(XmlNames3.Val).Value) : 1;
+			int spanCount = span != null ? PackageHelper.ParseDigits(span.Attribute(WordXmlNames.Val).Value) : 1;
 			if (previousSpan != null) {
-				previousSpan.SetAttributeValue(XmlNames3.Val, PackageHelper.ParseDigits(previousSpan.Attribute(XmlNames3.Val).Value) + spanCount);
+				previousSpan.SetAttributeValue(WordXmlNames.Val, PackageHelper.ParseDigits(previousSpan.Attribute(WordXmlNames.Val).Value) + spanCount);
 			} else {
-				previousProperties.Add(new XElement(XmlNames3.GridSpan, new XAttribute(XmlNames3.Val, spanCount + 1)));
+				previousProperties.Add(new XElement(WordXmlNames.GridSpan, new XAttribute(WordXmlNames.Val, spanCount + 1)));
 			}
 			cell.Remove();
 			return true;
@@ -662,7 +662,7 @@ namespace Templating
 			for (int x = 0; x < rowCount; x++) {
 				// The row is looked up again on each pass because FillCell can remove cells while
 				// merging.
-				cell = row.Elements(XmlNames3.Cell).Skip(index).First();
+				cell = row.Elements(WordXmlNames.Cell).Skip(index).First();
 				for (int column = 0; column < columnCount; column++) {
 					cell = FillCell(cell, mergeNulls, spanNulls, column == 0, data.GetValue(x, column));
 				}
@@ -680,7 +680,7 @@ namespace Templating
 				row.Remove();
 			}
 			foreach (Array values in data) {
-				cell = row.Elements(XmlNames3.Cell).Skip(index).First();
+				cell = row.Elements(WordXmlNames.Cell).Skip(index).First();
 				for (int column = 0; column < firstDimension; column++) {
 					cell = FillCell(cell, mergeNulls, spanNulls, column == 0, values.GetValue(column));
 				}

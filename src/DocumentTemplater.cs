@@ -17,7 +17,7 @@ namespace Templating
         private static readonly HashSet<XElement> EmptyElements = new HashSet<XElement>();
         private static readonly HashSet<SheetExpander> EmptySheets = new HashSet<SheetExpander>();
         private static readonly DocumentOrderComparer DocumentOrder = new DocumentOrderComparer();
-        private static readonly XElement EmptyParagraph = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.Run, new XElement(XmlNames3.Text)));
+        private static readonly XElement EmptyParagraph = new XElement(WordXmlNames.Paragraph, new XElement(WordXmlNames.Run, new XElement(WordXmlNames.Text)));
 
         private readonly TemplateBuilder builder;
         private readonly Func<object, string, string[], object>[] processors;
@@ -375,14 +375,14 @@ namespace Templating
             // Remaining tags are grouped by their nearest table, and each group repeats the rows
             // from its first to its last tag.
             var tagGroups = (from tag in found
-                             let top = tag.handlerInfo.Ancestors.Find(e => e.Name == XmlNames3.Table)
+                             let top = tag.handlerInfo.Ancestors.Find(e => e.Name == WordXmlNames.Table)
                              group tag by top into g
                              select g.ToList()).ToList();
             foreach (var tagGroup in tagGroups)
             {
                 var container = FindCommonRow(tagGroup);
                 tagGroup.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Body, right.handlerInfo.Body));
-                var rows = container.Elements(XmlNames3.Row).ToList();
+                var rows = container.Elements(WordXmlNames.Row).ToList();
                 var firstBody = tagGroup[0].handlerInfo.Body;
                 var lastBody = tagGroup[tagGroup.Count - 1].handlerInfo.Body;
                 var firstRow = rows.Find(e => e == firstBody || e.Descendants().Contains(firstBody));
@@ -522,13 +522,13 @@ namespace Templating
             // reference to its element, so the pattern can match tags that span several runs.
             foreach (var element in roots.Descendants())
             {
-                if (element.Name == XmlNames3.Text)
+                if (element.Name == WordXmlNames.Text)
                 {
                     var value = element.Value;
                     text.Append(value);
                     refs.Add(new ElementRef(element, value));
                 }
-                else if (element.Name == XmlNames3.Hyperlink)
+                else if (element.Name == WordXmlNames.Hyperlink)
                 {
                     var attribute = element.Attribute(PackageHelper.RelationshipName);
                     if (attribute != null)
@@ -554,13 +554,13 @@ namespace Templating
                             }
                         }
                     }
-                    AddAttributeTag(refs, text, element, XmlNames3.XmlName47, element.Name);
+                    AddAttributeTag(refs, text, element, WordXmlNames.XmlName47, element.Name);
                 }
-                else if (element.Name == XmlNames3.XmlName7)
+                else if (element.Name == WordXmlNames.XmlName7)
                 {
-                    AddAttributeTag(refs, text, element, XmlNames3.XmlName8, element.Name);
+                    AddAttributeTag(refs, text, element, WordXmlNames.XmlName8, element.Name);
                 }
-                else if (element.Name == XmlNames3.XmlName9)
+                else if (element.Name == WordXmlNames.XmlName9)
                 {
                     var value = element.Value;
                     text.Append(value);
@@ -576,12 +576,12 @@ namespace Templating
                     else if (prefix == null && startMarker != null && element.Value.StartsWith(GetString(15142), StringComparison.Ordinal) && element.Parent != null)
                     {
                         var container = element.Parent.Parent;
-                        if (container != null && container.Name == XmlNames3.Hyperlink && container.Attribute(XmlNames3.XmlName48) != null
+                        if (container != null && container.Name == WordXmlNames.Hyperlink && container.Attribute(WordXmlNames.XmlName48) != null
                             || PackageHelper.FindAncestor(element, startMarker.Name) == startMarker)
                             endMarkers.Add(element);
                     }
                 }
-                else if (element.Name == XmlNames3.ChartName)
+                else if (element.Name == WordXmlNames.ChartName)
                 {
                     var sheet = builder.ResolveFormat(element);
                     if (sheet != null)
@@ -597,29 +597,29 @@ namespace Templating
                         }
                     }
                 }
-                else if (element.Name == XmlNames3.DocProperties)
+                else if (element.Name == WordXmlNames.DocProperties)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(10236), PackageHelper.ImageRelatedName);
                 }
-                else if (element.Name == XmlNames3.XmlName56)
+                else if (element.Name == WordXmlNames.XmlName56)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(15164), element.Name);
                 }
-                else if (element.Name == XmlNames3.XmlName54)
+                else if (element.Name == WordXmlNames.XmlName54)
                 {
                     AddAttributeTag(refs, text, element, (XName)GetString(15180), element.Name);
                 }
-                else if (element.Name == XmlNames3.XmlName49)
+                else if (element.Name == WordXmlNames.XmlName49)
                 {
                     AddBookmarkTag(refs, text, element, builder.FindStartBookmark(element));
                 }
-                else if (element.Name == XmlNames3.XmlName50)
+                else if (element.Name == WordXmlNames.XmlName50)
                 {
                     AddBookmarkTag(refs, text, element, builder.FindEndBookmark(element));
                 }
-                else if (element.Name == XmlNames3.XmlName51 || element.Name == XmlNames3.XmlName52)
+                else if (element.Name == WordXmlNames.XmlName51 || element.Name == WordXmlNames.XmlName52)
                 {
-                    AddAttributeTag(refs, text, element, XmlNames3.Val, element.Name);
+                    AddAttributeTag(refs, text, element, WordXmlNames.Val, element.Name);
                 }
             }
 
@@ -642,23 +642,23 @@ namespace Templating
                 // the kinds checked here, or text.
                 blockStart = first.NextNode as XElement ?? first;
                 XElement next;
-                for (var current = blockStart; current != null && current.Name == XmlNames3.Paragraph; current = next)
+                for (var current = blockStart; current != null && current.Name == WordXmlNames.Paragraph; current = next)
                 {
                     next = current.NextNode as XElement;
                     var properties = current.FirstNode as XElement;
-                    if (properties != null && properties.Name == XmlNames3.ParagraphProperties && properties.Element(XmlNames3.SectionProperties) != null)
+                    if (properties != null && properties.Name == WordXmlNames.ParagraphProperties && properties.Element(WordXmlNames.SectionProperties) != null)
                     {
                         blockStart = current;
                         break;
                     }
-                    foreach (var run in current.Elements(XmlNames3.Run))
+                    foreach (var run in current.Elements(WordXmlNames.Run))
                     {
                         var child = run.FirstNode as XElement;
                         if (child != null)
                         {
-                            if (child.Name == XmlNames3.XmlName26)
+                            if (child.Name == WordXmlNames.XmlName26)
                             {
-                                var kind = child.Attribute(XmlNames3.XmlName27);
+                                var kind = child.Attribute(WordXmlNames.XmlName27);
                                 if (kind != null && kind.Value == GetString(15190))
                                 {
                                     blockStart = current;
@@ -666,9 +666,9 @@ namespace Templating
                                     break;
                                 }
                             }
-                            else if (child.Name == XmlNames3.Break)
+                            else if (child.Name == WordXmlNames.Break)
                             {
-                                var kind = child.Attribute(XmlNames3.BreakType);
+                                var kind = child.Attribute(WordXmlNames.BreakType);
                                 if (kind != null && kind.Value == GetString(15200))
                                 {
                                     blockStart = current;
@@ -677,7 +677,7 @@ namespace Templating
                                 }
                             }
                         }
-                        if (run.Element(XmlNames3.Text) != null)
+                        if (run.Element(WordXmlNames.Text) != null)
                         {
                             next = null;
                             break;
@@ -918,17 +918,17 @@ namespace Templating
                     // stops at the element before it so the document keeps its last section
                     // settings; an earlier paragraph with at most one run, holding nothing or just
                     // one element of the checked kind, is pulled into the range.
-                    if (end.Name == XmlNames3.SectionProperties && end != first && end == lastBodyElement)
+                    if (end.Name == WordXmlNames.SectionProperties && end != first && end == lastBodyElement)
                     {
                         end = elements[elements.Count - 2];
                         var previous = first.PreviousNode as XElement;
-                        if (previous != null && previous.Elements(XmlNames3.Run).Count() < 2)
+                        if (previous != null && previous.Elements(WordXmlNames.Run).Count() < 2)
                         {
-                            var run = previous.Element(XmlNames3.Run);
+                            var run = previous.Element(WordXmlNames.Run);
                             if (run != null)
                             {
                                 var children = run.Elements().ToList();
-                                if (children.Count == 0 || children.Count == 1 && children[0].Name == XmlNames3.Break)
+                                if (children.Count == 0 || children.Count == 1 && children[0].Name == WordXmlNames.Break)
                                     first = previous;
                             }
                             else
@@ -985,7 +985,7 @@ namespace Templating
 
         private static bool IsSectionElement(XElement element)
         {
-            return element.Name == XmlNames3.XmlName53 || element.Name == XmlNames3.XmlName28;
+            return element.Name == WordXmlNames.XmlName53 || element.Name == WordXmlNames.XmlName28;
         }
 
         /// <summary>
@@ -1011,7 +1011,7 @@ namespace Templating
             for (var i = ancestors.Count - 1; i >= 0; i--)
             {
                 var candidate = ancestors[i];
-                if (candidate.Name != XmlNames3.XmlName63) continue;
+                if (candidate.Name != WordXmlNames.XmlName63) continue;
                 var shared = true;
                 for (var j = 1; shared && j < found.Count; j++)
                     shared = found[j].handlerInfo.Ancestors.Contains(candidate);
@@ -1029,31 +1029,31 @@ namespace Templating
         {
             // Nothing is done when the removed range reached the end of the list or the last body
             // element is not section properties.
-            if (end == elements.Count || lastBodyElement.Name != XmlNames3.SectionProperties) return;
-            var section = lastBodyElement.Element(XmlNames3.XmlName19);
+            if (end == elements.Count || lastBodyElement.Name != WordXmlNames.SectionProperties) return;
+            var section = lastBodyElement.Element(WordXmlNames.XmlName19);
             if (section == null) return;
 
             for (var i = end; i < elements.Count; i++)
             {
-                var properties = elements[i].Element(XmlNames3.ParagraphProperties);
+                var properties = elements[i].Element(WordXmlNames.ParagraphProperties);
                 if (properties == null) continue;
-                var sectionProperties = properties.Element(XmlNames3.SectionProperties);
+                var sectionProperties = properties.Element(WordXmlNames.SectionProperties);
                 // A later section break still exists, so the final section keeps its own settings.
-                if (sectionProperties != null && sectionProperties.Element(XmlNames3.XmlName19) != null) return;
+                if (sectionProperties != null && sectionProperties.Element(WordXmlNames.XmlName19) != null) return;
             }
 
             XElement previous = null;
             for (var i = start - 1; previous == null && i >= 0; i--)
             {
-                var properties = elements[i].Element(XmlNames3.ParagraphProperties);
+                var properties = elements[i].Element(WordXmlNames.ParagraphProperties);
                 if (properties == null) continue;
-                var sectionProperties = properties.Element(XmlNames3.SectionProperties);
-                if (sectionProperties != null) previous = sectionProperties.Element(XmlNames3.XmlName19);
+                var sectionProperties = properties.Element(WordXmlNames.SectionProperties);
+                if (sectionProperties != null) previous = sectionProperties.Element(WordXmlNames.XmlName19);
             }
             if (previous == null) return;
 
-            var previousType = previous.Attribute(XmlNames3.XmlName20);
-            var currentType = section.Attribute(XmlNames3.XmlName20);
+            var previousType = previous.Attribute(WordXmlNames.XmlName20);
+            var currentType = section.Attribute(WordXmlNames.XmlName20);
             // Nothing changes when both types are missing or both have the same value.
             if (previousType == null && currentType == null
                 || previousType != null && currentType != null && previousType.Value == currentType.Value)
@@ -1093,7 +1093,7 @@ namespace Templating
             foreach (var writer in writers)
             {
                 text.Append(writer.Name);
-                var typed = new TypedElement<SheetExpander>(sheet.RootElement, XmlNames3.ChartName, writer.Name, writer.Dispatch, null, sheet);
+                var typed = new TypedElement<SheetExpander>(sheet.RootElement, WordXmlNames.ChartName, writer.Name, writer.Dispatch, null, sheet);
                 refs.Add(new ElementRef(typed, writer.Name));
             }
 
@@ -1113,7 +1113,7 @@ namespace Templating
         {
             // Candidate rows are the row-named ancestors of the first tag, narrowed to those
             // shared by every other tag; the last remaining one is returned.
-            var candidates = found[0].handlerInfo.Ancestors.FindAll(e => e.Name == XmlNames3.Table);
+            var candidates = found[0].handlerInfo.Ancestors.FindAll(e => e.Name == WordXmlNames.Table);
             for (var i = 1; i < found.Count; i++)
             {
                 var ancestors = found[i].handlerInfo.Ancestors;
@@ -1165,24 +1165,24 @@ namespace Templating
                     current = current.NextNode as XElement;
                     if (numbering.GetNumId(current).Length == 0 && numbering.HasKnownNumbering(current))
                     {
-                        var properties = current.Element(XmlNames3.ParagraphProperties);
+                        var properties = current.Element(WordXmlNames.ParagraphProperties);
                         if (properties != null)
                         {
-                            var numbered = properties.Element(XmlNames3.NumberingProperties);
+                            var numbered = properties.Element(WordXmlNames.NumberingProperties);
                             if (numbered != null)
                             {
-                                if (numbered.Element(XmlNames3.NumId) == null)
+                                if (numbered.Element(WordXmlNames.NumId) == null)
                                 {
-                                    var reference = new XElement(XmlNames3.NumId);
-                                    reference.SetAttributeValue(XmlNames3.Val, style);
+                                    var reference = new XElement(WordXmlNames.NumId);
+                                    reference.SetAttributeValue(WordXmlNames.Val, style);
                                     numbered.Add(reference);
                                 }
                             }
                             else if (numbering.IsStyleLinked(current))
                             {
-                                numbered = new XElement(XmlNames3.NumberingProperties);
-                                var reference = new XElement(XmlNames3.NumId);
-                                reference.SetAttributeValue(XmlNames3.Val, style);
+                                numbered = new XElement(WordXmlNames.NumberingProperties);
+                                var reference = new XElement(WordXmlNames.NumId);
+                                reference.SetAttributeValue(WordXmlNames.Val, style);
                                 numbered.Add(reference);
                                 properties.Add(numbered);
                             }
@@ -1252,11 +1252,11 @@ namespace Templating
                 element.Remove();
                 // Only parents of the cell element name are tracked, since a cell left without any
                 // paragraph gets a fresh empty paragraph below.
-                if (parent.Name == XmlNames3.Cell) cells.Add(parent);
+                if (parent.Name == WordXmlNames.Cell) cells.Add(parent);
             }
             foreach (var cell in cells)
             {
-                if (cell.Element(XmlNames3.Paragraph) == null)
+                if (cell.Element(WordXmlNames.Paragraph) == null)
                     cell.Add(new XElement(EmptyParagraph));
             }
         }

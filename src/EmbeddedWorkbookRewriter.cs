@@ -70,7 +70,7 @@ namespace Templating
             PackagePart chartPart = _package.GetPart(PackageHelper.ResolveRelative(wsTemplatePart.Uri, templateRelationship.GetTargetUri()));
             XDocument chartDocument = PackageHelper.LoadDocument(chartPart);
 
-            XElement dataElement = chartDocument.Root.Element(XmlNames3.ExternalDataName);
+            XElement dataElement = chartDocument.Root.Element(WordXmlNames.ExternalDataName);
             if (dataElement == null)
                 return null;
 
@@ -114,7 +114,7 @@ namespace Templating
         /// </summary>
         public void CopyEmbeddedParts(List<XElement> srcWs, PackagePart srcWsPrnt, PackagePart tgtWsPrnt)
         {
-            foreach (XElement srcItem in srcWs.DescendantsAndSelf(XmlNames3.ChartName))
+            foreach (XElement srcItem in srcWs.DescendantsAndSelf(WordXmlNames.ChartName))
             {
                 XAttribute attribute = srcItem.Attribute(PackageHelper.RelationshipName);
                 if (attribute == null)

@@ -45,11 +45,11 @@ namespace Templating
             Owner = typed != null ? typed.Payload : null;
             Ancestors = new List<XElement>(source.Ancestors());
             Ancestors.Reverse();
-            Target = PackageHelper.FindAncestor(source, XmlNames3.Paragraph);
-            Body = PackageHelper.FindAncestor(source, XmlNames3.Row);
+            Target = PackageHelper.FindAncestor(source, WordXmlNames.Paragraph);
+            Body = PackageHelper.FindAncestor(source, WordXmlNames.Row);
             if (Body != null)
             {
-                Footer = PackageHelper.FindAncestor(Body, XmlNames3.Table);
+                Footer = PackageHelper.FindAncestor(Body, WordXmlNames.Table);
             }
 
             NumberingResolver resolver = builder.Writer;
@@ -85,9 +85,9 @@ namespace Templating
                         }
                     }
                     Container = PreviousSibling;
-                    // If the first item's parent is not the XmlNames3.Body element, the container
+                    // If the first item's parent is not the WordXmlNames.Body element, the container
                     // becomes its third ancestor counted from the document root.
-                    if (Container.Parent.Name != XmlNames3.Body)
+                    if (Container.Parent.Name != WordXmlNames.Body)
                     {
                         Container = Container.Ancestors().Reverse().Skip(2).FirstOrDefault();
                     }
@@ -118,18 +118,18 @@ namespace Templating
             }
 
             // Ancestors runs from the root down, so Scope is the parent of the outermost
-            // XmlNames3.XmlName62 ancestor and Details the parent of the innermost one.
+            // WordXmlNames.XmlName62 ancestor and Details the parent of the innermost one.
             XElement first = Ancestors.Find(HasScopeName);
             if (first != null)
             {
                 Scope = first.Parent;
                 XElement last = Ancestors.FindLast(HasScopeName);
                 Details = last.Parent;
-                XElement settings = Details.Element(XmlNames3.XmlName64);
-                XElement entry = settings != null ? settings.Element(XmlNames3.DataBinding) : null;
-                XAttribute kindAttribute = entry != null ? entry.Attribute(XmlNames3.XPath) : null;
-                XAttribute labelAttribute = entry != null ? entry.Attribute(XmlNames3.StoreItemId) : null;
-                XAttribute commentAttribute = entry != null ? entry.Attribute(XmlNames3.XmlName68) : null;
+                XElement settings = Details.Element(WordXmlNames.XmlName64);
+                XElement entry = settings != null ? settings.Element(WordXmlNames.DataBinding) : null;
+                XAttribute kindAttribute = entry != null ? entry.Attribute(WordXmlNames.XPath) : null;
+                XAttribute labelAttribute = entry != null ? entry.Attribute(WordXmlNames.StoreItemId) : null;
+                XAttribute commentAttribute = entry != null ? entry.Attribute(WordXmlNames.XmlName68) : null;
                 // Kind, Label and Comment are set only when both the kind and label attributes
                 // exist; Comment may still be null.
                 if (kindAttribute != null && labelAttribute != null)
@@ -173,7 +173,7 @@ namespace Templating
 
         private static bool HasScopeName(XElement element)
         {
-            return element.Name == XmlNames3.XmlName62;
+            return element.Name == WordXmlNames.XmlName62;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace Templating
       if (numbering == null)
         return;
 
-      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.NumberingInstance))
+      foreach (XElement element in numbering.Document.Root.Elements(WordXmlNames.NumberingInstance))
       {
         InstanceEntry instance = new InstanceEntry(element);
         // Entries without an id are not registered but still move the insertion anchor, so copies
@@ -60,7 +60,7 @@ namespace Templating
       // Keeps the last non-empty identifier in document order, not the largest. NextNsid skips
       // collisions.
       string lastNsid = string.Empty;
-      foreach (XElement element in numbering.Document.Root.Elements(XmlNames3.AbstractNumbering))
+      foreach (XElement element in numbering.Document.Root.Elements(WordXmlNames.AbstractNumbering))
       {
         AbstractEntry abstractEntry = new AbstractEntry(element);
         if (abstractEntry.Key.Length != 0)
@@ -75,13 +75,13 @@ namespace Templating
           }
         }
 
-        foreach (XElement level in element.Elements(XmlNames3.Level))
+        foreach (XElement level in element.Elements(WordXmlNames.Level))
         {
-          XAttribute levelAttribute = level.Attribute(XmlNames3.LevelIndex);
-          XElement styleElement = level.Element(XmlNames3.ParagraphStyle);
+          XAttribute levelAttribute = level.Attribute(WordXmlNames.LevelIndex);
+          XElement styleElement = level.Element(WordXmlNames.ParagraphStyle);
           if (levelAttribute != null && styleElement != null)
           {
-            XAttribute styleValue = styleElement.Attribute(XmlNames3.Val);
+            XAttribute styleValue = styleElement.Attribute(WordXmlNames.Val);
             // Styles are loaded before this loop, so a definition taken from a style wins over one
             // taken from an abstract level. Among levels, the first one wins.
             if (styleValue != null && !styleDefinitions.ContainsKey(styleValue.Value))
@@ -108,25 +108,25 @@ namespace Templating
     /// </summary>
     private void LoadStyles(PartDocument document)
     {
-      foreach (XElement style in document.Document.Root.Elements(XmlNames3.Style))
+      foreach (XElement style in document.Document.Root.Elements(WordXmlNames.Style))
       {
-        XElement properties = style.Element(XmlNames3.ParagraphProperties);
-        XAttribute styleId = (XAttribute) GetAttribute(style, XmlNames3.StyleId);
+        XElement properties = style.Element(WordXmlNames.ParagraphProperties);
+        XAttribute styleId = (XAttribute) GetAttribute(style, WordXmlNames.StyleId);
         if (styleId != null && styleId.Value == (string) GetString(12302))
           hasListStyle = true;
         if (properties == null || styleId == null)
           continue;
 
-        XElement basedOn = style.Element(XmlNames3.BasedOn);
+        XElement basedOn = style.Element(WordXmlNames.BasedOn);
         if (basedOn == null)
           continue;
-        XElement numbering = properties.Element(XmlNames3.NumberingProperties);
+        XElement numbering = properties.Element(WordXmlNames.NumberingProperties);
         if (numbering == null)
           continue;
 
         string numId = string.Empty;
         int? level = new int?();
-        XAttribute baseValue = (XAttribute) GetAttribute(basedOn, XmlNames3.Val);
+        XAttribute baseValue = (XAttribute) GetAttribute(basedOn, WordXmlNames.Val);
         LevelDefinition baseDefinition;
         // The base must already be in the dictionary, so it has to appear earlier in this or an
         // earlier styles part.
@@ -140,19 +140,19 @@ namespace Templating
           continue;
         }
 
-        XElement levelElement = (XElement) GetChildElement(numbering, XmlNames3.LevelIndex);
+        XElement levelElement = (XElement) GetChildElement(numbering, WordXmlNames.LevelIndex);
         if (levelElement != null)
         {
-          XAttribute levelValue = (XAttribute) GetAttribute(levelElement, XmlNames3.Val);
+          XAttribute levelValue = (XAttribute) GetAttribute(levelElement, WordXmlNames.Val);
           int parsed;
           if (levelValue != null && int.TryParse((string) GetAttributeValue(levelValue), out parsed))
             level = new int?(parsed);
         }
 
-        XElement numIdElement = numbering.Element(XmlNames3.NumId);
+        XElement numIdElement = numbering.Element(WordXmlNames.NumId);
         if (numIdElement != null)
         {
-          XAttribute numIdValue = numIdElement.Attribute(XmlNames3.Val);
+          XAttribute numIdValue = numIdElement.Attribute(WordXmlNames.Val);
           if (numIdValue != null)
             numId = (string) GetAttributeValue(numIdValue);
         }
@@ -170,15 +170,15 @@ namespace Templating
     {
       if (paragraph == null)
         return false;
-      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
+      XElement properties = paragraph.Element(WordXmlNames.ParagraphProperties);
       if (properties == null)
         return false;
-      if (properties.Element(XmlNames3.NumberingProperties) != null)
+      if (properties.Element(WordXmlNames.NumberingProperties) != null)
         return true;
-      XElement style = properties.Element(XmlNames3.ParagraphStyle);
+      XElement style = properties.Element(WordXmlNames.ParagraphStyle);
       if (style == null)
         return false;
-      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.Val);
+      XAttribute value = (XAttribute) GetAttribute(style, WordXmlNames.Val);
       if (value == null)
         return false;
       return styleDefinitions.ContainsKey(value.Value);
@@ -188,15 +188,15 @@ namespace Templating
     {
       if (paragraph == null)
         return false;
-      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
+      XElement properties = paragraph.Element(WordXmlNames.ParagraphProperties);
       if (properties == null)
         return false;
-      if ((XElement) GetChildElement(properties, XmlNames3.NumberingProperties) != null)
+      if ((XElement) GetChildElement(properties, WordXmlNames.NumberingProperties) != null)
         return true;
-      XElement style = (XElement) GetChildElement(properties, XmlNames3.ParagraphStyle);
+      XElement style = (XElement) GetChildElement(properties, WordXmlNames.ParagraphStyle);
       if (style == null)
         return false;
-      XAttribute value = (XAttribute) GetAttribute(style, XmlNames3.Val);
+      XAttribute value = (XAttribute) GetAttribute(style, WordXmlNames.Val);
       if (value == null)
         return false;
       LevelDefinition definition;
@@ -216,16 +216,16 @@ namespace Templating
         return new int?();
       }
 
-      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
+      XElement properties = paragraph.Element(WordXmlNames.ParagraphProperties);
       if (properties != null)
       {
-        XElement numbering = properties.Element(XmlNames3.NumberingProperties);
+        XElement numbering = properties.Element(WordXmlNames.NumberingProperties);
         if (numbering == null)
           return GetStyleLevel(properties);
-        XElement level = numbering.Element(XmlNames3.LevelIndex);
+        XElement level = numbering.Element(WordXmlNames.LevelIndex);
         if (level != null)
         {
-          string text = level.Attribute(XmlNames3.Val).Value;
+          string text = level.Attribute(WordXmlNames.Val).Value;
           int parsed;
           if (PackageHelper.TryParseDigits(0, text, text.Length, out parsed))
           {
@@ -243,10 +243,10 @@ namespace Templating
 
     private int? GetStyleLevel(XElement properties)
     {
-      XElement style = properties.Element(XmlNames3.ParagraphStyle);
+      XElement style = properties.Element(WordXmlNames.ParagraphStyle);
       if (style == null)
         return new int?();
-      XAttribute value = style.Attribute(XmlNames3.Val);
+      XAttribute value = style.Attribute(WordXmlNames.Val);
       LevelDefinition definition;
       if (value != null && styleDefinitions.TryGetValue(value.Value, out definition))
         return definition.StartValue;
@@ -255,10 +255,10 @@ namespace Templating
 
     private string GetStyleNumId(XElement properties)
     {
-      XElement style = properties.Element(XmlNames3.ParagraphStyle);
+      XElement style = properties.Element(WordXmlNames.ParagraphStyle);
       if (style == null)
         return string.Empty;
-      XAttribute value = style.Attribute(XmlNames3.Val);
+      XAttribute value = style.Attribute(WordXmlNames.Val);
       if (value == null)
         return string.Empty;
       LevelDefinition definition;
@@ -269,14 +269,14 @@ namespace Templating
 
     public string GetNumId(XElement paragraph)
     {
-      XElement properties = paragraph.Element(XmlNames3.ParagraphProperties);
-      XElement numbering = properties.Element(XmlNames3.NumberingProperties);
+      XElement properties = paragraph.Element(WordXmlNames.ParagraphProperties);
+      XElement numbering = properties.Element(WordXmlNames.NumberingProperties);
       if (numbering == null)
         return string.Empty;
-      XElement numId = numbering.Element(XmlNames3.NumId);
+      XElement numId = numbering.Element(WordXmlNames.NumId);
       if (numId == null)
         return string.Empty;
-      return ((XAttribute) GetAttribute(numId, XmlNames3.Val)).Value;
+      return ((XAttribute) GetAttribute(numId, WordXmlNames.Val)).Value;
     }
 
     /// <summary>
@@ -284,13 +284,13 @@ namespace Templating
     /// </summary>
     public string GetParagraphStyleId(XElement paragraph)
     {
-      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.ParagraphProperties);
-      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.NumberingProperties);
+      XElement properties = (XElement) GetChildElement(paragraph, WordXmlNames.ParagraphProperties);
+      XElement numbering = (XElement) GetChildElement(properties, WordXmlNames.NumberingProperties);
       if (numbering != null)
       {
-        XElement numId = (XElement) GetChildElement(numbering, XmlNames3.NumId);
+        XElement numId = (XElement) GetChildElement(numbering, WordXmlNames.NumId);
         if (numId != null)
-          return (string) GetAttributeValue(GetAttribute(numId, XmlNames3.Val));
+          return (string) GetAttributeValue(GetAttribute(numId, WordXmlNames.Val));
       }
 
       return GetStyleNumId(properties);
@@ -298,16 +298,16 @@ namespace Templating
 
     public void SetNumId(XElement paragraph, int numId)
     {
-      XElement properties = (XElement) GetChildElement(paragraph, XmlNames3.ParagraphProperties);
+      XElement properties = (XElement) GetChildElement(paragraph, WordXmlNames.ParagraphProperties);
       if (properties == null)
         return;
-      XElement numbering = (XElement) GetChildElement(properties, XmlNames3.NumberingProperties);
+      XElement numbering = (XElement) GetChildElement(properties, WordXmlNames.NumberingProperties);
       if (numbering == null)
         return;
-      XElement numIdElement = (XElement) GetChildElement(numbering, XmlNames3.NumId);
+      XElement numIdElement = (XElement) GetChildElement(numbering, WordXmlNames.NumId);
       if (numIdElement == null)
         return;
-      numIdElement.SetAttributeValue(XmlNames3.Val, (object) numId);
+      numIdElement.SetAttributeValue(WordXmlNames.Val, (object) numId);
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ namespace Templating
     {
       if (numberingDocument == null)
         return;
-      List<XElement> paragraphs = elements.DescendantsAndSelf(XmlNames3.Paragraph).Where<XElement>(HasKnownNumbering).ToList<XElement>();
+      List<XElement> paragraphs = elements.DescendantsAndSelf(WordXmlNames.Paragraph).Where<XElement>(HasKnownNumbering).ToList<XElement>();
       if (paragraphs.Count == 0)
         return;
       Dictionary<string, int> abstractMap = copyAbstracts ? new Dictionary<string, int>() : (Dictionary<string, int>) null;
@@ -345,7 +345,7 @@ namespace Templating
           // Advancing the anchor makes the next copy land after this one, and makes the id set on
           // the next line apply to the copy.
           lastInstance = lastInstance.NextNode as XElement;
-          lastInstance.SetAttributeValue(XmlNames3.NumId, (object) newId);
+          lastInstance.SetAttributeValue(WordXmlNames.NumId, (object) newId);
           if (copyAbstracts && abstractEntry != null)
           {
             int newAbstractId;
@@ -357,11 +357,11 @@ namespace Templating
               abstractMap[abstractEntry.Key] = newAbstractId;
               lastAbstract.AddAfterSelf((object) abstractEntry.Element4);
               lastAbstract = lastAbstract.NextNode as XElement;
-              lastAbstract.SetAttributeValue(XmlNames3.AbstractNumId, (object) newAbstractId);
+              lastAbstract.SetAttributeValue(WordXmlNames.AbstractNumId, (object) newAbstractId);
               if (abstractEntry.StyleName.Length != 0)
               {
                 string nsid = NextNsid();
-                lastAbstract.Element(XmlNames3.Nsid).SetAttributeValue(XmlNames3.Val, (object) nsid);
+                lastAbstract.Element(WordXmlNames.Nsid).SetAttributeValue(WordXmlNames.Val, (object) nsid);
               }
 
               // The copies are registered under their new keys so later lookups by the new ids
@@ -370,7 +370,7 @@ namespace Templating
               abstracts[copiedAbstract.Key] = copiedAbstract;
             }
 
-            lastInstance.Element(XmlNames3.AbstractNumId).SetAttributeValue(XmlNames3.Val, (object) newAbstractId);
+            lastInstance.Element(WordXmlNames.AbstractNumId).SetAttributeValue(WordXmlNames.Val, (object) newAbstractId);
           }
 
           InstanceEntry copiedInstance = new InstanceEntry(lastInstance);
@@ -480,7 +480,7 @@ namespace Templating
       public InstanceEntry(XElement element)
       {
         Element3 = element;
-        XAttribute id = (XAttribute) GetAttribute(element, XmlNames3.NumId);
+        XAttribute id = (XAttribute) GetAttribute(element, WordXmlNames.NumId);
         if (id != null)
         {
           Key = (string) GetValue(id);
@@ -491,14 +491,14 @@ namespace Templating
           Key = string.Empty;
         }
 
-        XElement abstractElement = (XElement) GetElement(element, XmlNames3.AbstractNumId);
+        XElement abstractElement = (XElement) GetElement(element, WordXmlNames.AbstractNumId);
         if (abstractElement == null)
         {
           AbstractKey = string.Empty;
           return;
         }
 
-        XAttribute abstractId = (XAttribute) GetAttribute(abstractElement, XmlNames3.Val);
+        XAttribute abstractId = (XAttribute) GetAttribute(abstractElement, WordXmlNames.Val);
         AbstractKey = abstractId != null ? abstractId.Value : string.Empty;
       }
 
@@ -533,7 +533,7 @@ namespace Templating
       public AbstractEntry(XElement element)
       {
         Element4 = element;
-        XAttribute id = element.Attribute(XmlNames3.AbstractNumId);
+        XAttribute id = element.Attribute(WordXmlNames.AbstractNumId);
         if (id != null)
         {
           Key = (string) GetValue(id);
@@ -544,14 +544,14 @@ namespace Templating
           Key = string.Empty;
         }
 
-        XElement nsidElement = (XElement) GetElement(element, XmlNames3.Nsid);
+        XElement nsidElement = (XElement) GetElement(element, WordXmlNames.Nsid);
         if (nsidElement == null)
         {
           StyleName = string.Empty;
           return;
         }
 
-        XAttribute nsid = (XAttribute) GetAttribute(nsidElement, XmlNames3.Val);
+        XAttribute nsid = (XAttribute) GetAttribute(nsidElement, WordXmlNames.Val);
         StyleName = (string) (nsid != null ? GetValue(nsid) : string.Empty);
       }
 

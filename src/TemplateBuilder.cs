@@ -75,8 +75,8 @@ namespace Templating
             {
                 Ordinal = ordinal;
                 this.element = element;
-                IdAttribute = element.Attribute(XmlNames3.Id);
-                Bookmarks = element.Descendants(XmlNames3.Text).ToArray();
+                IdAttribute = element.Attribute(WordXmlNames.Id);
+                Bookmarks = element.Descendants(WordXmlNames.Text).ToArray();
             }
 
             public BookmarkRef Clone(int total)
@@ -88,7 +88,7 @@ namespace Templating
                 // The copy is read back through LastNode because Add returns nothing. This relies
                 // on Add having appended the copy at the end.
                 var copy = element.Parent.LastNode as XElement;
-                copy.SetAttributeValue(XmlNames3.Id, total);
+                copy.SetAttributeValue(WordXmlNames.Id, total);
                 return new BookmarkRef(total, copy);
             }
         }
@@ -148,14 +148,14 @@ namespace Templating
             {
                 foreach (var bookmark in bookmarks)
                 {
-                    var attr = bookmark.Attribute(XmlNames3.Id);
+                    var attr = bookmark.Attribute(WordXmlNames.Id);
                     int mapId = -1;
                     // When parsing fails, int.TryParse sets mapId to 0. Only a missing attribute
                     // keeps the -1 group, and it is added so the group can be given new ids.
                     if (attr != null)
                         int.TryParse(attr.Value, out mapId);
                     else
-                        bookmark.Add(attr = new XAttribute(XmlNames3.Id, mapId));
+                        bookmark.Add(attr = new XAttribute(WordXmlNames.Id, mapId));
                     BookmarkSpan span;
                     if (!mapping.TryGetValue(mapId, out span))
                         mapping[mapId] = span = new BookmarkSpan();
@@ -221,7 +221,7 @@ namespace Templating
             // Main document kinds first, then the header, footer and numbering parts the constructor reads.
             priorityContentTypes = new List<string> { StringTable.jbq(45018), StringTable.jbq(45182), StringTable.jbq(44118), StringTable.jbq(44268), StringTable.jbq(45294) };
             // A paragraph holding one break of the kind FindBlockBoundary stops at.
-            separator = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.Run, new XElement(XmlNames3.Break, new XAttribute(XmlNames3.BreakType, StringTable.jbq(15200)))));
+            separator = new XElement(WordXmlNames.Paragraph, new XElement(WordXmlNames.Run, new XElement(WordXmlNames.Break, new XAttribute(WordXmlNames.BreakType, StringTable.jbq(15200)))));
         }
 
         public TemplateBuilder(Package package, Func<object, string, string[], object>[] mappedEvaluators, Regex extraFieldDetector, CancellationToken cancellationToken, int maxShapeId, int processImageKbSize, Func<XDocument, ImageData> processImage)
@@ -280,7 +280,7 @@ namespace Templating
                 main = parts.Find(it => it.Part.ContentType == StringTable.jbq(45182))
                        ?? new PartDocument(this.package.GetPart(new Uri(StringTable.jbq(43606), UriKind.Relative)));
             MainPart = main;
-            BodyElement = MainPart.Document.Root.Element(XmlNames3.Body);
+            BodyElement = MainPart.Document.Root.Element(WordXmlNames.Body);
             if (!parts.Contains(MainPart))
                 parts.Add(MainPart);
 
@@ -315,12 +315,12 @@ namespace Templating
             }
             lastStartNoteId = IndexNotes(startNotesPart, startNotes);
             lastEndNoteId = IndexNotes(endNotesPart, endNotes);
-            startBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.BookmarkStart);
-            endBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, XmlNames3.BookmarkEnd);
+            startBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, WordXmlNames.BookmarkStart);
+            endBookmarkMax = GetSequentialIdMax(MainPart.Document.Root, WordXmlNames.BookmarkEnd);
             if (BodyElement != null)
             {
-                hasLinkedControls = BodyElement.Descendants(XmlNames3.XmlName54).Any();
-                hasOtherControls = BodyElement.Descendants(XmlNames3.XmlName57).Any();
+                hasLinkedControls = BodyElement.Descendants(WordXmlNames.XmlName54).Any();
+                hasOtherControls = BodyElement.Descendants(WordXmlNames.XmlName57).Any();
             }
         }
 
@@ -335,7 +335,7 @@ namespace Templating
             int max = 0;
             foreach (var element in part.Document.Root.Elements())
             {
-                var idAttribute = element.Attribute(XmlNames3.Id);
+                var idAttribute = element.Attribute(WordXmlNames.Id);
                 if (idAttribute == null)
                     continue;
                 string id = idAttribute.Value;
@@ -359,7 +359,7 @@ namespace Templating
 
         public BookmarkRef FindStartBookmark(XElement element)
         {
-            var idAttribute = element.Attribute(XmlNames3.Id);
+            var idAttribute = element.Attribute(WordXmlNames.Id);
             if (idAttribute == null)
                 return null;
             BookmarkRef result;
@@ -369,7 +369,7 @@ namespace Templating
 
         public BookmarkRef FindEndBookmark(XElement element)
         {
-            var idAttribute = element.Attribute(XmlNames3.Id);
+            var idAttribute = element.Attribute(WordXmlNames.Id);
             if (idAttribute == null)
                 return null;
             BookmarkRef result;
@@ -563,14 +563,14 @@ namespace Templating
             {
                 result = current;
                 current = (forward ? current.NextNode : current.PreviousNode) as XElement;
-                if (current != null && current.Name == XmlNames3.Paragraph)
+                if (current != null && current.Name == WordXmlNames.Paragraph)
                 {
-                    for (var run = current.Element(XmlNames3.Run); run != null; run = run.NextNode as XElement)
+                    for (var run = current.Element(WordXmlNames.Run); run != null; run = run.NextNode as XElement)
                     {
                         var child = run.FirstNode as XElement;
-                        if (child != null && child.Name == XmlNames3.Break)
+                        if (child != null && child.Name == WordXmlNames.Break)
                         {
-                            var type = child.Attribute(XmlNames3.BreakType);
+                            var type = child.Attribute(WordXmlNames.BreakType);
                             if (type != null && type.Value == StringTable.jbq(15200))
                                 return result;
                         }
@@ -593,10 +593,10 @@ namespace Templating
                 var candidate = current;
                 if (!forward)
                     current = current.PreviousNode as XElement;
-                if (current != null && current.Name == XmlNames3.Paragraph)
+                if (current != null && current.Name == WordXmlNames.Paragraph)
                 {
                     var properties = current.FirstNode as XElement;
-                    if (properties != null && properties.Name == XmlNames3.ParagraphProperties && properties.Element(XmlNames3.SectionProperties) != null)
+                    if (properties != null && properties.Name == WordXmlNames.ParagraphProperties && properties.Element(WordXmlNames.SectionProperties) != null)
                         return candidate;
                 }
                 if (forward)
@@ -619,7 +619,7 @@ namespace Templating
         private static int FindMaxDocPrId(XElement root, int current)
         {
             int max = current;
-            foreach (var element in root.Document.Descendants(XmlNames3.DocProperties))
+            foreach (var element in root.Document.Descendants(WordXmlNames.DocProperties))
             {
                 var idAttribute = element.Attribute(StringTable.jbq(1514));
                 int value;
@@ -635,7 +635,7 @@ namespace Templating
             XElement start = null;
             XElement end = null;
             bool copySection = useBoundaries;
-            bool lastIsSection = lastBody.Name == XmlNames3.SectionProperties;
+            bool lastIsSection = lastBody.Name == WordXmlNames.SectionProperties;
             if (!useBoundaries)
             {
                 start = FindEnclosingBlock(first, false, limit);
@@ -678,7 +678,7 @@ namespace Templating
             // remapped below.
             var scope = endsWithSection ? elements.Concat(new[] { lastBody }) : elements;
             var references = (from element in scope.Descendants()
-                              where element.Name == XmlNames3.XmlName41 || element.Name == XmlNames3.XmlName42
+                              where element.Name == WordXmlNames.XmlName41 || element.Name == WordXmlNames.XmlName42
                               let idAttribute = element.Attribute(PackageHelper.RelationshipName)
                               where idAttribute != null
                               select new ImageRef
@@ -688,8 +688,8 @@ namespace Templating
                                   // long.
                                   LocalKey = element.Name.LocalName.Substring(0, 6),
                                   IdAttribute = idAttribute,
-                                  IsImage = element.Name == XmlNames3.XmlName41,
-                                  ContentType = element.Name == XmlNames3.XmlName41 ? StringTable.jbq(44518) : StringTable.jbq(44670)
+                                  IsImage = element.Name == WordXmlNames.XmlName41,
+                                  ContentType = element.Name == WordXmlNames.XmlName41 ? StringTable.jbq(44518) : StringTable.jbq(44670)
                               }).ToArray();
             var blocks = new List<ContentBlock>();
             // The layout is [separator, section wrapper, elements], with missing leading slots
@@ -701,7 +701,7 @@ namespace Templating
                 if (separate)
                     content[0] = separator;
                 if (copySection)
-                    content[content.Length - 2] = new XElement(XmlNames3.Paragraph, new XElement(XmlNames3.ParagraphProperties, new XElement(lastBody)));
+                    content[content.Length - 2] = new XElement(WordXmlNames.Paragraph, new XElement(WordXmlNames.ParagraphProperties, new XElement(lastBody)));
                 content[content.Length - 1] = elements;
                 // The elements in the list still have parents, so AddAfterSelf inserts copies and
                 // leaves the originals in place. A null slot in content is ignored, which covers
@@ -749,7 +749,7 @@ namespace Templating
         {
             foreach (var item in element.Descendants())
             {
-                if (item.Name == XmlNames3.XmlName41 || item.Name == XmlNames3.XmlName42)
+                if (item.Name == WordXmlNames.XmlName41 || item.Name == WordXmlNames.XmlName42)
                 {
                     var idAttribute = item.Attribute(PackageHelper.RelationshipName);
                     string newId;
@@ -822,10 +822,10 @@ namespace Templating
 
         private List<PathMatch> CollectPaths(List<XElement> elements)
         {
-            return (from element in elements.DescendantsAndSelf(XmlNames3.DataBinding)
-                    let store = element.Attribute(XmlNames3.StoreItemId)
+            return (from element in elements.DescendantsAndSelf(WordXmlNames.DataBinding)
+                    let store = element.Attribute(WordXmlNames.StoreItemId)
                     where store != null
-                    let xpath = element.Attribute(XmlNames3.XPath)
+                    let xpath = element.Attribute(WordXmlNames.XPath)
                     where xpath != null
                     let path = ResolvePath(store.Value, xpath.Value)
                     where path != null
@@ -837,8 +837,8 @@ namespace Templating
             foreach (var item in element.DescendantsAndSelf())
             {
                 var name = item.Name;
-                if (name == XmlNames3.DocProperties || name == XmlNames3.XmlName49 || name == XmlNames3.XmlName50 || name == XmlNames3.Hyperlink
-                    || name == XmlNames3.ChartName || name == XmlNames3.XmlName54 || name == XmlNames3.BookmarkStart || name == XmlNames3.BookmarkEnd)
+                if (name == WordXmlNames.DocProperties || name == WordXmlNames.XmlName49 || name == WordXmlNames.XmlName50 || name == WordXmlNames.Hyperlink
+                    || name == WordXmlNames.ChartName || name == WordXmlNames.XmlName54 || name == WordXmlNames.BookmarkStart || name == WordXmlNames.BookmarkEnd)
                     return true;
             }
             return false;
@@ -853,8 +853,8 @@ namespace Templating
             RenewUniqueIds(elements);
             rewriter.CopyEmbeddedParts(elements, MainPart.Part, MainPart.Part);
             CloneNotes(elements);
-            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(XmlNames3.DocProperties), lastId, MainPart.Part);
-            foreach (var link in elements.DescendantsAndSelf(XmlNames3.Hyperlink))
+            lastId = RenumberDrawingIds(elements.DescendantsAndSelf(WordXmlNames.DocProperties), lastId, MainPart.Part);
+            foreach (var link in elements.DescendantsAndSelf(WordXmlNames.Hyperlink))
             {
                 var idAttribute = link.Attribute(PackageHelper.RelationshipName);
                 if (idAttribute != null && renamedIds.ContainsKey(idAttribute.Value))
@@ -874,28 +874,28 @@ namespace Templating
             var prefixes = repeatMap.ToDictionary(
                 it => it.Key,
                 it => string.Concat(it.Value.Prefix.Substring(0, it.Value.Prefix.LastIndexOf('[') + 1), it.Value.Count + offset, StringTable.jbq(46)));
-            foreach (var element in elements.DescendantsAndSelf(XmlNames3.DataBinding))
+            foreach (var element in elements.DescendantsAndSelf(WordXmlNames.DataBinding))
             {
-                var store = element.Attribute(XmlNames3.StoreItemId);
+                var store = element.Attribute(WordXmlNames.StoreItemId);
                 RepeatInfo info;
                 if (store == null || !repeatMap.TryGetValue(store.Value, out info))
                     continue;
-                var xpath = element.Attribute(XmlNames3.XPath);
+                var xpath = element.Attribute(WordXmlNames.XPath);
                 // Only paths that start with the key's prefix (compared ordinally) are redirected.
                 // Other bindings in the copy keep their path.
                 if (xpath != null && xpath.Value.StartsWith(info.Prefix, StringComparison.Ordinal))
                 {
                     xpath.Value = prefixes[store.Value] + xpath.Value.Substring(info.Prefix.Length);
-                    var idElement = element.Parent.Element(XmlNames3.Id);
+                    var idElement = element.Parent.Element(WordXmlNames.Id);
                     if (idElement != null)
-                        idElement.SetAttributeValue(XmlNames3.Val, idElement.GetHashCode());
+                        idElement.SetAttributeValue(WordXmlNames.Val, idElement.GetHashCode());
                 }
             }
         }
 
         private void CloneNotes(List<XElement> elements)
         {
-            foreach (var reference in elements.DescendantsAndSelf(XmlNames3.XmlName49))
+            foreach (var reference in elements.DescendantsAndSelf(WordXmlNames.XmlName49))
             {
                 var note = FindStartBookmark(reference);
                 if (note != null)
@@ -904,17 +904,17 @@ namespace Templating
                     // all existing ones.
                     var copy = note.Clone(lastStartNoteId = lastStartNoteId + 1);
                     startNotes[copy.IdAttribute.Value] = copy;
-                    reference.SetAttributeValue(XmlNames3.Id, copy.Ordinal);
+                    reference.SetAttributeValue(WordXmlNames.Id, copy.Ordinal);
                 }
             }
-            foreach (var reference in elements.DescendantsAndSelf(XmlNames3.XmlName50))
+            foreach (var reference in elements.DescendantsAndSelf(WordXmlNames.XmlName50))
             {
                 var note = FindEndBookmark(reference);
                 if (note != null)
                 {
                     var copy = note.Clone(lastEndNoteId = lastEndNoteId + 1);
                     endNotes[copy.IdAttribute.Value] = copy;
-                    reference.SetAttributeValue(XmlNames3.Id, copy.Ordinal);
+                    reference.SetAttributeValue(WordXmlNames.Id, copy.Ordinal);
                 }
             }
         }
@@ -939,7 +939,7 @@ namespace Templating
                 // still resolves.
                 Relationships.CopyRelationships(source.Part, part);
                 var document = new PartDocument(part);
-                lastId = RenumberDrawingIds(document.Document.Descendants(XmlNames3.DocProperties), lastId, part);
+                lastId = RenumberDrawingIds(document.Document.Descendants(WordXmlNames.DocProperties), lastId, part);
                 // Adding the clone to parts means Render saves it.
                 parts.Add(document);
                 result[i] = document;
@@ -954,11 +954,11 @@ namespace Templating
             // tried before the second.
             var relation = Relationships.GetRelationshipsByType(MainPart.Part, StringTable.jbq(44518)).FirstOrDefault(it => it.Target == title);
             if (relation != null)
-                return MainPart.Document.Root.Descendants(XmlNames3.XmlName41).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == relation.Id);
+                return MainPart.Document.Root.Descendants(WordXmlNames.XmlName41).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == relation.Id);
             var targetRelation = Relationships.GetRelationshipsByType(MainPart.Part, StringTable.jbq(44670)).FirstOrDefault(it => it.Target == title);
             if (targetRelation == null)
                 throw new ArgumentException(StringTable.jbq(44822));
-            return MainPart.Document.Root.Descendants(XmlNames3.XmlName42).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == targetRelation.Id);
+            return MainPart.Document.Root.Descendants(WordXmlNames.XmlName42).FirstOrDefault(it => it.Attribute(PackageHelper.RelationshipName).Value == targetRelation.Id);
         }
 
         private void RenewUniqueIds(List<XElement> elements)
@@ -969,11 +969,11 @@ namespace Templating
             if (hasLinkedControls)
             {
                 foreach (var element in elements)
-                    linked.AddRange(element.Descendants(XmlNames3.XmlName54));
+                    linked.AddRange(element.Descendants(WordXmlNames.XmlName54));
             }
             if (linked.Count > 0)
             {
-                var sources = elements.SelectMany(it => it.Descendants(XmlNames3.XmlName55)).ToList();
+                var sources = elements.SelectMany(it => it.Descendants(WordXmlNames.XmlName55)).ToList();
                 foreach (var source in sources)
                 {
                     var newId = StringTable.jbq(29152) + Guid.NewGuid().ToString();
@@ -1009,7 +1009,7 @@ namespace Templating
             {
                 foreach (var element in elements)
                 {
-                    foreach (var control in element.Descendants(XmlNames3.XmlName57))
+                    foreach (var control in element.Descendants(WordXmlNames.XmlName57))
                     {
                         var idAttribute = control.Attribute(StringTable.jbq(1514));
                         if (idAttribute != null)
@@ -1029,7 +1029,7 @@ namespace Templating
             int max = -1;
             foreach (var element in root.Descendants(name))
             {
-                var idAttribute = element.Attribute(XmlNames3.Id);
+                var idAttribute = element.Attribute(WordXmlNames.Id);
                 if (idAttribute == null)
                     return -1;
                 int value;
@@ -1042,8 +1042,8 @@ namespace Templating
 
         private static void RenumberBookmarks(XElement body, int startMax, int endMax)
         {
-            var starts = body.Descendants(XmlNames3.BookmarkStart).ToList();
-            var ends = body.Descendants(XmlNames3.BookmarkEnd).ToList();
+            var starts = body.Descendants(WordXmlNames.BookmarkStart).ToList();
+            var ends = body.Descendants(WordXmlNames.BookmarkEnd).ToList();
             // If both counts still equal the original sequential maximum plus one, no bookmarks
             // were added and the ids are left alone.
             if (startMax + 1 == starts.Count && endMax + 1 == ends.Count)
@@ -1057,9 +1057,9 @@ namespace Templating
                 {
                     var id = i.ToString();
                     if (starts.Count > i)
-                        starts[i].Attribute(XmlNames3.Id).Value = id;
+                        starts[i].Attribute(WordXmlNames.Id).Value = id;
                     if (ends.Count > i)
-                        ends[i].Attribute(XmlNames3.Id).Value = id;
+                        ends[i].Attribute(WordXmlNames.Id).Value = id;
                 }
                 return;
             }
@@ -1095,7 +1095,7 @@ namespace Templating
                 // Each drawing element takes the next id. The last id assigned is returned so that
                 // the caller can carry it forward.
                 element.SetAttributeValue(StringTable.jbq(1514), current = current + 1);
-                foreach (var reference in element.Parent.Descendants(XmlNames3.XmlName60))
+                foreach (var reference in element.Parent.Descendants(WordXmlNames.XmlName60))
                 {
                     var idAttribute = reference.Attribute(XName.Get(StringTable.jbq(44910), StringTable.jbq(33962)));
                     if (idAttribute == null)
@@ -1112,7 +1112,7 @@ namespace Templating
                     var copy = PackageHelper.CreateUniquePart(package, StringTable.jbq(44918), StringTable.jbq(44950), source.ContentType, StringTable.jbq(12000), CompressionOption.Normal);
                     // Every copied part gets fresh GUID-based values here so that it does not
                     // share them with its source.
-                    foreach (var item in document.Descendants(XmlNames3.XmlName61))
+                    foreach (var item in document.Descendants(WordXmlNames.XmlName61))
                         item.SetAttributeValue(StringTable.jbq(44970), StringTable.jbq(14292) + Guid.NewGuid().ToString().ToUpperInvariant() + StringTable.jbq(60));
                     PackageHelper.SaveDocument(copy, document, cancellationToken);
                     // The reference is pointed at a separate copy of the part, so copies do not
@@ -1126,20 +1126,20 @@ namespace Templating
 
         private void FixGridSpans(XElement table)
         {
-            var grid = table.Element(XmlNames3.Grid);
+            var grid = table.Element(WordXmlNames.Grid);
             if (grid == null)
                 return;
             var widths = grid.Elements()
-                .Select(it => decimal.Parse(it.Attribute(XmlNames3.Width).Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture))
+                .Select(it => decimal.Parse(it.Attribute(WordXmlNames.Width).Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture))
                 .ToArray();
-            foreach (var row in table.Elements(XmlNames3.Row))
+            foreach (var row in table.Elements(WordXmlNames.Row))
             {
                 int column = 0;
-                foreach (var cell in row.Elements(XmlNames3.Cell))
+                foreach (var cell in row.Elements(WordXmlNames.Cell))
                 {
-                    var properties = cell.Element(XmlNames3.CellProperties);
-                    var width = properties != null ? properties.Element(XmlNames3.CellWidth) : null;
-                    var widthValue = width != null ? width.Attribute(XmlNames3.Width) : null;
+                    var properties = cell.Element(WordXmlNames.CellProperties);
+                    var width = properties != null ? properties.Element(WordXmlNames.CellWidth) : null;
+                    var widthValue = width != null ? width.Attribute(WordXmlNames.Width) : null;
                     decimal remaining;
                     // A cell without a parsable width stops the rest of the row, because the
                     // column position after it is unknown.
@@ -1154,11 +1154,11 @@ namespace Templating
                         column++;
                     }
                     int span = column - startColumn;
-                    var gridSpan = properties.Element(XmlNames3.GridSpan);
+                    var gridSpan = properties.Element(WordXmlNames.GridSpan);
                     if (gridSpan == null)
                     {
                         if (span > 1)
-                            width.AddAfterSelf(new XElement(XmlNames3.GridSpan, new XAttribute(XmlNames3.Val, span)));
+                            width.AddAfterSelf(new XElement(WordXmlNames.GridSpan, new XAttribute(WordXmlNames.Val, span)));
                     }
                     else if (span == 1)
                     {
@@ -1166,9 +1166,9 @@ namespace Templating
                     }
                     else
                     {
-                        var spanValue = gridSpan.Attribute(XmlNames3.Val);
+                        var spanValue = gridSpan.Attribute(WordXmlNames.Val);
                         if (spanValue == null || PackageHelper.ParseDigits(spanValue.Value) != span)
-                            gridSpan.SetAttributeValue(XmlNames3.Val, span);
+                            gridSpan.SetAttributeValue(WordXmlNames.Val, span);
                     }
                 }
             }

@@ -10,7 +10,7 @@ using System.Threading;
 using System.Xml.Linq;
 using Templating;
 using Xunit;
-using X = Templating.XmlNames3;
+using X = Templating.WordXmlNames;
 
 namespace ELVIVEX.Templater.Tests
 {

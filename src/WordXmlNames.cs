@@ -1,7 +1,7 @@
 using System.Xml.Linq;
 
 namespace Templating {
-	abstract class XmlNames3 {
+	abstract class WordXmlNames {
 		internal static readonly XName Run;
 		internal static readonly XName Text;
 		internal static readonly XName Cell;
@@ -73,7 +73,7 @@ namespace Templating {
 
 		// Word names share entry 578, the namespace TemplateBuilder and DocumentTemplater read for them;
 		// ChartName and ExternalDataName are chart names (entry 1842). XmlName35 is read by no caller.
-		static XmlNames3() {
+		static WordXmlNames() {
 			string w = StringTable.jbq(578), c = StringTable.jbq(1842), d = StringTable.jbq(64900), v = StringTable.jbq(64902), g = StringTable.jbq(64904);
 			Run = XName.Get(StringTable.jbq(572), w);
 			Text = XName.Get(StringTable.jbq(702), w);
