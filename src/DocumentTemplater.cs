@@ -15,7 +15,7 @@ namespace Templating
 
         private static readonly string[] EmptyArguments = new string[0];
         private static readonly HashSet<XElement> EmptyElements = new HashSet<XElement>();
-        private static readonly HashSet<SheetExpander> EmptySheets = new HashSet<SheetExpander>();
+        private static readonly HashSet<ChartExpander> EmptySheets = new HashSet<ChartExpander>();
         private static readonly DocumentOrderComparer DocumentOrder = new DocumentOrderComparer();
         private static readonly XElement EmptyParagraph = new XElement(WordXmlNames.Paragraph, new XElement(WordXmlNames.Run, new XElement(WordXmlNames.Text)));
 
@@ -453,7 +453,7 @@ namespace Templating
                 if (sheets.Count > 0)
                 {
                     var sheet = sheets.First();
-                    ExpandSheet(byName.Keys, names, count, sheet, sheet.SheetPart, label);
+                    ExpandSheet(byName.Keys, names, count, sheet, sheet.ChartPart, label);
                 }
                 else if (siblings.Count > 0)
                 {
@@ -591,7 +591,7 @@ namespace Templating
                             foreach (DocumentPartWriter writer in sheet.workbookStore.GetEntry(tagName).Remaining())
                             {
                                 text.Append(writer.Name);
-                                var typed = new TypedElement<SheetExpander>(element, element.Name, writer.Name, writer.Dispatch, null, sheet);
+                                var typed = new TypedElement<ChartExpander>(element, element.Name, writer.Name, writer.Dispatch, null, sheet);
                                 refs.Add(new ElementRef(typed, writer.Name));
                             }
                         }
@@ -992,7 +992,7 @@ namespace Templating
         /// A tag owned by a sheet belongs to that sheet unless its footer is already among the
         /// footers handled separately.
         /// </summary>
-        private static SheetExpander ResolveSheet(DocumentTemplate tag, HashSet<XElement> footers)
+        private static ChartExpander ResolveSheet(DocumentTemplate tag, HashSet<XElement> footers)
         {
             if (tag.handlerInfo.Owner == null) return null;
             if (tag.handlerInfo.Footer == null) return tag.handlerInfo.Owner;
@@ -1082,7 +1082,7 @@ namespace Templating
             currentType.Value = previousType.Value;
         }
 
-        private bool ExpandSheet(IEnumerable<string> tags, HashSet<string> filter, int count, SheetExpander sheet, PackagePart part, string label)
+        private bool ExpandSheet(IEnumerable<string> tags, HashSet<string> filter, int count, ChartExpander sheet, PackagePart part, string label)
         {
             var writers = new List<DocumentPartWriter>();
             if (!sheet.ExpandRows(tags, count, writers, label)) return false;
@@ -1093,7 +1093,7 @@ namespace Templating
             foreach (var writer in writers)
             {
                 text.Append(writer.Name);
-                var typed = new TypedElement<SheetExpander>(sheet.RootElement, WordXmlNames.ChartName, writer.Name, writer.Dispatch, null, sheet);
+                var typed = new TypedElement<ChartExpander>(sheet.RootElement, WordXmlNames.ChartName, writer.Name, writer.Dispatch, null, sheet);
                 refs.Add(new ElementRef(typed, writer.Name));
             }
 

@@ -28,7 +28,7 @@ namespace Templating
         private readonly Func<XDocument, ImageInfo> _chartOperation;
         private readonly RelationshipCache          _relationships;
 
-        private readonly Dictionary<PartKey, SheetExpander> _srcWsReferencesToMappings = new Dictionary<PartKey, SheetExpander>();    //..//record already created expanders
+        private readonly Dictionary<PartKey, ChartExpander> _srcWsReferencesToMappings = new Dictionary<PartKey, ChartExpander>();    //..//record already created expanders
         private readonly Dictionary<PartKey, Uri>           _srcWsReferencesToTgtUris  = new Dictionary<PartKey, Uri>();              //..//record already resolved embedded package paths
         /// <summary>
         /// One context per embedded workbook URI, so charts that point at the same workbook share
@@ -56,7 +56,7 @@ namespace Templating
         /// found, or this sheet and id pair was already resolved, so each pair gets at most one
         /// expander.
         /// </summary>
-        public SheetExpander ResolveRelatedPart(XElement processedItem, PackagePart wsTemplatePart)
+        public ChartExpander ResolveRelatedPart(XElement processedItem, PackagePart wsTemplatePart)
         {
             XAttribute relationshipAttribute = processedItem.Attribute(PackageHelper.RelationshipName);
             if (relationshipAttribute == null)
@@ -101,7 +101,7 @@ namespace Templating
                 _contexts.Add(embeddedUri, context);
             }
 
-            SheetExpander refdXLItem = new SheetExpander(processedItem, chartPart, chartDocument, context.Rewriter);
+            ChartExpander refdXLItem = new ChartExpander(processedItem, chartPart, chartDocument, context.Rewriter);
             // Add throws on a duplicate key; the earlier check on the URI dictionary keeps a key
             // from being added twice.
             _srcWsReferencesToMappings.Add(key, refdXLItem);
@@ -121,13 +121,13 @@ namespace Templating
                     continue;
 
                 PartKey key = new PartKey(srcWsPrnt, attribute.Value);
-                SheetExpander srcWsInfo;
+                ChartExpander srcWsInfo;
                 if (!_srcWsReferencesToMappings.TryGetValue(key, out srcWsInfo))
                     continue;
 
                 RelationshipCache.Relationship templateRelationship = _relationships.FindRelationship(srcWsPrnt, attribute.Value);
                 PackagePart clonedTemplatePart = PackageHelper.CreateUniquePart(_package, StringTable.Get(14782) + _handle + StringTable.Get(14788), StringTable.Get(1828), StringTable.Get(14806), StringTable.Get(12000), CompressionOption.Normal);
-                PackageHelper.SaveDocument(clonedTemplatePart, srcWsInfo.SheetDocument, _dbCancellation);
+                PackageHelper.SaveDocument(clonedTemplatePart, srcWsInfo.ChartDocument, _dbCancellation);
 
                 string relationshipId;
                 // When the copy stays in the same parent part, the old relationship still points
@@ -163,7 +163,7 @@ namespace Templating
                 // alone, not by full path.
                 string embeddedFile = context.Uri.ToString().Split('/').LastOrDefault();
 
-                foreach (RelationshipCache.Relationship chartRelationship in _relationships.GetRelationships(srcWsInfo.SheetPart))
+                foreach (RelationshipCache.Relationship chartRelationship in _relationships.GetRelationships(srcWsInfo.ChartPart))
                 {
                     string templateToResolve = chartRelationship.Target;
 
@@ -182,7 +182,7 @@ namespace Templating
                     // them with the original.
                     if (templateToResolve.EndsWith(StringTable.Get(12000), StringComparison.OrdinalIgnoreCase))
                     {
-                        PackagePart cloned_chartPart = _package.GetPart(PackageHelper.ResolveRelative(srcWsInfo.SheetPart.Uri, new Uri(chartRelationship.Target, UriKind.RelativeOrAbsolute)));
+                        PackagePart cloned_chartPart = _package.GetPart(PackageHelper.ResolveRelative(srcWsInfo.ChartPart.Uri, new Uri(chartRelationship.Target, UriKind.RelativeOrAbsolute)));
                         string chartFile = Path.GetFileName(chartRelationship.Target);
 
                         //..//package uris look like file paths but aren't (we need the bit before the part name)
@@ -215,7 +215,7 @@ namespace Templating
         /// </summary>
         public void FlushAllParts()
         {
-            foreach (SheetExpander value in _srcWsReferencesToMappings.Values)
+            foreach (ChartExpander value in _srcWsReferencesToMappings.Values)
             {
                 value.WriteParts(_dbCancellation);
             }

@@ -19,7 +19,7 @@ namespace Templating
         public readonly XElement Source;
         public readonly XElement Target;
         public readonly bool IsTopLevel;
-        public readonly SheetExpander Owner;
+        public readonly ChartExpander Owner;
         public readonly int LineNumber;
         public readonly XElement Body;
         public readonly XElement Footer;
@@ -40,8 +40,8 @@ namespace Templating
         public LayoutNode(XElement source, string[] names, SourceElement element, TemplateBuilder builder)
         {
             Source = source;
-            // Owner is null unless element is a TypedElement of SheetExpander.
-            TypedElement<SheetExpander> typed = element != null ? element as TypedElement<SheetExpander> : null;
+            // Owner is null unless element is a TypedElement of ChartExpander.
+            TypedElement<ChartExpander> typed = element != null ? element as TypedElement<ChartExpander> : null;
             Owner = typed != null ? typed.Payload : null;
             Ancestors = new List<XElement>(source.Ancestors());
             Ancestors.Reverse();

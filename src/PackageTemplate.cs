@@ -261,7 +261,7 @@ namespace Templating
             return result;
         }
 
-        public SheetExpander BuildPageRef(XElement element, PackagePart part)
+        public ChartExpander BuildPageRef(XElement element, PackagePart part)
         {
             return _rewriter.ResolveRelatedPart(element, part);
         }

@@ -486,7 +486,7 @@ namespace Templating
             return true;
         }
 
-        public SheetExpander ResolveFormat(XElement element)
+        public ChartExpander ResolveFormat(XElement element)
         {
             return rewriter.ResolveRelatedPart(element, MainPart.Part);
         }

@@ -42,7 +42,7 @@ namespace Templating {
         readonly List<PackagePartRenderer>   selection;
 
         static readonly HashSet<XElement> EmptyElements = new HashSet<XElement>();
-        static readonly HashSet<SheetExpander> EmptyExpanders = new HashSet<SheetExpander>();
+        static readonly HashSet<ChartExpander> EmptyExpanders = new HashSet<ChartExpander>();
 
         static readonly DocumentOrderComparer OrderComparer = new DocumentOrderComparer();
 
@@ -181,7 +181,7 @@ namespace Templating {
                         foreach (var target in cap.workbookStore.Tags) {
                             foreach (var field in cap.workbookStore.GetEntry(target).Remaining()) {
                                 sb.Append(field.Name);
-                                var element = new TypedElement<SheetExpander>(it, it.Name,
+                                var element = new TypedElement<ChartExpander>(it, it.Name,
                                         field.Name, field.Dispatch, null, cap);
                                 nodes.Add(new ElementRef(element, field.Name));
                             }
@@ -536,7 +536,7 @@ namespace Templating {
                 var meta = StringTable.jbq(14374) + counter++;
                 var enabled = PackageHelper.ToDistinctSet(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
                 var items = PackageHelper.ToDistinctSet(list, it => it.Context.Owner != null ? null : it.Context.Item);
-                var owners = PackageHelper.ToDistinctSet<PackagePartRenderer, SheetExpander>(list, it => {
+                var owners = PackageHelper.ToDistinctSet<PackagePartRenderer, ChartExpander>(list, it => {
                     var ctx = it.Context;
                     if (ctx.Owner == null) return null;
                     return ctx.Item == null || !items.Contains(ctx.Item) ? ctx.Owner : null;
@@ -710,7 +710,7 @@ namespace Templating {
                 PackageHelper.ToDistinctSet(list, it => it.Context.IsEnabled ? it.Context.Ancestor : null);
             var items = !simple ? EmptyElements :
                 PackageHelper.ToDistinctSet(list, it => it.Context.Owner != null ? null : it.Context.Item);
-            var owners = simple ? PackageHelper.ToDistinctSet<PackagePartRenderer, SheetExpander>(list, it => {
+            var owners = simple ? PackageHelper.ToDistinctSet<PackagePartRenderer, ChartExpander>(list, it => {
                 var ctx = it.Context;
                 if (ctx.Owner == null) return null;
                 return ctx.Item == null || !items.Contains(ctx.Item) ? ctx.Owner : null;
@@ -744,7 +744,7 @@ namespace Templating {
             IEnumerable<string>   tags,
             HashSet<string>       meta,
             int                   count,
-            SheetExpander         piv,
+            ChartExpander         piv,
             PackagePart           part,
             string                after) {
 
@@ -758,7 +758,7 @@ namespace Templating {
             sb.Length = 0;
             foreach (var it in fls) {
                 sb.Append (it.Name);
-                var ca = new TypedElement<SheetExpander> (piv.RootElement, XmlNames2.ChartName,
+                var ca = new TypedElement<ChartExpander> (piv.RootElement, XmlNames2.ChartName,
                         it.Name, it.Dispatch, null, piv);
                 nl.Add (new ElementRef (ca, it.Name));
             }

@@ -25,7 +25,7 @@ namespace Templating
         public readonly XElement Root;
         public readonly XElement Container;
         public readonly bool IsEnabled;
-        public readonly SheetExpander Owner;
+        public readonly ChartExpander Owner;
         public readonly int Index;
         public readonly XElement Group;
         public readonly XElement Item;
@@ -62,7 +62,7 @@ namespace Templating
             Root = elemFmt;
             Level = level;
 
-            TypedElement<SheetExpander> typed = source as TypedElement<SheetExpander>;
+            TypedElement<ChartExpander> typed = source as TypedElement<ChartExpander>;
             Owner = typed != null ? typed.Payload : null;
 
             // Ancestors run from the document root downward, so index 3 is the fourth level below

@@ -11,10 +11,10 @@ namespace Templating
 	using System.Xml.Linq;
 	
     /// <summary>
-    /// Holds the rows and repeated blocks of one sheet part, expands them when a collection is
+    /// Holds the rows and repeated blocks of one chart part, expands them when a collection is
     /// bound and writes the part back only if something changed.
     /// </summary>
-    sealed class SheetExpander
+    sealed class ChartExpander
     {
         private static readonly XName TableRowName;
         private static readonly XName TableHeaderName;
@@ -33,8 +33,8 @@ namespace Templating
         private static readonly XName EndPropertiesName;
         private static readonly XName TextName;
         public readonly XElement RootElement;
-        public readonly PackagePart SheetPart;
-        public readonly XDocument SheetDocument;
+        public readonly PackagePart ChartPart;
+        public readonly XDocument ChartDocument;
         internal readonly TemplateRenderer workbookStore;
         private readonly Dictionary<string, List<RowTemplate>> rowsByKey;
         private readonly List<RowTemplate> unkeyedRows;
@@ -44,7 +44,7 @@ namespace Templating
         private string lastKey;
         private string lastPath;
 
-        static SheetExpander()
+        static ChartExpander()
         {
             // Row kinds and their formula child take the chart names XmlNames reads (39 to 41); a
             // renamed row takes the optional kind's names. MergeRangeName is read by no caller.
@@ -68,15 +68,15 @@ namespace Templating
         /// Rows are keyed by the ranges the workbook's tags cover; optional rows are those of the
         /// header kind, which Reset never renames.
         /// </summary>
-        public SheetExpander(XElement root, PackagePart sheetPart, XDocument sheetDocument, TemplateRenderer workbookStore)
+        public ChartExpander(XElement root, PackagePart chartPart, XDocument chartDocument, TemplateRenderer workbookStore)
         {
             RootElement = root;
-            SheetPart = sheetPart;
-            SheetDocument = sheetDocument;
+            ChartPart = chartPart;
+            ChartDocument = chartDocument;
             this.workbookStore = workbookStore;
             rowsByKey = new Dictionary<string, List<RowTemplate>>();
             unkeyedRows = new List<RowTemplate>();
-            repeatedBlocks = new List<XElement>(SheetDocument.Descendants(SectionPropertiesName));
+            repeatedBlocks = new List<XElement>(ChartDocument.Descendants(SectionPropertiesName));
             buffer = new StringBuilder();
             var ranges = new Dictionary<string, RangeReference>();
             foreach (var tag in workbookStore.Tags)
@@ -99,7 +99,7 @@ namespace Templating
         /// </summary>
         private void RegisterRows(Dictionary<string, RangeReference> ranges, XName rowName, XName templateName, XName valueName, bool optional)
         {
-            foreach (var row in SheetDocument.Descendants(rowName))
+            foreach (var row in ChartDocument.Descendants(rowName))
             {
                 var value = row.Element(valueName);
                 var template = row.Element(templateName);
@@ -423,7 +423,7 @@ namespace Templating
                 }
             }
 
-            PackageHelper.SaveDocument(SheetPart, SheetDocument, cancellation);
+            PackageHelper.SaveDocument(ChartPart, ChartDocument, cancellation);
         }
 
         private class RowTemplate
