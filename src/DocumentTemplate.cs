@@ -123,8 +123,8 @@ namespace Templating
 			LayoutNode thisHandler = new LayoutNode(outerSource == null ? one : outerSource.Source, tokenHandlers, outerSource, docBuilder);
 			DocumentTemplate result = new DocumentTemplate(element, keyInfo, thisHandler, scope, part, docBuilder, buffer);
 			// A part binding is registered only when the handler has a kind.
-			if (result.handlerInfo.Kind != null) {
-				docBuilder.TryAddPartBinding(result.handlerInfo.Label, result.handlerInfo.Kind, result.ContextName, result.scope);
+			if (result.handlerInfo.XPath != null) {
+				docBuilder.TryAddPartBinding(result.handlerInfo.StoreItemId, result.handlerInfo.XPath, result.ContextName, result.scope);
 			}
 			return result;
 		}
@@ -142,10 +142,10 @@ namespace Templating
 				handlerInfo.Owner.SetKeyedValue(Context.Extra, keyParts, value);
 				return;
 			}
-			if (handlerInfo.Label != null  &&  handlerInfo.Kind != null) {
+			if (handlerInfo.StoreItemId != null  &&  handlerInfo.XPath != null) {
 				// Direct substitution happens only when the builder does not accept the field
 				// value.
-				if (docBuilder.TrySetFieldValue(handlerInfo.Label, handlerInfo.Kind, ContextName, value)) {
+				if (docBuilder.TrySetFieldValue(handlerInfo.StoreItemId, handlerInfo.XPath, ContextName, value)) {
 					return;
 				}
 			}
@@ -240,12 +240,12 @@ namespace Templating
 
 		private void MergeEmptyCell()
 		{
-			if (handlerInfo.Footer == null) {
+			if (handlerInfo.Table == null) {
 				return;
 			}
 			bool mergeNulls = HasOption(StringTable.Get(14174));
 			bool spanNulls = HasOption(StringTable.Get(18890));
-			// A null value merges its cell only with a footer and one of the two options. The
+			// A null value merges its cell only in a table and one of the two options. The
 			// merge-with-previous option wins when both are given.
 			if (!mergeNulls && !spanNulls) {
 				return;
@@ -393,8 +393,8 @@ namespace Templating
 
 		private bool ProcessDataTable(XElement[] scopeElements, DataTable table)
 		{
-			bool mergeNulls = handlerInfo.Footer != null && HasOption(StringTable.Get(14174));
-			bool spanNulls = handlerInfo.Footer != null && HasOption(StringTable.Get(18890));
+			bool mergeNulls = handlerInfo.Table != null && HasOption(StringTable.Get(14174));
+			bool spanNulls = handlerInfo.Table != null && HasOption(StringTable.Get(18890));
 			return ExpandCells(scopeElements, table.Columns.Count,
 				(cell, row, index) => FillTable(table, cell, row, index, mergeNulls, spanNulls));
 		}
@@ -403,8 +403,8 @@ namespace Templating
 		{
 			int rowCount = data.GetLength(0);
 			int columnCount = data.GetLength(1);
-			bool mergeNulls = handlerInfo.Footer != null && HasOption(StringTable.Get(14174));
-			bool spanNulls = handlerInfo.Footer != null && HasOption(StringTable.Get(18890));
+			bool mergeNulls = handlerInfo.Table != null && HasOption(StringTable.Get(14174));
+			bool spanNulls = handlerInfo.Table != null && HasOption(StringTable.Get(18890));
 			return ExpandCells(scopeElements, columnCount,
 				(cell, row, index) => FillMatrix(data, rowCount, columnCount, cell, row, index, mergeNulls, spanNulls));
 		}
@@ -413,8 +413,8 @@ namespace Templating
 		{
 			int count = data.Length;
 			int firstDimension = data[0].GetLength(0);
-			bool mergeNulls = handlerInfo.Footer != null && HasOption(StringTable.Get(14174));
-			bool spanNulls = handlerInfo.Footer != null && HasOption(StringTable.Get(18890));
+			bool mergeNulls = handlerInfo.Table != null && HasOption(StringTable.Get(14174));
+			bool spanNulls = handlerInfo.Table != null && HasOption(StringTable.Get(18890));
 			return ExpandCells(scopeElements, firstDimension,
 				(cell, row, index) => FillJagged(data, count, firstDimension, cell, row, index, mergeNulls, spanNulls));
 		}

@@ -15,7 +15,7 @@ namespace Templating
 
         private static readonly string[] EmptyArguments = new string[0];
         private static readonly HashSet<XElement> EmptyElements = new HashSet<XElement>();
-        private static readonly HashSet<ChartExpander> EmptySheets = new HashSet<ChartExpander>();
+        private static readonly HashSet<ChartExpander> EmptyCharts = new HashSet<ChartExpander>();
         private static readonly DocumentOrderComparer DocumentOrder = new DocumentOrderComparer();
         private static readonly XElement EmptyParagraph = new XElement(WordXmlNames.Paragraph, new XElement(WordXmlNames.Run, new XElement(WordXmlNames.Text)));
 
@@ -160,8 +160,8 @@ namespace Templating
             companion.Replace(tag, processed);
             found.Render(processed);
 
-            if (found.handlerInfo.Kind != null)
-                RemoveKind(tag, found.handlerInfo.Kind);
+            if (found.handlerInfo.XPath != null)
+                RemoveSameXPath(tag, found.handlerInfo.XPath);
             return true;
         }
 
@@ -186,8 +186,8 @@ namespace Templating
             companion.Replace(tag, index, processed);
             found.Render(processed);
 
-            if (found.handlerInfo.Kind != null)
-                RemoveKind(tag, found.handlerInfo.Kind);
+            if (found.handlerInfo.XPath != null)
+                RemoveSameXPath(tag, found.handlerInfo.XPath);
 
             // The scan starts at index, which now holds the next occurrence after the replaced
             // one, and returns the first later occurrence with the same tail, or -1.
@@ -223,7 +223,7 @@ namespace Templating
             var changed = CollectRelated(tags, found, parts);
             var containers = !keepBlock ? PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Container) : null;
             if (count > 1) TagHelper.CheckPositions(positionLimit, found);
-            var structured = !keepBlock && found.TrueForAll(t => t.handlerInfo.IsTopLevel || t.handlerInfo.Footer != null || t.handlerInfo.Owner != null);
+            var structured = !keepBlock && found.TrueForAll(t => t.handlerInfo.IsTopLevel || t.handlerInfo.Table != null || t.handlerInfo.Owner != null);
 
             // Tags spanning several containers without tails are kept as a block, unless related
             // occurrences changed and one name alone covers all containers.
@@ -248,11 +248,11 @@ namespace Templating
 
             var label = GetString(14374) + labelCounter++;
             var siblings = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.IsTopLevel ? t.handlerInfo.PreviousSibling : null);
-            var footers = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Owner != null ? null : t.handlerInfo.Footer);
-            var sheets = PackageHelper.ToDistinctSet(found, t => ResolveSheet(t, footers));
-            // Tails are needed when the tags span more than one sheet, list or footer, or when
+            var tables = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Owner != null ? null : t.handlerInfo.Table);
+            var charts = PackageHelper.ToDistinctSet(found, t => ResolveChart(t, tables));
+            // Tails are needed when the tags span more than one chart, list or table, or when
             // related occurrences changed.
-            var spans = sheets.Count + siblings.Count + footers.Count > 1 || changed;
+            var spans = charts.Count + siblings.Count + tables.Count > 1 || changed;
 
             if (spans && count > 0)
             {
@@ -262,7 +262,7 @@ namespace Templating
             if (count == 1) return true;
 
             // For count 0, a single details element or a common ancestor that holds all lists,
-            // footers and sheets is removed as a whole.
+            // tables and charts is removed as a whole.
             if (count == 0 && found.TrueForAll(t => t.handlerInfo.Details != null))
             {
                 var details = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Details);
@@ -276,8 +276,8 @@ namespace Templating
                 {
                     var ancestors = common.Ancestors().ToList();
                     if ((siblings.Count == 0 || siblings.All(ancestors.Contains))
-                        && (footers.Count == 0 || footers.All(ancestors.Contains))
-                        && (sheets.Count == 0 || sheets.All(s => ancestors.Contains(s.RootElement))))
+                        && (tables.Count == 0 || tables.All(ancestors.Contains))
+                        && (charts.Count == 0 || charts.All(s => ancestors.Contains(s.RootElement))))
                     {
                         RemoveElements(new[] { common });
                         return true;
@@ -288,22 +288,22 @@ namespace Templating
             var names = new HashSet<string>();
             foreach (var tag in found) names.Add(tag.Context.Extra);
 
-            if (sheets.Count > 0)
+            if (charts.Count > 0)
             {
                 var owned = found.FindAll(t => t.handlerInfo.Owner != null);
-                if (sheets.Count == 1)
+                if (charts.Count == 1)
                 {
-                    ExpandSheet(tags, names, count, owned[0].handlerInfo.Owner, owned[0].part, label);
+                    ExpandChart(tags, names, count, owned[0].handlerInfo.Owner, owned[0].part, label);
                 }
                 else
                 {
-                    foreach (var sheet in sheets)
+                    foreach (var chart in charts)
                     {
-                        var sheetTags = owned.FindAll(t => t.handlerInfo.Owner == sheet);
-                        ExpandSheet(sheetTags.Select(t => t.Context.Extra), names, count, sheet, sheetTags[0].part, label);
+                        var chartTags = owned.FindAll(t => t.handlerInfo.Owner == chart);
+                        ExpandChart(chartTags.Select(t => t.Context.Extra), names, count, chart, chartTags[0].part, label);
                     }
                 }
-                // Tags handled by the sheets are taken out so the later branches only see the
+                // Tags handled by the charts are taken out so the later branches only see the
                 // rest.
                 if (owned.Count == found.Count) return true;
                 foreach (var tag in owned) found.Remove(tag);
@@ -317,7 +317,7 @@ namespace Templating
             }
             if (siblings.Count > 0)
             {
-                var listed = found.FindAll(t => t.handlerInfo.IsTopLevel && t.handlerInfo.Footer == null);
+                var listed = found.FindAll(t => t.handlerInfo.IsTopLevel && t.handlerInfo.Table == null);
                 if (listed.Count > 0)
                 {
                     foreach (var sibling in siblings)
@@ -327,25 +327,25 @@ namespace Templating
                 }
             }
 
-            var withFooter = found.FindAll(t => t.handlerInfo.Footer != null);
-            var footer = withFooter.Count > 0 ? withFooter[0].handlerInfo.Footer : null;
-            var sameFooter = footer != null && withFooter.TrueForAll(t => t.handlerInfo.Footer == footer);
-            if (withFooter.Count == found.Count && sameFooter)
+            var withTable = found.FindAll(t => t.handlerInfo.Table != null);
+            var table = withTable.Count > 0 ? withTable[0].handlerInfo.Table : null;
+            var sameTable = table != null && withTable.TrueForAll(t => t.handlerInfo.Table == table);
+            if (withTable.Count == found.Count && sameTable)
             {
-                ExpandFooter(names, count, withFooter, false, label, spans);
+                ExpandTable(names, count, withTable, false, label, spans);
                 return true;
             }
-            if (withFooter.TrueForAll(t => !t.handlerInfo.IsTopLevel && parts.Contains(t.part)))
+            if (withTable.TrueForAll(t => !t.handlerInfo.IsTopLevel && parts.Contains(t.part)))
             {
-                if (footers.Count == 1)
+                if (tables.Count == 1)
                 {
-                    ExpandFooter(names, count, withFooter, !sameFooter, label, spans);
+                    ExpandTable(names, count, withTable, !sameTable, label, spans);
                 }
                 else
                 {
-                    // For nested footers, each footer that contains exactly one footer from the
+                    // For nested tables, each table that contains exactly one table from the
                     // set is repeated over its children from the first to the last tagged one.
-                    var tops = PackageHelper.ToDistinctSet(withFooter.FindAll(t => t.handlerInfo.Ancestors.Count(footers.Contains) == 1), t => t.handlerInfo.Footer);
+                    var tops = PackageHelper.ToDistinctSet(withTable.FindAll(t => t.handlerInfo.Ancestors.Count(tables.Contains) == 1), t => t.handlerInfo.Table);
                     var range = rangeElements;
                     var rangeGroup = rangeTags;
                     foreach (var top in tops)
@@ -353,8 +353,8 @@ namespace Templating
                         var depth = top.Ancestors().Count();
                         range.Clear();
                         rangeGroup.Clear();
-                        var topLevel = tops.Count < footers.Count;
-                        foreach (var tag in withFooter)
+                        var topLevel = tops.Count < tables.Count;
+                        foreach (var tag in withTable)
                         {
                             var ancestors = tag.handlerInfo.Ancestors;
                             if (ancestors.Count > depth + 1 && ancestors[depth] == top)
@@ -368,8 +368,8 @@ namespace Templating
                         Duplicate(names, count, range[0], range[range.Count - 1], label, spans, topLevel, rangeGroup);
                     }
                 }
-                if (withFooter.Count == found.Count) return true;
-                foreach (var tag in withFooter) found.Remove(tag);
+                if (withTable.Count == found.Count) return true;
+                foreach (var tag in withTable) found.Remove(tag);
             }
 
             // Remaining tags are grouped by their nearest table, and each group repeats the rows
@@ -380,13 +380,13 @@ namespace Templating
                              select g.ToList()).ToList();
             foreach (var tagGroup in tagGroups)
             {
-                var container = FindCommonRow(tagGroup);
-                tagGroup.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Body, right.handlerInfo.Body));
+                var container = FindCommonTable(tagGroup);
+                tagGroup.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Row, right.handlerInfo.Row));
                 var rows = container.Elements(WordXmlNames.Row).ToList();
-                var firstBody = tagGroup[0].handlerInfo.Body;
-                var lastBody = tagGroup[tagGroup.Count - 1].handlerInfo.Body;
-                var firstRow = rows.Find(e => e == firstBody || e.Descendants().Contains(firstBody));
-                var lastRow = rows.Find(e => e == lastBody || e.Descendants().Contains(lastBody));
+                var firstTagRow = tagGroup[0].handlerInfo.Row;
+                var lastTagRow = tagGroup[tagGroup.Count - 1].handlerInfo.Row;
+                var firstRow = rows.Find(e => e == firstTagRow || e.Descendants().Contains(firstTagRow));
+                var lastRow = rows.Find(e => e == lastTagRow || e.Descendants().Contains(lastTagRow));
                 Duplicate(names, count, firstRow, lastRow, label, spans, tagGroup.Any(t => t.handlerInfo.IsTopLevel), tagGroup);
             }
             return true;
@@ -409,15 +409,15 @@ namespace Templating
             var containers = !hasOption ? PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Container) : null;
             if (count > 1) TagHelper.CheckPositions(positionLimit, found);
             var structured = !hasOption && containers.Count == 1
-                && found.TrueForAll(t => t.handlerInfo.IsTopLevel || t.handlerInfo.Footer != null || t.handlerInfo.Owner != null);
+                && found.TrueForAll(t => t.handlerInfo.IsTopLevel || t.handlerInfo.Table != null || t.handlerInfo.Owner != null);
 
-            var siblings = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.handlerInfo.IsTopLevel && t.handlerInfo.Footer == null ? t.handlerInfo.PreviousSibling : null);
-            var footers = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Owner != null ? null : t.handlerInfo.Footer);
-            var sheets = structured ? PackageHelper.ToDistinctSet(found, t => ResolveSheet(t, footers)) : EmptySheets;
+            var siblings = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.handlerInfo.IsTopLevel && t.handlerInfo.Table == null ? t.handlerInfo.PreviousSibling : null);
+            var tables = !structured ? EmptyElements : PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Owner != null ? null : t.handlerInfo.Table);
+            var charts = structured ? PackageHelper.ToDistinctSet(found, t => ResolveChart(t, tables)) : EmptyCharts;
 
             // Structured repetition applies only when all tags share one container and exactly one
-            // sheet, list or footer.
-            if (structured && sheets.Count + siblings.Count + footers.Count == 1)
+            // chart, list or table.
+            if (structured && charts.Count + siblings.Count + tables.Count == 1)
             {
                 var scopes = PackageHelper.ToDistinctSet(found, t => t.handlerInfo.Scope);
                 if (count == 0 && found.TrueForAll(t => t.handlerInfo.Details != null) && scopes.Count == 1)
@@ -433,8 +433,8 @@ namespace Templating
                     {
                         var ancestors = common.Ancestors().ToList();
                         if (siblings.Count == 1 && ancestors.Contains(siblings.First())
-                            || footers.Count == 1 && ancestors.Contains(footers.First())
-                            || sheets.Count == 1 && ancestors.Contains(sheets.First().RootElement))
+                            || tables.Count == 1 && ancestors.Contains(tables.First())
+                            || charts.Count == 1 && ancestors.Contains(charts.First().RootElement))
                         {
                             RemoveElements(new[] { common });
                             return true;
@@ -450,10 +450,10 @@ namespace Templating
                 var names = new HashSet<string>();
                 foreach (var tag in found) names.Add(tag.Context.Extra);
 
-                if (sheets.Count > 0)
+                if (charts.Count > 0)
                 {
-                    var sheet = sheets.First();
-                    ExpandSheet(byName.Keys, names, count, sheet, sheet.ChartPart, label);
+                    var chart = charts.First();
+                    ExpandChart(byName.Keys, names, count, chart, chart.ChartPart, label);
                 }
                 else if (siblings.Count > 0)
                 {
@@ -461,7 +461,7 @@ namespace Templating
                 }
                 else
                 {
-                    ExpandFooter(names, count, found, false, label, false);
+                    ExpandTable(names, count, found, false, label, false);
                 }
                 return true;
             }
@@ -583,15 +583,15 @@ namespace Templating
                 }
                 else if (element.Name == WordXmlNames.ChartName)
                 {
-                    var sheet = builder.ResolveFormat(element);
-                    if (sheet != null)
+                    var chart = builder.ResolveChart(element);
+                    if (chart != null)
                     {
-                        foreach (var tagName in sheet.workbookStore.Tags)
+                        foreach (var tagName in chart.workbookStore.Tags)
                         {
-                            foreach (DocumentPartWriter writer in sheet.workbookStore.GetEntry(tagName).Remaining())
+                            foreach (DocumentPartWriter writer in chart.workbookStore.GetEntry(tagName).Remaining())
                             {
                                 text.Append(writer.Name);
-                                var typed = new TypedElement<ChartExpander>(element, element.Name, writer.Name, writer.Dispatch, null, sheet);
+                                var typed = new TypedElement<ChartExpander>(element, element.Name, writer.Name, writer.Dispatch, null, chart);
                                 refs.Add(new ElementRef(typed, writer.Name));
                             }
                         }
@@ -736,10 +736,10 @@ namespace Templating
         }
 
         /// <summary>
-        /// Discards every remaining occurrence of the tag with the same kind, and removes the name
+        /// Discards every remaining occurrence of the tag with the same xpath, and removes the name
         /// once none remain.
         /// </summary>
-        private void RemoveKind(string tag, string kind)
+        private void RemoveSameXPath(string tag, string xpath)
         {
             SlidingBuffer<DocumentTemplate> buffer;
             int i;
@@ -750,7 +750,7 @@ namespace Templating
             // After DiscardRange the index stays the same, since the next item moves into it.
             while (i < buffer.Available())
             {
-                if (buffer.Peek(i).handlerInfo.Kind == kind)
+                if (buffer.Peek(i).handlerInfo.XPath == xpath)
                     buffer.DiscardRange(i);
                 else
                     i++;
@@ -762,7 +762,7 @@ namespace Templating
 
         /// <summary>
         /// Adds further occurrences of the named tags that belong with the selected ones. Returns
-        /// true only when those occurrences differ in footer, level, target, owner or container
+        /// true only when those occurrences differ in table, level, paragraph, owner or container
         /// from the first one, which forces label tails to be set.
         /// </summary>
         private bool CollectRelated(IEnumerable<string> names, List<DocumentTemplate> found, HashSet<PackagePart> parts)
@@ -790,8 +790,8 @@ namespace Templating
                         // collection kind.
                         if (!layout.UsesDefaults || tag.HasTail() || !parts.Contains(tag.part) && firstIsCollection == isCollection)
                             break;
-                        changed = changed || layout.Footer != first.Footer || layout.IsTopLevel != first.IsTopLevel
-                            || layout.Target != first.Target || layout.Owner != first.Owner || layout.Container != first.Container;
+                        changed = changed || layout.Table != first.Table || layout.IsTopLevel != first.IsTopLevel
+                            || layout.Paragraph != first.Paragraph || layout.Owner != first.Owner || layout.Container != first.Container;
                         found.Add(tag);
                     }
                 }
@@ -837,7 +837,7 @@ namespace Templating
         }
 
         /// <summary>
-        /// Handles tags that cannot be repeated as a list, footer, sheet or row group: count 0
+        /// Handles tags that cannot be repeated as a list, table, chart or row group: count 0
         /// removes the enclosing block range, and other counts copy whole body blocks and collect
         /// tags in each copy.
         /// </summary>
@@ -989,14 +989,14 @@ namespace Templating
         }
 
         /// <summary>
-        /// A tag owned by a sheet belongs to that sheet unless its footer is already among the
-        /// footers handled separately.
+        /// A tag owned by a chart belongs to that chart unless its table is already among the
+        /// tables handled separately.
         /// </summary>
-        private static ChartExpander ResolveSheet(DocumentTemplate tag, HashSet<XElement> footers)
+        private static ChartExpander ResolveChart(DocumentTemplate tag, HashSet<XElement> tables)
         {
             if (tag.handlerInfo.Owner == null) return null;
-            if (tag.handlerInfo.Footer == null) return tag.handlerInfo.Owner;
-            if (footers.Contains(tag.handlerInfo.Footer)) return null;
+            if (tag.handlerInfo.Table == null) return tag.handlerInfo.Owner;
+            if (tables.Contains(tag.handlerInfo.Table)) return null;
             return tag.handlerInfo.Owner;
         }
 
@@ -1082,10 +1082,10 @@ namespace Templating
             currentType.Value = previousType.Value;
         }
 
-        private bool ExpandSheet(IEnumerable<string> tags, HashSet<string> filter, int count, ChartExpander sheet, PackagePart part, string label)
+        private bool ExpandChart(IEnumerable<string> tags, HashSet<string> filter, int count, ChartExpander chart, PackagePart part, string label)
         {
             var writers = new List<DocumentPartWriter>();
-            if (!sheet.ExpandRows(tags, count, writers, label)) return false;
+            if (!chart.ExpandRows(tags, count, writers, label)) return false;
 
             var refs = new List<ElementRef>();
             var text = textBuffer;
@@ -1093,7 +1093,7 @@ namespace Templating
             foreach (var writer in writers)
             {
                 text.Append(writer.Name);
-                var typed = new TypedElement<ChartExpander>(sheet.RootElement, WordXmlNames.ChartName, writer.Name, writer.Dispatch, null, sheet);
+                var typed = new TypedElement<ChartExpander>(chart.RootElement, WordXmlNames.ChartName, writer.Name, writer.Dispatch, null, chart);
                 refs.Add(new ElementRef(typed, writer.Name));
             }
 
@@ -1109,9 +1109,9 @@ namespace Templating
             return true;
         }
 
-        private static XElement FindCommonRow(List<DocumentTemplate> found)
+        private static XElement FindCommonTable(List<DocumentTemplate> found)
         {
-            // Candidate rows are the row-named ancestors of the first tag, narrowed to those
+            // Candidate tables are the table-named ancestors of the first tag, narrowed to those
             // shared by every other tag; the last remaining one is returned.
             var candidates = found[0].handlerInfo.Ancestors.FindAll(e => e.Name == WordXmlNames.Table);
             for (var i = 1; i < found.Count; i++)
@@ -1119,18 +1119,18 @@ namespace Templating
                 var ancestors = found[i].handlerInfo.Ancestors;
                 candidates = candidates.FindAll(ancestors.Contains);
             }
-            // Returns null when the tags share no row.
+            // Returns null when the tags share no table.
             if (candidates.Count <= 0) return null;
             return candidates[candidates.Count - 1];
         }
 
-        private void ExpandFooter(HashSet<string> names, int count, List<DocumentTemplate> found, bool topLevel, string label, bool spans)
+        private void ExpandTable(HashSet<string> names, int count, List<DocumentTemplate> found, bool topLevel, string label, bool spans)
         {
             // Sorting by body element lets the first and last tags mark the range that holds all
             // of them.
-            found.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Body, right.handlerInfo.Body));
-            var first = found[0].handlerInfo.Body;
-            var last = found[found.Count - 1].handlerInfo.Body;
+            found.Sort((left, right) => DocumentOrder.Compare(left.handlerInfo.Row, right.handlerInfo.Row));
+            var first = found[0].handlerInfo.Row;
+            var last = found[found.Count - 1].handlerInfo.Row;
             Duplicate(names, count, first, last, label, spans, topLevel || found.Any(t => t.handlerInfo.IsTopLevel), found);
         }
 
@@ -1140,9 +1140,9 @@ namespace Templating
             // Tags are ordered by their list index so that first and last span the list items in
             // order.
             found.Sort((left, right) => left.handlerInfo.Index - right.handlerInfo.Index);
-            var level = found[0].handlerInfo.LineNumber;
-            var first = found[0].handlerInfo.Target;
-            var next = found[found.Count - 1].handlerInfo.Target;
+            var level = found[0].handlerInfo.ListLevel;
+            var first = found[0].handlerInfo.Paragraph;
+            var next = found[found.Count - 1].handlerInfo.Paragraph;
             XElement last;
             var numbering = builder.Writer;
             // The range is extended past the last tag's paragraph while following paragraphs sit
@@ -1274,7 +1274,7 @@ namespace Templating
 
             var part = found[0].part;
             var paths = (from tag in found
-                         let path = builder.ResolvePath(tag.handlerInfo.Label, tag.handlerInfo.Kind)
+                         let path = builder.ResolvePath(tag.handlerInfo.StoreItemId, tag.handlerInfo.XPath)
                          where path != null
                          select path).ToList();
             var repeats = TemplateBuilder.BuildRepeatMap(paths, count - 1);

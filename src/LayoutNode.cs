@@ -17,20 +17,20 @@ namespace Templating
         }
 
         public readonly XElement Source;
-        public readonly XElement Target;
+        public readonly XElement Paragraph;
         public readonly bool IsTopLevel;
         public readonly ChartExpander Owner;
-        public readonly int LineNumber;
-        public readonly XElement Body;
-        public readonly XElement Footer;
+        public readonly int ListLevel;
+        public readonly XElement Row;
+        public readonly XElement Table;
         public readonly XElement Container;
         public readonly List<XElement> Ancestors;
         public readonly XElement PreviousSibling;
         public readonly int Index;
         public readonly XElement Scope;
         public readonly XElement Details;
-        public readonly string Kind;
-        public readonly string Label;
+        public readonly string XPath;
+        public readonly string StoreItemId;
         public readonly string Comment;
         public readonly ValueKind ValueType;
         public readonly string[] Names;
@@ -45,29 +45,29 @@ namespace Templating
             Owner = typed != null ? typed.Payload : null;
             Ancestors = new List<XElement>(source.Ancestors());
             Ancestors.Reverse();
-            Target = PackageHelper.FindAncestor(source, WordXmlNames.Paragraph);
-            Body = PackageHelper.FindAncestor(source, WordXmlNames.Row);
-            if (Body != null)
+            Paragraph = PackageHelper.FindAncestor(source, WordXmlNames.Paragraph);
+            Row = PackageHelper.FindAncestor(source, WordXmlNames.Row);
+            if (Row != null)
             {
-                Footer = PackageHelper.FindAncestor(Body, WordXmlNames.Table);
+                Table = PackageHelper.FindAncestor(Row, WordXmlNames.Table);
             }
 
             NumberingResolver resolver = builder.Writer;
-            if (resolver.HasKnownNumbering(Target))
+            if (resolver.HasKnownNumbering(Paragraph))
             {
-                string styleId = resolver.GetParagraphStyleId(Target);
+                string styleId = resolver.GetParagraphStyleId(Paragraph);
                 if (styleId.Length != 0)
                 {
                     IsTopLevel = true;
-                    LineNumber = resolver.ResolveNumId(Target) ?? 0;
-                    int level = LineNumber;
+                    ListLevel = resolver.ResolveNumId(Paragraph) ?? 0;
+                    int level = ListLevel;
                     Index = 0;
-                    XElement candidate = Target;
-                    List<XElement> before = new List<XElement>(Target.ElementsBeforeSelf());
+                    XElement candidate = Paragraph;
+                    List<XElement> before = new List<XElement>(Paragraph.ElementsBeforeSelf());
                     int remaining = before.Count;
-                    // Walks backwards from Target through earlier siblings while each has known
-                    // numbering at Target's level or deeper; Index counts the items visited,
-                    // including Target.
+                    // Walks backwards from Paragraph through earlier siblings while each has known
+                    // numbering at Paragraph's level or deeper; Index counts the items visited,
+                    // including Paragraph.
                     while (true)
                     {
                         Index++;
@@ -77,9 +77,9 @@ namespace Templating
                         level = known ? (resolver.ResolveNumId(candidate) ?? 0) : 0;
                         // Stops on the first sibling without known numbering or with a shallower
                         // level, so PreviousSibling ends as the earliest item of the run. With
-                        // levels 0, 1, 2 before a Target at level 1, the walk visits Target, the
+                        // levels 0, 1, 2 before a Paragraph at level 1, the walk visits Paragraph, the
                         // 2 and the 1, stops at the 0, and Index is 3.
-                        if (!known || level < LineNumber)
+                        if (!known || level < ListLevel)
                         {
                             break;
                         }
@@ -127,37 +127,37 @@ namespace Templating
                 Details = last.Parent;
                 XElement settings = Details.Element(WordXmlNames.XmlName64);
                 XElement entry = settings != null ? settings.Element(WordXmlNames.DataBinding) : null;
-                XAttribute kindAttribute = entry != null ? entry.Attribute(WordXmlNames.XPath) : null;
-                XAttribute labelAttribute = entry != null ? entry.Attribute(WordXmlNames.StoreItemId) : null;
+                XAttribute xpathAttribute = entry != null ? entry.Attribute(WordXmlNames.XPath) : null;
+                XAttribute storeItemIdAttribute = entry != null ? entry.Attribute(WordXmlNames.StoreItemId) : null;
                 XAttribute commentAttribute = entry != null ? entry.Attribute(WordXmlNames.XmlName68) : null;
-                // Kind, Label and Comment are set only when both the kind and label attributes
-                // exist; Comment may still be null.
-                if (kindAttribute != null && labelAttribute != null)
+                // XPath, StoreItemId and Comment are set only when both the xpath and store item
+                // id attributes exist; Comment may still be null.
+                if (xpathAttribute != null && storeItemIdAttribute != null)
                 {
-                    Kind = kindAttribute.Value;
-                    Label = labelAttribute.Value;
+                    XPath = xpathAttribute.Value;
+                    StoreItemId = storeItemIdAttribute.Value;
                     Comment = commentAttribute != null ? commentAttribute.Value : null;
                 }
             }
 
-            // Explicit names win; otherwise a single name is derived, in order, from Kind and
-            // Label, the numbered Target, Body, or the typed element, else none.
+            // Explicit names win; otherwise a single name is derived, in order, from XPath and
+            // StoreItemId, the numbered Paragraph, Row, or the typed element, else none.
             Fallbacks = names;
             if (names != null)
             {
                 Names = names;
             }
-            else if (Kind != null)
+            else if (XPath != null)
             {
-                Names = new string[] { string.Concat(StringTable.jbq(27702), Kind, Label) };
+                Names = new string[] { string.Concat(StringTable.jbq(27702), XPath, StoreItemId) };
             }
             else if (IsTopLevel)
             {
-                Names = new string[] { PackageHelper.UniqueId(Target) };
+                Names = new string[] { PackageHelper.UniqueId(Paragraph) };
             }
-            else if (Body != null)
+            else if (Row != null)
             {
-                Names = new string[] { PackageHelper.UniqueId(Body) };
+                Names = new string[] { PackageHelper.UniqueId(Row) };
             }
             else if (typed != null)
             {

@@ -486,7 +486,7 @@ namespace Templating
             return true;
         }
 
-        public ChartExpander ResolveFormat(XElement element)
+        public ChartExpander ResolveChart(XElement element)
         {
             return rewriter.ResolveRelatedPart(element, MainPart.Part);
         }

@@ -99,22 +99,22 @@ namespace ELVIVEX.Templater.Tests
             new XDocument(E("document", body));
             var node = new LayoutNode(tagged.Descendants(X.Text).First(), null, null, Builder());
             Assert.True(node.IsTopLevel);
-            Assert.Equal(1, node.LineNumber);
+            Assert.Equal(1, node.ListLevel);
             Assert.Equal(3, node.Index);
             Assert.Same(first, node.PreviousSibling);
             Assert.Same(first, node.Container);
             Assert.Equal(new[] { PackageHelper.UniqueId(tagged) }, node.Names);
-            // A bound scope gives kind, label and the derived name; without a label nothing is bound.
+            // A bound scope gives xpath, store item id and the derived name; without a store item id nothing is bound.
             XElement text = E(X.Text, "[[t]]"), inner = E(X.XmlName62, P(null, null));
             inner.Element(X.Paragraph).Add(E(X.Run, text));
             var details = E("details", E(X.XmlName64, E(X.DataBinding, new XAttribute(X.XPath, "k"), new XAttribute(X.StoreItemId, "l"))), inner);
             var scope = E("scope", E(X.XmlName62, details));
             new XDocument(E("document", E(X.Body, scope)));
             node = new LayoutNode(text, null, null, Builder());
-            Assert.Equal(new object[] { "k", "l", null, scope, details }, new object[] { node.Kind, node.Label, node.Comment, node.Scope, node.Details });
+            Assert.Equal(new object[] { "k", "l", null, scope, details }, new object[] { node.XPath, node.StoreItemId, node.Comment, node.Scope, node.Details });
             Assert.Equal(new[] { StringTable.jbq(27702) + "kl" }, node.Names);
             details.Element(X.XmlName64).Element(X.DataBinding).Attribute(X.StoreItemId).Remove();
-            Assert.Null(new LayoutNode(text, new[] { "n" }, null, Builder()).Kind);
+            Assert.Null(new LayoutNode(text, new[] { "n" }, null, Builder()).XPath);
         }
 
         [Fact]
