@@ -221,7 +221,7 @@ namespace Templating
 			}
 			Uri uri = value as Uri;
 			if (uri != null) {
-				docBuilder.Writer.SaveIfChanged();
+				docBuilder.Numbering.SaveIfChanged();
 				InsertHyperlink(scopeElements, uri);
 				return;
 			}

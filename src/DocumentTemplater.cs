@@ -62,7 +62,7 @@ namespace Templating
             this.companion = companion;
             registrar = new TagRegistrar(this);
 
-            foreach (PartDocument part in builder.Parts2) CollectTags(new[] { part.Document.Root }, null, part.Part, null);
+            foreach (PartDocument part in builder.Parts) CollectTags(new[] { part.Document.Root }, null, part.Part, null);
             Initialize();
         }
 
@@ -1144,7 +1144,7 @@ namespace Templating
             var first = found[0].handlerInfo.Paragraph;
             var next = found[found.Count - 1].handlerInfo.Paragraph;
             XElement last;
-            var numbering = builder.Writer;
+            var numbering = builder.Numbering;
             // The range is extended past the last tag's paragraph while following paragraphs sit
             // at a deeper list level, so nested sub-items are copied with their parent item.
             do
@@ -1288,7 +1288,7 @@ namespace Templating
                 // AddAfterSelf inserts the range's content, so the next range.Count siblings are
                 // exactly the new copy.
                 var copy = current.ElementsAfterSelf().Take(range.Count).ToList();
-                if (topLevel) builder.Writer.RenumberElements(copy, false);
+                if (topLevel) builder.Numbering.RenumberElements(copy, false);
                 if (merge) builder.RefreshIds(copy);
                 if (repeats != null && repeats.Count > 0) builder.RenumberPaths(copy, repeats, i);
                 // Tags in each copy are registered with a prefix built from the label and copy

@@ -52,7 +52,7 @@ namespace Templating
                 Table = PackageHelper.FindAncestor(Row, WordXmlNames.Table);
             }
 
-            NumberingResolver resolver = builder.Writer;
+            NumberingResolver resolver = builder.Numbering;
             if (resolver.HasKnownNumbering(Paragraph))
             {
                 string styleId = resolver.GetParagraphStyleId(Paragraph);

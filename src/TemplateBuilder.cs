@@ -95,14 +95,14 @@ namespace Templating
 
         internal struct FieldLocation
         {
-            public readonly XAttribute IdAttribute;
-            public readonly XElement Element9;
+            public readonly XAttribute Attribute;
+            public readonly XElement Element;
             public readonly PartEntry Part;
 
-            internal FieldLocation(XAttribute idAttribute, XElement element, PartEntry part)
+            internal FieldLocation(XAttribute attribute, XElement element, PartEntry part)
             {
-                IdAttribute = idAttribute;
-                Element9 = element;
+                Attribute = attribute;
+                Element = element;
                 Part = part;
             }
         }
@@ -127,15 +127,15 @@ namespace Templating
         {
             public string Key;
             public string XPath;
-            public XElement Element10;
+            public XElement Element;
             public List<XElement> Ancestors;
-            public bool IsEnd;
+            public bool IsAttribute;
         }
 
         public class RepeatInfo
         {
             public string Prefix;
-            public XElement Element11;
+            public XElement Element;
             public int Count;
         }
 
@@ -190,7 +190,7 @@ namespace Templating
         internal readonly XElement BodyElement;
         private readonly PartDocument startNotesPart;
         private readonly PartDocument endNotesPart;
-        internal readonly NumberingResolver Writer;
+        internal readonly NumberingResolver Numbering;
         private readonly Dictionary<string, string> renamedIds = new Dictionary<string, string>();
         private readonly EmbeddedWorkbookRewriter rewriter;
         private readonly Dictionary<string, BookmarkRef> startNotes = new Dictionary<string, BookmarkRef>();
@@ -290,7 +290,7 @@ namespace Templating
             startNotesPart = PartsOfType(StringTable.jbq(43658)).FirstOrDefault();
             endNotesPart = PartsOfType(StringTable.jbq(43814)).FirstOrDefault();
 
-            Writer = new NumberingResolver(parts.Find(it => it.Part.ContentType == StringTable.jbq(45294)), PartsOfType(StringTable.jbq(43968)), cancellationToken);
+            Numbering = new NumberingResolver(parts.Find(it => it.Part.ContentType == StringTable.jbq(45294)), PartsOfType(StringTable.jbq(43968)), cancellationToken);
             // Each call returns its maximum plus one, so lastId only grows across the main part
             // and the listed part types. The gaps this leaves do not matter, because NextId only
             // counts up from lastId.
@@ -377,7 +377,7 @@ namespace Templating
             return result;
         }
 
-        public IEnumerable<PartDocument> Parts2
+        public IEnumerable<PartDocument> Parts
         {
             get { return parts; }
         }
@@ -463,8 +463,8 @@ namespace Templating
                 return false;
             // A null value is written as the empty string.
             var text = value != null ? value.ToString() : string.Empty;
-            var attribute = location.Value.IdAttribute;
-            var element = location.Value.Element9;
+            var attribute = location.Value.Attribute;
+            var element = location.Value.Element;
             if (attribute != null)
             {
                 int index = attribute.Value.IndexOf(tag, StringComparison.Ordinal);
@@ -737,7 +737,7 @@ namespace Templating
                     if (copySection)
                         ReplaceReferenceIds(idMap, lastBody);
                 }
-                Writer.RenumberElements(copies, true);
+                Numbering.RenumberElements(copies, true);
                 RefreshIds(copies);
                 foreach (var part in newParts)
                     blocks.Add(new ContentBlock { Index = index, Elements = new[] { part.Document.Root }, Part = part.Part });
@@ -766,9 +766,9 @@ namespace Templating
             var location = FindFieldLocation(key, xpath);
             if (!location.HasValue)
                 return null;
-            if (location.Value.IdAttribute == null && location.Value.Element9 == null)
+            if (location.Value.Attribute == null && location.Value.Element == null)
                 return null;
-            var element = location.Value.Element9 ?? location.Value.IdAttribute.Parent;
+            var element = location.Value.Element ?? location.Value.Attribute.Parent;
             var ancestors = element.Ancestors().ToList();
             if (ancestors.Count == 0)
                 return null;
@@ -776,9 +776,9 @@ namespace Templating
             {
                 Key = key,
                 XPath = xpath,
-                Element10 = element,
+                Element = element,
                 Ancestors = ancestors,
-                IsEnd = location.Value.IdAttribute != null
+                IsAttribute = location.Value.Attribute != null
             };
         }
 
@@ -792,15 +792,15 @@ namespace Templating
             {
                 var sameKey = matches.FindAll(it => it.Key == key);
                 var first = sameKey.OrderBy(it => it.Ancestors.Count).First();
-                var element = first.Element10;
+                var element = first.Element;
                 var segments = first.XPath.Split('/');
                 // An attribute path ends in an attribute step, so the element depth is one segment
                 // less.
-                int depth = first.IsEnd ? segments.Length - 1 : segments.Length;
+                int depth = first.IsAttribute ? segments.Length - 1 : segments.Length;
                 // Climb from the shallowest match until one element contains every match for this
                 // key. The depth drops by one for each step up, so the prefix keeps matching that
                 // element's path.
-                while (element != null && !sameKey.TrueForAll(it => it.Element10 == element || it.Ancestors.Contains(element)))
+                while (element != null && !sameKey.TrueForAll(it => it.Element == element || it.Ancestors.Contains(element)))
                 {
                     element = element.Parent;
                     depth--;
@@ -814,7 +814,7 @@ namespace Templating
                     int existing = element.Parent.Elements(element.Name).Count();
                     for (int i = 0; i < count; i++)
                         element.Parent.Add(element);
-                    result[key] = new RepeatInfo { Prefix = prefix, Element11 = element, Count = existing };
+                    result[key] = new RepeatInfo { Prefix = prefix, Element = element, Count = existing };
                 }
             }
             return result;

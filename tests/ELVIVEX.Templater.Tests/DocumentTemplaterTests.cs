@@ -37,9 +37,9 @@ namespace ELVIVEX.Templater.Tests
 
         static TemplateBuilder Builder()
         {
-            var writer = new NumberingResolver(null, new PartDocument[0], CancellationToken.None);
+            var numbering = new NumberingResolver(null, new PartDocument[0], CancellationToken.None);
             var builder = (TemplateBuilder)RuntimeHelpers.GetUninitializedObject(typeof(TemplateBuilder));
-            typeof(TemplateBuilder).GetField("Writer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(builder, writer);
+            typeof(TemplateBuilder).GetField("Numbering", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(builder, numbering);
             typeof(TemplateBuilder).GetField("changedElements", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(builder, new HashSet<XElement>());
             return builder;
         }
