@@ -1151,14 +1151,14 @@ namespace Templating
             {
                 last = next;
                 next = next.NextNode as XElement;
-            } while (numbering.ResolveNumId(next) > level);
+            } while (numbering.ResolveLevel(next) > level);
 
             // Only when the last item carries no numbering id are the items between first and last
-            // given a style reference to the first item's paragraph style, so copies keep
-            // numbering from that style.
+            // given the numbering id the first item has or takes from its style, so copies keep
+            // numbering from that list.
             if (count > 1 && first != last && numbering.GetNumId(last).Length == 0)
             {
-                var style = numbering.GetParagraphStyleId(first);
+                var numId = numbering.ResolveNumId(first);
                 var current = first;
                 do
                 {
@@ -1174,7 +1174,7 @@ namespace Templating
                                 if (numbered.Element(WordXmlNames.NumId) == null)
                                 {
                                     var reference = new XElement(WordXmlNames.NumId);
-                                    reference.SetAttributeValue(WordXmlNames.Val, style);
+                                    reference.SetAttributeValue(WordXmlNames.Val, numId);
                                     numbered.Add(reference);
                                 }
                             }
@@ -1182,7 +1182,7 @@ namespace Templating
                             {
                                 numbered = new XElement(WordXmlNames.NumberingProperties);
                                 var reference = new XElement(WordXmlNames.NumId);
-                                reference.SetAttributeValue(WordXmlNames.Val, style);
+                                reference.SetAttributeValue(WordXmlNames.Val, numId);
                                 numbered.Add(reference);
                                 properties.Add(numbered);
                             }

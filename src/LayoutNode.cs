@@ -55,11 +55,11 @@ namespace Templating
             NumberingResolver resolver = builder.Numbering;
             if (resolver.HasKnownNumbering(Paragraph))
             {
-                string styleId = resolver.GetParagraphStyleId(Paragraph);
-                if (styleId.Length != 0)
+                string numId = resolver.ResolveNumId(Paragraph);
+                if (numId.Length != 0)
                 {
                     IsTopLevel = true;
-                    ListLevel = resolver.ResolveNumId(Paragraph) ?? 0;
+                    ListLevel = resolver.ResolveLevel(Paragraph) ?? 0;
                     int level = ListLevel;
                     Index = 0;
                     XElement candidate = Paragraph;
@@ -74,7 +74,7 @@ namespace Templating
                         PreviousSibling = candidate;
                         candidate = remaining > 0 ? before[--remaining] : null;
                         bool known = resolver.HasKnownNumbering(candidate);
-                        level = known ? (resolver.ResolveNumId(candidate) ?? 0) : 0;
+                        level = known ? (resolver.ResolveLevel(candidate) ?? 0) : 0;
                         // Stops on the first sibling without known numbering or with a shallower
                         // level, so PreviousSibling ends as the earliest item of the run. With
                         // levels 0, 1, 2 before a Paragraph at level 1, the walk visits Paragraph, the

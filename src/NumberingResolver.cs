@@ -50,8 +50,8 @@ namespace Templating
         if (instance.Key.Length != 0)
         {
           instances[instance.Key] = instance;
-          if (instance.Level > maxInstanceId)
-            maxInstanceId = instance.Level;
+          if (instance.Id > maxInstanceId)
+            maxInstanceId = instance.Id;
         }
 
         lastInstance = element;
@@ -68,10 +68,10 @@ namespace Templating
           abstracts[abstractEntry.Key] = abstractEntry;
           if (abstractEntry.Id > maxAbstractId)
             maxAbstractId = abstractEntry.Id;
-          if (abstractEntry.StyleName.Length != 0)
+          if (abstractEntry.Nsid.Length != 0)
           {
-            lastNsid = abstractEntry.StyleName;
-            usedNsids.Add(abstractEntry.StyleName);
+            lastNsid = abstractEntry.Nsid;
+            usedNsids.Add(abstractEntry.Nsid);
           }
         }
 
@@ -133,7 +133,7 @@ namespace Templating
         if (baseValue != null && styleDefinitions.TryGetValue((string) GetAttributeValue(baseValue), out baseDefinition))
         {
           numId = baseDefinition.Name;
-          level = baseDefinition.StartValue;
+          level = baseDefinition.Level;
         }
         else if (NotEquals(GetAttributeValue(baseValue), GetString(12324)))
         {
@@ -209,7 +209,7 @@ namespace Templating
     /// Returns the level value. It falls back to the style when there is no numbering element or no
     /// level element, and returns null when the level text does not parse.
     /// </summary>
-    public int? ResolveNumId(XElement paragraph)
+    public int? ResolveLevel(XElement paragraph)
     {
       if (paragraph == null)
       {
@@ -249,7 +249,7 @@ namespace Templating
       XAttribute value = style.Attribute(WordXmlNames.Val);
       LevelDefinition definition;
       if (value != null && styleDefinitions.TryGetValue(value.Value, out definition))
-        return definition.StartValue;
+        return definition.Level;
       return new int?();
     }
 
@@ -282,7 +282,7 @@ namespace Templating
     /// <summary>
     /// A number id set directly on the paragraph takes precedence over the one from its style.
     /// </summary>
-    public string GetParagraphStyleId(XElement paragraph)
+    public string ResolveNumId(XElement paragraph)
     {
       XElement properties = (XElement) GetChildElement(paragraph, WordXmlNames.ParagraphProperties);
       XElement numbering = (XElement) GetChildElement(properties, WordXmlNames.NumberingProperties);
@@ -325,11 +325,11 @@ namespace Templating
       Dictionary<string, int> instanceMap = new Dictionary<string, int>();
       foreach (XElement paragraph in paragraphs)
       {
-        string numId = GetParagraphStyleId(paragraph);
+        string numId = ResolveNumId(paragraph);
         if (numId.Length == 0 || !instances.ContainsKey(numId))
           continue;
         InstanceEntry instance = instances[numId];
-        if (!instance.Element3.HasElements)
+        if (!instance.Element.HasElements)
           continue;
         AbstractEntry abstractEntry = !copyAbstracts || !abstracts.ContainsKey(instance.AbstractKey) ? (AbstractEntry) null : abstracts[instance.AbstractKey];
         int newId;
@@ -341,7 +341,7 @@ namespace Templating
           instanceMap[numId] = newId;
           // AddAfterSelf copies an element that already has a parent, so the original instance
           // stays. Each copy goes after the previous one and keeps the instances together.
-          lastInstance.AddAfterSelf((object) instance.Element3);
+          lastInstance.AddAfterSelf((object) instance.Element);
           // Advancing the anchor makes the next copy land after this one, and makes the id set on
           // the next line apply to the copy.
           lastInstance = lastInstance.NextNode as XElement;
@@ -355,10 +355,10 @@ namespace Templating
             {
               newAbstractId = maxAbstractId = maxAbstractId + 1;
               abstractMap[abstractEntry.Key] = newAbstractId;
-              lastAbstract.AddAfterSelf((object) abstractEntry.Element4);
+              lastAbstract.AddAfterSelf((object) abstractEntry.Element);
               lastAbstract = lastAbstract.NextNode as XElement;
               lastAbstract.SetAttributeValue(WordXmlNames.AbstractNumId, (object) newAbstractId);
-              if (abstractEntry.StyleName.Length != 0)
+              if (abstractEntry.Nsid.Length != 0)
               {
                 string nsid = NextNsid();
                 lastAbstract.Element(WordXmlNames.Nsid).SetAttributeValue(WordXmlNames.Val, (object) nsid);
@@ -458,13 +458,13 @@ namespace Templating
 
     private sealed class LevelDefinition
     {
-      public readonly int? StartValue;
+      public readonly int? Level;
       public readonly string Name;
       public readonly bool IsLinked;
 
-      public LevelDefinition(int? startValue, string name, bool isLinked)
+      public LevelDefinition(int? level, string name, bool isLinked)
       {
-        StartValue = startValue;
+        Level = level;
         Name = name;
         IsLinked = isLinked;
       }
@@ -473,18 +473,18 @@ namespace Templating
     private sealed class InstanceEntry
     {
       public readonly string Key;
-      public readonly int Level;
-      public readonly XElement Element3;
+      public readonly int Id;
+      public readonly XElement Element;
       public readonly string AbstractKey;
 
       public InstanceEntry(XElement element)
       {
-        Element3 = element;
+        Element = element;
         XAttribute id = (XAttribute) GetAttribute(element, WordXmlNames.NumId);
         if (id != null)
         {
           Key = (string) GetValue(id);
-          Level = ParseInt(id.Value);
+          Id = ParseInt(id.Value);
         }
         else
         {
@@ -527,12 +527,12 @@ namespace Templating
     {
       public readonly string Key;
       public readonly int Id;
-      public readonly XElement Element4;
-      public readonly string StyleName;
+      public readonly XElement Element;
+      public readonly string Nsid;
 
       public AbstractEntry(XElement element)
       {
-        Element4 = element;
+        Element = element;
         XAttribute id = element.Attribute(WordXmlNames.AbstractNumId);
         if (id != null)
         {
@@ -547,12 +547,12 @@ namespace Templating
         XElement nsidElement = (XElement) GetElement(element, WordXmlNames.Nsid);
         if (nsidElement == null)
         {
-          StyleName = string.Empty;
+          Nsid = string.Empty;
           return;
         }
 
         XAttribute nsid = (XAttribute) GetAttribute(nsidElement, WordXmlNames.Val);
-        StyleName = (string) (nsid != null ? GetValue(nsid) : string.Empty);
+        Nsid = (string) (nsid != null ? GetValue(nsid) : string.Empty);
       }
 
       internal static object GetValue(object attribute)

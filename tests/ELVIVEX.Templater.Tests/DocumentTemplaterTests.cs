@@ -68,15 +68,15 @@ namespace ELVIVEX.Templater.Tests
             // B inherits A's list and level; C's base is unknown, so C is not a list style.
             var byStyle = P(E(X.ParagraphProperties, E(X.ParagraphStyle, V("B"))));
             Assert.True(resolver.HasKnownNumbering(byStyle) && resolver.IsStyleLinked(byStyle));
-            Assert.Equal(2, resolver.ResolveNumId(byStyle));
-            Assert.Equal("5", resolver.GetParagraphStyleId(byStyle));
+            Assert.Equal(2, resolver.ResolveLevel(byStyle));
+            Assert.Equal("5", resolver.ResolveNumId(byStyle));
             Assert.False(resolver.HasKnownNumbering(P(E(X.ParagraphProperties, E(X.ParagraphStyle, V("C"))))));
             // Direct numbering wins over the style's.
             var direct = Num(1, 7);
             direct.Add(E(X.ParagraphStyle, V("B")));
             var p1 = P(direct);
-            Assert.Equal(1, resolver.ResolveNumId(p1));
-            Assert.Equal("7", resolver.GetParagraphStyleId(p1));
+            Assert.Equal(1, resolver.ResolveLevel(p1));
+            Assert.Equal("7", resolver.ResolveNumId(p1));
             // A style giving only a level names no list, so renumbering passes its paragraphs by.
             var levelOnly = P(E(X.ParagraphProperties, E(X.ParagraphStyle, V("D"))));
             // Copies get new lists: one per old list (max id 7 + 1, + 2), sharing one copied definition.
