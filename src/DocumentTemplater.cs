@@ -599,15 +599,15 @@ namespace Templating
                 }
                 else if (element.Name == WordXmlNames.DocProperties)
                 {
-                    AddAttributeTag(refs, text, element, (XName)GetString(10236), PackageHelper.ImageRelatedName);
+                    AddAttributeTag(refs, text, element, GetString(10236), PackageHelper.ImageRelatedName);
                 }
                 else if (element.Name == WordXmlNames.XmlName56)
                 {
-                    AddAttributeTag(refs, text, element, (XName)GetString(15164), element.Name);
+                    AddAttributeTag(refs, text, element, GetString(15164), element.Name);
                 }
                 else if (element.Name == WordXmlNames.XmlName54)
                 {
-                    AddAttributeTag(refs, text, element, (XName)GetString(15180), element.Name);
+                    AddAttributeTag(refs, text, element, GetString(15180), element.Name);
                 }
                 else if (element.Name == WordXmlNames.XmlName49)
                 {

@@ -307,7 +307,7 @@ namespace Templating
       XElement numIdElement = (XElement) GetChildElement(numbering, WordXmlNames.NumId);
       if (numIdElement == null)
         return;
-      numIdElement.SetAttributeValue(WordXmlNames.Val, (object) numId);
+      numIdElement.SetAttributeValue(WordXmlNames.Val, numId);
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ namespace Templating
       List<XElement> paragraphs = elements.DescendantsAndSelf(WordXmlNames.Paragraph).Where<XElement>(HasKnownNumbering).ToList<XElement>();
       if (paragraphs.Count == 0)
         return;
-      Dictionary<string, int> abstractMap = copyAbstracts ? new Dictionary<string, int>() : (Dictionary<string, int>) null;
+      Dictionary<string, int> abstractMap = copyAbstracts ? new Dictionary<string, int>() : null;
       Dictionary<string, int> instanceMap = new Dictionary<string, int>();
       foreach (XElement paragraph in paragraphs)
       {
@@ -331,7 +331,7 @@ namespace Templating
         InstanceEntry instance = instances[numId];
         if (!instance.Element.HasElements)
           continue;
-        AbstractEntry abstractEntry = !copyAbstracts || !abstracts.ContainsKey(instance.AbstractKey) ? (AbstractEntry) null : abstracts[instance.AbstractKey];
+        AbstractEntry abstractEntry = !copyAbstracts || !abstracts.ContainsKey(instance.AbstractKey) ? null : abstracts[instance.AbstractKey];
         int newId;
         // The first time an old id is seen, the instance is copied and given max+1, e.g. max 7
         // gives 8. Later paragraphs with the same old id reuse 8.
@@ -341,11 +341,11 @@ namespace Templating
           instanceMap[numId] = newId;
           // AddAfterSelf copies an element that already has a parent, so the original instance
           // stays. Each copy goes after the previous one and keeps the instances together.
-          lastInstance.AddAfterSelf((object) instance.Element);
+          lastInstance.AddAfterSelf(instance.Element);
           // Advancing the anchor makes the next copy land after this one, and makes the id set on
           // the next line apply to the copy.
           lastInstance = lastInstance.NextNode as XElement;
-          lastInstance.SetAttributeValue(WordXmlNames.NumId, (object) newId);
+          lastInstance.SetAttributeValue(WordXmlNames.NumId, newId);
           if (copyAbstracts && abstractEntry != null)
           {
             int newAbstractId;
@@ -355,13 +355,13 @@ namespace Templating
             {
               newAbstractId = maxAbstractId = maxAbstractId + 1;
               abstractMap[abstractEntry.Key] = newAbstractId;
-              lastAbstract.AddAfterSelf((object) abstractEntry.Element);
+              lastAbstract.AddAfterSelf(abstractEntry.Element);
               lastAbstract = lastAbstract.NextNode as XElement;
-              lastAbstract.SetAttributeValue(WordXmlNames.AbstractNumId, (object) newAbstractId);
+              lastAbstract.SetAttributeValue(WordXmlNames.AbstractNumId, newAbstractId);
               if (abstractEntry.Nsid.Length != 0)
               {
                 string nsid = NextNsid();
-                lastAbstract.Element(WordXmlNames.Nsid).SetAttributeValue(WordXmlNames.Val, (object) nsid);
+                lastAbstract.Element(WordXmlNames.Nsid).SetAttributeValue(WordXmlNames.Val, nsid);
               }
 
               // The copies are registered under their new keys so later lookups by the new ids
@@ -370,7 +370,7 @@ namespace Templating
               abstracts[copiedAbstract.Key] = copiedAbstract;
             }
 
-            lastInstance.Element(WordXmlNames.AbstractNumId).SetAttributeValue(WordXmlNames.Val, (object) newAbstractId);
+            lastInstance.Element(WordXmlNames.AbstractNumId).SetAttributeValue(WordXmlNames.Val, newAbstractId);
           }
 
           InstanceEntry copiedInstance = new InstanceEntry(lastInstance);
@@ -413,7 +413,7 @@ namespace Templating
 
     internal static object GetAttribute(object element, object name)
     {
-      return (object) ((XElement) element).Attribute((XName) name);
+      return ((XElement) element).Attribute((XName) name);
     }
 
     internal static object GetString(int id)
@@ -423,7 +423,7 @@ namespace Templating
 
     internal static object GetAttributeValue(object attribute)
     {
-      return (object) ((XAttribute) attribute).Value;
+      return ((XAttribute) attribute).Value;
     }
 
     internal static bool NotEquals(object left, object right)
@@ -433,17 +433,17 @@ namespace Templating
 
     internal static object GetChildElement(object container, object name)
     {
-      return (object) ((XContainer) container).Element((XName) name);
+      return ((XContainer) container).Element((XName) name);
     }
 
     internal static object GetRoot(object document)
     {
-      return (object) ((XDocument) document).Root;
+      return ((XDocument) document).Root;
     }
 
     internal static object ParseElement(object text)
     {
-      return (object) XElement.Parse((string) text);
+      return XElement.Parse((string) text);
     }
 
     internal static void AddChild(object container, object content)
@@ -504,12 +504,12 @@ namespace Templating
 
       internal static object GetAttribute(object element, object name)
       {
-        return (object) ((XElement) element).Attribute((XName) name);
+        return ((XElement) element).Attribute((XName) name);
       }
 
       internal static object GetValue(object attribute)
       {
-        return (object) ((XAttribute) attribute).Value;
+        return ((XAttribute) attribute).Value;
       }
 
       internal static int ParseInt(object text)
@@ -519,7 +519,7 @@ namespace Templating
 
       internal static object GetElement(object container, object name)
       {
-        return (object) ((XContainer) container).Element((XName) name);
+        return ((XContainer) container).Element((XName) name);
       }
     }
 
@@ -557,7 +557,7 @@ namespace Templating
 
       internal static object GetValue(object attribute)
       {
-        return (object) ((XAttribute) attribute).Value;
+        return ((XAttribute) attribute).Value;
       }
 
       internal static int ParseInt(object text)
@@ -567,12 +567,12 @@ namespace Templating
 
       internal static object GetElement(object container, object name)
       {
-        return (object) ((XContainer) container).Element((XName) name);
+        return ((XContainer) container).Element((XName) name);
       }
 
       internal static object GetAttribute(object element, object name)
       {
-        return (object) ((XElement) element).Attribute((XName) name);
+        return ((XElement) element).Attribute((XName) name);
       }
     }
   }
