@@ -611,11 +611,11 @@ namespace Templating
                 }
                 else if (element.Name == WordXmlNames.XmlName49)
                 {
-                    AddBookmarkTag(refs, text, element, builder.FindStartBookmark(element));
+                    AddNoteTag(refs, text, element, builder.FindStartNote(element));
                 }
                 else if (element.Name == WordXmlNames.XmlName50)
                 {
-                    AddBookmarkTag(refs, text, element, builder.FindEndBookmark(element));
+                    AddNoteTag(refs, text, element, builder.FindEndNote(element));
                 }
                 else if (element.Name == WordXmlNames.XmlName51 || element.Name == WordXmlNames.XmlName52)
                 {
@@ -689,14 +689,14 @@ namespace Templating
             RegisterTags(part, filter, prefix, refs, text.ToString(), null);
         }
 
-        private void AddBookmarkTag(List<ElementRef> refs, StringBuilder text, XElement element, TemplateBuilder.BookmarkRef bookmark)
+        private void AddNoteTag(List<ElementRef> refs, StringBuilder text, XElement element, TemplateBuilder.NoteRef note)
         {
-            if (bookmark == null) return;
-            var value = bookmark.BuildText;
+            if (note == null) return;
+            var value = note.BuildText;
             if (!TagHelper.IsTagMatch(value, pattern)) return;
             text.Append(value);
-            Action<object> setter = v => PackageHelper.ReplaceInRuns(bookmark.Bookmarks, bookmark.BuildText, v != null ? v.ToString() : string.Empty, true, textBuffer);
-            var typed = new TypedElement<TemplateBuilder.BookmarkRef>(element, element.Name, value, setter, null, bookmark);
+            Action<object> setter = v => PackageHelper.ReplaceInRuns(note.Texts, note.BuildText, v != null ? v.ToString() : string.Empty, true, textBuffer);
+            var typed = new TypedElement<TemplateBuilder.NoteRef>(element, element.Name, value, setter, null, note);
             refs.Add(new ElementRef(typed, value));
         }
 

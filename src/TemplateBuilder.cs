@@ -51,12 +51,12 @@ namespace Templating
             }
         }
 
-        public class BookmarkRef
+        public class NoteRef
         {
             public readonly int Ordinal;
             public readonly XAttribute IdAttribute;
             private readonly XElement element;
-            public readonly XElement[] Bookmarks;
+            public readonly XElement[] Texts;
 
             public string BuildText
             {
@@ -65,21 +65,21 @@ namespace Templating
                     // The text is the concatenated values of all matched descendants, in document
                     // order.
                     var sb = new StringBuilder();
-                    foreach (var bookmark in Bookmarks)
-                        sb.Append(bookmark.Value);
+                    foreach (var text in Texts)
+                        sb.Append(text.Value);
                     return sb.ToString();
                 }
             }
 
-            public BookmarkRef(int ordinal, XElement element)
+            public NoteRef(int ordinal, XElement element)
             {
                 Ordinal = ordinal;
                 this.element = element;
                 IdAttribute = element.Attribute(WordXmlNames.Id);
-                Bookmarks = element.Descendants(WordXmlNames.Text).ToArray();
+                Texts = element.Descendants(WordXmlNames.Text).ToArray();
             }
 
-            public BookmarkRef Clone(int total)
+            public NoteRef Clone(int total)
             {
                 // Adding an element that already has a parent makes LINQ to XML append a copy of
                 // it, so the copy becomes the parent's last child and the original stays where it
@@ -89,7 +89,7 @@ namespace Templating
                 // on Add having appended the copy at the end.
                 var copy = element.Parent.LastNode as XElement;
                 copy.SetAttributeValue(WordXmlNames.Id, total);
-                return new BookmarkRef(total, copy);
+                return new NoteRef(total, copy);
             }
         }
 
@@ -193,9 +193,9 @@ namespace Templating
         internal readonly NumberingResolver Numbering;
         private readonly Dictionary<string, string> renamedIds = new Dictionary<string, string>();
         private readonly EmbeddedWorkbookRewriter rewriter;
-        private readonly Dictionary<string, BookmarkRef> startNotes = new Dictionary<string, BookmarkRef>();
+        private readonly Dictionary<string, NoteRef> startNotes = new Dictionary<string, NoteRef>();
         private int lastStartNoteId;
-        private readonly Dictionary<string, BookmarkRef> endNotes = new Dictionary<string, BookmarkRef>();
+        private readonly Dictionary<string, NoteRef> endNotes = new Dictionary<string, NoteRef>();
         private int lastEndNoteId;
         /// <summary>
         /// Tables whose grid spans are recalculated in Render.
@@ -328,7 +328,7 @@ namespace Templating
         /// Indexes the notes that have a numeric id and returns the highest id. The result is 0
         /// when the part is absent or has no numeric ids.
         /// </summary>
-        private int IndexNotes(PartDocument part, Dictionary<string, BookmarkRef> notes)
+        private int IndexNotes(PartDocument part, Dictionary<string, NoteRef> notes)
         {
             if (part == null)
                 return 0;
@@ -344,7 +344,7 @@ namespace Templating
                 {
                     if (value > max)
                         max = value;
-                    notes[id] = new BookmarkRef(value, element);
+                    notes[id] = new NoteRef(value, element);
                 }
             }
             return max;
@@ -357,22 +357,22 @@ namespace Templating
                 .Select(part => new PartDocument(part));
         }
 
-        public BookmarkRef FindStartBookmark(XElement element)
+        public NoteRef FindStartNote(XElement element)
         {
             var idAttribute = element.Attribute(WordXmlNames.Id);
             if (idAttribute == null)
                 return null;
-            BookmarkRef result;
+            NoteRef result;
             startNotes.TryGetValue(idAttribute.Value, out result);
             return result;
         }
 
-        public BookmarkRef FindEndBookmark(XElement element)
+        public NoteRef FindEndNote(XElement element)
         {
             var idAttribute = element.Attribute(WordXmlNames.Id);
             if (idAttribute == null)
                 return null;
-            BookmarkRef result;
+            NoteRef result;
             endNotes.TryGetValue(idAttribute.Value, out result);
             return result;
         }
@@ -897,7 +897,7 @@ namespace Templating
         {
             foreach (var reference in elements.DescendantsAndSelf(WordXmlNames.XmlName49))
             {
-                var note = FindStartBookmark(reference);
+                var note = FindStartNote(reference);
                 if (note != null)
                 {
                     // The counter is incremented before use, so every cloned note gets an id above
@@ -909,7 +909,7 @@ namespace Templating
             }
             foreach (var reference in elements.DescendantsAndSelf(WordXmlNames.XmlName50))
             {
-                var note = FindEndBookmark(reference);
+                var note = FindEndNote(reference);
                 if (note != null)
                 {
                     var copy = note.Clone(lastEndNoteId = lastEndNoteId + 1);
