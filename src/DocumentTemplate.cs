@@ -75,7 +75,7 @@ namespace Templating
 			for (r = 0  ;  r < runs.Count  ;  r++) {
 				run = runs[r];
 				++endPos;
-				totalLen += run.Id.Length;
+				totalLen += run.Text.Length;
 				if (totalLen > keyInfo.Position) {
 					break;
 				}
@@ -94,7 +94,7 @@ namespace Templating
 			do  {
 				toAdd = runs[endPos++];
 				element = toAdd.Element;
-				thisBit = toAdd.Id;
+				thisBit = toAdd.Text;
 				if (scope.Count == 0) {
 					firstStart = thisBit.IndexOf(keyInfo.Name, StringComparison.Ordinal);
 				}

@@ -3,18 +3,18 @@ using System.Xml.Linq;
 namespace Templating
 {
     /// <summary>
-    /// Pairs an element with an identifier. As a struct, a default value holds a null element and a
-    /// null id.
+    /// Pairs an element with its text. As a struct, a default value holds a null element and a
+    /// null text.
     /// </summary>
     internal struct ElementRef
     {
         public readonly XElement Element;
-        public readonly string Id;
+        public readonly string Text;
 
-        public ElementRef(XElement element, string id)
+        public ElementRef(XElement element, string text)
         {
             Element = element;
-            Id = id;
+            Text = text;
         }
     }
 }

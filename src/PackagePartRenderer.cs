@@ -98,7 +98,7 @@ namespace Templating
             {
                 var item = parts[i];
                 index++;
-                length += item.Id.Length;
+                length += item.Text.Length;
                 // Walks the fragments until their combined text length passes the tag position;
                 // index then points at the fragment that holds the tag's start.
                 if (length > tag.Position)
@@ -118,7 +118,7 @@ namespace Templating
             {
                 var current = parts[index++];
                 last = current.Element;
-                var text = current.Id;
+                var text = current.Text;
                 if (found.Count == 0)
                 {
                     nameIndex = text.IndexOf(tag.Name, StringComparison.Ordinal);
