@@ -7,7 +7,7 @@ using System.Xml.Linq;
 
 namespace  Templating{
 internal  sealed  partial class TemplateRenderer : ELVIVEX.Templater.ITemplater{
-// Delegates cached on first use by TemplateRenderer.3, and the shared instance (never set).
+// Delegates cached on first use by TemplateRenderer.Values, and the shared instance (never set).
 private static Func<object, Array> toArraySelector;
 private static Func<PartBuilder.SegmentEntry, int> firstRowKey, lastRowKey, firstColKey, lastColKey;
 private static Func<DocumentPartWriter, bool> isTemplateCell, isUnresolved, countPredicate;
