@@ -213,8 +213,8 @@ namespace Templating
             }
             // The placed shape is registered under the entry at its own column and row. When the
             // writer returns null, nothing is registered.
-            PartBuilder.SegmentNode node = builder.GetOrCreateNode(shape.Position.Column3, null);
-            PartBuilder.SegmentEntry target = node.GetOrAddEntry(shape.Position.Row);
+            PartBuilder.SegmentNode node = builder.GetOrCreateNode(shape.Position.Row, null);
+            PartBuilder.SegmentEntry target = node.GetOrAddEntry(shape.Position.Column);
             target.AddRange(shape);
         }
 
@@ -305,8 +305,8 @@ namespace Templating
             {
                 return;
             }
-            PartBuilder.SegmentNode node = builder.GetOrCreateNode(shape.Position.Column3, null);
-            PartBuilder.SegmentEntry target = node.GetOrAddEntry(shape.Position.Row);
+            PartBuilder.SegmentNode node = builder.GetOrCreateNode(shape.Position.Row, null);
+            PartBuilder.SegmentEntry target = node.GetOrAddEntry(shape.Position.Column);
             target.AddRange(shape);
         }
 

@@ -307,8 +307,8 @@ namespace Templating
 			{
 				return string.Empty;
 			}
-			int columnOffset = column - owner.Value.Column3;
-			int rowOffset = row - owner.Value.Row;
+			int columnOffset = column - owner.Value.Row;
+			int rowOffset = row - owner.Value.Column;
 			StringBuilder builder = this.buffer;
 			builder.Length = 0;
 			foreach ( FieldTemplate.Token token in this.tokens )

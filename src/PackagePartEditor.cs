@@ -269,9 +269,9 @@ namespace Templating
             // Padding widens the match to a band on the row just below OriginalSpan's first row,
             // left of its first column. With first column 10 and padding 3, columns 6 through 8
             // match, and column 9 does not.
-            if (this.padding > 0 && loc.Row == this.OriginalSpan.GetFirstRow() + 1 && loc.Column3 < this.OriginalSpan.GetFirstColumn() - 1)
+            if (this.padding > 0 && loc.Column == this.OriginalSpan.GetFirstRow() + 1 && loc.Row < this.OriginalSpan.GetFirstColumn() - 1)
             {
-                return loc.Column3 > (this.OriginalSpan.GetFirstColumn() - 2 - this.padding);
+                return loc.Row > (this.OriginalSpan.GetFirstColumn() - 2 - this.padding);
             }
             return false;
         }

@@ -850,8 +850,8 @@ namespace Templating
                         continue;
 
                     var position = RangeReference.ParseCell(cell.Value);
-                    var node = GetOrCreateNode(position.Column3, null);
-                    var entry = node.GetOrAddEntry(position.Row);
+                    var node = GetOrCreateNode(position.Row, null);
+                    var entry = node.GetOrAddEntry(position.Column);
                     entry.BindEntryRefs(link);
                 }
             }
@@ -861,8 +861,8 @@ namespace Templating
                 foreach (var edit in i.GetEntries())
                 {
                     var position = edit.Position;
-                    var node = GetOrCreateNode(position.Column3, null);
-                    var entry = node.GetOrAddEntry(position.Row);
+                    var node = GetOrCreateNode(position.Row, null);
+                    var entry = node.GetOrAddEntry(position.Column);
                     entry.AddEdit(edit);
                 }
             }
@@ -871,8 +871,8 @@ namespace Templating
             foreach (var shape in section.GetNodes())
             {
                 var position = shape.Position;
-                var node = GetOrCreateNode(position.Column3, null);
-                var entry = node.GetOrAddEntry(position.Row);
+                var node = GetOrCreateNode(position.Row, null);
+                var entry = node.GetOrAddEntry(position.Column);
                 entry.AddRange(shape);
             }
 

@@ -238,8 +238,8 @@ namespace Templating
                 return;
             }
             var document = template.OwnerDocument();
-            var column = position.Value.Column3;
-            var row = position.Value.Row;
+            var column = position.Value.Row;
+            var row = position.Value.Column;
 
             var list = bucket.Entries;
             // Entries are sorted by first column, then first row, so the scan can start at the

@@ -100,7 +100,7 @@ namespace Templating
             // Width and height become 914400 times the size over the resolution, truncated to
             // long. For example, a width of 200 at resolution 100 gives 1828800. The row is
             // written as is, but the column is written one lower, so column 3 is stored as 2.
-            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(6044), position.Row, position.Column3 - 1, this.nextId++, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, (long)(914400L * info.Width / info.HorizontalResolution), (long)(914400L * info.Height / info.VerticalResolution))));
+            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(6044), position.Column, position.Row - 1, this.nextId++, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, (long)(914400L * info.Width / info.HorizontalResolution), (long)(914400L * info.Height / info.VerticalResolution))));
             this.isDirty = true;
             // The element just added is the root's last node, so parsing it registers the new
             // picture as a node.
@@ -117,7 +117,7 @@ namespace Templating
             }
             // The width and height are written unchanged, unlike AddImage, which scales them. The
             // extensions text stays empty unless a source part was given.
-            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(7936), position.Row, position.Column3 - 1, this.nextId++, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, width, height, extensions)));
+            this.document.Root.Add(XElement.Parse(string.Format(CultureInfo.InvariantCulture, StringTable.jbq(7936), position.Column, position.Row - 1, this.nextId++, Path.GetFileName(imagePart.Uri.OriginalString), relationshipId, width, height, extensions)));
             this.isDirty = true;
             return this.ParseNode(this.document.Root.LastNode as XElement, true);
         }
@@ -150,7 +150,7 @@ namespace Templating
             public readonly bool isTopLevel;
             internal readonly XAttribute TagAttribute;
             /// <summary>
-            /// The inverse of UpdateLabels: the column element holds Column3 - 1, the row element Row.
+            /// The inverse of UpdateLabels: the column element holds Row - 1, the row element Column.
             /// Text runs and the first picture element's tag attribute (the roles the other
             /// processors read) are kept for tag parsing.
             /// </summary>
@@ -186,7 +186,7 @@ namespace Templating
             public void Shift(int columnOffset, int rowOffset)
             {
                 this.changed = true;
-                this.Position = new RangeReference.CellPosition(this.Position.Column3 + columnOffset, this.Position.Row + rowOffset);
+                this.Position = new RangeReference.CellPosition(this.Position.Row + columnOffset, this.Position.Column + rowOffset);
                 this.owner.isDirty = true;
             }
             protected virtual ShapeNode CreateChild(XElement element)
@@ -250,8 +250,8 @@ namespace Templating
             {
                 // The position column is one higher than the stored value, and the row is stored
                 // unchanged.
-                this.columnElement.Value = (this.Position.Column3 - 1).ToString();
-                this.rowElement.Value = this.Position.Row.ToString();
+                this.columnElement.Value = (this.Position.Row - 1).ToString();
+                this.rowElement.Value = this.Position.Column.ToString();
             }
         }
         private partial class ImageNode : ShapeNode
@@ -265,7 +265,7 @@ namespace Templating
                 this.endColumnElement = endColumn;
                 this.endRowElement = endRow;
                 // Inverse of UpdateLabels: the end elements hold the last column and last row as is.
-                this.range = new RangeReference(owner.relationshipsPart, RangeReference.ColumnNameAt(this.Position.Row), this.Position.Column3, RangeReference.ColumnNameAt(PackageHelper.ParseDigits(endRow.Value)), PackageHelper.ParseDigits(endColumn.Value));
+                this.range = new RangeReference(owner.relationshipsPart, RangeReference.ColumnNameAt(this.Position.Column), this.Position.Row, RangeReference.ColumnNameAt(PackageHelper.ParseDigits(endRow.Value)), PackageHelper.ParseDigits(endColumn.Value));
             }
             /// <summary>
             /// This brings the stored range in line with the current position before returning it,
@@ -273,13 +273,13 @@ namespace Templating
             /// </summary>
             public RangeReference GetImage()
             {
-                if (this.range.GetFirstColumn() != this.Position.Column3)
+                if (this.range.GetFirstColumn() != this.Position.Row)
                 {
-                    this.range.ExtendDown(this.Position.Column3 - this.range.GetFirstColumn());
+                    this.range.ExtendDown(this.Position.Row - this.range.GetFirstColumn());
                 }
-                if (this.range.GetFirstRow() != this.Position.Row)
+                if (this.range.GetFirstRow() != this.Position.Column)
                 {
-                    this.range.MoveBy(this.Position.Row - this.range.GetFirstRow());
+                    this.range.MoveBy(this.Position.Column - this.range.GetFirstRow());
                 }
                 return this.range;
             }
@@ -298,8 +298,8 @@ namespace Templating
                 base.UpdateLabels();
                 // The end cell is the start plus the span minus one. For example, a start at
                 // column 4 with a span of 2 writes 5.
-                this.endColumnElement.Value = (this.Position.Column3 + this.range.ColumnSpan() - 1).ToString();
-                this.endRowElement.Value = (this.Position.Row + this.range.RowCount() - 1).ToString();
+                this.endColumnElement.Value = (this.Position.Row + this.range.ColumnSpan() - 1).ToString();
+                this.endRowElement.Value = (this.Position.Column + this.range.RowCount() - 1).ToString();
             }
         }
     }

@@ -250,9 +250,9 @@ namespace Templating
             public void Shift(int columns, int rows)
             {
                 isChanged = true;
-                // Column3 and Row both change by the offset, e.g. Column3 2 and Row 5 shifted by
-                // columns 1, rows 3 gives Column3 3, Row 8.
-                Position = new RangeReference.CellPosition(Position.Column3 + columns, Position.Row + rows);
+                // Row and Column both change by the offset, e.g. Row 2 and Column 5 shifted by
+                // columns 1, rows 3 gives Row 3, Column 8.
+                Position = new RangeReference.CellPosition(Position.Row + columns, Position.Column + rows);
                 synchronizer.documentIsChanged = true;
             }
 
@@ -308,14 +308,14 @@ namespace Templating
                 }
 
                 isChanged = false;
-                // The attribute is rebuilt from Row via ColumnNameAt followed by Column3, so the
+                // The attribute is rebuilt from Column via ColumnNameAt followed by Row, so the
                 // two fields are written in that order.
-                location.Value = RangeReference.ColumnNameAt(Position.Row) + Position.Column3;
+                location.Value = RangeReference.ColumnNameAt(Position.Column) + Position.Row;
 
                 // Anchors are moved by the difference since the last update, not set absolutely,
                 // so previousPosition must be refreshed after every apply.
-                var columnShift = Position.Column3 - previousPosition.Column3;
-                var rowShift = Position.Row - previousPosition.Row;
+                var columnShift = Position.Row - previousPosition.Row;
+                var rowShift = Position.Column - previousPosition.Column;
                 var anchor = TargetElement.Element(anchorName);
                 var column = anchor != null ? anchor.Element(anchorColumnName) : null;
                 var row = anchor != null ? anchor.Element(anchorRowName) : null;

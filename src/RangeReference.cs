@@ -667,9 +667,9 @@ internal sealed partial class RangeReference
 
 	public bool ContainsPosition(RangeReference.CellPosition position)
 	{
-		if (position.Column3 >= this.GetFirstColumn())
+		if (position.Row >= this.GetFirstColumn())
 		{
-			return (position.Column3 <= this.GetLastColumn()) && (position.Row >= this.GetFirstRow()) && (position.Row <= this.GetLastRow());
+			return (position.Row <= this.GetLastColumn()) && (position.Column >= this.GetFirstRow()) && (position.Column <= this.GetLastRow());
 		}
 		return false;
 	}
@@ -1035,28 +1035,28 @@ internal sealed partial class RangeReference
 	// Utility structure for row and column positions.
 	public partial struct CellPosition
 	{
-		public CellPosition(int column3, int row)
+		public CellPosition(int row, int column)
 		{
-			this.Column3 = column3;
 			this.Row = row;
+			this.Column = column;
 		}
 
 		public bool Intersects(RangeReference range)
 		{
-			if (this.Row < range.GetFirstRow() || this.Row > range.GetLastRow())
+			if (this.Column < range.GetFirstRow() || this.Column > range.GetLastRow())
 			{
 				return false;
 			}
-			if (this.Column3 < range.GetFirstColumn())
+			if (this.Row < range.GetFirstColumn())
 			{
 				return false;
 			}
-			return this.Column3 <= range.GetLastColumn();
+			return this.Row <= range.GetLastColumn();
 		}
 
-		public readonly int Row;
+		public readonly int Column;
 
-		public readonly int Column3;
+		public readonly int Row;
 	}
 }
 }

@@ -1151,10 +1151,10 @@ namespace Templating {
             var end = RangeReference.TryParseCell(parts[1]);
             if (!end.HasValue)
                 return;
-            // The column name comes from the Row field and the row number from Column3. The shift
-            // amounts are added to them in that crossed order.
-            var column = RangeReference.ColumnNameAt(end.Value.Row + columns);
-            var row = end.Value.Column3 + rows;
+            // The column name comes from the Column field and the row number from the Row field,
+            // each moved by its own shift amount.
+            var column = RangeReference.ColumnNameAt(end.Value.Column + columns);
+            var row = end.Value.Row + rows;
             if (row > 1048576)
                 row = 1048576;
             attribute.Value = parts[0] + StringTable.jbq(32) + column + row.ToString();

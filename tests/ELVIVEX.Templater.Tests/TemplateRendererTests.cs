@@ -82,9 +82,9 @@ namespace ELVIVEX.Templater.Tests
             Assert.Equal(new[] { "A", "Z", "AA", "ZZ", "AAA", "ZZZ", "ZZZ" }, new[] { 0, 25, 26, 701, 702, 18277, 20000 }.Select(RangeReference.ColumnNameAt));
             Assert.Equal(new[] { 27, 702, 16383 }, new[] { "AB", "AAA", "XFD" }.Select(RangeReference.ColumnIndex));
             var cell = RangeReference.ParseCell("AB12");
-            Assert.Equal((12, 27), (cell.Column3, cell.Row));
+            Assert.Equal((12, 27), (cell.Row, cell.Column));
             cell = RangeReference.TryParseCell("XFD1048576").Value;
-            Assert.Equal((1048576, 16383), (cell.Column3, cell.Row));
+            Assert.Equal((1048576, 16383), (cell.Row, cell.Column));
             Assert.Null(RangeReference.TryParseCell("1A"));
             Assert.Throws<ArgumentOutOfRangeException>(() => RangeReference.Parse(null, "A1:B2:C3"));
             Assert.Throws<ArgumentException>(() => RangeReference.Parse(null, "A$"));
