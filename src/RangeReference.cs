@@ -129,7 +129,7 @@ internal sealed partial class RangeReference
 	/// column-anchored one, and each '$' sets the flag that AppendTo writes back in its place.
 	/// </summary>
 	internal RangeReference(PackagePart sheetPart, RangeReference.CellPart start, RangeReference.CellPart end)
-		: this(sheetPart, start.IsRowUnspecified(), start.IsColumnUnspecified(), start.IsRowAbsolute, start.IsColumnAbsolute, start.ColumnName(), start.Row, end.IsRowAbsolute, end.IsColumnAbsolute, end.ColumnName(), end.Row)
+		: this(sheetPart, start.IsRowUnspecified(), start.IsColumnUnspecified(), start.IsColumnAbsolute, start.IsRowAbsolute, start.ColumnName(), start.Row, end.IsColumnAbsolute, end.IsRowAbsolute, end.ColumnName(), end.Row)
 	{
 	}
 
@@ -653,14 +653,14 @@ internal sealed partial class RangeReference
 	}
 
 	/// <summary>
-	/// Compares the cell's Row with the numeric bounds and its Column2 with the letter-index
+	/// Compares the cell's Row with the numeric bounds and its Column with the letter-index
 	/// bounds.
 	/// </summary>
 	public bool ContainsCell(RangeReference.CellPart cell)
 	{
 		if (cell.Row >= this.GetFirstColumn())
 		{
-			return (cell.Row <= this.GetLastColumn()) && (cell.Column2 >= this.GetFirstRow()) && (cell.Column2 <= this.GetLastRow());
+			return (cell.Row <= this.GetLastColumn()) && (cell.Column >= this.GetFirstRow()) && (cell.Column <= this.GetLastRow());
 		}
 		return false;
 	}
@@ -811,7 +811,7 @@ internal sealed partial class RangeReference
 		{
 			return null;
 		}
-		return new RangeReference.CellPosition?(new RangeReference.CellPosition(part.Row, part.Column2));
+		return new RangeReference.CellPosition?(new RangeReference.CellPosition(part.Row, part.Column));
 	}
 
 	// <param name="name">A column name.</param>
@@ -909,16 +909,16 @@ internal sealed partial class RangeReference
 	public struct CellPart
 	{
 		/// <summary>
-		/// A leading '$' before letters marks IsRowAbsolute, and a '$' after the letters marks
-		/// IsColumnAbsolute. Before digits alone, a leading '$' sets IsColumnAbsolute. Uppercase
+		/// A leading '$' before letters marks IsColumnAbsolute, and a '$' after the letters marks
+		/// IsRowAbsolute. Before digits alone, a leading '$' sets IsRowAbsolute. Uppercase
 		/// letters are assumed by the arithmetic.
 		/// </summary>
 		public CellPart(string text, int start, int end, bool throwOnError)
 		{
 			int column = -1;
 			int row = -1;
-			bool rowAbsolute = false;
 			bool columnAbsolute = false;
+			bool rowAbsolute = false;
 			bool leadingDollar = end > start && text[start] == '$';
 			int index = leadingDollar ? (start + 1) : start;
 			int parsed;
@@ -928,16 +928,16 @@ internal sealed partial class RangeReference
 			}
 			else if (!char.IsLetter(text[index]))
 			{
-				columnAbsolute = leadingDollar;
-				// Digits with no letters give a row with Column2 left at -1, as in the 3 of 3:7.
+				rowAbsolute = leadingDollar;
+				// Digits with no letters give a row with Column left at -1, as in the 3 of 3:7.
 				this.IsValid = PackageHelper.TryParseDigits(index, text, end, out row);
 			}
 			else
 			{
 				int dollar = text.IndexOf('$', index + 1, end - index - 1);
-				rowAbsolute = leadingDollar;
-				columnAbsolute = dollar != -1;
-				int skip = columnAbsolute ? 1 : 0;
+				columnAbsolute = leadingDollar;
+				rowAbsolute = dollar != -1;
+				int skip = rowAbsolute ? 1 : 0;
 				if (end > index + skip + 2 && char.IsLetter(text[index + 2]))
 				{
 					if (PackageHelper.TryParseDigits(skip + index + 3, text, end, out parsed))
@@ -981,10 +981,10 @@ internal sealed partial class RangeReference
 				}
 			}
 			this.Row = row;
-			this.Column2 = column;
-			this.IsColumnAbsolute = columnAbsolute;
+			this.Column = column;
 			this.IsRowAbsolute = rowAbsolute;
-			// Row, Column2 and the flags are assigned before this throw, because a struct
+			this.IsColumnAbsolute = columnAbsolute;
+			// Row, Column and the flags are assigned before this throw, because a struct
 			// constructor must set every field.
 			if (throwOnError && !this.IsValid)
 			{
@@ -995,12 +995,12 @@ internal sealed partial class RangeReference
 		// Returns the parsed column name, or an empty string when there is no column.
 		public string ColumnName()
 		{
-			// Column2 is -1 for references made only of digits.
-			if (this.Column2 == -1)
+			// Column is -1 for references made only of digits.
+			if (this.Column == -1)
 			{
 				return string.Empty;
 			}
-			return RangeReference.ColumnNameAt(this.Column2);
+			return RangeReference.ColumnNameAt(this.Column);
 		}
 
 		public bool IsRowUnspecified()
@@ -1010,7 +1010,7 @@ internal sealed partial class RangeReference
 
 		public bool IsColumnUnspecified()
 		{
-			return this.Column2 == -1;
+			return this.Column == -1;
 		}
 
 		// Creates a cell part from the specified reference string.
@@ -1020,11 +1020,11 @@ internal sealed partial class RangeReference
 			return new RangeReference.CellPart(reference, 0, reference.Length, false);
 		}
 
-		public readonly bool IsRowAbsolute;
-
 		public readonly bool IsColumnAbsolute;
 
-		public readonly int Column2;
+		public readonly bool IsRowAbsolute;
+
+		public readonly int Column;
 
 		public readonly int Row;
 
