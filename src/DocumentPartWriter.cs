@@ -11,7 +11,7 @@ namespace Templating
     {
         public readonly PackagePart Package;
         public string[] Segments;
-        public readonly XElement Element6;
+        public readonly XElement Element;
         public readonly PartBuilder.SegmentEntry TableNode;
         public RangeReference Resolver;
         public readonly bool IsDefaultPath;
@@ -65,7 +65,7 @@ namespace Templating
         {
             Source = tag;
             Package = package;
-            Element6 = element;
+            Element = element;
             TableNode = entry;
             if (path != null)
             {
@@ -108,7 +108,7 @@ namespace Templating
         {
             if (TableNode == null)
             {
-                return Element6.Document;
+                return Element.Document;
             }
             return TableNode.GetOwnerNode().Owner.Source.Document;
         }
@@ -131,7 +131,7 @@ namespace Templating
                 throw new ArgumentException(StringTable.jbq(18832) + Name);
             }
             started = true;
-            SourceElement sourceElement = Element6 as SourceElement;
+            SourceElement sourceElement = Element as SourceElement;
             if (sourceElement != null)
             {
                 string text = sourceElement.Value;
@@ -151,7 +151,7 @@ namespace Templating
             }
             else
             {
-                sharedStrings.SetElementText(Element6, Name, value);
+                sharedStrings.SetElementText(Element, Name, value);
             }
             if (changeHandlers == null)
             {
@@ -178,7 +178,7 @@ namespace Templating
                 return;
             }
             started = true;
-            SourceElement sourceElement = Element6 as SourceElement;
+            SourceElement sourceElement = Element as SourceElement;
             if (TableNode == null)
             {
                 throw new ArgumentException(StringTable.jbq(20312));
@@ -224,7 +224,7 @@ namespace Templating
         /// </summary>
         public void ReplaceContent(XElement[] elements)
         {
-            if (Element6 is SourceElement)
+            if (Element is SourceElement)
             {
                 Dispatch(string.Concat(elements.Select(e => e.Value)));
                 return;
@@ -240,7 +240,7 @@ namespace Templating
             }
             else
             {
-                sharedStrings.AppendRichText(Element6, elements);
+                sharedStrings.AppendRichText(Element, elements);
             }
         }
 
@@ -277,7 +277,7 @@ namespace Templating
                 throw new ArgumentException(StringTable.jbq(18832) + Name);
             }
             started = true;
-            SourceElement sourceElement = Element6 as SourceElement;
+            SourceElement sourceElement = Element as SourceElement;
             if (TableNode == null)
             {
                 throw new ArgumentException(StringTable.jbq(20556));

@@ -214,7 +214,7 @@ namespace Templating {
 			{
 				if (c.ContainsSegment(StringTable.Get(4544))
 					|| c.ContainsSegment(StringTable.Get(15200))
-					|| c.Element6 is ValueBinding<XAttribute>)
+					|| c.Element is ValueBinding<XAttribute>)
 					return true;
 			}
 			return false;
