@@ -9,30 +9,30 @@ namespace  Templating{
 internal  sealed  partial class TemplateRenderer : ELVIVEX.Templater.ITemplater{
 // Delegates cached on first use by TemplateRenderer.Values, and the shared instance (never set).
 private static Func<object, Array> toArraySelector;
-private static Func<PartBuilder.SegmentEntry, int> firstRowKey, lastRowKey, firstColKey, lastColKey;
+private static Func<PartBuilder.SegmentEntry, int> firstColumnKey, lastColumnKey, firstRowKey, lastRowKey;
 private static Func<DocumentPartWriter, bool> isTemplateCell, isUnresolved, countPredicate;
 private static Func<DocumentPartWriter, RangeReference, CellDependency<DocumentPartWriter, RangeReference>> pairSelector;
 private static Func<CellDependency<DocumentPartWriter, RangeReference>, int> pairOrderKey;
 private static Func<CellDependency<DocumentPartWriter, RangeReference>, RangeReference> pairValue;
 private static TemplateRenderer Instance;
-private static int GetEpv(PartBuilder.SegmentEntry a)
+private static int GetColumnKey(PartBuilder.SegmentEntry a)
 {
 return   a.Start;
 }
 
-private static int GetEpvValue(PartBuilder.SegmentEntry a)
+private static int GetColumnValue(PartBuilder.SegmentEntry a)
 {
 return   a.Start;
 }
 
-private static int GetEqlHash(PartBuilder.SegmentEntry a)
+private static int GetRowKey(PartBuilder.SegmentEntry a)
 {
-return   GetEql(a);
+return   GetRow(a);
 }
 
-private static int GetEqlCode(PartBuilder.SegmentEntry a)
+private static int GetRowValue(PartBuilder.SegmentEntry a)
 {
-return   GetEql(a);
+return   GetRow(a);
 }
 
 /// <summary>
@@ -262,22 +262,22 @@ private static bool HasPairedCell(Pair<System.IO.Packaging.PackagePart, PartBuil
 return   !(a.cell == null);
 }
 
-private static int GetPairedEpv(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumn(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEpvAlt(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnAlt(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEql(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRow(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
 
-private static int GetPairedEqlAlt(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRowAlt(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
@@ -291,32 +291,32 @@ private static bool HasCellValue(DocumentPartWriter a)
 return   !(GetTableObject(a) == null);
 }
 
-private static int GetCellEql(DocumentPartWriter a)
+private static int GetCellRow(DocumentPartWriter a)
 {
-return   GetEql(a.TableNode);
+return   GetRow(a.TableNode);
 }
 
-private static int GetCellEqlValue(DocumentPartWriter a)
+private static int GetCellRowValue(DocumentPartWriter a)
 {
 return   a.TableNode.GetPosition();
 }
 
-private static int GetPairedEpvOrder(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnOrder(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEpvRank(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnRank(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEqlOrder(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRowOrder(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
 
-private static int GetPairedEqlRank(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRowRank(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
@@ -346,22 +346,22 @@ private static bool HasPairedCellAlt(Pair<System.IO.Packaging.PackagePart, PartB
 return   !(a.cell == null);
 }
 
-private static int GetPairedEpvSecond(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnSecond(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEpvThird(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnThird(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEqlSecond(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRowSecond(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
 
-private static int GetPairedEqlThird(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRowThird(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
@@ -374,32 +374,32 @@ private static bool HasCellFormula(DocumentPartWriter a)
 return   !(a.TableNode.Part == null);
 }
 
-private static int GetCellEqlAlt(DocumentPartWriter a)
+private static int GetCellRowAlt(DocumentPartWriter a)
 {
-return   GetEql(a.TableNode);
+return   GetRow(a.TableNode);
 }
 
-private static int GetCellEqlOther(DocumentPartWriter a)
+private static int GetCellRowOther(DocumentPartWriter a)
 {
-return   GetEql(a.TableNode);
+return   GetRow(a.TableNode);
 }
 
-private static int GetPairedEpvFourth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
-{
-return   a.cell.Start;
-}
-
-private static int GetPairedEpvFifth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnFourth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.Start;
 }
 
-private static int GetPairedEqlFourth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedColumnFifth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+{
+return   a.cell.Start;
+}
+
+private static int GetPairedRowFourth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
 
-private static int GetPairedEqlFifth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
+private static int GetPairedRowFifth(Pair<System.IO.Packaging.PackagePart, PartBuilder.SegmentEntry> a)
 {
 return   a.cell.GetPosition();
 }
@@ -517,12 +517,12 @@ internal static object ToArrayOfStrings(object a)
 return (   (System.Collections.Generic.List<string>)a).ToArray();
 }
 
-internal static bool TryTableEka(object a, object c, bool f)
+internal static bool IsEntryEmittable(object a, object c, bool f)
 {
 return   ((PartBuilder)a).IsEmittable((PartBuilder.SegmentEntry)c, f);
 }
 
-internal static object CallEzy(object a, object c)
+internal static object ResolveEntryValue(object a, object c)
 {
 return   ((SharedStringTable)a).ResolveCellValue((PartBuilder.SegmentEntry)c);
 }
@@ -542,7 +542,7 @@ internal static object ReplaceText(object a, object c, object f)
 return   ((string)a).Replace((string)c, (string)f);
 }
 
-internal static object GetJcValue(object a)
+internal static object GetEditText(object a)
 {
 return   ((PartSynchronizer.SyncEntry)a).GetText();
 }
@@ -715,7 +715,7 @@ internal static void CommitChanges(object a)
 (   (SourceElement)a).InvokeCompletionHandler();
 }
 
-internal static object GetCellText2(object a)
+internal static object GetCellName(object a)
 {
 return   ((DocumentPartWriter)a).Name;
 }
@@ -740,7 +740,7 @@ internal static void ClearEntries(object a)
 (   (System.Collections.Generic.List<PartDocument>)a).Clear();
 }
 
-internal static int GetEql(object a)
+internal static int GetRow(object a)
 {
 return   ((PartBuilder.SegmentEntry)a).GetPosition();
 }

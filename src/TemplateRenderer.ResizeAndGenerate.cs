@@ -195,13 +195,13 @@ namespace Templating
 			{
 				var behaviors = new List<PartGroup>(1);
 
-				var firstRow = pairs.Min(p => GetPairedEpvSecond(p));
-				var lastRow = pairs.Max(p => GetPairedEpvThird(p));
+				var firstColumn = pairs.Min(p => GetPairedColumnSecond(p));
+				var lastColumn = pairs.Max(p => GetPairedColumnThird(p));
 
-				var firstColumn = pairs.Min(p => GetPairedEqlSecond(p));
-				var lastColumn = pairs.Max(p => GetPairedEqlThird(p));
+				var firstRow = pairs.Min(p => GetPairedRowSecond(p));
+				var lastRow = pairs.Max(p => GetPairedRowThird(p));
 
-				behaviors.Add(BuildRangeResult(newSize, part, contexts, firstRow, lastRow, firstColumn, lastColumn));
+				behaviors.Add(BuildRangeResult(newSize, part, contexts, firstColumn, lastColumn, firstRow, lastRow));
 
 				ApplyTagValues(behaviors, texts, newSize, false);
 			}
@@ -212,8 +212,8 @@ namespace Templating
 				if (contexts.TrueForAll(HasCellFormula))
 				{
 					var table = contexts[0].TableNode.Part;
-					var firstIndex = contexts.Min(c => GetCellEqlAlt(c));
-					var lastIndex = contexts.Max(c => GetCellEqlOther(c));
+					var firstIndex = contexts.Min(c => GetCellRowAlt(c));
+					var lastIndex = contexts.Max(c => GetCellRowOther(c));
 
 					var range = new RangeReference(table.TargetPart, table.Relations.GetStartCell(), firstIndex, table.Relations.GetEndCell(), lastIndex);
 
@@ -224,16 +224,16 @@ namespace Templating
 				{
 					var state = new GroupState();
 
-					var firstRow = pairs.Min(p => GetPairedEpvFourth(p));
-					var lastRow = pairs.Max(p => GetPairedEpvFifth(p));
-					var firstColumn = pairs.Min(p => GetPairedEqlFourth(p));
-					var lastColumn = pairs.Max(p => GetPairedEqlFifth(p));
+					var firstColumn = pairs.Min(p => GetPairedColumnFourth(p));
+					var lastColumn = pairs.Max(p => GetPairedColumnFifth(p));
+					var firstRow = pairs.Min(p => GetPairedRowFourth(p));
+					var lastRow = pairs.Max(p => GetPairedRowFifth(p));
 
-					state.Target = new RangeReference(part, RangeReference.ColumnNameAt(firstRow), firstColumn, RangeReference.ColumnNameAt(lastRow), lastColumn);
+					state.Target = new RangeReference(part, RangeReference.ColumnNameAt(firstColumn), firstRow, RangeReference.ColumnNameAt(lastColumn), lastRow);
 
 					if (!contexts.Exists(state.IsNotLinked))
 					{
-						behaviors.Add(BuildLayerResult(newSize, contexts, part, firstColumn, lastColumn));
+						behaviors.Add(BuildLayerResult(newSize, contexts, part, firstRow, lastRow));
 					}
 					else
 					{
@@ -483,7 +483,7 @@ namespace Templating
 				while ((cell = TagHelper.TakeFirst<DocumentPartWriter>(TagMap, (string)GetResourceString(46808), true)) != null)
 				{
 					if (cell.TableNode != null)
-						Parser.RemoveCellValue(cell.TableNode, (string)GetCellText2(cell));
+						Parser.RemoveCellValue(cell.TableNode, (string)GetCellName(cell));
 				}
 			}
 

@@ -81,13 +81,13 @@ var partPairs=parts.Count==1?pairs:pairs.
 FindAll(partMatcher.MatchesPartPair);
 // The range per part is the bounding box of its paired cells, e.g. columns 2..5 and rows 3..7.
 int firstColumn=partPairs.
-Min(cs=>GetPairedEpv(cs)),
+Min(pair=>GetPairedColumn(pair)),
 lastColumn=partPairs.
-Max(fm=>GetPairedEpvAlt(fm)),
+Max(pair=>GetPairedColumnAlt(pair)),
 firstRow=partPairs.
-Min(cs=>GetPairedEql(cs)),
+Min(pair=>GetPairedRow(pair)),
 lastRow=partPairs.
-Max(fm=>GetPairedEqlAlt(fm));
+Max(pair=>GetPairedRowAlt(pair));
 groups.Add(BuildRangeResult(count,partMatcher.Part,partSections,firstColumn,
 lastColumn,firstRow,lastRow));
 }
@@ -118,9 +118,9 @@ var tableSections=links.Count==1?ownerSections:ownerSections.
 FindAll(scope.MatchesTable);
 if(tableSections.Count!=0) {
 int firstRow=tableSections.
-Min(cs=>GetCellEql(cs)),
+Min(section=>GetCellRow(section)),
 lastRow=tableSections.
-Max(cs=>GetCellEqlValue(cs));
+Max(section=>GetCellRowValue(section));
 var range=new RangeReference(scope.Target.
 TargetPart,
 scope.Target.Relations.GetStartCell(),firstRow,
@@ -141,13 +141,13 @@ continue;
 var ownerPairs=parts.Count==1?pairs:pairs.
 FindAll(ownerMatcher.MatchesPartPair);
 int firstColumn=ownerPairs.
-Min(aa=>GetPairedEpvOrder(aa)),
+Min(pair=>GetPairedColumnOrder(pair)),
 lastColumn=ownerPairs.
-Max(aa=>GetPairedEpvRank(aa)),
+Max(pair=>GetPairedColumnRank(pair)),
 minRow=ownerPairs.
-Min(aa=>GetPairedEqlOrder(aa)),
+Min(pair=>GetPairedRowOrder(pair)),
 maxRow=ownerPairs.
-Max(aa=>GetPairedEqlRank(aa));
+Max(pair=>GetPairedRowRank(pair));
 binding.Target=
 new RangeReference(ownerMatcher.Part,
 RangeReference.ColumnNameAt(firstColumn),minRow,RangeReference.ColumnNameAt(lastColumn),

@@ -15,12 +15,12 @@ namespace Templating
 		{
 			int i = 0;
 			CurrentItem = entry;
-			// The value-element branch runs only when TryTableEka returns false; if it returns
+			// The value-element branch runs only when IsEntryEmittable returns false; if it returns
 			// true, the inline string element is not parsed either, because it sits in the else branch.
-			if ( entry.FormulaElement == null && entry.ValueElement != null && !TryTableEka( builder, entry, isLast ) )
+			if ( entry.FormulaElement == null && entry.ValueElement != null && !IsEntryEmittable( builder, entry, isLast ) )
 			{
 				CurrentElement = entry.ValueElement;
-				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, (string)CallEzy( Parser, entry ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
+				i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, (string)ResolveEntryValue( Parser, entry ), Source.Replacements, Source.TagCache, strict, TryProcessMatch );
 			}
 			else if ( entry.InlineStringElement != null && !builder.IsEmittable( entry, isLast ) )
 			{
@@ -60,7 +60,7 @@ namespace Templating
 				{
 					if ( !edit.HasPlaceholder )
 						continue;
-					string t = (string)GetJcValue( edit );
+					string t = (string)GetEditText( edit );
 					CurrentLayout = edit;
 					if ( TagHelper.IsTagMatch( t, Pattern ) )
 						i += TagHelper.ParseTags<DocumentPartWriter>( Pattern, TagMap, t, Source.Replacements, Source.TagCache, strict, ProcessSection );

@@ -264,18 +264,18 @@ namespace Templating {
 			}
 			if (filter.Keys.Count == 0)
 				return null;
+			if (firstColumnKey == null)
+				firstColumnKey = GetColumnKey;
+			int startColumn = filter.Keys.Min(firstColumnKey);
+			if (lastColumnKey == null)
+				lastColumnKey = GetColumnValue;
+			int endColumn = filter.Keys.Max(lastColumnKey);
 			if (firstRowKey == null)
-				firstRowKey = GetEpv;
-			int startColumn = filter.Keys.Min(firstRowKey);
+				firstRowKey = GetRowKey;
+			int startRow = filter.Keys.Min(firstRowKey);
 			if (lastRowKey == null)
-				lastRowKey = GetEpvValue;
-			int endColumn = filter.Keys.Max(lastRowKey);
-			if (firstColKey == null)
-				firstColKey = GetEqlHash;
-			int startRow = filter.Keys.Min(firstColKey);
-			if (lastColKey == null)
-				lastColKey = GetEqlCode;
-			int endRow = filter.Keys.Max(lastColKey);
+				lastRowKey = GetRowValue;
+			int endRow = filter.Keys.Max(lastRowKey);
 			filter.Target = new RangeReference(part, RangeReference.ColumnNameAt(startColumn), startRow, RangeReference.ColumnNameAt(endColumn), endRow);
 			// When no part Matches the merged target, the range takes its columns from the
 			// relations of the first part's table instead.
