@@ -527,18 +527,16 @@ internal sealed partial class RangeReference
 		{
 			quote = name.Any(RangeReference.NeedsQuoting);
 		}
-		string text2;
 		if (quote)
 		{
 			// The name is wrapped in the quote text, and each occurrence of that text inside the
 			// name is replaced before wrapping.
-			text2 = StringTable.jbq(558) + name.Replace(StringTable.jbq(558), StringTable.jbq(564)) + StringTable.jbq(558);
+			text = StringTable.jbq(558) + name.Replace(StringTable.jbq(558), StringTable.jbq(564)) + StringTable.jbq(558);
 		}
 		else
 		{
-			text2 = name;
+			text = name;
 		}
-		text = text2;
 		RangeReference.quotedNames[name] = text;
 		return text;
 	}
