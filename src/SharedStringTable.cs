@@ -251,7 +251,7 @@ namespace Templating
             }
 
             // The hash is a plain sum of the run hash codes, so it ignores run order and different
-            // run lists can share one key; Matches2 below separates a real match from a collision.
+            // run lists can share one key; Matches below separates a real match from a collision.
             var hash = StringKey.ComputeHash(runs);
             StringKey key;
             if (!keys.TryGetValue(hash, out key))
@@ -267,7 +267,7 @@ namespace Templating
             item.key = key;
             // On a collision the item keeps the other key and its text is joined afresh, so no
             // second key is cached under the same hash.
-            if (key.Matches2(runs))
+            if (key.Matches(runs))
             {
                 return item.text = key.joinedText;
             }
@@ -678,13 +678,13 @@ namespace Templating
         private class StringKey
         {
             private readonly string[] parts;
-            public readonly int index;
+            public readonly int hash;
             public readonly string joinedText;
 
-            public StringKey(string[] parts, int index, StringBuilder builder)
+            public StringKey(string[] parts, int hash, StringBuilder builder)
             {
                 this.parts = parts;
-                this.index = index;
+                this.hash = hash;
                 builder.Length = 0;
                 for (var i = 0; i < parts.Length; i++)
                 {
@@ -705,7 +705,7 @@ namespace Templating
                 return hash;
             }
 
-            public bool Matches2(string[] other)
+            public bool Matches(string[] other)
             {
                 if (parts.Length != other.Length)
                 {
