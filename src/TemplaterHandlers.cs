@@ -447,7 +447,7 @@ namespace Templating
         }
     }
     
-    internal sealed class NestedTagHandler2 : HandlerContract
+    internal sealed class NestedTagRemovalHandler : HandlerContract
     {
         
         /// <summary>
