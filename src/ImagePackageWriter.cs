@@ -411,11 +411,11 @@ namespace Templating
 				string extension = Path.GetExtension(fileName);
 				PackagePart resource = this.package.GetPart(resourceUri);
 				PackagePart resourceCopy = PackageHelper.CreateUniquePart(this.package, StringTable.Get(40960), baseName, resource.ContentType, extension, resource.CompressionOption);
-				using (Stream output1 = resourceCopy.GetStream(FileMode.Create, FileAccess.Write))
+				using (Stream copyStream = resourceCopy.GetStream(FileMode.Create, FileAccess.Write))
 				{
 					using (Stream input = resource.GetStream(FileMode.Open, FileAccess.Read))
 					{
-						input.CopyTo(output1);
+						input.CopyTo(copyStream);
 					}
 				}
 				// Only the target changes, so the relationship id used inside the copied XML stays

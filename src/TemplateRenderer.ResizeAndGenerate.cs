@@ -99,7 +99,7 @@ namespace Templating
 				foreach (var pair in groupedPositions)
 				{
 					var tag = pair.Key;
-					var positions2 = pair.Value;
+					var tagPositions = pair.Value;
 
 					SlidingBuffer<DocumentPartWriter> range;
 
@@ -117,7 +117,7 @@ namespace Templating
 						correction += presentation.Writer.GetGroupIndex(tag);
 					}
 
-					foreach (var pos in positions2)
+					foreach (var pos in tagPositions)
 					{
 						newPositions.Add(new TagPosition(tag, pos - correction));
 					}
@@ -133,15 +133,15 @@ namespace Templating
 				foreach (var pair in groupedPositions)
 				{
 					var tag = pair.Key;
-					var positions2 = pair.Value;
+					var tagPositions = pair.Value;
 
-					positions2.Sort();
+					tagPositions.Sort();
 
 					var range = TagMap[tag];
 					// Descending order keeps the lower indices valid while each discard shifts the
 					// entries after it down.
-					for (int i = positions2.Count - 1; i >= 0; --i)
-						range.DiscardRange(positions2[i]);
+					for (int i = tagPositions.Count - 1; i >= 0; --i)
+						range.DiscardRange(tagPositions[i]);
 
 					if (range.Available() == 0)
 						TagMap.Remove(tag);
@@ -382,7 +382,7 @@ namespace Templating
 			else
 			{
 				var blocks = behaviors[0].Blocks;
-				int num = 0;
+				int writes = 0;
 				for (int j = 0; j < blocks.Length; j++)
 				{
 					// Each copied block gets a new Limit value, so generated names stay distinct
@@ -396,10 +396,10 @@ namespace Templating
 					{
 						// Cancellation is checked once every 1024 part writes to keep the check
 						// cheap in large loops.
-						if (++num == 1024)
+						if (++writes == 1024)
 						{
 							CancelToken.ThrowIfCancellationRequested();
-							num = 0;
+							writes = 0;
 						}
 
 						ProcessPart(behavior.Part, cultureIdPairs, nameOf, behavior.Blocks[j]);
