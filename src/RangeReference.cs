@@ -20,16 +20,16 @@ internal sealed partial class RangeReference
 		RangeReference.quotedNames = new ConcurrentDictionary<string, string>();
 		RangeReference.Unbounded = new RangeReference.CellPosition(-1, -1);
 		string[] array = new string[18278];
-		int num = 0;
+		int next = 0;
 		for (char c = 'A'; c <= 'Z'; c++)
 		{
-			array[num++] = c.ToString();
+			array[next++] = c.ToString();
 		}
 		for (char i = 'A'; i <= 'Z'; i++)
 		{
 			for (char j = 'A'; j <= 'Z'; j++)
 			{
-				array[num++] = new string(new char[] { i, j });
+				array[next++] = new string(new char[] { i, j });
 			}
 		}
 		for (char i = 'A'; i <= 'Z'; i++)
@@ -38,7 +38,7 @@ internal sealed partial class RangeReference
 			{
 				for (char c = 'A'; c <= 'Z'; c++)
 				{
-					array[num++] = new string(new char[] { i, j, c });
+					array[next++] = new string(new char[] { i, j, c });
 				}
 			}
 		}
@@ -198,18 +198,18 @@ internal sealed partial class RangeReference
 	/// </summary>
 	internal static RangeReference Parse(PackagePart sheetPart, string reference)
 	{
-		int num = reference.IndexOf(':');
-		if (num == -1)
+		int colon = reference.IndexOf(':');
+		if (colon == -1)
 		{
 			RangeReference.CellPart cell = new RangeReference.CellPart(reference, 0, reference.Length, true);
 			return new RangeReference(sheetPart, cell, cell);
 		}
-		if (reference.LastIndexOf(':') != num)
+		if (reference.LastIndexOf(':') != colon)
 		{
 			throw new ArgumentOutOfRangeException(StringTable.jbq(38884) + reference);
 		}
-		RangeReference.CellPart start = new RangeReference.CellPart(reference, 0, num, true);
-		RangeReference.CellPart end = new RangeReference.CellPart(reference, num + 1, reference.Length, true);
+		RangeReference.CellPart start = new RangeReference.CellPart(reference, 0, colon, true);
+		RangeReference.CellPart end = new RangeReference.CellPart(reference, colon + 1, reference.Length, true);
 		return new RangeReference(sheetPart, start, end);
 	}
 
@@ -220,45 +220,45 @@ internal sealed partial class RangeReference
 	/// </summary>
 	internal static RangeReference ParseQualified(Func<string, PackagePart> findPart, PackagePart sheetPart, string reference)
 	{
-		int num = reference.IndexOf(':');
-		int num2 = 0;
-		int num4;
-		if (num == -1)
+		int colon = reference.IndexOf(':');
+		int cellStart = 0;
+		int cellEnd;
+		if (colon == -1)
 		{
-			num4 = reference.Length;
+			cellEnd = reference.Length;
 		}
 		else
 		{
-			int num3 = reference.LastIndexOf(':');
-			if (num != num3)
+			int lastColon = reference.LastIndexOf(':');
+			if (colon != lastColon)
 			{
 				return null;
 			}
-			num4 = num;
+			cellEnd = colon;
 		}
-		int num5 = reference.LastIndexOf('!');
+		int separator = reference.LastIndexOf('!');
 		PackagePart part = sheetPart;
-		if (num5 != -1)
+		if (separator != -1)
 		{
-			num2 = num5 + 1;
+			cellStart = separator + 1;
 			// For 'Data'!A1, '!' is at 6 and Substring(1, 4) gives Data, stripping both quotes.
 			// The quotes are only stripped when '!' is past index 2.
-			string text = ((num5 > 2 && reference[0] == '\'') ? reference.Substring(1, num5 - 2) : reference.Substring(0, num5));
+			string text = ((separator > 2 && reference[0] == '\'') ? reference.Substring(1, separator - 2) : reference.Substring(0, separator));
 			// An empty prefix such as "!A1" stays on the current sheet. Otherwise whatever
 			// findPart returns is used, including null.
 			part = ((text.Length == 0) ? sheetPart : findPart(text));
 		}
-		RangeReference.CellPart start = new RangeReference.CellPart(reference, num2, num4, false);
+		RangeReference.CellPart start = new RangeReference.CellPart(reference, cellStart, cellEnd, false);
 		if (!start.IsValid)
 		{
 			return null;
 		}
-		if (num == -1)
+		if (colon == -1)
 		{
 			return new RangeReference(part, start, start);
 		}
 		// The end cell is only parsed when a ':' was found. A single cell is both start and end.
-		RangeReference.CellPart end = new RangeReference.CellPart(reference, num + 1, reference.Length, false);
+		RangeReference.CellPart end = new RangeReference.CellPart(reference, colon + 1, reference.Length, false);
 		if (!end.IsValid)
 		{
 			return null;
@@ -268,15 +268,15 @@ internal sealed partial class RangeReference
 
 	internal static RangeReference ParseArea(PackagePart sheetPart, string reference)
 	{
-		// With no '!', num is -1, so parsing starts at index 0. The ':' search begins after the
-		// sheet prefix.
-		int num = reference.LastIndexOf('!');
-		int num2 = reference.IndexOf(':', num + 1);
-		if (num2 != -1)
+		// With no '!', separator is -1, so parsing starts at index 0. The ':' search begins
+		// after the sheet prefix.
+		int separator = reference.LastIndexOf('!');
+		int colon = reference.IndexOf(':', separator + 1);
+		if (colon != -1)
 		{
-			return new RangeReference(sheetPart, new RangeReference.CellPart(reference, num + 1, num2, true), new RangeReference.CellPart(reference, num2 + 1, reference.Length, true));
+			return new RangeReference(sheetPart, new RangeReference.CellPart(reference, separator + 1, colon, true), new RangeReference.CellPart(reference, colon + 1, reference.Length, true));
 		}
-		RangeReference.CellPart cell = new RangeReference.CellPart(reference, num + 1, reference.Length, true);
+		RangeReference.CellPart cell = new RangeReference.CellPart(reference, separator + 1, reference.Length, true);
 		return new RangeReference(sheetPart, cell, cell);
 	}
 
@@ -287,34 +287,34 @@ internal sealed partial class RangeReference
 	internal static RangeReference Union(List<RangeReference> references, bool includeStartAnchored, bool includeColumnAnchored)
 	{
 		RangeReference first = references[0];
-		int num = first.GetFirstRow();
-		int num2 = first.GetFirstColumn();
-		int num3 = num;
-		int num4 = num2;
+		int minRow = first.GetFirstRow();
+		int minColumn = first.GetFirstColumn();
+		int maxRow = minRow;
+		int maxColumn = minColumn;
 		foreach (RangeReference reference in references)
 		{
-			int num5 = reference.GetFirstRow();
-			if (num5 < num)
+			int firstRow = reference.GetFirstRow();
+			if (firstRow < minRow)
 			{
-				num = num5;
+				minRow = firstRow;
 			}
-			int num6 = reference.GetFirstColumn();
-			if (num6 < num2)
+			int firstColumn = reference.GetFirstColumn();
+			if (firstColumn < minColumn)
 			{
-				num2 = num6;
+				minColumn = firstColumn;
 			}
-			int num7 = reference.GetLastRow();
-			if (num7 > num3 && (includeColumnAnchored || !reference.IsStartColumnAnchored))
+			int lastRow = reference.GetLastRow();
+			if (lastRow > maxRow && (includeColumnAnchored || !reference.IsStartColumnAnchored))
 			{
-				num3 = num7;
+				maxRow = lastRow;
 			}
-			int num8 = reference.GetLastColumn();
-			if (num8 > num4 && (includeStartAnchored || !reference.IsStartAnchored))
+			int lastColumn = reference.GetLastColumn();
+			if (lastColumn > maxColumn && (includeStartAnchored || !reference.IsStartAnchored))
 			{
-				num4 = num8;
+				maxColumn = lastColumn;
 			}
 		}
-		return new RangeReference(first.SheetPart, false, false, false, false, RangeReference.ColumnNameAt(num), num2, false, false, RangeReference.ColumnNameAt(num3), num4);
+		return new RangeReference(first.SheetPart, false, false, false, false, RangeReference.ColumnNameAt(minRow), minColumn, false, false, RangeReference.ColumnNameAt(maxRow), maxColumn);
 	}
 
 	/// <summary>
@@ -332,9 +332,9 @@ internal sealed partial class RangeReference
 		// The letter span runs over all ranges and is then widened by the index. The numeric span
 		// stays that of this range.
 		int column = references.Min((RangeReference r) => r.GetFirstRow());
-		int num = references.Max((RangeReference r) => r.GetLastRow());
-		index.GetExtentRange(part, this.GetLastColumn(), ref column, ref num);
-		return new RangeReference(part, RangeReference.ColumnNameAt(column), this.GetFirstColumn(), RangeReference.ColumnNameAt(num), this.GetLastColumn());
+		int endColumn = references.Max((RangeReference r) => r.GetLastRow());
+		index.GetExtentRange(part, this.GetLastColumn(), ref column, ref endColumn);
+		return new RangeReference(part, RangeReference.ColumnNameAt(column), this.GetFirstColumn(), RangeReference.ColumnNameAt(endColumn), this.GetLastColumn());
 	}
 
 	// @sb     String builder, accumulates formula as it is being constructed.
@@ -785,20 +785,20 @@ internal sealed partial class RangeReference
 	{
 		// The same letter-count rule as ParseCell, with the row ignored. "B7" gives 1 and "AB7"
 		// gives 27.
-		int num = cell[1];
-		if (num < 65 || num > 90)
+		int second = cell[1];
+		if (second < 65 || second > 90)
 		{
 			return cell[0] - 65;
 		}
 		if (cell.Length > 2)
 		{
-			int num2 = cell[2];
-			if (num2 >= 65 && num2 <= 90)
+			int third = cell[2];
+			if (third >= 65 && third <= 90)
 			{
-				return (cell[0] - 64) * 26 * 26 + (num - 64) * 26 + (num2 - 65);
+				return (cell[0] - 64) * 26 * 26 + (second - 64) * 26 + (third - 65);
 			}
 		}
-		return (cell[0] - 64) * 26 + (num - 65);
+		return (cell[0] - 64) * 26 + (second - 65);
 	}
 
 	// Extracts and returns the column and row of the specified cell.
