@@ -349,7 +349,7 @@ namespace Templating
 					// When both offsets are non-zero, the row shift is applied first to a separate
 					// reference and the column offset is then applied while appending, so the
 					// stored reference is left unchanged.
-					RangeReference shifted = reference.IsEndPartial || reference.IsEndColumnAnchored ? reference : reference.ShiftRows( rowOffset );
+					RangeReference shifted = reference.IsEndPartial || reference.IsEndColumnAnchored ? reference : reference.ShiftColumns( rowOffset );
 					if ( reference.IsEndAnchored || reference.IsStartRowAnchored )
 					{
 						shifted.AppendTo( builder );

@@ -335,14 +335,14 @@ namespace Templating
             }
 
             /// <summary>
-            /// Inserts c extra copies of the block described by a, each one a.RowCount() further
+            /// Inserts c extra copies of the block described by a, each one a.ColumnSpan() further
             /// on. The node Name's numeric suffix and every entry after the block move by the whole
             /// offset. Example: a block of 2 with c = 3 gives an offset of 6. An entry at Start 5
             /// beyond the block moves to 11. The block's entries are copied to +2, +4 and +6.
             /// </summary>
             internal void Repeat(RangeReference a, int c)
             {
-                var offset = a.RowCount() * c;
+                var offset = a.ColumnSpan() * c;
 
                 if (Name != null)
                 {
@@ -397,7 +397,7 @@ namespace Templating
                     for (var i = first; i < end; i++)
                     {
                         var source = Entries[i];
-                        Entries.Add(CreateEntry(source.Start + a.RowCount() * (copy + 1), source, a, null));
+                        Entries.Add(CreateEntry(source.Start + a.ColumnSpan() * (copy + 1), source, a, null));
                     }
                 }
 

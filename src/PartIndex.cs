@@ -379,7 +379,7 @@ namespace Templating
                 }
                 // Regions at least as wide as the range that straddle its first or last column are
                 // stretched down to the row after the current one instead of being returned.
-                if (region.ColumnSpan() >= range.ColumnSpan() && ((region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetFirstColumn()) || (region.GetFirstColumn() <= range.GetLastColumn() && region.GetLastColumn() >= range.GetLastColumn())))
+                if (region.RowCount() >= range.RowCount() && ((region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetFirstColumn()) || (region.GetFirstColumn() <= range.GetLastColumn() && region.GetLastColumn() >= range.GetLastColumn())))
                 {
                     entry.Region.ExtendToLastRow(nextRow);
                     entry.Refresh();
@@ -394,7 +394,7 @@ namespace Templating
                 }
                 // Narrower regions lying fully inside the outer column span are returned for the
                 // caller to process.
-                if (region.GetFirstColumn() >= outer.GetFirstColumn() && region.GetLastColumn() <= outer.GetLastColumn() && region.ColumnSpan() < outer.ColumnSpan())
+                if (region.GetFirstColumn() >= outer.GetFirstColumn() && region.GetLastColumn() <= outer.GetLastColumn() && region.RowCount() < outer.RowCount())
                 {
                     result.Add(entry);
                 }

@@ -332,7 +332,7 @@ namespace Templating
 			}
 			// The container count is set from the resized range, not from the number of child
 			// elements.
-			container.SetAttributeValue(StringTable.jbq(4460), this.Relations.RowCount());
+			container.SetAttributeValue(StringTable.jbq(4460), this.Relations.ColumnSpan());
 			return true;
 		}
 

@@ -298,8 +298,8 @@ namespace Templating
                 base.UpdateLabels();
                 // The end cell is the start plus the span minus one. For example, a start at
                 // column 4 with a span of 2 writes 5.
-                this.endColumnElement.Value = (this.Position.Row + this.range.ColumnSpan() - 1).ToString();
-                this.endRowElement.Value = (this.Position.Column + this.range.RowCount() - 1).ToString();
+                this.endColumnElement.Value = (this.Position.Row + this.range.RowCount() - 1).ToString();
+                this.endRowElement.Value = (this.Position.Column + this.range.ColumnSpan() - 1).ToString();
             }
         }
     }

@@ -106,12 +106,12 @@ internal sealed partial class RangeReference
 		this.lastRow = value;
 	}
 
-	public int RowCount()
+	public int ColumnSpan()
 	{
 		return this.GetLastRow() - this.GetFirstRow() + 1;
 	}
 
-	public int ColumnSpan()
+	public int RowCount()
 	{
 		return this.GetLastColumn() - this.GetFirstColumn() + 1;
 	}
@@ -178,7 +178,7 @@ internal sealed partial class RangeReference
 	/// Returns a new range and leaves this one unchanged. Only the numeric part is offset, and the
 	/// cell names are kept.
 	/// </summary>
-	public RangeReference ShiftColumns(int offset)
+	public RangeReference ShiftRows(int offset)
 	{
 		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, this.GetStartCell(), this.GetFirstColumn() + offset, this.IsEndColumnAnchored, this.IsStartRowAnchored, this.GetEndCell(), this.GetLastColumn() + offset);
 	}
@@ -187,7 +187,7 @@ internal sealed partial class RangeReference
 	/// Letter indexes past the last name map to "ZZZ" through ColumnNameAt. A negative result
 	/// throws.
 	/// </summary>
-	public RangeReference ShiftRows(int offset)
+	public RangeReference ShiftColumns(int offset)
 	{
 		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, RangeReference.ColumnNameAt(this.GetFirstRow() + offset), this.GetFirstColumn(), this.IsEndColumnAnchored, this.IsStartRowAnchored, RangeReference.ColumnNameAt(this.GetLastRow() + offset), this.GetLastColumn());
 	}
@@ -741,7 +741,7 @@ internal sealed partial class RangeReference
 	{
 		if (!this.IsStartColumnAnchored)
 		{
-			string[] array = new string[this.RowCount()];
+			string[] array = new string[this.ColumnSpan()];
 			for (int i = 0; i < array.Length; i++)
 			{
 				array[i] = RangeReference.ColumnNameAt(this.GetFirstRow() + i);

@@ -225,7 +225,7 @@ namespace Templating {
             }
             if (first == null)
                 first = sheet.GetFirstNode();
-            var width = range.ColumnSpan();
+            var width = range.RowCount();
             // A slot is built for each position in the range. Positions past the last existing
             // node get a null node, so nothing is copied for them.
             if (cellSlots.Length < width)
@@ -408,7 +408,7 @@ namespace Templating {
                         // because width is 1 here.
                         var copies = OffsetFragments(sourceTarget, fragmentRegistry, sourceFragments, fragments, copyIndex, indexer.IdGenerator, renames);
                         sheet.AppendNode(position, source, range, renames);
-                        chunks[copyIndex - 1] = new SheetChunk(this, null, hasBound, hasHandler, range.ShiftColumns(copyIndex), link, EmptyLinks, innerFragments, copies);
+                        chunks[copyIndex - 1] = new SheetChunk(this, null, hasBound, hasHandler, range.ShiftRows(copyIndex), link, EmptyLinks, innerFragments, copies);
                     }
                 } else {
                     // Each slot records the span of its entries that falls inside the bounds. The
@@ -465,7 +465,7 @@ namespace Templating {
                         // as the cells.
                         if (adjacent != null)
                             partIndex.DuplicateEntries(adjacent, 0, offset);
-                        chunks[copyIndex - 1] = new SheetChunk(this, null, hasBound, hasHandler, range.ShiftColumns(offset), link, copiedLinks, innerFragments, copies);
+                        chunks[copyIndex - 1] = new SheetChunk(this, null, hasBound, hasHandler, range.ShiftRows(offset), link, copiedLinks, innerFragments, copies);
                     }
                 }
                 if (count > 1) {
@@ -477,10 +477,10 @@ namespace Templating {
                             // An image spanning exactly the bounds is stretched by shift. A
                             // narrower image is instead replicated count - 1 times across the
                             // repeats.
-                            if (image.Scaler.ColumnSpan() == bounds.ColumnSpan())
+                            if (image.Scaler.RowCount() == bounds.RowCount())
                                 image.Scaler.ResizeBy(shift, 0);
                             else
-                                image.AddScaledLinear(count - 1, bounds.ColumnSpan(), images);
+                                image.AddScaledLinear(count - 1, bounds.RowCount(), images);
                         } else if (image.Scaler.IsAfter(bounds) || bounds.IsBefore(image.Scaler)) {
                             image.Scaler.ResizeBy(shift, 0);
                         }
@@ -609,7 +609,7 @@ namespace Templating {
                 }
                 // The table gets rows - 1 more data rows and as many extra columns as columns
                 // exceeds its current count.
-                table.AppendLinkElements(rows - 1, columns - table.Relations.RowCount(), headers);
+                table.AppendLinkElements(rows - 1, columns - table.Relations.ColumnSpan(), headers);
                 if (table.IsExternal && columns > 0) {
                     var headerRow = entry.GetPosition() - 1;
                     // An external table needs its header on the row above the entry. If there is
@@ -654,9 +654,9 @@ namespace Templating {
                     node = sheet.GetOrCreateNode(row, node);
                     if (sparse && qualified != null) {
                         PartIndex.IndexEntry gap = null;
-                        // This loop runs to target.RowCount(), while the dense branch runs to
+                        // This loop runs to target.ColumnSpan(), while the dense branch runs to
                         // columns.
-                        for (var column = 0; column < target.RowCount(); column++) {
+                        for (var column = 0; column < target.ColumnSpan(); column++) {
                             if (++counter == 1024) {
                                 cancellationToken.ThrowIfCancellationRequested();
                                 counter = 0;
@@ -676,7 +676,7 @@ namespace Templating {
                                     cell.Text = text;
                             } else if (column > 0) {
                                 if (gap == null) {
-                                    var region = qualified.ShiftColumns(rowIndex).ShiftRows(column - 1);
+                                    var region = qualified.ShiftRows(rowIndex).ShiftColumns(column - 1);
                                     gap = partIndex.AddEntry(region, sheet.Source.Document);
                                 }
                                 gap.Region.ResizeBy(0, 1);
@@ -823,7 +823,7 @@ namespace Templating {
                 // Sorting by first column and then by span puts overlapping ranges next to each
                 // other. The scan below can then union every neighbour that overlaps.
                 ranges.Sort((left, right) => left.GetFirstColumn() == right.GetFirstColumn()
-                    ? left.ColumnSpan() - right.ColumnSpan()
+                    ? left.RowCount() - right.RowCount()
                     : left.GetFirstColumn() - right.GetFirstColumn());
                 for (var i = 0; i < ranges.Count; i++) {
                     var current = ranges[i];
@@ -924,7 +924,7 @@ namespace Templating {
             var images = indexer.GetBookmarks(sheetPart);
             // shift is the number of added positions. For example, 3 repeats of a 4-row range give
             // 8. InsertColumns receives shift + 1 because it adds count - 1.
-            var shift = (count - 1) * range.RowCount();
+            var shift = (count - 1) * range.ColumnSpan();
             if (count > 1)
                 range = InsertColumns(sheet, range, hyperlinks, images, shift + 1);
             var chunks = new SheetChunk[count - 1];
@@ -967,12 +967,12 @@ namespace Templating {
                 entry.Refresh();
             }
             for (var k = 0; k < chunks.Length; k++) {
-                var offset = (k + 1) * range.RowCount();
+                var offset = (k + 1) * range.ColumnSpan();
                 partIndex.DuplicateEntries(matching, offset, 0);
-                chunks[k] = new SheetChunk(this, null, true, hasHandler, range.ShiftRows(offset), null, noLinks, innerFragments, noFragments);
+                chunks[k] = new SheetChunk(this, null, true, hasHandler, range.ShiftColumns(offset), null, noLinks, innerFragments, noFragments);
             }
             if (count != 1) {
-                var total = (count - 1) * range.RowCount();
+                var total = (count - 1) * range.ColumnSpan();
                 foreach (var fragment in innerFragments)
                     fragment.MarkRange(0, total);
             }
@@ -1044,8 +1044,8 @@ namespace Templating {
                     } else {
                         var next = range.GetLastRow() + 1;
                         current = lastSpan.el;
-                        for (int times = added / range.RowCount(), k = 0; k < times; k++) {
-                            var width = range.RowCount() * (k + 1);
+                        for (int times = added / range.ColumnSpan(), k = 0; k < times; k++) {
+                            var width = range.ColumnSpan() * (k + 1);
                             for (var n = 0; n < spans.Count; n++) {
                                 var span = spans[n];
                                 var copy = new XElement(span.el);
@@ -1102,17 +1102,17 @@ namespace Templating {
             // Nodes are shifted before the images are replicated, so the replicated images are
             // placed against the moved layout.
             ShiftNodes(range, added);
-            var steps = added / range.RowCount();
+            var steps = added / range.ColumnSpan();
             // n is captured because AddScaledStep may append to the list. An image matching the
             // range height is stretched, and any other image is replicated steps times, once per
             // added copy.
             for (int n = images.Count, k = 0; k < n; k++) {
                 var image = images[k];
                 if (image.Scaler.IsBefore(range)) {
-                    if (image.Scaler.RowCount() == range.RowCount())
+                    if (image.Scaler.ColumnSpan() == range.ColumnSpan())
                         image.Scaler.ResizeBy(0, added);
                     else
-                        image.AddScaledStep(steps, range.RowCount(), images);
+                        image.AddScaledStep(steps, range.ColumnSpan(), images);
                 }
             }
             partIndex.AdjustEntries(range, added);
@@ -1174,7 +1174,7 @@ namespace Templating {
             var sheet = GetSheet(range.SheetPart);
             // repeats is the number of whole copies. For example, 8 added positions over a 4-row
             // range give 2.
-            var repeats = added / range.RowCount();
+            var repeats = added / range.ColumnSpan();
             var node = sheet.FindNodeByPosition(range.GetFirstColumn());
             while (node != null && node.Position <= range.GetLastColumn()) {
                 node.Repeat(range, repeats);

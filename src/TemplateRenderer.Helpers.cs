@@ -54,7 +54,7 @@ return   new CellDependency<DocumentPartWriter, RangeReference>(a, c);
 private static int RangeArea(CellDependency<DocumentPartWriter, RangeReference> a)
 {
 // The area is rows times columns. For example, 3 rows over 4 columns gives 12.
-return   a.r.RowCount() * a.r.ColumnSpan();
+return   a.r.ColumnSpan() * a.r.RowCount();
 }
 
 private static RangeReference RangeOf(CellDependency<DocumentPartWriter, RangeReference> a)

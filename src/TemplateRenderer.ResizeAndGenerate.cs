@@ -264,7 +264,7 @@ namespace Templating
 								{
 									if (pairs.TrueForAll(search.MatchesCell))
 									{
-										int area = search.Item.Target.RowCount() * search.Item.Target.ColumnSpan();
+										int area = search.Item.Target.ColumnSpan() * search.Item.Target.RowCount();
 										if (area < smallestArea)
 										{
 											smallestArea = area;
@@ -294,7 +294,7 @@ namespace Templating
 			// Given bounds replace the computed frame and are returned unchanged; otherwise the
 			// union of the collected ranges is returned.
 			if (bounds != null)
-				newFrame = bounds.ShiftColumns(0);
+				newFrame = bounds.ShiftRows(0);
 
 			SeenParts.Clear();
 			SeenFonts.Clear();

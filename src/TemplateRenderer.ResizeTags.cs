@@ -182,8 +182,8 @@ if(
 fragment.SeenKeys.Contains(".p"))) {
 int size;
 // The smallest qualifying table by rows times columns wins, e.g. 2x3 (6) beats 3x3 (9).
-if(ownerPairs.TrueForAll(itemMatcher.MatchesCell)&&(size=fragment.Target.RowCount()*
-fragment.Target.ColumnSpan())<bestSize) {
+if(ownerPairs.TrueForAll(itemMatcher.MatchesCell)&&(size=fragment.Target.ColumnSpan()*
+fragment.Target.RowCount())<bestSize) {
 bestSize=size;
 bestRange=fragment.Target;
 }

@@ -180,15 +180,15 @@ namespace Templating {
 			if (info.Source.TableNode == null)
 				return;
 			RangeReference range = RangeReference.ParseQualified(info.ResolvePart, info.Source.Package, (string)GetLocation(info.Source.TableNode));
-			// A range starting at row 0 has no row above it to compare with, so styling stops
-			// here.
+			// A range starting in column A has no column before it to compare with, so styling
+			// stops here.
 			if (range.GetFirstRow() == 0)
 				return;
 			XDocument document = (XDocument)GetCellRange(info.Source);
 			PartIndex.IndexEntry current = (PartIndex.IndexEntry)RenderDocument(Cache, range, document);
-			// The same range is looked up one row higher, so the cache entries for the current and
-			// previous rows can be merged, extended or created.
-			range = range.ShiftRows(-1);
+			// The same range is looked up one column to the left, so the cache entries for the
+			// current and previous columns can be merged, extended or created.
+			range = range.ShiftColumns(-1);
 			PartIndex.IndexEntry previous = (PartIndex.IndexEntry)RenderDocument(Cache, range, document);
 			if (previous != null && current == null)
 			{

@@ -69,13 +69,13 @@ namespace Templating
 
             // Counts down and inserts each clone directly after the root, so the clones end up in
             // ascending offset order. For example, counter 3 and length 2 gives the order root,
-            // +2, +4, +6 columns.
+            // +2, +4, +6 rows.
             for (int index = counter - 1; index >= 0; --index)
             {
                 root.AddAfterSelf(root);
                 var xElement = root.NextNode as XElement;
 
-                var partObject = Scaler.ShiftColumns((index + 1)*length);
+                var partObject = Scaler.ShiftRows((index + 1)*length);
                 stringBuilder.Length = 0;
                 partObject.AppendTo(stringBuilder);
                 xElement.SetAttributeValue((XName) ((string) "w:rsidR"), stringBuilder.ToString());
@@ -86,7 +86,7 @@ namespace Templating
         }
 
         /// <summary>
-        /// Works the same way as AddScaledLinear, but shifts rows instead of columns.
+        /// Works the same way as AddScaledLinear, but shifts columns instead of rows.
         /// </summary>
         public void AddScaledStep(int bag, int length, List<ResponsiveImage> bags)
         {
@@ -96,7 +96,7 @@ namespace Templating
                 root.AddAfterSelf(root);
                 var xElement = root.NextNode as XElement;
 
-                var part = Scaler.ShiftRows((index + 1) * length);
+                var part = Scaler.ShiftColumns((index + 1) * length);
                 stringBuilder.Length = 0;
                 part.AppendTo(stringBuilder);
                 xElement.SetAttributeValue((XName)((string)"w:rsidR"), stringBuilder.ToString());

@@ -23,9 +23,9 @@ namespace Templating {
 		private XmlFragment (string key, RangeReference target, XElement element, bool isLinked, HashSet<string> seenKeys, StringBuilder buffer) {
 			Key = key;
 			Target = target;
-			// A negative column span would give a range whose end column lies before its start, so
-			// it is rejected with the key in the message.
-			if (target.ColumnSpan() < 0) {
+			// A negative row count would give a range whose end row lies before its start, so it
+			// is rejected with the key in the message.
+			if (target.RowCount() < 0) {
 				throw new InvalidDataException(StringTable.jbq(18740) + key);
 			}
 			this.element = element;

@@ -105,7 +105,7 @@ namespace ELVIVEX.Templater.Tests
             Assert.Equal(new[] { "B5", "$A$2", "B$3", "A$2:B7", "A:C", "5:9" }, new[] { "B3", "$A$2", "B$3", "A$2:B5", "A:C", "3:7" }.Select(s => Shifted(s, 2, false)));
             Assert.Equal(new[] { "C3", "C3:D4", "3:7", "B:D" }, new[] { "B3", "B3:C4", "3:7", "A:C" }.Select(s => Shifted(s, 1, true)));
             var r = RangeReference.Parse(null, "B3:C4");
-            Assert.Equal(("D3:E4", "B4:C5"), (Text(r.ShiftRows(2)), Text(r.ShiftColumns(1))));
+            Assert.Equal(("D3:E4", "B4:C5"), (Text(r.ShiftColumns(2)), Text(r.ShiftRows(1))));
             r.ExtendToLastRow(5);
             Assert.Equal("B3:C8", Text(r));
             r.ResizeBy(1, 1);
