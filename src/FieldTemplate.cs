@@ -291,12 +291,12 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Renders the formula as if moved from its owning segment cell to (column, row). With the
-		/// owner at column 3, row 5, a call with (5, 5) gives columnOffset 2 and rowOffset 0, so
-		/// only the column path runs. Without references the text is returned unchanged; with
+		/// Renders the formula as if moved from its owning segment cell to (row, column). With the
+		/// owner at row 3, column 5, a call with (5, 5) gives rowOffset 2 and columnOffset 0, so
+		/// only the row path runs. Without references the text is returned unchanged; with
 		/// references but no owner, an empty string is returned.
 		/// </summary>
-		public string RenderRange( int column, int row )
+		public string RenderRange( int row, int column )
 		{
 			if ( !this.HasTargets )
 			{
@@ -307,8 +307,8 @@ namespace Templating
 			{
 				return string.Empty;
 			}
-			int columnOffset = column - owner.Value.Row;
-			int rowOffset = row - owner.Value.Column;
+			int rowOffset = row - owner.Value.Row;
+			int columnOffset = column - owner.Value.Column;
 			StringBuilder builder = this.buffer;
 			builder.Length = 0;
 			foreach ( FieldTemplate.Token token in this.tokens )
@@ -318,9 +318,9 @@ namespace Templating
 				{
 					builder.Append( token.text );
 				}
-				else if ( rowOffset == 0 )
+				else if ( columnOffset == 0 )
 				{
-					if ( columnOffset == 0 )
+					if ( rowOffset == 0 )
 					{
 						reference.AppendTo( builder );
 					}
@@ -330,10 +330,10 @@ namespace Templating
 					}
 					else
 					{
-						reference.AppendReference( columnOffset, builder );
+						reference.AppendReference( rowOffset, builder );
 					}
 				}
-				else if ( columnOffset == 0 )
+				else if ( rowOffset == 0 )
 				{
 					if ( reference.IsEndPartial || reference.IsEndColumnAnchored )
 					{
@@ -341,22 +341,22 @@ namespace Templating
 					}
 					else
 					{
-						reference.AppendOffsetReference( rowOffset, builder );
+						reference.AppendOffsetReference( columnOffset, builder );
 					}
 				}
 				else
 				{
-					// When both offsets are non-zero, the row shift is applied first to a separate
-					// reference and the column offset is then applied while appending, so the
+					// When both offsets are non-zero, the column shift is applied first to a separate
+					// reference and the row offset is then applied while appending, so the
 					// stored reference is left unchanged.
-					RangeReference shifted = reference.IsEndPartial || reference.IsEndColumnAnchored ? reference : reference.ShiftColumns( rowOffset );
+					RangeReference shifted = reference.IsEndPartial || reference.IsEndColumnAnchored ? reference : reference.ShiftColumns( columnOffset );
 					if ( reference.IsEndAnchored || reference.IsStartRowAnchored )
 					{
 						shifted.AppendTo( builder );
 					}
 					else
 					{
-						shifted.AppendReference( columnOffset, builder );
+						shifted.AppendReference( rowOffset, builder );
 					}
 				}
 			}
