@@ -16,7 +16,7 @@ namespace Templating
 	{
 		internal readonly PackageIndexer Indexer;
 
-		public ImagePackageWriter(Package package, Regex searchRegexp, Func<object, string, string[], object>[] customFunctions, CancellationToken cancellationToken, int maxSubstitutionsPerRun, int maxItemsInCollection, Func<XDocument, ImageInfo> imageProvider, ITemplate formatterExtensions, bool enableInternalExpressions, Options expressionLanguage)
+		public ImagePackageWriter(Package package, Regex searchRegexp, Func<object, string, string[], object>[] customFunctions, CancellationToken cancellationToken, int maxSubstitutionsPerRun, int maxItemsInCollection, Func<XDocument, ImageInfo> imageProvider, ITemplate formatterExtensions, bool enableInternalExpressions, Options options)
 		{
 			this.package = package;
 			this.cancellationToken = cancellationToken;
@@ -27,7 +27,7 @@ namespace Templating
 			{
 				this.package.DeletePart(oldSettingsPart.Uri);
 			}
-			this.Indexer = new PackageIndexer(new Func<string, IEnumerable<PackagePart>>(this.GetPartsByContentType), customFunctions, searchRegexp, cancellationToken, maxSubstitutionsPerRun, maxItemsInCollection, this.package, formatterExtensions, enableInternalExpressions, expressionLanguage);
+			this.Indexer = new PackageIndexer(new Func<string, IEnumerable<PackagePart>>(this.GetPartsByContentType), customFunctions, searchRegexp, cancellationToken, maxSubstitutionsPerRun, maxItemsInCollection, this.package, formatterExtensions, enableInternalExpressions, options);
 			var replacements = TagHelper.EmptyReplacements;
 			// If several parts qualify, the last one in package order supplies the replacements
 			// and base URI. If none qualifies, Replacements stays empty and BaseUri stays null.
@@ -167,17 +167,17 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Copies are counted across every call on this writer. A negative Rank means no limit. The
-		/// total is raised before the check, so a call that throws still adds to it. For example,
-		/// with Rank 5, calls of 3 and then 3 give 6 and the second call throws before cloning
+		/// Copies are counted across every call on this writer. A negative SheetsLimit means no
+		/// limit. The total is raised before the check, so a call that throws still adds to it. For
+		/// example, with SheetsLimit 5, calls of 3 and then 3 give 6 and the second call throws before cloning
 		/// anything.
 		/// </summary>
 		public List<SlideOutput> GenerateParts(int times, List<PartDocument> documents, Func<PackagePart, IEnumerable<string>> getSimpleParameters)
 		{
 			this.totalCopies += times;
-			if (this.Indexer.Options.Rank >= 0 && this.totalCopies > this.Indexer.Options.Rank)
+			if (this.Indexer.Options.SheetsLimit >= 0 && this.totalCopies > this.Indexer.Options.SheetsLimit)
 			{
-				throw new ApplicationException(string.Concat(new object[] { StringTable.Get(40112), this.totalCopies, StringTable.Get(40166), this.Indexer.Options.Rank }));
+				throw new ApplicationException(string.Concat(new object[] { StringTable.Get(40112), this.totalCopies, StringTable.Get(40166), this.Indexer.Options.SheetsLimit }));
 			}
 			// documents must not be empty, because the anchor is taken from its last entry.
 			var newParts = new List<SlideOutput>(times * documents.Count);

@@ -1,22 +1,22 @@
 namespace Templating
 {
     /// <summary>
-    /// Параметры с рангом и признаком включения.
+    /// Параметры с пределом листов и признаком предупреждений о формулах.
     /// </summary>
     internal class Options
     {
-        public readonly int Rank;
-        public readonly bool IsEnabled;
+        public readonly int SheetsLimit;
+        public readonly bool FormulaWarnings;
 
         /// <summary>
         /// Параметры по умолчанию.
         /// </summary>
         public static readonly Options Default = new Options(-1, false);
 
-        public Options(int rank, bool isEnabled)
+        public Options(int sheetsLimit, bool formulaWarnings)
         {
-            Rank = rank;
-            IsEnabled = isEnabled;
+            SheetsLimit = sheetsLimit;
+            FormulaWarnings = formulaWarnings;
         }
     }
 }

@@ -1543,7 +1543,7 @@ namespace Templating
                 }
             }
 
-            if (indexer.Options.IsEnabled && fields.Count > 0)
+            if (indexer.Options.FormulaWarnings && fields.Count > 0)
             {
                 string reference;
                 var dimension = document.Root.Element(XmlNames.Dimension);

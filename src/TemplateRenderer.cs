@@ -73,11 +73,11 @@ namespace Templating {
         public TemplateRenderer(Package package, Func<object, string, string[], object>[] funcs,
                 Regex operatorRegex, CancellationToken cancellationToken, int maxOperatorLength,
                 int expectedReplacementsPerPart, Func<XDocument, ImageInfo> imageInfoProvider, ITemplate reporter,
-                bool ignoreErrors, Options period) {
+                bool ignoreErrors, Options options) {
             StartupGuard.Prepare();
             var comparer = new PartUriComparer();
             Source = new ImagePackageWriter(package, operatorRegex, funcs, cancellationToken, maxOperatorLength,
-                expectedReplacementsPerPart, imageInfoProvider, reporter, ignoreErrors, period);
+                expectedReplacementsPerPart, imageInfoProvider, reporter, ignoreErrors, options);
             Helpers = funcs;
             Pattern = operatorRegex;
             CancelToken = cancellationToken;
