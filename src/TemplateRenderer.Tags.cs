@@ -89,76 +89,76 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Binds every tag found in the column and row window of chunk h inside part a, recording a
-		/// as the current part, f as the arguments and c as the excluded tags for the match
-		/// callbacks, and returns how many tags were processed.
+		/// Binds every tag found in the column and row window of the chunk inside the part, recording
+		/// the part as the current part, the arguments and the excluded tags for the match callbacks,
+		/// and returns how many tags were processed.
 		/// </summary>
-		private int ProcessPart( PackagePart a, HashSet<string> c, string[] f, SheetBuilder.SheetChunk h )
+		private int ProcessPart( PackagePart part, HashSet<string> excluded, string[] arguments, SheetBuilder.SheetChunk chunk )
 		{
 			PartState state = new PartState();
-			state.context = h.Range;
-			PartBuilder i = Binder.GetSheet( a );
-			int j = Source.PartIndexes[ a ];
-			CurrentIndex = j;
-			CurrentPart = a;
-			Arguments = f;
+			state.context = chunk.Range;
+			PartBuilder sheet = Binder.GetSheet( part );
+			int partIndex = Source.PartIndexes[ part ];
+			CurrentIndex = partIndex;
+			CurrentPart = part;
+			Arguments = arguments;
 			CurrentItem = null;
 			CurrentImage = state.context;
-			Excluded = c;
+			Excluded = excluded;
 			// Nodes is a shared list reused across calls, so it is cleared before each part is
 			// scanned.
-			List<XElement> l = Nodes;
-			l.Clear();
-			int o = 0;
-			bool p = h.HasHeader;
-			bool r = h.IsLast;
-			List<PartLinkSet> s = p ? i.GetMatchingParts() : null;
+			List<XElement> nodes = Nodes;
+			nodes.Clear();
+			int count = 0;
+			bool hasHeader = chunk.HasHeader;
+			bool isLast = chunk.IsLast;
+			List<PartLinkSet> matchingParts = hasHeader ? sheet.GetMatchingParts() : null;
 			// The next node is read before the body runs, so the walk stops at the first node
 			// beyond the last column or when the list ends.
-			for ( PartBuilder.SegmentNode t = i.FindNodeByPosition( state.context.GetFirstColumn() ); t != null && t.Position <= state.context.GetLastColumn(); )
+			for ( PartBuilder.SegmentNode next = sheet.FindNodeByPosition( state.context.GetFirstColumn() ); next != null && next.Position <= state.context.GetLastColumn(); )
 			{
-				PartBuilder.SegmentNode v = t;
-				t = t.NextNode;
-				if ( v.Entries != null && v.Entries.Count != 0 )
+				PartBuilder.SegmentNode node = next;
+				next = next.NextNode;
+				if ( node.Entries != null && node.Entries.Count != 0 )
 				{
 					// A result of -1 means this node has no entry at or after the first row, so
 					// the node is skipped.
-					int x = v.IndexOfEntryFrom( state.context.GetFirstRow() );
-					if ( x != -1 )
+					int first = node.IndexOfEntryFrom( state.context.GetFirstRow() );
+					if ( first != -1 )
 					{
 						// The range runs up to the entry just before the first one that passes the
 						// threshold; FindIndex returning -1 gives -2 here, and the range then runs
 						// to the last entry.
-						int @as = v.Entries.FindIndex( x, state.IsAboveThreshold ) - 1;
-						if ( @as == -2 )
-							@as = v.Entries.Count - 1;
-						if ( h.Template != null )
-							i.AssignPartToRange( v, x, @as, h.Template );
-						if ( h.Rows != null )
-							foreach ( PartLinkSet at in h.Rows )
-								i.AssignPartToRange( v, x, @as, at );
-						if ( h.Columns != null )
-							foreach ( XmlFragment by in h.Columns )
-								i.AssignTableToRange( v, x, @as, by );
-						if ( h.Extras != null )
-							foreach ( XmlFragment cn in h.Extras )
-								i.AssignTableToRange( v, x, @as, cn );
-						for ( int ct = x; ct <= @as; ct++ )
+						int last = node.Entries.FindIndex( first, state.IsAboveThreshold ) - 1;
+						if ( last == -2 )
+							last = node.Entries.Count - 1;
+						if ( chunk.Template != null )
+							sheet.AssignPartToRange( node, first, last, chunk.Template );
+						if ( chunk.Rows != null )
+							foreach ( PartLinkSet row in chunk.Rows )
+								sheet.AssignPartToRange( node, first, last, row );
+						if ( chunk.Columns != null )
+							foreach ( XmlFragment column in chunk.Columns )
+								sheet.AssignTableToRange( node, first, last, column );
+						if ( chunk.Extras != null )
+							foreach ( XmlFragment extra in chunk.Extras )
+								sheet.AssignTableToRange( node, first, last, extra );
+						for ( int k = first; k <= last; k++ )
 						{
-							PartBuilder.SegmentEntry db = v.Entries[ ct ];
-							if ( db.FormulaElement != null )
+							PartBuilder.SegmentEntry entry = node.Entries[ k ];
+							if ( entry.FormulaElement != null )
 							{
 								// Fields are created only when the chunk has a header, which is
-								// also the only case where s is not null.
-								if ( p )
-									db.Field = i.CreateField( db, s );
+								// also the only case where matchingParts is not null.
+								if ( hasHeader )
+									entry.Field = sheet.CreateField( entry, matchingParts );
 							}
-							o += ProcessFragment( db, false, i, r );
+							count += ProcessFragment( entry, false, sheet, isLast );
 						}
 					}
 				}
 			}
-			return o;
+			return count;
 		}
 
 		public IEnumerable<string> Tags => TagNames;
