@@ -174,56 +174,56 @@ namespace Templating
 		/// Decides where a writer goes in the sorted buffer: writers from a later part go after the
 		/// current one, and writers from the same part are compared with IsSameCell.
 		/// </summary>
-		private bool MatchesPartScope( DocumentPartWriter a )
+		private bool MatchesPartScope( DocumentPartWriter writer )
 		{
-			int f = (object)a.Package == (object)CurrentPart ? CurrentIndex : Source.PartIndexes[ a.Package ];
-			if ( f > CurrentIndex )
+			int index = (object)writer.Package == (object)CurrentPart ? CurrentIndex : Source.PartIndexes[ writer.Package ];
+			if ( index > CurrentIndex )
 				return true;
-			if ( f == CurrentIndex )
-				return IsSameCell( a, CurrentSection );
+			if ( index == CurrentIndex )
+				return IsSameCell( writer, CurrentSection );
 			return false;
 		}
 
-		private bool TryProcessMatch( TemplateTag a, SlidingBuffer<DocumentPartWriter> c )
+		private bool TryProcessMatch( TemplateTag tag, SlidingBuffer<DocumentPartWriter> buffer )
 		{
-			DocumentPartWriter writer = new DocumentPartWriter( CurrentElement, CurrentItem, a, CurrentPart, Parser, Arguments, CurrentImage );
-			return ProcessNode( a, c, writer );
+			DocumentPartWriter writer = new DocumentPartWriter( CurrentElement, CurrentItem, tag, CurrentPart, Parser, Arguments, CurrentImage );
+			return ProcessNode( tag, buffer, writer );
 		}
 
-		private bool ProcessNode( TemplateTag a, SlidingBuffer<DocumentPartWriter> c, DocumentPartWriter f )
+		private bool ProcessNode( TemplateTag tag, SlidingBuffer<DocumentPartWriter> buffer, DocumentPartWriter writer )
 		{
 			NamedValueSetter setter = new NamedValueSetter();
-			setter.table = f.Table();
+			setter.table = writer.Table();
 			// The tag is refused, and false returned, when the arguments contain the marked
 			// segment or when the table is anchored.
-			bool h = ( Arguments == null || !f.ContainsSegment( StringTable.jbq( 15242 ) ) ) && ( setter.table == null || !setter.table.IsAnchored );
-			if ( !h )
+			bool accepted = ( Arguments == null || !writer.ContainsSegment( StringTable.jbq( 15242 ) ) ) && ( setter.table == null || !setter.table.IsAnchored );
+			if ( !accepted )
 				return false;
-			setter.name = a.Value;
+			setter.name = tag.Value;
 			if ( setter.table != null
 				&& setter.table.IsExternal
 				&& setter.table.MatchesAnyValue( setter.name )
-				&& setter.table.Relations.GetFirstColumn() == f.TableNode.GetPosition() )
-				f.AddChangeHandler( setter.SetNamedValue );
-			CurrentSection = f;
-			c.InsertSorted( f, MatchesPartScope );
-			if ( f.IsExtended )
-				c.AddToTag( f.Label, f );
+				&& setter.table.Relations.GetFirstColumn() == writer.TableNode.GetPosition() )
+				writer.AddChangeHandler( setter.SetNamedValue );
+			CurrentSection = writer;
+			buffer.InsertSorted( writer, MatchesPartScope );
+			if ( writer.IsExtended )
+				buffer.AddToTag( writer.Label, writer );
 			// When Excluded is null, no segments are appended.
 			if ( Excluded != null
-				&& !Excluded.Contains( a.Extra ) )
+				&& !Excluded.Contains( tag.Extra ) )
 			{
-				DocumentPartWriter i = c.Current();
-				if ( !i.IsExtended )
+				DocumentPartWriter current = buffer.Current();
+				if ( !current.IsExtended )
 				{
-					string[] j = i.Path;
+					string[] path = current.Path;
 					// If the current writer has an empty path, it gets a generated label made of
 					// Prefix and the running counter, for example Prefix followed by 3, and the
 					// counter then goes up by one.
-					string l = j.Length != 0 ? j[ j.Length - 1 ] : Prefix + counter++;
-					i.AppendSegment( l, c );
+					string label = path.Length != 0 ? path[ path.Length - 1 ] : Prefix + counter++;
+					current.AppendSegment( label, buffer );
 				}
-				f.AppendSegment( i.Label, c );
+				writer.AppendSegment( current.Label, buffer );
 			}
 			return true;
 		}
