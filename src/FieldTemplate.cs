@@ -204,7 +204,7 @@ namespace Templating
 			{
 				return this.element.Document;
 			}
-			return ( ( PartBuilder.SegmentNode )this.segment.GetOwnerNode() ).Owner.Source.Document;
+			return this.segment.GetOwnerNode().Owner.Source.Document;
 		}
 
 		/// <summary>
