@@ -52,9 +52,9 @@ namespace Templating {
         private int Limit = 1000;
 
         static TemplateRenderer() {
-            // Generated names take the entries TemplateEngine and DocumentTemplater read in the same
-            // roles (15268: name for a writer without path values, 14374: label of a split);
-            // sheet-name characters rejected by AttributeValueSetter come from fresh entry 93000.
+            // Prefix names a writer without path values and Suffix labels a split, as in
+            // TemplateEngine and DocumentTemplater; Separators are the sheet-name characters that
+            // AttributeValueSetter rejects.
             Prefix = StringTable.jbq(15268);
             Suffix = StringTable.jbq(14374);
             Separators = StringTable.jbq(93000).ToCharArray();
