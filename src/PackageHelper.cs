@@ -39,8 +39,8 @@ namespace Templating
 
 		static PackageHelper()
 		{
-			StringTable.jbl();
-			Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+			StringTable.Load();
+			Bootstrap.Initialize();
 			StartupGuard.Prepare();
 			RelationshipName = XName.Get(StringTable.jbq(1514), StringTable.jbq(33962));
 			XmlSpace = XName.Get(StringTable.jbq(34818), XNamespace.Xml.NamespaceName);

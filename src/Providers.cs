@@ -102,7 +102,7 @@ namespace Templating
 
 		static SegmentResolver()
 		{
-			StringTable.jbl();
+			StringTable.Load();
 			InitStatics();
 		}
 
@@ -138,7 +138,7 @@ namespace Templating
 
 		internal static void InitStatics()
 		{
-			Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+			Bootstrap.Initialize();
 		}
 	}
 
@@ -482,8 +482,8 @@ namespace Templating
 
 		static SlidingBuffer()
 		{
-			StringTable.jbl();
-			Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+			StringTable.Load();
+			Bootstrap.Initialize();
 			StartupGuard.Prepare();
 			SlidingBuffer<T0>.EmptyNames = new string[0];
 			SlidingBuffer<T0>.EmptyOffsets = new int[0];
@@ -556,7 +556,7 @@ namespace Templating
 		static KeyPartSplitter()
 		{
 			InitStatics();
-			Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+			Bootstrap.Initialize();
 			StartupGuard.Prepare();
 			PartsCache = new ConcurrentDictionary<string, string[]>();
 		}
@@ -593,7 +593,7 @@ namespace Templating
 
 		internal static void InitStatics()
 		{
-			StringTable.jbl();
+			StringTable.Load();
 		}
 	}
 }

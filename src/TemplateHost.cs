@@ -20,7 +20,7 @@ namespace Templating
 		/// </summary>
 		static TemplateHost()
 		{
-			StringTable.jbl();
+			StringTable.Load();
 			TemplateHost.InitializeRuntime();
 		}
 
@@ -41,7 +41,7 @@ namespace Templating
 
 		internal static void InitializeRuntime()
 		{
-			Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+			Bootstrap.Initialize();
 		}
 
 		public ITemplater Templater;

@@ -762,12 +762,12 @@ return   ((DocumentPartWriter)a).Table();
 
 internal static void ResetState()
 {
-StringTable.jbl();
+StringTable.Load();
 }
 
 internal static void InitializeResources()
 {
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 
 /// <summary>
@@ -802,7 +802,7 @@ Blocks = blocks;
 static PartGroup()
 {
 ResetCache();
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 
 internal static void InitializeGroup()
@@ -812,7 +812,7 @@ StartupGuard.Prepare();
 
 internal static void ResetCache()
 {
-StringTable.jbl();
+StringTable.Load();
 }
 }
 /// <summary>
@@ -836,7 +836,7 @@ return   sheet.IndexOfId((string)GetUriKey(sheet, GetPartUri(l.Part))) - GetUriI
 static PartUriComparer()
 {
 ResetComparer();
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 
 internal static object GetPartUri(object a)
@@ -856,7 +856,7 @@ return   ((PackageIndexer)a).IndexOfId((string)c);
 
 internal static void ResetComparer()
 {
-StringTable.jbl();
+StringTable.Load();
 }
 }
 private  sealed class VisitedPartFilter{
@@ -881,7 +881,7 @@ return   !IsNotSkipped(f);
 static VisitedPartFilter()
 {
 ResetFilter();
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 
 internal static bool IsNotSkipped(object a)
@@ -891,7 +891,7 @@ return   ((FieldTemplate)a).HasOverrideValue();
 
 internal static void ResetFilter()
 {
-StringTable.jbl();
+StringTable.Load();
 }
 }
 /// <summary>
@@ -970,7 +970,7 @@ if (sourceAttribute != null)
 
 static AttributeValueSetter()
 {
-StringTable.jbl();
+StringTable.Load();
 ResetSetter();
 }
 
@@ -1031,7 +1031,7 @@ internal static void SetContextValue(object a, object c, object f)
 
 internal static void ResetSetter()
 {
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 }
 private  sealed class ElementState{
@@ -1054,7 +1054,7 @@ SetTextValue(target, v.ToString());
 static ElementState()
 {
 ResetSetter();
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 
 internal static void InitializeSetter()
@@ -1069,7 +1069,7 @@ internal static void SetTextValue(object a, object c)
 
 internal static void ResetSetter()
 {
-StringTable.jbl();
+StringTable.Load();
 }
 }
 private  sealed class PartState{
@@ -1091,13 +1091,13 @@ return   it.Start > context.GetLastRow();
 
 static PartState()
 {
-StringTable.jbl();
+StringTable.Load();
 ResetFilter();
 }
 
 internal static void ResetFilter()
 {
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 }
 private  sealed class NamedValueSetter{
@@ -1123,7 +1123,7 @@ table.UpdateLink(name, value != null ? value.ToString() : string.Empty);
 static NamedValueSetter()
 {
 ResetSetter();
-Bootstrap.kLjw4iIsCLsZtxc4lksN0j();
+Bootstrap.Initialize();
 }
 
 internal static void InitializeSetter()
@@ -1133,7 +1133,7 @@ StartupGuard.Prepare();
 
 internal static void ResetSetter()
 {
-StringTable.jbl();
+StringTable.Load();
 }
 }
 private  sealed partial class ContextHolder{

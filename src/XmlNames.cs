@@ -82,7 +82,7 @@ namespace Templating
             // The string table must be prepared before any lookup below, so this call has to stay
             // first; moving a field initializer above it, or giving the fields inline
             // initializers, would read the table before it is ready.
-            StringTable.jbl();
+            StringTable.Load();
             StartupGuard.Prepare();
 
             // Most names share the namespace from entry 4318; the others use entries 1842, 11174

@@ -12,10 +12,6 @@ namespace Templating
         {
         }
 
-        public static void kLjw4iIsCLsZtxc4lksN0j()
-        {
-        }
-
         /// <summary>The names of the resources embedded in the assembly.</summary>
         public static IEnumerable<string> jgu(Assembly assembly)
         {

@@ -27,10 +27,5 @@ namespace Templating
         public static void Load()
         {
         }
-
-        /// <summary>The hidden table needs no loading here.</summary>
-        public static void jbl()
-        {
-        }
     }
 }
