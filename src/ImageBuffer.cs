@@ -16,11 +16,5 @@ namespace Templating
             source.CopyTo(this);
             Position = 0;
         }
-
-        /// <summary>Copies the whole buffer, whatever its position, to the target, which stays open.</summary>
-        public void hkn(Stream target)
-        {
-            WriteTo(target);
-        }
     }
 }

@@ -909,7 +909,7 @@ namespace Templating
 					}
 					output.Flush();
 					output.Close();
-					working.hkn(openTarget());
+					working.WriteTo(openTarget());
 					return;
 				}
 				reportErrors(errors);
@@ -940,7 +940,7 @@ namespace Templating
 				}
 				package.Flush();
 				package.Close();
-				source.hkn(openTarget());
+				source.WriteTo(openTarget());
 			};
 		}
 

@@ -1626,7 +1626,7 @@ namespace Templating
                 }
 
                 using (var stream = sourcePart.GetStream(FileMode.Create, FileAccess.Write))
-                    output.hkn(stream);
+                    output.WriteTo(stream);
             }
         }
 

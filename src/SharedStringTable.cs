@@ -635,7 +635,7 @@ namespace Templating
 
                     using (var stream = part.GetStream(FileMode.Create, FileAccess.Write))
                     {
-                        buffer.hkn(stream);
+                        buffer.WriteTo(stream);
                     }
                 }
             }
