@@ -12,23 +12,23 @@ namespace Templating
     internal sealed class RowKey<T1, T2>
     {
         internal readonly T1 row;
-        internal readonly T2 cn;
-        public RowKey(T1 row, T2 cn) { this.row = row; this.cn = cn; }
+        internal readonly T2 columnName;
+        public RowKey(T1 row, T2 columnName) { this.row = row; this.columnName = columnName; }
     }
 
     internal sealed class PrefixedEntry<T1, T2>
     {
         readonly T1 key;
-        internal readonly T2 cnExact;
-        public PrefixedEntry(T1 key, T2 cnExact) { this.key = key; this.cnExact = cnExact; }
-        public T1 ivb() { return key; }
+        internal readonly T2 prefixedName;
+        public PrefixedEntry(T1 key, T2 prefixedName) { this.key = key; this.prefixedName = prefixedName; }
+        public T1 GetKey() { return key; }
     }
 
     internal sealed class IndexedTag<T1, T2>
     {
         readonly T1 entry;
-        internal readonly T2 cnl;
-        public IndexedTag(T1 entry, T2 cnl) { this.entry = entry; this.cnl = cnl; }
-        public T1 ixu() { return entry; }
+        internal readonly T2 prefixedLength;
+        public IndexedTag(T1 entry, T2 prefixedLength) { this.entry = entry; this.prefixedLength = prefixedLength; }
+        public T1 GetEntry() { return entry; }
     }
 }

@@ -32,15 +32,15 @@ namespace Templating
                 .ToList();
             IEnumerable<PrefixedEntry<RowKey<DataRow, string>, string>> matchingColumnNames = schemaTable.Select()
                 .Select(column => new RowKey<DataRow, string>(column, column[SchemaTableColumn.ColumnName].ToString()))
-                .Select(column => new PrefixedEntry<RowKey<DataRow, string>, string>(column, prefix + column.cn));
+                .Select(column => new PrefixedEntry<RowKey<DataRow, string>, string>(column, prefix + column.columnName));
             IEnumerable<IndexedTag<PrefixedEntry<RowKey<DataRow, string>, string>, int>> withMatchCount = matchingColumnNames
-                .Select(column => new IndexedTag<PrefixedEntry<RowKey<DataRow, string>, string>, int>(column, column.cnExact.Length))
-                .Where(column => applicableTags.Any(it => it == column.ixu().cnExact ||
+                .Select(column => new IndexedTag<PrefixedEntry<RowKey<DataRow, string>, string>, int>(column, column.prefixedName.Length))
+                .Where(column => applicableTags.Any(it => it == column.GetEntry().prefixedName ||
                     (
-                        it.Length > column.cnl &&
-                        it[column.cnl] == separator &&
-                        it.StartsWith(column.ixu().cnExact, StringComparison.Ordinal))));
-            return withMatchCount.Select(it => it.ixu().ivb().cn).ToList();
+                        it.Length > column.prefixedLength &&
+                        it[column.prefixedLength] == separator &&
+                        it.StartsWith(column.GetEntry().prefixedName, StringComparison.Ordinal))));
+            return withMatchCount.Select(it => it.GetEntry().GetKey().columnName).ToList();
         }
 
         public bool Bind(string prefix, ExpansionRunner expandable, IDataReader entityToProcess, bool? hasMetadata)
