@@ -633,7 +633,7 @@ namespace Templating
                 FileStream stream = File.Open(file, FileMode.Open, FileAccess.ReadWrite);
                 try
                 {
-                    return new TemplateDocument3(schema, stream, this.sources, this.resolver);
+                    return new TemplateRun(schema, stream, this.sources, this.resolver);
                 }
                 catch
                 {
@@ -648,7 +648,7 @@ namespace Templating
                 // through GetOutputStream instead of receiving it directly.
                 DocumentFactoryBuilder.BuildContext.StreamContext streamContext = new DocumentFactoryBuilder.BuildContext.StreamContext { owner = this };
                 streamContext.output = output;
-                return new TemplateDocument3(schema, input, ext, streamContext.GetOutputStream, cancelToken, this.sources, this.resolver);
+                return new TemplateRun(schema, input, ext, streamContext.GetOutputStream, cancelToken, this.sources, this.resolver);
             }
 
             internal sealed class StreamContext

@@ -1,5 +1,5 @@
 /// <summary>
-/// The kinds of value the debug log records; TemplateDocument2 names it from the global namespace.
+/// The kinds of value the debug log records; ChangeLog names it from the global namespace.
 /// </summary>
 internal static class DocumentSchema
 {

@@ -264,7 +264,7 @@ namespace Templating
                 // the part is copied and is written when the package is flushed.
                 Stream = part.GetStream(FileMode.Open, FileAccess.ReadWrite);
                 Package = System.IO.Packaging.Package.Open(Stream, FileMode.OpenOrCreate);
-                Rewriter = new TemplateRenderer(Package, customCommands, varPattern, token, maxLoopTime, defaultCommandTimeout, chartOperation, TemplateDocument2.EmptyNode, false, Options.Default);
+                Rewriter = new TemplateRenderer(Package, customCommands, varPattern, token, maxLoopTime, defaultCommandTimeout, chartOperation, ChangeLog.EmptyNode, false, Options.Default);
             }
         }
     }

@@ -4,7 +4,7 @@ using ELVIVEX.Templater;
 namespace Templating
 {
     /// <summary>
-    /// A node of the debug log (TemplateDocument2): the processors report to it each change they
+    /// A node of the debug log (ChangeLog): the processors report to it each change they
     /// make to the template.
     /// </summary>
     internal interface ITemplate

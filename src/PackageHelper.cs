@@ -817,7 +817,7 @@ namespace Templating
 			return package;
 		}
 
-		internal static Action<XElement> CreateFinisher(Package package, ImageBuffer source, Func<string> getErrors, TemplateDocument2 document, EditorConfigurationBuilder configuration, CancellationToken cancellation, ImageBuffer working, Uri rootUri, Uri dataUri, X509Certificate2 certificate, Func<Stream> openTarget, Action<string> reportErrors)
+		internal static Action<XElement> CreateFinisher(Package package, ImageBuffer source, Func<string> getErrors, ChangeLog document, EditorConfigurationBuilder configuration, CancellationToken cancellation, ImageBuffer working, Uri rootUri, Uri dataUri, X509Certificate2 certificate, Func<Stream> openTarget, Action<string> reportErrors)
 		{
 			return encoded =>
 			{

@@ -67,14 +67,14 @@ namespace Templating
 			{
 				// With tracking off, the templater gets the shared empty node instead of a fresh
 				// tree.
-				TemplateDocument2 nodes = trackNodes ? new TemplateDocument2() : null;
+				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
 				var buffer = new ImageBuffer(input);
 				// When double buffering, the outer buffer wraps the first one, and the inner
 				// buffer is still passed on separately to the element handler.
 				var stream = doubleBuffer ? new ImageBuffer((Stream)buffer) : buffer;
 				// The second argument tells the package opener whether a certificate was supplied.
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
-				var templater = new DocumentTemplater(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : TemplateDocument2.EmptyNode);
+				var templater = new DocumentTemplater(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode);
 				return new TemplateHost
 				{
 					Templater = templater,
@@ -83,12 +83,12 @@ namespace Templating
 			}
 			if (type == StringTable.Get(15114) || type == StringTable.Get(45502) || type == StringTable.Get(45514) || type == StringTable.Get(45528))
 			{
-				TemplateDocument2 nodes = trackNodes ? new TemplateDocument2() : null;
+				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
 				var buffer = new ImageBuffer(input);
 				var stream = doubleBuffer ? new ImageBuffer((Stream)buffer) : buffer;
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				// Only this renderer is told about the certificate and receives the options.
-				var renderer = new TemplateRenderer(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : TemplateDocument2.EmptyNode, certificate != null, options);
+				var renderer = new TemplateRenderer(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode, certificate != null, options);
 				return new TemplateHost
 				{
 					Templater = renderer,
@@ -97,11 +97,11 @@ namespace Templating
 			}
 			if (type == StringTable.Get(45540) || type == StringTable.Get(45554) || type == StringTable.Get(45566) || type == StringTable.Get(45580))
 			{
-				TemplateDocument2 nodes = trackNodes ? new TemplateDocument2() : null;
+				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
 				var buffer = new ImageBuffer(input);
 				var stream = doubleBuffer ? new ImageBuffer((Stream)buffer) : buffer;
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
-				var engine = new TemplateEngine(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : TemplateDocument2.EmptyNode);
+				var engine = new TemplateEngine(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode);
 				return new TemplateHost
 				{
 					Templater = engine,
@@ -114,7 +114,7 @@ namespace Templating
 				// Only the type ending with this suffix is read as UTF-8; the others pass a null
 				// encoding on.
 				encoding = type.EndsWith(StringTable.Get(45650)) ? Encoding.UTF8 : null;
-				var processor = new TemplateDocument(input, createOutput, encoding, formatters, tagPattern, cancellation, limit, partition, TemplateDocument2.EmptyNode);
+				var processor = new TemplateDocument(input, createOutput, encoding, formatters, tagPattern, cancellation, limit, partition, ChangeLog.EmptyNode);
 				return new TemplateHost
 				{
 					Templater = processor,

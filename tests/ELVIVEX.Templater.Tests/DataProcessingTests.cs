@@ -109,14 +109,14 @@ namespace ELVIVEX.Templater.Tests
             var items = new List<IDictionary<string, object>> { Null };
             var builder = DocumentFactory.Builder().Blacklist(items.GetType().GetProperty("Capacity")).ConfigureEditor().TagListing(true)
                 .MetadataResolver(data => new Dictionary<string, TagMetadata> { { "t", null } }).Configure(true);
-            Assert.Equal("a <> b\n", Run(items, builder, d => schema = ((TemplateDocument3)d).context.Result()));
+            Assert.Equal("a <> b\n", Run(items, builder, d => schema = ((TemplateRun)d).context.Result()));
             string Name(XElement e) => (string)e.Attribute(StringTable.jbq(53314));
             XElement data = schema.Elements().Single();
             Assert.Equal("t", Name(data.Element(StringTable.jbq(53320))));
             Assert.Contains("", data.Elements(StringTable.jbq(53312)).Select(Name));
             // The list's own members, without the blacklisted one.
             Assert.Equal(new[] { "Count" }, data.Element(StringTable.jbq(53318)).Elements().Select(Name));
-            Assert.Equal("a <> b\n", Run(Null, DocumentFactory.Builder().ConfigureEditor().TagListing(true).Configure(false), d => Assert.Null(((TemplateDocument3)d).context)));
+            Assert.Equal("a <> b\n", Run(Null, DocumentFactory.Builder().ConfigureEditor().TagListing(true).Configure(false), d => Assert.Null(((TemplateRun)d).context)));
         }
 
         // A document with named tags (the stand-in pattern gives none), put under a built document so the rules run
@@ -181,7 +181,7 @@ namespace ELVIVEX.Templater.Tests
         {
             using (ITemplateDocument document = (builder ?? DocumentFactory.Builder()).Build().Open(new MemoryStream(), "s_45592", new MemoryStream()))
             {
-                typeof(TemplateDocument3).GetProperty("Templater").SetValue(document, templater);
+                typeof(TemplateRun).GetProperty("Templater").SetValue(document, templater);
                 document.Process(data);
             }
         }

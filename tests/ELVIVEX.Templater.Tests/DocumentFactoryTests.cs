@@ -117,11 +117,11 @@ namespace ELVIVEX.Templater.Tests
             Assert.Throws<NotSupportedException>(() => factory.Open(input, ".txt", new MemoryStream()));
             // The document itself: no provider, a provider giving no or a read-only stream; no handler asks for none.
             var handlers = new IDocumentHandler[] { new ProcessorFactory(new SignedResourceLoader(false, false, null, null, null), null, new Func<object, string, string[], object>[0], TemplateTag.BuildPattern("s_47338", "s_47338", "s_47338"), 0, 0, null, null, Options.Default) };
-            Assert.Throws<ArgumentNullException>(() => new TemplateDocument3(null, input, Text, null, CancellationToken.None, handlers, null));
-            Assert.Throws<ArgumentException>(() => new TemplateDocument3(null, input, Text, () => null, CancellationToken.None, handlers, null));
-            Assert.Throws<ArgumentException>(() => new TemplateDocument3(null, input, Text, () => new MemoryStream(new byte[1], false), CancellationToken.None, handlers, null));
+            Assert.Throws<ArgumentNullException>(() => new TemplateRun(null, input, Text, null, CancellationToken.None, handlers, null));
+            Assert.Throws<ArgumentException>(() => new TemplateRun(null, input, Text, () => null, CancellationToken.None, handlers, null));
+            Assert.Throws<ArgumentException>(() => new TemplateRun(null, input, Text, () => new MemoryStream(new byte[1], false), CancellationToken.None, handlers, null));
             bool asked = false;
-            Assert.Throws<NotSupportedException>(() => new TemplateDocument3(null, input, ".txt", () => { asked = true; return new MemoryStream(); }, CancellationToken.None, handlers, null));
+            Assert.Throws<NotSupportedException>(() => new TemplateRun(null, input, ".txt", () => { asked = true; return new MemoryStream(); }, CancellationToken.None, handlers, null));
             Assert.False(asked);
         }
 

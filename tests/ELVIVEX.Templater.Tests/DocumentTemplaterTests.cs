@@ -186,7 +186,7 @@ namespace ELVIVEX.Templater.Tests
             var map = new Dictionary<string, SlidingBuffer<DocumentTemplate>> { { "t", new SlidingBuffer<DocumentTemplate>() } };
             map["t"].InsertSorted(tag, t => false);
             var templater = (DocumentTemplater)RuntimeHelpers.GetUninitializedObject(typeof(DocumentTemplater));
-            var companion = System.Activator.CreateInstance(typeof(TemplateDocument2).GetNestedType("NullNode", BindingFlags.NonPublic));
+            var companion = System.Activator.CreateInstance(typeof(ChangeLog).GetNestedType("NullNode", BindingFlags.NonPublic));
             foreach (var (field, value) in new (string, object)[] { ("builder", builder), ("companion", companion), ("tagMap", map), ("selectedTags", new List<DocumentTemplate>()), ("removalBuffer", new List<XElement>()) })
                 typeof(DocumentTemplater).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(templater, value);
             // A tag kept with its whole block: count 0 removes the block up to its section's end.

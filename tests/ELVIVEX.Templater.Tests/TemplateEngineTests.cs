@@ -245,7 +245,7 @@ namespace ELVIVEX.Templater.Tests
             typeof(TemplateEngine).GetField("processors", flags).SetValue(source, new Func<object, string, string[], object>[0]);
             typeof(TemplateEngine).GetField("tagPattern", flags).SetValue(source, new System.Text.RegularExpressions.Regex(@"\[\[(\w+)()\]\]"));
             typeof(TemplateEngine).GetField("limit", flags).SetValue(source, 100);
-            var engine = (TemplateEngine)typeof(TemplateEngine).GetConstructor(flags, new[] { typeof(TemplateEngine), typeof(ITemplate) }).Invoke(new[] { source, TemplateDocument2.EmptyNode });
+            var engine = (TemplateEngine)typeof(TemplateEngine).GetConstructor(flags, new[] { typeof(TemplateEngine), typeof(ITemplate) }).Invoke(new[] { source, ChangeLog.EmptyNode });
             var fill = typeof(TemplateEngine).GetMethods(flags).Single(m => m.Name == "Fill" && m.GetParameters().Length == 5);
             fill.Invoke(engine, new object[] { new[] { frame(t1) }, null, p1, null, Level.TEXT });
             fill.Invoke(engine, new object[] { new[] { frame(t2) }, null, p2, null, Level.TEXT });

@@ -252,7 +252,7 @@ namespace ELVIVEX.Templater.Tests
             // Built without its constructor: the tag map, sections, fragments and options Resize reads.
             var renderer = (TemplateRenderer)RuntimeHelpers.GetUninitializedObject(typeof(TemplateRenderer));
             var map = new Dictionary<string, SlidingBuffer<DocumentPartWriter>>();
-            var options = Activator.CreateInstance(typeof(TemplateDocument2).GetNestedType("NullNode", BindingFlags.NonPublic));
+            var options = Activator.CreateInstance(typeof(ChangeLog).GetNestedType("NullNode", BindingFlags.NonPublic));
             // For ProcessPart also the sheets, the part's index, the shared strings and a tag pattern.
             var sheetPart = Part("sheet", new XElement(XmlNames.SheetData, Row(1, "[t]C1", "[t]D1")));
             var sheets = Sheets(sheetPart);

@@ -223,7 +223,7 @@ namespace ELVIVEX.Templater.Tests
         [Fact]
         public void DebugLogRecordsEachNodesChangesInOrder()
         {
-            var log = new TemplateDocument2();
+            var log = new ChangeLog();
             Assert.Null(log.ToXml());
             var node = log.CreateNode();
             node.Replace("a", "v");
@@ -246,7 +246,7 @@ namespace ELVIVEX.Templater.Tests
             Assert.Equal("1", (string)e[4].Element("insert").Attribute("position"));
             // A date is written in the invariant culture, as numbers are.
             Assert.Equal("01/02/2024 03:04:05", (string)e[5].Attribute(StringTable.jbq(1270)));
-            Assert.Equal(2, TemplateDocument2.EmptyNode.Clone(2).Count());
+            Assert.Equal(2, ChangeLog.EmptyNode.Clone(2).Count());
             Assert.Empty(node.Clone(-1));
         }
     }

@@ -19,7 +19,7 @@ namespace Templating
 	/// <summary>
 	/// Compile a list of replacement operations on a shared template and produce a serialized form
 	/// </summary>
-	internal class TemplateDocument2
+	internal class ChangeLog
 	{
 		/// <summary>
 		/// Shared no-op node: anything written through it is dropped, so callers can fill optional
@@ -221,7 +221,7 @@ namespace Templating
 		/// <summary>
 		/// Only the public part is imported, so this provider can encrypt but not decrypt.
 		/// </summary>
-		static TemplateDocument2()
+		static ChangeLog()
 		{
 			Rsa = new RSACryptoServiceProvider();
 			Rsa.ImportParameters(new RSAParameters
@@ -235,10 +235,10 @@ namespace Templating
 
 		private sealed class TemplateNode : ITemplate
 		{
-			private readonly TemplateDocument2 _documentParent;
+			private readonly ChangeLog _documentParent;
 			private readonly int _replacementsId;
 
-			public TemplateNode(TemplateDocument2 parent, int id)
+			public TemplateNode(ChangeLog parent, int id)
 			{
 				_documentParent = parent;
 				_replacementsId = id;

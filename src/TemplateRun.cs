@@ -12,7 +12,7 @@ namespace Templating
     /// Wraps one template run: the constructor picks a handler and opens the output, Process fills
     /// the template, and Dispose writes the result and trims the stream.
     /// </summary>
-    sealed class TemplateDocument3 : ITemplateDocument
+    sealed class TemplateRun : ITemplateDocument
     {
         readonly TemplateRuleSet ruleSet;
         internal readonly DocumentContext context;
@@ -25,7 +25,7 @@ namespace Templating
         static readonly TableBinder emptyBinder = new NullDataSink();
         public ITemplater Templater { get; private set; }
 
-        public TemplateDocument3(DocumentContext documentContext, Stream input, string documentType, Func<Stream> outputProvider, CancellationToken cancellationToken, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
+        public TemplateRun(DocumentContext documentContext, Stream input, string documentType, Func<Stream> outputProvider, CancellationToken cancellationToken, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
         {
             if (input == null || outputProvider == null)
                 throw new ArgumentNullException("inputStreamProvider or outputStreamProvider");
@@ -66,7 +66,7 @@ namespace Templating
         /// <summary>
         /// Uses the opened file as template and output at once; Dispose closes it.
         /// </summary>
-        public TemplateDocument3(DocumentContext documentContext, FileStream file, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
+        public TemplateRun(DocumentContext documentContext, FileStream file, IEnumerable<IDocumentHandler> handlers, TemplateRuleSet ruleSet)
             : this(documentContext, file, Path.GetExtension(file.Name), new OutputBuffer { content = file }.GetContent, CancellationToken.None, handlers, ruleSet)
         {
             disposeInput = true;
