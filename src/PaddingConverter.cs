@@ -2,7 +2,7 @@ using System;
 
 namespace Templating
 {
-	internal sealed class FormatProvider : IValueConverter
+	internal sealed class PaddingConverter : IValueConverter
 	{
 		static readonly char[] zSplitSeparators = "(),".ToCharArray();
 
