@@ -29,38 +29,37 @@ namespace Templating
         /// </summary>
         public static ResponsiveImage[] ParseCandidates(XElement parentNode, PackagePart part, StringBuilder stringBuilder)
         {
-            var repetition = parentNode.Attribute((XName) "w:rsidR");
-            if (repetition == null)
+            var attribute = parentNode.Attribute("w:rsidR");
+            if (attribute == null)
                 return _empty;
 
             // Split always returns at least one item, so the first slot below is always filled.
             // Consecutive spaces yield empty range texts that are still parsed.
-            var taskStack = ((string) repetition.Value).Split(' ');
-            var array2 = new ResponsiveImage[taskStack.Length];
+            var ranges = attribute.Value.Split(' ');
+            var candidates = new ResponsiveImage[ranges.Length];
 
-            array2[0] = new ResponsiveImage(parentNode, RangeReference.ParseQualified((str => part), part, taskStack[0]),
+            candidates[0] = new ResponsiveImage(parentNode, RangeReference.ParseQualified((str => part), part, ranges[0]),
                                             stringBuilder);
 
-            for (int i = 1; i < array2.Length; i++)
+            for (int i = 1; i < candidates.Length; i++)
             {
                 // LINQ to XML copies an element that already has a parent, so this inserts a clone
                 // right after the current element, and the cursor then moves onto that clone.
                 parentNode.AddAfterSelf(parentNode);
                 parentNode = parentNode.NextNode as XElement;
 
-                array2[i] = new ResponsiveImage(parentNode, RangeReference.ParseQualified((str => part), part, taskStack[i]), stringBuilder);
+                candidates[i] = new ResponsiveImage(parentNode, RangeReference.ParseQualified((str => part), part, ranges[i]), stringBuilder);
             }
 
-            return array2;
+            return candidates;
         }
 
         public void WriteAttribute()
         {
-            var temp = sb;
             // Resets the shared builder, because other entries write into the same instance.
-            temp.Length = 0;
-            Scaler.AppendTo(temp);
-            root.SetAttributeValue((XName)((string)"w:rsidR"), temp.ToString());
+            sb.Length = 0;
+            Scaler.AppendTo(sb);
+            root.SetAttributeValue("w:rsidR", sb.ToString());
         }
 
         public void AddScaledLinear(int counter, int length, List<ResponsiveImage> bags)
@@ -78,7 +77,7 @@ namespace Templating
                 var partObject = Scaler.ShiftRows((index + 1)*length);
                 stringBuilder.Length = 0;
                 partObject.AppendTo(stringBuilder);
-                xElement.SetAttributeValue((XName) ((string) "w:rsidR"), stringBuilder.ToString());
+                xElement.SetAttributeValue("w:rsidR", stringBuilder.ToString());
                 // All entries share one builder, so text taken from it must be copied out with
                 // ToString before the next call reuses it.
                 bags.Add(new ResponsiveImage(xElement, partObject, sb));
@@ -88,10 +87,10 @@ namespace Templating
         /// <summary>
         /// Works the same way as AddScaledLinear, but shifts columns instead of rows.
         /// </summary>
-        public void AddScaledStep(int bag, int length, List<ResponsiveImage> bags)
+        public void AddScaledStep(int counter, int length, List<ResponsiveImage> bags)
         {
             var stringBuilder = sb;
-            for (int index = bag - 1; index >= 0; --index)
+            for (int index = counter - 1; index >= 0; --index)
             {
                 root.AddAfterSelf(root);
                 var xElement = root.NextNode as XElement;
@@ -99,7 +98,7 @@ namespace Templating
                 var part = Scaler.ShiftColumns((index + 1) * length);
                 stringBuilder.Length = 0;
                 part.AppendTo(stringBuilder);
-                xElement.SetAttributeValue((XName)((string)"w:rsidR"), stringBuilder.ToString());
+                xElement.SetAttributeValue("w:rsidR", stringBuilder.ToString());
                 bags.Add(new ResponsiveImage(xElement, part, sb));
             }
         }
@@ -124,11 +123,11 @@ namespace Templating
         {
             Type[] interfaces = references.GetType().GetInterfaces();
 
-            IEnumerable<Type> enumerable1 = ((IEnumerable<Type>) interfaces).Where(
+            IEnumerable<Type> renderRules = interfaces.Where(
                 @interface => @interface.IsGenericType
                               && @interface.GetGenericTypeDefinition() == typeof(IRenderRule<>));
 
-            return enumerable1.Select(@interface => @interface.GetGenericArguments()[0]);
+            return renderRules.Select(@interface => @interface.GetGenericArguments()[0]);
         }
 
         /// <summary>
@@ -150,13 +149,13 @@ namespace Templating
                 // for base types and interfaces are also included.
                 if (reference.ComponentType.IsAssignableFrom(key))
                 {
-                    IRenderRule<T0> templaterByReference = reference.Component as IRenderRule<T0>;
-                    if (templaterByReference != null)
-                        list.Add(templaterByReference);
+                    IRenderRule<T0> rule = reference.Component as IRenderRule<T0>;
+                    if (rule != null)
+                        list.Add(rule);
                 }
             }
 
-            this.dictionary[key] = (object) list;
+            this.dictionary[key] = list;
             return list;
         }
 
@@ -181,9 +180,9 @@ namespace Templating
             // The format is treated as a prefix, the separator and one trailing character. The
             // separator is taken from between them and joins the items. Any other value, or a
             // format that is only the prefix, is returned unchanged.
-            if (enumerable != null && format.StartsWith((string)StringTable.jbq(13154), StringComparison.OrdinalIgnoreCase) && format.Length > ((string)StringTable.jbq(13154)).Length)
+            if (enumerable != null && format.StartsWith(StringTable.jbq(13154), StringComparison.OrdinalIgnoreCase) && format.Length > StringTable.jbq(13154).Length)
             {
-                string separator = format.Substring(((string)StringTable.jbq(13154)).Length, format.Length - ((string)StringTable.jbq(13154)).Length - 1);
+                string separator = format.Substring(StringTable.jbq(13154).Length, format.Length - StringTable.jbq(13154).Length - 1);
                 return string.Join<object>(separator, enumerable.Cast<object>());
             }
             return value;
@@ -210,13 +209,13 @@ namespace Templating
             // metadata matches.
             if (position != -1)
                 return ELVIVEX.Templater.Handled.Nothing;
-            if (!metadata.Equals((string)StringTable.jbq(13168), StringComparison.OrdinalIgnoreCase))
+            if (!metadata.Equals(StringTable.jbq(13168), StringComparison.OrdinalIgnoreCase))
                 return ELVIVEX.Templater.Handled.Nothing;
 
             IEnumerable enumerable = value as IEnumerable;
             // Clearing goes ahead for null, DBNull, an empty sequence or true. Any other value
             // leaves the tags as they are.
-            if (value != null && value != (object)System.DBNull.Value)
+            if (value != null && value != System.DBNull.Value)
             {
                 if (enumerable == null || enumerable.Cast<object>().Any())
                 {
