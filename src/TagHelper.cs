@@ -229,17 +229,17 @@ namespace Templating {
 				list.Add(current.Position);
 			}
 			if (cleanup) {
-				foreach (KeyValuePair<string, List<int>> current2 in dictionary) {
-					List<int> positions = current2.Value;
+				foreach (KeyValuePair<string, List<int>> entry in dictionary) {
+					List<int> positions = entry.Value;
 					// Positions are discarded from highest to lowest so earlier discards don't
 					// shift the indexes still pending, e.g. removing 1 and 3: drop 3, then 1.
 					positions.Sort();
-					SlidingBuffer<T> buffer2 = tagItems[current2.Key];
-					for (int num2 = positions.Count - 1; num2 >= 0; num2--) {
-						buffer2.DiscardRange(positions[num2]);
+					SlidingBuffer<T> buffer = tagItems[entry.Key];
+					for (int i = positions.Count - 1; i >= 0; i--) {
+						buffer.DiscardRange(positions[i]);
 					}
-					if (buffer2.Available() == 0) {
-						tagItems.Remove(current2.Key);
+					if (buffer.Available() == 0) {
+						tagItems.Remove(entry.Key);
 					}
 				}
 			}
