@@ -146,10 +146,10 @@ namespace Templating
             /// <summary>
             /// The nested value is listed under its name as the tag writes it, arguments included.
             /// </summary>
-            public TableBinder AddValue(string name, object value, string[] path)
+            public TableBinder AddValue(string name, object value, string[] arguments)
             {
                 string separator = owner.separator.ToString();
-                XElement member = Member(element, path == null ? name : name + separator + string.Join(separator, path), value == null ? null : value.GetType());
+                XElement member = Member(element, arguments == null ? name : name + separator + string.Join(separator, arguments), value == null ? null : value.GetType());
                 return new Node(owner, member);
             }
         }

@@ -21,6 +21,6 @@ namespace Templating
 
         void DefineType(Type type, Dictionary<string, Type> properties);
 
-        TableBinder AddValue(string name, object value, string[] path);
+        TableBinder AddValue(string name, object value, string[] arguments);
     }
 }

@@ -108,12 +108,12 @@ namespace Templating
             {
                 return false;
             }
-            Type[] interfaces;
-            if (!excluded.TryGetValue(name, out interfaces))
+            Type[] declaringTypes;
+            if (!excluded.TryGetValue(name, out declaringTypes))
             {
                 return false;
             }
-            foreach (var candidate in interfaces)
+            foreach (var candidate in declaringTypes)
             {
                 if (candidate.IsAssignableFrom(type) || type.IsAssignableFrom(candidate))
                 {
@@ -192,8 +192,8 @@ namespace Templating
                             // "Order.Total:n2.X" gives the key "Total".
                             int index = tag.IndexOf(NestedSeparator, prefix.Length);
                             string name = index < 0 ? tag.Substring(prefix.Length) : tag.Substring(prefix.Length, index - prefix.Length);
-                            int index2 = name.IndexOf(ArgumentSeparator);
-                            string key = index2 == -1 ? name : name.Substring(0, index2);
+                            int argumentIndex = name.IndexOf(ArgumentSeparator);
+                            string key = argumentIndex == -1 ? name : name.Substring(0, argumentIndex);
                             if (members.ContainsKey(key))
                             {
                                 matched.Add(tag);
@@ -410,10 +410,10 @@ namespace Templating
                     {
                         type = data.GetType();
                     }
-                    object value = descriptor.GetValue3(type, data);
-                    if (descriptor.Path != null)
+                    object value = descriptor.GetValue(type, data);
+                    if (descriptor.Arguments != null)
                     {
-                        foreach (string argument in descriptor.Path)
+                        foreach (string argument in descriptor.Arguments)
                         {
                             foreach (IValueTransformer transformer in transformers)
                             {
@@ -421,7 +421,7 @@ namespace Templating
                             }
                         }
                     }
-                    ExpansionRunner nested = context.WithContext(output.AddValue(descriptor.Name, value, descriptor.Path));
+                    ExpansionRunner nested = context.WithContext(output.AddValue(descriptor.Name, value, descriptor.Arguments));
                     // A null value under a parent cannot be descended into, so its full tag is
                     // rendered directly.
                     if (descriptor.ParentTag == null || value == null)
@@ -477,8 +477,8 @@ namespace Templating
 
         public static bool HasNestedMarker(ITemplater templater, string tag)
         {
-            var metadata = (string[])templater.GetMetadata(tag, true);
-            return metadata.Contains((string)GetStringResource(46348));
+            var metadata = templater.GetMetadata(tag, true);
+            return metadata.Contains(GetStringResource(46348));
         }
 
         internal Handled RenderValue(ITemplater templater, string tag, object value, bool replaceAll)
@@ -490,7 +490,7 @@ namespace Templating
             }
             // The next-to-last metadata entry marks a tag whose occurrences are handled one by
             // one, by index, unless every occurrence is being replaced.
-            if (!replaceAll && metadata.Length > 1 && metadata[metadata.Length - 2] == (string)GetStringResource(18814))
+            if (!replaceAll && metadata.Length > 1 && metadata[metadata.Length - 2] == GetStringResource(18814))
             {
                 return RenderNested(metadata, templater, tag, value);
             }
@@ -505,7 +505,7 @@ namespace Templating
                     string item = metadata[p];
                     // A format entry is remembered, not converted, so that ShouldRepeat can
                     // compare the format of the next occurrence.
-                    if (item.StartsWith((string)GetStringResource(3568), StringComparison.Ordinal))
+                    if (item.StartsWith(GetStringResource(3568), StringComparison.Ordinal))
                     {
                         format = item;
                         continue;
@@ -580,7 +580,7 @@ namespace Templating
             string first = null;
             foreach (var item in metadata)
             {
-                if (item.StartsWith((string)GetStringResource(3568), StringComparison.Ordinal))
+                if (item.StartsWith(GetStringResource(3568), StringComparison.Ordinal))
                 {
                     first = item;
                     break;
@@ -642,7 +642,7 @@ namespace Templating
                         result = handled;
                     }
                     metadata = templater.GetMetadata(tag, index);
-                    while (metadata != null && !(metadata.Length > 1 && metadata[metadata.Length - 1] == last && metadata[metadata.Length - 2] == (string)GetStringResource(18814)))
+                    while (metadata != null && !(metadata.Length > 1 && metadata[metadata.Length - 1] == last && metadata[metadata.Length - 2] == GetStringResource(18814)))
                     {
                         metadata = templater.GetMetadata(tag, ++index);
                     }
@@ -701,7 +701,7 @@ namespace Templating
             return member.DeclaringType;
         }
 
-        internal static object GetStringResource(int id) => StringTable.jbq(id);
+        internal static string GetStringResource(int id) => StringTable.jbq(id);
 
         public struct TagLookup
         {
@@ -735,22 +735,22 @@ namespace Templating
         {
             public readonly string Tag;
             public readonly string Name;
-            public readonly string[] Path;
+            public readonly string[] Arguments;
             public readonly string ParentTag;
             Type cachedType;
             PropertyInfo property;
             FieldInfo field;
             MethodInfo method;
 
-            public TagDescriptor(string tag, string name, string[] path, string parentTag)
+            public TagDescriptor(string tag, string name, string[] arguments, string parentTag)
             {
                 Tag = tag;
                 Name = name;
-                Path = path;
+                Arguments = arguments;
                 ParentTag = parentTag;
             }
 
-            public object GetValue3(Type type, object instance)
+            public object GetValue(Type type, object instance)
             {
                 if (type != cachedType)
                 {

@@ -158,7 +158,7 @@ namespace Templating
             {
             }
 
-            public TableBinder AddValue(string name, object value, string[] path)
+            public TableBinder AddValue(string name, object value, string[] arguments)
             {
                 return this;
             }
