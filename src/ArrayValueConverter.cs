@@ -5,22 +5,22 @@ namespace Templating
 {
 	internal sealed class ArrayValueConverter : IValueTransformer
 	{
-		public object Transform(object src, object dst, string fieldName, string fieldValue)
+		public object Transform(object source, object value, string name, string format)
 		{
-			IList list = dst as IList;
+			IList list = value as IList;
 			if (list == null)
 			{
-				return dst;
+				return value;
 			}
 			// Needs the prefix plus at least one character after it, and more than five characters
 			// in total.
-			if (!fieldValue.StartsWith(Resources.LimitPrefix, StringComparison.Ordinal) || fieldValue.Length <= 5)
+			if (!format.StartsWith(Resources.LimitPrefix, StringComparison.Ordinal) || format.Length <= 5)
 			{
-				return dst;
+				return value;
 			}
 			// Takes the text between the first four characters and the last one, e.g. "abcd12)"
 			// gives 12; a non-numeric middle makes int.Parse throw.
-			int limit = int.Parse(fieldValue.Substring(4, fieldValue.Length - 5));
+			int limit = int.Parse(format.Substring(4, format.Length - 5));
 			if (limit < 0 || list.Count == 0)
 			{
 				return new object[0];

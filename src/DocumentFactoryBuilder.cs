@@ -120,8 +120,7 @@ namespace Templating
                 // The resolver must be assigned before the factory hands out documents, because
                 // GetResolver, CreateDocument and CreateStreamDocument all read it.
                 context.resolver = new ComponentRegistry(processors);
-                Func<DocumentContext> schemaFactory = context.CreateSchema;
-                return new TemplateDocumentFactory(schemaFactory, context.CreateDocument, context.CreateStreamDocument);
+                return new TemplateDocumentFactory(context.CreateSchema, context.CreateDocument, context.CreateStreamDocument);
             }
             catch (TypeInitializationException exception)
             {
@@ -284,7 +283,7 @@ namespace Templating
             // Zero means no streaming limit and is stored as int.MaxValue (0x7fffffff), so the
             // processors given streamingLimit need no special case for zero. A negative limit is
             // rejected above.
-            this.streamingLimit = (limit == 0) ? 0x7fffffff : limit;
+            this.streamingLimit = (limit == 0) ? int.MaxValue : limit;
             return this;
         }
 
@@ -294,7 +293,7 @@ namespace Templating
         /// </summary>
         public IDocumentFactoryBuilder Blacklist(MemberInfo member)
         {
-            if (member == (MemberInfo)null)
+            if (member == null)
             {
                 throw new ArgumentNullException(StringTable.jbq(5330));
             }
@@ -405,8 +404,8 @@ namespace Templating
         /// </summary>
         static DocumentFactoryBuilder()
         {
-            Type[] types = typeof(IValueTransformer).Assembly.GetTypes();
-            builtInTransformers = new List<IValueTransformer>(Enumerable.Select<Type, IValueTransformer>(Enumerable.Where<Type>(types, delegate(Type type)
+            Type[] transformerTypes = typeof(IValueTransformer).Assembly.GetTypes();
+            builtInTransformers = new List<IValueTransformer>(Enumerable.Select<Type, IValueTransformer>(Enumerable.Where<Type>(transformerTypes, delegate(Type type)
             {
                 if (!typeof(IValueTransformer).IsAssignableFrom(type))
                 {
@@ -416,13 +415,13 @@ namespace Templating
                 {
                     return false;
                 }
-                return type.GetConstructor(emptyTypes) != (ConstructorInfo) null;
+                return type.GetConstructor(emptyTypes) != null;
             }), delegate(Type type)
             {
                 return (IValueTransformer) Activator.CreateInstance(type);
             }));
-            Type[] typeArray2 = typeof(IValueConverter).Assembly.GetTypes();
-            builtInConverters = new List<IValueConverter>(Enumerable.Select<Type, IValueConverter>(Enumerable.Where<Type>(typeArray2, delegate(Type type)
+            Type[] converterTypes = typeof(IValueConverter).Assembly.GetTypes();
+            builtInConverters = new List<IValueConverter>(Enumerable.Select<Type, IValueConverter>(Enumerable.Where<Type>(converterTypes, delegate(Type type)
             {
                 if (!typeof(IValueConverter).IsAssignableFrom(type))
                 {
@@ -432,13 +431,13 @@ namespace Templating
                 {
                     return false;
                 }
-                return type.GetConstructor(emptyTypes) != (ConstructorInfo) null;
+                return type.GetConstructor(emptyTypes) != null;
             }), delegate(Type type)
             {
                 return (IValueConverter) Activator.CreateInstance(type);
             }));
-            Type[] typeArray3 = typeof(HandlerContract).Assembly.GetTypes();
-            builtInHandlers = new List<HandlerContract>(Enumerable.Select<Type, HandlerContract>(Enumerable.Where<Type>(typeArray3, delegate(Type type)
+            Type[] handlerTypes = typeof(HandlerContract).Assembly.GetTypes();
+            builtInHandlers = new List<HandlerContract>(Enumerable.Select<Type, HandlerContract>(Enumerable.Where<Type>(handlerTypes, delegate(Type type)
             {
                 if (!typeof(HandlerContract).IsAssignableFrom(type))
                 {
@@ -448,7 +447,7 @@ namespace Templating
                 {
                     return false;
                 }
-                return type.GetConstructor(emptyTypes) != (ConstructorInfo) null;
+                return type.GetConstructor(emptyTypes) != null;
             }), delegate(Type type)
             {
                 return (HandlerContract) Activator.CreateInstance(type);
@@ -464,9 +463,9 @@ namespace Templating
                 this.func = func;
             }
 
-            object IValueTransformer.Transform(object a, object c, string f, string h)
+            object IValueTransformer.Transform(object source, object value, string name, string format)
             {
-                return this.func(a, c, f, h);
+                return this.func(source, value, name, format);
             }
         }
 
@@ -479,9 +478,9 @@ namespace Templating
                 this.func = func;
             }
 
-            object IValueConverter.ConvertValue(object a, string c)
+            object IValueConverter.ConvertValue(object value, string format)
             {
-                return this.func(a, c);
+                return this.func(value, format);
             }
         }
 
@@ -494,9 +493,9 @@ namespace Templating
                 this.func = func;
             }
 
-            Handled HandlerContract.Handle(object a, string c, string f, int h, ITemplater i)
+            Handled HandlerContract.Handle(object value, string metadata, string tag, int position, ITemplater templater)
             {
-                return this.func(a, c, f, h, i);
+                return this.func(value, metadata, tag, position, templater);
             }
         }
 
@@ -509,9 +508,9 @@ namespace Templating
                 this.action = action;
             }
 
-            void UnprocessedHandler.OnUnprocessed(string a, ITemplater c, IEnumerable<string> f, object h)
+            void UnprocessedHandler.OnUnprocessed(string prefix, ITemplater templater, IEnumerable<string> tags, object data)
             {
-                this.action(a, c, f, h);
+                this.action(prefix, templater, tags, data);
             }
         }
 
@@ -528,9 +527,9 @@ namespace Templating
                 this.predicate = predicate;
             }
 
-            public bool Bind(string a, ExpansionRunner c, T0 f, bool? h)
+            public bool Bind(string prefix, ExpansionRunner runner, T0 value, bool? replaceAll)
             {
-                return this.predicate(a, c.templater, f);
+                return this.predicate(prefix, runner.templater, value);
             }
         }
 

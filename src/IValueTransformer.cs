@@ -9,6 +9,6 @@ namespace Templating
         /// <summary>
         /// Returns the transformed object for the named tag and format.
         /// </summary>
-        object Transform(object value, object source, string tag, string format);
+        object Transform(object source, object value, string name, string format);
     }
 }
