@@ -15,15 +15,15 @@ namespace Templating
 	/// </summary>
 	sealed class TemplateDocumentFactory : IDocumentFactory
 	{
-		private readonly Func<DocumentContext> factoryConnectionBuilder;
+		private readonly Func<DocumentContext> schemaFactory;
 		private readonly Func<DocumentContext, string, ITemplateDocument> newTemplateDocument;
 		private readonly Func<DocumentContext, Stream, string, Stream, CancellationToken, ITemplateDocument> newTemplateDocumentStream;
 		
 		#region IDocumentFactory Members
 		
-		public TemplateDocumentFactory(Func<DocumentContext> factoryConnectionBuilder, Func<DocumentContext, string, ITemplateDocument> newTemplateDocument, Func<DocumentContext, Stream, string, Stream, CancellationToken, ITemplateDocument> newTemplateDocumentStream)
+		public TemplateDocumentFactory(Func<DocumentContext> schemaFactory, Func<DocumentContext, string, ITemplateDocument> newTemplateDocument, Func<DocumentContext, Stream, string, Stream, CancellationToken, ITemplateDocument> newTemplateDocumentStream)
 		{
-			this.factoryConnectionBuilder = factoryConnectionBuilder;
+			this.schemaFactory = schemaFactory;
 			this.newTemplateDocument = newTemplateDocument;
 			this.newTemplateDocumentStream = newTemplateDocumentStream;
 		}
@@ -37,7 +37,7 @@ namespace Templating
 			if (!File.Exists(path))
 				throw new FileNotFoundException("Template file must exist so as to let templater know which data tables (and columns) are available. Otherwise there is nothing to substitute into templates!", path);
 
-			return newTemplateDocument(factoryConnectionBuilder(), path);
+			return newTemplateDocument(schemaFactory(), path);
 		}
 		
 		/// <summary>
@@ -60,7 +60,7 @@ namespace Templating
             if (input == output && !input.CanSeek)
                 throw new ArgumentException("Template stream cannot be sought. Templater machine cannot process streams without seekable underlying stream to it!");
 
-            return newTemplateDocumentStream(factoryConnectionBuilder(), input, id, output, cancellationToken);
+            return newTemplateDocumentStream(schemaFactory(), input, id, output, cancellationToken);
 		}
 		
 		#endregion
