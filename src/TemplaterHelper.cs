@@ -111,7 +111,7 @@ namespace Templating
 	{
 		internal readonly TextTemplate Parent;
 		internal readonly int Index;
-		public readonly int Width;
+		public readonly int Start;
 		public string[] Path;
 		private int count;
 		private bool isFinished;
@@ -128,12 +128,12 @@ namespace Templating
 			get { return Declaration().Value; }
 		}
 
-		private PathSegment(TextTemplate parent, int index, TemplateTag declaration, int width, string name, bool isFinished)
+		private PathSegment(TextTemplate parent, int index, TemplateTag declaration, int start, string name, bool isFinished)
 		{
 			Parent = parent;
 			Index = index;
 			this.declaration = declaration;
-			Width = width;
+			Start = start;
 			this.name = name;
 			this.isFinished = isFinished;
 			// With no arguments the parent's token array is shared, and with no tokens the
@@ -155,11 +155,11 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// A new tag found at width in the parent's line; it is the next of the line's parts, and
+		/// A new tag found at start in the parent's line; it is the next of the line's parts, and
 		/// until SetName its name is the tag's own text, so Render writes it back unchanged.
 		/// </summary>
-		public PathSegment(TextTemplate parent, TemplateTag declaration, int width)
-			: this(parent, parent.Parts.Count, declaration, width, declaration.Value, false)
+		public PathSegment(TextTemplate parent, TemplateTag declaration, int start)
+			: this(parent, parent.Parts.Count, declaration, start, declaration.Value, false)
 		{
 		}
 
@@ -197,7 +197,7 @@ namespace Templating
 
 		internal PathSegment CloneUnder(TextTemplate parent)
 		{
-			return new PathSegment(parent, Index, declaration, Width, name, isFinished);
+			return new PathSegment(parent, Index, declaration, Start, name, isFinished);
 		}
 	}
 

@@ -47,7 +47,7 @@ namespace Templating {
 		}
 
 		/// <summary>
-		/// Segments must be in ascending Width order, because each one copies the text from the end
+		/// Segments must be in ascending Start order, because each one copies the text from the end
 		/// of the previous tag up to its own start.
 		/// </summary>
 		internal void Render (StringBuilder sb) {
@@ -58,11 +58,11 @@ namespace Templating {
 			int position = 0;
 			for (int i = 0; i < Parts.Count; i++) {
 				var part = Parts[i];
-				sb.Append(Template, position, part.Width - position);
+				sb.Append(Template, position, part.Start - position);
 				sb.Append(part.Name);
 				// Skip past the tag text itself; for example, a tag at 5 with a 4-character value
 				// resumes copying at 9.
-				position = part.Width + ((TemplateTag)part.Declaration()).Value.Length;
+				position = part.Start + part.Declaration().Value.Length;
 			}
 			sb.Append(Template, position, Template.Length - position).Append(Terminator);
 		}
