@@ -71,7 +71,7 @@ namespace Templating
 				var buffer = new ImageBuffer(input);
 				// When double buffering, the outer buffer wraps the first one, and the inner
 				// buffer is still passed on separately to the element handler.
-				var stream = doubleBuffer ? new ImageBuffer((Stream)buffer) : buffer;
+				var stream = doubleBuffer ? new ImageBuffer(buffer) : buffer;
 				// The second argument tells the package opener whether a certificate was supplied.
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				var templater = new DocumentTemplater(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode);
@@ -85,7 +85,7 @@ namespace Templating
 			{
 				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
 				var buffer = new ImageBuffer(input);
-				var stream = doubleBuffer ? new ImageBuffer((Stream)buffer) : buffer;
+				var stream = doubleBuffer ? new ImageBuffer(buffer) : buffer;
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				// Only this renderer is told about the certificate and receives the options.
 				var renderer = new TemplateRenderer(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode, certificate != null, options);
@@ -99,7 +99,7 @@ namespace Templating
 			{
 				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
 				var buffer = new ImageBuffer(input);
-				var stream = doubleBuffer ? new ImageBuffer((Stream)buffer) : buffer;
+				var stream = doubleBuffer ? new ImageBuffer(buffer) : buffer;
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				var engine = new TemplateEngine(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode);
 				return new TemplateHost
