@@ -11,21 +11,21 @@ namespace Templating
     /// </summary>
     internal sealed class DictionaryTemplater : IRenderRule<IDictionary>, IRenderRule<IDictionary<string, object>>, IRowFiller
     {
-        readonly UnprocessedHandler _metaInfo;
-        readonly IValueTransformer[] _processors;
+        readonly UnprocessedHandler _unprocessedHandler;
+        readonly IValueTransformer[] _transformers;
         readonly TemplateBinder _convention;
         readonly char _separator;
-        readonly char _meaningfullSeparator;
-        readonly string _afetrPath;
+        readonly char _argumentSeparator;
+        readonly string _nestedSuffix;
 
-        public DictionaryTemplater(TemplateBinder convention, IEnumerable<IValueTransformer> processors, UnprocessedHandler metaInfo)
+        public DictionaryTemplater(TemplateBinder convention, IEnumerable<IValueTransformer> transformers, UnprocessedHandler unprocessedHandler)
         {
-            _metaInfo = metaInfo;
-            _processors = processors.ToArray();
+            _unprocessedHandler = unprocessedHandler;
+            _transformers = transformers.ToArray();
             _convention = convention;
             _separator = convention.NestedSeparator;
-            _meaningfullSeparator = convention.ArgumentSeparator;
-            _afetrPath = convention.NestedSuffix;
+            _argumentSeparator = convention.ArgumentSeparator;
+            _nestedSuffix = convention.NestedSuffix;
         }
 
         public bool Bind(string path, ExpansionRunner runner, IDictionary source, bool? required)
@@ -79,23 +79,23 @@ namespace Templating
 
             var type = source.GetType();
 
-            var tag = _convention
+            var lookup = _convention
                 .LookupTags(path, type, childsResult.remainingNames, false);
 
-            var tagTag = _convention.BuildTagDescriptors(path, tag.Matched);
+            var descriptors = _convention.BuildTagDescriptors(path, lookup.Matched);
 
-            context.Object(type, tag.Members);
+            context.Object(type, lookup.Members);
             context.IncludeFields(keys);
 
             RenderGroups(
                 path, childsResult.groupsByTag, childsResult.matchedNames,
-                childsResult.orderedTags, tagTag, runner,
+                childsResult.orderedTags, descriptors, runner,
                 tryGetValue, getValue, source, required);
 
             // Only nested dictionaries report leftover tags; at top level they stay for later
             // rules.
             if (isKeyNested && childsResult.remainingNames.Count > 0)
-                _metaInfo.OnUnprocessed(path, callbacks, childsResult.remainingNames, source);
+                _unprocessedHandler.OnUnprocessed(path, callbacks, childsResult.remainingNames, source);
 
             return true;
         }
@@ -104,31 +104,31 @@ namespace Templating
         {
             // Gathers the template tags under this path; matched tags are removed from this set so
             // each tag belongs to one key only.
-            var dictionaryKeys = TemplateBinder.GetTagsWithPrefix(path, callbacks);
+            var pathTags = TemplateBinder.GetTagsWithPrefix(path, callbacks);
 
-            var allKeys = new List<string>(dictionaryKeys.Count);
+            var allKeys = new List<string>(pathTags.Count);
             var skipped = new HashSet<string>();
-            var nested = new List<string>(dictionaryKeys.Count);
+            var nested = new List<string>(pathTags.Count);
 
-            var nm = new Dictionary<string, Dictionary<string, TagGroup>>();
+            var groups = new Dictionary<string, Dictionary<string, TagGroup>>();
 
-            var keysContainsMeaningfullSeparator = false;
+            var keysContainSeparator = false;
 
-            foreach (var tagWithPath in keys)
+            foreach (var sourceKey in keys)
             {
-                var tag = path + tagWithPath;
+                var tag = path + sourceKey;
                 var tagLength = tag.Length;
 
-                if (!keysContainsMeaningfullSeparator && tagWithPath.Contains(_separator))
-                    keysContainsMeaningfullSeparator = true;
+                if (!keysContainSeparator && sourceKey.Contains(_separator))
+                    keysContainSeparator = true;
 
                 // A tag belongs to the key when it equals it or continues it past a separator,
                 // unless the longer tag is itself a key of the source.
-                foreach (var key in dictionaryKeys)
+                foreach (var key in pathTags)
                     if (
                         key == tag ||
                         (
-                            key.Length > tagLength && (key[tagLength] == _separator || key[tagLength] == _meaningfullSeparator) &&
+                            key.Length > tagLength && (key[tagLength] == _separator || key[tagLength] == _argumentSeparator) &&
                             key.StartsWith(tag, System.StringComparison.Ordinal) &&
                             !tryGetValue(key)
                         ))
@@ -136,7 +136,7 @@ namespace Templating
 
                 if (nested.Count > 0)
                 {
-                    var childs = nm[tagWithPath] = new Dictionary<string, TagGroup>(1);
+                    var childs = groups[sourceKey] = new Dictionary<string, TagGroup>(1);
 
                     TagGroup topLevel = null;
                     int cutOffNested;
@@ -154,7 +154,7 @@ namespace Templating
                         if (it.Length == tagLength || it[tagLength] == _separator)
                         {
                             if (topLevel == null)
-                                childs[string.Empty] = topLevel = new TagGroup(tag, tag + _afetrPath, null);
+                                childs[string.Empty] = topLevel = new TagGroup(tag, tag + _nestedSuffix, null);
 
                             topLevel.keys.Add(it);
                         }
@@ -165,18 +165,18 @@ namespace Templating
                             // "x".
                             cutOffNested = it.IndexOf(_separator, tagLength);
                             fullkey = cutOffNested == -1 ? it : it.Substring(0, cutOffNested);
-                            cutOff = fullkey.Substring(fullkey.IndexOf(_meaningfullSeparator, tagLength) + 1);
+                            cutOff = fullkey.Substring(fullkey.IndexOf(_argumentSeparator, tagLength) + 1);
 
                             if (!childs.TryGetValue(cutOff, out info))
-                                childs[cutOff] = info = new TagGroup(fullkey, fullkey + _afetrPath, _convention.SplitArguments(cutOff));
+                                childs[cutOff] = info = new TagGroup(fullkey, fullkey + _nestedSuffix, _convention.SplitArguments(cutOff));
 
                             info.keys.Add(it);
                         }
                     }
 
-                    allKeys.Add(tagWithPath);
+                    allKeys.Add(sourceKey);
                     skipped.UnionWith(nested);
-                    dictionaryKeys.ExceptWith(nested);
+                    pathTags.ExceptWith(nested);
 
                     nested.Clear();
                 }
@@ -184,7 +184,7 @@ namespace Templating
 
             // Only keys that themselves hold the nested separator need reordering: keys with more
             // separators move to the front so deeper keys come first.
-            if (keysContainsMeaningfullSeparator)
+            if (keysContainSeparator)
                 for (var i = 0; i < allKeys.Count - 1; i++)
                 {
                     var current = allKeys[i];
@@ -205,7 +205,7 @@ namespace Templating
                     }
                 }
 
-            return new TagScanResult(dictionaryKeys, allKeys, skipped, nm);
+            return new TagScanResult(pathTags, allKeys, skipped, groups);
         }
 
         /// <summary>
@@ -258,8 +258,8 @@ namespace Templating
                         // Only argument groups run the value transformers, each getting the result
                         // of the one before.
                         if (pair.Key.Length > 0)
-                            foreach (var wraper in _processors)
-                                tagInValue = wraper.Transform(source, tagInValue, tag, pair.Key);
+                            foreach (var transformer in _transformers)
+                                tagInValue = transformer.Transform(source, tagInValue, tag, pair.Key);
 
                         var valueTag = new ExpansionRunner(callbacks, factory.AddValue(tag, tagInValue, childTags.formatterNames), runner.Cancellation);
 
@@ -285,7 +285,6 @@ namespace Templating
                             //обработать как вложенный конечный объект
                             foreach (var leaf in leafs)
                             {
-                                // #124 - no explicit handling of leaf key allowed here
                                 if (leaf != fullPath)
                                     _convention.RenderTagWithContext(leaf, valueTag, leafs, null, required, true);
                             }
@@ -334,7 +333,7 @@ namespace Templating
                 foreach (var it in item.Value)
                     unsorted.AddRange(it.Value.keys);
 
-                _metaInfo.OnUnprocessed(fullPath, callbacks, unsorted, source);
+                _unprocessedHandler.OnUnprocessed(fullPath, callbacks, unsorted, source);
             }
 
             // Runs once after all keys, for the tags matched against the source type's members.
