@@ -12,14 +12,14 @@ namespace Templating
 	/// </summary>
 	internal sealed class SequenceExpander : IRenderRule<IEnumerable>, IRenderRule<IEnumerator>, IRowFiller
 	{
-		private readonly TemplateBinder tableExpander;
+		private readonly TemplateBinder binder;
 		private readonly SectionRenderer renderer;
 		private readonly UnprocessedHandler unprocessedHandler;
 		private readonly int chunk;
 
-		public SequenceExpander(TemplateBinder tableExpander, SectionRenderer renderer, UnprocessedHandler unprocessedHandler, int chunk)
+		public SequenceExpander(TemplateBinder binder, SectionRenderer renderer, UnprocessedHandler unprocessedHandler, int chunk)
 		{
-			this.tableExpander = tableExpander;
+			this.binder = binder;
 			this.renderer = renderer;
 			this.unprocessedHandler = unprocessedHandler;
 			this.chunk = chunk;
@@ -56,74 +56,74 @@ namespace Templating
 				return true;
 			if (enumerable.AllowNested && enumerable.Items.Count > 0 && renderer.RenderDictionaries(name, context, enumerable.Items, enumerable.ItemType, value, continuation))
 				return true;
-			var resolver = context.templater;
-			var formatters = context.context;
-			var keys = TemplateBinder.GetTagsWithPrefix(name, resolver);
-			var collector = tableExpander.LookupTags(name, enumerable.ItemType, keys, true);
-			var keys2 = collector.Matched;
-			var split = enumerable.Items;
+			var templater = context.templater;
+			var output = context.context;
+			var keys = TemplateBinder.GetTagsWithPrefix(name, templater);
+			var itemLookup = binder.LookupTags(name, enumerable.ItemType, keys, true);
+			var itemTags = itemLookup.Matched;
+			var items = enumerable.Items;
 			// No tags match the item type, so the tags can only be bound to members of the
 			// collection object itself.
-			if (keys2.Count == 0)
+			if (itemTags.Count == 0)
 			{
 				// This path runs only for a named, tagged and empty collection; otherwise the call
 				// reports that nothing was expanded.
-				if ((name.Length <= 0) || (keys.Count <= 0) || (split.Count != 0))
+				if ((name.Length <= 0) || (keys.Count <= 0) || (items.Count != 0))
 					return false;
 				else
 				{
-					var collector2 = tableExpander.LookupTags(name, type, keys, false);
-					var keys3 = collector2.Matched;
-					foreach (var item in keys3)
+					var collectionLookup = binder.LookupTags(name, type, keys, false);
+					var collectionTags = collectionLookup.Matched;
+					foreach (var item in collectionTags)
 					{
 						// Tags that bind to the collection object are removed, so they are not
 						// cleared or resized away.
 						keys.Remove(item);
 					}
-					var hasTable = TemplaterHelper.HasMetadata(resolver, keys, StringTable.Get(530)) || TemplaterHelper.HasMetadata(resolver, keys, StringTable.Get(544));
-					if (hasTable)
+					var keepTags = TemplaterHelper.HasMetadata(templater, keys, StringTable.Get(530)) || TemplaterHelper.HasMetadata(templater, keys, StringTable.Get(544));
+					if (keepTags)
 					{
 						foreach (var key in keys)
 						{
-							TemplaterHelper.ReplaceAll(resolver, key, null);
+							TemplaterHelper.ReplaceAll(templater, key, null);
 						}
 					}
 					else
 					{
 						// Resizing to zero removes the repeated region for an empty list.
-						resolver.Resize(keys, 0);
+						templater.Resize(keys, 0);
 					}
-					if (keys3.Count > 0)
+					if (collectionTags.Count > 0)
 					{
-						tableExpander.Process(name, context, new HashSet<string>(keys3), type, value, default(bool?), false);
+						binder.Process(name, context, new HashSet<string>(collectionTags), type, value, default(bool?), false);
 					}
 					return true;
 				}
 			}
 			else
 			{
-				var collector2 = tableExpander.LookupTags(name, type, keys, false);
-				var keys3 = collector2.Matched;
-				if (keys3.Count > 0)
+				var collectionLookup = binder.LookupTags(name, type, keys, false);
+				var collectionTags = collectionLookup.Matched;
+				if (collectionTags.Count > 0)
 				{
 					// A tag that matches an item member belongs to the item, even when the
 					// collection has a member of the same name.
-					foreach (var key in keys2)
+					foreach (var key in itemTags)
 					{
-						keys3.Remove(key);
+						collectionTags.Remove(key);
 					}
 				}
 				// The list of unmatched tags is left out when those tags are bound to the
 				// collection object instead.
-				var unprocessed = keys3.Count > 0 && collector.Unmatched.Count > 0 ? collector.Unmatched.Except(keys3).ToList() : collector.Unmatched;
+				var unprocessed = collectionTags.Count > 0 && itemLookup.Unmatched.Count > 0 ? itemLookup.Unmatched.Except(collectionTags).ToList() : itemLookup.Unmatched;
 				var hasUnprocessed = unprocessed.Count > 0;
-				formatters.DefineType(type, collector2.Members);
-				formatters.Object(enumerable.ItemType, collector.Members);
-				var engines = tableExpander.BuildTagDescriptors(name, keys2);
-				var nested = keys3.Count > 0 ? new HashSet<string>(keys3) : null;
+				output.DefineType(type, collectionLookup.Members);
+				output.Object(enumerable.ItemType, itemLookup.Members);
+				var descriptors = binder.BuildTagDescriptors(name, itemTags);
+				var nested = collectionTags.Count > 0 ? new HashSet<string>(collectionTags) : null;
 				// With this metadata, every item gets its own clone of the template, so a chunked
 				// enumerator is read to the end first. An empty list is resized away below instead.
-				if (split.Count > 0 && TemplaterHelper.HasMetadata(resolver, keys2, StringTable.Get(15334)))
+				if (items.Count > 0 && TemplaterHelper.HasMetadata(templater, itemTags, StringTable.Get(15334)))
 				{
 					if (enumerable.Enumerator != null)
 					{
@@ -131,27 +131,27 @@ namespace Templating
 						// the enumerator already on an unread item.
 						do
 						{
-							split.Add(enumerable.Enumerator.Current);
+							items.Add(enumerable.Enumerator.Current);
 						}
 						while (enumerable.Enumerator.MoveNext());
 					}
 					var token = context.Cancellation;
 					// The original template serves the first item and clones serve the rest; for 5
 					// items this is 4 clones.
-					var rest = new ITemplater[] { resolver }.Concat(resolver.Clone(split.Count - 1)).ToList();
-					for (var index = 0; index < rest.Count; index++)
+					var templaters = new ITemplater[] { templater }.Concat(templater.Clone(items.Count - 1)).ToList();
+					for (var index = 0; index < templaters.Count; index++)
 					{
 						token.ThrowIfCancellationRequested();
-						var instance = new ExpansionRunner(rest[index], formatters, token);
-						var argument = split[index];
-						tableExpander.Process(name, engines, instance, keys, argument, default(bool?));
+						var instance = new ExpansionRunner(templaters[index], output, token);
+						var argument = items[index];
+						binder.Process(name, descriptors, instance, keys, argument, default(bool?));
 						if (hasUnprocessed)
 						{
 							unprocessedHandler.OnUnprocessed(name, instance.templater, unprocessed, argument);
 						}
 						if (nested != null)
 						{
-							tableExpander.Process(name, instance, nested, type, value, default(bool?), false);
+							binder.Process(name, instance, nested, type, value, default(bool?), false);
 						}
 					}
 				}
@@ -159,52 +159,52 @@ namespace Templating
 				{
 					// With this metadata, the tags are cleared after filling instead of resizing
 					// the region.
-					var hasType = TemplaterHelper.HasMetadata(resolver, keys2, StringTable.Get(530)) || TemplaterHelper.HasMetadata(resolver, keys2, StringTable.Get(544));
-					var extracted = split.Count;
+					var keepTags = TemplaterHelper.HasMetadata(templater, itemTags, StringTable.Get(530)) || TemplaterHelper.HasMetadata(templater, itemTags, StringTable.Get(544));
+					var extracted = items.Count;
 					var capacity = extracted;
-					var flags = enumerable.Enumerator != null;
+					var hasMore = enumerable.Enumerator != null;
 					do
 					{
-						if (hasType == false)
+						if (keepTags == false)
 						{
 							// While more chunks remain, one extra slot is reserved beyond the
 							// chunk; for a chunk of 100 the region grows by 101 per pass.
-							resolver.Resize(keys2, flags == false ? extracted : capacity + 1);
+							templater.Resize(itemTags, hasMore == false ? extracted : capacity + 1);
 						}
 						for (var index = 0; index < extracted; index++)
 						{
-							var argument = split[index];
+							var argument = items[index];
 							context.Run();
-							tableExpander.Process(name, engines, context, keys, argument, false);
+							binder.Process(name, descriptors, context, keys, argument, false);
 							if (hasUnprocessed)
 							{
-								unprocessedHandler.OnUnprocessed(name, resolver, unprocessed, argument);
+								unprocessedHandler.OnUnprocessed(name, templater, unprocessed, argument);
 							}
 						}
 						// The buffer list is refilled in place with up to capacity items, and the
 						// loop ends when a refill reads nothing.
 						extracted = 0;
-						while (flags && extracted < capacity)
+						while (hasMore && extracted < capacity)
 						{
-							split[extracted++] = enumerable.Enumerator.Current;
-							flags = enumerable.Enumerator.MoveNext();
+							items[extracted++] = enumerable.Enumerator.Current;
+							hasMore = enumerable.Enumerator.MoveNext();
 						}
 					}
 					while (extracted > 0);
-					if (hasType == true)
+					if (keepTags == true)
 					{
-						foreach (var key in keys2)
+						foreach (var key in itemTags)
 						{
-							TemplaterHelper.ReplaceAll(resolver, key, null);
+							TemplaterHelper.ReplaceAll(templater, key, null);
 						}
 					}
 					if (nested != null)
 					{
-						tableExpander.Process(name, context, nested, type, value, continuation, false);
+						binder.Process(name, context, nested, type, value, continuation, false);
 					}
-					else if (split.Count == 0 && unprocessed.Count > 0)
+					else if (items.Count == 0 && unprocessed.Count > 0)
 					{
-						tableExpander.Process(name, context, keys, type, value, continuation, true);
+						binder.Process(name, context, keys, type, value, continuation, true);
 					}
 				}
 				return true;
