@@ -12,13 +12,13 @@ namespace Templating
 {
     sealed class DataSetTemplateProcessor : IRenderRule<DataSet>, IRowFiller
     {
-        private readonly TableProcessor rawMachine;
+        private readonly TableProcessor tableProcessor;
 
         #region IRowFiller Members
 
-        public DataSetTemplateProcessor(TableProcessor rawMachine)
+        public DataSetTemplateProcessor(TableProcessor tableProcessor)
         {
-            this.rawMachine = rawMachine;
+            this.tableProcessor = tableProcessor;
         }
         
         /// <summary>
@@ -32,13 +32,13 @@ namespace Templating
 
             var templater = runner.templater;
 
-            var tablesSubsting = dataset.Tables.Cast<DataTable>().ToDictionary(
+            var tableTags = dataset.Tables.Cast<DataTable>().ToDictionary(
                 dataTable => dataTable,
-                dataTable => DataRowFiller.ResolveTags(pattern, dataTable, templater, rawMachine.tagPrefix));
+                dataTable => DataRowFiller.ResolveTags(pattern, dataTable, templater, tableProcessor.tagPrefix));
             
             // Each tag name appears once even when several tables resolve it, so a shared key
             // column is expanded a single time.
-            var processed = tablesSubsting.Values.SelectMany(it => it).Distinct().ToList();
+            var processed = tableTags.Values.SelectMany(it => it).Distinct().ToList();
             
             foreach (string column in processed)
             {
@@ -50,7 +50,7 @@ namespace Templating
                 // The table with the most distinct values in this column sets the copy count; with
                 // 3 values, the original plus 2 clones yield 3 runners. With no rows the one value
                 // is null, which matches no row, so the original runner empties the region.
-                var result = tablesSubsting.Keys.Where(table => table.Columns.Contains(column)).Select(table => new
+                var result = tableTags.Keys.Where(table => table.Columns.Contains(column)).Select(table => new
                 {
                     table,
                     distinctValues = table.Select().Select(it => it[column]).Distinct().ToArray()
@@ -58,21 +58,21 @@ namespace Templating
 
                 // Index 0 reuses the original templater, so Clone asks for one fewer than the
                 // value count.
-                var newStatements = new[] { templater }.Concat(templater.Clone(result.Length - 1)).ToList();
+                var templaters = new[] { templater }.Concat(templater.Clone(result.Length - 1)).ToList();
                 
-                for (var index = 0; index < newStatements.Count; index++)
+                for (var index = 0; index < templaters.Count; index++)
                 {
                     var state = result[index];
-                    var newRunner = new ExpansionRunner(newStatements[index], runner.context, runner.Cancellation);
+                    var newRunner = new ExpansionRunner(templaters[index], runner.context, runner.Cancellation);
                     
-                    foreach (var tableColumnsPair in tablesSubsting)
+                    foreach (var tableColumnsPair in tableTags)
                     {
                         // Every table is filtered to rows that match the current value; tables
                         // lacking the column match none.
                         var rows = tableColumnsPair.Key.Select().Where(it => tableColumnsPair.Key.Columns.Contains(column) && object.Equals(it[column], state)).ToList().ToArray();
                         var columnsToSet = tableColumnsPair.Value.Except(new[] { column }).ToArray();
 
-                        rawMachine.Process(pattern, newRunner, columnsToSet, columnsToSet, rows, tableColumnsPair.Key, null, pattern.Length > 0);
+                        tableProcessor.Process(pattern, newRunner, columnsToSet, columnsToSet, rows, tableColumnsPair.Key, null, pattern.Length > 0);
                     }
                 }
 
@@ -101,10 +101,10 @@ namespace Templating
                 return true;
             }
 
-            foreach (var childKvp in tablesSubsting)
+            foreach (var childKvp in tableTags)
             {
                 var rows = childKvp.Key.Select();
-                rawMachine.Process(pattern, runner, childKvp.Value, childKvp.Value, rows, childKvp.Key, false, false);
+                tableProcessor.Process(pattern, runner, childKvp.Value, childKvp.Value, rows, childKvp.Key, false, false);
             }
 
             return processed.Any();
@@ -126,11 +126,11 @@ namespace Templating
                 var childPropagateColumns = childColumnNames.Intersect(descriptiveColumnNames).Except(propagatedColumnNames).Distinct().ToList();
 
                 // byValue passes only when exactly one row is present; several rows get null.
-                rawMachine.Process(pattern, runner, propagatedColumnNames, propagatedColumnNames.Union(childPropagateColumns).ToArray(), rows, childTable, rows.Length == 1 ? byValue : null, false);
+                tableProcessor.Process(pattern, runner, propagatedColumnNames, propagatedColumnNames.Union(childPropagateColumns).ToArray(), rows, childTable, rows.Length == 1 ? byValue : null, false);
 
                 foreach (var childRelation in childRelations)
                 {
-                    var sublingColumnNames = childRelation.ChildTable.Columns.Cast<DataColumn>().Select(_ => _.ColumnName).Intersect(childPropagateColumns).ToArray();
+                    var siblingColumnNames = childRelation.ChildTable.Columns.Cast<DataColumn>().Select(_ => _.ColumnName).Intersect(childPropagateColumns).ToArray();
                     // Each relation's child table gets its own context, and recursion runs once
                     // per parent row over only that row's child rows.
                     var childRunner = runner.WithContext(binder.AddValue(string.Empty, childRelation.ChildTable, null));
@@ -138,7 +138,7 @@ namespace Templating
                     foreach (var row in rows)
                     {
                         var childRows = row.GetChildRows(childRelation);
-                        ProcessChildChain(pattern, childRunner, false, childRelation.ChildTable, remainingTables, relations, childRows, sublingColumnNames, childPropagateColumns);
+                        ProcessChildChain(pattern, childRunner, false, childRelation.ChildTable, remainingTables, relations, childRows, siblingColumnNames, childPropagateColumns);
                     }
                 }
             }
@@ -146,7 +146,7 @@ namespace Templating
             {
                 var filteredRunner = runner.WithContext(binder.AddValue(string.Empty, childTable, null));
 
-                rawMachine.Process(pattern, filteredRunner, propagatedColumnNames, propagatedColumnNames, rows, childTable, rows.Length == 1 ? byValue : null, false);
+                tableProcessor.Process(pattern, filteredRunner, propagatedColumnNames, propagatedColumnNames, rows, childTable, rows.Length == 1 ? byValue : null, false);
             }
         }
 
@@ -157,17 +157,17 @@ namespace Templating
                 return null;
 
             // bottom-up - get child tables
-            var cc = relations.Where(it => it.ParentTable == parent).ToList();
+            var childRelations = relations.Where(it => it.ParentTable == parent).ToList();
 
             accumulated.Add(parent);
             
-            foreach (var rel in cc)
+            foreach (var rel in childRelations)
             {
             	accumulatedColumnNames.AddRange(rel.ChildTable.Columns.Cast<DataColumn>().Select(it => it.ColumnName));
                 ExtractChildRelationsRecursively(rel.ChildTable, relations, accumulated, accumulatedColumnNames);
             }
 
-            return cc;
+            return childRelations;
         }
 
         #endregion
