@@ -8,11 +8,11 @@ namespace Templating
 {
 	sealed class DataRowFiller : IRenderRule<DataRow>, IRowFiller
 	{
-		readonly TemplateBinder table;
+		readonly TemplateBinder binder;
 
-		public DataRowFiller(TemplateBinder table)
+		public DataRowFiller(TemplateBinder binder)
 		{
-			this.table = table;
+			this.binder = binder;
 		}
 
 		/// <summary>
@@ -51,16 +51,16 @@ namespace Templating
 			// nothing was filled.
 			if (renderedRow == null) return false;
 			ITemplater templater = context.templater;
-			TableBinder resolver = context.context;
-			string[] columns = ResolveTags(tag, renderedRow.Table, templater, table.NestedSuffix);
+			TableBinder output = context.context;
+			string[] columns = ResolveTags(tag, renderedRow.Table, templater, binder.NestedSuffix);
 
 			if (columns.Length == 0) return false;           // Нет такой группы меток
 			if (renderedRow.Table != null)
-				resolver.Table(renderedRow.Table.Columns);
+				output.Table(renderedRow.Table.Columns);
 			// Tags are gathered once and reused for every column.
 			var supportedTags = TemplateBinder.GetTagsWithPrefix(tag, templater);
 			foreach (var columnName in columns)
-				table.RenderTagWithContext(tag + columnName, context, supportedTags, renderedRow[columnName], hasSingle, true);
+				binder.RenderTagWithContext(tag + columnName, context, supportedTags, renderedRow[columnName], hasSingle, true);
 			return true;
 		}
 	}

@@ -9,18 +9,18 @@ namespace Templating
 {
     sealed class ReaderTemplateFiller : IRenderRule<IDataReader>, IRowFiller
     {
-        readonly TemplateBinder errorHandler;
+        readonly TemplateBinder binder;
         private readonly UnprocessedHandler unprocessedHandler;
         readonly int fetchBufferSize;
         readonly char separator;
 
         public ReaderTemplateFiller(
-            TemplateBinder errorHandler,
+            TemplateBinder binder,
             UnprocessedHandler unprocessedHandler,
             int fetchBufferSize)
         {
-            separator = errorHandler.NestedSeparator;
-            this.errorHandler = errorHandler;
+            separator = binder.NestedSeparator;
+            this.binder = binder;
             this.unprocessedHandler = unprocessedHandler;
             this.fetchBufferSize = fetchBufferSize;
         }
@@ -46,12 +46,12 @@ namespace Templating
         public bool Bind(string prefix, ExpansionRunner expandable, IDataReader entityToProcess, bool? hasMetadata)
         {
             bool result = false;
-            var divider = expandable.templater;
+            var templater = expandable.templater;
             if (entityToProcess == null) return false;
             string[] columnsToProcess;
             do
             {
-                columnsToProcess = MatchTags(prefix, entityToProcess.GetSchemaTable(), divider, separator).ToArray();
+                columnsToProcess = MatchTags(prefix, entityToProcess.GetSchemaTable(), templater, separator).ToArray();
                 // A result set with no matching tags is skipped, but the loop condition still
                 // advances to the next result set when there is no prefix.
                 if (columnsToProcess.Length == 0) continue;
@@ -89,13 +89,13 @@ namespace Templating
                     prunedToSize = 0;
                     // The stash grows only until it holds fetchBufferSize row arrays; after that
                     // the same arrays are overwritten in place on every later pass.
-                    var stashedFull = stashedBunches.Count < fetchBufferSize;
+                    var stashNotFull = stashedBunches.Count < fetchBufferSize;
                     // Each pass reads at most fetchBufferSize rows, so with a buffer of 100 and
                     // 250 rows the outer loop runs three times (100, 100, 50).
                     while (prunedToSize < fetchBufferSize && readerNotEmpty)
                     {
                         object[] nextBunch;
-                        if (stashedFull)
+                        if (stashNotFull)
                         {
                             nextBunch = new object[numCols];
                             stashedBunches.Add(nextBunch);
@@ -132,9 +132,9 @@ namespace Templating
                             var isExactMatch = singleRow && exactMatches[i];
 
                             if (isSingleRelevantTag[i])
-                                errorHandler.RenderTagWithContext(colName, expandable, colNamesPassed, cellVal, isExactMatch, true);
+                                binder.RenderTagWithContext(colName, expandable, colNamesPassed, cellVal, isExactMatch, true);
                             else
-                                errorHandler.RenderValue(expandable.templater, colName, cellVal, isExactMatch);
+                                binder.RenderValue(expandable.templater, colName, cellVal, isExactMatch);
                         }
                     }
                 }
