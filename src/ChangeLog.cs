@@ -53,7 +53,7 @@ namespace Templating
 
 		private void AddOpReplace(int cloneId, string nr, int index, object value)
 		{
-			_ops.Add(new AttributeOperation { Name = nr, NodeId = cloneId, Amount = index, Value = new CellValue(value) });
+			_ops.Add(new IndexedTextOperation { Name = nr, NodeId = cloneId, Index = index, Value = new CellValue(value) });
 		}
 
 		private void AddOpReplace(int cloneId, IEnumerable<string> values, int elementsLength)
@@ -111,23 +111,23 @@ namespace Templating
 			foreach (var op in _ops)
 			{
 				var text = op as TextOperation;
-				var attribute = op as AttributeOperation;
+				var indexed = op as IndexedTextOperation;
 				// Text and indexed replacements share one "replace" element; only the indexed form
 				// carries an "index" attribute.
-				if (text != null || attribute != null)
+				if (text != null || indexed != null)
 				{
 					var xReplace = new XElement("replace");
-					if (attribute != null)
+					if (indexed != null)
 					{
-						xReplace.SetAttributeValue("index", attribute.Amount);
+						xReplace.SetAttributeValue("index", indexed.Index);
 					}
-					var nodeId = text != null ? text.NodeId : attribute.NodeId;
+					var nodeId = text != null ? text.NodeId : indexed.NodeId;
 					if (nodeId > 0)
 					{
 						xReplace.SetAttributeValue("id", nodeId);
 					}
-					xReplace.SetAttributeValue("insert", text != null ? text.Text : attribute.Name);
-					var value = text != null ? text.Value : attribute.Value;
+					xReplace.SetAttributeValue("insert", text != null ? text.Text : indexed.Name);
+					var value = text != null ? text.Value : indexed.Value;
 					value.WriteTo(xReplace);
 					root.Add(xReplace);
 					continue;
@@ -467,15 +467,15 @@ namespace Templating
 						return;
 
 					// The array cases must come before IList, because arrays also implement IList.
-					case Array grr when grr.Rank == 2:
-						var matrixHeight = grr.GetLength(0);
-						var matrixWidth = grr.GetLength(1);
+					case Array grid when grid.Rank == 2:
+						var matrixHeight = grid.GetLength(0);
+						var matrixWidth = grid.GetLength(1);
 						Cells = new CellValue[matrixHeight, matrixWidth];
 						for (var r = 0; r < matrixHeight; r++)
 						{
 							for (var c = 0; c < matrixWidth; c++)
 							{
-								var val = grr.GetValue(r, c);
+								var val = grid.GetValue(r, c);
 								if (val != null && val != DBNull.Value)
 								{
 									Cells[r, c] = new CellValue(val);
@@ -520,17 +520,17 @@ namespace Templating
 						Kind = null;
 						return;
 
-					case IList v2:
+					case IList items:
 						// Only lists whose first item is itself a list become a grid, and every
 						// inner list must have the same count; anything else is Nil.
-						if (v2.Count <= 0 || !(v2[0] is IList))
+						if (items.Count <= 0 || !(items[0] is IList))
 						{
 							Kind = ValueKind.Nil;
 							return;
 						}
 
 						var matrix = new ListShape();
-						var list = v2.Cast<object>().ToArray();
+						var list = items.Cast<object>().ToArray();
 						var outer = list.Select(it => it as IList).ToArray();
 						matrix.ItemCount = outer.Length > 0 && outer[0] != null ? outer[0].Count : -1;
 						if (!outer.All(matrix.Matches))
@@ -640,11 +640,11 @@ namespace Templating
 			public CellValue Value;
 		}
 
-		internal class AttributeOperation : TemplateOperation
+		internal class IndexedTextOperation : TemplateOperation
 		{
 			public string Name;
 			public int NodeId;
-			public int Amount;
+			public int Index;
 			public CellValue Value;
 		}
 
