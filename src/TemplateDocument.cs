@@ -569,7 +569,7 @@ namespace Templating
 
             // Takes the clone token of the block's first line, if it has one. The other lines of
             // the block take on that token, so the block is handled as one group.
-            var lotsOfData = cachedSegmentLine.Length > 0 &&
+            var blockToken = cachedSegmentLine.Length > 0 &&
                 cachedSegmentLine[cachedSegmentLine.Length - 1].StartsWith(StringTable.jbq(3568), StringComparison.Ordinal)
                 ? cachedSegmentLine[cachedSegmentLine.Length - 1] : null;
 
@@ -578,16 +578,16 @@ namespace Templating
                 var node = applyTags[i];
                 // Only tags that are outside the resized set and still have lines available have
                 // their last path segment relinked on each clone.
-                cachedFilter[i] = node != null && lotsOfData != null && node.Available() > 0 && !cachedTags.Contains(node.Current().Declaration().Extra);
+                cachedFilter[i] = node != null && blockToken != null && node.Available() > 0 && !cachedTags.Contains(node.Current().Declaration().Extra);
             }
 
-            if (maxSegmentIndex > minSegmentIndex && lotsOfData != null)
+            if (maxSegmentIndex > minSegmentIndex && blockToken != null)
             {
                 var applyCount = segments[minSegmentIndex].Parts.Count;
                 for (var i = minSegmentIndex + 1; i <= maxSegmentIndex; i++)
                 {
                     var cachedSegment = segments[i];
-                    cachedSegment.Tokens[0] = lotsOfData;
+                    cachedSegment.Tokens[0] = blockToken;
                     var cachedSegmentData = cachedSegment.Parts;
                     for (var j = 0; j < cachedSegmentData.Count; j++)
                     {
@@ -597,7 +597,7 @@ namespace Templating
                         var item = cachedSegmentData[j];
                         if (!item.IsSealed() && node != null)
                         {
-                            item.ReplaceLastSegment(lotsOfData, node);
+                            item.ReplaceLastSegment(blockToken, node);
                         }
                     }
                 }
@@ -641,7 +641,7 @@ namespace Templating
 
                             if (cachedFilter[cloneDataOffset - 1])
                             {
-                                clone.ReplaceLastSegment(lotsOfData, node);
+                                clone.ReplaceLastSegment(blockToken, node);
                             }
                         }
 
@@ -683,13 +683,13 @@ namespace Templating
                 return false;
             }
 
-            var paradigm = TagHelper.TakeByPositions<PathSegment>(queries, tags, amount == 0, resizeCache);
-            if (paradigm.Count <= 0)
+            var positionsByTag = TagHelper.TakeByPositions<PathSegment>(queries, tags, amount == 0, resizeCache);
+            if (positionsByTag.Count <= 0)
             {
                 return false;
             }
 
-            ResizeSegments(paradigm.Keys, amount, resizeCache);
+            ResizeSegments(positionsByTag.Keys, amount, resizeCache);
             return true;
         }
 
