@@ -9,9 +9,9 @@ namespace Templating
 
     internal sealed class IndexedRef<T1, T2>
     {
-        internal readonly T1 e;
-        internal readonly T2 p;
-        public IndexedRef(T1 e, T2 p) { this.e = e; this.p = p; }
+        internal readonly T1 entry;
+        internal readonly T2 document;
+        public IndexedRef(T1 entry, T2 document) { this.entry = entry; this.document = document; }
     }
 
     internal sealed class CellDependency<T1, T2>
@@ -23,15 +23,15 @@ namespace Templating
 
     internal sealed class RefElement<T1, T2>
     {
-        internal readonly T1 i;
-        internal readonly T2 s;
-        public RefElement(T1 i, T2 s) { this.i = i; this.s = s; }
+        internal readonly T1 inner;
+        internal readonly T2 element;
+        public RefElement(T1 inner, T2 element) { this.inner = inner; this.element = element; }
     }
 
     internal sealed class RefAttribute<T1, T2>
     {
-        internal readonly T1 i;
-        internal readonly T2 h;
-        public RefAttribute(T1 i, T2 h) { this.i = i; this.h = h; }
+        internal readonly T1 inner;
+        internal readonly T2 attribute;
+        public RefAttribute(T1 inner, T2 attribute) { this.inner = inner; this.attribute = attribute; }
     }
 }

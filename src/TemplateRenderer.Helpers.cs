@@ -109,14 +109,14 @@ return   new IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packag
 
 private static bool HasEntry(IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument> a)
 {
-return   a.p != null;
+return   a.document != null;
 }
 
 private RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument>, System.Xml.Linq.XElement> PairWithXml(IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument> a)
 {
 // Looks up the XML element by the part URI of the paired document, so entries without a document
 // must be filtered out first with HasEntry.
-System.Xml.Linq.XElement element = Source.Indexer.GetElementForUri(a.p.Part.Uri);
+System.Xml.Linq.XElement element = Source.Indexer.GetElementForUri(a.document.Part.Uri);
 return   new RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument>, System.Xml.Linq.XElement>(a, element);
 }
 
@@ -124,7 +124,7 @@ private static RefAttribute<RefElement<IndexedRef<System.Collections.Generic.Key
 {
 // Reads the attribute named by a table string from the element found for the part's URI. It may be
 // null, and the filter handles that case.
-System.Xml.Linq.XAttribute attribute = a.s.Attribute((System.Xml.Linq.XName)StringTable.jbq(18410));
+System.Xml.Linq.XAttribute attribute = a.element.Attribute((System.Xml.Linq.XName)StringTable.jbq(18410));
 return   new RefAttribute<RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument>, System.Xml.Linq.XElement>, System.Xml.Linq.XAttribute>(a, attribute);
 }
 
@@ -134,14 +134,14 @@ return   new RefAttribute<RefElement<IndexedRef<System.Collections.Generic.KeyVa
 /// </summary>
 private static bool IsExternalRelationship(RefAttribute<RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument>, System.Xml.Linq.XElement>, System.Xml.Linq.XAttribute> a)
 {
-if (a.h == null)
+if (a.attribute == null)
     return   true;
-return   a.h.Value != StringTable.jbq(10584) && a.h.Value != StringTable.jbq(46684);
+return   a.attribute.Value != StringTable.jbq(10584) && a.attribute.Value != StringTable.jbq(46684);
 }
 
 private static System.Xml.Linq.XAttribute GetRelationshipAttribute(RefAttribute<RefElement<IndexedRef<System.Collections.Generic.KeyValuePair<System.IO.Packaging.PackagePart, int>, PartDocument>, System.Xml.Linq.XElement>, System.Xml.Linq.XAttribute> a)
 {
-return   a.h;
+return   a.attribute;
 }
 
 private static System.IO.Packaging.PackagePart GetPartOfItem(ImagePackageWriter.SlideOutput a)
