@@ -16,9 +16,9 @@ namespace Templating
 
     internal sealed class CellDependency<T1, T2>
     {
-        internal readonly T1 f;
-        internal readonly T2 r;
-        public CellDependency(T1 f, T2 r) { this.f = f; this.r = r; }
+        internal readonly T1 writer;
+        internal readonly T2 paired;
+        public CellDependency(T1 writer, T2 paired) { this.writer = writer; this.paired = paired; }
     }
 
     internal sealed class RefElement<T1, T2>

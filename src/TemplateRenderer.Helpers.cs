@@ -54,12 +54,12 @@ return   new CellDependency<DocumentPartWriter, RangeReference>(a, c);
 private static int RangeArea(CellDependency<DocumentPartWriter, RangeReference> a)
 {
 // The area is rows times columns. For example, 3 rows over 4 columns gives 12.
-return   a.r.ColumnSpan() * a.r.RowCount();
+return   a.paired.ColumnSpan() * a.paired.RowCount();
 }
 
 private static RangeReference RangeOf(CellDependency<DocumentPartWriter, RangeReference> a)
 {
-return   a.r;
+return   a.paired;
 }
 
 private static bool HasDisplayText(DocumentPartWriter a)
@@ -222,7 +222,7 @@ return   new CellDependency<DocumentPartWriter, XmlFragment>(a, c);
 
 private static XmlFragment GetPairedCell(CellDependency<DocumentPartWriter, XmlFragment> a)
 {
-return   a.r;
+return   a.paired;
 }
 
 /// <summary>

@@ -154,7 +154,7 @@ namespace Templating
                 
                 public bool ContainsKey(PartBuilder.SegmentEntry a)
                 {
-                    return Dependency.r.ContainsRecord(a);
+                    return Dependency.paired.ContainsRecord(a);
                 }
             }
         }
@@ -284,9 +284,9 @@ namespace Templating
             /// </summary>
             public bool IsOwnedBy(CellDependency<DocumentPartWriter, XmlFragment> a)
             {
-                return (((a.r.Target.IsAfter(Target.Relations) 
-                            && !a.r.Target.IsBefore(Target.Relations)) 
-                            && !Target.Relations.IsBefore(a.r.Target)));
+                return (((a.paired.Target.IsAfter(Target.Relations) 
+                            && !a.paired.Target.IsBefore(Target.Relations)) 
+                            && !Target.Relations.IsBefore(a.paired.Target)));
             }
             public System.Collections.Generic.IEnumerable<XmlFragment> SelectRelations(DocumentPartWriter f)
             {
