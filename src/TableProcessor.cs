@@ -46,13 +46,13 @@ namespace Templating {
 				// so each row has a slot to fill.
 				templater.Resize(metadataProps, rows.Length);
 			}
-			var geTags = (prefixedProps.Length == tableProps.Length) ? prefixedProps : tableProps.Select(it => prefix + it).ToArray();
+			var tableTags = (prefixedProps.Length == tableProps.Length) ? prefixedProps : tableProps.Select(it => prefix + it).ToArray();
 			// A tag counts as nested only when some matched tag continues it with sepChar, e.g.
 			// "a" with "a.b" when sepChar is '.', but not "ab".
-			var hasNested = geTags.Select(it => metadataProps.Any(t => t.StartsWith(it, StringComparison.Ordinal) && t.Length > it.Length && t[it.Length] == sepChar)).ToArray();
+			var hasNested = tableTags.Select(it => metadataProps.Any(t => t.StartsWith(it, StringComparison.Ordinal) && t.Length > it.Length && t[it.Length] == sepChar)).ToArray();
 			// columns stays null for zero rows; the loop below never indexes it then.
 			var columns = (rows.Length > 0) ? tableProps.Select(t => table.Columns[t]).ToArray() : null;
-			var replaceFlags = geTags.Select(it => replaceAll.HasValue ? replaceAll.Value : TemplateBinder.HasNestedMarker(templater, it)).ToArray();
+			var replaceFlags = tableTags.Select(it => replaceAll.HasValue ? replaceAll.Value : TemplateBinder.HasNestedMarker(templater, it)).ToArray();
 			var unprocessed = false;
 			List<string> nonProcessed = null;
 			if (detectMissing) {
@@ -65,10 +65,10 @@ namespace Templating {
 				unprocessed = ((nonProcessed != null) && (nonProcessed.Count > 0));
 			}
 			foreach (var row in rows) {
-				for (int i = 0; i < geTags.Length; i++) {
+				for (int i = 0; i < tableTags.Length; i++) {
 					// context.Run is called before each cell, so it runs rows × tags times.
 					context.Run();
-					var prop = geTags[i];
+					var prop = tableTags[i];
 					var val = row[columns[i]];
 					if (hasNested[i]) {
 						var nested = context.WithContext(processor.AddValue(tableProps[i], val, null));
