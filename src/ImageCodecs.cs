@@ -80,7 +80,7 @@ namespace Templating
                 imageFormatInstance = ImageFormat.Png;
             }
 
-            var stream = new ImageBuffer();
+            var stream = new SeekableBuffer();
 
             image.Save(stream, imageFormatInstance);
 

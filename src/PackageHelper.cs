@@ -800,7 +800,7 @@ namespace Templating
 			return result.ToArray();
 		}
 
-		internal static Package OpenPackage(ImageBuffer stream, bool rejectSigned)
+		internal static Package OpenPackage(SeekableBuffer stream, bool rejectSigned)
 		{
 			Package package = Package.Open(stream, FileMode.OpenOrCreate);
 			if (rejectSigned)
@@ -817,7 +817,7 @@ namespace Templating
 			return package;
 		}
 
-		internal static Action<XElement> CreateFinisher(Package package, ImageBuffer source, Func<string> getErrors, ChangeLog document, EditorConfigurationBuilder configuration, CancellationToken cancellation, ImageBuffer working, Uri rootUri, Uri dataUri, X509Certificate2 certificate, Func<Stream> openTarget, Action<string> reportErrors)
+		internal static Action<XElement> CreateFinisher(Package package, SeekableBuffer source, Func<string> getErrors, ChangeLog document, EditorConfigurationBuilder configuration, CancellationToken cancellation, SeekableBuffer working, Uri rootUri, Uri dataUri, X509Certificate2 certificate, Func<Stream> openTarget, Action<string> reportErrors)
 		{
 			return encoded =>
 			{

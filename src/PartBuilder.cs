@@ -1597,7 +1597,7 @@ namespace Templating
             // The XML is written to a buffer first. The part is opened with FileMode.Create only
             // after the last cancellation check, so a cancellation never truncates the stored
             // part.
-            using (var output = new ImageBuffer())
+            using (var output = new SeekableBuffer())
             {
                 using (var writer = XmlWriter.Create(output, PackageHelper.WriterSettings))
                 {

@@ -5,13 +5,13 @@ namespace Templating
     /// <summary>
     /// A seekable in-memory buffer: empty, or a copy of a stream's remaining content, positioned at its start.
     /// </summary>
-    internal sealed class ImageBuffer : MemoryStream
+    internal sealed class SeekableBuffer : MemoryStream
     {
-        public ImageBuffer()
+        public SeekableBuffer()
         {
         }
 
-        public ImageBuffer(Stream source)
+        public SeekableBuffer(Stream source)
         {
             source.CopyTo(this);
             Position = 0;

@@ -600,7 +600,7 @@ namespace Templating
                 // Cancellation is checked before the stream is opened with FileMode.Create, so a
                 // cancelled run leaves the part untouched.
                 cancellation.ThrowIfCancellationRequested();
-                using (var buffer = new ImageBuffer())
+                using (var buffer = new SeekableBuffer())
                 {
                     using (var writer = XmlWriter.Create(buffer, PackageHelper.WriterSettings))
                     {

@@ -68,10 +68,10 @@ namespace Templating
 				// With tracking off, the templater gets the shared empty node instead of a fresh
 				// tree.
 				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
-				var buffer = new ImageBuffer(input);
+				var buffer = new SeekableBuffer(input);
 				// When double buffering, the outer buffer wraps the first one, and the inner
 				// buffer is still passed on separately to the element handler.
-				var stream = doubleBuffer ? new ImageBuffer(buffer) : buffer;
+				var stream = doubleBuffer ? new SeekableBuffer(buffer) : buffer;
 				// The second argument tells the package opener whether a certificate was supplied.
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				var templater = new DocumentTemplater(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode);
@@ -84,8 +84,8 @@ namespace Templating
 			if (type == StringTable.Get(15114) || type == StringTable.Get(45502) || type == StringTable.Get(45514) || type == StringTable.Get(45528))
 			{
 				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
-				var buffer = new ImageBuffer(input);
-				var stream = doubleBuffer ? new ImageBuffer(buffer) : buffer;
+				var buffer = new SeekableBuffer(input);
+				var stream = doubleBuffer ? new SeekableBuffer(buffer) : buffer;
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				// Only this renderer is told about the certificate and receives the options.
 				var renderer = new TemplateRenderer(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode, certificate != null, options);
@@ -98,8 +98,8 @@ namespace Templating
 			if (type == StringTable.Get(45540) || type == StringTable.Get(45554) || type == StringTable.Get(45566) || type == StringTable.Get(45580))
 			{
 				ChangeLog nodes = trackNodes ? new ChangeLog() : null;
-				var buffer = new ImageBuffer(input);
-				var stream = doubleBuffer ? new ImageBuffer(buffer) : buffer;
+				var buffer = new SeekableBuffer(input);
+				var stream = doubleBuffer ? new SeekableBuffer(buffer) : buffer;
 				Package package = PackageHelper.OpenPackage(stream, certificate != null);
 				var engine = new TemplateEngine(package, formatters, tagPattern, cancellation, limit, partition, imageInfo, nodes != null ? nodes.CreateNode() : ChangeLog.EmptyNode);
 				return new TemplateHost

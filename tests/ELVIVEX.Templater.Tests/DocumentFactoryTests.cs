@@ -72,7 +72,7 @@ namespace ELVIVEX.Templater.Tests
             using (Package package = Package.Open(made, FileMode.Create))
                 package.CreatePart(new Uri("/a.xml", UriKind.Relative), "application/xml").GetStream().Write(new byte[] { 60, 97, 47, 62 });
             made.Position = 0;
-            var source = new ImageBuffer(made);
+            var source = new SeekableBuffer(made);
             var editor = (EditorConfigurationBuilder)DocumentFactory.Builder().ConfigureEditor().TagListing(true);
             editor.Configure(true);
             var loader = new SignedResourceLoader(true, false, null, null, StringTable.jbq(5502));
