@@ -56,12 +56,12 @@ namespace Templating
 			_ops.Add(new IndexedTextOperation { Name = nr, NodeId = cloneId, Index = index, Value = new CellValue(value) });
 		}
 
-		private void AddOpReplace(int cloneId, IEnumerable<string> values, int elementsLength)
+		private void AddOpResize(int cloneId, IEnumerable<string> values, int elementsLength)
 		{
 			_ops.Add(new StringListOperation { Items = values.ToArray(), NodeId = cloneId, Count = elementsLength });
 		}
 
-		private void AddOpReplace(int cloneId, IEnumerable<TagPosition> values, int elementsLength)
+		private void AddOpResize(int cloneId, IEnumerable<TagPosition> values, int elementsLength)
 		{
 			_ops.Add(new TagPositionOperation { Positions = values.ToArray(), NodeId = cloneId, Size = elementsLength });
 		}
@@ -256,12 +256,12 @@ namespace Templating
 
 			public void Resize(IEnumerable<string> values, int elementsLenght)
 			{
-				_documentParent.AddOpReplace(_replacementsId, values, elementsLenght);
+				_documentParent.AddOpResize(_replacementsId, values, elementsLenght);
 			}
 
 			public void Resize(IEnumerable<TagPosition> replaces, int elementsLenght)
 			{
-				_documentParent.AddOpReplace(_replacementsId, replaces, elementsLenght);
+				_documentParent.AddOpResize(_replacementsId, replaces, elementsLenght);
 			}
 
 			public IEnumerable<ITemplate> Clone(int count)
