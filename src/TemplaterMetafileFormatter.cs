@@ -64,8 +64,6 @@ namespace Templating
 
         public void AddScaledLinear(int counter, int length, List<ResponsiveImage> bags)
         {
-            var stringBuilder = sb;
-
             // Counts down and inserts each clone directly after the root, so the clones end up in
             // ascending offset order. For example, counter 3 and length 2 gives the order root,
             // +2, +4, +6 rows.
@@ -75,9 +73,9 @@ namespace Templating
                 var xElement = root.NextNode as XElement;
 
                 var partObject = Scaler.ShiftRows((index + 1)*length);
-                stringBuilder.Length = 0;
-                partObject.AppendTo(stringBuilder);
-                xElement.SetAttributeValue("w:rsidR", stringBuilder.ToString());
+                sb.Length = 0;
+                partObject.AppendTo(sb);
+                xElement.SetAttributeValue("w:rsidR", sb.ToString());
                 // All entries share one builder, so text taken from it must be copied out with
                 // ToString before the next call reuses it.
                 bags.Add(new ResponsiveImage(xElement, partObject, sb));
@@ -89,16 +87,15 @@ namespace Templating
         /// </summary>
         public void AddScaledStep(int counter, int length, List<ResponsiveImage> bags)
         {
-            var stringBuilder = sb;
             for (int index = counter - 1; index >= 0; --index)
             {
                 root.AddAfterSelf(root);
                 var xElement = root.NextNode as XElement;
 
                 var part = Scaler.ShiftColumns((index + 1) * length);
-                stringBuilder.Length = 0;
-                part.AppendTo(stringBuilder);
-                xElement.SetAttributeValue("w:rsidR", stringBuilder.ToString());
+                sb.Length = 0;
+                part.AppendTo(sb);
+                xElement.SetAttributeValue("w:rsidR", sb.ToString());
                 bags.Add(new ResponsiveImage(xElement, part, sb));
             }
         }
