@@ -497,7 +497,7 @@ namespace Templating
 		public object ConvertValue(object value, string format)
 		{
 			// Only bool, null and DBNull are mapped; other values pass through untouched.
-			if (!(value is bool) && value != null && value != (object)System.DBNull.Value)
+			if (!(value is bool) && value != null && value != System.DBNull.Value)
 			{
 				return value;
 			}
@@ -527,7 +527,7 @@ namespace Templating
 				PartsCache.TryAdd(format, parts);
 			}
 
-			if (value == null || value == (object)System.DBNull.Value)
+			if (value == null || value == System.DBNull.Value)
 			{
 				// Null and DBNull always map to the last part, so a single-part tag still works
 				// for empty values.
