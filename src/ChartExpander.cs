@@ -117,7 +117,7 @@ namespace Templating
                             }
 
                             rows.Add(rowTemplate);
-                            rowTemplate.offsets[range.Key] = range.Value.GetFirstColumn() - rowTemplate.cellRange.GetFirstColumn();
+                            rowTemplate.offsets[range.Key] = range.Value.GetFirstRow() - rowTemplate.cellRange.GetFirstRow();
                         }
                     }
 

@@ -82,13 +82,13 @@ namespace Templating {
 
 			// The column window never starts left of the range's first column, even when
 			// fromColumn is smaller.
-			fromColumn = Math.Max(range.GetFirstColumn(), fromColumn);
+			fromColumn = Math.Max(range.GetFirstRow(), fromColumn);
 			foreach (var reference in references) {
-				if (reference.Range.GetFirstColumn() < fromColumn) {
+				if (reference.Range.GetFirstRow() < fromColumn) {
 					continue;
 				}
 
-				if (reference.Range.GetFirstColumn() > toColumn) {
+				if (reference.Range.GetFirstRow() > toColumn) {
 					continue;
 				}
 
@@ -99,11 +99,11 @@ namespace Templating {
 
 				// Only references whose first row falls inside the range's rows, and whose first
 				// column lies in the window on the same worksheet, grow by the given row count.
-				if (reference.Range.GetFirstRow() < range.GetFirstRow()) {
+				if (reference.Range.GetFirstColumn() < range.GetFirstColumn()) {
 					continue;
 				}
 
-				if (reference.Range.GetFirstRow() > range.GetLastRow()) {
+				if (reference.Range.GetFirstColumn() > range.GetLastColumn()) {
 					continue;
 				}
 

@@ -354,14 +354,14 @@ namespace Templating
                         Name = string.Concat(parts[0], StringTable.jbq(32), value + offset);
                 }
 
-                var first = IndexOfEntryFrom(a.GetFirstRow());
+                var first = IndexOfEntryFrom(a.GetFirstColumn());
                 if (first == -1)
                     return;
 
                 var end = Entries.Count;
                 for (var i = first; i < end; i++)
                 {
-                    if (Entries[i].Start > a.GetLastRow())
+                    if (Entries[i].Start > a.GetLastColumn())
                     {
                         end = i;
                         break;
@@ -416,7 +416,7 @@ namespace Templating
                     var source = entries[l];
 
                     var target = GetOrAddEntry(source.Start);
-                    if (source.Start >= h.GetFirstRow() && source.Start <= h.GetLastRow())
+                    if (source.Start >= h.GetFirstColumn() && source.Start <= h.GetLastColumn())
                         Owner.CopyEntry(target, source, h, i);
                     else
                         target.Text = source.Text;
@@ -433,7 +433,7 @@ namespace Templating
                     var source = entries[j];
 
                     var target = GetOrAddEntry(source.Start);
-                    if (source.Start >= h.GetFirstRow() && source.Start <= h.GetLastRow())
+                    if (source.Start >= h.GetFirstColumn() && source.Start <= h.GetLastColumn())
                         continue;
 
                     target.Text = source.Text;
@@ -935,18 +935,18 @@ namespace Templating
             {
                 var range = part.Relations;
 
-                if (range.GetFirstColumn() > row)
+                if (range.GetFirstRow() > row)
                     break;
 
-                if (range.GetLastColumn() < row)
+                if (range.GetLastRow() < row)
                     continue;
 
                 foreach (var entry in a.Entries)
                 {
-                    if (range.GetFirstRow() > entry.Start)
+                    if (range.GetFirstColumn() > entry.Start)
                         continue;
 
-                    if (range.GetLastRow() < entry.Start)
+                    if (range.GetLastColumn() < entry.Start)
                         break;
 
                     entry.SetPart(part);
@@ -957,18 +957,18 @@ namespace Templating
             {
                 var target = fragment.Target;
 
-                if (target.GetFirstColumn() > row)
+                if (target.GetFirstRow() > row)
                     return;
 
-                if (target.GetLastColumn() < row)
+                if (target.GetLastRow() < row)
                     continue;
 
                 foreach (var entry in a.Entries)
                 {
-                    if (target.GetFirstRow() > entry.Start)
+                    if (target.GetFirstColumn() > entry.Start)
                         continue;
 
-                    if (target.GetLastRow() < entry.Start)
+                    if (target.GetLastColumn() < entry.Start)
                         break;
 
                     entry.AddTable(fragment);
@@ -986,17 +986,17 @@ namespace Templating
 
             var range = h.Relations;
 
-            if (range.GetFirstColumn() > row || range.GetLastColumn() < row)
+            if (range.GetFirstRow() > row || range.GetLastRow() < row)
                 return;
 
             for (var p = c; p <= f; p++)
             {
                 var entry = a.Entries[p];
 
-                if (range.GetFirstRow() > entry.Start)
+                if (range.GetFirstColumn() > entry.Start)
                     continue;
 
-                if (range.GetLastRow() < entry.Start)
+                if (range.GetLastColumn() < entry.Start)
                     return;
 
                 entry.SetPart(h);
@@ -1009,17 +1009,17 @@ namespace Templating
 
             var range = h.Target;
 
-            if (range.GetFirstColumn() > row || range.GetLastColumn() < row)
+            if (range.GetFirstRow() > row || range.GetLastRow() < row)
                 return;
 
             for (var p = c; p <= f; p++)
             {
                 var entry = a.Entries[p];
 
-                if (range.GetFirstRow() > entry.Start)
+                if (range.GetFirstColumn() > entry.Start)
                     continue;
 
-                if (range.GetLastRow() < entry.Start)
+                if (range.GetLastColumn() < entry.Start)
                     return;
 
                 entry.AddTable(h);
@@ -1191,9 +1191,9 @@ namespace Templating
 
             foreach (var source in a.Entries)
             {
-                if (source.Start < c.GetFirstRow())
+                if (source.Start < c.GetFirstColumn())
                     continue;
-                if (source.Start > c.GetLastRow())
+                if (source.Start > c.GetLastColumn())
                     break;
 
                 var entry = new SegmentEntry(h, source.Start, source);
@@ -1426,7 +1426,7 @@ namespace Templating
                 var entries = node.Entries;
                 wholeRows = entries == null
                             || entries.Count == 0
-                            || (a.GetFirstRow() <= entries[0].Start && a.GetLastRow() >= entries[entries.Count - 1].Start);
+                            || (a.GetFirstColumn() <= entries[0].Start && a.GetLastColumn() >= entries[entries.Count - 1].Start);
             }
 
             // Walks from the highest affected node downwards. A shifted node can then never land
@@ -1467,10 +1467,10 @@ namespace Templating
                         // Iterates entries backwards because Rebind removes each entry from this
                         // list. Walking forwards would skip the element that slides into the freed
                         // index.
-                        for (var index = entries.FindLastIndex(it => it.Start <= a.GetLastRow()); index >= 0; index--)
+                        for (var index = entries.FindLastIndex(it => it.Start <= a.GetLastColumn()); index >= 0; index--)
                         {
                             var entry = entries[index];
-                            if (entry.Start < a.GetFirstRow())
+                            if (entry.Start < a.GetFirstColumn())
                                 break;
 
                             entry.Rebind(target, a);

@@ -35,10 +35,10 @@ namespace Templating
                     Entries.Sort(IndexEntry.PositionComparison);
                     if (Entries.Count > 0)
                     {
-                        minColumn = Entries[0].Region.GetFirstColumn();
+                        minColumn = Entries[0].Region.GetFirstRow();
                         // After the sort the last entry has the highest first column, so these two
                         // values bound every column that can match.
-                        maxColumn = Entries[Entries.Count - 1].Region.GetFirstColumn();
+                        maxColumn = Entries[Entries.Count - 1].Region.GetFirstRow();
                         cachedColumn = int.MaxValue;
                     }
                     dirty = false;
@@ -58,7 +58,7 @@ namespace Templating
                 int index = cachedColumn < column ? cachedIndex : 0;
                 for (; index < Entries.Count; index++)
                 {
-                    int first = Entries[index].Region.GetFirstColumn();
+                    int first = Entries[index].Region.GetFirstRow();
                     if (first < column)
                     {
                         continue;
@@ -122,13 +122,13 @@ namespace Templating
 
             private static int ComparePositions(IndexEntry left, IndexEntry right)
             {
-                if (left.Region.GetFirstColumn() == right.Region.GetFirstColumn())
+                if (left.Region.GetFirstRow() == right.Region.GetFirstRow())
                 {
                     // Subtraction is used for ordering; it assumes row and column numbers stay
                     // small enough that the difference cannot overflow.
-                    return left.Region.GetFirstRow() - right.Region.GetFirstRow();
+                    return left.Region.GetFirstColumn() - right.Region.GetFirstColumn();
                 }
-                return left.Region.GetFirstColumn() - right.Region.GetFirstColumn();
+                return left.Region.GetFirstRow() - right.Region.GetFirstRow();
             }
         }
     }

@@ -60,7 +60,7 @@ namespace Templating
                     var region = entry.Region;
                     // Only regions that start right of the given column and overlap the current
                     // row span take part; touching or partial overlap is enough to merge them.
-                    if (region.GetFirstColumn() <= column || region.GetFirstRow() > lastRow || region.GetLastRow() < firstRow)
+                    if (region.GetFirstRow() <= column || region.GetFirstColumn() > lastRow || region.GetLastColumn() < firstRow)
                     {
                         continue;
                     }
@@ -69,8 +69,8 @@ namespace Templating
 
                     // Bounds only ever grow, so the loop ends after at most one extra pass per
                     // entry in the bucket.
-                    firstRow = System.Math.Min(firstRow, region.GetFirstRow());
-                    lastRow = System.Math.Max(lastRow, region.GetLastRow());
+                    firstRow = System.Math.Min(firstRow, region.GetFirstColumn());
+                    lastRow = System.Math.Max(lastRow, region.GetLastColumn());
 
                     if (previousFirst != firstRow || previousLast != lastRow)
                     {
@@ -91,14 +91,14 @@ namespace Templating
             }
             // Regions starting left of fromColumn are left alone even when the range itself starts
             // further left.
-            var firstColumn = System.Math.Max(range.GetFirstColumn(), fromColumn);
+            var firstColumn = System.Math.Max(range.GetFirstRow(), fromColumn);
 
             foreach (var entry in bucket.Entries)
             {
                 var region = entry.Region;
                 // A region is stretched only when it lies wholly inside the column window and
                 // shares at least one row with the range.
-                if (region.GetFirstColumn() >= firstColumn && region.GetLastColumn() <= toColumn && region.GetLastRow() >= range.GetFirstRow() && region.GetFirstRow() <= range.GetLastRow())
+                if (region.GetFirstRow() >= firstColumn && region.GetLastRow() <= toColumn && region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetLastColumn())
                 {
                     region.ExtendDown(rows);
                     entry.Refresh();
@@ -248,7 +248,7 @@ namespace Templating
             {
                 var entry = list[index];
                 var region = entry.Region;
-                var firstColumn = region.GetFirstColumn();
+                var firstColumn = region.GetFirstRow();
                 if (firstColumn > column)
                 {
                     break;
@@ -263,7 +263,7 @@ namespace Templating
                 {
                     continue;
                 }
-                if (region.GetFirstRow() != row)
+                if (region.GetFirstColumn() != row)
                 {
                     continue;
                 }
@@ -373,13 +373,13 @@ namespace Templating
                 }
                 // Regions that lie left of the outer range, fall outside it, come before the
                 // range, or contain any writer's table position are ignored.
-                if (region.GetLastColumn() < outer.GetFirstColumn() || !(region.IsAfter(outer)) || region.IsBefore(range) || !positions.TrueForAll(t => !region.ContainsPosition(t)))
+                if (region.GetLastRow() < outer.GetFirstRow() || !(region.IsAfter(outer)) || region.IsBefore(range) || !positions.TrueForAll(t => !region.ContainsPosition(t)))
                 {
                     continue;
                 }
                 // Regions at least as wide as the range that straddle its first or last column are
                 // stretched down to the row after the current one instead of being returned.
-                if (region.RowCount() >= range.RowCount() && ((region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetFirstColumn()) || (region.GetFirstColumn() <= range.GetLastColumn() && region.GetLastColumn() >= range.GetLastColumn())))
+                if (region.RowCount() >= range.RowCount() && ((region.GetLastRow() >= range.GetFirstRow() && region.GetFirstRow() <= range.GetFirstRow()) || (region.GetFirstRow() <= range.GetLastRow() && region.GetLastRow() >= range.GetLastRow())))
                 {
                     entry.Region.ExtendToLastRow(nextRow);
                     entry.Refresh();
@@ -394,7 +394,7 @@ namespace Templating
                 }
                 // Narrower regions lying fully inside the outer column span are returned for the
                 // caller to process.
-                if (region.GetFirstColumn() >= outer.GetFirstColumn() && region.GetLastColumn() <= outer.GetLastColumn() && region.RowCount() < outer.RowCount())
+                if (region.GetFirstRow() >= outer.GetFirstRow() && region.GetLastRow() <= outer.GetLastRow() && region.RowCount() < outer.RowCount())
                 {
                     result.Add(entry);
                 }

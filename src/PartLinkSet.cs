@@ -461,7 +461,7 @@ namespace Templating
 		/// </summary>
 		private static int CompareByPosition(PartLinkSet a, PartLinkSet c)
 		{
-			return a.Relations.GetFirstColumn() - c.Relations.GetFirstColumn();
+			return a.Relations.GetFirstRow() - c.Relations.GetFirstRow();
 		}
 
 		public static PartLinkSet Create(RelationshipCache cache, RelationshipCache.Relationship relationship, System.IO.Packaging.PackagePart linkPart, System.IO.Packaging.PackagePart targetPart, System.Text.StringBuilder sharedBuilder, System.Threading.CancellationToken token)

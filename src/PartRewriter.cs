@@ -273,13 +273,13 @@ namespace Templating
             /// </summary>
             public RangeReference GetImage()
             {
-                if (this.range.GetFirstColumn() != this.Position.Row)
+                if (this.range.GetFirstRow() != this.Position.Row)
                 {
-                    this.range.ExtendDown(this.Position.Row - this.range.GetFirstColumn());
+                    this.range.ExtendDown(this.Position.Row - this.range.GetFirstRow());
                 }
-                if (this.range.GetFirstRow() != this.Position.Column)
+                if (this.range.GetFirstColumn() != this.Position.Column)
                 {
-                    this.range.MoveBy(this.Position.Column - this.range.GetFirstRow());
+                    this.range.MoveBy(this.Position.Column - this.range.GetFirstColumn());
                 }
                 return this.range;
             }

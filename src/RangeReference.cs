@@ -56,14 +56,14 @@ internal sealed partial class RangeReference
 		this.startCell = value;
 	}
 
-	public int GetFirstColumn()
+	public int GetFirstRow()
 	{
-		return this.firstColumn;
+		return this.firstRow;
 	}
 
-	private void SetFirstColumn(int value)
+	private void SetFirstRow(int value)
 	{
-		this.firstColumn = value;
+		this.firstRow = value;
 	}
 
 	public string GetEndCell()
@@ -76,26 +76,6 @@ internal sealed partial class RangeReference
 		this.endCell = value;
 	}
 
-	public int GetLastColumn()
-	{
-		return this.lastColumn;
-	}
-
-	private void SetLastColumn(int value)
-	{
-		this.lastColumn = value;
-	}
-
-	public int GetFirstRow()
-	{
-		return this.firstRow;
-	}
-
-	private void SetFirstRow(int value)
-	{
-		this.firstRow = value;
-	}
-
 	public int GetLastRow()
 	{
 		return this.lastRow;
@@ -106,21 +86,41 @@ internal sealed partial class RangeReference
 		this.lastRow = value;
 	}
 
+	public int GetFirstColumn()
+	{
+		return this.firstColumn;
+	}
+
+	private void SetFirstColumn(int value)
+	{
+		this.firstColumn = value;
+	}
+
+	public int GetLastColumn()
+	{
+		return this.lastColumn;
+	}
+
+	private void SetLastColumn(int value)
+	{
+		this.lastColumn = value;
+	}
+
 	public int ColumnSpan()
 	{
-		return this.GetLastRow() - this.GetFirstRow() + 1;
+		return this.GetLastColumn() - this.GetFirstColumn() + 1;
 	}
 
 	public int RowCount()
 	{
-		return this.GetLastColumn() - this.GetFirstColumn() + 1;
+		return this.GetLastRow() - this.GetFirstRow() + 1;
 	}
 
 	/// <summary>
 	/// Builds a plain range with every anchor flag false.
 	/// </summary>
-	public RangeReference(PackagePart sheetPart, string startCell, int firstColumn, string endCell, int lastColumn)
-		: this(sheetPart, false, false, false, false, startCell, firstColumn, false, false, endCell, lastColumn)
+	public RangeReference(PackagePart sheetPart, string startCell, int firstRow, string endCell, int lastRow)
+		: this(sheetPart, false, false, false, false, startCell, firstRow, false, false, endCell, lastRow)
 	{
 	}
 
@@ -133,7 +133,7 @@ internal sealed partial class RangeReference
 	{
 	}
 
-	public RangeReference(PackagePart sheetPart, bool isStartAnchored, bool isStartColumnAnchored, bool isEndPartial, bool isEndAnchored, string startCell, int firstColumn, bool isEndColumnAnchored, bool isStartRowAnchored, string endCell, int lastColumn)
+	public RangeReference(PackagePart sheetPart, bool isStartAnchored, bool isStartColumnAnchored, bool isEndPartial, bool isEndAnchored, string startCell, int firstRow, bool isEndColumnAnchored, bool isStartRowAnchored, string endCell, int lastRow)
 	{
 		this.SheetPart = sheetPart;
 		this.IsStartAnchored = isStartAnchored;
@@ -141,19 +141,19 @@ internal sealed partial class RangeReference
 		this.IsEndPartial = isEndPartial;
 		this.IsEndAnchored = isEndAnchored;
 		this.SetStartCell(startCell);
-		// The int passed as firstColumn is the number written after the letters of startCell, as
+		// The int passed as firstRow is the number written after the letters of startCell, as
 		// AppendTo shows. When IsStartAnchored is set, that number is ignored and the span is
 		// fixed at 0..1048576.
-		this.SetFirstColumn(isStartAnchored ? 0 : firstColumn);
+		this.SetFirstRow(isStartAnchored ? 0 : firstRow);
 		this.IsEndColumnAnchored = isEndColumnAnchored;
 		this.IsStartRowAnchored = isStartRowAnchored;
 		this.SetEndCell(endCell);
-		this.SetLastColumn((isStartAnchored ? 1048576 : lastColumn));
-		// The firstRow/lastRow pair holds the zero-based letter index of the start and end cells.
+		this.SetLastRow((isStartAnchored ? 1048576 : lastRow));
+		// The firstColumn/lastColumn pair holds the zero-based letter index of the start and end cells.
 		// When IsStartColumnAnchored is set, it spans every name in the table, 0..18277, whatever
 		// the cells say.
-		this.SetFirstRow((isStartColumnAnchored ? 0 : RangeReference.ColumnIndex(this.GetStartCell())));
-		this.SetLastRow((isStartColumnAnchored ? (RangeReference.columnCount - 1) : RangeReference.ColumnIndex(this.GetEndCell())));
+		this.SetFirstColumn((isStartColumnAnchored ? 0 : RangeReference.ColumnIndex(this.GetStartCell())));
+		this.SetLastColumn((isStartColumnAnchored ? (RangeReference.columnCount - 1) : RangeReference.ColumnIndex(this.GetEndCell())));
 	}
 
 	/// <summary>
@@ -162,7 +162,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public override int GetHashCode()
 	{
-		return this.GetFirstRow() ^ this.GetLastRow() ^ this.GetFirstColumn() ^ this.GetLastColumn();
+		return this.GetFirstColumn() ^ this.GetLastColumn() ^ this.GetFirstRow() ^ this.GetLastRow();
 	}
 
 	public override bool Equals(object obj)
@@ -180,7 +180,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public RangeReference ShiftRows(int offset)
 	{
-		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, this.GetStartCell(), this.GetFirstColumn() + offset, this.IsEndColumnAnchored, this.IsStartRowAnchored, this.GetEndCell(), this.GetLastColumn() + offset);
+		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, this.GetStartCell(), this.GetFirstRow() + offset, this.IsEndColumnAnchored, this.IsStartRowAnchored, this.GetEndCell(), this.GetLastRow() + offset);
 	}
 
 	/// <summary>
@@ -189,7 +189,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public RangeReference ShiftColumns(int offset)
 	{
-		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, RangeReference.ColumnNameAt(this.GetFirstRow() + offset), this.GetFirstColumn(), this.IsEndColumnAnchored, this.IsStartRowAnchored, RangeReference.ColumnNameAt(this.GetLastRow() + offset), this.GetLastColumn());
+		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, RangeReference.ColumnNameAt(this.GetFirstColumn() + offset), this.GetFirstRow(), this.IsEndColumnAnchored, this.IsStartRowAnchored, RangeReference.ColumnNameAt(this.GetLastColumn() + offset), this.GetLastRow());
 	}
 
 	/// <summary>
@@ -287,34 +287,34 @@ internal sealed partial class RangeReference
 	internal static RangeReference Union(List<RangeReference> references, bool includeStartAnchored, bool includeColumnAnchored)
 	{
 		RangeReference first = references[0];
-		int minRow = first.GetFirstRow();
 		int minColumn = first.GetFirstColumn();
-		int maxRow = minRow;
+		int minRow = first.GetFirstRow();
 		int maxColumn = minColumn;
+		int maxRow = minRow;
 		foreach (RangeReference reference in references)
 		{
-			int firstRow = reference.GetFirstRow();
-			if (firstRow < minRow)
-			{
-				minRow = firstRow;
-			}
 			int firstColumn = reference.GetFirstColumn();
 			if (firstColumn < minColumn)
 			{
 				minColumn = firstColumn;
 			}
-			int lastRow = reference.GetLastRow();
-			if (lastRow > maxRow && (includeColumnAnchored || !reference.IsStartColumnAnchored))
+			int firstRow = reference.GetFirstRow();
+			if (firstRow < minRow)
 			{
-				maxRow = lastRow;
+				minRow = firstRow;
 			}
 			int lastColumn = reference.GetLastColumn();
-			if (lastColumn > maxColumn && (includeStartAnchored || !reference.IsStartAnchored))
+			if (lastColumn > maxColumn && (includeColumnAnchored || !reference.IsStartColumnAnchored))
 			{
 				maxColumn = lastColumn;
 			}
+			int lastRow = reference.GetLastRow();
+			if (lastRow > maxRow && (includeStartAnchored || !reference.IsStartAnchored))
+			{
+				maxRow = lastRow;
+			}
 		}
-		return new RangeReference(first.SheetPart, false, false, false, false, RangeReference.ColumnNameAt(minRow), minColumn, false, false, RangeReference.ColumnNameAt(maxRow), maxColumn);
+		return new RangeReference(first.SheetPart, false, false, false, false, RangeReference.ColumnNameAt(minColumn), minRow, false, false, RangeReference.ColumnNameAt(maxColumn), maxRow);
 	}
 
 	/// <summary>
@@ -331,10 +331,10 @@ internal sealed partial class RangeReference
 		references.Add(this);
 		// The letter span runs over all ranges and is then widened by the index. The numeric span
 		// stays that of this range.
-		int column = references.Min((RangeReference r) => r.GetFirstRow());
-		int endColumn = references.Max((RangeReference r) => r.GetLastRow());
-		index.GetExtentRange(part, this.GetLastColumn(), ref column, ref endColumn);
-		return new RangeReference(part, RangeReference.ColumnNameAt(column), this.GetFirstColumn(), RangeReference.ColumnNameAt(endColumn), this.GetLastColumn());
+		int column = references.Min((RangeReference r) => r.GetFirstColumn());
+		int endColumn = references.Max((RangeReference r) => r.GetLastColumn());
+		index.GetExtentRange(part, this.GetLastRow(), ref column, ref endColumn);
+		return new RangeReference(part, RangeReference.ColumnNameAt(column), this.GetFirstRow(), RangeReference.ColumnNameAt(endColumn), this.GetLastRow());
 	}
 
 	// @sb     String builder, accumulates formula as it is being constructed.
@@ -354,24 +354,24 @@ internal sealed partial class RangeReference
 		builder.Append(this.GetStartCell());
 		// A single cell whose start and end flags match is written once, as in B$3, instead of
 		// B$3:B$3.
-		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored && !this.IsStartColumnAnchored)
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored && !this.IsStartColumnAnchored)
 		{
 			if (this.IsEndAnchored)
 			{
 				builder.Append('$');
 			}
 			// The offset applies only to numbers without '$'. For B3 with offset 2 this writes B5.
-			builder.Append(this.IsEndAnchored ? this.GetFirstColumn() : this.GetFirstColumn() + offset);
+			builder.Append(this.IsEndAnchored ? this.GetFirstRow() : this.GetFirstRow() + offset);
 			return;
 		}
 		if (this.IsEndAnchored)
 		{
 			builder.Append('$');
-			builder.Append(this.GetFirstColumn());
+			builder.Append(this.GetFirstRow());
 		}
 		else
 		{
-			builder.Append(this.GetFirstColumn() + offset);
+			builder.Append(this.GetFirstRow() + offset);
 		}
 		builder.Append(':');
 		if (this.IsEndColumnAnchored)
@@ -382,11 +382,11 @@ internal sealed partial class RangeReference
 		if (this.IsStartRowAnchored)
 		{
 			builder.Append('$');
-			builder.Append(this.GetLastColumn());
+			builder.Append(this.GetLastRow());
 		}
 		else
 		{
-			builder.Append(this.GetLastColumn() + offset);
+			builder.Append(this.GetLastRow() + offset);
 		}
 	}
 
@@ -405,7 +405,7 @@ internal sealed partial class RangeReference
 		{
 			builder.Append('$');
 		}
-		builder.Append(RangeReference.ColumnNameAt(this.GetFirstRow() + offset));
+		builder.Append(RangeReference.ColumnNameAt(this.GetFirstColumn() + offset));
 		if (this.IsStartAnchored)
 		{
 			builder.Append(':');
@@ -413,15 +413,15 @@ internal sealed partial class RangeReference
 			{
 				builder.Append('$');
 			}
-			builder.Append(RangeReference.ColumnNameAt(this.GetLastRow() + offset));
+			builder.Append(RangeReference.ColumnNameAt(this.GetLastColumn() + offset));
 			return;
 		}
 		if (this.IsEndAnchored)
 		{
 			builder.Append('$');
 		}
-		builder.Append(this.GetFirstColumn());
-		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
+		builder.Append(this.GetFirstRow());
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
 		{
 			return;
 		}
@@ -430,12 +430,12 @@ internal sealed partial class RangeReference
 		{
 			builder.Append('$');
 		}
-		builder.Append(RangeReference.ColumnNameAt(this.GetLastRow() + offset));
+		builder.Append(RangeReference.ColumnNameAt(this.GetLastColumn() + offset));
 		if (this.IsStartRowAnchored)
 		{
 			builder.Append('$');
 		}
-		builder.Append(this.GetLastColumn());
+		builder.Append(this.GetLastRow());
 	}
 
 	/// <summary>
@@ -465,13 +465,13 @@ internal sealed partial class RangeReference
 			{
 				builder.Append('$');
 			}
-			builder.Append(this.GetFirstColumn());
+			builder.Append(this.GetFirstRow());
 			builder.Append(':');
 			if (this.IsStartRowAnchored)
 			{
 				builder.Append('$');
 			}
-			builder.Append(this.GetLastColumn());
+			builder.Append(this.GetLastRow());
 			return;
 		}
 		if (this.IsEndPartial)
@@ -483,10 +483,10 @@ internal sealed partial class RangeReference
 		{
 			builder.Append('$');
 		}
-		builder.Append(this.GetFirstColumn());
+		builder.Append(this.GetFirstRow());
 		// Same single-cell rule as in AppendReference. A range that differs only in its '$' flags
 		// is still written as start:end.
-		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
 		{
 			return;
 		}
@@ -500,7 +500,7 @@ internal sealed partial class RangeReference
 		{
 			builder.Append('$');
 		}
-		builder.Append(this.GetLastColumn());
+		builder.Append(this.GetLastRow());
 	}
 
 	// Returns the sheet name as it would appear in a formula, quoted when needed.
@@ -554,15 +554,15 @@ internal sealed partial class RangeReference
 		}
 		if (this.IsStartColumnAnchored)
 		{
-			builder.Append(this.GetFirstColumn()).Append(StringTable.jbq(38934)).Append(this.GetLastColumn());
+			builder.Append(this.GetFirstRow()).Append(StringTable.jbq(38934)).Append(this.GetLastRow());
 			return;
 		}
-		builder.Append(this.GetStartCell()).Append('$').Append(this.GetFirstColumn());
-		if (this.GetFirstRow() == this.GetLastRow() && this.GetFirstColumn() == this.GetLastColumn())
+		builder.Append(this.GetStartCell()).Append('$').Append(this.GetFirstRow());
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow())
 		{
 			return;
 		}
-		builder.Append(StringTable.jbq(38934)).Append(this.GetEndCell()).Append('$').Append(this.GetLastColumn());
+		builder.Append(StringTable.jbq(38934)).Append(this.GetEndCell()).Append('$').Append(this.GetLastRow());
 	}
 
 	/// <summary>
@@ -575,10 +575,10 @@ internal sealed partial class RangeReference
 		{
 			return;
 		}
-		this.SetLastColumn(this.GetLastColumn() + (count - 1));
-		if (this.GetLastColumn() > 1048576)
+		this.SetLastRow(this.GetLastRow() + (count - 1));
+		if (this.GetLastRow() > 1048576)
 		{
-			this.SetLastColumn(1048576);
+			this.SetLastRow(1048576);
 		}
 	}
 
@@ -590,22 +590,22 @@ internal sealed partial class RangeReference
 	{
 		if (!this.IsStartAnchored)
 		{
-			this.SetLastColumn(this.GetLastColumn() + rows);
-			if (this.GetLastColumn() > 1048576)
+			this.SetLastRow(this.GetLastRow() + rows);
+			if (this.GetLastRow() > 1048576)
 			{
-				this.SetLastColumn(1048576);
+				this.SetLastRow(1048576);
 			}
 		}
 		if (this.IsStartColumnAnchored)
 		{
 			return;
 		}
-		this.SetLastRow(this.GetLastRow() + columns);
-		if (this.GetLastRow() >= RangeReference.columnCount)
+		this.SetLastColumn(this.GetLastColumn() + columns);
+		if (this.GetLastColumn() >= RangeReference.columnCount)
 		{
-			this.SetLastRow(RangeReference.columnCount - 1);
+			this.SetLastColumn(RangeReference.columnCount - 1);
 		}
-		this.SetEndCell(RangeReference.ColumnNameAt(this.GetLastRow()));
+		this.SetEndCell(RangeReference.ColumnNameAt(this.GetLastColumn()));
 	}
 
 	/// <summary>
@@ -618,15 +618,15 @@ internal sealed partial class RangeReference
 		{
 			return;
 		}
-		this.SetFirstColumn(this.GetFirstColumn() + offset);
-		if (this.GetFirstColumn() > 1048576)
+		this.SetFirstRow(this.GetFirstRow() + offset);
+		if (this.GetFirstRow() > 1048576)
 		{
-			this.SetFirstColumn(1048576);
+			this.SetFirstRow(1048576);
 		}
-		this.SetLastColumn(this.GetLastColumn() + offset);
-		if (this.GetLastColumn() > 1048576)
+		this.SetLastRow(this.GetLastRow() + offset);
+		if (this.GetLastRow() > 1048576)
 		{
-			this.SetLastColumn(1048576);
+			this.SetLastRow(1048576);
 		}
 	}
 
@@ -640,14 +640,14 @@ internal sealed partial class RangeReference
 		{
 			return;
 		}
-		this.SetFirstRow(this.GetFirstRow() + offset);
-		this.SetLastRow(this.GetLastRow() + offset);
-		if (this.GetLastRow() >= RangeReference.columnCount)
+		this.SetFirstColumn(this.GetFirstColumn() + offset);
+		this.SetLastColumn(this.GetLastColumn() + offset);
+		if (this.GetLastColumn() >= RangeReference.columnCount)
 		{
-			this.SetLastRow(RangeReference.columnCount - 1);
+			this.SetLastColumn(RangeReference.columnCount - 1);
 		}
-		this.SetStartCell(RangeReference.ColumnNameAt(this.GetFirstRow()));
-		this.SetEndCell(RangeReference.ColumnNameAt(this.GetLastRow()));
+		this.SetStartCell(RangeReference.ColumnNameAt(this.GetFirstColumn()));
+		this.SetEndCell(RangeReference.ColumnNameAt(this.GetLastColumn()));
 	}
 
 	/// <summary>
@@ -656,47 +656,47 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public bool ContainsCell(RangeReference.CellPart cell)
 	{
-		if (cell.Row >= this.GetFirstColumn())
+		if (cell.Row >= this.GetFirstRow())
 		{
-			return (cell.Row <= this.GetLastColumn()) && (cell.Column >= this.GetFirstRow()) && (cell.Column <= this.GetLastRow());
+			return (cell.Row <= this.GetLastRow()) && (cell.Column >= this.GetFirstColumn()) && (cell.Column <= this.GetLastColumn());
 		}
 		return false;
 	}
 
 	public bool ContainsPosition(RangeReference.CellPosition position)
 	{
-		if (position.Row >= this.GetFirstColumn())
+		if (position.Row >= this.GetFirstRow())
 		{
-			return (position.Row <= this.GetLastColumn()) && (position.Column >= this.GetFirstRow()) && (position.Column <= this.GetLastRow());
+			return (position.Row <= this.GetLastRow()) && (position.Column >= this.GetFirstColumn()) && (position.Column <= this.GetLastColumn());
 		}
 		return false;
 	}
 
 	internal bool ContainsRecord(PartBuilder.SegmentEntry entry)
 	{
-		return (entry.GetPosition() >= this.GetFirstColumn()) && (entry.GetPosition() <= this.GetLastColumn()) && (entry.Start >= this.GetFirstRow()) && (entry.Start <= this.GetLastRow());
+		return (entry.GetPosition() >= this.GetFirstRow()) && (entry.GetPosition() <= this.GetLastRow()) && (entry.Start >= this.GetFirstColumn()) && (entry.Start <= this.GetLastColumn());
 	}
 
 	public bool IsBefore(RangeReference other)
 	{
 		// Sheets are compared by reference identity, not by name. The result is true only when
 		// this range lies inside other on every bound.
-		if ((object)this.SheetPart != other.SheetPart || this.GetLastColumn() > other.GetLastColumn() || this.GetFirstColumn() < other.GetFirstColumn() || this.GetFirstRow() < other.GetFirstRow())
+		if ((object)this.SheetPart != other.SheetPart || this.GetLastRow() > other.GetLastRow() || this.GetFirstRow() < other.GetFirstRow() || this.GetFirstColumn() < other.GetFirstColumn())
 		{
 			return false;
 		}
-		return this.GetLastRow() <= other.GetLastRow();
+		return this.GetLastColumn() <= other.GetLastColumn();
 	}
 
 	public bool IsAfter(RangeReference other)
 	{
-		if ((object)this.SheetPart != other.SheetPart || this.GetLastColumn() < other.GetFirstColumn())
+		if ((object)this.SheetPart != other.SheetPart || this.GetLastRow() < other.GetFirstRow())
 		{
 			return false;
 		}
-		if (this.GetFirstColumn() <= other.GetLastColumn() && this.GetFirstRow() <= other.GetLastRow())
+		if (this.GetFirstRow() <= other.GetLastRow() && this.GetFirstColumn() <= other.GetLastColumn())
 		{
-			return this.GetLastRow() >= other.GetFirstRow();
+			return this.GetLastColumn() >= other.GetFirstColumn();
 		}
 		return false;
 	}
@@ -705,7 +705,7 @@ internal sealed partial class RangeReference
 	{
 		if ((object)this.SheetPart == other.SheetPart)
 		{
-			return (other.GetFirstColumn() <= this.GetLastColumn()) && (this.GetFirstColumn() <= other.GetLastColumn());
+			return (other.GetFirstRow() <= this.GetLastRow()) && (this.GetFirstRow() <= other.GetLastRow());
 		}
 		return false;
 	}
@@ -714,7 +714,7 @@ internal sealed partial class RangeReference
 	{
 		if ((object)this.SheetPart == other.SheetPart)
 		{
-			return (this.GetFirstColumn() > other.GetLastColumn()) && (this.GetFirstRow() <= other.GetLastRow()) && (this.GetLastRow() >= other.GetFirstRow());
+			return (this.GetFirstRow() > other.GetLastRow()) && (this.GetFirstColumn() <= other.GetLastColumn()) && (this.GetLastColumn() >= other.GetFirstColumn());
 		}
 		return false;
 	}
@@ -723,14 +723,14 @@ internal sealed partial class RangeReference
 	{
 		if ((object)this.SheetPart == other.SheetPart)
 		{
-			return (this.GetFirstRow() > other.GetLastRow()) && (this.GetFirstColumn() <= other.GetLastColumn()) && (this.GetLastColumn() >= other.GetFirstColumn());
+			return (this.GetFirstColumn() > other.GetLastColumn()) && (this.GetFirstRow() <= other.GetLastRow()) && (this.GetLastRow() >= other.GetFirstRow());
 		}
 		return false;
 	}
 
 	public bool IsSameRange(RangeReference other)
 	{
-		return ((object)this.SheetPart == other.SheetPart) && (this.IsStartAnchored == other.IsStartAnchored) && (this.IsStartColumnAnchored == other.IsStartColumnAnchored) && (this.GetFirstColumn() == other.GetFirstColumn()) && (this.GetLastColumn() == other.GetLastColumn()) && (this.GetFirstRow() == other.GetFirstRow()) && (this.GetLastRow() == other.GetLastRow());
+		return ((object)this.SheetPart == other.SheetPart) && (this.IsStartAnchored == other.IsStartAnchored) && (this.IsStartColumnAnchored == other.IsStartColumnAnchored) && (this.GetFirstRow() == other.GetFirstRow()) && (this.GetLastRow() == other.GetLastRow()) && (this.GetFirstColumn() == other.GetFirstColumn()) && (this.GetLastColumn() == other.GetLastColumn());
 	}
 
 	/// <summary>
@@ -744,7 +744,7 @@ internal sealed partial class RangeReference
 			string[] array = new string[this.ColumnSpan()];
 			for (int i = 0; i < array.Length; i++)
 			{
-				array[i] = RangeReference.ColumnNameAt(this.GetFirstRow() + i);
+				array[i] = RangeReference.ColumnNameAt(this.GetFirstColumn() + i);
 			}
 			return array;
 		}
@@ -893,15 +893,15 @@ internal sealed partial class RangeReference
 
 	private string startCell;
 
-	private int firstColumn;
+	private int firstRow;
 
 	private string endCell;
 
-	private int lastColumn;
-
-	private int firstRow;
-
 	private int lastRow;
+
+	private int firstColumn;
+
+	private int lastColumn;
 
 	// Utility structure for parsing references.
 	public struct CellPart
@@ -1041,15 +1041,15 @@ internal sealed partial class RangeReference
 
 		public bool Intersects(RangeReference range)
 		{
-			if (this.Column < range.GetFirstRow() || this.Column > range.GetLastRow())
+			if (this.Column < range.GetFirstColumn() || this.Column > range.GetLastColumn())
 			{
 				return false;
 			}
-			if (this.Row < range.GetFirstColumn())
+			if (this.Row < range.GetFirstRow())
 			{
 				return false;
 			}
-			return this.Row <= range.GetLastColumn();
+			return this.Row <= range.GetLastRow();
 		}
 
 		public readonly int Column;

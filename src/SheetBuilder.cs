@@ -234,7 +234,7 @@ namespace Templating {
             var node = first;
             if (first == null) {
                 for (var k = 0; k < width; k++)
-                    cells[k] = new CellSlot(null, k + range.GetFirstColumn());
+                    cells[k] = new CellSlot(null, k + range.GetFirstRow());
             } else {
                 // Only positions up to the sheet's last node position can have a node. The search
                 // cursor advances with each hit so that later lookups start near the previous
@@ -242,13 +242,13 @@ namespace Templating {
                 var known = Math.Min(width, sheet.GetLastNode().Position);
                 var index = 0;
                 for (; index < known; index++) {
-                    var column = index + range.GetFirstColumn();
+                    var column = index + range.GetFirstRow();
                     var found = sheet.FindNodeNear(node, column);
                     node = found ?? node;
                     cells[index] = new CellSlot(found, column);
                 }
                 for (; index < width; index++)
-                    cells[index] = new CellSlot(null, index + range.GetFirstColumn());
+                    cells[index] = new CellSlot(null, index + range.GetFirstRow());
             }
             // For count == 0 one chunk describes the removed content. Otherwise the template
             // itself is the first copy, so only count - 1 chunks are made. For example, count 4
@@ -291,8 +291,8 @@ namespace Templating {
                 // range.
                 if (node != null
                     && (marked
-                        || range.GetFirstRow() == 0 && range.GetEndCell() == StringTable.jbq(13672)
-                        || cells.Take(width).All(x => x.OverlapsRows(range.GetFirstRow(), range.GetLastRow())))) {
+                        || range.GetFirstColumn() == 0 && range.GetEndCell() == StringTable.jbq(13672)
+                        || cells.Take(width).All(x => x.OverlapsRows(range.GetFirstColumn(), range.GetLastColumn())))) {
                     for (var k = 0; k < width; k++) {
                         var hidden = sheet.GetOrCreateNode(cells[k].StartRow, null);
                         hidden.Attribute24 = "1";
@@ -351,12 +351,12 @@ namespace Templating {
                     // position. When a slot is marked, the whole span between the two fixed cells
                     // is moved rather than just the bounds. The last node is read again afterwards
                     // because the insertion moved it.
-                    if (lastPosition > range.GetLastColumn()) {
+                    if (lastPosition > range.GetLastRow()) {
                         var marked = HasMarkedNodes(cells, width);
                         var target = marked
-                            ? new RangeReference(bounds.SheetPart, StringTable.jbq(13946), bounds.GetFirstColumn(), StringTable.jbq(13672), bounds.GetLastColumn())
+                            ? new RangeReference(bounds.SheetPart, StringTable.jbq(13946), bounds.GetFirstRow(), StringTable.jbq(13672), bounds.GetLastRow())
                             : bounds;
-                        InsertRows(sheetPart, target, hyperlinks, images, first, shift, range.GetLastColumn() + 1);
+                        InsertRows(sheetPart, target, hyperlinks, images, first, shift, range.GetLastRow() + 1);
                         var newLast = sheet.GetLastNode();
                         lastPosition = newLast.Position;
                         last = newLast;
@@ -391,8 +391,8 @@ namespace Templating {
                     && lastPosition == node.Position
                     && !partIndex.HasEntries(sheetPart)
                     && position == last.Entries[0].GetPosition()
-                    && range.GetFirstRow() == last.Entries[0].Start
-                    && range.GetLastRow() == last.Entries.Last().Start;
+                    && range.GetFirstColumn() == last.Entries[0].Start
+                    && range.GetLastColumn() == last.Entries.Last().Start;
                 if (singleColumn) {
                     var source = cells[0].Node;
                     while (++copyIndex < count) {
@@ -557,7 +557,7 @@ namespace Templating {
             var area = RangeReference.Parse(writer.Package, location + StringTable.jbq(32) + firstColumn + (entry.GetPosition() + rows - 1));
             // When the writer reports a span over the target, area is extended from the sheet's
             // last position plus rows instead.
-            if (writer.TryGetSpan(target.GetFirstRow(), target.GetLastRow())) {
+            if (writer.TryGetSpan(target.GetFirstColumn(), target.GetLastColumn())) {
                 var lastPosition = sheet.GetLastNode().Position;
                 area = RangeReference.Parse(writer.Package, firstColumn + StringTable.jbq(14048) + firstColumn + (lastPosition + rows));
             }
@@ -573,13 +573,13 @@ namespace Templating {
             var inserted = rows - (headers != null ? 0 : 1);
             var node = entry.GetOwnerNode();
             if (rows > 0 && inserted > 0 && !keepText)
-                InsertRows(writer.Package, target, hyperlinks, images, node, inserted, target.GetLastColumn() + 1);
+                InsertRows(writer.Package, target, hyperlinks, images, node, inserted, target.GetLastRow() + 1);
             if (columns > 1)
                 InsertColumns(sheet, area, hyperlinks, images, columns);
             // Without a table object, the written region is registered as a new fragment under a
             // freshly reserved name.
             if (table == null) {
-                var region = new RangeReference(writer.Package, target.GetStartCell(), target.GetFirstColumn(), target.GetEndCell(), area.GetLastColumn());
+                var region = new RangeReference(writer.Package, target.GetStartCell(), target.GetFirstRow(), target.GetEndCell(), area.GetLastRow());
                 indexer.AddFragment(XmlFragment.Create(region, indexer.IdGenerator.ReservePartName(), buffer));
             }
             if (table != null) {
@@ -622,13 +622,13 @@ namespace Templating {
                     if (headerNode == null || headerNode.Position != headerRow)
                         headerNode = sheet.GetOrCreateNode(headerRow, null);
                     for (var k = 0; k < columns; k++) {
-                        var cell = headerNode.GetOrAddEntry(k + target.GetFirstRow());
+                        var cell = headerNode.GetOrAddEntry(k + target.GetFirstColumn());
                         setter(cell, headers[k]);
                     }
                 }
             } else if (headers != null) {
                 for (var k = 0; k < columns; k++) {
-                    var cell = node.GetOrAddEntry(k + target.GetFirstRow());
+                    var cell = node.GetOrAddEntry(k + target.GetFirstColumn());
                     setter(cell, headers[k]);
                 }
                 // Without a table object, headers occupy the entry's row, so data starts one row
@@ -639,7 +639,7 @@ namespace Templating {
             // placeholders are cleared.
             if (rows == 0) {
                 for (var k = 0; k < columns; k++) {
-                    var cell = node.GetOrAddEntry(k + target.GetFirstRow());
+                    var cell = node.GetOrAddEntry(k + target.GetFirstColumn());
                     setter(cell, string.Empty);
                 }
             } else {
@@ -670,7 +670,7 @@ namespace Templating {
                                 if (gap != null)
                                     gap.Refresh();
                                 gap = null;
-                                var cell = node.GetOrAddEntry(column + target.GetFirstRow());
+                                var cell = node.GetOrAddEntry(column + target.GetFirstColumn());
                                 setter(cell, value);
                                 if (text != null)
                                     cell.Text = text;
@@ -690,7 +690,7 @@ namespace Templating {
                                 cancellationToken.ThrowIfCancellationRequested();
                                 counter = 0;
                             }
-                            var cell = node.GetOrAddEntry(column + target.GetFirstRow());
+                            var cell = node.GetOrAddEntry(column + target.GetFirstColumn());
                             setter(cell, reader(rowIndex, column));
                             if (text != null)
                                 cell.Text = text;
@@ -776,7 +776,7 @@ namespace Templating {
                 // fragments at or beyond the anchor are not collected for separate resolution.
                 if (fragment.Target.OverlapsRows(range) && !fragment.Target.IsStartAnchored) {
                     if (fragment.Target.IsStartColumnAnchored) {
-                        if (anchor == null || anchor.Target.GetFirstColumn() > fragment.Target.GetFirstColumn())
+                        if (anchor == null || anchor.Target.GetFirstRow() > fragment.Target.GetFirstRow())
                             anchor = fragment;
                     }
                     touchedFragments.Add(fragment);
@@ -789,14 +789,14 @@ namespace Templating {
                 // independent copies and not the live objects.
                 text.Length = 0;
                 link.Relations.AppendTo(text);
-                if (anchor == null || link.Relations.GetFirstColumn() < anchor.Target.GetFirstColumn())
+                if (anchor == null || link.Relations.GetFirstRow() < anchor.Target.GetFirstRow())
                     ranges.Add(RangeReference.Parse(link.Relations.SheetPart, text.ToString()));
             }
             foreach (var fragment in touchedFragments) {
                 var target = fragment.Target;
                 text.Length = 0;
                 target.AppendTo(text);
-                if (!target.IsStartColumnAnchored && (anchor == null || target.GetFirstColumn() < anchor.Target.GetFirstColumn()) || ReferenceEquals(fragment, anchor))
+                if (!target.IsStartColumnAnchored && (anchor == null || target.GetFirstRow() < anchor.Target.GetFirstRow()) || ReferenceEquals(fragment, anchor))
                     ranges.Add(RangeReference.Parse(target.SheetPart, text.ToString()));
             }
             updatedFields.Clear();
@@ -822,9 +822,9 @@ namespace Templating {
                 mergedRanges.Clear();
                 // Sorting by first column and then by span puts overlapping ranges next to each
                 // other. The scan below can then union every neighbour that overlaps.
-                ranges.Sort((left, right) => left.GetFirstColumn() == right.GetFirstColumn()
+                ranges.Sort((left, right) => left.GetFirstRow() == right.GetFirstRow()
                     ? left.RowCount() - right.RowCount()
-                    : left.GetFirstColumn() - right.GetFirstColumn());
+                    : left.GetFirstRow() - right.GetFirstRow());
                 for (var i = 0; i < ranges.Count; i++) {
                     var current = ranges[i];
                     var before = i - 1;
@@ -838,12 +838,12 @@ namespace Templating {
                         : RangeReference.Union(ranges.GetRange(before + 1, after - before - 1), true, true);
                     // Only unions that extend beyond the inserted range need their own resolution.
                     // seenRanges skips a union already produced from a neighbour.
-                    if (merged.GetFirstRow() < range.GetFirstRow() || merged.GetLastRow() > range.GetLastRow()) {
+                    if (merged.GetFirstColumn() < range.GetFirstColumn() || merged.GetLastColumn() > range.GetLastColumn()) {
                         if (seenRanges.Add(merged)) {
-                            var top = Math.Min(merged.GetFirstRow(), range.GetFirstRow());
-                            var bottom = Math.Max(merged.GetLastRow(), range.GetLastRow());
-                            if (merged.GetFirstRow() != top && top != -1 || merged.GetLastRow() != bottom && bottom != -1)
-                                mergedRanges.Add(new RangeReference(merged.SheetPart, RangeReference.ColumnNameAt(top), merged.GetFirstColumn(), RangeReference.ColumnNameAt(bottom), merged.GetLastColumn()));
+                            var top = Math.Min(merged.GetFirstColumn(), range.GetFirstColumn());
+                            var bottom = Math.Max(merged.GetLastColumn(), range.GetLastColumn());
+                            if (merged.GetFirstColumn() != top && top != -1 || merged.GetLastColumn() != bottom && bottom != -1)
+                                mergedRanges.Add(new RangeReference(merged.SheetPart, RangeReference.ColumnNameAt(top), merged.GetFirstRow(), RangeReference.ColumnNameAt(bottom), merged.GetLastRow()));
                             else
                                 mergedRanges.Add(merged);
                         }
@@ -853,10 +853,10 @@ namespace Templating {
                 // earlier blocks are touched. After each block, end moves to just before it.
                 for (var i = mergedRanges.Count - 1; i >= 0; i--) {
                     var merged = mergedRanges[i];
-                    ResolveRange(merged, node, merged.GetFirstColumn(), end, count);
+                    ResolveRange(merged, node, merged.GetFirstRow(), end, count);
                     foreach (var rewriter in rewriters)
-                        rewriter.ExtendRows(part, merged, merged.GetFirstColumn(), limit, count);
-                    limit = end = merged.GetFirstColumn() - 1;
+                        rewriter.ExtendRows(part, merged, merged.GetFirstRow(), limit, count);
+                    limit = end = merged.GetFirstRow() - 1;
                 }
             }
             // The remaining area from start to end is resolved only if it is non-empty.
@@ -883,7 +883,7 @@ namespace Templating {
                 var lastPosition = sheet.GetLastNode().Position;
                 // Hiding column definitions applies only when the range starts at 1 and reaches
                 // the sheet's last node.
-                var wholeRows = range.GetFirstColumn() == 1 && !(range.GetLastColumn() < lastPosition);
+                var wholeRows = range.GetFirstRow() == 1 && !(range.GetLastRow() < lastPosition);
                 foreach (var writer in writers)
                     writer.Dispatch(string.Empty);
                 var cols = sheet.Source.Document.Root.Element(XmlNames.Columns);
@@ -897,23 +897,23 @@ namespace Templating {
                                  where min != null && max != null && (hidden == null || hidden.Value != "1")
                                  let minVal = PackageHelper.ParseDigits(min.Value)
                                  let maxVal = PackageHelper.ParseDigits(max.Value)
-                                 where range.GetLastRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
+                                 where range.GetLastColumn() + 1 >= minVal && range.GetFirstColumn() + 1 <= maxVal
                                  select new { el, minVal, maxVal }).ToList();
                     foreach (var span in spans) {
                         // A definition partly outside the range is split, so that only the part
                         // inside the range is hidden. For example, min 1 and max 10 with the range
                         // covering 3 to 5 become 1 to 2, a hidden 3 to 5, and 6 to 10.
-                        if (span.minVal < range.GetFirstRow() + 1) {
+                        if (span.minVal < range.GetFirstColumn() + 1) {
                             var before = new XElement(span.el);
-                            before.SetAttributeValue("max", range.GetFirstRow());
+                            before.SetAttributeValue("max", range.GetFirstColumn());
                             span.el.AddBeforeSelf(before);
-                            span.el.SetAttributeValue("min", range.GetFirstRow() + 1);
+                            span.el.SetAttributeValue("min", range.GetFirstColumn() + 1);
                         }
-                        if (span.maxVal > range.GetLastRow() + 1) {
+                        if (span.maxVal > range.GetLastColumn() + 1) {
                             var after = new XElement(span.el);
-                            after.SetAttributeValue("min", range.GetLastRow() + 2);
+                            after.SetAttributeValue("min", range.GetLastColumn() + 2);
                             span.el.AddAfterSelf(after);
-                            span.el.SetAttributeValue("max", range.GetLastRow() + 1);
+                            span.el.SetAttributeValue("max", range.GetLastColumn() + 1);
                         }
                         span.el.SetAttributeValue(XmlNames.XmlName25, "1");
                     }
@@ -935,7 +935,7 @@ namespace Templating {
             var matching = partIndex.FindMatchingEntries(range, sheet.Source.Document);
             var following = partIndex.FindContainedEntries(range, sheet.Source.Document)
                 .Except(matching)
-                .Where(x => x.Region.GetLastRow() > range.GetFirstRow())
+                .Where(x => x.Region.GetLastColumn() > range.GetFirstColumn())
                 .ToList();
             var innerFragments = CollectInnerFragments(writers, range);
             var hasHandler = Renderer.HasHandlerFor(sheetPart);
@@ -944,23 +944,23 @@ namespace Templating {
                 var region = entry.Region;
                 // Entries starting at or before the range are stretched by shift and their nodes
                 // are updated. Entries that start inside or after the range are moved by shift.
-                if (region.GetFirstRow() <= range.GetFirstRow()) {
+                if (region.GetFirstColumn() <= range.GetFirstColumn()) {
                     region.ResizeBy(0, shift);
-                    var current = sheet.FindNodeNear(node, region.GetFirstColumn());
+                    var current = sheet.FindNodeNear(node, region.GetFirstRow());
                     if (current != null) {
                         node = current;
                         do {
-                            current.RemoveEntryRange(region.GetFirstRow() + 1, region.GetLastRow());
+                            current.RemoveEntryRange(region.GetFirstColumn() + 1, region.GetLastColumn());
                             current = current.NextNode;
                             if (current == null)
                                 break;
-                        } while (current.Position <= region.GetLastColumn());
+                        } while (current.Position <= region.GetLastRow());
                     }
-                } else if (region.GetFirstColumn() >= range.GetFirstColumn() && region.GetFirstRow() >= range.GetFirstRow()) {
-                    var current = sheet.FindNodeNear(node, region.GetFirstColumn());
+                } else if (region.GetFirstRow() >= range.GetFirstRow() && region.GetFirstColumn() >= range.GetFirstColumn()) {
+                    var current = sheet.FindNodeNear(node, region.GetFirstRow());
                     if (current != null) {
                         node = current;
-                        current.RemoveEntryRange(region.GetFirstRow(), region.GetFirstRow());
+                        current.RemoveEntryRange(region.GetFirstColumn(), region.GetFirstColumn());
                     }
                     region.MoveBy(shift);
                 }
@@ -986,10 +986,10 @@ namespace Templating {
         /// </summary>
         RangeReference InsertColumns(PartBuilder sheet, RangeReference range, List<FieldTemplate> fields, List<ResponsiveImage> images, int count) {
             var added = count - 1;
-            var first = range.GetFirstColumn();
-            var last = range.GetLastColumn();
+            var first = range.GetFirstRow();
+            var last = range.GetLastRow();
             var end = sheet.GetLastNode().Position;
-            var wholeRows = range.GetFirstColumn() == 1 && !(range.GetLastColumn() < end);
+            var wholeRows = range.GetFirstRow() == 1 && !(range.GetLastRow() < end);
             var document = sheet.Source.Document;
             // The sheet reference is shifted before anything else, and only by columns here
             // because rows is 0.
@@ -1013,12 +1013,12 @@ namespace Templating {
                     range = new RangeReference(range.SheetPart, range.GetStartCell(), first, range.GetEndCell(), last);
                     foreach (var other in ranges) {
                         if (other.CoversColumns(range)) {
-                            first = Math.Min(other.GetFirstColumn(), first);
-                            last = Math.Max(other.GetLastColumn(), last);
+                            first = Math.Min(other.GetFirstRow(), first);
+                            last = Math.Max(other.GetLastRow(), last);
                         }
                     }
-                } while (range.GetFirstColumn() != first || range.GetLastColumn() != last);
-                wholeRows = range.GetFirstColumn() == 1 && range.GetLastColumn() == end;
+                } while (range.GetFirstRow() != first || range.GetLastRow() != last);
+                wholeRows = range.GetFirstRow() == 1 && range.GetLastRow() == end;
             }
             if (wholeRows) {
                 var cols = document.Root.Element(XmlNames.Columns);
@@ -1029,7 +1029,7 @@ namespace Templating {
                        where min != null && max != null
                        let minVal = PackageHelper.ParseDigits(min.Value)
                        let maxVal = PackageHelper.ParseDigits(max.Value)
-                       where range.GetLastRow() + 1 >= minVal && range.GetFirstRow() + 1 <= maxVal
+                       where range.GetLastColumn() + 1 >= minVal && range.GetFirstColumn() + 1 <= maxVal
                        select new { el, max, maxVal }).ToList()
                     : null;
                 if (spans != null && spans.Count > 0) {
@@ -1042,7 +1042,7 @@ namespace Templating {
                         lastSpan.max.SetValue(lastSpan.maxVal + added);
                         current = lastSpan.el.NextNode as XElement;
                     } else {
-                        var next = range.GetLastRow() + 1;
+                        var next = range.GetLastColumn() + 1;
                         current = lastSpan.el;
                         for (int times = added / range.ColumnSpan(), k = 0; k < times; k++) {
                             var width = range.ColumnSpan() * (k + 1);
@@ -1175,8 +1175,8 @@ namespace Templating {
             // repeats is the number of whole copies. For example, 8 added positions over a 4-row
             // range give 2.
             var repeats = added / range.ColumnSpan();
-            var node = sheet.FindNodeByPosition(range.GetFirstColumn());
-            while (node != null && node.Position <= range.GetLastColumn()) {
+            var node = sheet.FindNodeByPosition(range.GetFirstRow());
+            while (node != null && node.Position <= range.GetLastRow()) {
                 node.Repeat(range, repeats);
                 node = node.NextNode;
             }
@@ -1193,15 +1193,15 @@ namespace Templating {
                 if (cell.Node == null)
                     continue;
                 var node = cell.Node;
-                var entry = cell.Node.FindEntryFrom(range.GetFirstRow());
-                var lastRow = range.GetLastRow();
+                var entry = cell.Node.FindEntryFrom(range.GetFirstColumn());
+                var lastRow = range.GetLastColumn();
                 // enr returns the next entry at or after the given start. Passing Start + 1
                 // advances by at least one position, so the loop ends.
                 while (entry != null && entry.Start <= lastRow) {
                     entries.Add(entry);
                     entry = cell.Node.FindEntryFrom(entry.Start + 1);
                 }
-                node.RemoveEntryRange(range.GetFirstRow(), range.GetLastRow());
+                node.RemoveEntryRange(range.GetFirstColumn(), range.GetLastColumn());
             }
             return new SheetChunk(this, entries, false, false, range, link, EmptyLinks, EmptyFragments, fragments);
         }
@@ -1271,9 +1271,9 @@ namespace Templating {
                     return;
                 // After this, EntryIndex is the first entry for the range start and CurrentIndex
                 // the last entry that starts no later than the range end.
-                EntryIndex = Node.IndexOfEntryFrom(range.GetFirstRow());
+                EntryIndex = Node.IndexOfEntryFrom(range.GetFirstColumn());
                 CurrentIndex = EntryIndex;
-                while (CurrentIndex + 1 < Node.Entries.Count && Node.Entries[CurrentIndex + 1].Start <= range.GetLastRow())
+                while (CurrentIndex + 1 < Node.Entries.Count && Node.Entries[CurrentIndex + 1].Start <= range.GetLastColumn())
                     CurrentIndex++;
             }
 

@@ -1086,7 +1086,7 @@ StartupGuard.Prepare();
 /// </summary>
 public bool IsAboveThreshold(PartBuilder.SegmentEntry it)
 {
-return   it.Start > context.GetLastRow();
+return   it.Start > context.GetLastColumn();
 }
 
 static PartState()

@@ -115,7 +115,7 @@ namespace Templating
 			List<PartLinkSet> matchingParts = hasHeader ? sheet.GetMatchingParts() : null;
 			// The next node is read before the body runs, so the walk stops at the first node
 			// beyond the last column or when the list ends.
-			for ( PartBuilder.SegmentNode next = sheet.FindNodeByPosition( state.context.GetFirstColumn() ); next != null && next.Position <= state.context.GetLastColumn(); )
+			for ( PartBuilder.SegmentNode next = sheet.FindNodeByPosition( state.context.GetFirstRow() ); next != null && next.Position <= state.context.GetLastRow(); )
 			{
 				PartBuilder.SegmentNode node = next;
 				next = next.NextNode;
@@ -123,7 +123,7 @@ namespace Templating
 				{
 					// A result of -1 means this node has no entry at or after the first row, so
 					// the node is skipped.
-					int first = node.IndexOfEntryFrom( state.context.GetFirstRow() );
+					int first = node.IndexOfEntryFrom( state.context.GetFirstColumn() );
 					if ( first != -1 )
 					{
 						// The range runs up to the entry just before the first one that passes the
@@ -203,7 +203,7 @@ namespace Templating
 			if ( setter.table != null
 				&& setter.table.IsExternal
 				&& setter.table.MatchesAnyValue( setter.name )
-				&& setter.table.Relations.GetFirstColumn() == writer.TableNode.GetPosition() )
+				&& setter.table.Relations.GetFirstRow() == writer.TableNode.GetPosition() )
 				writer.AddChangeHandler( setter.SetNamedValue );
 			CurrentSection = writer;
 			buffer.InsertSorted( writer, MatchesPartScope );

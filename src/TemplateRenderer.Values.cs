@@ -182,7 +182,7 @@ namespace Templating {
 			RangeReference range = RangeReference.ParseQualified(info.ResolvePart, info.Source.Package, (string)GetLocation(info.Source.TableNode));
 			// A range starting in column A has no column before it to compare with, so styling
 			// stops here.
-			if (range.GetFirstRow() == 0)
+			if (range.GetFirstColumn() == 0)
 				return;
 			XDocument document = (XDocument)GetCellRange(info.Source);
 			PartIndex.IndexEntry current = (PartIndex.IndexEntry)RenderDocument(Cache, range, document);

@@ -80,7 +80,7 @@ namespace Templating {
 		}
 
 		internal XmlFragment WithOffset (int offset, string sheetName, string key) {
-			var range = new RangeReference(Target.SheetPart, Target.IsStartAnchored, Target.IsStartColumnAnchored, Target.IsEndPartial, Target.IsEndAnchored, Target.GetStartCell(), Target.GetFirstColumn() + offset, Target.IsEndColumnAnchored, Target.IsStartRowAnchored, Target.GetEndCell(), Target.GetLastColumn() + offset);
+			var range = new RangeReference(Target.SheetPart, Target.IsStartAnchored, Target.IsStartColumnAnchored, Target.IsEndPartial, Target.IsEndAnchored, Target.GetStartCell(), Target.GetFirstRow() + offset, Target.IsEndColumnAnchored, Target.IsStartRowAnchored, Target.GetEndCell(), Target.GetLastRow() + offset);
 			if (element == null) {
 				return Create(range, key, buffer);
 			}
@@ -140,7 +140,7 @@ namespace Templating {
 
 		private static int CompareByFirstColumn (XmlFragment left, XmlFragment right) {
 			// Subtraction is safe here only while column numbers stay far below int range.
-			return left.Target.GetFirstColumn() - right.Target.GetFirstColumn();
+			return left.Target.GetFirstRow() - right.Target.GetFirstRow();
 		}
 	}
 }
