@@ -209,7 +209,7 @@ namespace Templating
 
 		/// <summary>
 		/// Builds the formula text for a copy shifted by offset relative to range. References on
-		/// other sheets and start-anchored references are kept as written; only references on the
+		/// other sheets and whole-column references are kept as written; only references on the
 		/// range's sheet that lie wholly before or after it are shifted. The shared buffer is reset
 		/// first, so the returned string must be taken before any other render call on this
 		/// instance.
@@ -225,7 +225,7 @@ namespace Templating
 				reference = token.reference;
 				if ( reference != null && ( object )reference.SheetPart == ( object )sheet )
 				{
-					if ( reference.IsStartAnchored )
+					if ( reference.IsWholeColumns )
 					{
 						reference.AppendTo( builder );
 					}
@@ -233,7 +233,7 @@ namespace Templating
 					{
 						reference.AppendReference( offset, builder );
 					}
-					else if ( reference.IsEndPartial || reference.IsEndColumnAnchored )
+					else if ( reference.IsStartColumnAbsolute || reference.IsEndColumnAbsolute )
 					{
 						builder.Append( token.text );
 					}
@@ -256,7 +256,7 @@ namespace Templating
 
 		/// <summary>
 		/// Counterpart of RenderPart that shifts through AppendOffsetReference and tests the
-		/// column-anchored flags instead of the start-anchored one.
+		/// whole-row and row '$' flags instead of the whole-column and column '$' ones.
 		/// </summary>
 		public string RenderSegment( RangeReference range, int offset )
 		{
@@ -270,7 +270,7 @@ namespace Templating
 				{
 					builder.Append( token.text );
 				}
-				else if ( reference.IsStartColumnAnchored )
+				else if ( reference.IsWholeRows )
 				{
 					reference.AppendTo( builder );
 				}
@@ -278,7 +278,7 @@ namespace Templating
 				{
 					reference.AppendOffsetReference( offset, builder );
 				}
-				else if ( reference.IsEndAnchored || reference.IsStartRowAnchored )
+				else if ( reference.IsStartRowAbsolute || reference.IsEndRowAbsolute )
 				{
 					builder.Append( token.text );
 				}
@@ -324,7 +324,7 @@ namespace Templating
 					{
 						reference.AppendTo( builder );
 					}
-					else if ( reference.IsEndAnchored || reference.IsStartRowAnchored )
+					else if ( reference.IsStartRowAbsolute || reference.IsEndRowAbsolute )
 					{
 						builder.Append( token.text );
 					}
@@ -335,7 +335,7 @@ namespace Templating
 				}
 				else if ( rowOffset == 0 )
 				{
-					if ( reference.IsEndPartial || reference.IsEndColumnAnchored )
+					if ( reference.IsStartColumnAbsolute || reference.IsEndColumnAbsolute )
 					{
 						builder.Append( token.text );
 					}
@@ -349,8 +349,8 @@ namespace Templating
 					// When both offsets are non-zero, the column shift is applied first to a separate
 					// reference and the row offset is then applied while appending, so the
 					// stored reference is left unchanged.
-					RangeReference shifted = reference.IsEndPartial || reference.IsEndColumnAnchored ? reference : reference.ShiftColumns( columnOffset );
-					if ( reference.IsEndAnchored || reference.IsStartRowAnchored )
+					RangeReference shifted = reference.IsStartColumnAbsolute || reference.IsEndColumnAbsolute ? reference : reference.ShiftColumns( columnOffset );
+					if ( reference.IsStartRowAbsolute || reference.IsEndRowAbsolute )
 					{
 						shifted.AppendTo( builder );
 					}
@@ -487,14 +487,14 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Start-anchored references are ignored, so a formula whose only references to the sheet
-		/// are anchored does not count.
+		/// Whole-column references are ignored, so a formula whose only references to the sheet
+		/// are whole columns does not count.
 		/// </summary>
 		public bool ReferencesPart( PackagePart sheet )
 		{
 			foreach ( RangeReference target in this.targets )
 			{
-				if ( ( object )target.SheetPart == ( object )sheet && !target.IsStartAnchored )
+				if ( ( object )target.SheetPart == ( object )sheet && !target.IsWholeColumns )
 				{
 					return true;
 				}
@@ -503,7 +503,7 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Unlike ReferencesPart, anchoring is not considered here.
+		/// Unlike ReferencesPart, whole-column references count here too.
 		/// </summary>
 		public bool ReferencesAny( HashSet<PackagePart> parts )
 		{

@@ -125,35 +125,35 @@ internal sealed partial class RangeReference
 	}
 
 	/// <summary>
-	/// Builds a range from two parsed cells: letters only give a start-anchored range, numbers only a
-	/// column-anchored one, and each '$' sets the flag that AppendTo writes back in its place.
+	/// Builds a range from two parsed cells: letters only give a whole-column range, numbers only a
+	/// whole-row one, and each '$' sets the flag that AppendTo writes back in its place.
 	/// </summary>
 	internal RangeReference(PackagePart sheetPart, RangeReference.CellPart start, RangeReference.CellPart end)
 		: this(sheetPart, start.IsRowUnspecified(), start.IsColumnUnspecified(), start.IsColumnAbsolute, start.IsRowAbsolute, start.ColumnName(), start.Row, end.IsColumnAbsolute, end.IsRowAbsolute, end.ColumnName(), end.Row)
 	{
 	}
 
-	public RangeReference(PackagePart sheetPart, bool isStartAnchored, bool isStartColumnAnchored, bool isEndPartial, bool isEndAnchored, string startCell, int firstRow, bool isEndColumnAnchored, bool isStartRowAnchored, string endCell, int lastRow)
+	public RangeReference(PackagePart sheetPart, bool isWholeColumns, bool isWholeRows, bool isStartColumnAbsolute, bool isStartRowAbsolute, string startCell, int firstRow, bool isEndColumnAbsolute, bool isEndRowAbsolute, string endCell, int lastRow)
 	{
 		this.SheetPart = sheetPart;
-		this.IsStartAnchored = isStartAnchored;
-		this.IsStartColumnAnchored = isStartColumnAnchored;
-		this.IsEndPartial = isEndPartial;
-		this.IsEndAnchored = isEndAnchored;
+		this.IsWholeColumns = isWholeColumns;
+		this.IsWholeRows = isWholeRows;
+		this.IsStartColumnAbsolute = isStartColumnAbsolute;
+		this.IsStartRowAbsolute = isStartRowAbsolute;
 		this.SetStartCell(startCell);
 		// The int passed as firstRow is the number written after the letters of startCell, as
-		// AppendTo shows. When IsStartAnchored is set, that number is ignored and the span is
+		// AppendTo shows. When IsWholeColumns is set, that number is ignored and the span is
 		// fixed at 0..1048576.
-		this.SetFirstRow(isStartAnchored ? 0 : firstRow);
-		this.IsEndColumnAnchored = isEndColumnAnchored;
-		this.IsStartRowAnchored = isStartRowAnchored;
+		this.SetFirstRow(isWholeColumns ? 0 : firstRow);
+		this.IsEndColumnAbsolute = isEndColumnAbsolute;
+		this.IsEndRowAbsolute = isEndRowAbsolute;
 		this.SetEndCell(endCell);
-		this.SetLastRow((isStartAnchored ? 1048576 : lastRow));
+		this.SetLastRow((isWholeColumns ? 1048576 : lastRow));
 		// The firstColumn/lastColumn pair holds the zero-based letter index of the start and end cells.
-		// When IsStartColumnAnchored is set, it spans every name in the table, 0..18277, whatever
+		// When IsWholeRows is set, it spans every name in the table, 0..18277, whatever
 		// the cells say.
-		this.SetFirstColumn((isStartColumnAnchored ? 0 : RangeReference.ColumnIndex(this.GetStartCell())));
-		this.SetLastColumn((isStartColumnAnchored ? (RangeReference.columnCount - 1) : RangeReference.ColumnIndex(this.GetEndCell())));
+		this.SetFirstColumn((isWholeRows ? 0 : RangeReference.ColumnIndex(this.GetStartCell())));
+		this.SetLastColumn((isWholeRows ? (RangeReference.columnCount - 1) : RangeReference.ColumnIndex(this.GetEndCell())));
 	}
 
 	/// <summary>
@@ -180,7 +180,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public RangeReference ShiftRows(int offset)
 	{
-		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, this.GetStartCell(), this.GetFirstRow() + offset, this.IsEndColumnAnchored, this.IsStartRowAnchored, this.GetEndCell(), this.GetLastRow() + offset);
+		return new RangeReference(this.SheetPart, this.IsWholeColumns, this.IsWholeRows, this.IsStartColumnAbsolute, this.IsStartRowAbsolute, this.GetStartCell(), this.GetFirstRow() + offset, this.IsEndColumnAbsolute, this.IsEndRowAbsolute, this.GetEndCell(), this.GetLastRow() + offset);
 	}
 
 	/// <summary>
@@ -189,7 +189,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public RangeReference ShiftColumns(int offset)
 	{
-		return new RangeReference(this.SheetPart, this.IsStartAnchored, this.IsStartColumnAnchored, this.IsEndPartial, this.IsEndAnchored, RangeReference.ColumnNameAt(this.GetFirstColumn() + offset), this.GetFirstRow(), this.IsEndColumnAnchored, this.IsStartRowAnchored, RangeReference.ColumnNameAt(this.GetLastColumn() + offset), this.GetLastRow());
+		return new RangeReference(this.SheetPart, this.IsWholeColumns, this.IsWholeRows, this.IsStartColumnAbsolute, this.IsStartRowAbsolute, RangeReference.ColumnNameAt(this.GetFirstColumn() + offset), this.GetFirstRow(), this.IsEndColumnAbsolute, this.IsEndRowAbsolute, RangeReference.ColumnNameAt(this.GetLastColumn() + offset), this.GetLastRow());
 	}
 
 	/// <summary>
@@ -282,9 +282,9 @@ internal sealed partial class RangeReference
 
 	/// <summary>
 	/// The list must not be empty, because element 0 seeds the bounds. Minimums always take part. A
-	/// maximum from an anchored range only counts when the matching include flag is set.
+	/// maximum from a whole-column or whole-row range only counts when the matching include flag is set.
 	/// </summary>
-	internal static RangeReference Union(List<RangeReference> references, bool includeStartAnchored, bool includeColumnAnchored)
+	internal static RangeReference Union(List<RangeReference> references, bool includeWholeColumns, bool includeWholeRows)
 	{
 		RangeReference first = references[0];
 		int minColumn = first.GetFirstColumn();
@@ -304,12 +304,12 @@ internal sealed partial class RangeReference
 				minRow = firstRow;
 			}
 			int lastColumn = reference.GetLastColumn();
-			if (lastColumn > maxColumn && (includeColumnAnchored || !reference.IsStartColumnAnchored))
+			if (lastColumn > maxColumn && (includeWholeRows || !reference.IsWholeRows))
 			{
 				maxColumn = lastColumn;
 			}
 			int lastRow = reference.GetLastRow();
-			if (lastRow > maxRow && (includeStartAnchored || !reference.IsStartAnchored))
+			if (lastRow > maxRow && (includeWholeColumns || !reference.IsWholeColumns))
 			{
 				maxRow = lastRow;
 			}
@@ -341,30 +341,30 @@ internal sealed partial class RangeReference
 	// @offset Offset to apply to row part of references.
 	public void AppendReference(int offset, StringBuilder builder)
 	{
-		// Start-anchored ranges have no number to offset, so they are written unchanged.
-		if (this.IsStartAnchored)
+		// Whole-column ranges have no number to offset, so they are written unchanged.
+		if (this.IsWholeColumns)
 		{
 			this.AppendTo(builder);
 			return;
 		}
-		if (this.IsEndPartial)
+		if (this.IsStartColumnAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(this.GetStartCell());
 		// A single cell whose start and end flags match is written once, as in B$3, instead of
 		// B$3:B$3.
-		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored && !this.IsStartColumnAnchored)
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsStartColumnAbsolute == this.IsEndColumnAbsolute && this.IsStartRowAbsolute == this.IsEndRowAbsolute && !this.IsWholeRows)
 		{
-			if (this.IsEndAnchored)
+			if (this.IsStartRowAbsolute)
 			{
 				builder.Append('$');
 			}
 			// The offset applies only to numbers without '$'. For B3 with offset 2 this writes B5.
-			builder.Append(this.IsEndAnchored ? this.GetFirstRow() : this.GetFirstRow() + offset);
+			builder.Append(this.IsStartRowAbsolute ? this.GetFirstRow() : this.GetFirstRow() + offset);
 			return;
 		}
-		if (this.IsEndAnchored)
+		if (this.IsStartRowAbsolute)
 		{
 			builder.Append('$');
 			builder.Append(this.GetFirstRow());
@@ -374,12 +374,12 @@ internal sealed partial class RangeReference
 			builder.Append(this.GetFirstRow() + offset);
 		}
 		builder.Append(':');
-		if (this.IsEndColumnAnchored)
+		if (this.IsEndColumnAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(this.GetEndCell());
-		if (this.IsStartRowAnchored)
+		if (this.IsEndRowAbsolute)
 		{
 			builder.Append('$');
 			builder.Append(this.GetLastRow());
@@ -396,42 +396,42 @@ internal sealed partial class RangeReference
 	{
 		// Here the offset moves the letters, for example B3 with offset 1 gives C3. Numbers are
 		// written as stored.
-		if (this.IsStartColumnAnchored)
+		if (this.IsWholeRows)
 		{
 			this.AppendTo(builder);
 			return;
 		}
-		if (this.IsEndPartial)
+		if (this.IsStartColumnAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(RangeReference.ColumnNameAt(this.GetFirstColumn() + offset));
-		if (this.IsStartAnchored)
+		if (this.IsWholeColumns)
 		{
 			builder.Append(':');
-			if (this.IsEndColumnAnchored)
+			if (this.IsEndColumnAbsolute)
 			{
 				builder.Append('$');
 			}
 			builder.Append(RangeReference.ColumnNameAt(this.GetLastColumn() + offset));
 			return;
 		}
-		if (this.IsEndAnchored)
+		if (this.IsStartRowAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(this.GetFirstRow());
-		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsStartColumnAbsolute == this.IsEndColumnAbsolute && this.IsStartRowAbsolute == this.IsEndRowAbsolute)
 		{
 			return;
 		}
 		builder.Append(':');
-		if (this.IsEndColumnAnchored)
+		if (this.IsEndColumnAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(RangeReference.ColumnNameAt(this.GetLastColumn() + offset));
-		if (this.IsStartRowAnchored)
+		if (this.IsEndRowAbsolute)
 		{
 			builder.Append('$');
 		}
@@ -444,59 +444,59 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public void AppendTo(StringBuilder builder)
 	{
-		if (this.IsStartAnchored)
+		if (this.IsWholeColumns)
 		{
-			if (this.IsEndPartial)
+			if (this.IsStartColumnAbsolute)
 			{
 				builder.Append('$');
 			}
 			builder.Append(this.GetStartCell());
 			builder.Append(':');
-			if (this.IsEndColumnAnchored)
+			if (this.IsEndColumnAbsolute)
 			{
 				builder.Append('$');
 			}
 			builder.Append(this.GetEndCell());
 			return;
 		}
-		if (this.IsStartColumnAnchored)
+		if (this.IsWholeRows)
 		{
-			if (this.IsEndAnchored)
+			if (this.IsStartRowAbsolute)
 			{
 				builder.Append('$');
 			}
 			builder.Append(this.GetFirstRow());
 			builder.Append(':');
-			if (this.IsStartRowAnchored)
+			if (this.IsEndRowAbsolute)
 			{
 				builder.Append('$');
 			}
 			builder.Append(this.GetLastRow());
 			return;
 		}
-		if (this.IsEndPartial)
+		if (this.IsStartColumnAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(this.GetStartCell());
-		if (this.IsEndAnchored)
+		if (this.IsStartRowAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(this.GetFirstRow());
 		// Same single-cell rule as in AppendReference. A range that differs only in its '$' flags
 		// is still written as start:end.
-		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsEndPartial == this.IsEndColumnAnchored && this.IsEndAnchored == this.IsStartRowAnchored)
+		if (this.GetFirstColumn() == this.GetLastColumn() && this.GetFirstRow() == this.GetLastRow() && this.IsStartColumnAbsolute == this.IsEndColumnAbsolute && this.IsStartRowAbsolute == this.IsEndRowAbsolute)
 		{
 			return;
 		}
 		builder.Append(':');
-		if (this.IsEndColumnAnchored)
+		if (this.IsEndColumnAbsolute)
 		{
 			builder.Append('$');
 		}
 		builder.Append(this.GetEndCell());
-		if (this.IsStartRowAnchored)
+		if (this.IsEndRowAbsolute)
 		{
 			builder.Append('$');
 		}
@@ -547,12 +547,12 @@ internal sealed partial class RangeReference
 	public void AppendFullName(StringBuilder builder)
 	{
 		builder.Append(StringTable.jbq(38926));
-		if (this.IsStartAnchored)
+		if (this.IsWholeColumns)
 		{
 			builder.Append(this.GetStartCell()).Append(StringTable.jbq(38934)).Append(this.GetEndCell());
 			return;
 		}
-		if (this.IsStartColumnAnchored)
+		if (this.IsWholeRows)
 		{
 			builder.Append(this.GetFirstRow()).Append(StringTable.jbq(38934)).Append(this.GetLastRow());
 			return;
@@ -571,7 +571,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public void ExtendToLastRow(int count)
 	{
-		if (this.IsStartAnchored)
+		if (this.IsWholeColumns)
 		{
 			return;
 		}
@@ -588,7 +588,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public void ResizeBy(int rows, int columns)
 	{
-		if (!this.IsStartAnchored)
+		if (!this.IsWholeColumns)
 		{
 			this.SetLastRow(this.GetLastRow() + rows);
 			if (this.GetLastRow() > 1048576)
@@ -596,7 +596,7 @@ internal sealed partial class RangeReference
 				this.SetLastRow(1048576);
 			}
 		}
-		if (this.IsStartColumnAnchored)
+		if (this.IsWholeRows)
 		{
 			return;
 		}
@@ -614,7 +614,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public void ExtendDown(int offset)
 	{
-		if (this.IsStartAnchored)
+		if (this.IsWholeColumns)
 		{
 			return;
 		}
@@ -636,7 +636,7 @@ internal sealed partial class RangeReference
 	/// </summary>
 	public void MoveBy(int offset)
 	{
-		if (this.IsStartColumnAnchored)
+		if (this.IsWholeRows)
 		{
 			return;
 		}
@@ -730,16 +730,16 @@ internal sealed partial class RangeReference
 
 	public bool IsSameRange(RangeReference other)
 	{
-		return ((object)this.SheetPart == other.SheetPart) && (this.IsStartAnchored == other.IsStartAnchored) && (this.IsStartColumnAnchored == other.IsStartColumnAnchored) && (this.GetFirstRow() == other.GetFirstRow()) && (this.GetLastRow() == other.GetLastRow()) && (this.GetFirstColumn() == other.GetFirstColumn()) && (this.GetLastColumn() == other.GetLastColumn());
+		return ((object)this.SheetPart == other.SheetPart) && (this.IsWholeColumns == other.IsWholeColumns) && (this.IsWholeRows == other.IsWholeRows) && (this.GetFirstRow() == other.GetFirstRow()) && (this.GetLastRow() == other.GetLastRow()) && (this.GetFirstColumn() == other.GetFirstColumn()) && (this.GetLastColumn() == other.GetLastColumn());
 	}
 
 	/// <summary>
-	/// When IsStartColumnAnchored is set, this returns the shared static table itself. Writing into
+	/// When IsWholeRows is set, this returns the shared static table itself. Writing into
 	/// the returned array changes it for every caller.
 	/// </summary>
 	public string[] GetColumnNames()
 	{
-		if (!this.IsStartColumnAnchored)
+		if (!this.IsWholeRows)
 		{
 			string[] array = new string[this.ColumnSpan()];
 			for (int i = 0; i < array.Length; i++)
@@ -866,17 +866,17 @@ internal sealed partial class RangeReference
 
 	public readonly PackagePart SheetPart;
 
-	public readonly bool IsStartAnchored;
+	public readonly bool IsWholeColumns;
 
-	public readonly bool IsStartColumnAnchored;
+	public readonly bool IsWholeRows;
 
-	public readonly bool IsEndPartial;
+	public readonly bool IsStartColumnAbsolute;
 
-	public readonly bool IsEndAnchored;
+	public readonly bool IsStartRowAbsolute;
 
-	public readonly bool IsEndColumnAnchored;
+	public readonly bool IsEndColumnAbsolute;
 
-	public readonly bool IsStartRowAnchored;
+	public readonly bool IsEndRowAbsolute;
 
 
 

@@ -771,11 +771,11 @@ namespace Templating {
             }
             XmlFragment anchor = null;
             foreach (var fragment in indexer.GetFragments(part).GetSorted()) {
-                // Fragments anchored at the start are never moved here. Among those anchored by
-                // column, the one with the smallest first column becomes the anchor. Links and
+                // Whole-column fragments are never moved here. Among whole-row ones, the one
+                // with the smallest first row becomes the anchor. Links and
                 // fragments at or beyond the anchor are not collected for separate resolution.
-                if (fragment.Target.OverlapsRows(range) && !fragment.Target.IsStartAnchored) {
-                    if (fragment.Target.IsStartColumnAnchored) {
+                if (fragment.Target.OverlapsRows(range) && !fragment.Target.IsWholeColumns) {
+                    if (fragment.Target.IsWholeRows) {
                         if (anchor == null || anchor.Target.GetFirstRow() > fragment.Target.GetFirstRow())
                             anchor = fragment;
                     }
@@ -796,7 +796,7 @@ namespace Templating {
                 var target = fragment.Target;
                 text.Length = 0;
                 target.AppendTo(text);
-                if (!target.IsStartColumnAnchored && (anchor == null || target.GetFirstRow() < anchor.Target.GetFirstRow()) || ReferenceEquals(fragment, anchor))
+                if (!target.IsWholeRows && (anchor == null || target.GetFirstRow() < anchor.Target.GetFirstRow()) || ReferenceEquals(fragment, anchor))
                     ranges.Add(RangeReference.Parse(target.SheetPart, text.ToString()));
             }
             updatedFields.Clear();

@@ -80,7 +80,7 @@ namespace Templating {
 		}
 
 		internal XmlFragment WithOffset (int offset, string sheetName, string key) {
-			var range = new RangeReference(Target.SheetPart, Target.IsStartAnchored, Target.IsStartColumnAnchored, Target.IsEndPartial, Target.IsEndAnchored, Target.GetStartCell(), Target.GetFirstRow() + offset, Target.IsEndColumnAnchored, Target.IsStartRowAnchored, Target.GetEndCell(), Target.GetLastRow() + offset);
+			var range = new RangeReference(Target.SheetPart, Target.IsWholeColumns, Target.IsWholeRows, Target.IsStartColumnAbsolute, Target.IsStartRowAbsolute, Target.GetStartCell(), Target.GetFirstRow() + offset, Target.IsEndColumnAbsolute, Target.IsEndRowAbsolute, Target.GetEndCell(), Target.GetLastRow() + offset);
 			if (element == null) {
 				return Create(range, key, buffer);
 			}
