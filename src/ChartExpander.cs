@@ -94,7 +94,7 @@ namespace Templating
 
         /// <summary>
         /// Each row that has both a value and a template child becomes one RowTemplate. It is keyed
-        /// under every range that lies before its cell range, with the column distance from that
+        /// under every range that lies before its cell range, with the row distance from that
         /// range as the first slot to fill.
         /// </summary>
         private void RegisterRows(Dictionary<string, RangeReference> ranges, XName rowName, XName templateName, XName valueName, bool optional)

@@ -80,7 +80,7 @@ namespace Templating {
 
 
 
-			// The column window never starts left of the range's first column, even when
+			// The row window never starts above the range's first row, even when
 			// fromColumn is smaller.
 			fromColumn = Math.Max(range.GetFirstRow(), fromColumn);
 			foreach (var reference in references) {
@@ -97,8 +97,8 @@ namespace Templating {
 				}
 
 
-				// Only references whose first row falls inside the range's rows, and whose first
-				// column lies in the window on the same worksheet, grow by the given row count.
+				// Only references whose first column falls inside the range's columns, and whose first
+				// row lies in the window on the same worksheet, grow by the given row count.
 				if (reference.Range.GetFirstColumn() < range.GetFirstColumn()) {
 					continue;
 				}

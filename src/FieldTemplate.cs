@@ -130,8 +130,8 @@ namespace Templating
 					name.Remove();
 				}
 			}
-			// True only when the link's top-left cell is the segment's start row and position, for
-			// example a link starting at row 4, column 2 in a segment that starts at row 4,
+			// True only when the link's top-left cell is the segment's start column and position, for
+			// example a link starting at column 4, row 2 in a segment that starts at column 4,
 			// position 2.
 			this.matchesOwner = this.isLink && this.link != null && this.segment != null && this.link.GetFirstColumn() == this.segment.Start && this.link.GetFirstRow() == this.segment.GetPosition();
 			// Capacity 1 covers the common single-reference formula without regrowth.

@@ -111,7 +111,7 @@ namespace Templating
                 return;
             }
             // The handler is attached only when the tag belongs to an external link set for
-            // ReferenceName whose first column is the table node's column, or when the table node
+            // ReferenceName whose first row is the table node's row, or when the table node
             // falls inside NewSpan.
             if ((null != this.ReferenceName && null != r && null != context.TableNode && r.Exists((PartLinkSet it) => it.RelationId == this.ReferenceName && it.IsExternal && it.MatchesAnyValue(((TemplateTag)context.Source).Value) && it.Relations.GetFirstRow() == context.TableNode.GetPosition())) || (null != this.NewSpan && this.NewSpan.ContainsRecord(context.TableNode)))
             {
@@ -266,9 +266,9 @@ namespace Templating
             {
                 return true;
             }
-            // Padding widens the match to a band on the row just below OriginalSpan's first row,
-            // left of its first column. With first column 10 and padding 3, columns 6 through 8
-            // match, and column 9 does not.
+            // Padding widens the match to a band on the column just right of OriginalSpan's first column,
+            // above its first row. With first row 10 and padding 3, rows 6 through 8
+            // match, and row 9 does not.
             if (this.padding > 0 && loc.Column == this.OriginalSpan.GetFirstColumn() + 1 && loc.Row < this.OriginalSpan.GetFirstRow() - 1)
             {
                 return loc.Row > (this.OriginalSpan.GetFirstRow() - 2 - this.padding);

@@ -36,8 +36,8 @@ namespace Templating
                     if (Entries.Count > 0)
                     {
                         minColumn = Entries[0].Region.GetFirstRow();
-                        // After the sort the last entry has the highest first column, so these two
-                        // values bound every column that can match.
+                        // After the sort the last entry has the highest first row, so these two
+                        // values bound every row that can match.
                         maxColumn = Entries[Entries.Count - 1].Region.GetFirstRow();
                         cachedColumn = int.MaxValue;
                     }

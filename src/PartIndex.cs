@@ -58,8 +58,8 @@ namespace Templating
                 foreach (var entry in bucket.Entries)
                 {
                     var region = entry.Region;
-                    // Only regions that start right of the given column and overlap the current
-                    // row span take part; touching or partial overlap is enough to merge them.
+                    // Only regions that start below the given row and overlap the current
+                    // column span take part; touching or partial overlap is enough to merge them.
                     if (region.GetFirstRow() <= column || region.GetFirstColumn() > lastRow || region.GetLastColumn() < firstRow)
                     {
                         continue;
@@ -96,8 +96,8 @@ namespace Templating
             foreach (var entry in bucket.Entries)
             {
                 var region = entry.Region;
-                // A region is stretched only when it lies wholly inside the column window and
-                // shares at least one row with the range.
+                // A region is stretched only when it lies wholly inside the row window and
+                // shares at least one column with the range.
                 if (region.GetFirstRow() >= firstColumn && region.GetLastRow() <= toColumn && region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetLastColumn())
                 {
                     region.ExtendDown(rows);
@@ -242,8 +242,8 @@ namespace Templating
             var row = position.Value.Column;
 
             var list = bucket.Entries;
-            // Entries are sorted by first column, then first row, so the scan can start at the
-            // first entry of this column and stop at the first higher column.
+            // Entries are sorted by first row, then first column, so the scan can start at the
+            // first entry of this row and stop at the first higher row.
             for (var index = bucket.FindInsertIndex(column); index < list.Count; index++)
             {
                 var entry = list[index];
@@ -371,13 +371,13 @@ namespace Templating
                     result.Add(entry);
                     continue;
                 }
-                // Regions that lie left of the outer range, fall outside it, come before the
+                // Regions that lie above the outer range, fall outside it, come before the
                 // range, or contain any writer's table position are ignored.
                 if (region.GetLastRow() < outer.GetFirstRow() || !(region.IsAfter(outer)) || region.IsBefore(range) || !positions.TrueForAll(t => !region.ContainsPosition(t)))
                 {
                     continue;
                 }
-                // Regions at least as wide as the range that straddle its first or last column are
+                // Regions at least as tall as the range that straddle its first or last row are
                 // stretched down to the row after the current one instead of being returned.
                 if (region.RowCount() >= range.RowCount() && ((region.GetLastRow() >= range.GetFirstRow() && region.GetFirstRow() <= range.GetFirstRow()) || (region.GetFirstRow() <= range.GetLastRow() && region.GetLastRow() >= range.GetLastRow())))
                 {
@@ -392,7 +392,7 @@ namespace Templating
                     entry.GetAnchor().ApplyToTargets(range, row);
                     continue;
                 }
-                // Narrower regions lying fully inside the outer column span are returned for the
+                // Shorter regions lying fully inside the outer row span are returned for the
                 // caller to process.
                 if (region.GetFirstRow() >= outer.GetFirstRow() && region.GetLastRow() <= outer.GetLastRow() && region.RowCount() < outer.RowCount())
                 {

@@ -457,7 +457,7 @@ namespace Templating
 		}
 
 		/// <summary>
-		/// Orders sets by the first column of their ranges, from left to right.
+		/// Orders sets by the first row of their ranges, from top to bottom.
 		/// </summary>
 		private static int CompareByPosition(PartLinkSet a, PartLinkSet c)
 		{

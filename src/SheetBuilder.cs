@@ -820,7 +820,7 @@ namespace Templating {
             if (ranges.Count > 0) {
                 seenRanges.Clear();
                 mergedRanges.Clear();
-                // Sorting by first column and then by span puts overlapping ranges next to each
+                // Sorting by first row and then by span puts overlapping ranges next to each
                 // other. The scan below can then union every neighbour that overlaps.
                 ranges.Sort((left, right) => left.GetFirstRow() == right.GetFirstRow()
                     ? left.RowCount() - right.RowCount()
@@ -922,7 +922,7 @@ namespace Templating {
             }
             var hyperlinks = indexer.GetHyperlinks(sheetPart);
             var images = indexer.GetBookmarks(sheetPart);
-            // shift is the number of added positions. For example, 3 repeats of a 4-row range give
+            // shift is the number of added positions. For example, 3 repeats of a 4-column range give
             // 8. InsertColumns receives shift + 1 because it adds count - 1.
             var shift = (count - 1) * range.ColumnSpan();
             if (count > 1)
@@ -1104,7 +1104,7 @@ namespace Templating {
             ShiftNodes(range, added);
             var steps = added / range.ColumnSpan();
             // n is captured because AddScaledStep may append to the list. An image matching the
-            // range height is stretched, and any other image is replicated steps times, once per
+            // range width is stretched, and any other image is replicated steps times, once per
             // added copy.
             for (int n = images.Count, k = 0; k < n; k++) {
                 var image = images[k];
@@ -1172,7 +1172,7 @@ namespace Templating {
 
         void ShiftNodes(RangeReference range, int added) {
             var sheet = GetSheet(range.SheetPart);
-            // repeats is the number of whole copies. For example, 8 added positions over a 4-row
+            // repeats is the number of whole copies. For example, 8 added positions over a 4-column
             // range give 2.
             var repeats = added / range.ColumnSpan();
             var node = sheet.FindNodeByPosition(range.GetFirstRow());

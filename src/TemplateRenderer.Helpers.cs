@@ -1081,8 +1081,8 @@ StartupGuard.Prepare();
 }
 
 /// <summary>
-/// True when the entry starts after the last row of the context range, strictly greater. An entry
-/// starting on the last row itself is not above.
+/// True when the entry starts after the last column of the context range, strictly greater. An entry
+/// starting on the last column itself is not above.
 /// </summary>
 public bool IsAboveThreshold(PartBuilder.SegmentEntry it)
 {

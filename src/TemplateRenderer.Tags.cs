@@ -114,14 +114,14 @@ namespace Templating
 			bool isLast = chunk.IsLast;
 			List<PartLinkSet> matchingParts = hasHeader ? sheet.GetMatchingParts() : null;
 			// The next node is read before the body runs, so the walk stops at the first node
-			// beyond the last column or when the list ends.
+			// beyond the last row or when the list ends.
 			for ( PartBuilder.SegmentNode next = sheet.FindNodeByPosition( state.context.GetFirstRow() ); next != null && next.Position <= state.context.GetLastRow(); )
 			{
 				PartBuilder.SegmentNode node = next;
 				next = next.NextNode;
 				if ( node.Entries != null && node.Entries.Count != 0 )
 				{
-					// A result of -1 means this node has no entry at or after the first row, so
+					// A result of -1 means this node has no entry at or after the first column, so
 					// the node is skipped.
 					int first = node.IndexOfEntryFrom( state.context.GetFirstColumn() );
 					if ( first != -1 )

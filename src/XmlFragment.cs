@@ -139,7 +139,7 @@ namespace Templating {
 		}
 
 		private static int CompareByFirstColumn (XmlFragment left, XmlFragment right) {
-			// Subtraction is safe here only while column numbers stay far below int range.
+			// Subtraction is safe here only while row numbers stay far below int range.
 			return left.Target.GetFirstRow() - right.Target.GetFirstRow();
 		}
 	}
