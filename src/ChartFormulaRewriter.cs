@@ -76,19 +76,19 @@ namespace Templating {
 
 
 
-		public void ExtendRows(PackagePart ws, RangeReference range, int fromColumn, int toColumn, int rows) {
+		public void ExtendRows(PackagePart ws, RangeReference range, int fromRow, int toRow, int rows) {
 
 
 
 			// The row window never starts above the range's first row, even when
-			// fromColumn is smaller.
-			fromColumn = Math.Max(range.GetFirstRow(), fromColumn);
+			// fromRow is smaller.
+			fromRow = Math.Max(range.GetFirstRow(), fromRow);
 			foreach (var reference in references) {
-				if (reference.Range.GetFirstRow() < fromColumn) {
+				if (reference.Range.GetFirstRow() < fromRow) {
 					continue;
 				}
 
-				if (reference.Range.GetFirstRow() > toColumn) {
+				if (reference.Range.GetFirstRow() > toRow) {
 					continue;
 				}
 

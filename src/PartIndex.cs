@@ -41,7 +41,7 @@ namespace Templating
             }
         }
 
-        public void GetExtentRange(PackagePart part, int column, ref int firstRow, ref int lastRow)
+        public void GetExtentRange(PackagePart part, int row, ref int firstColumn, ref int lastColumn)
         {
             PartBucket bucket = null;
             if (!buckets.TryGetValue(part, out bucket))
@@ -60,19 +60,19 @@ namespace Templating
                     var region = entry.Region;
                     // Only regions that start below the given row and overlap the current
                     // column span take part; touching or partial overlap is enough to merge them.
-                    if (region.GetFirstRow() <= column || region.GetFirstColumn() > lastRow || region.GetLastColumn() < firstRow)
+                    if (region.GetFirstRow() <= row || region.GetFirstColumn() > lastColumn || region.GetLastColumn() < firstColumn)
                     {
                         continue;
                     }
 
-                    int previousFirst = firstRow, previousLast = lastRow;
+                    int previousFirst = firstColumn, previousLast = lastColumn;
 
                     // Bounds only ever grow, so the loop ends after at most one extra pass per
                     // entry in the bucket.
-                    firstRow = System.Math.Min(firstRow, region.GetFirstColumn());
-                    lastRow = System.Math.Max(lastRow, region.GetLastColumn());
+                    firstColumn = System.Math.Min(firstColumn, region.GetFirstColumn());
+                    lastColumn = System.Math.Max(lastColumn, region.GetLastColumn());
 
-                    if (previousFirst != firstRow || previousLast != lastRow)
+                    if (previousFirst != firstColumn || previousLast != lastColumn)
                     {
                         changed = true;
                     }
@@ -81,7 +81,7 @@ namespace Templating
             while (changed);
         }
 
-        internal void UpdateMatching(RangeReference range, int fromColumn, int toColumn, int rows)
+        internal void UpdateMatching(RangeReference range, int fromRow, int toRow, int rows)
         {
             PartBucket bucket = null;
 
@@ -89,16 +89,16 @@ namespace Templating
             {
                 return;
             }
-            // Regions starting left of fromColumn are left alone even when the range itself starts
-            // further left.
-            var firstColumn = System.Math.Max(range.GetFirstRow(), fromColumn);
+            // Regions starting above fromRow are left alone even when the range itself starts
+            // further up.
+            var firstRow = System.Math.Max(range.GetFirstRow(), fromRow);
 
             foreach (var entry in bucket.Entries)
             {
                 var region = entry.Region;
                 // A region is stretched only when it lies wholly inside the row window and
                 // shares at least one column with the range.
-                if (region.GetFirstRow() >= firstColumn && region.GetLastRow() <= toColumn && region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetLastColumn())
+                if (region.GetFirstRow() >= firstRow && region.GetLastRow() <= toRow && region.GetLastColumn() >= range.GetFirstColumn() && region.GetFirstColumn() <= range.GetLastColumn())
                 {
                     region.ExtendDown(rows);
                     entry.Refresh();
@@ -238,22 +238,22 @@ namespace Templating
                 return;
             }
             var document = template.OwnerDocument();
-            var column = position.Value.Row;
-            var row = position.Value.Column;
+            var row = position.Value.Row;
+            var column = position.Value.Column;
 
             var list = bucket.Entries;
             // Entries are sorted by first row, then first column, so the scan can start at the
             // first entry of this row and stop at the first higher row.
-            for (var index = bucket.FindInsertIndex(column); index < list.Count; index++)
+            for (var index = bucket.FindInsertIndex(row); index < list.Count; index++)
             {
                 var entry = list[index];
                 var region = entry.Region;
-                var firstColumn = region.GetFirstRow();
-                if (firstColumn > column)
+                var firstRow = region.GetFirstRow();
+                if (firstRow > row)
                 {
                     break;
                 }
-                if (firstColumn != column)
+                if (firstRow != row)
                 {
                     continue;
                 }
@@ -263,7 +263,7 @@ namespace Templating
                 {
                     continue;
                 }
-                if (region.GetFirstColumn() != row)
+                if (region.GetFirstColumn() != column)
                 {
                     continue;
                 }

@@ -475,7 +475,7 @@ namespace Templating {
                         var image = images[k];
                         if (image.Scaler.IsBefore(bounds)) {
                             // An image spanning exactly the bounds is stretched by shift. A
-                            // narrower image is instead replicated count - 1 times across the
+                            // shorter image is instead replicated count - 1 times across the
                             // repeats.
                             if (image.Scaler.RowCount() == bounds.RowCount())
                                 image.Scaler.ResizeBy(shift, 0);
